@@ -1,0 +1,30 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Aquifer.BelvoLio.Studio.UI
+{
+    /// <summary>
+    /// Waits for a tier other than Free, then stays active only for tiers at or below Core and
+    /// hides itself for higher ones.
+    /// </summary>
+    public class HideOnRenderAccessible : MonoBehaviour
+    {
+        private void OnEnable()
+        {
+            StartCoroutine(AwaitSubscriptionStatus());
+        }
+
+        private IEnumerator AwaitSubscriptionStatus()
+        {
+            // Polls every half second while the tier reads Free; if it never leaves Free, the
+            // object is never hidden.
+            while (AppMgr.SubscriptionTier == AppMgr.SubscriptionTiers.Free)
+            {
+                yield return new WaitForSeconds(0.5f);
+            }
+
+            this.gameObject.SetActive(AppMgr.SubscriptionTier <= AppMgr.SubscriptionTiers.Core);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace BoingKit
+{
+    /// <summary>
+    /// Names the two axes that span each plane.
+    /// </summary>
+    public enum TwoDPlaneEnum
+    {
+        XY,
+        XZ,
+        YZ,
+    }
+}

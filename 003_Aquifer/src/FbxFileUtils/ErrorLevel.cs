@@ -1,0 +1,12 @@
+namespace FbxFileUtils
+{
+    /// <summary>
+    /// Ordered from most lenient to strictest.
+    /// </summary>
+    public enum ErrorLevel
+    {
+        Permissive,
+        Checked,
+        Strict
+    }
+}

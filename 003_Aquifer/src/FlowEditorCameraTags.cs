@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Has no fields or methods of its own.
+/// </summary>
+public class FlowEditorCameraTags : MonoBehaviour
+{
+
+}

@@ -1,0 +1,19 @@
+namespace UnityEngine.UI.Extensions
+{
+    /// <summary>
+    /// Vertical is the default value.
+    /// </summary>
+    public enum GradientDir
+    {
+        Vertical,
+        Horizontal,
+        DiagonalLeftToRight,
+        DiagonalRightToLeft
+    }
+
+    public enum GradientMode
+    {
+        Global,
+        Local
+    }
+}
