@@ -1,7 +1,6 @@
 using UnityEngine;
 
 
-using NatShareU;
 
 public static class AnimationRecorderHelper
 {

@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
-using Mood = Aquifer.Flow.Mood;
-using Character = Aquifer.Flow.Character;
 using Aquifer.BelvoLio;
 using ZenveTor;
 
@@ -23,12 +21,12 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
     /// These lists are static and shared by all instances. SetCharacterDataOnLoad clears and
     /// rebuilds them from the loaded flow's characters.
     /// </summary>
-    public static List<Aquifer.Flow.Character> characters = new List<Aquifer.Flow.Character>();
+    public static List<Character> characters = new List<Character>();
     public GameObject loadedcharacter;
     public static List<Aquifer.Flow.CharacterData> characterDatas = new List<Aquifer.Flow.CharacterData>();
     public static Aquifer.Flow.CharacterData characterData = null;
-    public static Aquifer.Flow.Character curCharacter = null;
-    public static List<Aquifer.Flow.Mood> allMoods = new List<Aquifer.Flow.Mood>();
+    public static Character curCharacter = null;
+    public static List<Mood> allMoods = new List<Mood>();
     public static List<Aquifer.Flow.EmoteData> allEmotes = new List<Aquifer.Flow.EmoteData>();
     private SG_Player sgPlayer;
     private string currentMood;
@@ -125,12 +123,12 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
 
         foreach (var characterData in characterDatas)
         {
-            Aquifer.Flow.Character tempChar = characterData.characterPrefab.GetComponent<Aquifer.Flow.Character>();
+            Character tempChar = characterData.characterPrefab.GetComponent<Character>();
 
             bool dup = false;
             if (characters.Count > 0)
             {
-                foreach (Aquifer.Flow.Character character in characters)
+                foreach (Character character in characters)
                 {
                     // dup holds only the result of the last comparison. Also, characters is only
                     // added to once it already has entries.
@@ -304,8 +302,8 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
             return null;
         }
 
-        IEnumerable<Aquifer.Flow.Mood> query = allMoods.Where(x => x.MoodHash.Equals(moodHash));
-        Aquifer.Flow.Mood moodSearch;
+        IEnumerable<Mood> query = allMoods.Where(x => x.MoodHash.Equals(moodHash));
+        Mood moodSearch;
         // Count() followed by First() runs the Where query twice; FirstOrDefault would give the
         // same result in one pass.
         if (query.Count() > 0)
@@ -373,7 +371,7 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
     /// Each of the guards below returns early, so ProcessAudioFile only starts with a character and
     /// a clip. Completion shows up as loading becoming false and newFaceFilePath being set.
     /// </summary>
-    public void GenerateFaceData(Aquifer.Flow.Character character, string SG_Mood, string outputFilePath, AudioClip clip)
+    public void GenerateFaceData(Character character, string SG_Mood, string outputFilePath, AudioClip clip)
     {
         if (SG_Singleton<SGComState>.Instance.SGComFailed)
         {

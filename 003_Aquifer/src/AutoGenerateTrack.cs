@@ -4,12 +4,12 @@ using System.Linq;
 using Aquifer;
 using Aquifer.BelvoLio;
 using Aquifer.Audio;
-using Aquifer.Audio.ResembleAIClient;
+using static Aquifer.Audio.ResembleAIClient;
 using Aquifer.DataSerialization;
 using Aquifer.Flow;
 using Aquifer.Flow.UI;
-using SceneWizard;
-using TagStateMachine;
+using static SceneWizard;
+using static TagStateMachine;
 using UnityEngine;
 
 public class AutoGenerateTrack : MonoBehaviour
@@ -35,7 +35,7 @@ public class AutoGenerateTrack : MonoBehaviour
         // Waits one fixed-update step before clearing and rebuilding the tracks.
         yield return new WaitForFixedUpdate();
         Singleton<AquiferTimelineController>.Instance.CleanupTracksFromAutoGeneration();
-        Character character = Singleton<SceneWizard.SceneWizard>.Instance.Characters[0];
+        Character character = Singleton<SceneWizard>.Instance.Characters[0];
         if (character == null)
         {
             Debug.Log("Unable to find character to auto generate with.");
@@ -43,8 +43,8 @@ public class AutoGenerateTrack : MonoBehaviour
         }
 
         CharacterData charData;
-        if (Singleton<SceneWizard.SceneWizard>.Instance.CharacterDatas.Count != 0)
-            charData = Singleton<SceneWizard.SceneWizard>.Instance.CharacterDatas[0];
+        if (Singleton<SceneWizard>.Instance.CharacterDatas.Count != 0)
+            charData = Singleton<SceneWizard>.Instance.CharacterDatas[0];
         else
             charData = Singleton<FaceTrackSceneWizardUI>.Instance.characterDatas[0];
 
@@ -250,7 +250,7 @@ public class AutoGenerateTrack : MonoBehaviour
         }
 
         Character character = Singleton<Aquifer.Flow.AquiferTimelineController>.Instance
-            .Characters[Singleton<SceneWizard.SceneWizard>.Instance.CurCharacterIndex];
+            .Characters[Singleton<SceneWizard>.Instance.CurCharacterIndex];
 
         if (lineDatas == null || lineDatas.Count <= 0)
         {

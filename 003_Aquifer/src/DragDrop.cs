@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 using Aquifer.BelvoLio.Studio.UI;
 using NatSuite.Recorders;
 using Aquifer.Flow;
-using Aquifer.Avatars.Kits;
+using Aquifer.Flow.Audio;
 using static UnityEngine.RectTransform;
 
 public class DragDrop : MonoBehaviour, IPointerDownHandler, IBeginDragHandler, IEndDragHandler, IDragHandler

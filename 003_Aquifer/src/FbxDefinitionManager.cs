@@ -1,7 +1,6 @@
 using UnityEngine;
 
 
-using NatShareU;
 
 /// <summary>
 /// Both lifecycle methods are empty, so this component does nothing at runtime.

@@ -1,4 +1,4 @@
-using Nornevel.Flow;
+using Aquifer.Flow;
 using UnityEngine;
 
 /// <summary>

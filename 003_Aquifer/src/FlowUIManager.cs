@@ -1,4 +1,4 @@
-using Nornevel;
+using Aquifer;
 using Firebase.Auth;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,11 +6,11 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Events;
-using Nornevel.Flow;
-using Nornevel.DataSerialization;
+using Aquifer.Flow;
+using Aquifer.DataSerialization;
 using System.Collections;
-using Nornevel.BelvoLio.Studio.UI;
-using Nornevel.BelvoLio.Studio;
+using Aquifer.BelvoLio.Studio.UI;
+using Aquifer.BelvoLio.Studio;
 
 public class FlowUIManager : Singleton<FlowUIManager>
 {
@@ -53,7 +53,7 @@ public class FlowUIManager : Singleton<FlowUIManager>
     public override void Awake()
     {
         base.Awake();
-        if(PlatformUISelector.IsNornevelMobilePlatform)
+        if(PlatformUISelector.IsAquiferMobilePlatform)
         {
             isMobile = true;
         }
@@ -249,9 +249,9 @@ public class FlowUIManager : Singleton<FlowUIManager>
         //Clear Out all the task data from the flow.
         yield return AssetLoader.Instance.UnloadAssetsAsync();
 
-        NornevelTimelineController.OnFlowQuit?.Invoke();
-        NornevelTimelineController.Instance.CleanupTracks();
-        NornevelTimelineController.Instance.Stop();
+        AquiferTimelineController.OnFlowQuit?.Invoke();
+        AquiferTimelineController.Instance.CleanupTracks();
+        AquiferTimelineController.Instance.Stop();
 
         // Switches to the target state, then shows the project pages and closes the popup.
         FlowUIManager.Instance.SetUIState(switchToState);

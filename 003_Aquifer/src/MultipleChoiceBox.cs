@@ -95,12 +95,12 @@ public class MultipleChoiceBox : Singleton<MultipleChoiceBox>
         // Zero means the tier is not known yet. The coroutine waits with no time limit.
         yield return new WaitUntil(() => ((int)AppMgr.SubscriptionTier) != 0);
 
-        Debug.Log($"{AppMgr.SubscriptionTier} >= Pro = {(int)AppMgr.SubscriptionTier >= (int)AppSubscriptionTierEnum.Pro}");
+        Debug.Log($"{AppMgr.SubscriptionTier} >= Pro = {(int)AppMgr.SubscriptionTier >= (int)AppMgr.ESubscriptionTier.Pro}");
         exportAlphaToggle.isOn = false;
 
         // Only Pro tier or higher gets the MOV option and the listener, and both are set up once
         // per object.
-        if ((int)AppMgr.SubscriptionTier >= (int)AppSubscriptionTierEnum.Pro)
+        if ((int)AppMgr.SubscriptionTier >= (int)AppMgr.ESubscriptionTier.Pro)
         {
             videoFormatDropdown.ClearOptions();
             videoFormatDropdown.AddOptions(new List<string> { "MP4 (h.264 w/ aac)", "MOV (png-sequence w/ aac)" });

@@ -12,7 +12,7 @@ public class OnboardingSlidesPanel : MonoBehaviour
 
     [SerializeField] private GameObject continueButton;
 
-    [SerializeField] private UserAuthorization userAuth;
+    [SerializeField] private Aquifer.BelvoLio.UserAuthorization userAuth;
 
     private void OnEnable()
     {

@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.Events;
-using Nornevel.BelvoLio.Studio;
+using Aquifer.BelvoLio.Studio;
 
 
 [System.Serializable]

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Aquifer;
 using Aquifer.BelvoLio;
 using Aquifer.Audio;
-using Aquifer.Collections;
 using Aquifer.Firebase;
 using Aquifer.Flow;
 using Firebase.Functions;

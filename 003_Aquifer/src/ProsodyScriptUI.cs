@@ -4,7 +4,6 @@ using DG.Tweening;
 using UnityEngine.UI;
 using Aquifer.BelvoLio.Studio;
 using Aquifer.BelvoLio.Studio.UI;
-using Aquifer.BelvoLio.Studio.Instructor;
 using TMPro;
 
 public class ProsodyScriptUI : MonoBehaviour
@@ -76,7 +75,7 @@ public class ProsodyScriptUI : MonoBehaviour
     {
         SceneWizard.Instance.StopPreviewAudio();
         // Passes the eye-lock entry for the character-local-left slot as the speaker slot.
-        SceneWizard.Instance.StartAutoGenerate(PostProcessingController.IndexedAvailableEyeLocks[(int)EyeLockingLocation.CharacterLocalLeft]);
+        SceneWizard.Instance.StartAutoGenerate(Aquifer.Flow.PostProcessingController.IndexedAvailableEyeLocks[(int)EyeLockingLocation.CharacterLocalLeft]);
         Close();
     }
 }

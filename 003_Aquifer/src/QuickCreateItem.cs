@@ -1,4 +1,4 @@
-using Nornevel.Flow;
+using Aquifer.Flow;
 using System.Collections;
 using System.Collections.Generic;
 using TMPro;
@@ -35,7 +35,7 @@ public class QuickCreateItem : MonoBehaviour, IPointerEnterHandler, IPointerExit
         if (QuickCreateManager.Instance.FindToolboxData(aIStrings, out trackDatas, out targetCharacter))
         {
             GetComponent<Image>().enabled = true;
-            float maxDuration = Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.PreviewAnimation(targetCharacter, trackDatas);
+            float maxDuration = Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.PreviewAnimation(targetCharacter, trackDatas);
             // The auto preview is given four times the longest track, so a maxDuration of 2.5
             // stops it after 10 seconds.
             StartCoroutine(StopAutoPreviewAfterDelay(maxDuration * 4));
@@ -72,22 +72,22 @@ public class QuickCreateItem : MonoBehaviour, IPointerEnterHandler, IPointerExit
     {
         // Does nothing while a preview is already playing, so hovering cannot restart an ongoing
         // preview.
-        if (Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.previewing)
+        if (Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.previewing)
         {
             return;
         }
-        Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.Stop();
+        Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.Stop();
         GetComponent<Image>().enabled = true;
-        Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.PreviewAnimation(targetCharacter, trackDatas);
+        Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.PreviewAnimation(targetCharacter, trackDatas);
         mouseOverEntered = true;
     }
 
     public void OnPointerExit(PointerEventData eventData)
     {
         GetComponent<Image>().enabled = false;
-        Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.Stop();
+        Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.Stop();
         // After stopping, the track is refreshed to show the scene as it was.
-        Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.OnUpdateTrack(true);
+        Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.OnUpdateTrack(true);
         mouseOverEntered = false;
         // Set so the delayed auto-stop does not later cut off a preview started elsewhere.
         autoPreviewStopped = true;
@@ -105,10 +105,10 @@ public class QuickCreateItem : MonoBehaviour, IPointerEnterHandler, IPointerExit
         if(!mouseOverEntered && !autoPreviewStopped)
         {
             GetComponent<Image>().enabled = false;
-            if (Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.previewing)
+            if (Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.previewing)
             {
-                Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.Stop();
-                Singleton<Nornevel.Flow.NornevelTimelineController>.Instance.OnUpdateTrack(true);
+                Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.Stop();
+                Singleton<Aquifer.Flow.AquiferTimelineController>.Instance.OnUpdateTrack(true);
             }
         }
     }

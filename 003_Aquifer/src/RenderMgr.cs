@@ -52,7 +52,7 @@ public class RenderMgr : Singleton<RenderMgr>
         // calls back leaves the WaitUntil below waiting forever.
         try
         {
-            Singleton<UserAuthorization>.Instance.AuthUser(Environment.GetEnvironmentVariable("AquiferRenderEmail"),
+            Singleton<Aquifer.BelvoLio.UserAuthorization>.Instance.AuthUser(Environment.GetEnvironmentVariable("AquiferRenderEmail"),
                                                            Environment.GetEnvironmentVariable("AquiferRenderPass"),
                                                            () => { authenticated = true; });
         }
@@ -128,7 +128,7 @@ public class RenderMgr : Singleton<RenderMgr>
         var authenticated = false;
         // The credentials come from environment variables. Unlike Warm, nothing here catches a
         // failure, so the WaitUntil below waits until sign-in succeeds.
-        Singleton<UserAuthorization>.Instance.AuthUser(Environment.GetEnvironmentVariable("AquiferRenderEmail"),
+        Singleton<Aquifer.BelvoLio.UserAuthorization>.Instance.AuthUser(Environment.GetEnvironmentVariable("AquiferRenderEmail"),
                                                        Environment.GetEnvironmentVariable("AquiferRenderPass"),
                                                        () => { authenticated = true; });
 

@@ -1,12 +1,10 @@
 using Aquifer;
-using Aquifer.Crews;
 using UnityEngine;
 using UnityEngine.UI;
 using Aquifer.DataSerialization;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
-using Aquifer.Navigation;
 using Aquifer.Flow;
 using Aquifer.Firebase;
 

@@ -1,5 +1,4 @@
 using Aquifer;
-using Aquifer.Crews;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -7,7 +6,6 @@ using Aquifer.DataSerialization;
 using System;
 using System.IO;
 using System.Linq;
-using Aquifer.Navigation;
 using Aquifer.Flow;
 using System.Collections;
 using DG.Tweening;

@@ -1,5 +1,4 @@
 using Aquifer;
-using Aquifer.Crews;
 using UnityEngine;
 using UnityEngine.UI;
 using Aquifer.DataSerialization;

@@ -1,4 +1,4 @@
-using SceneWizard;
+using static SceneWizard;
 using System.IO;
 using System.Text.RegularExpressions;
 using TMPro;
@@ -109,7 +109,7 @@ public class ScriptLineItemUI : MonoBehaviour
         // The copy must exist before the line and the clip loader are given its path.
         File.Copy(localPath, savePath);
         lineData.AudioFilePath = savePath;
-        StartCoroutine(Singleton<global::SceneWizard.SceneWizard>.Instance.UpdateAudioClip(lineData, savePath));
+        StartCoroutine(Singleton<global::SceneWizard>.Instance.UpdateAudioClip(lineData, savePath));
         fileName.text = Path.GetFileName(savePath);
         SetButtonMode(AudioSelectionMode.Loaded);
     }

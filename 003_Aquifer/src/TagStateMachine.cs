@@ -513,7 +513,7 @@ public class TagStateMachine : ScriptableObject, ISerializationCallbackReceiver
     /// Builds a list of start time and object pairs covering totalDuration by walking the graph
     /// from the begin node, drawing one candidate per step.
     /// </summary>
-    public List<KeyValuePair<float, System.Object>> Generate(BelvoLio.RandomUtility.RandomHandle randomHandle,
+    public List<KeyValuePair<float, System.Object>> Generate(Aquifer.BelvoLio.RandomUtility.RandomHandle randomHandle,
                                                              Dictionary<int, List<DurationObject>> taggedObjects,
                                                              List<int> moodTags,
                                                              float totalDuration,
@@ -767,7 +767,7 @@ public class TagStateMachine : ScriptableObject, ISerializationCallbackReceiver
                 }
                 else
                 {
-                    var nextGeneration = BelvoLio.RandomUtility.GenerateInt(randomHandle, 0, nextGenerationPotential.Count);
+                    var nextGeneration = Aquifer.BelvoLio.RandomUtility.GenerateInt(randomHandle, 0, nextGenerationPotential.Count);
                     var castedRandomObject = nextGenerationPotential[nextGeneration];
                     objsUsed[castedRandomObject]++;
                     if (castedRandomObject.Duration > 0)
@@ -783,7 +783,7 @@ public class TagStateMachine : ScriptableObject, ISerializationCallbackReceiver
                         else
                         {
                             // Random length is clamped so it never runs past totalDuration.
-                            currentGenerationDuration = Mathf.Min(BelvoLio.RandomUtility.GenerateFloat(randomHandle, castedRandomObject.MinDuration, castedRandomObject.MaxDuration), totalDuration - state.CurrentEvaluateTime);
+                            currentGenerationDuration = Mathf.Min(Aquifer.BelvoLio.RandomUtility.GenerateFloat(randomHandle, castedRandomObject.MinDuration, castedRandomObject.MaxDuration), totalDuration - state.CurrentEvaluateTime);
                         }
                     }
                     else

@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
-using FileMode = Aquifer.FileMode;
 using Paths = Aquifer.DataSerialization.Paths;
 
 namespace FbxFileUtils 

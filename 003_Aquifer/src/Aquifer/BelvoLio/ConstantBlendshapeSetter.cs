@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Character;
+using static Character;
 
 namespace Aquifer.BelvoLio
 {

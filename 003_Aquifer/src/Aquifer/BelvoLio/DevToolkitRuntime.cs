@@ -57,7 +57,7 @@ namespace Aquifer.BelvoLio
         /// </summary>
         public static void OnValueUpdated()
         {
-            foreach (var character in UnityEngine.Object.FindObjectsOfType<Character.Character>())
+            foreach (var character in UnityEngine.Object.FindObjectsOfType<Character>())
             {
                 character.CreateIKSovlers();
             }
@@ -124,10 +124,10 @@ namespace Aquifer.BelvoLio
         {
         }
 
-        public static void CreateTagCsv(Character.Character character, CharacterData characterData, AnimationData genPose)
+        public static void CreateTagCsv(Character character, CharacterData characterData, AnimationData genPose)
         {
         }
-        public static void UpdateTagsFromCsv(string csvFilePath, Character.Character character, CharacterData characterData, AnimationData genPose)
+        public static void UpdateTagsFromCsv(string csvFilePath, Character character, CharacterData characterData, AnimationData genPose)
         {
         }
     }

@@ -199,7 +199,7 @@ namespace Aquifer.DataSerialization
         public static FlowSaveData SaveFlowData(string saveName = null) 
         {
             List<Character> characters = Singleton<AssetLoader>.Instance.LoadedCharacters;
-            List<CameraAssets> cameraAssets = Singleton<CameraMgr>.Instance.CameraAssets;
+            List<FlowAsset> cameraAssets = Singleton<CameraMgr>.Instance.CameraAssets;
          
             // A null or destroyed ScriptableObject tests false here, so a fresh instance is made
             // when nothing is loaded.

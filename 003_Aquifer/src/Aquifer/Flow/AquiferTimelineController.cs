@@ -16,6 +16,7 @@ using UnityEngine.Playables;
 using TMPro;
 using Aquifer;
 using Aquifer.Flow.UI;
+using Aquifer.Flow.Audio;
 using Aquifer.Flow.Playables;
 using Aquifer.BelvoLio;
 

@@ -9,7 +9,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using Aquifer.Flow.UI;
 using UnityEngine.Playables;
-using Paragon.Runtime;
 using TMPro;
 
 namespace Aquifer.Flow

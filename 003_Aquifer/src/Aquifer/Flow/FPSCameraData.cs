@@ -10,7 +10,7 @@ namespace Aquifer.Flow
     public class FPSCameraData : CameraData
     {
         public Vector3 initialRotation;
-        public List<TransformCapture.TransformFrame> frames;
+        public List<DALVEBEX.TransformCapture.TransformFrame> frames;
         /// <summary>
         /// Keeps values saved under the old field name.
         /// </summary>

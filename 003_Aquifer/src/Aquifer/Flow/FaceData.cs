@@ -4,7 +4,6 @@ using UnityEngine;
 using Unity.Collections;
 using UnityEngine.Animations;
 using Aquifer.BelvoLio;
-using Functions;
 
 namespace Aquifer.Flow
 {

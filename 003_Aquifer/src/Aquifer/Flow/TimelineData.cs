@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Aquifer.BelvoLio;
-using Functions;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Animations;

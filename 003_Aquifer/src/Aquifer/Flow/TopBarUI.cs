@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using Newtonsoft.Json;
-using Aquifer.Flow.Expressions;
 using Aquifer.Flow.UI;
-using Aquifer.Flow.VoicebankSystem;
 using Aquifer.BelvoLio;
 using Aquifer.BelvoLio.Studio;
 

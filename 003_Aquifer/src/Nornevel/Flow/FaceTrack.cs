@@ -7,16 +7,16 @@ using UnityEngine.Networking;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using Nornevel.Audio;
-using Nornevel.Flow.UI;
-using Nornevel.BelvoLio.Studio;
-using Nornevel.BelvoLio.Studio.UI;
-using Nornevel.AnimationCapture;
-using Nornevel.DataSerialization;
+using Aquifer.Audio;
+using Aquifer.Flow.UI;
+using Aquifer.BelvoLio.Studio;
+using Aquifer.BelvoLio.Studio.UI;
+using Aquifer.AnimationCapture;
+using Aquifer.DataSerialization;
 using TMPro;
 using System.Globalization;
 
-namespace Nornevel.Flow
+namespace Aquifer.Flow
 {
     public class FaceTrack : TimelineTrack
     {
@@ -90,7 +90,7 @@ namespace Nornevel.Flow
 
             reseedButton.onClick.AddListener(() =>
             {
-                FindObjectOfType<AutoGenerateTrack>(true).RegenerateTracks(false, true, false, false, characterTracksController.TrackCharacter, NornevelTimelineController.Instance.ClipEndTime, null);
+                FindObjectOfType<AutoGenerateTrack>(true).RegenerateTracks(false, true, false, false, characterTracksController.TrackCharacter, AquiferTimelineController.Instance.ClipEndTime, null);
             });
         }
 
@@ -161,7 +161,7 @@ namespace Nornevel.Flow
                 CharacterData chardata = defaultClip.character;
                 // A clip with no character goes to the first character on the timeline. A
                 // character name with no match throws.
-                var trackChar = chardata == null ? NornevelTimelineController.Instance.Characters[0].faceTrack.characterTracksController.TrackCharacter : NornevelTimelineController.Instance.Characters.Find(x => x.CharacterName == chardata.characterName).faceTrack.characterTracksController.TrackCharacter;
+                var trackChar = chardata == null ? AquiferTimelineController.Instance.Characters[0].faceTrack.characterTracksController.TrackCharacter : AquiferTimelineController.Instance.Characters.Find(x => x.CharacterName == chardata.characterName).faceTrack.characterTracksController.TrackCharacter;
                 string defaultCharName = trackChar.name;
 
                 foreach (TrackObject trackObject in TrackObjects)
@@ -457,7 +457,7 @@ namespace Nornevel.Flow
         // Selects this track and the most recently created track object
         public override void SetSelected(bool changeState = true)
         {
-            if (!PlatformUISelector.IsNornevelMobilePlatform && selectedTrackObjects.Count > 0)
+            if (!PlatformUISelector.IsAquiferMobilePlatform && selectedTrackObjects.Count > 0)
             {
                 SelectedTrackObjPropertiesPanel.Instance.FaceTrackObjectSelected();
             }
@@ -563,27 +563,27 @@ namespace Nornevel.Flow
         {
             Debug.Log("Starting Record");
             // A playhead at the end grows the timeline by 10 s so the take has room.
-            if (NornevelTimelineController.Instance.GetTime() >= NornevelTimelineController.Instance.TimelineLength)
-                NornevelTimelineController.Instance.SetTimelineLength(NornevelTimelineController.Instance.TimelineLength + 10);
+            if (AquiferTimelineController.Instance.GetTime() >= AquiferTimelineController.Instance.TimelineLength)
+                AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.TimelineLength + 10);
             EnsureRecorderReference();
             // The camera preview is released while recording so the recorder can open the device.
             cameraSelector?.onValueChanged.RemoveListener(CameraChanged);
             CameraChanged(-1);
             // If overlapping with an object, move playhead to the item
             var playheadSet = false;
-            float currTime = NornevelTimelineController.Instance.GetTime();
+            float currTime = AquiferTimelineController.Instance.GetTime();
             // Steps past every object under the playhead, one after another, so recording starts
             // in the first free spot, 0.01 s after the last overlapping object.
             while (GetTrackObjectAtTime(currTime) != null)
             {
                 playheadSet = true;
                 currTime = GetTrackObjectAtTime(currTime).Slider.HighValue *
-                    NornevelTimelineController.Instance.TimelineLength + 0.01f;
+                    AquiferTimelineController.Instance.TimelineLength + 0.01f;
             }
 
             if (playheadSet)
             {
-                NornevelTimelineController.Instance.SetPlayheadTime(currTime);
+                AquiferTimelineController.Instance.SetPlayheadTime(currTime);
             }
 
             if (TimelineTrack.selectedTracks.Count == 0)
@@ -596,7 +596,7 @@ namespace Nornevel.Flow
             // into the selected object.
             if (TimelineTrack.selectedTrackObjects.Count == 0)
             {
-                CreateTrackObject(NornevelTimelineController.Instance.GetTime() / NornevelTimelineController.Instance.TimelineLength);
+                CreateTrackObject(AquiferTimelineController.Instance.GetTime() / AquiferTimelineController.Instance.TimelineLength);
             }
 
             InititateRecording();
@@ -618,7 +618,7 @@ namespace Nornevel.Flow
             // handlers are removed in their own callbacks.
             recorder.OnRecordingStart -= OnRecordStartHandler;
             recorder.StopRecording();
-            NornevelTimelineController.Instance.SetPlayheadTime(NornevelTimelineController.Instance.GetTime() + 0.1f);
+            AquiferTimelineController.Instance.SetPlayheadTime(AquiferTimelineController.Instance.GetTime() + 0.1f);
             TimelineTrack.EnableTrackSelection = true;
             FlowUIManager.EnableStateChange = true;
             FlowUIManager.Instance.SetUIState(postRecordState);
@@ -716,8 +716,8 @@ namespace Nornevel.Flow
             TrackObject newInstance = selectedTrackObjects[0];
             newInstance.EnableMovement(false, false);
             // Sets playhead back to beginning of track object
-            NornevelTimelineController.Instance.SetPlayheadTime(newInstance.Slider.LowValue *
-                                                               NornevelTimelineController.Instance.TimelineLength);
+            AquiferTimelineController.Instance.SetPlayheadTime(newInstance.Slider.LowValue *
+                                                               AquiferTimelineController.Instance.TimelineLength);
             // The object shrinks to a sliver at its start so the new take sets its length again.
             newInstance.Slider.HighValue = newInstance.Slider.LowValue + 0.01f;
             InititateRecording();
@@ -726,8 +726,8 @@ namespace Nornevel.Flow
         public void ResumeRecord()
         {
             selectedTrackObjects[0].EnableMovement(false, false);
-            NornevelTimelineController.Instance.SetPlayheadTime(selectedTrackObjects[0].Slider.HighValue *
-                                                               NornevelTimelineController.Instance.TimelineLength);
+            AquiferTimelineController.Instance.SetPlayheadTime(selectedTrackObjects[0].Slider.HighValue *
+                                                               AquiferTimelineController.Instance.TimelineLength);
             // Resume adds a new object right after the current one, not extending it.
             CreateTrackObject(selectedTrackObjects[0].Slider.HighValue);
             InititateRecording();
@@ -739,7 +739,7 @@ namespace Nornevel.Flow
             FlowUIManager.Instance.SetUIState(countdownState);
             TimelineTrack.EnableTrackSelection = false;
             FlowUIManager.EnableStateChange = false;
-            NornevelTimelineController.Instance.Stop();
+            AquiferTimelineController.Instance.Stop();
             IsCountDown = true;
             // Each handler removes itself after it fires, so each take subscribes again here.
             recorder.OnCountdownUpdate += OnCountdownUpdateHandler;
@@ -840,7 +840,7 @@ namespace Nornevel.Flow
             // Set the track object
             float startTime = trackObject.Slider.LowValue;
             float clipLength = data.audioClip.length;
-            float endTime = startTime + clipLength / NornevelTimelineController.Instance.TimelineLength;
+            float endTime = startTime + clipLength / AquiferTimelineController.Instance.TimelineLength;
             trackObject.SetSliderValues(startTime, endTime);
 
             trackObject.SetDataObj(data, true);
@@ -916,7 +916,7 @@ namespace Nornevel.Flow
                 }
             }
             // Updates the timeline before the base class removes the object.
-            NornevelTimelineController.Instance.OnUpdateTrack(true);
+            AquiferTimelineController.Instance.OnUpdateTrack(true);
 
             base.OnDeleteButtonClick();
         }
@@ -941,7 +941,7 @@ namespace Nornevel.Flow
             }
 
             TimelineTrack.SetSelectedTrackAndObject(null, null);
-            NornevelTimelineController.Instance.OnUpdateTrack(true);
+            AquiferTimelineController.Instance.OnUpdateTrack(true);
         }
 
         private void SendVideo()
@@ -967,7 +967,7 @@ namespace Nornevel.Flow
         /// </summary>
         public TrackObject CreateTrackObjectDesktop(FaceData data, float duration, string targetName, bool render = false)
         {
-            float startTime = NornevelTimelineController.Instance.GetTime();
+            float startTime = AquiferTimelineController.Instance.GetTime();
             TrackObject currItem = null;
             if (selectedTrackObjects.Count > 0)
             {
@@ -981,7 +981,7 @@ namespace Nornevel.Flow
 
             // The replace is limited to face tracks, compared by type name, for the target
             // character. Clips dropped on another track or character are added, not swapped.
-            if (currItem != null && selectedTracks[0].GetType().ToString().Equals("Nornevel.Flow.FaceTrack") &&
+            if (currItem != null && selectedTracks[0].GetType().ToString().Equals("Aquifer.Flow.FaceTrack") &&
                 selectedTracks[0].characterTracksController.TrackCharacter.name.Equals(targetName))
             {
                 currItem.Delete(false, true);
@@ -996,8 +996,8 @@ namespace Nornevel.Flow
                 if (trkdata.obj as FaceData != null)
                 {
                     float lolimit = TrackObject.TimeToHandleConversion(trkdata.stopTime);
-                    float higlimit = high * NornevelTimelineController.Instance.TimelineLength;
-                    startTime = low * NornevelTimelineController.Instance.TimelineLength;
+                    float higlimit = high * AquiferTimelineController.Instance.TimelineLength;
+                    startTime = low * AquiferTimelineController.Instance.TimelineLength;
                     // If the new clip overlaps an existing face clip, it is moved to start at that
                     // clip's end. Each overlap found moves it again, in list order.
                     if ((startTime <= trkdata.stopTime && higlimit >= trkdata.startTime)
@@ -1028,7 +1028,7 @@ namespace Nornevel.Flow
             if (data.isDefault && string.IsNullOrEmpty(data.faceDataPath))
             {
                 string faceDataPath = Paths.GetSaveFolderPath() + "/Animation" + data.animationName + ".txt";
-                NornevelSGHelper.Instance.GenerateFaceData(characterTracksController.TrackCharacter, "Auto", faceDataPath, data.audioClip);
+                AquiferSGHelper.Instance.GenerateFaceData(characterTracksController.TrackCharacter, "Auto", faceDataPath, data.audioClip);
                 localdata.faceDataPath = faceDataPath;
 
                 for (int i = 0; i < ToolboxSelectionPanel.Instance.faceToolboxItems.Count; i++)
@@ -1071,7 +1071,7 @@ namespace Nornevel.Flow
             // from the overlap loop.
             if (high >= 1)
             {
-                NornevelTimelineController.Instance.SetTimelineLength(NornevelTimelineController.Instance.GetTime() + duration + 1);
+                AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.GetTime() + duration + 1);
                 low = TrackObject.TimeToHandleConversion(startTime);
                 high = low + TrackObject.TimeToHandleConversion(duration);
             }
@@ -1157,7 +1157,7 @@ namespace Nornevel.Flow
                     // Ends 0.001 s before the next object. 40 s timeline, next start 0.5: high =
                     // (20 - 0.001) / 40.
                     if (trackItem.Slider.LowValue > trackObject.Slider.LowValue && trackItem.Slider.LowValue < high)
-                        high = (trackItem.Slider.LowValue * NornevelTimelineController.Instance.TimelineLength - 0.001f) / NornevelTimelineController.Instance.TimelineLength;
+                        high = (trackItem.Slider.LowValue * AquiferTimelineController.Instance.TimelineLength - 0.001f) / AquiferTimelineController.Instance.TimelineLength;
                 }
             }
 
@@ -1201,7 +1201,7 @@ namespace Nornevel.Flow
                 Dictionary<TrackObject, float> preMovedTrackDict = new Dictionary<TrackObject, float>();
                 foreach (TrackObject precheckTrack in TrackObjects)
                 {
-                    preMovedTrackDict.Add(precheckTrack, precheckTrack.Slider.LowValue * NornevelTimelineController.Instance.TimelineLength);
+                    preMovedTrackDict.Add(precheckTrack, precheckTrack.Slider.LowValue * AquiferTimelineController.Instance.TimelineLength);
                 }
 
                 int blendShapeCount;
@@ -1217,7 +1217,7 @@ namespace Nornevel.Flow
                 localdata.renderAudioOffset = 0;
                 localdata.autoGenerated = true;
 
-                NornevelTimelineController.Instance.ResetCharacterBlendshapes();
+                AquiferTimelineController.Instance.ResetCharacterBlendshapes();
 
                 // Forces a ".wav" ending: "a" becomes "a.wav" and "a.WAV" becomes "a.wav".
                 // Playback and voice conversion load the file as WAV.
@@ -1240,14 +1240,14 @@ namespace Nornevel.Flow
                 // Grows the timeline by the clip length plus one second when the clip would run
                 // past the end. The first check measures from the playhead. The second makes room
                 // after the last existing object.
-                if (startTime + clipLength >= NornevelTimelineController.Instance.TimelineLength)
+                if (startTime + clipLength >= AquiferTimelineController.Instance.TimelineLength)
                 {
-                    NornevelTimelineController.Instance.SetTimelineLength(NornevelTimelineController.Instance.GetTime() + clipLength + 1);
+                    AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.GetTime() + clipLength + 1);
                 }
 
-                if (m_TrackObjects.Count >= 1 && (m_TrackObjects[m_TrackObjects.Count - 1].Data.stopTime + clipLength) > NornevelTimelineController.Instance.TimelineLength)
+                if (m_TrackObjects.Count >= 1 && (m_TrackObjects[m_TrackObjects.Count - 1].Data.stopTime + clipLength) > AquiferTimelineController.Instance.TimelineLength)
                 {
-                    NornevelTimelineController.Instance.SetTimelineLength(NornevelTimelineController.Instance.TimelineLength + clipLength + 1);
+                    AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.TimelineLength + clipLength + 1);
                 }
 
                 float low = TrackObject.TimeToHandleConversion(startTime + preClipGap);
@@ -1270,7 +1270,7 @@ namespace Nornevel.Flow
                 trackObject.ValueChanged();
                 UpdateTrackObjectPositions();
 
-                NornevelTimelineController.Instance.OnUpdateTrack(true);
+                AquiferTimelineController.Instance.OnUpdateTrack(true);
 
                 // Clears pending background tasks before a new conversion is started.
                 BackgroundTaskUtility.RemoveAllTasks();
@@ -1330,7 +1330,7 @@ namespace Nornevel.Flow
             Dictionary<TrackObject, float> preMovedTrackDict = new Dictionary<TrackObject, float>();
             foreach (TrackObject precheckTrack in TrackObjects)
             {
-                preMovedTrackDict.Add(precheckTrack, precheckTrack.Slider.LowValue * NornevelTimelineController.Instance.TimelineLength);
+                preMovedTrackDict.Add(precheckTrack, precheckTrack.Slider.LowValue * AquiferTimelineController.Instance.TimelineLength);
             }
 
             TimelineTrack.SetSelectedTrackAndObject(this);
@@ -1347,7 +1347,7 @@ namespace Nornevel.Flow
             localdata.renderAudioOffset = 0;
             localdata.autoGenerated = true;
 
-            NornevelTimelineController.Instance.ResetCharacterBlendshapes();
+            AquiferTimelineController.Instance.ResetCharacterBlendshapes();
 
             if (!audioFilePath.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
                 audioFilePath += ".wav";
@@ -1366,14 +1366,14 @@ namespace Nornevel.Flow
             trackObject.SetTrack(this);
 
             // Same two-step timeline growth as in the list overload.
-            if (startTime + clipLength >= NornevelTimelineController.Instance.TimelineLength)
+            if (startTime + clipLength >= AquiferTimelineController.Instance.TimelineLength)
             {
-                NornevelTimelineController.Instance.SetTimelineLength(NornevelTimelineController.Instance.GetTime() + clipLength + 1);
+                AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.GetTime() + clipLength + 1);
             }
 
-            if (m_TrackObjects.Count >= 1 && (m_TrackObjects[m_TrackObjects.Count - 1].Data.stopTime + clipLength) > NornevelTimelineController.Instance.TimelineLength)
+            if (m_TrackObjects.Count >= 1 && (m_TrackObjects[m_TrackObjects.Count - 1].Data.stopTime + clipLength) > AquiferTimelineController.Instance.TimelineLength)
             {
-                NornevelTimelineController.Instance.SetTimelineLength(NornevelTimelineController.Instance.TimelineLength + clipLength + 1);
+                AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.TimelineLength + clipLength + 1);
             }
 
             float low = TrackObject.TimeToHandleConversion(startTime);
@@ -1392,7 +1392,7 @@ namespace Nornevel.Flow
             trackObject.ValueChanged();
             UpdateTrackObjectPositions();
 
-            NornevelTimelineController.Instance.OnUpdateTrack(true);
+            AquiferTimelineController.Instance.OnUpdateTrack(true);
 
             BackgroundTaskUtility.RemoveAllTasks();
             if (voiceSelected != null && !ResembleAIClient.ResembleVoice.InvalidVoice.MatchesUuid(voiceSelected.uuid))
@@ -1455,7 +1455,7 @@ namespace Nornevel.Flow
             for (int i = 0; i < (int)count; i++)
             {
                 float tempBlinkTime = character.BlinkRate * i;
-                tempBlinkTime = NornevelSGHelper.getRandomFloat(tempBlinkTime - character.BlinkRandomOffset, tempBlinkTime + character.BlinkRandomOffset);
+                tempBlinkTime = AquiferSGHelper.getRandomFloat(tempBlinkTime - character.BlinkRandomOffset, tempBlinkTime + character.BlinkRandomOffset);
                 if(tempBlinkTime > 0) blinksCreated.Add(tempBlinkTime);
 
             }
@@ -1684,7 +1684,7 @@ namespace Nornevel.Flow
             float maxKeyFrame = localdata.runtimeFaceAnimationData.Max(x => x.animationCurve[x.animationCurve.length - 1].time);
             // Converts seconds into the 0..1 slider range. 4 s of keys at slider 0.25 on a 40 s
             // timeline gives a max of 0.35.
-            float max = min + maxKeyFrame / NornevelTimelineController.Instance.TimelineLength;
+            float max = min + maxKeyFrame / AquiferTimelineController.Instance.TimelineLength;
 
             // Update track object to update waveform and create new face data object
             trackObject.SetSliderValues(min, max);
@@ -1696,7 +1696,7 @@ namespace Nornevel.Flow
             trackObject.ValueChanged();
             TimelineTrack.SetSelectedTrackObject(trackObject);
 
-            if (!PlatformUISelector.IsNornevelMobilePlatform)
+            if (!PlatformUISelector.IsAquiferMobilePlatform)
             {
                 ToolboxSelectionPanel.Instance.AddFaceCapture(localdata.animationName, localdata,
                 trackObject.Data.stopTime - trackObject.Data.startTime, characterTracksController.TrackCharacter.name);

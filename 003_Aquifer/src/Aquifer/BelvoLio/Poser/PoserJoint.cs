@@ -1,5 +1,4 @@
 using Aquifer.Flow;
-using Aquifer.Flow.Expressions;
 using UnityEngine;
 
 namespace Aquifer.BelvoLio.Poser

@@ -1,5 +1,4 @@
 using System;
-using Aquifer.BelvoLio.ScriptableObjects.Variables;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Character;
+using static Character;
 using System;
 
 namespace Aquifer.BelvoLio.Util

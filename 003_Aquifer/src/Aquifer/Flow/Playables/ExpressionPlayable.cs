@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DigitalHuman;
 using UnityEngine;
 using UnityEngine.Playables;
 

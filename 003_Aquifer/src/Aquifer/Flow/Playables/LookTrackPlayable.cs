@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Aquifer.Animations;
 using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.Playables;

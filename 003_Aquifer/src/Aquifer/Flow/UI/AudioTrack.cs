@@ -10,7 +10,6 @@ using UnityEngine.Networking;
 using UnityEngine.Events;
 using Aquifer.DataSerialization;
 using Aquifer.BelvoLio.Studio.UI;
-using Aquifer.BelvoLio.Shared;
 #if UNITY_ANDROID
 using UnityEngine.Android;
 #endif

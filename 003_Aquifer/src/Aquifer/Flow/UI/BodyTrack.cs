@@ -565,7 +565,7 @@ namespace Aquifer.Flow.UI
             }
 
             //fill in the rest of the time with animations
-            AnimTagStateMachine stateMachine = Singleton<Aquifer.Loading.AssetLoader>.Instance.LoadedFlowData.AnimStateMachine;
+            AnimTagStateMachine stateMachine = Singleton<Aquifer.Flow.AssetLoader>.Instance.LoadedFlowData.AnimStateMachine;
             bool needsDelete = false;
             if (stateMachine is null)
             {

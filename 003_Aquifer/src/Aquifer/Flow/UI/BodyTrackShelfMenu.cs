@@ -1,4 +1,3 @@
-using Aquifer.BelvoLio.Core;
 using Aquifer.BelvoLio.Studio;
 using System;
 using System.Collections;

@@ -1,7 +1,6 @@
 using Aquifer.BelvoLio;
 using Aquifer.BelvoLio.Studio.UI;
 using Aquifer.Audio;
-using Aquifer.Flow.Expressions;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
@@ -9,7 +8,6 @@ using UnityEngine.UI;
 using Time = UnityEngine.Time;
 using BodyTrackData = Aquifer.Flow.SerializableBodyTrackData;
 using Newtonsoft.Json;
-using CameraController;
 using CameraTrackData = Aquifer.Flow.SerializableCameraTrackData;
 
 namespace Aquifer.Flow.UI

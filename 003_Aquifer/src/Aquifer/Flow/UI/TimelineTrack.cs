@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using UnityEngine.Events;
 using Aquifer.Events;
 using Aquifer.BelvoLio.Studio.UI;
-using Aquifer.Flow.UI.Effect;
 using System.Linq;
 using UnityEngine.EventSystems;
 

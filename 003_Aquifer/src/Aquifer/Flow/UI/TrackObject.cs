@@ -1,11 +1,9 @@
 using System;
-using Aquifer.Body.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using System.Collections;
 using System.Collections.Generic;
-using Barebones.MasterServer;
 
 namespace Aquifer.Flow.UI
 {

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     /// <summary>
     /// Blackboard options that are defined in the poser config directly

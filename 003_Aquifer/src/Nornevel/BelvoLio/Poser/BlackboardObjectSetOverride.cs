@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     /// <summary>
     /// Blackboard option that's a copy of an existing blackboard options set, but

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     /// <summary>
     /// Base for all blackboard options, implements an enumerable so that we always need to implement a way

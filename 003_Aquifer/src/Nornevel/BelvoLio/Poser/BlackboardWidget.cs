@@ -1,9 +1,9 @@
 using UnityEngine;
-using Nornevel.Flow;
-using Nornevel.Flow.UI;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
 using UnityEngine.UI;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     /// <summary>
     /// Base class for blackboard widgets
@@ -33,8 +33,8 @@ namespace Nornevel.BelvoLio.Poser
         /// </summary>
         protected void RebuildGraphAndFocus()
         {
-            Singleton<NornevelTimelineController>.Instance.FocusTrackObject(parentTrackObject);
-            Singleton<NornevelTimelineController>.Instance.OnUpdateTrack(true);
+            Singleton<AquiferTimelineController>.Instance.FocusTrackObject(parentTrackObject);
+            Singleton<AquiferTimelineController>.Instance.OnUpdateTrack(true);
         }
     }
 }

@@ -1,10 +1,10 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Nornevel.Flow;
-using Nornevel.Flow.UI;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
 using TMPro;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     public class BlackboardWidgetNumberInput : BlackboardWidget
     {

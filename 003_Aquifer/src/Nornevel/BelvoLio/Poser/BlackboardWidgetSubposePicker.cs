@@ -1,13 +1,13 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Nornevel.Flow;
-using Nornevel.Flow.UI;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
 using TMPro;
 
 // wrapper around a dropdown that allows the user to select an option from the BlackboardOptions object set on a given blackboard key
 // the dropdown is populated with the options in the object set upon initialization
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     public class BlackboardWidgetSubposePicker : BlackboardWidget
     {

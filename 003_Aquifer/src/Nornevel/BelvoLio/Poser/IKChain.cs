@@ -1,7 +1,7 @@
 using System.Linq;
 using UnityEngine;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     [System.Serializable]
     public class IKChain

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Linq;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     /// <summary>
     /// Base for any types of IKTargets, does not do anything on its own, subclass this and override

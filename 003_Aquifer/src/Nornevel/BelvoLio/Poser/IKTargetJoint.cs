@@ -1,7 +1,7 @@
 using System.Linq;
 using UnityEngine;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     /// <summary>
     /// IK Target that tries to snap to a specific joint transform, computing estimates of possible collisions

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace Nornevel.BelvoLio.Poser
+namespace Aquifer.BelvoLio.Poser
 {
     public class Pose : ScriptableObject
     {

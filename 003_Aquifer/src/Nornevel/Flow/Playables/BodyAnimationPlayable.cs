@@ -1,17 +1,18 @@
 using System;
 using System.Collections.Generic;
-using Nornevel.BelvoLio.Studio;
+using Aquifer.BelvoLio.Studio;
 using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.Playables;
-using Nornevel.BelvoLio.Poser;
+using Aquifer.BelvoLio.Poser;
 using System.Linq;
 using RootMotion.FinalIK;
-using static Nornevel.BelvoLio.Poser.IKTarget;
+using static Aquifer.BelvoLio.Poser.IKTarget;
+using Pose = Aquifer.BelvoLio.Poser.Pose;
 
-namespace Nornevel.Flow.Playables
+namespace Aquifer.Flow.Playables
 {
-    public class BodyAnimationPlayable : NornevelTrackPlayable
+    public class BodyAnimationPlayable : AquiferTrackPlayable
     {
         class BodyAnimationInput
         {
@@ -144,7 +145,7 @@ namespace Nornevel.Flow.Playables
 
             if (timeAccessor == null)
             {
-                timeAccessorFunction = Singleton<NornevelTimelineController>.Instance.GetTime;
+                timeAccessorFunction = Singleton<AquiferTimelineController>.Instance.GetTime;
             }
             else
             {
@@ -190,11 +191,11 @@ namespace Nornevel.Flow.Playables
             {
                 if (character.DefaultAnim != null)
                 {
-                    CollectBodyInputs(character.DefaultAnim, 0, Singleton<NornevelTimelineController>.Instance.TimelineLength);
+                    CollectBodyInputs(character.DefaultAnim, 0, Singleton<AquiferTimelineController>.Instance.TimelineLength);
                 }
                 else
                 {
-                    CollectSmartAnimInputs(Singleton<PoserManager>.Instance.Config.DefaultSmartAnimation, 0, Singleton<NornevelTimelineController>.Instance.TimelineLength);
+                    CollectSmartAnimInputs(Singleton<PoserManager>.Instance.Config.DefaultSmartAnimation, 0, Singleton<AquiferTimelineController>.Instance.TimelineLength);
                 }
             }
 
@@ -237,7 +238,7 @@ namespace Nornevel.Flow.Playables
 
             // The subscription is removed in OnPlayableDestroy. Scrubbing resets the blend job and
             // pushes the new data to the playable.
-            NornevelTimelineController.TimelineScrubbed += OnTimelineScrubbed;
+            AquiferTimelineController.TimelineScrubbed += OnTimelineScrubbed;
         }
 
         private void SetAllBlendsToZero()
@@ -575,7 +576,7 @@ namespace Nornevel.Flow.Playables
 
         public override void OnPlayableDestroy(Playable playable)
         {
-            NornevelTimelineController.TimelineScrubbed -= OnTimelineScrubbed;
+            AquiferTimelineController.TimelineScrubbed -= OnTimelineScrubbed;
 
             // If Initialize never ran, there are no pose playables or job to dispose.
             if (posePlayables == null)

@@ -6,7 +6,7 @@ using UnityEditor;
 using UnityEngine.UI;
 using TMPro;
 
-namespace Nornevel.Flow.UI
+namespace Aquifer.Flow.UI
 {
     public class CameraTrackBase : TimelineTrack
     {
@@ -32,7 +32,7 @@ namespace Nornevel.Flow.UI
             else
             {
                 List<CharacterEyeLockData> characterEyeData = new List<CharacterEyeLockData>();
-                var characters = Singleton<NornevelTimelineController>.Instance.Characters;
+                var characters = Singleton<AquiferTimelineController>.Instance.Characters;
                 foreach (var character in characters)
                 {
                     CharacterEyeLockData eyelockData;
@@ -82,7 +82,7 @@ namespace Nornevel.Flow.UI
             float highValue = 0.0f;
             if (newLow == null || newHigh == null)
             {
-                lowValue = TrackObject.TimeToHandleConversion(Singleton<NornevelTimelineController>.Instance.GetTime());
+                lowValue = TrackObject.TimeToHandleConversion(Singleton<AquiferTimelineController>.Instance.GetTime());
                 highValue = lowValue + TrackObject.TimeToHandleConversion(cam.duration);
             }
             else
@@ -94,8 +94,8 @@ namespace Nornevel.Flow.UI
             //Offset if ending off clip
             if (highValue >= 1.0f)
             {
-                old = lowValue * Singleton<NornevelTimelineController>.Instance.TimelineLength;
-                Singleton<NornevelTimelineController>.Instance.SetTimelineLength(Singleton<NornevelTimelineController>.Instance.GetTime() + 7.5f + 1);
+                old = lowValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
+                Singleton<AquiferTimelineController>.Instance.SetTimelineLength(Singleton<AquiferTimelineController>.Instance.GetTime() + 7.5f + 1);
                 lowValue = TrackObject.TimeToHandleConversion(old);
                 highValue = lowValue + TrackObject.TimeToHandleConversion(7.5f);
             }
@@ -110,8 +110,8 @@ namespace Nornevel.Flow.UI
                     float val3 = data.stopTime;
                     float _lowValue = TrackObject.TimeToHandleConversion(val2);
                     float _highValue = TrackObject.TimeToHandleConversion(val3);
-                    old = lowValue * Singleton<NornevelTimelineController>.Instance.TimelineLength;
-                    float num3 = highValue * Singleton<NornevelTimelineController>.Instance.TimelineLength;
+                    old = lowValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
+                    float num3 = highValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
                     if (old <= data.stopTime && num3 >= data.startTime || data.startTime <= num3 && data.stopTime >= old)
                     {
                         float min2 = Mathf.Max(old, data.startTime);
@@ -162,7 +162,7 @@ namespace Nornevel.Flow.UI
             else
             {
                 List<CharacterEyeLockData> characterEyeData = new List<CharacterEyeLockData>();
-                var characters = Singleton<NornevelTimelineController>.Instance.Characters;
+                var characters = Singleton<AquiferTimelineController>.Instance.Characters;
                 foreach (var character in characters)
                 {
                     CharacterEyeLockData eyelockData;
@@ -212,7 +212,7 @@ namespace Nornevel.Flow.UI
             float highValue = 0.0f;
             if (newLow == null || newHigh == null)
             {
-                lowValue = TrackObject.TimeToHandleConversion(Singleton<NornevelTimelineController>.Instance.GetTime());
+                lowValue = TrackObject.TimeToHandleConversion(Singleton<AquiferTimelineController>.Instance.GetTime());
                 highValue = lowValue + TrackObject.TimeToHandleConversion(cam.duration);
             }
             else
@@ -224,8 +224,8 @@ namespace Nornevel.Flow.UI
             //Offset if ending off clip
             if (highValue >= 1.0f)
             {
-                old = lowValue * Singleton<NornevelTimelineController>.Instance.TimelineLength;
-                Singleton<NornevelTimelineController>.Instance.SetTimelineLength(Singleton<NornevelTimelineController>.Instance.GetTime() + 7.5f + 1);
+                old = lowValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
+                Singleton<AquiferTimelineController>.Instance.SetTimelineLength(Singleton<AquiferTimelineController>.Instance.GetTime() + 7.5f + 1);
                 lowValue = TrackObject.TimeToHandleConversion(old);
                 highValue = lowValue + TrackObject.TimeToHandleConversion(7.5f);
             }
@@ -240,8 +240,8 @@ namespace Nornevel.Flow.UI
                     float val3 = data1.stopTime;
                     float _lowValue = TrackObject.TimeToHandleConversion(val2);
                     float _highValue = TrackObject.TimeToHandleConversion(val3);
-                    old = lowValue * Singleton<NornevelTimelineController>.Instance.TimelineLength;
-                    float num3 = highValue * Singleton<NornevelTimelineController>.Instance.TimelineLength;
+                    old = lowValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
+                    float num3 = highValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
                     if (old <= data1.stopTime && num3 >= data1.startTime || data1.startTime <= num3 && data1.stopTime >= old)
                     {
                         float min2 = Mathf.Max(old, data1.startTime);
@@ -287,8 +287,8 @@ namespace Nornevel.Flow.UI
                     float val3 = data1.stopTime;
                     float _lowValue = TrackObject.TimeToHandleConversion(val2);
                     float _highValue = TrackObject.TimeToHandleConversion(val3);
-                    float old = lowValue * Singleton<NornevelTimelineController>.Instance.TimelineLength;
-                    float num3 = highValue * Singleton<NornevelTimelineController>.Instance.TimelineLength;
+                    float old = lowValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
+                    float num3 = highValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
                     if (old <= data1.stopTime && num3 >= data1.startTime || data1.startTime <= num3 && data1.stopTime >= old)
                     {
                         float min2 = Mathf.Max(old, data1.startTime);
@@ -327,7 +327,7 @@ namespace Nornevel.Flow.UI
             List<CharacterEyeLockData> eyeLockData = new List<CharacterEyeLockData>();
             if (data.CharacterEyeLock == null)
             {
-                var characters = Singleton<NornevelTimelineController>.Instance.Characters;
+                var characters = Singleton<AquiferTimelineController>.Instance.Characters;
                 foreach (var character in characters)
                 {
                     CharacterEyeLockData eyelockData;

@@ -1,11 +1,11 @@
-using Nornevel.BelvoLio.Studio;
+using Aquifer.BelvoLio.Studio;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Nornevel.BelvoLio.Studio.UI;
+using Aquifer.BelvoLio.Studio.UI;
 
-namespace Nornevel.Flow.UI
+namespace Aquifer.Flow.UI
 {
     public class CameraTrackDesktop : CameraTrackBase
     {
@@ -26,7 +26,7 @@ namespace Nornevel.Flow.UI
                 cameraTracksController: false,
                 propsTracksController: true,
                 characterTracksController: characterTracksController.TrackCharacter,
-                clipEndTime: Singleton<NornevelTimelineController>.Instance.ClipEndTime);
+                clipEndTime: Singleton<AquiferTimelineController>.Instance.ClipEndTime);
             });
         }
 
@@ -160,7 +160,7 @@ namespace Nornevel.Flow.UI
 
             // Existing durations must be resolved to CameraData before this call; camTags keys are
             // tag ids, and mood.cameraTags selects among them.
-            List<KeyValuePair<float, object>> outputTimes = loadedCamStateMachine.Generate(Singleton<NornevelTimelineController>.Instance.RandomHandle, camTags, mood.cameraTags, recordtime, true, existingTrackDurations);
+            List<KeyValuePair<float, object>> outputTimes = loadedCamStateMachine.Generate(Singleton<AquiferTimelineController>.Instance.RandomHandle, camTags, mood.cameraTags, recordtime, true, existingTrackDurations);
             // Use the kit's default depth of field unless one is given.
             bool useDof = false;
             if (AssetLoader.Instance.LoadedKitRuntimeData != null)

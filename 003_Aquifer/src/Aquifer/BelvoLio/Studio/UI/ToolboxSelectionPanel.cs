@@ -5,9 +5,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Aquifer.BelvoLio.Util;
-using Aquifer.BelvoLio.Util.OpenAITypes;
+using static Aquifer.BelvoLio.Util.OpenAITypes;
 using Aquifer.Firebase;
 using Aquifer.Flow;
+using Aquifer.Flow.Audio;
 using Aquifer.Flow.UI;
 using Firebase.Functions;
 using Newtonsoft.Json;
@@ -15,7 +16,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Character = Aquifer.Flow.UI.Character;
 
 namespace Aquifer.BelvoLio.Studio.UI
 {

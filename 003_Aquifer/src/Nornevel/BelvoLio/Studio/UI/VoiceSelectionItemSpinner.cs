@@ -1,12 +1,12 @@
 using System;
 using System.Collections;
 using System.Linq;
-using Nornevel.Audio;
-using Nornevel.Flow;
+using Aquifer.Audio;
+using Aquifer.Flow;
 using TMPro;
 using UnityEngine;
 
-namespace Nornevel.BelvoLio.Studio.UI {
+namespace Aquifer.BelvoLio.Studio.UI {
 	public class VoiceSelectionItemSpinner : MonoBehaviour {
 		[SerializeField] private CanvasGroup CanvasGroup;
 		[SerializeField] private Animator animator;
