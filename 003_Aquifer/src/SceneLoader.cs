@@ -4,7 +4,6 @@ using Firebase.Auth;
 using System.Collections;
 using System.Diagnostics;
 using UnityEngine;
-using Debug = UnityEngine.Debug;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Debug = UnityEngine.Debug;

@@ -139,7 +139,7 @@ namespace UnityEngine.Networking
                     if (outcome.transportError == null && handler != null)
                     {
                         try { handler.Receive(outcome.body, outcome.headers.TryGetValue("Content-Type", out string ct) ? ct : null, outcome.code, data.url); }
-                        catch (Exception e) { handlerError = e.Message; }
+                        catch (Exception e) { handlerError = handler.errorText = e.Message; }
                     }
                     lock (requestHeaders) ended = () => Finish(operation, outcome, handler, handlerError, data.body.Length);
                     StandInEngine.Post(Pump);
@@ -185,7 +185,7 @@ namespace UnityEngine.Networking
                 if (handler != null && handlerError == null)
                 {
                     try { handler.FinishOnMainThread(); }
-                    catch (Exception e) { handlerError = e.Message; }
+                    catch (Exception e) { handlerError = handler.errorText = e.Message; }
                 }
                 if (handlerError == null && handler != null) handlerError = handler.error;
                 if (responseCode >= 400)

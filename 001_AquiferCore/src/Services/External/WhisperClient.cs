@@ -9,7 +9,6 @@ using Aquifer.Core.Utilities;
 using Newtonsoft.Json;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
-using Debug = UnityEngine.Debug;
 
 namespace Aquifer.Core.Services.External
 {
