@@ -39,7 +39,10 @@ public class AppMgr : Singleton<AppMgr>
 	public enum AppMode
 	{
 		User,
-		Render
+		Render,
+		Production,
+		Player,
+		Flow
 	}
 
 	//Denotes which version the App is in

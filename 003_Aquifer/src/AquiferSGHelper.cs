@@ -490,7 +490,7 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
             {
                 SG_COM.SG_COM_Error oResult = SG_COM.SG_COM_ProcessTick(SG_Singleton<SGComState>.Instance.mEngineHandle, out timelineOffset, out sampleOffset);
 
-                if (oResult != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+                if (oResult != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
                 {
                     Debug.Log("[SGCOM] : Failed to process frame: " + oResult);
                     SG_Singleton<SGComState>.Instance.LogException(oResult);

@@ -65,7 +65,7 @@ public class NavPanel : MonoBehaviour
 
     private IEnumerator SaveFilesAsync()
     {
-        SaveLoad.SaveUserData(null);
+        SaveLoad.SaveUserData((string)null);
         // Waits for the upload to finish before asking where to go next.
         yield return Upload.UploadSaveFiles();
         StartCoroutine(SelectReturnState());
@@ -165,7 +165,7 @@ public class NavPanel : MonoBehaviour
         // projects-page entry.
         if(PlatformUISelector.IsAquiferMobilePlatform)
         {
-            SaveLoad.SaveUserData(null);
+            SaveLoad.SaveUserData((string)null);
             StartCoroutine(Upload.UploadSaveFiles());
         }
         else
@@ -185,7 +185,7 @@ public class NavPanel : MonoBehaviour
     {
         if (PlatformUISelector.IsAquiferMobilePlatform)
         {
-            SaveLoad.SaveUserData(null);
+            SaveLoad.SaveUserData((string)null);
             // Passing true marks the upload for export as well as saving.
             StartCoroutine(Upload.UploadSaveFiles(true));
         }

@@ -75,7 +75,7 @@ public class ProsodyScriptUI : MonoBehaviour
     {
         SceneWizard.Instance.StopPreviewAudio();
         // Passes the eye-lock entry for the character-local-left slot as the speaker slot.
-        SceneWizard.Instance.StartAutoGenerate(Aquifer.Flow.PostProcessingController.IndexedAvailableEyeLocks[(int)EyeLockingLocation.CharacterLocalLeft]);
+        SceneWizard.Instance.StartAutoGenerate(Aquifer.Flow.EyeLockLocation.NarrowStageLeft, false);
         Close();
     }
 }

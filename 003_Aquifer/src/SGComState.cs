@@ -87,7 +87,7 @@ public class SGComState : SG_Singleton<SGComState>
         IntPtr keyPtr = Marshal.StringToHGlobalAnsi(license);
 
         SG_COM.SG_COM_Error err = SG_COM.SG_COM_Initialize(SG.SG_LoggingLevel.SG_LOGLEVEL_NONE, SGComState.mLoggingDelegate, keyPtr, IntPtr.Zero, IntPtr.Zero);
-        if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+        if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
         {
             Debug.Log("[SGCOM] : Failed to initialise SG Com");
             SGComFailed = true;
@@ -111,7 +111,7 @@ public class SGComState : SG_Singleton<SGComState>
         SG_COM.SG_COM_Error err;
 
         err = SG_COM.SG_COM_Shutdown();
-        if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+        if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
         {
             Debug.Log("[SGCOM] : Failed to shutdown SG Com");
             LogException(err);
@@ -172,7 +172,7 @@ public class SGComState : SG_Singleton<SGComState>
         Marshal.StructureToPtr(playerConfig, player_config_ptr, true);
 
         SG_COM.SG_COM_Error err = SG_COM.SG_COM_CreatePlayer(player_config_ptr, out mPlayerHandle);
-        if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+        if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
         {
             Debug.Log(err);
             LogException(err);
@@ -222,7 +222,7 @@ public class SGComState : SG_Singleton<SGComState>
             mTotalSamplesForRecordDuration = (uint)mMicrophoneRecordDurationInSeconds * mSampleRateHz;
 
             err = SG_COM.SG_COM_CreateEngine(config_ptr, out mEngineHandle);
-            if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+            if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
             {
                 Debug.Log(err);
                 LogException(err);
@@ -248,7 +248,7 @@ public class SGComState : SG_Singleton<SGComState>
 
             StringBuilder currentMood = new StringBuilder(1024);
             err = SG_COM.SG_COM_GetMood(mEngineHandle, currentMood, 1024);
-            if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+            if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
             {
                 Debug.Log(err);
                 LogException(err);
@@ -283,7 +283,7 @@ public class SGComState : SG_Singleton<SGComState>
         if (mEngineHandle != IntPtr.Zero)
         {
             err = SG_COM.SG_COM_DestroyEngine(mEngineHandle);
-            if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+            if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
             {
                 Debug.Log("[SGCOM] : Failed to destroy engine");
                 LogException(err);
@@ -295,7 +295,7 @@ public class SGComState : SG_Singleton<SGComState>
         if (mPlayerHandle != IntPtr.Zero)
         {
             err = SG_COM.SG_COM_DestroyPlayer(mPlayerHandle);
-            if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+            if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
             {
                 Debug.Log("[SGCOM] : Failed to destroy player");
                 LogException(err);

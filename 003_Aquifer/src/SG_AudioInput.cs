@@ -128,7 +128,7 @@ public class SG_AudioInput : SG_SingletonBehaviour<SG_AudioInput> {
 
         Marshal.Copy(mWaveBuffer, 0, audioInputBuffer, mWaveBuffer.Length);
         SG_COM.SG_COM_Error err = SG_COM.SG_COM_InputAudio(SG_Singleton<SGComState>.Instance.mEngineHandle, audioInputBuffer, (uint)audioInputBufferByteSize);
-        if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE)
+        if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK)
         {
             Debug.Log("[SGCOM] : Failed to input audio: " + err);
             SG_Singleton<SGComState>.Instance.LogException(err);
@@ -166,7 +166,7 @@ public class SG_AudioInput : SG_SingletonBehaviour<SG_AudioInput> {
                 SG_COM.SG_COM_Error err;
 
                 err = SG_COM.SG_COM_ProcessTick(SG_Singleton<SGComState>.Instance.mEngineHandle, out num_frames, out num_remaining);
-                if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_NONE) {
+                if (err != SG_COM.SG_COM_Error.SG_COM_ERROR_OK) {
                     Debug.Log("[SGCOM] : Failed to process frame: " + err);
                     SG_Singleton<SGComState>.Instance.LogException(err);
                 }

@@ -89,7 +89,7 @@ public class SG_Player : MonoBehaviour
 			// Nodes with no channels carry no values to read and are skipped.
 			if (animNode.num_channels > 0)
 			{
-				if (animNode.type == SG_AnimationNodeType.SG_BONE)
+				if (animNode.type == SG_AnimationNodeType.SG_JOINT)
 				{
 					this.UpdateBone(animNode);
 				}
@@ -144,7 +144,7 @@ public class SG_Player : MonoBehaviour
 		{
 			SG_AnimationNode animNode = (SG_AnimationNode)Marshal.PtrToStructure(ptr, typeof(SG_AnimationNode));
 
-			if (animNode.type == SG_AnimationNodeType.SG_BONE)
+			if (animNode.type == SG_AnimationNodeType.SG_JOINT)
 			{
 				StoreBone(animNode, transforms);
 			}

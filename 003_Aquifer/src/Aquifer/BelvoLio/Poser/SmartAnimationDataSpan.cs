@@ -17,7 +17,8 @@ namespace Aquifer.BelvoLio.Poser
         public enum DataMode {
             Blend,
             Container,
-            PoseSource
+            PoseSource,
+            Unknown
         }
 
         public DataMode Mode;

@@ -19,12 +19,12 @@ namespace Aquifer.BelvoLio.Studio.UI
         {
             // Polls every half second while the tier reads Free; if it never leaves Free, the
             // object is never hidden.
-            while (AppMgr.SubscriptionTier == AppMgr.SubscriptionTiers.Free)
+            while (AppMgr.SubscriptionTier == AppMgr.ESubscriptionTier.Basic)
             {
                 yield return new WaitForSeconds(0.5f);
             }
 
-            this.gameObject.SetActive(AppMgr.SubscriptionTier <= AppMgr.SubscriptionTiers.Core);
+            this.gameObject.SetActive(AppMgr.SubscriptionTier <= AppMgr.ESubscriptionTier.Standard);
         }
     }
 }
