@@ -242,7 +242,7 @@ public class HomePage : Pages
         // Saves with no kit name fall back to a kit name built from the save's clientId.
         string kitData = string.IsNullOrEmpty(saveData.kitName) ? string.Format("StudioKit_{0}", saveData.clientId) : saveData.kitName;
         // Load kit and flow
-        Singleton<AssetLoader>.Instance.LoadKitAndFlow(saveData.flowName, kitData, savePath, id:saveData.id);
+        Singleton<AssetLoader>.Instance.LoadKitAndFlow(saveData.flowName, kitData, savePath, saveId:saveData.id);
         Singleton<AssetLoader>.Instance.LoadedFlowSaveName = saveData.saveName;
         Singleton<AssetLoader>.Instance.LoadedKitname = kitData;
     }
