@@ -4,7 +4,6 @@ using Aquifer.DataSerialization;
 using FbxFileUtils;
 using UnityEngine;
 using Aquifer.BelvoLio;
-using UnityEngine.Local.StudioKit;
 
 namespace Aquifer.Flow
 {
