@@ -199,14 +199,14 @@ public class ProsodyManager : Singleton<ProsodyManager>
         {
             SerialScriptData script = JsonConvert.DeserializeObject<SerialScriptData>(File.ReadAllText(Path.Combine(directoryPath, "script.json")));
             Singleton<DesktopManager>.Instance.SetUIStateOnLoad();
-            yield return StartCoroutine(Singleton<AssetLoader>.Instance.LoadKitAndFlowAsync(script.FlowName, script.KitName, doLoadRig: false));
+            yield return StartCoroutine(Singleton<AssetLoader>.Instance.LoadKitAndFlowAsync(script.FlowName, script.KitName, render: false));
 
             Singleton<AssetLoader>.Instance.LoadedKitname = AddressablesLoader.currentStudioKit.name;
             Singleton<AssetLoader>.Instance.LoadedFlowSaveName = Singleton<AssetLoader>.Instance.LoadedKitname + "_" + Singleton<AssetLoader>.Instance.LoadedFlowData.name;
             Singleton<AssetLoader>.Instance.LoadedKitRuntimeData = AddressablesLoader.currentStudioKit.runtimeData;
             Debug.Log("Setting Savename to : " + Singleton<AssetLoader>.Instance.LoadedFlowSaveName);
             Singleton<DesktopManager>.Instance.GotoTimelineInterface();
-            Singleton<SceneWizard>.Instance.Reset(keepKit: false);
+            Singleton<SceneWizard>.Instance.Reset(cleanupTracks: false);
 
             // Copy the contents of the source directory to the target directory
             string savePath = Aquifer.DataSerialization.Paths.GetSaveFolderPath();
@@ -280,7 +280,7 @@ public class ProsodyManager : Singleton<ProsodyManager>
                         continue;
                     }
                     File.Copy(sourceWavPath, wavPath);
-                    yield return StartCoroutine(Singleton<SceneWizard>.Instance.LoadAudioClip(wavPath, tags, preSequence, postSequence, name: line.Name, text: line.Text));
+                    yield return StartCoroutine(Singleton<SceneWizard>.Instance.LoadAudioClip(wavPath, tags, preSequence, postSequence, lineName: line.Name, lineDisplayText: line.Text));
                 }
             }
 

@@ -40,33 +40,29 @@ public class VideoRenderAnimationMgr : MonoBehaviour
         {
             animClip = AnimationFileUtility.makeAnimFromTxt(
                 animName:                   "testAnimName", 
-                animText:                   File.ReadAllText(animFilePath), 
-                pBlendShapePrefix:          modelLoader.blendShapePrefix, 
-                exclude_mesh_path:          facePath,
-                exclude_joint_path_head:    jointPath_head,
-                exclude_joint_path_neck:    jointPath_neck,
-                exclude_joint_path_twist:   jointPath_twist,
-                bCreateLipSyncTrack:        false,
-                emphasis_list:              null,
-                saveToFile:                 true,
-                cleanHardcodedPaths:        false,
-                blendShapeOverrides:        blendShapeOverrides);
+                csvFileString:              File.ReadAllText(animFilePath), 
+                prefix:                     modelLoader.blendShapePrefix, 
+                facePath:                   facePath,
+                headPath:                   jointPath_head,
+                neckPath:                   jointPath_neck,
+                twistPath:                  jointPath_twist,
+                useSmoothing:               false,
+                emphList:                   null,
+                overrideList:               blendShapeOverrides);
         }
         else
         {
             animClip = AnimationFileUtility.makeAnimFromTxt(
                 animName:                   "testAnimName", 
-                animText:                   animFilePath, 
-                pBlendShapePrefix:          modelLoader.blendShapePrefix, 
-                exclude_mesh_path:          facePath,
-                exclude_joint_path_head:    jointPath_head,
-                exclude_joint_path_neck:    jointPath_neck,
-                exclude_joint_path_twist:   jointPath_twist,
-                bCreateLipSyncTrack:        false,
-                emphasis_list:              null,
-                saveToFile:                 true,
-                cleanHardcodedPaths:        false,
-                blendShapeOverrides:        blendShapeOverrides);
+                csvFileString:              animFilePath, 
+                prefix:                     modelLoader.blendShapePrefix, 
+                facePath:                   facePath,
+                headPath:                   jointPath_head,
+                neckPath:                   jointPath_neck,
+                twistPath:                  jointPath_twist,
+                useSmoothing:               false,
+                emphList:                   null,
+                overrideList:               blendShapeOverrides);
         }
 		
 		// set animations to play

@@ -263,7 +263,7 @@ namespace Aquifer.AnimationCapture
         {
             AnimationFileUtility.CreateTxtFromDictionary(
                 AnimationFileUtility.CreateDictionaryFromTxt(
-                    File.ReadAllText(filePath)), filePath);
+                    File.ReadAllText(filePath), "", false, false), filePath);
             isProcessing = false;
         }
 
