@@ -156,7 +156,7 @@ public class DragDrop : MonoBehaviour, IPointerDownHandler, IBeginDragHandler, I
             toolboxItemType = (int)ToolboxItemType.Camera;
             if (_cameraTrackBase == null)
             {
-                _cameraTrackBase = AquiferTimelineController.Instance.cameraTrack;
+                _cameraTrackBase = (CameraTrackBase)AquiferTimelineController.Instance.cameraTrack;
             }
             targetTimelineRectTransform = _cameraTrackBase.GetComponent<RectTransform>();
             targetTimelineTrack = AquiferTimelineController.Instance.cameraTrack;
@@ -616,7 +616,7 @@ public class DragDrop : MonoBehaviour, IPointerDownHandler, IBeginDragHandler, I
                         case (int)ToolboxItemType.Camera:
                             if (_cameraTrackBase == null)
                             {
-                                _cameraTrackBase = AquiferTimelineController.Instance.cameraTrack;
+                                _cameraTrackBase = (CameraTrackBase)AquiferTimelineController.Instance.cameraTrack;
                             }
                             if(AssetLoader.Instance.LoadedKitRuntimeData != null)
                             {
@@ -776,7 +776,7 @@ public class DragDrop : MonoBehaviour, IPointerDownHandler, IBeginDragHandler, I
                     case (int)ToolboxItemType.Camera:
                         if (_cameraTrackBase == null)
                         {
-                            _cameraTrackBase = AquiferTimelineController.Instance.cameraTrack;
+                            _cameraTrackBase = (CameraTrackBase)AquiferTimelineController.Instance.cameraTrack;
                         }
                         _cameraTrackBase.DeSelectAll();
                         //not used, could be used for comparison if player has moved the camera track object since they dragged the track

@@ -128,7 +128,7 @@ namespace SpeechExtract
                 int speaker = jsonData.sentences[i].speaker;
                
                 // speaker must be below num_speakers or the array lookup throws.
-                cameraTrackMobile.CreateTrackObject(startEndTime, characterCameras[speaker]);
+                cameraTrackMobile.CreateTrackObject(startEndTime, (CharacterCameraData)characterCameras[speaker]);
             }
           
         }

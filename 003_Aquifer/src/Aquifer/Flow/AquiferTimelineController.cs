@@ -1333,7 +1333,7 @@ public class AquiferTimelineController : Singleton<AquiferTimelineController> {
     /// Handles a request to use the final timeline again.
     /// </summary>
     /// <param name="rebuild">If true fuly rebuild the timeline, otherwise just update playhead position.</param>
-    public void OnUpdateTrack(bool rebuild) {
+    public void OnUpdateTrack(bool rebuild = true) {
         // This only sets flags. The rebuild or evaluate runs in LateUpdate, so several requests in
         // one frame collapse into one. While tracks are being cleaned up, a rebuild request is
         // downgraded to a plain update.

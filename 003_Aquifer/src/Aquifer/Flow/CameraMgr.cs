@@ -424,7 +424,7 @@ namespace Aquifer.Flow
 
         private bool isForcedPreviewCamera;
 
-        public void ForceShowCamera(CameraData cameraData, float trackObjLen, float clipTime)
+        public void ForceShowCamera(CameraData cameraData, float trackObjLen = 1f, float clipTime = 1f)
         {
             CleanupVirtualCameras();
             isForcedPreviewCamera = true;

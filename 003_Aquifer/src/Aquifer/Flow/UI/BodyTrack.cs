@@ -627,7 +627,7 @@ namespace Aquifer.Flow.UI
             }
 
             // Each entry is a start time in seconds paired with the AnimationData chosen for it.
-            List<KeyValuePair<float, object>> stateData = stateMachine.Generate(Singleton<AquiferTimelineController>.Instance.RandomHandle, tagAnimationData, mood.animationTags, maxTime, occupied: existingTrackDurations);
+            List<KeyValuePair<float, object>> stateData = stateMachine.Generate(Singleton<AquiferTimelineController>.Instance.RandomHandle, tagAnimationData, mood.animationTags, maxTime, existingTrackDurations: existingTrackDurations);
 
             for (int i = 0; i < stateData.Count; ++i)
             {

@@ -835,7 +835,7 @@ namespace Aquifer.Flow.UI
             FlowUIManager.Instance.SetUIState(trackSelectedState);
         }
 
-        public static void SetSelectedTrackAndObject(TimelineTrack track, TrackObject trackObject, bool changeState = true)
+        public static void SetSelectedTrackAndObject(TimelineTrack track, TrackObject trackObject = null, bool changeState = true)
         {
             if (trackObject && trackObject.GetTimelineTrack() != track)
             {

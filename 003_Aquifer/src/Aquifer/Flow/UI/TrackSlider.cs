@@ -33,6 +33,7 @@ namespace Aquifer.Flow.UI
         private float lastNormalClickPos = -1f;
         public float limitLow = 0f, limitHigh = 1f;
         public float saveSnippetStart = -1f;
+        public bool dragOnly;
 
         // Information that is used whenever the user grabs multiple track objects at once
         public Vector2 startingTimes = new Vector2(-1f,-1f);   // For holding the initial low/high times of each TrackObject (for use in OnDrag)
@@ -128,12 +129,12 @@ namespace Aquifer.Flow.UI
         }
 
         // Specific methods for building the track at the start of the timeline
-        public void SetLowInit(float input, bool sendCallback) 
+        public void SetLowInit(float input, bool sendCallback = true) 
         {
             base.SetLow(input, sendCallback);
         }
 
-        public void SetHighInit(float input, bool sendCallback) 
+        public void SetHighInit(float input, bool sendCallback = true) 
         {
             base.SetHigh(input, sendCallback);
         }

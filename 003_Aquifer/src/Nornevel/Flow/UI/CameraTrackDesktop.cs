@@ -18,15 +18,15 @@ namespace Aquifer.Flow.UI
             trackButton.gameObject.SetActive(false);
 
             reseedButton.onClick.AddListener(() => {
-                // The reseed regenerates only the props tracks; camera, expression and lip-sync
+                // The reseed regenerates only the camera tracks; body, face and expression
                 // tracks are kept.
                 FindObjectOfType<AutoGenerateTrack>(true).RegenerateTracks(
-                expressionTracksController: false,
-                lipSyncTracksController: false,
-                cameraTracksController: false,
-                propsTracksController: true,
-                characterTracksController: characterTracksController.TrackCharacter,
-                clipEndTime: Singleton<AquiferTimelineController>.Instance.ClipEndTime);
+                GenerateBodyTrack: false,
+                RegenerateFaceTrack: false,
+                GenerateExpressionTrack: false,
+                GenerateCameraTrack: true,
+                character: characterTracksController.TrackCharacter,
+                clipLength: Singleton<AquiferTimelineController>.Instance.ClipEndTime);
             });
         }
 

@@ -29,7 +29,7 @@ namespace Aquifer.BelvoLio.Studio.UI
             // Without loaded kit data, the overload without the depth-of-field default is used.
             if(AssetLoader.Instance.LoadedKitRuntimeData != null){
                 _cameraTrackBase.AddCameraTrackData(cameraShotVecIndex,
-                    shouldDefaultDofOn: AssetLoader.Instance.LoadedKitRuntimeData.shouldDefaultDofOn);
+                    dof: AssetLoader.Instance.LoadedKitRuntimeData.shouldDefaultDofOn);
             }else{
                 _cameraTrackBase.AddCameraTrackData(cameraShotVecIndex);
             }
