@@ -1,0 +1,171 @@
+using System.IO;
+using System.Linq;
+using Aquifer.Firebase;
+using Aquifer.Flow;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class DashboardTests
+{
+    const string Uid = "dashboard-user";
+
+    static GameObject Ui(string name, Transform parent)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        if (parent != null) go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    static T Add<T>(string name, Transform parent) where T : Component => Ui(name, parent).AddComponent<T>();
+
+    static void WriteSave(string id, string lastModified)
+    {
+        var save = ScriptableObject.CreateInstance<FlowSaveData>();
+        save.id = id;
+        save.saveName = id;
+        save.kitName = "Kit";
+        save.flowName = "Intro";
+        save.lastModifiedDate = lastModified;
+        string dir = Path.Combine(Application.persistentDataPath, Uid, "Kit_Intro", id);
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, id + ".RenderSave"), JsonUtility.ToJson(save, true));
+    }
+
+    // A prefab as the scene holds it: built while inactive, then made an asset.
+    static GameObject Prefab(string name, System.Action<GameObject> build)
+    {
+        var holder = Ui("PrefabHolder", null);
+        holder.SetActive(false);
+        var go = Ui(name, holder.transform);
+        build(go);
+        Resources.RegisterAsset("Prefabs/" + name, go);
+        return go;
+    }
+
+    [Fact]
+    public void HomePageShowsTheUsersProjectsNewestFirst()
+    {
+        StandInEngine.Reset();
+        AddressablesLoader.templates.Clear();
+        Resources.RegisterAsset("aquifer-firebase-conf-prod", new TextAsset("{\"project_info\":{\"project_id\":\"aquifer-local\",\"storage_bucket\":\"local-bucket\"}}"));
+        File.WriteAllText(Path.Combine(StandInEngine.Root, "accounts.json"),
+            "[{\"email\":\"dash@example.com\",\"password\":\"secret\",\"uid\":\"" + Uid + "\",\"displayName\":\"Dash\"}]");
+        Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync("dash@example.com", "secret").Wait(5000));
+
+        string userDir = Path.Combine(Application.persistentDataPath, Uid);
+        if (Directory.Exists(userDir)) Directory.Delete(userDir, true);
+        WriteSave("older", "2024-01-02T10:00:00");
+        WriteSave("newer", "2024-03-05T10:00:00");
+
+        GameObject buttonPrefab = Prefab("SelectionButton", go =>
+        {
+            go.AddComponent<Button>();
+            var data = go.AddComponent<SelectionButtonData>();
+            data.label = Add<TextMeshProUGUI>("Label", go.transform);
+            data.image = Add<Image>("Image", go.transform);
+            data.hoverOver = Ui("HoverOver", go.transform);
+            Add<TextMeshProUGUI>("HoverText", data.hoverOver.transform);
+            data.optionsButton = Ui("Options", go.transform);
+            data.switchToToggleMode = Add<Button>("SelectMultiple", data.optionsButton.transform);
+            data.toggle = Add<Toggle>("Toggle", go.transform);
+        });
+        GameObject loadingIndicator = Prefab("LoadingIndicator", go => { });
+        GameObject categoryPrefab = Prefab("Category", go =>
+        {
+            go.AddComponent<Button>();
+            Add<TextMeshProUGUI>("Text", go.transform);
+            Ui("Highlight", go.transform);
+        });
+
+        // The dashboard scene, built inactive and then switched on, as a scene load wakes it.
+        var root = Ui("Dashboard", null);
+        root.SetActive(false);
+        Add<ProsodyManager>("ProsodyManager", root.transform);
+        var desktop = Add<DesktopManager>("DesktopManager", root.transform);
+        desktop.selectionButtonPrefab = buttonPrefab;
+        desktop.loading = Ui("Loading", root.transform);
+        desktop.loading.AddComponent<Animator>();
+        desktop.sideMenu = Ui("SideMenu", root.transform);
+        Ui("Section0", desktop.sideMenu.transform);
+        Ui("Section1", desktop.sideMenu.transform);
+        desktop.webDashboard = Add<Button>("WebDashboard", root.transform);
+        desktop.blankScene = Add<Button>("BlankScene", root.transform);
+        desktop.TempProsodyScriptIdGO = Ui("ScriptId", root.transform);
+        Add<TMP_InputField>("Input", desktop.TempProsodyScriptIdGO.transform);
+        desktop.TempProsodyScriptButtonGO = Ui("ScriptButton", root.transform);
+        Add<Button>("Button", desktop.TempProsodyScriptButtonGO.transform);
+        CollapsibleSections Section(string name)
+        {
+            var section = Add<CollapsibleSections>(name, desktop.sideMenu.transform.GetChild(0));
+            section.openMenu = Add<Button>("Open", section.transform);
+            section.arrow = Add<Image>("Arrow", section.transform);
+            section.categories = Ui("Categories", section.transform);
+            section.highlight = Ui("Highlight", section.transform);
+            return section;
+        }
+        desktop.homeCategories = Section("Home");
+        desktop.studioKitCategories = Section("StudioKits");
+        desktop.myProjectsCategories = Section("MyProjects");
+        desktop.templatesCategories = Section("Templates");
+
+        T Page<T>(string name, bool active) where T : Pages
+        {
+            var go = Ui(name, root.transform);
+            go.SetActive(active);
+            return go.AddComponent<T>();
+        }
+        desktop.homePage = Page<HomePage>("HomePage", true);
+        desktop.myProjectsPage = Page<MyProjectsPage>("MyProjectsPage", true);
+        desktop.studioKitPage = Page<StudioKitPage>("StudioKitPage", false);
+        desktop.templatePage = Page<TemplatePage>("TemplatePage", false);
+        desktop.previewPage = Page<PreviewPage>("PreviewPage", false);
+        desktop.sceneSelectionPage = Page<StudioSceneSelection>("SceneSelectionPage", false);
+
+        HomePage home = desktop.homePage;
+        home.recentContainer = Ui("Recent", home.transform).transform;
+        home.templatesContainer = Ui("Templates", home.transform).transform;
+        home.kitsContainer = Ui("Kits", home.transform).transform;
+        home.featuredContainer = Ui("Featured", home.transform).transform;
+        home.previewPage = desktop.previewPage;
+        home.LoadingIndicatorPrefab = loadingIndicator;
+        home.sceneSelectionPage = desktop.sceneSelectionPage;
+        home.pageTracker = Add<TextMeshProUGUI>("PageTracker", home.transform);
+        home.pageTrackerHeader = Add<TextMeshProUGUI>("PageTrackerHeader", home.transform);
+        home.nextPage = Add<Button>("Next", home.transform);
+        home.previousPage = Add<Button>("Previous", home.transform);
+        home.nextPageHeader = Add<Button>("NextHeader", home.transform);
+        home.previousPageHeader = Add<Button>("PreviousHeader", home.transform);
+
+        MyProjectsPage projects = desktop.myProjectsPage;
+        projects.myProjectsContainer = Ui("Projects", projects.transform).transform;
+        projects.myProjectsCategories = Ui("Categories", projects.transform).transform;
+        projects.categoryPrefab = categoryPrefab;
+        projects.LoadingIndicatorPrefab = loadingIndicator;
+        projects.previewPage = desktop.previewPage;
+        projects.title = Add<TextMeshProUGUI>("Title", projects.transform);
+        projects.pageTracker = Add<TextMeshProUGUI>("PageTracker", projects.transform);
+        projects.pageTrackerHeader = Add<TextMeshProUGUI>("PageTrackerHeader", projects.transform);
+        projects.nextPage = Add<Button>("Next", projects.transform);
+        projects.previousPage = Add<Button>("Previous", projects.transform);
+        projects.nextPageHeader = Add<Button>("NextHeader", projects.transform);
+        projects.previousPageHeader = Add<Button>("PreviousHeader", projects.transform);
+        projects.clearSelections = Add<Button>("Clear", projects.transform);
+        projects.deleteSelections = Add<Button>("Delete", projects.transform);
+        projects.warningDisplay = Ui("Warning", projects.transform);
+
+        desktop.studioKitPage.kitsContainer = Ui("Kits", desktop.studioKitPage.transform).transform;
+        desktop.studioKitPage.sceneSelectionPage = desktop.sceneSelectionPage;
+        desktop.studioKitPage.previewPage = desktop.previewPage;
+        desktop.sceneSelectionPage.selectionContainer = Ui("Flows", desktop.sceneSelectionPage.transform).transform;
+
+        root.SetActive(true);
+        Assert.True(StandInEngine.RunUntil(() => home.recentContainer.GetComponentsInChildren<SelectionButtonData>(true).Length == 2));
+        StandInEngine.Frames(2);
+
+        string[] shown = home.recentContainer.GetComponentsInChildren<SelectionButtonData>(true).Select(b => b.saveData.id).ToArray();
+        Assert.Equal(new[] { "newer", "older" }, shown);
+        Assert.Equal(new[] { "newer", "older" }, projects.myProjectsContainer.GetComponentsInChildren<SelectionButtonData>(true).Select(b => b.saveData.id).ToArray());
+    }
+}
