@@ -6,19 +6,11 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static TestScene;
 
 public class DashboardTests
 {
     const string Uid = "dashboard-user";
-
-    static GameObject Ui(string name, Transform parent)
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        if (parent != null) go.transform.SetParent(parent, false);
-        return go;
-    }
-
-    static T Add<T>(string name, Transform parent) where T : Component => Ui(name, parent).AddComponent<T>();
 
     static void WriteSave(string id, string lastModified)
     {
@@ -33,26 +25,12 @@ public class DashboardTests
         File.WriteAllText(Path.Combine(dir, id + ".RenderSave"), JsonUtility.ToJson(save, true));
     }
 
-    // A prefab as the scene holds it: built while inactive, then made an asset.
-    static GameObject Prefab(string name, System.Action<GameObject> build)
-    {
-        var holder = Ui("PrefabHolder", null);
-        holder.SetActive(false);
-        var go = Ui(name, holder.transform);
-        build(go);
-        Resources.RegisterAsset("Prefabs/" + name, go);
-        return go;
-    }
-
     [Fact]
     public void HomePageShowsTheUsersProjectsNewestFirst()
     {
         StandInEngine.Reset();
         AddressablesLoader.templates.Clear();
-        Resources.RegisterAsset("aquifer-firebase-conf-prod", new TextAsset("{\"project_info\":{\"project_id\":\"aquifer-local\",\"storage_bucket\":\"local-bucket\"}}"));
-        File.WriteAllText(Path.Combine(StandInEngine.Root, "accounts.json"),
-            "[{\"email\":\"dash@example.com\",\"password\":\"secret\",\"uid\":\"" + Uid + "\",\"displayName\":\"Dash\"}]");
-        Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync("dash@example.com", "secret").Wait(5000));
+        TestScene.SignIn(Uid);
 
         string userDir = Path.Combine(Application.persistentDataPath, Uid);
         if (Directory.Exists(userDir)) Directory.Delete(userDir, true);

@@ -44,11 +44,16 @@ namespace Firebase.Functions
     public static class FunctionsHost
     {
         static readonly Dictionary<string, Func<object, FirebaseUser, object>> handlers = new Dictionary<string, Func<object, FirebaseUser, object>>();
+        static readonly HashSet<string> open = new HashSet<string>();
 
-        public static void Register(string name, Func<object, FirebaseUser, object> handler)
+        // allowAnonymous: the function answers callers who are not signed in (the caller is then null).
+        public static void Register(string name, Func<object, FirebaseUser, object> handler, bool allowAnonymous = false)
         {
             lock (handlers)
+            {
                 handlers[name] = handler;
+                if (allowAnonymous) open.Add(name); else open.Remove(name);
+            }
         }
 
         public static bool Unregister(string name)
@@ -70,7 +75,7 @@ namespace Firebase.Functions
                 handlers.TryGetValue(name, out handler);
             if (handler == null)
                 throw new FunctionsException(FunctionsErrorCode.NotFound, "NOT_FOUND: no function named " + name);
-            if (caller == null)
+            if (caller == null && !open.Contains(name))
                 throw new FunctionsException(FunctionsErrorCode.Unauthenticated, "UNAUTHENTICATED");
             try
             {

@@ -1,0 +1,279 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Aquifer.BelvoLio;
+using UserAuthorization = Aquifer.BelvoLio.UserAuthorization;
+using Aquifer.BelvoLio.Studio.UI;
+using Aquifer.BelvoLio.Util;
+using Aquifer.Firebase;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
+using FbxFileUtils;
+using Firebase.Functions;
+using Newtonsoft.Json.Linq;
+using StandIn;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using static TestScene;
+
+// The app against the stand-in replacement of its backend (stubs/Backend): sign-in checks, billing, cloud saves, Quick Create.
+public class BackendTests
+{
+    const string Uid = "backend-user";
+    const string Email = "backend@example.com";
+
+    // A fresh engine, backend and data, with the test account signed in when signIn is set.
+    static void Start(bool signIn = true)
+    {
+        StandInEngine.Reset();
+        Backend.Install();
+        PlayerPrefs.DeleteAll();
+        File.Delete(Path.Combine(StandInEngine.Root, "database.json"));
+        File.Delete(Backend.SettingsPath);
+        Resources.RegisterAsset("aquifer-firebase-conf-prod", new TextAsset("{\"project_info\":{\"project_id\":\"aquifer-local\",\"storage_bucket\":\"local-bucket\"}}"));
+        File.WriteAllText(Path.Combine(StandInEngine.Root, "accounts.json"),
+            "[{\"email\":\"" + Email + "\",\"password\":\"secret\",\"uid\":\"" + Uid + "\",\"displayName\":\"Backend\"}]");
+        if (signIn)
+            Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync(Email, "secret").Wait(5000));
+    }
+
+    static JToken Database(string path)
+    {
+        JToken node = JToken.Parse(File.ReadAllText(Path.Combine(StandInEngine.Root, "database.json")));
+        foreach (string key in path.Split('/')) node = node?[key];
+        return node;
+    }
+
+    // The UserLogin scene: the login panel with its fields, and the analytics object kept across scenes.
+    static UserAuthorization LoginScene(out GameObject updatePanel, out TextMeshProUGUI updateVersion)
+    {
+        var root = Ui("UserLogin", null);
+        root.SetActive(false);
+        var auth = root.AddComponent<UserAuthorization>();
+        Set(auth, "sceneToLoad", "Loader");
+        Set(auth, "debugObject", Ui("Debug", root.transform));
+        foreach (string panel in new[] { "onboardingSlidesPanel", "authPanel", "freeTrialPanel", "freeTrialThankYouPanel", "subscriptionPanel",
+                     "subscriptionThankYouPanel", "signUpFinishedPanel", "messagePanel", "loadingOverlay", "HeartbeatFailMessage" })
+            Set(auth, panel, Ui(panel, root.transform));
+        TMP_InputField Input(string name)
+        {
+            var input = Add<TMP_InputField>(name, root.transform);
+            input.placeholder = Add<TextMeshProUGUI>("Placeholder", input.transform);
+            input.textComponent = Add<TextMeshProUGUI>("Text", input.transform);
+            return input;
+        }
+        Set(auth, "emailInput", Input("Email"));
+        Set(auth, "passwordInput", Input("Password"));
+        var login = Add<Button>("Login", root.transform);
+        Add<TextMeshProUGUI>("Label", login.transform);
+        Set(auth, "loginButton", login);
+        Set(auth, "forgotPasswordButton", Add<Button>("Forgot", root.transform));
+        Set(auth, "createAccountButton", Add<Button>("Create", root.transform));
+        Set(auth, "myAccountButton", Add<Button>("MyAccount", root.transform));
+        Set(auth, "rememberMeToggle", Add<Toggle>("Remember", root.transform));
+        Set(auth, "errorText", Add<TextMeshProUGUI>("Error", root.transform));
+        Set(auth, "messageText", Add<TextMeshProUGUI>("Message", root.transform));
+        Set(auth, "versionNumber", Add<TextMeshProUGUI>("Version", root.transform));
+
+        var updater = Add<UpdaterUI>("Updater", root.transform);
+        updatePanel = Ui("UpdatePanel", updater.transform);
+        updatePanel.SetActive(false);
+        updateVersion = Add<TextMeshProUGUI>("UpdateVersion", updatePanel.transform);
+        Set(updater, "updatePanel", updatePanel);
+        Set(updater, "versionText", updateVersion);
+
+        var analytics = new GameObject("Analytics").AddComponent<AquiferFirebaseAnalytics>();
+        Object.DontDestroyOnLoad(analytics.gameObject);
+
+        root.SetActive(true);
+        return auth;
+    }
+
+    [Fact]
+    public void RememberedUserPassesTheVersionCheckAndTheLicenceIsRefused()
+    {
+        Start();
+        PlayerPrefs.SetString("email", Email);
+        SGComState.license = "";
+
+        LoginScene(out GameObject updatePanel, out _);
+        Assert.True(StandInEngine.RunUntil(() => SceneManager.GetActiveScene().name == "Loader", 120));
+        StandInEngine.Frames(2);
+
+        // The version check passed, so the sign-in went on: the user is the session's and the login was recorded.
+        Assert.False(updatePanel.activeSelf);
+        Assert.Equal(Uid, AuthorizationService.Instance.User.UserId);
+        Assert.Contains(Database("analytics/events").Children<JProperty>(), e => (string)e.Value["event_name"] == "studio_login" && (string)e.Value["user_id"] == Uid);
+        Assert.Contains(Database("userEvents/" + Uid).Children<JProperty>(), e => (string)e.Value["eventName"] == "AppLogin");
+
+        // The licence server refused: lip-sync has no licence, and asking again is refused too.
+        Assert.True(string.IsNullOrEmpty(SGComState.license));
+        Assert.True(string.IsNullOrEmpty(AuthorizationService.SgKey));
+        var again = AuthorizationService.Instance.CheckSgKeyAsync();
+        Assert.True(StandInEngine.RunUntil(() => again.IsCompleted, 10));
+        Assert.Equal(FunctionsErrorCode.PermissionDenied, Assert.IsType<FunctionsException>(again.Exception.InnerException).ErrorCode);
+    }
+
+    [Fact]
+    public void AnAppOlderThanTheMinimumVersionStopsAtTheUpdatePanel()
+    {
+        Start();
+        PlayerPrefs.SetString("email", Email);
+        File.WriteAllText(Backend.SettingsPath, "{\"minVersion\":\"2.0.0\",\"recommendedVersion\":\"2.1.0\"}");
+        Application.version = "1.4.0";
+
+        LoginScene(out GameObject updatePanel, out TextMeshProUGUI updateVersion);
+        Assert.True(StandInEngine.RunUntil(() => updatePanel.activeSelf, 120));
+        StandInEngine.Frames(5);
+
+        Assert.Equal("2.1.0", updateVersion.text);
+        Assert.Null(AuthorizationService.Instance.User);
+        Assert.NotEqual("Loader", SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
+    public void SubscriptionTierIsBasicUnlessBillingSaysOtherwise()
+    {
+        Start();
+        AppMgr.SubscriptionTier = AppMgr.ESubscriptionTier.Uninitialized;
+        var app = new GameObject("AppMgr").AddComponent<AppMgr>();
+        Assert.True(StandInEngine.RunUntil(() => AppMgr.SubscriptionTier != AppMgr.ESubscriptionTier.Uninitialized, 30));
+        Assert.Equal(AppMgr.ESubscriptionTier.Basic, AppMgr.SubscriptionTier);
+
+        Backend.SetSubscriptionTier(Uid, Backend.Pro);
+        bool done = false;
+        app.StartCoroutine(Then(app.GetSubscriptionTier(), () => done = true));
+        Assert.True(StandInEngine.RunUntil(() => done, 30));
+        Assert.Equal(AppMgr.ESubscriptionTier.Pro, AppMgr.SubscriptionTier);
+    }
+
+    static IEnumerator Then(IEnumerator routine, System.Action after)
+    {
+        yield return routine;
+        after();
+    }
+
+    static void WriteCloudSave(string owner, string id, System.DateTime modified)
+    {
+        string dir = Path.Combine(StandInEngine.Root, "storage", "users", owner, "render", "Kit_Intro", id);
+        Directory.CreateDirectory(dir);
+        foreach (string file in new[] { id + ".RenderSave", id + ".png" })
+        {
+            string path = Path.Combine(dir, file);
+            File.WriteAllText(path, "{\"id\":\"" + id + "\",\"file\":\"" + file + "\"}");
+            File.SetLastWriteTimeUtc(path, modified);
+        }
+    }
+
+    [Fact]
+    public void TheFirstCloudPageDownloadsTheNewestSaves()
+    {
+        Start();
+        string cloudUsers = Path.Combine(StandInEngine.PathUnder("storage"), "users");
+        if (Directory.Exists(cloudUsers)) Directory.Delete(cloudUsers, true);
+        string local = Path.Combine(Application.persistentDataPath, Uid);
+        if (Directory.Exists(local)) Directory.Delete(local, true);
+        WriteCloudSave(Uid, "first", new System.DateTime(2024, 1, 1));
+        WriteCloudSave(Uid, "second", new System.DateTime(2024, 2, 1));
+        WriteCloudSave(Uid, "third", new System.DateTime(2024, 3, 1));
+        WriteCloudSave("someone-else", "theirs", new System.DateTime(2024, 4, 1));
+
+        bool done = false;
+        CoroutineRunner.Instance.StartCoroutine(Then(UserStorage.GetRenderSavePage(1, 2), () => done = true));
+        Assert.True(StandInEngine.RunUntil(() => done, 120));
+
+        Assert.Equal(2, UserStorage.PageData.totalPages);
+        Assert.Equal(4, UserStorage.GetTotalNumProjects());
+        string saves = Path.Combine(local, "Kit_Intro");
+        Assert.Equal(new[] { "second", "third" }, Directory.GetDirectories(saves).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+        Assert.Equal("{\"id\":\"third\",\"file\":\"third.RenderSave\"}", File.ReadAllText(Path.Combine(saves, "third", "third.RenderSave")));
+        Assert.True(File.Exists(Path.Combine(saves, "second", "second.png")));
+        Assert.False(Directory.Exists(Path.Combine(Application.persistentDataPath, "someone-else")));
+    }
+
+    // The editor as a loaded flow leaves it for Quick Create: one character, its body track, the toolbox filled
+    // with the kit's body animations, and the Quick Create panel.
+    [Fact]
+    public void QuickCreateSuggestsTheAnimationWhoseNameAndTagsMatchTheRequest()
+    {
+        Start();
+
+        new GameObject("AssetLoader").AddComponent<AssetLoader>();
+        var timelineObject = new GameObject("Timeline");
+        var timeline = timelineObject.AddComponent<AquiferTimelineController>();
+        timelineObject.SetActive(false);
+        timeline.previewing = true;
+
+        var characterObject = new GameObject("Character");
+        characterObject.SetActive(false);
+        var character = characterObject.AddComponent<Character>();
+        character.CharacterName = "Ava";
+        AssetLoader.Instance.LoadedCharacters.Add(character);
+
+        var tracks = Ui("CharacterTracks", null);
+        tracks.SetActive(false);
+        var controller = tracks.AddComponent<CharacterTracksController>();
+        var bodyTrack = Ui("BodyTrack", tracks.transform).AddComponent<BodyTrack>();
+        bodyTrack.characterTracksController = controller;
+
+        var canvas = Ui("Canvas", null);
+        var holder = Ui("PrefabHolder", null);
+        holder.SetActive(false);
+        var itemPrefab = Ui("BodyAnimItem", holder.transform);
+        itemPrefab.AddComponent<DragDrop>();
+        var bodyItem = itemPrefab.AddComponent<ToolboxSelectionItemBodyAnim>();
+        bodyItem.itemText = Add<TextMeshProUGUI>("Text", itemPrefab.transform);
+
+        var panelObject = Ui("Toolbox", canvas.transform);
+        panelObject.SetActive(false);
+        var panel = panelObject.AddComponent<ToolboxSelectionPanel>();
+        foreach (string toggle in new[] { "faceToolboxToggle", "moodToolboxToggle", "lookToolboxToggle", "animationToolboxToggle", "cameraToolboxToggle", "audioToolboxToggle" })
+            Set(panel, toggle, Add<Toggle>(toggle, panelObject.transform));
+        Set(panel, "audioImport", Add<Button>("AudioImport", panelObject.transform));
+        Set(panel, "audioSpecialization", Ui("AudioSpecialization", Ui("Specializations", panelObject.transform).transform));
+        Set(panel, "toolboxItemBodyAnimPrefab", itemPrefab);
+        Set(panel, "itemTransformParent", Ui("Items", panelObject.transform).transform);
+        panel.previewContainer = Ui("Preview", panelObject.transform).transform;
+        panelObject.SetActive(true);
+
+        AnimationData Anim(string name, params string[] tags)
+        {
+            var anim = ScriptableObject.CreateInstance<AnimationData>();
+            anim.animationName = name;
+            anim.searchTags = tags.ToList();
+            return anim;
+        }
+        var wave = Anim("Wave Hello", "wave", "greeting", "friendly");
+        panel.AddBodyAnim("Wave Hello", wave, bodyTrack);
+        panel.AddBodyAnim("Jump For Joy", Anim("Jump For Joy", "jump", "celebrate"), bodyTrack);
+        panel.AddBodyAnim("Sit Down", Anim("Sit Down", "sit", "rest", "tired"), bodyTrack);
+
+        var quickCreate = Ui("QuickCreate", canvas.transform).AddComponent<QuickCreateManager>();
+        var warning = Add<TextMeshProUGUI>("Warning", quickCreate.transform);
+        Set(quickCreate, "warningText", warning);
+        var suggestionPrefab = Ui("Suggestion", holder.transform);
+        suggestionPrefab.AddComponent<Image>();
+        var suggestion = suggestionPrefab.AddComponent<QuickCreateItem>();
+        Set(suggestion, "descriptionText", Add<TextMeshProUGUI>("Description", suggestionPrefab.transform));
+        Set(quickCreate, "quickCreateItemPrefab", suggestionPrefab);
+        Set(quickCreate, "quickCreateItemParent", Ui("Suggestions", quickCreate.transform).transform);
+
+        // The callable answers at once, so the answer is shown when the call returns.
+        var asked = panel.GetAiRecommendation("She waves hello to a friend");
+        Assert.True(asked.IsCompleted);
+        Assert.Null(asked.Exception);
+
+        var shown = Assert.Single(quickCreate.instantiatedQuickCreateItems);
+        Assert.Equal("Wave Hello", shown.GetComponentInChildren<TextMeshProUGUI>().text);
+        Assert.StartsWith("This is an experimental feature", warning.text);
+
+        // A request that shares no word with any asset is answered as outside the prompt's scope.
+        asked = panel.GetAiRecommendation("xyzzy plugh");
+        Assert.True(asked.IsCompleted);
+        Assert.Equal(panel.errorMsgs[7], warning.text);
+    }
+}
