@@ -160,23 +160,22 @@ namespace FbxFileUtils {
 						if (modelNode != null) {
 							// Finds the curve node linked to the model's "Lcl Rotation"; without
 							// one a new curve node gets three new curves, one each for X, Y and Z.
-							var acnId = connections.Nodes.FirstOrDefault(x => x != null && x.Properties[2] == modelNode.Value &&
-							                                                  x.Properties[3].ToString() == "Lcl Rotation");
+							var acnId = connections.Nodes.FirstOrDefault(x => x != null && x.Properties[2].Equals(modelNode.Value) &&
+							                                                  x.Properties.Count > 3 && x.Properties[3].ToString() == "Lcl Rotation");
 							if (acnId != null) {
 								var acn = objectList.FirstOrDefault(n =>
-									n != null && n.Name == "AnimationCurveNode" && n.Value == acnId.Properties[1]);
+									n != null && n.Name == "AnimationCurveNode" && n.Value.Equals(acnId.Properties[1]));
 								if (acn != null) {
 									var animPropDict = animMrListFiltered[name];
 									foreach (var dim in dims) {
 										var acId = connections.Nodes.FirstOrDefault(x =>
-											x != null && x.Properties[2] == acn.Value &&
+											x != null && x.Properties[2].Equals(acn.Value) &&
 											x.Properties[3].ToString() == "d|" + dim);
 										if (acId != null) {
-											var ac = objectList.FirstOrDefault(n => n != null && n.Value == acId.Properties[1]);
+											var ac = objectList.FirstOrDefault(n => n != null && n.Value.Equals(acId.Properties[1]));
 											int acIndex = objectList.FindIndex(i => i.Value == ac.Value);
-											// Each axis is looked up in ModelRots by headName,
-											// even for the neck and twist bones.
-											objectList[acIndex] = UpdateRotCurve(headName, dim, ac);
+											// The curve keeps its id and takes this bone's keys.
+											objectList[acIndex] = new AnimCurve((long) ac.Value, (animPropDict["k"]).Cast<long>().ToArray(), (animPropDict[dim]).Cast<float>().ToArray());
 											keepAnimCurves.Add((long) ac.Value);
 										}
 										else {
@@ -317,7 +316,7 @@ namespace FbxFileUtils {
                 if (onlyNewCurves) {
 	                foreach (var node in animCurveList) {
 		                objectList.Remove(node);
-		                connections.Nodes.RemoveAll(n => n != null && n.Properties[1] == node.Properties[0]);
+		                connections.Nodes.RemoveAll(n => n != null && n.Properties[1].Equals(node.Properties[0]));
 	                }
                 }
                 else {

@@ -1,0 +1,325 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using FbxFileUtils;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Aquifer.Tests
+{
+    // J47 and the FBX reading and writing it rests on (A/FbxFileUtils).
+    public class FbxTests
+    {
+        [Theory]
+        [InlineData(FbxVersion.v7400)]
+        [InlineData(FbxVersion.v7500)]
+        public void WriteBinaryThenReadBinaryGivesTheSameNodesAndValues(FbxVersion version)
+        {
+            StandInEngine.Reset();
+            string path = Path.Combine(Application.temporaryCachePath, "roundtrip.fbx");
+            FbxDocument doc = Sample(version);
+
+            FbxIO.WriteBinary(doc, path);
+            FbxDocument back = FbxIO.ReadBinary(path);
+
+            Assert.Equal(version, back.Version);
+            SameNodes(doc.Nodes, back.Nodes, "", (w, r) => w.GetType() == r.GetType()
+                && (w is Array a ? a.Cast<object>().SequenceEqual(((Array)r).Cast<object>()) : w.Equals(r)));
+        }
+
+        [Fact]
+        public void WriteAsciiThenReadAsciiGivesTheSameNodesAndValues()
+        {
+            StandInEngine.Reset();
+            string path = Path.Combine(Application.temporaryCachePath, "roundtrip-ascii.fbx");
+            FbxDocument doc = Sample(FbxVersion.v7400);
+
+            FbxIO.WriteAscii(doc, path);
+            FbxDocument back = FbxIO.ReadAscii(path);
+
+            // ASCII keeps integers as long, reals as double and bytes as base64 text.
+            Assert.Equal(FbxVersion.v7400, back.Version);
+            SameNodes(doc.Nodes, back.Nodes, "", (w, r) => w switch
+            {
+                short or int or long => r is long l && l == Convert.ToInt64(w),
+                float f => r is double d && (float)d == f,
+                byte[] b => r is string s && s == Convert.ToBase64String(b),
+                float[] fa => r is double[] da && da.Select(x => (float)x).SequenceEqual(fa),
+                Array a => r is Array ra && a.Cast<object>().Select(Convert.ToDouble).SequenceEqual(ra.Cast<object>().Select(Convert.ToDouble)),
+                _ => w.Equals(r)
+            });
+        }
+
+        [Fact]
+        public void MalformedBinaryFilesRaiseFbxException()
+        {
+            StandInEngine.Reset();
+            string path = Path.Combine(Application.temporaryCachePath, "bad.fbx");
+            FbxIO.WriteBinary(Sample(FbxVersion.v7400), path);
+            byte[] good = File.ReadAllBytes(path);
+            int compressed = IndexOf(good, "Compressed") + 10 + 13; // type code, length, encoding, size
+            var bad = new Dictionary<string, byte[]>
+            {
+                ["truncated"] = good.Take(good.Length / 2).ToArray(),
+                ["unknown property type"] = Patch(good, IndexOf(good, "FBXHeaderVersion") + 16, (byte)'Q'),
+                ["wrong end offset"] = Patch(good, 27, (byte)(good[27] + 1)),
+                ["wrong property list length"] = Patch(good, 35, (byte)(good[35] + 1)),
+                ["corrupt compressed array"] = Enumerable.Range(2, 40).Aggregate(good, (b, i) => Patch(b, compressed + i, (byte)(b[compressed + i] ^ 0x5A))),
+                ["ascii text"] = Encoding.ASCII.GetBytes("; FBX 7.4.0 project file\nA: 1\n"),
+            };
+            foreach (var kv in bad)
+            {
+                File.WriteAllBytes(path, kv.Value);
+                Assert.True(Throws(() => FbxIO.ReadBinary(path)), kv.Key);
+            }
+        }
+
+        [Fact]
+        public void MalformedAsciiFilesRaiseFbxException()
+        {
+            StandInEngine.Reset();
+            string path = Path.Combine(Application.temporaryCachePath, "bad-ascii.fbx");
+            var bad = new Dictionary<string, string>
+            {
+                ["unterminated string"] = "A: \"abc\n",
+                ["array count differs"] = "A: *3 {\n a: 1,2\n}\n",
+                ["unclosed brace"] = "A: 1 {\n B: 2\n",
+                ["unknown bare word"] = "A: 1, zork\n",
+                ["stray close"] = "A: 1\n}\n",
+                ["missing colon"] = "A 1\n",
+                ["text in an array"] = "A: *2 {\n a: 1,\"x\"\n}\n",
+            };
+            foreach (var kv in bad)
+            {
+                File.WriteAllText(path, "; FBX 7.4.0 project file\n" + kv.Value);
+                Assert.True(Throws(() => FbxIO.ReadAscii(path)), kv.Key);
+            }
+        }
+
+        [Fact]
+        public void ExportFbxFileWritesTheFaceTxtAsBlendshapeCurvesInTake001()
+        {
+            StandInEngine.Reset();
+            string dir = Fresh(Path.Combine(Application.temporaryCachePath, "fbxexport"));
+            Directory.CreateDirectory(dir + "/out");
+            File.WriteAllText(dir + "/face.txt", FaceTxt);
+            FbxIO.WriteBinary(FaceModel(false), dir + "/face.fbx");
+            NodeData.ReadAnimCurves(dir + "/face.txt");
+            Assert.True(SpinUntil(() => NodeData.AnimationLoaded));
+
+            ExportFbx.ExportFbxFile("Take 001", "mouth", dir + "/face.fbx", dir + "/out", "result", "Head", "Neck", "Twist", false);
+
+            Assert.True(SpinUntil(() => ExportFbx.ExportComplete));
+            FbxDocument doc = FbxIO.ReadFbx(dir + "/out/result.fbx");
+            FbxNode curve = TakeCurve(doc, "Take 001", "SubDeformer::mouth.jawOpen", "DeformPercent", "d|DeformPercent");
+            Assert.Equal(new[] { 0L, 23093079000L, 46186158000L }, curve["KeyTime"].Value);
+            Assert.Equal(new[] { 0.0, 50.0, 100.0 }, curve["KeyValueFloat"].Value);
+            Assert.Equal("Take 001", doc.GetRelative("Takes/Current").Value);
+        }
+
+        [Fact]
+        public void ExportFbxFileUpdatesTheHeadsOwnRotationCurvesAndDropsUnusedOnes()
+        {
+            StandInEngine.Reset();
+            string dir = Fresh(Path.Combine(Application.temporaryCachePath, "fbxexport"));
+            Directory.CreateDirectory(dir + "/out");
+            File.WriteAllText(dir + "/face.txt", FaceTxt);
+            FbxIO.WriteBinary(FaceModel(true), dir + "/face.fbx");
+            NodeData.ReadAnimCurves(dir + "/face.txt");
+            Assert.True(SpinUntil(() => NodeData.AnimationLoaded));
+
+            ExportFbx.ExportFbxFile("Take 001", "", dir + "/face.fbx", dir + "/out", "result", "Head", "Neck", "Twist", true);
+
+            Assert.True(SpinUntil(() => ExportFbx.ExportComplete));
+            FbxDocument doc = FbxIO.ReadFbx(dir + "/out/result.fbx");
+            FbxNode x = TakeCurve(doc, "Take 001", "Model::Head", "Lcl Rotation", "d|X");
+            Assert.Equal(31L, x.Value);
+            Assert.Equal(new[] { 50f, 25f }, x["KeyValueFloat"].Value);
+            // The model's translation curve is not in the TXT: it goes, and so do its connections.
+            var ids = doc["Objects"].Nodes.Where(n => n != null).Select(n => n.Value).Append(0L).ToList();
+            Assert.All(doc["Connections"].Nodes.Where(c => c != null), c => Assert.Contains(c.Properties[1], ids));
+        }
+
+        [Fact]
+        public void TheFbxTestSceneExportsTheTxtAndModelDroppedInItsInbox()
+        {
+            StandInEngine.Reset();
+            string root = Application.persistentDataPath;
+            Fresh(root + "/input");
+            Fresh(root + "/Inbox");
+            string output = Fresh(Application.dataPath + "/Exports");
+            File.WriteAllText(root + "/Inbox/face.txt", FaceTxt);
+            FbxIO.WriteBinary(FaceModel(false), root + "/Inbox/face.fbx");
+            TestScene.Add<FileUtils>("FileUtils");
+            TestScene.Add<ObjExporter>("Exporter");
+            var scene = TestScene.Add<testSceneMgr>("TestSceneMgr");
+            scene.waitingLoadingText = TestScene.Ui("Waiting");
+            scene.prefixInput = TestScene.Add<InputField>("Prefix");
+            scene.ModelSelect = TestScene.Add<Dropdown>("Models");
+            scene.AnimSelect = TestScene.Add<Dropdown>("Anims");
+            scene.ExportButton = TestScene.Add<Button>("Export");
+            scene.ReadFileButton = TestScene.Add<Button>("Read");
+            scene.UpdateFileList = TestScene.Add<Button>("Refresh");
+            scene.OutputName = TestScene.Add<InputField>("OutputName");
+            scene.OutputPath = TestScene.Add<InputField>("OutputPath");
+            scene.TakeNameInput = TestScene.Add<InputField>("Take");
+            var errors = new List<string>();
+            Application.LogCallback log = (m, s, t) => { if (t == LogType.Exception || t == LogType.Error) errors.Add(m); };
+            Application.logMessageReceived += log;
+            try
+            {
+                StandInEngine.Frame();
+                scene.OutputPath.text = "Exports";
+                scene.OutputName.text = "result";
+                scene.ReadFileButton.onClick.Invoke();
+                Assert.True(StandInEngine.RunUntil(() => NodeData.AnimationLoaded, 5000));
+                scene.ExportButton.onClick.Invoke();
+                // The exporter clears the loaded curves once the file is written.
+                Assert.True(StandInEngine.RunUntil(() => ExportFbx.ExportComplete && !NodeData.AnimationLoaded, 5000));
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+            }
+
+            Assert.Empty(errors);
+            FbxDocument doc = FbxIO.ReadFbx(output + "/result.fbx");
+            Assert.Equal(new[] { 0f, 50f, 100f }, TakeCurve(doc, "Take 001", "SubDeformer::bs.jawOpen", "DeformPercent", "d|DeformPercent")["KeyValueFloat"].Value);
+            Fresh(root + "/input");
+        }
+
+        // Shape rows: name,value,seconds; rotation rows: localRotation,joint,x,y,z,weight,seconds.
+        const string FaceTxt = "jawOpen,0.0,0.0\njawOpen,0.5,0.5\njawOpen,1.0,1.0\n"
+            + "localRotation,head,0.5,0.25,0,1,0.0\nlocalRotation,head,0.25,0.25,0,1,1.0\n";
+
+        // A face mesh with one blend shape channel (jawOpen) and a head bone; animated, the head
+        // already has rotation curves (30: X, Y, Z curves 31-33) and a translation curve (41).
+        static FbxDocument FaceModel(bool animated)
+        {
+            var doc = new FbxDocument(FbxVersion.v7400);
+            doc.Nodes.Add(N("FBXHeaderExtension", N("FBXHeaderVersion", 1003), N("FBXVersion", 7400)));
+            doc.Nodes.Add(N("Definitions", N("Version", 100), N("Count", 7),
+                N("ObjectType", "Model", N("Count", 2)), N("ObjectType", "Geometry", N("Count", 2)),
+                N("ObjectType", "Deformer", N("Count", 2)), N("ObjectType", "NodeAttribute", N("Count", 1))));
+            var objects = N("Objects",
+                N("Geometry", 10L, "Geometry::Face", "Mesh", N("Vertices", new double[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }), N("PolygonVertexIndex", new[] { 0, 1, -3 })),
+                N("Model", 11L, "Model::Face", "Mesh", N("Version", 232)),
+                N("Model", 15L, "Model::Head", "LimbNode", N("Version", 232)),
+                N("NodeAttribute", 16L, "NodeAttribute::Head", "LimbNode", N("TypeFlags", "Skeleton")),
+                N("Deformer", 12L, "Deformer::bs", "BlendShape", N("Version", 100)),
+                N("Deformer", 13L, "SubDeformer::bs.jawOpen", "BlendShapeChannel", N("Version", 100), N("DeformPercent", 0.0)),
+                N("Geometry", 14L, "Geometry::jawOpen", "Shape", N("Indexes", new[] { 2 }), N("Vertices", new double[] { 0, -0.5, 0 })));
+            var connections = N("Connections", C("OO", 11, 0), C("OO", 10, 11), C("OO", 12, 10), C("OO", 13, 12), C("OO", 14, 13),
+                C("OO", 15, 0), C("OO", 16, 15));
+            if (animated)
+            {
+                objects.Nodes.AddRange(new[] {
+                    N("AnimationStack", 21L, "AnimStack::Old", ""), N("AnimationLayer", 20L, "AnimLayer::BaseLayer", ""),
+                    N("AnimationCurveNode", 30L, "AnimCurveNode::R", ""), N("AnimationCurveNode", 40L, "AnimCurveNode::T", "") });
+                foreach (long id in new[] { 31L, 32L, 33L, 41L })
+                    objects.Nodes.Add(N("AnimationCurve", id, "AnimCurve::", "", N("KeyTime", new[] { 0L }), N("KeyValueFloat", new[] { 1f })));
+                connections.Nodes.AddRange(new[] {
+                    C("OO", 20, 21), C("OP", 30, 15, "Lcl Rotation"), C("OO", 30, 20), C("OP", 31, 30, "d|X"), C("OP", 32, 30, "d|Y"),
+                    C("OP", 33, 30, "d|Z"), C("OP", 40, 15, "Lcl Translation"), C("OO", 40, 20), C("OP", 41, 40, "d|X") });
+            }
+            doc.Nodes.Add(objects);
+            doc.Nodes.Add(connections);
+            return doc;
+        }
+
+        // Every kind of property the formats hold, nested nodes, an array long enough to be
+        // compressed, and a node with neither properties nor children.
+        static FbxDocument Sample(FbxVersion version)
+        {
+            var doc = new FbxDocument(version);
+            doc.Nodes.Add(N("FBXHeaderExtension", N("FBXHeaderVersion", 1003), N("FBXVersion", (int)version)));
+            doc.Nodes.Add(N("FileId", new byte[] { 0x28, 0xB3, 0, 255 }));
+            doc.Nodes.Add(N("Objects",
+                N("Model", 15L, "Model::Head", "LimbNode", N("Version", 232), N("Shading", true)),
+                N("Scalars", (short)-7, false, 42, -1.5f, Math.PI, long.MinValue, "quote\"d", ""),
+                N("Arrays", new[] { 1f, 2.5f }, new[] { 46186158000L }, new[] { -3, 4 }, new[] { true, false }, new double[0]),
+                N("Compressed", Enumerable.Range(0, 200).Select(i => i * 0.5).ToArray(), Enumerable.Range(0, 100).ToArray()),
+                N("Deep", N("L1", N("L2", "x::y::z")))));
+            doc.Nodes.Add(N("Empty"));
+            return doc;
+        }
+
+        static FbxNode N(string name, params object[] items) => new FbxNode
+        {
+            Name = name,
+            Properties = items.Where(i => !(i is FbxNode)).ToList(),
+            Nodes = items.OfType<FbxNode>().ToList()
+        };
+
+        static FbxNode C(string type, long child, long parent, string property = null) =>
+            property == null ? N("C", type, child, parent) : N("C", type, child, parent, property);
+
+        // The objects connected under parentId (through property, when given).
+        static IEnumerable<FbxNode> Linked(FbxDocument doc, object parentId, string property = null) =>
+            doc["Connections"].Nodes.Where(c => c != null && c.Properties[2].Equals(parentId)
+                    && (property == null || c.Properties.Count > 3 && (string)c.Properties[3] == property))
+                .Select(c => doc["Objects"].Nodes.FirstOrDefault(o => o != null && o.Value.Equals(c.Properties[1])));
+
+        // The curve of target's property channel that the take's stack reaches through its layer.
+        static FbxNode TakeCurve(FbxDocument doc, string take, string target, string property, string channel)
+        {
+            var objects = doc["Objects"].Nodes.Where(n => n != null).ToList();
+            var stack = objects.Single(n => n.Name == "AnimationStack" && n.Properties[1] as string == "AnimStack::" + take);
+            var targetId = objects.Single(n => n.Properties[1] as string == target).Value;
+            var curveNode = Linked(doc, stack.Value).SelectMany(layer => Linked(doc, layer.Value))
+                .Single(cn => Linked(doc, targetId, property).Contains(cn));
+            return Linked(doc, curveNode.Value, channel).Single();
+        }
+
+        static void SameNodes(List<FbxNode> want, List<FbxNode> got, string path, Func<object, object, bool> same)
+        {
+            var w = want.Where(n => n != null).ToList();
+            var g = got.Where(n => n != null).ToList();
+            Assert.True(w.Count == g.Count, $"{path}: {g.Count} nodes, not {w.Count}");
+            for (int i = 0; i < w.Count; i++)
+            {
+                string at = path + "/" + w[i].Name;
+                Assert.Equal(w[i].Name, g[i].Name);
+                Assert.True(w[i].Properties.Count == g[i].Properties.Count, at + ": property count");
+                for (int j = 0; j < w[i].Properties.Count; j++)
+                    Assert.True(same(w[i].Properties[j], g[i].Properties[j]), $"{at}[{j}]: {g[i].Properties[j]} ({g[i].Properties[j].GetType().Name})");
+                SameNodes(w[i].Nodes, g[i].Nodes, at, same);
+            }
+        }
+
+        // The export and the TXT reading run on threads of their own.
+        static bool SpinUntil(Func<bool> done) => SpinWait.SpinUntil(done, 10000);
+
+        static string Fresh(string dir)
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        static bool Throws(Action read)
+        {
+            try { read(); return false; }
+            catch (FbxException) { return true; }
+        }
+
+        static byte[] Patch(byte[] bytes, int index, byte value)
+        {
+            var copy = (byte[])bytes.Clone();
+            copy[index] = value;
+            return copy;
+        }
+
+        static int IndexOf(byte[] bytes, string text)
+        {
+            byte[] needle = Encoding.ASCII.GetBytes(text);
+            for (int i = 0; i <= bytes.Length - needle.Length; i++)
+                if (needle.Select((b, j) => bytes[i + j] == b).All(x => x)) return i;
+            return -1;
+        }
+    }
+}
