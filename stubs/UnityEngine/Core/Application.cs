@@ -104,6 +104,7 @@ namespace UnityEngine
         {
             platform = RuntimePlatform.LinuxPlayer;
             version = "1.0.0";
+            identifier = "com.aquifer.app";
             internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
             OpenedURLs.Clear();
             QuitRequested = false;
