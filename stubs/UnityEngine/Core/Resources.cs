@@ -18,9 +18,9 @@ namespace UnityEngine
             path = Normalize(path);
             if (asset is GameObject go && Object.IsAlive(go) && !go.isAsset)
             {
-                if (go.transform.parent != null) go.transform.SetParent(null, false);
                 var snapshot = Lifecycle.Snapshot(go);
                 go.SetSceneRecursive(null, true);
+                if (go.transform.parent != null) go.transform.SetParent(null, false);
                 Lifecycle.ApplyChanges(snapshot);
             }
             if (!registered.TryGetValue(path, out List<Object> list)) registered[path] = list = new List<Object>();
