@@ -62,12 +62,13 @@ namespace StandIn
             FunctionsHost.Register("getNextProsodyScript", GetNextProsodyScript);
             FunctionsHost.Register("getProsodyScriptClientAccess", GetProsodyScriptClientAccess);
             FunctionsHost.Register("getAiResponseFromPrompt", GetAiResponseFromPrompt);
-            FunctionsHost.Register("sendAnalyticsEvent", SendAnalyticsEvent);
+            FunctionsHost.Register("sendAnalyticsEvent", SendAnalyticsEvent, allowAnonymous: true);
             FunctionsHost.Register("userTriggeredEvent", UserTriggeredEvent);
 
             WebHosts.Map(HeartbeatHost, HeartbeatEndpoint);
             WebHosts.Map(ProsodyApiHost, ProsodyApiEndpoint);
             WebHosts.Map(AnalyticsHost, AnalyticsCollector);
+            ResembleStandIn.Install();
         }
 
         // The app's start installs the backend too (StandInEngine.Start calls this).

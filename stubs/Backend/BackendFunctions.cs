@@ -264,13 +264,14 @@ namespace StandIn
 
         // ----- events -----
 
-        // {client_id, user_id, event_name, event_params} → recorded under analytics/events; answers a line for the log.
+        // {client_id, user_id, event_name, event_params}, from anyone (the session start is sent before sign-in) → recorded
+        // under analytics/events; answers a line for the log.
         static object SendAnalyticsEvent(object data, FirebaseUser caller)
         {
             var args = Args(data);
             string name = Text(args, "event_name");
             var record = JObject.FromObject(args);
-            record["caller"] = caller.UserId;
+            record["caller"] = caller?.UserId;
             record["receivedAt"] = Now();
             return "recorded " + name + " as analytics/events/" + DbPush("analytics/events", record);
         }

@@ -27,7 +27,7 @@ public class BackendTests
     const string Email = "backend@example.com";
 
     // A fresh engine, backend and data, with the test account signed in when signIn is set.
-    static void Start(bool signIn = true)
+    internal static void Start(bool signIn = true)
     {
         StandInEngine.Reset();
         Backend.Install();
@@ -41,7 +41,7 @@ public class BackendTests
             Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync(Email, "secret").Wait(5000));
     }
 
-    static JToken Database(string path)
+    internal static JToken Database(string path)
     {
         JToken node = JToken.Parse(File.ReadAllText(Path.Combine(StandInEngine.Root, "database.json")));
         foreach (string key in path.Split('/')) node = node?[key];
@@ -49,7 +49,7 @@ public class BackendTests
     }
 
     // The UserLogin scene: the login panel with its fields, and the analytics object kept across scenes.
-    static UserAuthorization LoginScene(out GameObject updatePanel, out TextMeshProUGUI updateVersion)
+    internal static UserAuthorization LoginScene(out GameObject updatePanel, out TextMeshProUGUI updateVersion)
     {
         var root = Ui("UserLogin", null);
         root.SetActive(false);

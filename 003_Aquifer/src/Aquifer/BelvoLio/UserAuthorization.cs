@@ -162,6 +162,7 @@ namespace Aquifer.BelvoLio
                     HandleSignInSuccess(currentUser);
                 } else
                 {
+                    AuthorizationService.Instance.User = currentUser;
                     StartCoroutine(AuthFirebase());
                 }
             }

@@ -1,0 +1,326 @@
+using System.Collections.Generic;
+using System.Linq;
+using Aquifer.BelvoLio;
+using Aquifer.Core.Analytics;
+using Aquifer.Firebase;
+using Newtonsoft.Json.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using static TestScene;
+using UserAuthorization = Aquifer.BelvoLio.UserAuthorization;
+
+// Account and session: the login screen, its web links, signing out, and the events the app reports (J1, J2, J3, J49).
+public class AccountTests
+{
+    const string Uid = "backend-user";
+    const string Email = "backend@example.com";
+
+    // Errors and exceptions logged while a job runs.
+    static List<string> WatchErrors()
+    {
+        var errors = new List<string>();
+        Application.logMessageReceived += (message, trace, type) =>
+        {
+            if (type == LogType.Error || type == LogType.Exception) errors.Add(message);
+        };
+        return errors;
+    }
+
+    // A node of the backend's database, or null while it has none.
+    static JToken Db(string path) =>
+        System.IO.File.Exists(System.IO.Path.Combine(StandInEngine.Root, "database.json")) ? BackendTests.Database(path) : null;
+
+    static string[] Field(JToken records, string name) =>
+        records == null ? new string[0] : records.Children<JProperty>().Select(e => (string)e.Value[name]).ToArray();
+
+    // The login screen once its version check has passed and it listens for sign-ins.
+    static UserAuthorization LoginScreen()
+    {
+        var auth = BackendTests.LoginScene(out _, out _);
+        StandInEngine.Frames(10);
+        return auth;
+    }
+
+    static void TypeCredentials(UserAuthorization auth, string email, string password)
+    {
+        Get<TMP_InputField>(auth, "emailInput").text = email;
+        Get<TMP_InputField>(auth, "passwordInput").text = password;
+    }
+
+    static T Get<T>(object target, string field) =>
+        (T)target.GetType().GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).GetValue(target);
+
+    [Fact]
+    public void SignInWithEmailAndPasswordRecordsTheUserAndOpensTheNextScene()
+    {
+        BackendTests.Start(signIn: false);
+        var errors = WatchErrors();
+        var auth = LoginScreen();
+        Assert.Null(AuthorizationService.Instance.User);
+
+        TypeCredentials(auth, Email, "secret");
+        Get<Button>(auth, "loginButton").onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => SceneManager.GetActiveScene().name == "Loader", 60));
+        StandInEngine.Frames(3);
+
+        Assert.Equal(Uid, AuthorizationService.Instance.User.UserId);
+        Assert.Equal(Email, PlayerPrefs.GetString("email"));
+        Assert.Equal(1, PlayerPrefs.GetInt(Uid));
+        Assert.Contains("studio_login", Field(Db("analytics/events"), "event_name"));
+        Assert.Contains("AppLogin", Field(Db("userEvents/" + Uid), "eventName"));
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+    }
+
+    // Back at the login screen after signing out: the email is remembered, the screen waits for the password, and
+    // the next sign-in counts as a later login.
+    [Fact]
+    public void SigningInAgainAfterSigningOutCountsTheLogin()
+    {
+        BackendTests.Start(signIn: false);
+        var auth = LoginScreen();
+        TypeCredentials(auth, Email, "secret");
+        Get<Button>(auth, "loginButton").onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => SceneManager.GetActiveScene().name == "Loader", 60));
+
+        new GameObject("AppMgr").AddComponent<AppMgr>().LogUserOut();
+        Object.Destroy(AquiferFirebaseAnalytics.Instance.gameObject); // the login scene brings its own again
+        StandInEngine.Frames(2);
+        var errors = WatchErrors();
+        auth = LoginScreen();
+        StandInEngine.Frames(30);
+        Assert.Equal("UserLogin", SceneManager.GetActiveScene().name);
+        Assert.Equal(Email, Get<TMP_InputField>(auth, "emailInput").text);
+
+        Get<TMP_InputField>(auth, "passwordInput").text = "secret";
+        Get<Button>(auth, "loginButton").onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => SceneManager.GetActiveScene().name == "Loader", 60));
+        Assert.Equal(2, PlayerPrefs.GetInt(Uid));
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+    }
+
+    [Fact]
+    public void SignInWithAWrongPasswordShowsTheFirebaseMessage()
+    {
+        BackendTests.Start(signIn: false);
+        var auth = LoginScreen();
+
+        TypeCredentials(auth, Email, "not-the-password");
+        Get<Button>(auth, "loginButton").onClick.Invoke();
+        StandInEngine.Frames(5);
+
+        Assert.Equal("The password is invalid or the user does not have a password.", Get<TextMeshProUGUI>(auth, "errorText").text);
+        Assert.True(Get<Button>(auth, "loginButton").interactable);
+        Assert.Null(AuthorizationService.Instance.User);
+        Assert.False(PlayerPrefs.HasKey(Uid));
+        Assert.NotEqual("Loader", SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
+    public void AccountLinksOpenTheProductionPages()
+    {
+        BackendTests.Start(signIn: false);
+        var auth = LoginScreen();
+        foreach (string page in new[] { "ForgotPassword", "Account", "CreateAccount" })
+            foreach (string env in new[] { "prod", "staging", "dev" })
+                Set(auth, env + page + "URL", "https://" + env + ".example/" + page);
+
+        Get<Button>(auth, "forgotPasswordButton").onClick.Invoke();
+        Get<Button>(auth, "createAccountButton").onClick.Invoke();
+        Get<Button>(auth, "myAccountButton").onClick.Invoke();
+
+        Assert.Equal(new[] { "https://prod.example/ForgotPassword", "https://prod.example/CreateAccount", "https://prod.example/Account" },
+            Application.OpenedURLs.ToArray());
+    }
+
+    // The dashboard as far as its buttons: the pages are there but stay switched off.
+    static DesktopManager Desktop()
+    {
+        var root = Ui("Dashboard");
+        root.SetActive(false);
+        Add<ProsodyManager>("ProsodyManager", root.transform);
+        var desktop = Add<DesktopManager>("DesktopManager", root.transform);
+        desktop.loading = Ui("Loading", root.transform);
+        desktop.webDashboard = Add<Button>("WebDashboard", root.transform);
+        desktop.blankScene = Add<Button>("BlankScene", root.transform);
+        T Page<T>() where T : Pages
+        {
+            var go = Ui(typeof(T).Name, root.transform);
+            go.SetActive(false);
+            return go.AddComponent<T>();
+        }
+        desktop.homePage = Page<HomePage>();
+        desktop.myProjectsPage = Page<MyProjectsPage>();
+        desktop.studioKitPage = Page<StudioKitPage>();
+        desktop.templatePage = Page<TemplatePage>();
+        desktop.previewPage = Page<PreviewPage>();
+        desktop.sceneSelectionPage = Page<StudioSceneSelection>();
+        CollapsibleSections Section(string name)
+        {
+            var section = Add<CollapsibleSections>(name, root.transform);
+            section.openMenu = Add<Button>("Open", section.transform);
+            section.arrow = Add<Image>("Arrow", section.transform);
+            return section;
+        }
+        desktop.homeCategories = Section("Home");
+        desktop.studioKitCategories = Section("StudioKits");
+        desktop.myProjectsCategories = Section("MyProjects");
+        desktop.templatesCategories = Section("Templates");
+        root.SetActive(true);
+        return desktop;
+    }
+
+    [Fact]
+    public void TheWebDashboardButtonOpensTheDashboard()
+    {
+        BackendTests.Start();
+        var desktop = Desktop();
+
+        desktop.webDashboard.onClick.Invoke();
+
+        Assert.Equal(new[] { "https://app.studio-dashboard.example/dashboard" }, Application.OpenedURLs.ToArray());
+    }
+
+    // Every sign-out entry point: the signed-in user is signed out and the login scene loads.
+    [Fact]
+    public void SigningOutFromAnyMenuReturnsToTheLoginScene()
+    {
+        BackendTests.Start(signIn: false);
+        WriteAccount(Uid, Email, "secret");
+
+        // Each entry builds its menu in the current scene and returns what the user's click calls.
+        var exits = new (string name, System.Func<System.Action> build)[]
+        {
+            ("sign-out button", () =>
+            {
+                var button = Add<Button>("SignOut");
+                Set(button.gameObject.AddComponent<UserSignOutButton>(), "sceneToLoad", "UserLogin");
+                return () => button.onClick.Invoke();
+            }),
+            ("user menu", () =>
+            {
+                var menuObject = Ui("UserMenu");
+                menuObject.SetActive(false);
+                var menu = menuObject.AddComponent<UserMenu>();
+                menu.userName = Add<TextMeshProUGUI>("UserName", menuObject.transform);
+                menu.menuBackground = Ui("Background", menuObject.transform);
+                menu.buttonsContainer = Ui("Buttons", menuObject.transform);
+                menu.userButton = Add<CollapsibleArrows>("UserButton", menuObject.transform);
+                menu.userButton.closedArrow = Ui("Closed", menu.userButton.transform);
+                menu.userButton.openArrow = Ui("Open", menu.userButton.transform);
+                menuObject.SetActive(true);
+                return menu.LogoutClicked;
+            }),
+            ("flow UI", () => Add<FlowUIManager>("FlowUIManager").SignOut),
+            ("app", () => new GameObject("AppMgr").AddComponent<AppMgr>().LogUserOut),
+            ("dashboard", () => Desktop().EarlyLogOut),
+            ("loading screen", () =>
+            {
+                var loaderObject = Ui("Loader");
+                loaderObject.SetActive(false);
+                var cancel = Add<Button>("Cancel", loaderObject.transform);
+                Set(loaderObject.AddComponent<SceneLoader>(), "cancel", cancel);
+                loaderObject.SetActive(true);
+                return () => cancel.onClick.Invoke();
+            }),
+        };
+
+        foreach (var exit in exits)
+        {
+            Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync(Email, "secret").Wait(5000));
+            System.Action signOut = exit.build();
+            StandInEngine.Frame();
+            Scene before = SceneManager.GetActiveScene();
+
+            signOut();
+            StandInEngine.Frames(2);
+
+            Assert.Null(AuthorizationService.Instance.Auth.CurrentUser);
+            Assert.True(SceneManager.GetActiveScene() != before && SceneManager.GetActiveScene().name == "UserLogin", exit.name);
+        }
+    }
+
+    [Fact]
+    public void AnalyticsEventsAreRecordedWithTheSessionAndUser()
+    {
+        BackendTests.Start();
+        var errors = WatchErrors();
+        AuthorizationService.Instance.User = AuthorizationService.Instance.Auth.CurrentUser;
+        var analytics = new GameObject("Analytics").AddComponent<AquiferFirebaseAnalytics>();
+        StandInEngine.Frame();
+
+        analytics.SendLoginEvent();
+        analytics.SendSceneOpenedEvent("Intro", "Kit", true);
+        Assert.True(StandInEngine.RunUntil(() => Field(Db("analytics/events"), "event_name").Length == 3, 60));
+
+        var events = Db("analytics/events").Children<JProperty>().Select(p => p.Value).ToDictionary(e => (string)e["event_name"]);
+        Assert.Equal(new[] { "studio_login", "studio_scene_opened", "studio_start" }, events.Keys.OrderBy(k => k).ToArray());
+        var opened = events["studio_scene_opened"];
+        Assert.Equal(Uid, (string)opened["user_id"]);
+        Assert.Equal("Intro", (string)opened["event_params"]["scene_name"]);
+        Assert.Equal("Kit", (string)opened["event_params"]["studiokit_name"]);
+        Assert.True((bool)opened["event_params"]["was_save"]);
+        string session = (string)events["studio_start"]["event_params"]["session_id"];
+        Assert.False(string.IsNullOrEmpty(session));
+        Assert.Equal(session, (string)opened["event_params"]["session_id"]);
+        Assert.Equal(session, (string)events["studio_login"]["event_params"]["session_id"]);
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+    }
+
+    [Fact]
+    public void AUserEventIsSentOncePerDevice()
+    {
+        BackendTests.Start();
+
+        UserEventTracker.ThrowUserEvent("TriedQuickCreate");
+        StandInEngine.Frames(5);
+        UserEventTracker.ThrowUserEvent("TriedQuickCreate");
+        StandInEngine.Frames(5);
+
+        Assert.Equal(new[] { "TriedQuickCreate" }, Field(Db("userEvents/" + Uid), "eventName"));
+        Assert.Equal(1, PlayerPrefs.GetInt("UserEvent_TriedQuickCreate"));
+    }
+
+    [Fact]
+    public void RenderStartedIsPostedToTheCollector()
+    {
+        BackendTests.Start();
+
+        AquiferAnalytics.EmitRenderStartedEvent(1.5f, "Kit");
+        Assert.True(StandInEngine.RunUntil(() => Db("analytics/collect") != null, 300));
+
+        var hit = Assert.Single(Db("analytics/collect").Children<JProperty>()).Value;
+        Assert.Equal("CoreRender", (string)hit["event"]);
+        Assert.Equal(1.5, (double)hit["params"]["Duration"]);
+        Assert.Equal("Kit", (string)hit["params"]["KitName"]);
+        Assert.Equal("Aquifer", (string)hit["params"]["ClientName"]);
+    }
+
+    // The daily heartbeat: a known account passes and is not asked again that day; an unknown one is signed out.
+    [Fact]
+    public void TheHeartbeatSignsOutAnAccountTheServerDoesNotKnow()
+    {
+        BackendTests.Start();
+        var app = new GameObject("AppMgr").AddComponent<AppMgr>();
+        PlayerPrefs.SetString("email", Email.ToUpper());
+
+        app.HeartBeat();
+        Assert.True(StandInEngine.RunUntil(() => PlayerPrefs.HasKey("HeartBeatFail"), 300));
+        Assert.Equal("PASS", PlayerPrefs.GetString("HeartBeatFail"));
+        Assert.NotNull(AuthorizationService.Instance.Auth.CurrentUser);
+
+        PlayerPrefs.SetString("email", "gone@example.com");
+        app.HeartBeat();
+        StandInEngine.Frames(30);
+        Assert.Equal("PASS", PlayerPrefs.GetString("HeartBeatFail"));
+
+        PlayerPrefs.DeleteKey("lastHeartBeat");
+        app.HeartBeat();
+        Assert.True(StandInEngine.RunUntil(() => PlayerPrefs.GetString("HeartBeatFail") == "FAIL", 300));
+        StandInEngine.Frame();
+        Assert.Null(AuthorizationService.Instance.Auth.CurrentUser);
+        Assert.Equal("UserLogin", SceneManager.GetActiveScene().name);
+    }
+}
