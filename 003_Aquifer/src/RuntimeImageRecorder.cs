@@ -136,7 +136,7 @@ public class RuntimeImageRecorder : MonoBehaviour
         // Post-processing would overwrite the transparent background, so it is off whenever alpha
         // is exported.
         exportCam.GetUniversalAdditionalCameraData().renderPostProcessing = !exportAlpha && !Singleton<AssetLoader>.Instance.LoadedFlowData.disablePostProcessing;
-        while (AquiferTimelineController.Instance.IsPlaying)
+        while (AquiferTimelineController.Instance.IsPlaying && !(test && counter >= testFrames))
         {
             Debug.Log("Capturing frame: " + counter);
 

@@ -5,7 +5,8 @@
 // - a ScriptableObject asset is a JSON file read with the JsonUtility rules; a field holding a UnityEngine.Object
 //   (or a list or array of them) may hold an address string, which is loaded from the catalogs in turn;
 // - a GameObject (prefab) asset is a blank placeholder prefab (not in any scene) carrying the named components;
-// - TextAsset (text file), Texture2D (PNG/JPG) and Sprite (whole texture) assets come from their files.
+// - TextAsset (text file), Texture2D (PNG/JPG) and Sprite (whole texture) assets come from their files;
+// - an asset built in memory and registered with Resources.RegisterAsset("StandInAddressables/<address>") is given as it is.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -183,6 +184,9 @@ namespace UnityEngine.AddressableAssets
         {
             if (assets.TryGetValue(location, out Object cached) && cached != null)
                 return cached;
+            Object registered = Resources.Load("StandInAddressables/" + location.PrimaryKey, requested == null || requested == typeof(object) ? typeof(Object) : requested);
+            if (registered != null)
+                return assets[location] = registered;
             Type type = location.ResourceType;
             if (type == null || (requested != null && requested != typeof(object) && type.IsAssignableFrom(requested)))
                 type = requested;

@@ -5,6 +5,7 @@ using Aquifer.Flow;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.Video;
 using Xunit;
 using static TestScene;
 
@@ -12,17 +13,20 @@ public class DashboardTests
 {
     const string Uid = "dashboard-user";
 
-    static void WriteSave(string id, string lastModified)
+    // A project's save file as JsonUtility writes it, under <folder>/<kit>_Intro/<id>/ (the user's local folder or a cloud one).
+    internal static string WriteSave(string folder, string id, string lastModified, string kit = "Kit")
     {
         var save = ScriptableObject.CreateInstance<FlowSaveData>();
         save.id = id;
         save.saveName = id;
-        save.kitName = "Kit";
+        save.kitName = kit;
         save.flowName = "Intro";
         save.lastModifiedDate = lastModified;
-        string dir = Path.Combine(Application.persistentDataPath, Uid, "Kit_Intro", id);
+        string dir = Path.Combine(folder, kit + "_Intro", id);
         Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, id + ".RenderSave"), JsonUtility.ToJson(save, true));
+        string path = Path.Combine(dir, id + ".RenderSave");
+        File.WriteAllText(path, JsonUtility.ToJson(save, true));
+        return path;
     }
 
     [Fact]
@@ -34,17 +38,31 @@ public class DashboardTests
 
         string userDir = Path.Combine(Application.persistentDataPath, Uid);
         if (Directory.Exists(userDir)) Directory.Delete(userDir, true);
-        WriteSave("older", "2024-01-02T10:00:00");
-        WriteSave("newer", "2024-03-05T10:00:00");
+        WriteSave(userDir, "older", "2024-01-02T10:00:00");
+        WriteSave(userDir, "newer", "2024-03-05T10:00:00");
 
+        DesktopManager desktop = Scene(out GameObject root);
+        HomePage home = desktop.homePage;
+        MyProjectsPage projects = desktop.myProjectsPage;
+        root.SetActive(true);
+        Assert.True(StandInEngine.RunUntil(() => home.recentContainer.GetComponentsInChildren<SelectionButtonData>(true).Length == 2));
+        StandInEngine.Frames(2);
+
+        string[] shown = home.recentContainer.GetComponentsInChildren<SelectionButtonData>(true).Select(b => b.saveData.id).ToArray();
+        Assert.Equal(new[] { "newer", "older" }, shown);
+        Assert.Equal(new[] { "newer", "older" }, projects.myProjectsContainer.GetComponentsInChildren<SelectionButtonData>(true).Select(b => b.saveData.id).ToArray());
+    }
+
+    // The dashboard scene of FlowMain, built inactive: activating root wakes it as a scene load does.
+    internal static DesktopManager Scene(out GameObject scene)
+    {
         GameObject buttonPrefab = Prefab("SelectionButton", go =>
         {
             go.AddComponent<Button>();
             var data = go.AddComponent<SelectionButtonData>();
             data.label = Add<TextMeshProUGUI>("Label", go.transform);
             data.image = Add<Image>("Image", go.transform);
-            data.hoverOver = Ui("HoverOver", go.transform);
-            Add<TextMeshProUGUI>("HoverText", data.hoverOver.transform);
+            data.hoverOver = Add<TextMeshProUGUI>("HoverOver", go.transform).gameObject;
             data.optionsButton = Ui("Options", go.transform);
             data.switchToToggleMode = Add<Button>("SelectMultiple", data.optionsButton.transform);
             data.toggle = Add<Toggle>("Toggle", go.transform);
@@ -57,9 +75,9 @@ public class DashboardTests
             Ui("Highlight", go.transform);
         });
 
-        // The dashboard scene, built inactive and then switched on, as a scene load wakes it.
         var root = Ui("Dashboard", null);
         root.SetActive(false);
+        scene = root;
         Add<ProsodyManager>("ProsodyManager", root.transform);
         var desktop = Add<DesktopManager>("DesktopManager", root.transform);
         desktop.selectionButtonPrefab = buttonPrefab;
@@ -138,12 +156,15 @@ public class DashboardTests
         desktop.studioKitPage.previewPage = desktop.previewPage;
         desktop.sceneSelectionPage.selectionContainer = Ui("Flows", desktop.sceneSelectionPage.transform).transform;
 
-        root.SetActive(true);
-        Assert.True(StandInEngine.RunUntil(() => home.recentContainer.GetComponentsInChildren<SelectionButtonData>(true).Length == 2));
-        StandInEngine.Frames(2);
-
-        string[] shown = home.recentContainer.GetComponentsInChildren<SelectionButtonData>(true).Select(b => b.saveData.id).ToArray();
-        Assert.Equal(new[] { "newer", "older" }, shown);
-        Assert.Equal(new[] { "newer", "older" }, projects.myProjectsContainer.GetComponentsInChildren<SelectionButtonData>(true).Select(b => b.saveData.id).ToArray());
+        PreviewPage preview = desktop.previewPage;
+        preview.previewVideo = Add<VideoPlayer>("PreviewVideo", preview.transform);
+        preview.previewVideo.gameObject.AddComponent<AudioSource>();
+        preview.previewVideo.targetTexture = new RenderTexture(1920, 1080, 0);
+        preview.fadeIn = preview.previewVideo.gameObject.AddComponent<Animator>();
+        preview.title = Add<TextMeshProUGUI>("Title", preview.transform);
+        preview.description = Add<TextMeshProUGUI>("Description", preview.transform);
+        preview.backButton = Add<Button>("Back", preview.transform);
+        preview.storyBlockContainer = Ui("StoryBlocks", preview.transform).transform;
+        return desktop;
     }
 }

@@ -19,6 +19,8 @@ public class DevToolTests
     public void AnArchivedFileIsRestoredFromItsLatestSessionCopy()
     {
         StandInEngine.Reset();
+        // The folder is made once per run; an earlier test's first-run boot may have wiped it.
+        Directory.CreateDirectory(SessionDataUtility.SessionDataPath);
         string source = Path.Combine(Application.persistentDataPath, "face-edit.txt");
         File.WriteAllText(source, "first");
         SessionDataUtility.ArchiveFile(source);

@@ -212,14 +212,15 @@ namespace UnityEngine
         public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => Ancestors(includeInactive).SelectMany(go => go.GetComponents<T>()).ToArray();
 
-        // This object and its descendants, depth first; inactive ones only when asked.
+        // This object (searched even when inactive, as Unity does) and its descendants, depth first; inactive
+        // descendants only when asked.
         internal IEnumerable<GameObject> Subtree(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
             yield return this;
             foreach (Transform child in transform.Children.ToArray())
-                foreach (GameObject go in child.gameObject.Subtree(includeInactive))
-                    yield return go;
+                if (includeInactive || child.gameObject.activeInHierarchy)
+                    foreach (GameObject go in child.gameObject.Subtree(includeInactive))
+                        yield return go;
         }
 
         internal IEnumerable<GameObject> Ancestors(bool includeInactive)

@@ -103,8 +103,8 @@ namespace Aquifer.BelvoLio.Studio.UI
 
         private string itemTypeFace = "ToolboxSelectionItemFaceCapture";
         private string itemTypeExpression = "ToolboxSelectionItemMood"; // formerly known as Moods
-        private string itemTypeModifier = "ToolboxSelectionItemEmote";
-        private string itemTypeAudio = "ToolboxSelectionItemAudio";
+        private string itemTypeModifier = "Aquifer.Flow.ToolboxSelectionItemEmote";
+        private string itemTypeAudio = "Aquifer.Flow.Audio.ToolboxSelectionItemAudio";
 
         private Tool currentState = Tool.None;
 

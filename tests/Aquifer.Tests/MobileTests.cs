@@ -1,0 +1,424 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Aquifer.Flow;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using static TestScene;
+
+// J15 (mobile: choose a kit, then a flow) and J16 (mobile saved scenes).
+public class MobileTests : IDisposable
+{
+    const string Uid = "mobile-user";
+    const string Team = "team-a";
+
+    readonly List<string> errors = new List<string>();
+
+    void OnLog(string message, string trace, LogType type)
+    {
+        if (type == LogType.Exception || type == LogType.Error) errors.Add(message);
+    }
+
+    public MobileTests()
+    {
+        StandInEngine.Reset();
+        StandIn.Backend.Install();
+        PlatformUISelector.IsAquiferMobilePlatform = true;
+        AddressablesLoader.currentStudioKit = null;
+        foreach (string dir in new[] { Application.persistentDataPath, Path.Combine(StandInEngine.Root, "storage") })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        Directory.CreateDirectory(Application.persistentDataPath);
+        File.WriteAllText(Path.Combine(StandInEngine.Root, "database.json"),
+            "{\"userGroups\":{\"" + Team + "\":{\"members\":[\"" + Uid + "@example.com\"]}}}");
+        SignIn(Uid);
+        Application.logMessageReceived += OnLog;
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceived -= OnLog;
+        PlatformUISelector.IsAquiferMobilePlatform = false;
+        AddressablesLoader.currentStudioKit = null;
+        File.Delete(Path.Combine(StandInEngine.Root, "database.json"));
+        foreach (string owner in new[] { Uid, Team })
+            if (Directory.Exists(Path.Combine(Application.persistentDataPath, owner))) Directory.Delete(Path.Combine(Application.persistentDataPath, owner), true);
+    }
+
+    // ----- choosing a kit, then a flow (J15) -----
+
+    static T Picker<T>(string name, Transform parent, UIStateData next, GameObject entry) where T : ScrollSelectionPanel
+    {
+        var go = Ui(name, parent);
+        go.SetActive(false);
+        var panel = go.AddComponent<T>();
+        Set(panel, "selectionPrefab", entry);
+        Set(panel, "selectionParent", Ui("List", go.transform).transform);
+        Set(panel, "submitButton", Add<Button>("Submit", go.transform));
+        Set(panel, "nextState", next);
+        Set(panel, "questionText", Add<Text>("Question", go.transform));
+        Set(panel, "TitleText", Add<Text>("Title", go.transform));
+        Set(panel, "BackText", Add<Text>("BackLabel", go.transform));
+        Set(panel, "backButton", Add<Button>("Back", go.transform));
+        return panel;
+    }
+
+    static string[] Shown(SelectionPanel panel) =>
+        panel.GetComponentsInChildren<SelectionObject>(true).Select(o => o.GetComponentInChildren<Text>().text).ToArray();
+
+    static void Tap(SelectionPanel panel, string label) =>
+        panel.GetComponentsInChildren<SelectionObject>(true).Single(o => o.GetComponentInChildren<Text>().text == label).Select();
+
+    static void Submit(SelectionPanel panel) => panel.transform.Find("Submit").GetComponent<Button>().onClick.Invoke();
+
+    [Fact]
+    public void ChoosingATemplateLoadsItsKitAndChoosingAFlowLoadsTheFlow()
+    {
+        TestKit.Kit();
+        TestKit.EditorScene editor = TestKit.Editor();
+        errors.Clear(); // the editor fixture's own messages
+        TemplateData Template(string name, string kit)
+        {
+            var t = ScriptableObject.CreateInstance<TemplateData>();
+            Set(t, "m_DisplayName", name);
+            Set(t, "m_StudioKit", new UnityEngine.AddressableAssets.AssetReference(kit));
+            return t;
+        }
+        AddressablesLoader.templates.Clear();
+        AddressablesLoader.templates.AddRange(new[] { Template("Talk show", "Kit"), Template("News", "NoSuchKit") });
+        GameObject entry = Prefab("PickerEntry", go => Set(go.AddComponent<SelectionObject>(), "nameText", Add<Text>("Name", go.transform)));
+        var flowsState = ScriptableObject.CreateInstance<UIStateData>();
+        var kits = Picker<TemplateSelectionPanel>("Templates", editor.Ui.transform, flowsState, entry);
+        var flows = Picker<TemplateFlowSelectionPanel>("Flows", editor.Ui.transform, editor.FlowState, entry);
+        Set(flows.gameObject.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { flowsState }).SetObjectStates();
+        kits.gameObject.SetActive(true);
+        StandInEngine.Frame();
+
+        // The list shows the data last to first; a tap picks the item it shows.
+        Assert.Equal(new[] { "News", "Talk show" }, Shown(kits));
+        Assert.False(kits.transform.Find("Submit").gameObject.activeSelf);
+        Tap(kits, "Talk show");
+        Submit(kits);
+        Assert.True(StandInEngine.RunUntil(() => AddressablesLoader.currentStudioKit != null));
+        Assert.Equal("Kit", AddressablesLoader.currentStudioKit.name);
+        Assert.True(flows.gameObject.activeInHierarchy);
+        Assert.Equal(new[] { "Intro" }, Shown(flows));
+
+        Tap(flows, "Intro");
+        Submit(flows);
+        Assert.True(StandInEngine.RunUntil(() => editor.Loaded));
+        Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
+        Assert.Empty(errors);
+    }
+
+    // ----- saved scenes (J16) -----
+
+    // A save as the app writes it on mobile: <owner>/Kit_Intro/<id>/Kit_Intro<id>.RenderSave, with its <id>.png.
+    static string WriteSave(string root, string owner, string id, string name, string modified, bool thumbnail = true)
+    {
+        var save = ScriptableObject.CreateInstance<FlowSaveData>();
+        save.v = FlowSaveData.version;
+        save.id = id;
+        save.saveName = name;
+        save.kitName = "Kit";
+        save.flowName = "Intro";
+        save.teamName = owner;
+        save.creationDate = "1/2/2024";
+        save.lastModifiedDate = modified;
+        save.duration = 30f;
+        save.cameraAspect = "16:9";
+        string dir = Path.Combine(root, owner, "Kit_Intro", id);
+        Directory.CreateDirectory(dir);
+        string path = Path.Combine(dir, "Kit_Intro" + id + ".RenderSave");
+        File.WriteAllText(path, JsonUtility.ToJson(save, true));
+        if (thumbnail)
+        {
+            var tex = new Texture2D(4, 2);
+            File.WriteAllBytes(Path.Combine(dir, id + ".png"), tex.EncodeToPNG());
+        }
+        return path;
+    }
+
+    static string Local(string owner, string id, string name, string modified, bool thumbnail = true) =>
+        WriteSave(Application.persistentDataPath, owner, id, name, modified, thumbnail);
+
+    static string Cloud(string path) => Path.Combine(StandInEngine.Root, "storage", path);
+
+    static MessageBox Messages(Transform parent)
+    {
+        var box = Add<MessageBox>("MessageBox", parent);
+        foreach (string f in new[] { "title", "sub", "info" }) Set(box, f, Add<Text>(f, box.transform));
+        foreach (string f in new[] { "desktopTitle", "desktopSub", "desktopInfo" }) Set(box, f, Add<TextMeshProUGUI>(f, box.transform));
+        foreach (string f in new[] { "exit", "confrim", "link" })
+        {
+            var button = Add<Button>(f, box.transform);
+            Add<TextMeshProUGUI>("Label", button.transform);
+            Set(box, f, button);
+        }
+        Set(box, "panel", Ui("Panel", box.transform));
+        Set(box, "loadingLoop", Ui("Loading", box.transform));
+        return box;
+    }
+
+    static string Title(MessageBox box) => ((TextMeshProUGUI)typeof(MessageBox).GetField("desktopTitle",
+        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(box)).text;
+
+    sealed class SavesScreen
+    {
+        public SaveSelectionManager Manager;
+        public MessageBox Box;
+        public RenameSavePanel Rename;
+        public InputField RenameInput;
+        public UIStateData MainFlow;
+        public Dictionary<string, Button> Categories => Manager.CategoryTransform.GetComponentsInChildren<Button>(true)
+            .ToDictionary(b => b.GetComponent<Text>().text);
+        public SaveSelectionPanel Panel(string team) => Manager.GetComponentsInChildren<SaveSelectionPanel>(true).Single(p => p.teamName == team);
+        public SaveSelectionObject[] Entries(string team) => Panel(team).GetComponentsInChildren<SaveSelectionObject>(true)
+            .OrderBy(e => e.transform.GetSiblingIndex()).ToArray();
+    }
+
+    // The mobile "your scenes" screen as the scene holds it, switched on.
+    static SavesScreen OpenSavesScreen(TestKit.EditorScene editor = null)
+    {
+        var screen = new SavesScreen();
+        var root = Ui("Mobile");
+        root.SetActive(false);
+        if (editor == null)
+        {
+            screen.Box = Messages(root.transform);
+            new GameObject("AssetLoader").AddComponent<AssetLoader>();
+            Add<FlowUIManager>("FlowUIManager", root.transform);
+        }
+        else
+            screen.Box = editor.Message;
+
+        screen.Rename = Add<RenameSavePanel>("RenamePanel", root.transform);
+        screen.RenameInput = Add<InputField>("Input", screen.Rename.transform);
+        Set(screen.Rename, "inputField", screen.RenameInput);
+        Set(screen.Rename, "exit", Add<Button>("Exit", screen.Rename.transform));
+        Set(screen.Rename, "confrim", Add<Button>("Confirm", screen.Rename.transform));
+        var renamePanel = Ui("Panel", screen.Rename.transform);
+        renamePanel.SetActive(false);
+        Set(screen.Rename, "panel", renamePanel);
+
+        screen.MainFlow = ScriptableObject.CreateInstance<UIStateData>();
+        GameObject deleteBox = Prefab("DeleteSaveBox", go => Add<Button>("Delete", go.transform));
+        GameObject Entry(string name, bool share) => Prefab(name, go =>
+        {
+            var e = go.AddComponent<SaveSelectionObject>();
+            foreach (string f in new[] { "nameText", "creationDate", "modifiedDate" }) Set(e, f, Add<Text>(f, go.transform));
+            Set(e, "previewImage", Add<Image>("Preview", go.transform));
+            Set(e, "mainFlowState", screen.MainFlow);
+            var touch = Ui("Touch", go.transform).GetComponent<RectTransform>();
+            touch.sizeDelta = new Vector2(400, 120);
+            Set(e, "touchRect", touch);
+            e.openOptions = Add<Button>("Open", touch);
+            e.closeOptions = Add<Button>("Close", touch);
+            e.renameButton = Add<Button>("Rename", touch);
+            e.duplicateButton = Add<Button>("Duplicate", touch);
+            e.deleteButton = Add<Button>("Delete", touch);
+            if (share) e.shareButton = Add<Button>("Share", touch);
+            e.DeleteMessageBox = deleteBox;
+        });
+
+        var manager = screen.Manager = Add<SaveSelectionManager>("Saves", root.transform);
+        manager.SelectionObjectTeams = Entry("TeamSaveEntry", false);
+        GameObject ownEntry = Entry("SaveEntry", true);
+        manager.SelectionPanelPrefab = Prefab("SavePanel", go =>
+        {
+            go.SetActive(false);
+            var panel = go.AddComponent<SaveSelectionPanel>();
+            panel.saveSelectionPrefab = ownEntry;
+            Set(panel, "contentParent", Ui("Content", go.transform).transform);
+        });
+        manager.CategoryButtonPrefab = Prefab("CategoryButton", go => { go.AddComponent<Text>(); go.AddComponent<Button>(); });
+        manager.TogglePrefab = Prefab("TeamToggle", go => { go.AddComponent<Toggle>(); Add<Text>("Label", go.transform); });
+        manager.ShareButton = Add<Button>("Share", root.transform);
+        manager.RefreshButton = Add<Button>("Refresh", root.transform);
+        manager.BackButton = Add<Button>("Back", root.transform);
+        // Saved active: the team toggles' labels are found with GetComponentInChildren, which skips inactive objects.
+        manager.ShareDialog = Ui("ShareDialog", root.transform);
+        manager.CategoryTransform = Ui("Categories", root.transform).transform;
+        manager.ToggleParentTransform = Ui("Toggles", manager.ShareDialog.transform).transform;
+        root.SetActive(true);
+        StandInEngine.Frame();
+        return screen;
+    }
+
+    [Fact]
+    public void SavedScenesAreListedPerFolderNewestFirstWithTheirThumbnails()
+    {
+        Local(Uid, "20240102100000", "Older", "1/2/2024 10:00:00 AM");
+        Local(Uid, "20240305100000", "Newer", "3/5/2024 10:00:00 AM", thumbnail: false);
+        Local(Team, "20240401100000", "TeamScene", "4/1/2024 10:00:00 AM");
+        Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "Unity"));
+
+        SavesScreen screen = OpenSavesScreen();
+
+        Assert.Equal(new[] { "Your Animations", Team }, screen.Manager.CategoryTransform.GetComponentsInChildren<Text>(true).Select(t => t.text).ToArray());
+        Assert.True(screen.Panel(Uid).gameObject.activeSelf);
+        Assert.False(screen.Panel(Team).gameObject.activeSelf);
+        Assert.False(screen.Manager.RefreshButton.gameObject.activeSelf);
+        SaveSelectionObject[] own = screen.Entries(Uid);
+        Assert.Equal(new[] { "Newer", "Older" }, own.Select(e => e.saveData.saveName).ToArray());
+        Assert.Null(own[0].GetComponentInChildren<Image>().sprite);
+        Assert.Equal(4, own[1].GetComponentInChildren<Image>().sprite.texture.width);
+
+        screen.Categories[Team].onClick.Invoke();
+        Assert.False(screen.Panel(Uid).gameObject.activeSelf);
+        Assert.True(screen.Manager.RefreshButton.gameObject.activeSelf);
+        Assert.Equal(new[] { "TeamScene" }, screen.Entries(Team).Select(e => e.saveData.saveName).ToArray());
+        Assert.Equal(Team, screen.Entries(Team)[0].saveData.teamName);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void RenamingASaveGivesItANewIdAndMovesTheOldCloudCopyToBackups()
+    {
+        const string oldId = "20240102100000";
+        Local(Uid, oldId, "Draft", "1/2/2024 10:00:00 AM");
+        string oldCloud = Cloud("users/" + Uid + "/render/Kit_Intro/" + oldId);
+        Directory.CreateDirectory(oldCloud);
+        File.WriteAllText(Path.Combine(oldCloud, "Kit_Intro" + oldId + ".RenderSave"), "{}");
+        SavesScreen screen = OpenSavesScreen();
+
+        screen.Entries(Uid)[0].renameButton.onClick.Invoke();
+        Assert.Equal("Draft", screen.RenameInput.text);
+        screen.RenameInput.text = "Final";
+        screen.RenameInput.onEndEdit.Invoke("Final");
+        ((Button)typeof(RenameSavePanel).GetField("confrim", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(screen.Rename)).onClick.Invoke();
+
+        Assert.True(StandInEngine.RunUntil(() => screen.Entries(Uid).Length == 1 && screen.Entries(Uid)[0].saveData.saveName == "Final"));
+        string newId = screen.Entries(Uid)[0].saveData.id;
+        Assert.NotEqual(oldId, newId);
+        Assert.False(Directory.Exists(Path.Combine(Application.persistentDataPath, Uid, "Kit_Intro", oldId)));
+        string newCloud = Cloud("users/" + Uid + "/render/Kit_Intro/" + newId);
+        Assert.True(File.Exists(Path.Combine(newCloud, newId + ".png")));
+        Assert.True(File.Exists(Path.Combine(newCloud, "Kit_Intro" + newId + ".RenderSave")));
+        Assert.False(Directory.Exists(oldCloud));
+        Assert.True(Directory.Exists(Cloud("backups/users/" + Uid + "/render/Kit_Intro/" + oldId)));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void DuplicatingATeamSaveAddsACopyUploadedToTheTeam()
+    {
+        Local(Uid, "20240102100000", "Mine", "1/2/2024 10:00:00 AM");
+        Local(Team, "20240401100000", "Pitch", "4/1/2024 10:00:00 AM");
+        SavesScreen screen = OpenSavesScreen();
+        screen.Categories[Team].onClick.Invoke();
+
+        screen.Entries(Team)[0].duplicateButton.onClick.Invoke();
+
+        Assert.True(StandInEngine.RunUntil(() => screen.Entries(Team).Length == 2));
+        StandInEngine.Frame();
+        var copy = screen.Entries(Team).Single(e => e.saveData.id != "20240401100000").saveData;
+        Assert.Equal("Pitch\u2014DUPLICATE", copy.saveName);
+        Assert.Contains(screen.Entries(Team), e => e.saveData.saveName == "Pitch");
+        string cloud = Cloud("userGroups/" + Team + "/render/Kit_Intro/" + copy.id);
+        Assert.True(File.Exists(Path.Combine(cloud, copy.id + ".png")));
+        Assert.True(File.Exists(Path.Combine(cloud, "Kit_Intro" + copy.id + ".RenderSave")));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void DeletingASaveRemovesItLocallyAndFromTheCloud()
+    {
+        const string id = "20240102100000";
+        Local(Uid, id, "Old", "1/2/2024 10:00:00 AM");
+        Local(Uid, "20240305100000", "Kept", "3/5/2024 10:00:00 AM");
+        string cloud = Cloud("users/" + Uid + "/render/Kit_Intro/" + id);
+        Directory.CreateDirectory(cloud);
+        File.WriteAllText(Path.Combine(cloud, "Kit_Intro" + id + ".RenderSave"), "{}");
+        File.WriteAllText(Path.Combine(cloud, id + ".png"), "png");
+        SavesScreen screen = OpenSavesScreen();
+
+        SaveSelectionObject entry = screen.Entries(Uid).Single(e => e.saveData.id == id);
+        entry.deleteButton.onClick.Invoke();
+        Transform confirm = screen.Panel(Uid).transform.parent.Find("DeleteSaveBox(Clone)");
+        confirm.GetComponentInChildren<Button>().onClick.Invoke();
+
+        Assert.True(StandInEngine.RunUntil(() => !Directory.Exists(cloud) || Directory.GetFiles(cloud).Length == 0));
+        StandInEngine.Frame();
+        Assert.False(Directory.Exists(Path.Combine(Application.persistentDataPath, Uid, "Kit_Intro", id)));
+        Assert.Equal(new[] { "Kept" }, screen.Entries(Uid).Select(e => e.saveData.saveName).ToArray());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void RefreshDownloadsTheTeamsSavesAndDropsOnesDeletedFromTheCloud()
+    {
+        const string id = "20240401100000";
+        string cloud = Cloud("userGroups/" + Team + "/render/Kit_Intro/" + id);
+        WriteSave(Cloud("userGroups/" + Team), "render", id, "Shared", "4/1/2024 10:00:00 AM");
+        File.WriteAllText(Path.Combine(cloud, "voice.wav"), "RIFF");
+        Local(Uid, "20240102100000", "Mine", "1/2/2024 10:00:00 AM");
+        Local(Team, "20230101100000", "Stale", "1/1/2023 10:00:00 AM");
+        SavesScreen screen = OpenSavesScreen();
+        screen.Categories[Team].onClick.Invoke();
+
+        screen.Manager.RefreshButton.onClick.Invoke();
+
+        Assert.True(StandInEngine.RunUntil(() => Title(screen.Box) == "Sync Complete"));
+        StandInEngine.Frame();
+        string local = Path.Combine(Application.persistentDataPath, Team, "Kit_Intro", id);
+        Assert.Equal(new[] { id + ".png", "Kit_Intro" + id + ".RenderSave" }, Directory.GetFiles(local).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray());
+        Assert.Equal(new[] { "Shared" }, screen.Entries(Team).Select(e => e.saveData.saveName).ToArray());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void SharingASaveToATeamUploadsACopyUnderTheTeam()
+    {
+        TestKit.EditorScene editor = TestKit.Editor();
+        errors.Clear(); // the editor fixture's own messages
+        PlatformUISelector.IsAquiferMobilePlatform = true;
+        Local(Uid, "20240102100000", "Mine", "1/2/2024 10:00:00 AM");
+        Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, Team));
+        SavesScreen screen = OpenSavesScreen(editor);
+
+        screen.Entries(Uid)[0].shareButton.onClick.Invoke();
+        Assert.True(screen.Manager.ShareDialog.activeSelf);
+        screen.Manager.ToggleParentTransform.GetComponentsInChildren<Toggle>().Single(t => t.GetComponentInChildren<Text>().text == Team).isOn = true;
+        screen.Manager.ShareButton.onClick.Invoke();
+
+        string teamCloud = Cloud("userGroups/" + Team + "/render/Kit_Intro");
+        Assert.True(StandInEngine.RunUntil(() => Directory.Exists(teamCloud) && Directory.GetFiles(Directory.GetDirectories(teamCloud).Single()).Length == 2));
+        string copyId = Path.GetFileName(Directory.GetDirectories(teamCloud).Single());
+        Assert.NotEqual("20240102100000", copyId);
+        Assert.True(File.Exists(Path.Combine(teamCloud, copyId, copyId + ".png")));
+        Assert.False(screen.Manager.ShareDialog.activeSelf);
+        screen.Categories[Team].onClick.Invoke();
+        Assert.Equal(new[] { "Mine" }, screen.Entries(Team).Select(e => e.saveData.saveName).ToArray());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void TappingASavedSceneOpensItInTheEditorButADragDoesNot()
+    {
+        const string id = "20240102100000";
+        string path = Local(Uid, id, "Mine", "1/2/2024 10:00:00 AM");
+        TestKit.Kit();
+        TestKit.EditorScene editor = TestKit.Editor();
+        errors.Clear(); // the editor fixture's own messages
+        SavesScreen screen = OpenSavesScreen(editor);
+        Set(screen.Entries(Uid)[0], "mainFlowState", editor.FlowState);
+        SaveSelectionObject entry = screen.Entries(Uid)[0];
+        Vector2 centre = entry.transform.Find("Touch").position;
+
+        entry.OnPointerDown(new PointerEventData(null) { position = centre });
+        entry.OnPointerUp(new PointerEventData(null) { position = centre + new Vector2(0, 40) });
+        StandInEngine.Frames(5);
+        Assert.False(editor.Loaded);
+
+        entry.OnPointerDown(new PointerEventData(null) { position = centre });
+        entry.OnPointerUp(new PointerEventData(null) { position = centre + new Vector2(0, 1) });
+        Assert.True(StandInEngine.RunUntil(() => editor.Loaded));
+        Assert.Equal(path, editor.LoadedPath);
+        Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
+        Assert.Empty(errors);
+    }
+}

@@ -1,0 +1,322 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Aquifer.BelvoLio.Util;
+using Aquifer.Flow;
+using FbxFileUtils;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Networking;
+using Xunit;
+using static TestScene;
+
+// The dashboard's project list: paging through the cloud saves, deleting, filtering by kit, and a new scene from a kit.
+public class ProjectsTests
+{
+    const string Uid = "projects-user";
+
+    static string LocalDir => Path.Combine(Application.persistentDataPath, Uid);
+    static string CloudDir => Path.Combine(StandInEngine.Root, "storage", "users", Uid, "render");
+
+    // The user's saves in the cloud (the first newest), the first page downloaded as the loader does at boot, and the
+    // dashboard scene built (inactive).
+    static DesktopManager Boot(out GameObject root, params (string id, string kit)[] saves)
+    {
+        StandInEngine.Reset();
+        StandIn.Backend.Install();
+        AddressablesLoader.templates.Clear();
+        SignIn(Uid);
+        foreach (string dir in new[] { LocalDir, CloudDir })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        for (int i = 0; i < saves.Length; i++)
+        {
+            var modified = new DateTime(2024, 6, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(-i);
+            string path = DashboardTests.WriteSave(CloudDir, saves[i].id, modified.ToString("s"), saves[i].kit);
+            File.SetLastWriteTimeUtc(path, modified);
+        }
+
+        bool done = false;
+        CoroutineRunner.Instance.StartCoroutine(Then(UserStorage.GetRenderSavePage(1, 16), () => done = true));
+        Assert.True(StandInEngine.RunUntil(() => done, 300));
+        return DashboardTests.Scene(out root);
+    }
+
+    static IEnumerator Then(IEnumerator routine, Action after)
+    {
+        yield return routine;
+        after();
+    }
+
+    static (string, string)[] Saves(string kit, params string[] ids) => ids.Select(id => (id, kit)).ToArray();
+
+    static SelectionButtonData[] Buttons(Transform container, bool activeOnly = false) =>
+        container.GetComponentsInChildren<SelectionButtonData>(true).Where(b => b != null && (!activeOnly || b.gameObject.activeSelf)).ToArray();
+
+    static SelectionButtonData Project(MyProjectsPage page, string id) => Buttons(page.myProjectsContainer).Single(b => b.saveData.id == id);
+
+    static string[] Ids(IEnumerable<SelectionButtonData> buttons) => buttons.Select(b => b.saveData.id).OrderBy(id => id).ToArray();
+
+    static bool InCloud(string id, string kit = "Kit") => Directory.Exists(Path.Combine(CloudDir, kit + "_Intro", id));
+
+    static bool Local(string id, string kit = "Kit") => Directory.Exists(Path.Combine(LocalDir, kit + "_Intro", id));
+
+    // Opens My Projects from the side menu, as the user does, once the dashboard has listed the downloaded saves.
+    static MyProjectsPage OpenMyProjects(DesktopManager desktop, GameObject root, int listed)
+    {
+        root.SetActive(true);
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.myProjectsPage.myProjectsContainer).Length == listed, 300));
+        StandInEngine.Frames(2);
+        desktop.myProjectsCategories.openMenu.onClick.Invoke();
+        StandInEngine.Frames(2);
+        return desktop.myProjectsPage;
+    }
+
+    [Fact]
+    public void NextPageDownloadsTheMissingCloudPageAndShowsIt()
+    {
+        var ids = Enumerable.Range(1, 20).Select(i => "save" + i.ToString("00")).ToArray();
+        DesktopManager desktop = Boot(out GameObject root, Saves("Kit", ids));
+        MyProjectsPage projects = OpenMyProjects(desktop, root, 16);
+        Assert.Equal("1/2", projects.pageTracker.text);
+        Assert.True(projects.nextPage.gameObject.activeSelf);
+
+        projects.nextPage.onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => Buttons(projects.myProjectsContainer).Length == 20, 300));
+        StandInEngine.Frames(3);
+
+        // The four oldest saves came down with page 2 and are the ones shown there.
+        Assert.Equal(20, Directory.GetDirectories(Path.Combine(LocalDir, "Kit_Intro")).Length);
+        Assert.Equal(ids.Skip(16).ToArray(), Ids(Buttons(projects.myProjectsContainer, activeOnly: true)));
+        Assert.Equal("2/2", projects.pageTracker.text);
+        Assert.False(projects.nextPage.gameObject.activeSelf);
+        Assert.True(projects.previousPage.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void DeletingAProjectRemovesItsFilesItsCloudFolderAndItsButton()
+    {
+        DesktopManager desktop = Boot(out GameObject root, Saves("Kit", "kept", "doomed"));
+        new GameObject("AssetLoader").AddComponent<AssetLoader>();
+        MyProjectsPage projects = OpenMyProjects(desktop, root, 2);
+        Assert.True(Local("doomed") && InCloud("doomed"));
+
+        projects.DeleteProject(Project(projects, "doomed"));
+        Assert.True(StandInEngine.RunUntil(() => !InCloud("doomed"), 300));
+        StandInEngine.Frames(2);
+
+        Assert.False(Local("doomed"));
+        Assert.True(Local("kept") && InCloud("kept"));
+        Assert.Equal(new[] { "kept" }, Ids(Buttons(projects.myProjectsContainer)));
+        Assert.Equal(new[] { "kept" }, Ids(Buttons(desktop.homePage.recentContainer)));
+    }
+
+    [Fact]
+    public void DeletingTheSelectionRemovesOnlyTheTickedProjects()
+    {
+        DesktopManager desktop = Boot(out GameObject root, Saves("Kit", "a", "b", "c"));
+        new GameObject("AssetLoader").AddComponent<AssetLoader>();
+        MyProjectsPage projects = OpenMyProjects(desktop, root, 3);
+
+        // "Select multiple" on a's options ticks a; the user ticks b; Delete asks for confirmation first.
+        Project(projects, "a").switchToToggleMode.onClick.Invoke();
+        StandInEngine.Frames(2);
+        Assert.True(Project(projects, "a").toggle.isOn);
+        Assert.True(Project(projects, "c").toggle.gameObject.activeSelf);
+        Project(projects, "b").toggle.isOn = true;
+        projects.deleteSelections.onClick.Invoke();
+        Assert.True(projects.warningDisplay.activeSelf);
+
+        projects.RemoveMultiple();
+        Assert.True(StandInEngine.RunUntil(() => !InCloud("a") && !InCloud("b"), 300));
+        StandInEngine.Frames(2);
+
+        Assert.False(Local("a") || Local("b"));
+        Assert.True(Local("c") && InCloud("c"));
+        Assert.Equal(new[] { "c" }, Ids(Buttons(projects.myProjectsContainer)));
+    }
+
+    // The category is highlighted and kept as the page to come back to. (The filtered-out projects are shown again by
+    // the paging in ProjectPageController, so which buttons are visible is not asserted.)
+    [Fact]
+    public void ACategoryIsHighlightedAndRememberedAndAllClearsIt()
+    {
+        DesktopManager desktop = Boot(out GameObject root, Saves("Kit", "k1").Concat(Saves("Other", "o1", "o2")).ToArray());
+        MyProjectsPage projects = OpenMyProjects(desktop, root, 3);
+        Transform[] categories = projects.myProjectsCategories.Cast<Transform>().ToArray();
+        Assert.Equal(new[] { "Kit", "Other" }, categories.Select(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text).OrderBy(n => n).ToArray());
+        Transform other = categories.Single(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text == "Other");
+
+        other.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        StandInEngine.Frames(2);
+        Assert.Same(projects, desktop.currentPage);
+        Assert.Equal("Other", desktop.returnCategory);
+        Assert.Equal(new[] { "Other" }, categories.Where(c => c.Find("Highlight").gameObject.activeSelf).Select(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text).ToArray());
+        Assert.False(desktop.myProjectsCategories.highlight.activeSelf);
+
+        desktop.myProjectsCategories.openMenu.onClick.Invoke();
+        StandInEngine.Frames(2);
+        Assert.Equal("", desktop.returnCategory);
+        Assert.DoesNotContain(categories, c => c.Find("Highlight").gameObject.activeSelf);
+        Assert.True(desktop.myProjectsCategories.highlight.activeSelf);
+        Assert.Equal(new[] { "k1", "o1", "o2" }, Ids(Buttons(projects.myProjectsContainer, activeOnly: true)));
+    }
+
+    [Fact]
+    public void AKitButtonListsItsFlowsAndOneOpensAnEmptyScene()
+    {
+        StandInEngine.Reset();
+        SignIn(Uid);
+        StudioKitData kit = TestKit.Kit();
+        var arFlow = ScriptableObject.CreateInstance<FlowData>();
+        arFlow.name = "ARIntro";
+        arFlow.isAR = true;
+        kit.presetFlowData.Add(arFlow);
+        var template = ScriptableObject.CreateInstance<TemplateData>();
+        Set(template, "m_DisplayName", "Kit Display");
+        Set(template, "m_StudioKit", new AssetReference("Kit"));
+        AddressablesLoader.templates.Clear();
+        AddressablesLoader.templates.Add(template);
+        TestKit.EditorScene editor = TestKit.Editor();
+        var exceptions = new List<string>();
+        Application.LogCallback watch = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+        Application.logMessageReceived += watch;
+
+        DesktopManager desktop = DashboardTests.Scene(out GameObject root);
+        Set(desktop, "mainFlowState", editor.FlowState);
+        root.SetActive(true);
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
+        StandInEngine.Frames(2);
+
+        Buttons(desktop.homePage.kitsContainer)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        StandInEngine.Frame();
+        Assert.Same(desktop.sceneSelectionPage, desktop.currentPage);
+        SelectionButtonData flow = Assert.Single(Buttons(desktop.sceneSelectionPage.selectionContainer, activeOnly: true));
+        Assert.Equal("Intro", flow.label.text);
+
+        flow.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => editor.Loaded, 300));
+        StandInEngine.Frame();
+
+        Assert.False(desktop.gameObject.activeInHierarchy);
+        Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
+        Assert.Equal("Kit", editor.Loader.LoadedKitname);
+        Assert.Equal("", editor.Loader.LoadedFlowSaveName);
+        Assert.Equal("", editor.LoadedPath);
+        Assert.Equal("Ava", Assert.Single(editor.Loader.LoadedCharacters).CharacterName);
+        Application.logMessageReceived -= watch;
+        Assert.Empty(exceptions);
+    }
+
+    const string VideoHost = "videos.example";
+
+    // A story template of two blocks on the kit's flow: the first block's save has no id, the second's is "b2".
+    static AquiferTemplate Template(FlowData flow, string videoUrl)
+    {
+        var template = ScriptableObject.CreateInstance<AquiferTemplate>();
+        template.templateName = "Story";
+        template.description = "Two blocks";
+        template.fullVideoURL = videoUrl;
+        template.storyBlocks = new List<AquiferTemplate.StoryBlock>();
+        foreach (string id in new[] { "", "b2" })
+        {
+            var save = ScriptableObject.CreateInstance<FlowSaveData>();
+            save.id = id;
+            save.saveName = "Block" + id;
+            save.kitName = "Kit";
+            save.flowName = flow.name;
+            template.storyBlocks.Add(new AquiferTemplate.StoryBlock { flowData = flow, flowSaveData = save });
+        }
+        return template;
+    }
+
+    // The dashboard with one template, woken; its template button on the home page is clicked.
+    static DesktopManager OpenTemplate(AquiferTemplate template, UIStateData flowState)
+    {
+        DesktopManager desktop = DashboardTests.Scene(out GameObject root);
+        Set(desktop, "mainFlowState", flowState);
+        desktop.AquiferTemplates.Add(template);
+        root.SetActive(true);
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.templatesContainer).Length == 1, 300));
+        StandInEngine.Frames(2);
+        Buttons(desktop.homePage.templatesContainer)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        StandInEngine.Frames(2);
+        return desktop;
+    }
+
+    [Fact]
+    public void ATemplatePreviewPlaysItsVideoAndAStoryBlockOpensItsSavedBlock()
+    {
+        StandInEngine.Reset();
+        AddressablesLoader.templates.Clear();
+        SignIn(Uid);
+        string temp = Path.Combine(Application.persistentDataPath, "Temp");
+        if (Directory.Exists(temp)) Directory.Delete(temp, true);
+        FlowData flow = TestKit.Kit().presetFlowData[0];
+        TestKit.EditorScene editor = TestKit.Editor();
+        WebHosts.Map(VideoHost, request => request.path == "/story.mp4" ? WebResponseData.Bytes(new byte[64], "video/mp4") : WebResponseData.Text("Not Found", 404));
+        try
+        {
+            AquiferTemplate template = Template(flow, "https://" + VideoHost + "/story.mp4");
+            DesktopManager desktop = OpenTemplate(template, editor.FlowState);
+
+            // At dashboard load each block's save went to Temp, named after the flow folder and the id.
+            string[] paths = template.storyBlocks.Select(b => b.savePath).ToArray();
+            Assert.Equal(new[] { "Kit_IntroDEFAULT_TEMPLATE.RenderSave", "Kit_Introb2.RenderSave" }, paths.Select(Path.GetFileName).ToArray());
+            Assert.All(paths, p => Assert.Equal(temp, Path.GetDirectoryName(p)));
+            var written = ScriptableObject.CreateInstance<FlowSaveData>();
+            JsonUtility.FromJsonOverwrite(File.ReadAllText(paths[0]), written);
+            Assert.Equal("DEFAULT_TEMPLATE", written.id);
+            Assert.Equal(Uid, written.teamName);
+
+            PreviewPage preview = desktop.previewPage;
+            Assert.Same(preview, desktop.currentPage);
+            Assert.Equal("Story", preview.title.text);
+            Assert.Equal(template.fullVideoURL, preview.previewVideo.url);
+            Assert.True(preview.previewVideo.isPlaying);
+            Assert.True(preview.fadeIn.enabled);
+
+            SelectionButtonData[] blocks = Buttons(preview.storyBlockContainer);
+            Assert.Equal(2, blocks.Length);
+            blocks[1].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(StandInEngine.RunUntil(() => editor.Loaded, 300));
+
+            Assert.Equal(paths[1], editor.LoadedPath);
+            Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
+            Assert.Equal("Blockb2", editor.Loader.LoadedFlowSaveName);
+            Assert.False(desktop.gameObject.activeInHierarchy);
+        }
+        finally
+        {
+            WebHosts.Unmap(VideoHost);
+        }
+    }
+
+    [Fact]
+    public void ATemplateWhoseVideoIsMissingPreviewsWithoutPlaying()
+    {
+        StandInEngine.Reset();
+        AddressablesLoader.templates.Clear();
+        SignIn(Uid);
+        var flow = ScriptableObject.CreateInstance<FlowData>();
+        flow.name = "Intro";
+        new GameObject("AssetLoader").AddComponent<AssetLoader>();
+        WebHosts.Map(VideoHost, request => WebResponseData.Text("Not Found", 404));
+        try
+        {
+            DesktopManager desktop = OpenTemplate(Template(flow, "https://" + VideoHost + "/gone.mp4"), null);
+
+            Assert.Same(desktop.previewPage, desktop.currentPage);
+            Assert.Equal(2, Buttons(desktop.previewPage.storyBlockContainer).Length);
+            Assert.False(desktop.previewPage.previewVideo.isPlaying);
+            Assert.True(string.IsNullOrEmpty(desktop.previewPage.previewVideo.url));
+            Assert.False(desktop.previewPage.fadeIn.enabled);
+        }
+        finally
+        {
+            WebHosts.Unmap(VideoHost);
+        }
+    }
+}

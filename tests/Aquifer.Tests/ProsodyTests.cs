@@ -1,0 +1,177 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Aquifer.BelvoLio;
+using Aquifer.DataSerialization;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
+using Newtonsoft.Json.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static TestScene;
+
+// Prosody scripts: one loaded by id from the dashboard into a new scene, and the admin uploads of templates and kit assets.
+public class ProsodyTests
+{
+    const string Uid = "prosody-user";
+    const string Email = Uid + "@example.com";
+
+    static string Storage(string path) => Path.Combine(StandInEngine.Root, "storage", path);
+
+    // A 16-bit PCM WAV of a short tone.
+    static string Wav(string folder, string name)
+    {
+        var clip = AudioClip.Create(name, 4000, 1, 8000, false);
+        clip.SetData(Enumerable.Range(0, 4000).Select(i => 0.3f * Mathf.Sin(i * 0.05f)).ToArray(), 0);
+        Directory.CreateDirectory(folder);
+        return SaveWave.Save(name, clip, folder);
+    }
+
+    // The scene wizard with its script panel (one line item per script line), as FlowMain holds it.
+    static ProsodyScriptUI ScriptPanel()
+    {
+        // The tracks' event and state assets, as the saved editor scene and its character tracks prefab hold them.
+        var locator = Object.FindObjectOfType<AquiferUIComponentLocator>(true);
+        var characterTracks = (GameObject)typeof(AquiferUIComponentLocator).GetField("_characterFlowPrefabInstanceDesktop", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(locator);
+        foreach (var track in Object.FindObjectsOfType<TimelineTrack>(true).Concat(characterTracks.GetComponentsInChildren<TimelineTrack>(true)))
+            for (var t = track.GetType(); t != typeof(Selectable); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                    if (typeof(ScriptableObject).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && (ScriptableObject)f.GetValue(track) == null)
+                        f.SetValue(track, ScriptableObject.CreateInstance(f.FieldType));
+        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder");
+        var root = Ui("SceneWizard");
+        root.SetActive(false);
+        var sg = Add<AquiferSGHelper>("SGHelper", root.transform);
+        var auto = Add<AutoGenerateTrack>("AutoGenerateTrack", root.transform);
+        Set(auto, "sgHelper", sg);
+        var audioFirst = Add<AudioFirstUI>("AudioFirstUI", root.transform);
+        audioFirst.gameObject.SetActive(false);
+        var script = Add<ProsodyScriptUI>("ScriptUI", root.transform);
+        script.gameObject.SetActive(false);
+        Set(script, "templateTitle", Add<TextMeshProUGUI>("Title", script.transform));
+        Set(script, "lineItemParent", Ui("Lines", script.transform).transform);
+        Set(script, "uiItemPrefab", Prefab("ScriptLine", go => TestKit.Wire(go.AddComponent<ScriptLineItemUI>())));
+
+        var wizard = root.AddComponent<SceneWizard>();
+        Set(wizard, "sgHelper", sg);
+        Set(wizard, "audioSource", root.AddComponent<AudioSource>());
+        Set(wizard, "audioRecorder", ScriptableObject.CreateInstance<AudioRecorder>());
+        Set(wizard, "autoGenerateTrack", auto);
+        Set(wizard, "audioFirstUI", audioFirst);
+        Set(wizard, "scriptUI", script);
+        TestKit.Wire(wizard);
+        Set(wizard, "AutoGenToolboxButton", Add<Button>("AutoGenToolboxButton", root.transform).gameObject);
+        sg.sceneWizard = wizard;
+        root.SetActive(true);
+        return script;
+    }
+
+    // A script on the backend, for a user on the access list: script.json and a WAV in storage/prosodyScripts/<id>. The
+    // third line's audio lies outside the script's folder: it must be neither downloaded nor copied.
+    static string PublishScript(string id)
+    {
+        File.WriteAllText(Path.Combine(StandInEngine.Root, "database.json"), new JObject
+        {
+            ["prosodyScriptClientAccess"] = new JArray(Email),
+            ["prosodyScripts"] = new JObject { [id] = new JObject { ["scriptDir"] = "prosodyScripts/" + id, ["status"] = "queued" } }
+        }.ToString());
+        string scriptDir = Storage("prosodyScripts/" + id);
+        Directory.CreateDirectory(scriptDir);
+        File.WriteAllText(Path.Combine(scriptDir, "script.json"), new JObject
+        {
+            ["Name"] = "Greeting", ["Character"] = "Ava", ["FlowName"] = "Intro", ["KitName"] = "Kit",
+            ["Lines"] = new JArray(
+                new JObject { ["Text"] = "Hello there", ["Audio"] = "hello.wav", ["Name"] = "L1", ["Tags"] = new JArray(new JObject { ["Tag"] = "wave", ["Time"] = 0.2 }) },
+                new JObject { ["Text"] = "A quiet line", ["Name"] = "L2" },
+                new JObject { ["Text"] = "Sneaky", ["Audio"] = "../outside.wav", ["Name"] = "L3" })
+        }.ToString());
+        Wav(scriptDir, "hello");
+        Wav(Storage("prosodyScripts"), "outside");
+        return scriptDir;
+    }
+
+    [Fact]
+    public void AScriptIdFromTheDashboardDownloadsTheScriptAndListsItsLinesInANewScene()
+    {
+        StandInEngine.Start();
+        StandInEngine.Reset();
+        AddressablesLoader.templates.Clear();
+        SignIn(Uid, Email);
+        foreach (string dir in new[] { Storage("prosodyScripts"), SessionDataUtility.SessionDataPath, Path.Combine(Application.persistentDataPath, Uid) })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        string scriptDir = PublishScript("greet-1");
+
+        StudioKitData kit = TestKit.Kit();
+        Set(kit.Characters[0].characterPrefab.GetComponent<Character>(), "m_SGConfig", new TextAsset("sg character configuration"));
+        TestKit.EditorScene editor = TestKit.Editor();
+        ProsodyScriptUI panel = ScriptPanel();
+        DesktopManager desktop = DashboardTests.Scene(out GameObject root);
+        Set(desktop, "mainFlowState", editor.FlowState);
+        // The DesktopManager wakes first and subscribes to the scripts access: the stand-in callable answers within
+        // ProsodyManager's Awake, where the real one answers frames later.
+        root.GetComponentInChildren<ProsodyManager>(true).transform.SetAsLastSibling();
+        var exceptions = new List<string>();
+        Application.LogCallback watch = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+        Application.logMessageReceived += watch;
+        root.SetActive(true);
+        Assert.True(StandInEngine.RunUntil(() => desktop.TempProsodyScriptButtonGO.activeSelf && desktop.sideMenu.activeSelf, 300));
+
+        desktop.TempProsodyScriptIdGO.GetComponentInChildren<TMP_InputField>().text = "greet-1";
+        desktop.TempProsodyScriptButtonGO.GetComponentInChildren<Button>().onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => panel.gameObject.activeSelf, 600));
+        StandInEngine.Frames(2);
+        Application.logMessageReceived -= watch;
+        // SG Com's native library is not on this machine: the face track for the line's audio stops there (see SpeechTests).
+        Assert.Empty(exceptions.Where(e => !e.Contains("SG_Com")));
+
+        string local = Path.Combine(SessionDataUtility.SessionDataPath, "greet-1");
+        Assert.Equal(new[] { "hello.wav", "script.json" }, Directory.GetFiles(local).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+        Assert.Equal(File.ReadAllBytes(Path.Combine(scriptDir, "hello.wav")), File.ReadAllBytes(Path.Combine(local, "hello.wav")));
+        Assert.False(File.Exists(Path.Combine(SessionDataUtility.SessionDataPath, "outside.wav")));
+
+        Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
+        Assert.Equal("Kit_Intro", editor.Loader.LoadedFlowSaveName);
+        Assert.False(desktop.gameObject.activeInHierarchy);
+        string saveFolder = Paths.GetSaveFolderPath();
+        Assert.Equal(File.ReadAllBytes(Path.Combine(local, "script.json")), File.ReadAllBytes(Path.Combine(saveFolder, "script.json")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(local, "hello.wav")), File.ReadAllBytes(Path.Combine(saveFolder, "hello.wav")));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(saveFolder), "outside.wav", SearchOption.AllDirectories));
+
+        Assert.Equal("Ava: Greeting", panel.GetComponentInChildren<TextMeshProUGUI>().text);
+        ScriptLineItemUI[] lines = panel.GetComponentsInChildren<ScriptLineItemUI>();
+        Assert.Equal(new[] { "Hello there", "A quiet line" }, lines.Select(l => Text(l, "itemName")).ToArray());
+        Assert.Equal(new[] { "hello.wav", "" }, lines.Select(l => Text(l, "fileName")).ToArray());
+    }
+
+    static string Text(ScriptLineItemUI line, string field) =>
+        ((TextMeshProUGUI)typeof(ScriptLineItemUI).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(line)).text;
+
+    [Fact]
+    public void UploadedTemplatesAndKitAssetsAreStoredUnderTheKitWithoutItsOwnerPrefix()
+    {
+        StandInEngine.Reset();
+        StandIn.Backend.Install();
+        SignIn(Uid, Email);
+        foreach (string dir in new[] { Storage("prosodyTemplates"), Storage("prosodyAssets") })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        var prosody = new GameObject("ProsodyManager").AddComponent<ProsodyManager>();
+
+        string template = "{\"Name\":\"Greeting\",\"Character\":\"Ava\",\"KitName\":\"owner42_Kit\",\"FlowName\":\"Intro\",\"Lines\":[{\"Type\":\"text\",\"TTS\":\"Hello\",\"Name\":\"L1\",\"Tags\":[\"wave\"]}]}";
+        string templateFile = Path.Combine(Application.temporaryCachePath, "greeting-template.json");
+        File.WriteAllText(templateFile, template);
+        string wav = Wav(Path.Combine(Application.temporaryCachePath, "assets"), "cheer");
+
+        prosody.UploadTemplateFromFile(templateFile);
+        prosody.UploadStudioKitProsodyAssetFromFile("Cheer", "Kit", new[] { "happy", "short" }, wav);
+        string database = Path.Combine(StandInEngine.Root, "database.json");
+        JToken Entry(string path) => File.Exists(database) ? path.Split('/').Aggregate(JToken.Parse(File.ReadAllText(database)), (node, key) => node?[key]) : null;
+        Assert.True(StandInEngine.RunUntil(() => Entry("prosodyTemplates/Kit/Greeting") != null && Entry("prosodyStudioKitAssets/Kit/Cheer") != null, 300));
+
+        Assert.Equal(template, File.ReadAllText(Storage((string)Entry("prosodyTemplates/Kit/Greeting/path"))));
+        Assert.Equal(File.ReadAllBytes(wav), File.ReadAllBytes(Storage((string)Entry("prosodyStudioKitAssets/Kit/Cheer/path"))));
+        Assert.Equal(new[] { "happy", "short" }, Entry("prosodyStudioKitAssets/Kit/Cheer/assetTags").Select(t => (string)t).ToArray());
+    }
+}

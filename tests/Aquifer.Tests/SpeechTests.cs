@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Aquifer.Audio;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+using static Aquifer.Audio.ResembleAIClient;
+
+namespace Aquifer.Tests
+{
+    // J36 text-to-speech, J38 lip-sync behind the SG licence.
+    public class SpeechTests
+    {
+        // The scene's speech client, the backend (with the speech service's stand-in) and the voices it lists.
+        static List<ResembleVoice> SpeechScene()
+        {
+            StandInEngine.Reset();
+            StandInEngine.Start();
+            StandIn.Backend.Install();
+            SpeechUtility.ClearPregeneratedSpeechData();
+            TestScene.Add<ResembleAIClient>("ResembleAIClient");
+            List<ResembleVoice> voices = null;
+            SpeechUtility.GetVoices(v => voices = v);
+            Assert.True(StandInEngine.RunUntil(() => voices != null));
+            return voices;
+        }
+
+        static AudioClip Load(string path)
+        {
+            UnityWebRequest request = UnityWebRequestMultimedia.GetAudioClip("file://" + path, AudioType.WAV);
+            request.SendWebRequest();
+            Assert.True(StandInEngine.RunUntil(() => request.isDone));
+            return DownloadHandlerAudioClip.GetContent(request);
+        }
+
+        // The errors and exceptions logged from now on (until the next call).
+        static Application.LogCallback watch;
+        internal static List<string> Errors()
+        {
+            var errors = new List<string>();
+            Application.logMessageReceived -= watch;
+            watch = (message, stack, type) =>
+            {
+                if (type == LogType.Exception || type == LogType.Error) lock (errors) errors.Add(message);
+            };
+            Application.logMessageReceived += watch;
+            return errors;
+        }
+
+        [Fact]
+        public void TextToSpeechWritesTheVoicesWavToTheTemporaryCache()
+        {
+            ResembleVoice voice = SpeechScene()[1];
+            List<string> errors = Errors();
+            string path = null;
+
+            SpeechUtility.GenerateTextToSpeech(voice, "Hello there", 60f, 1, p => path = p);
+
+            Assert.True(StandInEngine.RunUntil(() => path != null));
+            Assert.Equal(Application.temporaryCachePath, Path.GetDirectoryName(path));
+            Assert.Matches("^TTS_voice-b-[0-9]+\\.wav$", Path.GetFileName(path));
+            AudioClip clip = Load(path);
+            Assert.Equal(44100, clip.frequency);
+            Assert.InRange(clip.length, 11 * 0.06f - 0.01f, 11 * 0.06f + 0.01f);
+            Assert.Empty(errors);
+            Assert.Empty(Singleton<ResembleAIClient>.Instance.GetCurrentRunningJobs());
+        }
+
+        [Fact]
+        public void APregeneratedPhraseIsSplicedAheadOfTheSynthesisedRest()
+        {
+            ResembleVoice voice = SpeechScene()[0];
+            List<string> errors = Errors();
+            AudioClip welcome = AudioClip.Create("welcome", 4410, 1, 44100, false);
+            welcome.SetData(Enumerable.Repeat(0.5f, 4410).ToArray(), 0);
+            var phrase = ScriptableObject.CreateInstance<PregeneratedSpeechData>();
+            phrase.SourceText = "Welcome";
+            phrase.Audio = welcome;
+            SpeechUtility.RegisterPregeneratedSpeechData(phrase);
+            string path = null;
+
+            SpeechUtility.GenerateTextToSpeech(voice, "welcome to the show", 60f, 1, p => path = p);
+
+            Assert.True(StandInEngine.RunUntil(() => path != null));
+            Assert.Matches("^TTS-composite_[0-9]+\\.wav$", Path.GetFileName(path));
+            AudioClip clip = Load(path);
+            int rest = Mathf.CeilToInt(" to the show".Trim().Length * 0.06f * 44100);
+            Assert.Equal(4410 + rest, clip.samples);
+            float[] samples = new float[clip.samples];
+            clip.GetData(samples, 0);
+            Assert.All(samples.Take(4410), s => Assert.InRange(s, 0.49f, 0.51f));
+            Assert.All(samples.Skip(4410), s => Assert.Equal(0f, s));
+            Assert.Empty(errors);
+        }
+    }
+}
