@@ -41,8 +41,7 @@ public class AppMgr : Singleton<AppMgr>
 		User,
 		Render,
 		Production,
-		Player,
-		Flow
+		Player
 	}
 
 	//Denotes which version the App is in

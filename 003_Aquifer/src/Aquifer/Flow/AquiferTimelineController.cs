@@ -1709,7 +1709,7 @@ public class AquiferTimelineController : Singleton<AquiferTimelineController> {
     }
 
     public void OnTimelineEndHandler() {
-        if (AppMgr.CurrentAppMode == AppMgr.AppMode.Flow && loop) {
+        if (AppMgr.CurrentAppMode == AppMgr.AppMode.User && loop) {
             SetPlayHeadStart();
         } else {
             Stop();

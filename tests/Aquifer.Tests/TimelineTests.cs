@@ -1,0 +1,520 @@
+using System.Collections.Generic;
+using System.Linq;
+using Aquifer.DataSerialization;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
+using UnityEngine;
+using Xunit;
+using static TestScene;
+
+// The timeline's tracks: mood and emote (J25), look (J26), camera (J27), audio (J28), clip edits (J29),
+// balloon text (J30), fill gaps and regenerate (J31).
+public class TimelineTests
+{
+    // TestKit.LoadFlow, with the kit changed before the editor loads it (a second mood, an emote, a look...).
+    internal static TestKit.EditorScene Load(System.Action<StudioKitData> tweak = null)
+    {
+        SignIn(TestKit.Uid);
+        var kit = TestKit.Kit();
+        tweak?.Invoke(kit);
+        var s = TestKit.Editor();
+        s.Loader.LoadedFlowSaveName = "";
+        s.Loader.LoadedKitname = "Kit";
+        s.Loader.LoadKitAndFlow("Intro", "Kit", "", "");
+        Assert.True(StandInEngine.RunUntil(() => s.Loaded));
+        StandInEngine.Frame();
+        // The tracks' selection event asset and their clip-edit UI state (the editor's own state here).
+        foreach (var track in Object.FindObjectsOfType<TimelineTrack>(true))
+        {
+            Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
+            var edit = track.GetType().GetField("editState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            edit?.SetValue(track, s.FlowState);
+            Set(track, "trackObjectPrefab", ClipPrefab(track.name + "Clip"));
+        }
+        // The camera and audio tracks name the first character's track group (their clip headers and the camera
+        // reseed read its character).
+        var firstGroup = s.Timeline.cleanupObjects[0].GetComponent<CharacterTracksController>();
+        s.Timeline.cameraTrack.characterTracksController = s.Timeline.audioTrack.characterTracksController = firstGroup;
+        // The properties panel's time fields show the clip's times as placeholders; its camera section holds one
+        // neck-lock row (a label and a dropdown) per character.
+        var panel = Aquifer.BelvoLio.Studio.UI.SelectedTrackObjPropertiesPanel.Instance;
+        foreach (var field in new[] { "lowValueInput", "highValueInput" })
+        {
+            var input = Get<TMPro.TMP_InputField>(panel, field);
+            input.placeholder = Add<TMPro.TextMeshProUGUI>("Placeholder", input.transform);
+        }
+        // (The row holds its label and dropdown itself: it is made while the panel is hidden, when only the row's
+        // own components are found.)
+        Set(panel, "eyeLockPrefab", Prefab("EyeLockRow", go =>
+        {
+            go.AddComponent<TMPro.TextMeshProUGUI>();
+            go.AddComponent<TMPro.TMP_Dropdown>();
+        }));
+        return s;
+    }
+
+    // A clip as the timeline's prefab holds it: a root, the range slider under it, the clip under the slider (the
+    // slider finds its clip below it, the clip its slider above it), and the clip's label laid out by a layout group.
+    static GameObject ClipPrefab(string name) => Prefab(name, root =>
+    {
+        root.AddComponent<TrackObjectRoot>();
+        root.AddComponent<CanvasGroup>();
+        var slider = Add<TrackSlider>("Slider", root.transform);
+        slider.LowHandleRect = Ui("LowHandle", slider.transform).GetComponent<RectTransform>();
+        slider.HighHandleRect = Ui("HighHandle", slider.transform).GetComponent<RectTransform>();
+        var clip = Add<TrackObject>("Clip", slider.transform);
+        Add<CanvasGroup>("Body", clip.transform);
+        Set(clip, "m_Slider", slider);
+        Set(clip, "parent", root);
+        clip.labelContainer = Ui("Label", clip.transform).transform;
+        clip.labelContainer.gameObject.AddComponent<UnityEngine.UI.HorizontalLayoutGroup>();
+        clip.labelContainer.gameObject.AddComponent<UnityEngine.UI.ContentSizeFitter>();
+        Add<TMPro.TextMeshProUGUI>("Text", clip.labelContainer);
+        TestKit.Wire(slider);
+        TestKit.Wire(clip);
+    });
+
+    static T Get<T>(object target, string field)
+    {
+        for (var type = target.GetType(); type != null; type = type.BaseType)
+        {
+            var f = type.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+            if (f != null) return (T)f.GetValue(target);
+        }
+        throw new System.MissingFieldException(target.GetType().Name, field);
+    }
+
+    static CharacterData Ava(StudioKitData kit) => kit.presetFlowData[0].selectedCharacterLocations[0].character;
+
+    internal static Mood AddMood(StudioKitData kit, string name)
+    {
+        var mood = ScriptableObject.CreateInstance<Mood>();
+        mood.name = mood.Name = name;
+        mood.MoodHash = Aquifer.BelvoLio.AssetHash.Create(System.Text.Encoding.UTF8.GetBytes(name));
+        mood.BaseFace = new TextAsset("mouthSmile_L,0.8,0\n") { name = name + "Face" };
+        mood.MoodFaces = new List<TextAsset>();
+        Ava(kit).Moods.Add(mood);
+        return mood;
+    }
+
+    static List<string> Watch(System.Action action)
+    {
+        var errors = new List<string>();
+        void Log(string message, string trace, LogType type)
+        {
+            if (type == LogType.Exception || type == LogType.Error) errors.Add(message + "\n" + trace);
+        }
+        Application.logMessageReceived += Log;
+        try { action(); }
+        finally { Application.logMessageReceived -= Log; }
+        return errors;
+    }
+
+    // ---- J25 mood and emote track ----
+
+    [Fact]
+    public void AMoodClipIsSavedWithItsNameTimesAndSnippetsBesideTheHiddenDefaultExpression()
+    {
+        StandInEngine.Reset();
+        var editor = Load(kit => AddMood(kit, "Happy"));
+        Character ava = editor.Loader.LoadedCharacters[0];
+        float length = editor.Timeline.TimelineLength;
+        TrackObject clip = null;
+        var errors = Watch(() => { clip = ava.expressionTrack.CreateTrackObject("Happy", 0.1f, 0.4f); StandInEngine.Frame(); });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        FlowTrackData data = Assert.Single(ava.expressionTrackData);
+        Assert.Equal(0.1f * length, data.startTime, 3);
+        Assert.Equal(0.4f * length, data.stopTime, 3);
+        var saved = SaveLoad.SaveFlowData("Moods");
+        var mood = Assert.Single(saved.allExpressionTrackData);
+        Assert.Equal("Happy", mood.moodName);
+        Assert.Equal(0.1f * length, mood.startTime, 3);
+        Assert.Equal("HappyFace", Assert.Single(mood.layerSnippets).faceName);
+        Assert.Equal("Calm", Assert.Single(saved.defaultExpressionData).moodName);
+    }
+
+    [Fact]
+    public void AnEmoteClipWithoutLoopEventsKeepsItsLengthAndIsSavedByItsHash()
+    {
+        StandInEngine.Reset();
+        EmoteData wave = null;
+        var editor = Load(kit =>
+        {
+            wave = ScriptableObject.CreateInstance<EmoteData>();
+            wave.name = wave.DisplayName = "Wave";
+            wave.EmoteHash = Aquifer.BelvoLio.AssetHash.Create(new byte[] { 1, 2, 3 });
+            wave.FaceAnimation = new AnimationClip { name = "WaveFace" };
+            Ava(kit).Emotes.Add(wave);
+        });
+        Character ava = editor.Loader.LoadedCharacters[0];
+        // The emote clip is a variant of the mood clip.
+        ava.expressionTrack.secondaryTrackObject = Get<GameObject>(ava.expressionTrack, "trackObjectPrefab");
+        TrackObject clip = null;
+        var errors = Watch(() => { clip = ava.expressionTrack.CreateTrackObjectEmote(null, wave, 0.2f, 0.5f); StandInEngine.Frame(); });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        FlowTrackData data = Assert.Single(ava.emoteTrackData);
+        Assert.Equal("Wave", ((EmoteData)data.obj).DisplayName);
+        // Without LoopStart/LoopEnd events the clip is fixed: its handles are gone.
+        Assert.Null(clip.Slider.LowHandleRect);
+        var saved = SaveLoad.SaveFlowData("Emotes").allExpressionTrackData.Single();
+        Assert.Equal(wave.EmoteHash, saved.emoteHash);
+        Assert.Equal(data.startTime, saved.startTime);
+    }
+
+    [Fact]
+    public void MoodTimesTypedInThePropertiesAreClampedToTheClip()
+    {
+        StandInEngine.Reset();
+        var editor = Load(kit => AddMood(kit, "Happy"));
+        Character ava = editor.Loader.LoadedCharacters[0];
+        float length = editor.Timeline.TimelineLength;
+        TrackObject clip = ava.expressionTrack.CreateTrackObject("Happy", 0.2f, 0.6f);
+        var props = Add<MoodProperties>("MoodProperties");
+        props.trackObj = clip;
+        TestKit.Wire(props);
+
+        props.SetLowValue((0.1f * length).ToString());   // before the clip's start: kept at the start
+        props.SetHighValue((0.5f * length).ToString());  // inside: taken
+        StandInEngine.Frame();
+
+        Assert.Equal(0.2f * length, clip.Data.startTime, 3);
+        Assert.Equal(0.5f * length, clip.Data.stopTime, 3);
+        props.DeleteMood();
+        StandInEngine.Frame();
+        Assert.True(props == null);
+    }
+
+    // ---- J26 look track ----
+
+    [Fact]
+    public void ALookPickedWithTheLookClipSelectedReplacesItsDataElseANewClipIsMade()
+    {
+        StandInEngine.Reset();
+        LookTrackData Look(string name)
+        {
+            var look = ScriptableObject.CreateInstance<LookTrackData>();
+            look.name = look.displayName = name;
+            look.clip = new AnimationClip { name = name };
+            look.defaultTrackLength = 2f;
+            return look;
+        }
+        var editor = Load();
+        Character ava = editor.Loader.LoadedCharacters[0];
+        float length = editor.Timeline.TimelineLength;
+
+        TrackObject first = ava.lookTrack.CreateOrReplaceTrackObject(Look("Left"), ava, 1f, 3f);
+        StandInEngine.Frame();
+        TrackObject replaced = ava.lookTrack.CreateOrReplaceTrackObject(Look("Right"), ava);
+        StandInEngine.Frame();
+
+        Assert.Same(first, replaced);
+        FlowTrackData data = Assert.Single(ava.lookTrackData);
+        Assert.Equal("Right", ((LookTrackData)data.obj).displayName);
+        Assert.Equal(1f, data.startTime, 3);
+        Assert.Equal(3f, data.stopTime, 3);
+        Assert.Equal("Right", SaveLoad.SaveFlowData("Looks").allLookTrackData.Single().displayName);
+
+        // With nothing selected a new clip is made at the playhead.
+        ava.lookTrack.DeSelectAll();
+        editor.Timeline.SetPlayheadTime(5f);
+        ava.lookTrack.CreateOrReplaceTrackObject(Look("Up"), ava);
+        StandInEngine.Frame();
+        Assert.Equal(new[] { "Right", "Up" }, ava.lookTrackData.Select(d => ((LookTrackData)d.obj).displayName));
+        Assert.Equal(5f, ava.lookTrackData[1].startTime, 3);
+    }
+
+    // ---- J27 camera track ----
+
+    [Fact]
+    public void ACameraShotSelectedInThePropertiesTogglesDepthOfFieldAndNeckLock()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        Character ava = editor.Loader.LoadedCharacters[0];
+        var cameraTrack = (CameraTrackBase)editor.Timeline.cameraTrack;
+        TrackObject shot = cameraTrack.AddCameraTrackData(Vector2.zero, 0f, 4f);
+        StandInEngine.Frame();
+        Assert.Equal("Front", ((CameraData)Assert.Single(editor.Timeline.CamData).obj).cameraName);
+
+        var panel = Aquifer.BelvoLio.Studio.UI.SelectedTrackObjPropertiesPanel.Instance;
+        var errors = Watch(() =>
+        {
+            TimelineTrack.SetSelectedTrackObject(shot);
+            StandInEngine.Frame();
+            Get<UnityEngine.UI.Toggle>(panel, "depthOfFieldToggle").isOn = true;
+            var neckLock = Get<Transform>(panel, "eyeLockContainer").GetComponentInChildren<TMPro.TMP_Dropdown>();
+            neckLock.value = 4; // "Stage Left"
+            StandInEngine.Frame();
+        });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        var cam = (CameraData)shot.Data.obj;
+        Assert.True(cam.DepthOfField);
+        Assert.True(Object.FindObjectOfType<UnityEngine.Rendering.Volume>().profile.components.OfType<UnityEngine.Rendering.Universal.DepthOfField>().Single().active);
+        Assert.Equal(EyeLockLocation.NarrowStageLeft, cam.CharacterEyeLock.Single(e => e.characterName == "Ava").target);
+        var saved = SaveLoad.SaveFlowData("Shots").allCameraTrackData.Single();
+        Assert.True(saved.DepthOfField);
+        Assert.Equal(0, saved.characterPresetIndex);
+    }
+
+    [Fact]
+    public void PickingAnAspectSetsTheMovieCameraTextureAndTheSavedAspect()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        var picker = Get<Aquifer.BelvoLio.Studio.UI.AspectPickerDisplay>(editor.Cameras, "aspectPicker");
+
+        picker.SelectionMade(1);
+
+        Assert.Equal("9:16", SaveLoad.LoadedData.cameraAspect);
+        Assert.Equal(1080, editor.Cameras.movieCamera.targetTexture.width);
+        Assert.Equal(1920, editor.Cameras.movieCamera.targetTexture.height);
+        picker.SelectionMade(2);
+        Assert.Equal("Square", SaveLoad.SaveFlowData("Aspect").cameraAspect);
+        // The stage view shows the overview camera, the movie view the shot.
+        editor.Cameras.SetStageView();
+        Assert.True(Get<Camera>(editor.Cameras, "stageCamera").enabled);
+        editor.Cameras.SetMovieView();
+        Assert.False(Get<Camera>(editor.Cameras, "stageCamera").enabled);
+    }
+
+    // ---- J28 audio track ----
+
+    static string Wav(string path, float seconds)
+    {
+        const int rate = 8000;
+        int n = (int)(rate * seconds);
+        using (var w = new System.IO.BinaryWriter(System.IO.File.Create(path)))
+        {
+            w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + n * 2); w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
+            w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write(System.Text.Encoding.ASCII.GetBytes("data")); w.Write(n * 2);
+            for (int i = 0; i < n; i++) w.Write((short)(8000 * System.Math.Sin(i * 0.1)));
+        }
+        return path;
+    }
+
+    [Fact]
+    public void ImportingAudioCopiesTheFileIntoTheSaveFolderAndAddsAClipWithAWaveform()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        string source = Wav(System.IO.Path.Combine(StandInEngine.PathUnder("imports"), "Theme.wav"), 1.5f);
+        SFB.StandaloneFileBrowser.NextPick = new[] { source };
+        var audio = editor.Timeline.audioTrack;
+
+        bool added = false;
+        var errors = Watch(() =>
+        {
+            audio.ImportAudio();
+            added = StandInEngine.RunUntil(() => editor.Timeline.AudioData.Count == 1 && ((AudioData)editor.Timeline.AudioData[0].obj).audioWaveform != null);
+        });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.True(added);
+        var clip = (AudioData)editor.Timeline.AudioData[0].obj;
+        string copy = System.IO.Path.Combine(Aquifer.DataSerialization.Paths.GetSaveFolderPath(), "Theme.wav");
+        Assert.True(System.IO.File.Exists(copy));
+        Assert.Equal(copy, clip.audioDataPath);
+        Assert.Equal(1.5f, clip.audioClip.length, 2);
+        Assert.Equal(copy, SaveLoad.SaveFlowData("Audio").allAudioTrackData.Single().audioDataPath);
+        // A muted track saves no audio.
+        audio.ToggleMute();
+        Assert.Empty(SaveLoad.SaveFlowData("Audio").allAudioTrackData);
+    }
+
+    [Fact]
+    public void ACancelledAudioPickAddsNothing()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        editor.Timeline.audioTrack.ImportAudio();
+        StandInEngine.Frames(3);
+        Assert.Empty(editor.Timeline.AudioData);
+    }
+
+    // ---- J29 clip edits ----
+
+    static Aquifer.BelvoLio.Studio.UI.SelectedTrackObjPropertiesPanel Panel => Aquifer.BelvoLio.Studio.UI.SelectedTrackObjPropertiesPanel.Instance;
+
+    [Fact]
+    public void TypedTimesMoveTheSelectedClipAndStopAtItsNeighbour()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        Character ava = editor.Loader.LoadedCharacters[0];
+        float length = editor.Timeline.TimelineLength;
+        TrackObject first = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 0f, 2f);
+        TrackObject second = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 4f, 6f);
+        TimelineTrack.SetSelectedTrackObject(second);
+
+        Panel.SetLowValue("3");
+        Assert.Equal(3f, second.Data.startTime, 3);
+        Assert.Equal(3f / length, second.Slider.LowValue, 4);
+        Panel.SetLowValue("1");   // into the first clip: stops at its end
+        Assert.Equal(2f, second.Data.startTime, 3);
+
+        TimelineTrack.SetSelectedTrackObject(first);
+        Panel.SetHighValue("5");  // past the second clip's start: stops there
+        Assert.Equal(2f, first.Data.stopTime, 3);
+        StandInEngine.Frame();
+        Assert.Equal(new[] { 0f, 2f }, ava.bodyTrackData.Select(d => d.startTime));
+    }
+
+    [Fact]
+    public void DeleteAndBackspaceRemoveTheSelectedClipsAndShiftSelectsMore()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        Character ava = editor.Loader.LoadedCharacters[0];
+        TrackObject a = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 0f, 2f);
+        TrackObject b = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 3f, 5f);
+        TrackObject c = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 6f, 8f);
+        StandInEngine.Frame();
+
+        TimelineTrack.SetSelectedTrackObject(a);
+        Input.PressKey(KeyCode.Delete);
+        StandInEngine.Frame();
+        Assert.Equal(new[] { 3f, 6f }, ava.bodyTrackData.Select(d => d.startTime));
+
+        Input.SetKey(KeyCode.LeftShift, true);
+        StandInEngine.Frame();
+        TimelineTrack.SetSelectedTrackObject(b);
+        TimelineTrack.SetSelectedTrackObject(c);
+        Input.SetKey(KeyCode.LeftShift, false);
+        Assert.Equal(2, TimelineTrack.selectedTrackObjects.Count);
+        Input.PressKey(KeyCode.Backspace);
+        StandInEngine.Frames(2);
+        Assert.Empty(ava.bodyTrackData);
+        Assert.Empty(SaveLoad.SaveFlowData("Deleted").allBodyTrackData);
+    }
+
+    [Fact]
+    public void AShotDroppedOnAnotherGoesAfterItAndATooShortOneIsDeleted()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        var cameraTrack = (CameraTrackBase)editor.Timeline.cameraTrack;
+        float length = editor.Timeline.TimelineLength;
+        TrackObject first = cameraTrack.AddCameraTrackData(Vector2.zero, 0f, 4f);
+        TrackObject second = cameraTrack.AddCameraTrackData(Vector2.zero, 1f, 3f);
+        TrackObject tiny = cameraTrack.AddCameraTrackData(Vector2.zero, 8f, 8.1f);
+        StandInEngine.Frame();
+
+        Assert.Equal(4f / length, second.Slider.LowValue, 4);
+        Assert.Equal(6f / length, second.Slider.HighValue, 4);
+        Assert.True(tiny == null);
+        Assert.Equal(new[] { 0f, 4f }, editor.Timeline.CamData.Select(d => d.startTime));
+    }
+
+    [Fact]
+    public void ANewTimelineLengthKeepsClipSecondsAndThePlayheadsDistanceFromTheEnd()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        Character ava = editor.Loader.LoadedCharacters[0];
+        var timeline = editor.Timeline;
+        TrackObject clip = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 2f, 4f);
+        float length = timeline.TimelineLength;
+        timeline.SetPlayheadTime(length - 3f);
+
+        timeline.SetTimelineLength(length + 10f);
+
+        Assert.Equal(length + 7f, timeline.GetTime(), 3);
+        Assert.Equal(2f / (length + 10f), clip.Slider.LowValue, 4);
+        Assert.Equal(2f, clip.Data.startTime, 3);
+        Assert.True(timeline.snapEnabled);
+        timeline.ToggleSnap();
+        Assert.False(timeline.snapEnabled);
+    }
+
+    // ---- J30 balloon text ----
+
+    static TestKit.EditorScene LoadWithBalloon(bool spawn)
+    {
+        var prefab = Prefab("3DBalloonTextWriter", go =>
+        {
+            go.AddComponent<Writer>();
+            go.AddComponent<Aquifer.BelvoLio.Studio.UI.BalloonTextLoader>().popEffectPrefab = new GameObject("Pop");
+        });
+        Resources.RegisterAsset("3DBalloonTextWriter", prefab);
+        return Load(kit =>
+        {
+            var flow = kit.presetFlowData[0];
+            flow.shouldSpawnBalloonText = spawn;
+            flow.BalloonSpawnLocation = new Vector3(0, 2, 1);
+        });
+    }
+
+    [Fact]
+    public void BalloonTextSpawnsTheWordAndItsOptionsAreSaved()
+    {
+        StandInEngine.Reset();
+        var editor = LoadWithBalloon(true);
+        var toolbox = Aquifer.BelvoLio.Studio.UI.ToolboxSelectionPanel.Instance;
+        Get<TMPro.TMP_Text>(toolbox, "balloonTextInput").text = "HI YOU";
+
+        var errors = Watch(() =>
+        {
+            toolbox.SetBalloonText();
+            Panel.BalloonOptionsToggle(true);
+            Panel.scaleSlider.value = 0.5f;
+            Panel.popToggle.isOn = false;
+            Panel.FallingLetters(true);
+            StandInEngine.Frame();
+        });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        var loader = Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance;
+        Assert.NotNull(loader);
+        Assert.Equal(new Vector3(0, 2, 1), loader.transform.position);
+        Assert.Equal(new[] { "H", "I", "Y", "O", "U" }, loader.transform.Cast<Transform>().Select(t => t.name));
+        Assert.Equal(Vector3.one * 0.5f, loader.transform.localScale);
+        Assert.False(loader.pop);
+        Assert.True(loader.fallingLetters);
+        var saved = SaveLoad.SaveFlowData("Balloon");
+        Assert.Equal("HI YOU", saved.textBalloon);
+        Assert.Equal(0.5f, saved.balloonScale);
+        Assert.False(saved.pop);
+    }
+
+    [Fact]
+    public void BalloonTextIsNotSpawnedWhenTheFlowHasNone()
+    {
+        StandInEngine.Reset();
+        LoadWithBalloon(false);
+        var toolbox = Aquifer.BelvoLio.Studio.UI.ToolboxSelectionPanel.Instance;
+        Get<TMPro.TMP_Text>(toolbox, "balloonTextInput").text = "HI";
+        toolbox.SetBalloonText();
+        Assert.True(Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance == null);
+        Assert.Equal("HI", toolbox.balloonText);
+    }
+
+    // ---- J31 fill gaps and regenerate ----
+
+    [Fact]
+    public void FillGapsPutsBodyClipsBetweenTheExistingOnesAndTheSeedIsSaved()
+    {
+        StandInEngine.Reset();
+        var editor = Load(kit => Ava(kit).defaultMood.animationTags = new List<int> { 0 });
+        Character ava = editor.Loader.LoadedCharacters[0];
+        var generator = Add<AutoGenerateTrack>("AutoGenerateTrack");
+        ava.AnimData[0].Tags = new List<int> { 0 };
+        var nod = ScriptableObject.CreateInstance<AnimationData>();
+        nod.name = nod.animationName = "Nod";
+        nod.clip = new AnimationClip { name = "Nod" };
+        nod.Tags = new List<int> { 0 };
+        ava.AnimData.Add(nod);
+        ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 0f, 2f);
+        ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 6f, 8f);
+        StandInEngine.Frame();
+
+        var errors = Watch(() => { generator.FillGapsClicked(); StandInEngine.Frame(); });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.Contains(ava.bodyTrackData, d => d.startTime >= 2f && d.stopTime <= 6f);
+        Assert.Equal(editor.Timeline.RandomHandle.Seed, SaveLoad.SaveFlowData("Filled").randomSeed);
+    }
+}
