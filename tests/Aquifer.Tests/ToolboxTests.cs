@@ -1,0 +1,385 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Aquifer.BelvoLio.Studio.UI;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+using static TestScene;
+
+// The editor's toolbox (J20), AI search and Quick Create (J21), drag and drop onto the tracks (J22).
+public class ToolboxTests : System.IDisposable
+{
+    // The project files and picked audio a test made stay out of the next test.
+    public void Dispose() => ToolboxTests.CleanUp();
+
+    // A body clip that moves the hips sideways over its length.
+    internal static AnimationData Anim(string name, float seconds, params string[] tags)
+    {
+        var anim = ScriptableObject.CreateInstance<AnimationData>();
+        anim.name = anim.animationName = name;
+        anim.clip = new AnimationClip { name = name };
+        anim.clip.SetCurve("Hips", typeof(Transform), "localPosition.x", AnimationCurve.Linear(0, 0, seconds, 0.5f));
+        anim.searchTags = tags.ToList();
+        return anim;
+    }
+
+    // The editor with the kit's character Ava dressed with a few assets of each kind, loaded as the dashboard does.
+    internal static TestKit.EditorScene Open(string kitName = "Kit", System.Action<StudioKitData> dress = null)
+    {
+        SignIn(TestKit.Uid);
+        var kit = TestKit.Kit(kitName);
+        var data = kit.presetFlowData[0].selectedCharacterLocations[0].character;
+        var ava = data.characterPrefab.GetComponent<Character>();
+        ava.AnimData.Add(Anim("Wave", 2f, "greeting", "hand"));
+        ava.AnimData.Add(Anim("Shrug", 1.5f, "doubt"));
+        var happy = ScriptableObject.CreateInstance<Mood>();
+        happy.name = happy.Name = "Happy";
+        happy.BaseFace = new TextAsset("mouthSmile_L,0.8,0\n");
+        happy.MoodFaces = new List<TextAsset>();
+        happy.searchTags = new List<string> { "joy", "smile" };
+        data.Moods.Add(happy);
+        var wink = ScriptableObject.CreateInstance<EmoteData>();
+        wink.name = wink.DisplayName = "Wink";
+        wink.FaceAnimation = new AnimationClip { name = "Wink" };
+        wink.FaceAnimation.SetCurve("Face", typeof(SkinnedMeshRenderer), "blendShape.eyeBlink_L", AnimationCurve.Linear(0, 0, 0.5f, 100f));
+        wink.searchTags = new List<string> { "flirt" };
+        data.Emotes.Add(wink);
+        var glance = ScriptableObject.CreateInstance<LookTrackData>();
+        glance.name = glance.displayName = "GlanceUp";
+        glance.clip = new AnimationClip { name = "GlanceUp" };
+        glance.clip.SetCurve("Face", typeof(SkinnedMeshRenderer), "blendShape.eyeLookUp_L", AnimationCurve.Linear(0, 0, 1f, 100f));
+        glance.searchTags = new List<string> { "eyes" };
+        data.Looks.Add(glance);
+        dress?.Invoke(kit);
+
+        var s = TestKit.Editor();
+        // The item list sits beside the panel, not in it: the Add methods read the labels of the listed items while the
+        // panel is hidden, which finds nothing on inactive objects.
+        Set(Toolbox, "itemTransformParent", Ui("ToolboxItems", Toolbox.transform.parent).transform);
+        // The mood tool's tabs are buttons with their background image.
+        foreach (string tab in new[] { "tab1", "tab2" })
+            Get<Button>(Toolbox, tab).gameObject.AddComponent<Image>();
+        // Quick Create's panel starts hidden; the toolbox items can be dragged (a canvas group fades the dragged copy,
+        // a layout element keeps it in the list).
+        Toolbox.QuickCreatePanel.SetActive(false);
+        foreach (string prefab in new[] { "BodyAnim", "CameraShot", "FaceCapture", "Audio", "Mood", "Emote", "Look" })
+        {
+            var item = Get<GameObject>(Toolbox, "toolboxItem" + prefab + "Prefab");
+            item.AddComponent<CanvasGroup>();
+            item.AddComponent<LayoutElement>();
+        }
+        // Each dropdown sits in its own row, which the tools show or hide.
+        foreach (var dropdown in new Component[] { Toolbox.characterDropdown, Toolbox.categoryDropdown })
+            dropdown.transform.SetParent(Ui(dropdown.name + "Row", Toolbox.transform).transform, false);
+        // The hover preview box: a coloured panel with the item's name.
+        Toolbox.previewPrefab = Prefab("ToolboxPreviewBox", go => { go.AddComponent<Image>(); Add<TMPro.TextMeshProUGUI>("Name", go.transform); });
+        s.Loader.LoadedFlowSaveName = "";
+        s.Loader.LoadedKitname = kitName;
+        s.Loader.LoadKitAndFlow("Intro", kitName, "", "");
+        Assert.True(StandInEngine.RunUntil(() => s.Loaded));
+        StandInEngine.Frame();
+        // Each track's selection event asset (a scene holds one per track); its clip editing and recording states show the editor.
+        foreach (var track in Object.FindObjectsOfType<TimelineTrack>(true))
+        {
+            Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
+            foreach (var state in track.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Where(f => f.FieldType == typeof(UIStateData)))
+                state.SetValue(track, s.FlowState);
+            // A clip is a track slider holding its label row, which lays out and fits its text.
+            var clip = Get<GameObject>(track, "trackObjectPrefab").GetComponent<TrackObject>();
+            if (clip.GetComponent<TrackSlider>() != null) continue;
+            var label = clip.labelContainer.gameObject;
+            label.AddComponent<HorizontalLayoutGroup>();
+            label.AddComponent<ContentSizeFitter>();
+            Object.DestroyImmediate(clip.Slider.gameObject);
+            Set(clip, "m_Slider", clip.gameObject.AddComponent<TrackSlider>());
+            TestKit.Wire(clip.Slider);
+            clip.Slider.LowHandleRect = Ui("LowHandle", clip.transform).GetComponent<RectTransform>();
+            clip.Slider.HighHandleRect = Ui("HighHandle", clip.transform).GetComponent<RectTransform>();
+        }
+        // The properties panel's time fields show the clip's times as placeholders.
+        foreach (string field in new[] { "lowValueInput", "highValueInput" })
+        {
+            var input = Get<TMPro.TMP_InputField>(SelectedTrackObjPropertiesPanel.Instance, field);
+            input.placeholder = Add<TMPro.TextMeshProUGUI>("Placeholder", input.transform);
+        }
+        // Emote clips use the expression track's clip prefab.
+        foreach (var track in Object.FindObjectsOfType<ExpressionTrack>(true))
+            track.secondaryTrackObject = Get<GameObject>(track, "trackObjectPrefab");
+        // The camera and audio tracks name the first character's track group (their clip headers read its character).
+        s.Timeline.cameraTrack.characterTracksController = s.Timeline.audioTrack.characterTracksController =
+            s.Timeline.cleanupObjects[0].GetComponent<CharacterTracksController>();
+        return s;
+    }
+
+    static ToolboxSelectionPanel Toolbox => ToolboxSelectionPanel.Instance;
+
+    static T Get<T>(object target, string name)
+    {
+        for (var type = target.GetType(); ; type = type.BaseType)
+        {
+            var f = type.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+            if (f != null) return (T)f.GetValue(target);
+        }
+    }
+
+    // The labels of the items the toolbox shows.
+    static List<string> Shown() => Toolbox.allToolboxItems.Where(i => i.activeSelf).Select(i => i.GetComponent<ToolboxSelectionItem>().itemText.text).OrderBy(t => t).ToList();
+
+    static Toggle Tool(string name) => Get<Toggle>(Toolbox, name + "ToolboxToggle");
+
+    static GameObject Item(string label) => Toolbox.allToolboxItems.Single(i => i.GetComponent<ToolboxSelectionItem>().itemText.text == label);
+
+    // ---- J20 toolbox ----
+
+    [Fact]
+    public void TheToolboxListsTheFlowsAssetsAndEachToolShowsItsOwn()
+    {
+        StandInEngine.Reset();
+        var editor = Open();
+        Assert.False(Toolbox.gameObject.activeSelf);
+
+        Tool("animation").isOn = true;
+        Assert.True(Toolbox.gameObject.activeSelf);
+        Assert.Equal(new[] { "Idle", "Shrug", "Wave" }, Shown());
+        Assert.Equal("Body Animations", Toolbox.title.text);
+
+        Tool("animation").isOn = false;
+        Tool("mood").isOn = true;   // opens on the expressions tab
+        StandInEngine.Frame();
+        Assert.Equal(new[] { "Ava Happy" }, Shown());
+        Get<Button>(Toolbox, "tab1").onClick.Invoke();   // modifiers
+        StandInEngine.Frame();
+        Assert.Equal(new[] { "Ava Wink" }, Shown());
+
+        Tool("mood").isOn = false;
+        Tool("look").isOn = true;
+        Assert.Equal(new[] { "Ava GlanceUp" }, Shown());
+        Tool("look").isOn = false;
+        Tool("camera").isOn = true;
+        Assert.Equal(new[] { "Front" }, Shown());
+
+        // The audio tool's import button copies the picked file into the project and lists it.
+        Tool("camera").isOn = false;
+        Tool("audio").isOn = true;
+        Assert.Empty(Shown());
+        SFB.StandaloneFileBrowser.NextPick = new[] { Wav("Rain.wav", 1f) };
+        Get<Button>(Toolbox, "audioImport").onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => Toolbox.allToolboxItems.Count == 8));
+        Toolbox.ToolboxFilterAudio();
+        Assert.Equal(new[] { "Rain.wav" }, Shown());
+
+        Toolbox.ToolboxFilterNone();
+        Assert.Equal(8, Shown().Count);
+    }
+
+    [Fact]
+    public void KeywordSearchMatchesNamesAndTagsAndResetShowsTheToolsItemsAgain()
+    {
+        StandInEngine.Reset();
+        Open();
+        Tool("animation").isOn = true;
+
+        Toolbox.searchBar.text = "SHR";
+        Toolbox.ToolboxFilterSearch(Toolbox.searchBar.text);   // a name, in any case
+        Assert.Equal(new[] { "Shrug" }, Shown());
+        Toolbox.ToolboxFilterSearch("hand");   // a tag
+        Assert.Equal(new[] { "Wave" }, Shown());
+
+        Toolbox.ResetSearch();
+        Assert.Equal("", Toolbox.searchBar.text);
+        Assert.Equal(new[] { "Idle", "Shrug", "Wave" }, Shown());
+
+        // Another tool's items stay hidden whatever they match.
+        Toolbox.ToolboxFilterSearch("a");
+        Assert.DoesNotContain("Ava Happy", Shown());
+    }
+
+    [Fact]
+    public void HoveringABodyAnimationPreviewsItOnTheCharacter()
+    {
+        StandInEngine.Reset();
+        var editor = Open();
+        Tool("animation").isOn = true;
+        Transform hips = editor.Loader.LoadedCharacters[0].transform.Find("Rig/Hips");
+        float rest = hips.localPosition.x;
+        var wave = Item("Wave").GetComponent<ToolboxSelectionItemBodyAnim>();
+
+        wave.OnPointerEnter(new PointerEventData(EventSystem.current));
+        Assert.True(editor.Timeline.previewing);
+        StandInEngine.Frames(20);
+        System.Console.WriteLine("HIPS " + rest + " " + hips.localPosition.x);
+        Assert.NotEqual(rest, hips.localPosition.x);
+        Assert.Equal("Wave", Toolbox.previewContainer.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+
+        wave.OnPointerExit(new PointerEventData(EventSystem.current));
+        StandInEngine.Frame();
+        Assert.False(editor.Timeline.previewing);
+        Assert.Equal(0, Toolbox.previewContainer.childCount);
+    }
+
+    // ---- J21 AI search and Quick Create ----
+
+    [Fact]
+    public void QuickCreatePlacesTheSuggestedClipsOnTheCharactersTracksAtThePlayhead()
+    {
+        StandInEngine.Reset();
+        var editor = Open();
+        var manager = QuickCreateManager.Instance;
+        Set(manager, "quickCreateItemPrefab", Prefab("QuickCreateItem", go => { go.AddComponent<Image>(); TestKit.Wire(go.AddComponent<QuickCreateItem>()); }));
+        Toolbox.ToggleQuickCreate();
+        Assert.True(Toolbox.QuickCreatePanel.activeSelf);
+        editor.Timeline.SetPlayheadTime(2f);
+
+        Get<TMPro.TMP_InputField>(manager, "searchInput").text = "wave hello with a big smile";
+        Get<Button>(manager, "searchButton").onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => !manager.loadingSearch));
+        var suggestion = Assert.Single(manager.instantiatedQuickCreateItems).GetComponent<QuickCreateItem>();
+        Assert.True(editor.Timeline.previewing);   // it plays on the character at once
+        suggestion.AddToScene();
+
+        Character ava = editor.Loader.LoadedCharacters[0];
+        FlowTrackData body = Assert.Single(ava.bodyTrack.TrackObjects).Data;
+        Assert.Equal("Wave", ((AnimationData)body.obj).animationName);
+        Assert.Equal((2f, 4f), (body.startTime, body.stopTime));
+        FlowTrackData mood = ava.expressionTrack.TrackObjects.Select(t => t.Data).Single(d => d.obj is ExpressionData e && e.moodName == "Happy");
+        Assert.Equal(2f, mood.startTime, 2);
+        Assert.False(editor.Timeline.previewing);
+        Assert.Empty(manager.instantiatedQuickCreateItems);
+    }
+
+    [Fact]
+    public void TheQuickCreateToggleShowsForFlowsThatEnableItOrSprinkleKits()
+    {
+        StandInEngine.Reset();
+        var editor = Open();
+        Assert.False(editor.Ui.QuickCreateToggle.activeSelf);
+
+        StandInEngine.Reset();
+        editor = Open(dress: kit => kit.presetFlowData[0].quickCreateEnabled = true);
+        Assert.True(editor.Ui.QuickCreateToggle.activeSelf);
+
+        StandInEngine.Reset();
+        editor = Open("SprinkleKit");
+        Assert.True(editor.Ui.QuickCreateToggle.activeSelf);
+    }
+
+    // ---- J22 drag and drop ----
+
+    // The timeline's screen: a UI camera over the tracks, and the visible timeline area that takes drops.
+    static void DropScreen(TestKit.EditorScene editor)
+    {
+        var cam = new GameObject("UiCamera").AddComponent<Camera>();
+        cam.orthographic = true;
+        cam.orthographicSize = 2000;
+        cam.transform.position = new Vector3(1500, 0, -10);
+        editor.Timeline.uiCam = cam;
+        var area = Ui("VisibleTimeline", editor.Timeline.transform.parent);
+        area.GetComponent<RectTransform>().sizeDelta = new Vector2(100000, 100000);
+        area.tag = "DropArea";
+    }
+
+    // Drags a toolbox item with the mouse and lets go over the track at the given time.
+    static void Drop(TestKit.EditorScene editor, string label, TimelineTrack track, float seconds)
+    {
+        var corners = new Vector3[4];
+        // (The camera and audio tracks come out of the fixture at a height of NaN; they lie on the tracks' line.)
+        if (float.IsNaN(track.transform.localPosition.y))
+            track.transform.localPosition = new Vector3(track.transform.localPosition.x, 0, 0);
+        track.GetComponent<RectTransform>().GetWorldCorners(corners);
+        var at = new Vector3(Mathf.Lerp(corners[0].x, corners[2].x, seconds / editor.Timeline.TimelineLength), (corners[0].y + corners[2].y) / 2, corners[0].z);
+        Input.SetMousePosition(editor.Timeline.uiCam.WorldToScreenPoint(at));
+        Input.SetMouseButton(0, true);
+        var item = Item(label);
+        var drag = item.GetComponent<DragDrop>();
+        var pointer = new PointerEventData(EventSystem.current) { pointerDrag = item };
+        drag.OnBeginDrag(pointer);
+        drag.OnDrag(pointer);
+        drag.OnEndDrag(pointer);
+        Input.SetMouseButton(0, false);
+        StandInEngine.Frame();
+    }
+
+    static List<(string, float, float)> Clips(TimelineTrack track) => track.TrackObjects.Select(t => t.Data)
+        .Select(d => (d.obj is AnimationData a ? a.animationName : d.obj is ExpressionData e ? e.moodName : d.obj is EmoteData m ? m.DisplayName
+            : d.obj is LookTrackData l ? l.displayName : d.obj is CameraData c ? c.cameraName : d.obj is AudioData s ? s.audioName : d.obj?.GetType().Name,
+            (float)System.Math.Round(d.startTime, 2), (float)System.Math.Round(d.stopTime, 2))).OrderBy(c => c.Item2).ToList();
+
+    [Fact]
+    public void DroppingEachKindOfItemOnItsTrackAddsAClipWhereItIsLetGo()
+    {
+        StandInEngine.Reset();
+        var editor = Open();
+        DropScreen(editor);
+        Character ava = editor.Loader.LoadedCharacters[0];
+        int hidden = ava.expressionTrack.TrackObjects.Count;   // the character's hidden default mood
+
+        Drop(editor, "Wave", ava.bodyTrack, 6f);
+        Drop(editor, "Ava Happy", ava.expressionTrack, 12f);
+        Drop(editor, "Ava Wink", ava.expressionTrack, 20f);
+        Drop(editor, "Ava GlanceUp", ava.lookTrack, 3f);
+        Drop(editor, "Front", editor.Timeline.cameraTrack, 9f);
+        SFB.StandaloneFileBrowser.NextPick = new[] { Wav("Rain.wav", 1f) };
+        Get<Button>(Toolbox, "audioImport").onClick.Invoke();   // lists Rain.wav, with a first clip at the playhead
+        Assert.True(StandInEngine.RunUntil(() => Toolbox.allToolboxItems.Count == 8));
+        Drop(editor, "Rain.wav", editor.Timeline.audioTrack, 15f);
+
+        Assert.Equal(new[] { ("Wave", 6f, 8f) }, Clips(ava.bodyTrack));
+        Assert.Contains(("Happy", 12f, 17f), Clips(ava.expressionTrack));
+        Assert.Contains(("Wink", 20f, 20.5f), Clips(ava.expressionTrack));
+        Assert.Equal(hidden + 2, ava.expressionTrack.TrackObjects.Count);
+        Assert.Equal(new[] { ("GlanceUp", 3f, 3.5f) }, Clips(ava.lookTrack));
+        Assert.Equal("Front", Assert.Single(Clips(editor.Timeline.cameraTrack)).Item1);
+        Assert.Equal(new[] { ("Rain.wav", 0f, 1f), ("Rain.wav", 15f, 16f) }, Clips(editor.Timeline.audioTrack));
+        // The dragged copies are gone and the toolbox still lists each item once.
+        Assert.Equal(8, Toolbox.allToolboxItems.Count(i => i != null));
+    }
+
+    [Fact]
+    public void DroppingOverAClipReplacesItInItsPlace()
+    {
+        StandInEngine.Reset();
+        var editor = Open();
+        DropScreen(editor);
+        Character ava = editor.Loader.LoadedCharacters[0];
+        Drop(editor, "Wave", ava.bodyTrack, 6f);
+        TrackObject wave = ava.bodyTrack.TrackObjects.Single();
+
+        // Held over the clip, no preview clip is added beside it; let go, the item takes its place and span.
+        var corners = new Vector3[4];
+        ava.bodyTrack.GetComponent<RectTransform>().GetWorldCorners(corners);
+        Input.SetMousePosition(editor.Timeline.uiCam.WorldToScreenPoint(new Vector3(Mathf.Lerp(corners[0].x, corners[2].x, 7f / editor.Timeline.TimelineLength), 0, 0)));
+        Input.SetMouseButton(0, true);
+        var shrug = Item("Shrug").GetComponent<DragDrop>();
+        var pointer = new PointerEventData(EventSystem.current) { pointerDrag = shrug.gameObject };
+        shrug.OnBeginDrag(pointer);
+        shrug.OnDrag(pointer);
+        Assert.Single(ava.bodyTrack.TrackObjects);   // no second clip while over one
+        shrug.OnEndDrag(pointer);
+        Input.SetMouseButton(0, false);
+        StandInEngine.Frame();
+
+        Assert.Equal(new[] { ("Shrug", 6f, 8f) }, Clips(ava.bodyTrack));
+    }
+
+    internal static void CleanUp()
+    {
+        foreach (string folder in new[] { Path.Combine(Application.persistentDataPath, TestKit.Uid), Path.Combine(Application.temporaryCachePath, "picked") })
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    // A 16-bit PCM WAV with a tone, in the temp folder.
+    internal static string Wav(string name, float seconds)
+    {
+        int rate = 8000, frames = (int)(seconds * rate);
+        var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(name), frames, 1, rate, false);
+        clip.SetData(Enumerable.Range(0, frames).Select(i => 0.4f * Mathf.Sin(i * 0.05f)).ToArray(), 0);
+        string path = SaveWave.Save(Path.GetFileNameWithoutExtension(name), clip, Path.Combine(Application.temporaryCachePath, "picked"));
+        string wanted = Path.Combine(Path.GetDirectoryName(path), name);
+        if (path != wanted) File.Move(path, wanted, true);
+        return wanted;
+    }
+}

@@ -1,0 +1,169 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Aquifer.BelvoLio.Studio.UI;
+using Aquifer.DataSerialization;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
+using UnityEngine;
+using Xunit;
+using static TestScene;
+
+// The body animation track (J23) and face (speech) clips (J24), in the editor of ToolboxTests.Open.
+public class TrackTests : System.IDisposable
+{
+    // The project files and picked audio a test made stay out of the next test.
+    public void Dispose() => ToolboxTests.CleanUp();
+
+    static List<string> Watch(System.Action action)
+    {
+        var errors = new List<string>();
+        void Log(string message, string trace, LogType type)
+        {
+            if (type == LogType.Exception || type == LogType.Error) errors.Add(message + "\n" + trace);
+        }
+        Application.logMessageReceived += Log;
+        try { action(); }
+        finally { Application.logMessageReceived -= Log; }
+        return errors;
+    }
+
+    static List<(string, float, float)> Clips(TimelineTrack track) => track.TrackObjects.Select(t => t.Data)
+        .Select(d => (((AnimationData)d.obj).animationName, (float)System.Math.Round(d.startTime, 2), (float)System.Math.Round(d.stopTime, 2)))
+        .OrderBy(c => c.Item2).ToList();
+
+    // ---- J23 body track ----
+
+    [Fact]
+    public void BodyClipsArePlacedPastOverlapsDeletedAndSavedByTheirIndex()
+    {
+        StandInEngine.Reset();
+        var editor = ToolboxTests.Open();
+        Character ava = editor.Loader.LoadedCharacters[0];
+        BodyTrack body = ava.bodyTrack;
+        AnimationData wave = ava.AnimData[1], shrug = ava.AnimData[2];
+
+        var errors = Watch(() =>
+        {
+            body.CreateTrackObject(wave, 2f, 4f);
+            body.CreateTrackObject(shrug, 3f, 4.5f);   // starts inside Wave: moved to Wave's end, length kept
+            editor.Timeline.SetPlayheadTime(20f);
+            body.CreateTrackObjectDesktop(wave, ava);   // nothing selected: a new clip at the playhead
+            StandInEngine.Frame();
+        });
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.Equal(new[] { ("Wave", 2f, 4f), ("Shrug", 4f, 5.5f), ("Wave", 20f, 22f) }, Clips(body));
+
+        // The selected clip goes with the delete button.
+        TimelineTrack.SetSelectedTrackAndObject(body, body.TrackObjects.Single(t => t.Data.startTime == 20f));
+        body.OnDeleteButtonClick();
+        StandInEngine.Frame();
+        Assert.Equal(2, body.TrackObjects.Count);
+
+        var saved = SaveLoad.SaveFlowData("Body").allBodyTrackData.OrderBy(b => b.startTime).ToList();
+        Assert.Equal(new[] { (0, 2f, 4f, 1), (0, 4f, 5.5f, 2) }, saved.Select(b => (b.characterIndex, b.startTime, (float)System.Math.Round(b.stopTime, 2), b.animIndex)));
+
+        // Loading takes the clip by its index; an index the character lacks falls back to its first animation.
+        body.ClearTrack();
+        body.LoadTrackData(saved[1]);
+        body.LoadTrackData(new SerializableBodyTrackData { characterIndex = 0, startTime = 8f, stopTime = 9f, animIndex = 7, smartPoseBlackboard = new List<SerializableBlackboardEntry>() });
+        Assert.Equal(new[] { ("Shrug", 4f, 5.5f), ("Idle", 8f, 9f) }, Clips(body));
+    }
+
+    // ---- J24 face clips ----
+
+    const string Speech = "jawOpen,0,0\njawOpen,0.8,0.5\njawOpen,0,1\nlocalRotation,Head,0,0,0,1,0\nlocalRotation,Head,0,0.1,0,0.995,1\n";
+
+    [Fact]
+    public void AFaceTextAndItsWavBecomeAClipWithCurvesAndAudioThatSavesTheTextInline()
+    {
+        StandInEngine.Reset();
+        var editor = ToolboxTests.Open();
+        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", editor.Timeline.transform.parent);
+        Character ava = editor.Loader.LoadedCharacters[0];
+        FaceTrack face = ava.faceTrack;
+        string folder = Paths.GetSaveFolderPath();
+        Directory.CreateDirectory(folder);
+        string txt = Path.Combine(folder, "Hello.txt");
+        File.WriteAllText(txt, Speech);
+        string wav = ToolboxTests.Wav("Hello.wav", 1f);
+        var data = ScriptableObject.CreateInstance<FaceData>();
+        (data.animationName, data.faceDataPath, data.audioDataPath, data.audioVolume) = ("Hello", txt, wav, 1f);
+
+        TrackObject clip = null;
+        var errors = Watch(() =>
+        {
+            editor.Timeline.SetPlayheadTime(3f);
+            clip = face.CreateTrackObjectDesktop(data, 1f, ava.name);
+            Assert.True(StandInEngine.RunUntil(() => ((FaceData)clip.Data.obj).audioClip != null));
+        });
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        var made = (FaceData)clip.Data.obj;
+        Assert.Equal(("Hello", 3f, 4f), (made.animationName, clip.Data.startTime, (float)System.Math.Round(clip.Data.stopTime, 2)));
+        Assert.Contains(made.runtimeFaceAnimationData, r => r.animationCurve.length == 3 && r.animationCurve.Evaluate(0.5f) > 0.7f);
+        Assert.Equal(1f, made.audioClip.length, 2);
+
+        // The properties of the selected clip: its volume and whether the head may turn.
+        TimelineTrack.SetSelectedTrackAndObject(face, clip);
+        face.audioSlider.value = 0.3f;
+        Assert.Equal((0.3f, 0.3f), (made.audioVolume, ava.voAudioSource.volume));
+        face.enableHeadRotation.isOn = true;
+        face.enableHeadRotation.isOn = false;
+        Assert.True(made.suppressHeadRotations);
+
+        // Saved with the face text inline; a project opened elsewhere rebuilds the file and the clip from it.
+        var saved = SaveLoad.SaveFlowData("Face").allFaceTrackData.Single();
+        Assert.Equal((Speech, 0.3f, true), (saved.faceTxt, saved.audioVolume, saved.suppressHeadRotations));
+        File.Delete(txt);
+        face.ClearTrack();
+        face.LoadTrackData(saved);
+        var loaded = (FaceData)face.TrackObjects.Single().Data.obj;
+        Assert.Equal(Speech, File.ReadAllText(loaded.faceDataPath));
+        Assert.Equal((3f, 0.3f), (face.TrackObjects.Single().Data.startTime, loaded.audioVolume));
+        Assert.NotEmpty(loaded.runtimeFaceAnimationData);
+    }
+
+    [Fact]
+    public void ARecordedTakeFillsItsClipAndRenamingTheToolboxItemRenamesItsClips()
+    {
+        StandInEngine.Reset();
+        var editor = ToolboxTests.Open();
+        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", editor.Timeline.transform.parent);
+        var edit = Add<ToolboxItemEdit>("ToolboxItemEdit", editor.Timeline.transform.parent);
+        TestKit.Wire(edit);
+        Character ava = editor.Loader.LoadedCharacters[0];
+        FaceTrack face = ava.faceTrack;
+        string folder = Paths.GetSaveFolderPath();
+        Directory.CreateDirectory(folder);
+        string txt = Path.Combine(folder, "Recording-1700000000.txt");
+        File.WriteAllText(txt, Speech);
+
+        // A take starts as a clip at the playhead; the recorder then hands over its face text.
+        face.GetRunTimeFaceData("", out _);   // (the recorder is looked up as the track first reads face data)
+        typeof(FaceTrack).GetMethod("CreateTrackObject", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(float) }, null)
+            .Invoke(face, new object[] { 0f });
+        var take = face.TrackObjects.Single();
+        face.AddFaceData(take, txt);
+        var data = (FaceData)take.Data.obj;
+        Assert.Equal(txt, data.faceDataPath);
+        Assert.NotEmpty(data.runtimeFaceAnimationData);
+        Assert.Equal((0f, 1f), (take.Data.startTime, (float)System.Math.Round(take.Data.stopTime, 2)));   // as long as its keys
+        var item = Assert.Single(ToolboxSelectionPanel.Instance.faceToolboxItems);
+        Assert.Equal(data.animationName, item.itemText.text);
+
+        edit.curItem = item;
+        edit.nameInput.text = "Greeting";
+        edit.SaveName();
+        Assert.Equal(("Greeting", "Greeting", "Greeting"), (item.itemText.text, item.data.animationName, data.animationName));
+        Assert.Null(edit.curItem);
+    }
+
+    static T Get<T>(object target, string name)
+    {
+        for (var type = target.GetType(); ; type = type.BaseType)
+        {
+            var f = type.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+            if (f != null) return (T)f.GetValue(target);
+        }
+    }
+}
