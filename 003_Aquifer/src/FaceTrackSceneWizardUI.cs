@@ -68,6 +68,7 @@ public class FaceTrackSceneWizardUI : Singleton<FaceTrackSceneWizardUI>
         StartCoroutine(InitializeCharacters());
             
         characterDropDown.onValueChanged.AddListener(OnCharacterDropDownChange);
+        faceCreationDropDown.onValueChanged.AddListener(SelectCreationOption);
         uploadAudioForFaceButton.onClick.AddListener(UploadAudioForFace);
         startRecordButton.onClick.AddListener(StartRecording);
         stopRecordButton.onClick.AddListener(StopRecording);

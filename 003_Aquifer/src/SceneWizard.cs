@@ -415,7 +415,8 @@ public class SceneWizard : Singleton<SceneWizard>
         // The index only goes up here and is set back to 0 by Reset.
         currentPathIndex++;
 
-        currentLine = new LineData { AudioFilePath = fileNameAudio, FaceFilePath = fileNameFace, };
+        // The recorder appends ".wav" to the path it is given, so the line points at that file.
+        currentLine = new LineData { AudioFilePath = fileNameAudio + ".wav", FaceFilePath = fileNameFace, };
         audioRecorder.StartRecording(fileNameAudio);
     }
 
@@ -789,7 +790,8 @@ public class SceneWizard : Singleton<SceneWizard>
     public void CreateTTSAudio(Action onCreated, string inputText)
     {
         //input text has been moved to the prosody script UI instead of the AudioFirst one
-        Character ttsCharacter = Characters[CurCharacterIndex];//ttsCharacter is the A/B Character
+        // CurCharacterIndex is the face wizard's pick among the timeline's characters.
+        Character ttsCharacter = AquiferTimelineController.Instance.Characters[CurCharacterIndex];//ttsCharacter is the A/B Character
 
         LastTTSInput = inputText;//need this for animation tweaking in the Face Capture UI
 
@@ -1020,11 +1022,11 @@ public class SceneWizard : Singleton<SceneWizard>
         yield return new WaitForEndOfFrame();
         // Playback waits until every loading job has ended, not only this generation.
         yield return new WaitUntil(() => !LoadingPanel.IsLoading());
+        // Reset(false) clears the wizard state but keeps the generated tracks; it stops the
+        // timeline, so it runs before playback starts.
+        Reset(false);
         AquiferTimelineController.Instance.SetPlayHeadStart();
         AquiferTimelineController.Instance.Play();
-        // Reset(false) clears the wizard state but keeps the generated tracks on the timeline that
-        // just began playing.
-        Reset(false);
     }
 
 }

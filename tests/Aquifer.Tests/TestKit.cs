@@ -22,10 +22,12 @@ using static TestScene;
 using DepthOfField = UnityEngine.Rendering.Universal.DepthOfField;
 
 // The editor scene (FlowMain) and a studio kit's Addressables content, as the project's classes need them.
-//   TestKit.Editor()   the editor scene's objects, awake (desktop UI, backend installed); returns its main parts
+//   TestKit.Editor(setUp)  the editor scene's objects, awake (desktop UI, backend installed); returns its main parts;
+//                      setUp(scene, root) may add to the scene before it wakes (LoadFlow passes it on)
 //   TestKit.Kit()      a kit "Kit" with a flow "Intro": stage scene "Stage", one character "Ava" (Animator, human bones,
 //                      ARKit blendshapes, an "Idle" animation, mood "Calm", look track); built in memory and found by
 //                      address through a catalog at <Root>/content/testkit (the Addressables stand-in gives registered assets)
+//                      (secondCharacter: a second character of that name, sharing Ava's moods, cast beside her)
 //   TestKit.LoadFlow(savePath, saveId)  signs in as TestKit.Uid, Kit() + Editor(), then AssetLoader.LoadKitAndFlow as the
 //                      dashboard calls it; returns once OnSceneLoaded was raised (the timeline is loaded)
 //   TestKit.Wire(c)    fills a component's unset serialized UI references as a saved scene holds them
@@ -50,7 +52,7 @@ public static class TestKit
 
     // ---- the kit ----
 
-    public static StudioKitData Kit(string kitName = "Kit", string flowName = "Intro")
+    public static StudioKitData Kit(string kitName = "Kit", string flowName = "Intro", string secondCharacter = null)
     {
         var character = Asset<CharacterData>("Ava");
         character.characterName = "Ava";
@@ -81,6 +83,14 @@ public static class TestKit
         {
             new CharacterLocation { character = character, location = new FlowLocator { position = Vector3.zero, rotation = Quaternion.identity, scale = Vector3.one, tags = new List<int>() } }
         };
+        if (secondCharacter != null)
+        {
+            var second = Asset<CharacterData>(secondCharacter);
+            second.characterName = secondCharacter;
+            second.characterPrefab = CharacterPrefab(secondCharacter);
+            (second.defaultMood, second.Moods, second.Emotes, second.Looks) = (calm, character.Moods, character.Emotes, character.Looks);
+            flow.selectedCharacterLocations.Add(new CharacterLocation { character = second, location = new FlowLocator { position = Vector3.right, rotation = Quaternion.identity, scale = Vector3.one, tags = new List<int>() } });
+        }
         flow.defaultAudioClips = new List<DefaultClip>();
         flow.defaultData = Asset<FlowSaveData>(flowName + "Default");
         flow.defaultData.cameraAspect = "16:9";
@@ -171,7 +181,7 @@ public static class TestKit
 
     // ---- the editor scene ----
 
-    public static EditorScene Editor()
+    public static EditorScene Editor(Action<EditorScene, GameObject> setUp = null)
     {
         StandIn.Backend.Install();
         // The app's statics as a fresh desktop start has them (other scenes' tests may change them).
@@ -293,6 +303,7 @@ public static class TestKit
         AssetLoader.OnSceneLoaded += loaded;
         void Unhook() { AssetLoader.OnSceneLoaded -= loaded; StandInEngine.Resetting -= Unhook; }
         StandInEngine.Resetting += Unhook;
+        setUp?.Invoke(s, root);   // a test's additions to the scene, before it wakes
         root.SetActive(true);
         StandInEngine.Frame();
         return s;
@@ -389,11 +400,11 @@ public static class TestKit
 
     // ---- loading a flow as the dashboard does ----
 
-    public static EditorScene LoadFlow(string savePath = "", string saveId = "", string kitName = "Kit", string flowName = "Intro")
+    public static EditorScene LoadFlow(string savePath = "", string saveId = "", string kitName = "Kit", string flowName = "Intro", Action<EditorScene, GameObject> setUp = null, string secondCharacter = null)
     {
         SignIn(Uid);
-        Kit(kitName, flowName);
-        var s = Editor();
+        Kit(kitName, flowName, secondCharacter);
+        var s = Editor(setUp);
         s.Loader.LoadedFlowSaveName = "";
         s.Loader.LoadedKitname = kitName;
         s.Loader.LoadKitAndFlow(flowName, kitName, savePath, saveId);
