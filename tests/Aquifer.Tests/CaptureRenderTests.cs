@@ -5,6 +5,10 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using UnityEngine.XR.ARFoundation;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
+using ARRecording;
 using Xunit;
 using static TestScene;
 
@@ -20,6 +24,7 @@ namespace Aquifer.Tests
         [Fact]
         public void FaceTrackTakeRecordsMp4AndWavThenSendsTheVideoForProcessing()
         {
+            StandInEngine.Reset();
             ScrollHandle(TestKit.LoadFlow());
             WebCamTexture.devices = new[] { new WebCamDevice("Stand-in Webcam", true) };
             var errors = WatchErrors();
@@ -75,6 +80,344 @@ namespace Aquifer.Tests
                 FlowUIManager.EnableStateChange = true;
             }
         }
+
+        // J41: the ARKit recorder turns the AR face session on in front of the character, previews the face rig's
+        // values on the character (and its mask), writes each frame's blendshapes and head, neck and twist rotations to
+        // the take's TXT while the mic records the WAV beside it, then turns AR off again. No face is ever tracked here
+        // and nothing updates the shapes: the test sets the rig's values as tracking would.
+        [Fact]
+        public void BlendShapeRecorderWritesTheFaceRigValuesEachFrameToATxtWithTheMicWav()
+        {
+            StandInEngine.Reset();
+            var editor = ScrollHandle(TestKit.LoadFlow());
+            var errors = WatchErrors();
+            try
+            {
+                var ava = UnityEngine.Object.FindObjectOfType<Character>();
+                var shapes = ScriptableObject.CreateInstance<Aquifer.AnimationCapture.BlendShapeDictionaryVariable>();
+                var pose = ScriptableObject.CreateInstance<Aquifer.AnimationCapture.PoseVariable>();
+                var tracked = ScriptableObject.CreateInstance<BoolVariable>();
+                var rotations = ScriptableObject.CreateInstance<BoolVariable>();
+                rotations.RuntimeValue = true;
+                var session = new GameObject("AR Session");
+                session.SetActive(false);
+                session.AddComponent<ARSession>();
+                var origin = new GameObject("AR Session Origin");
+                origin.SetActive(false);
+                origin.AddComponent<ARSessionOrigin>();
+                origin.AddComponent<ARPlaneManager>();
+                origin.AddComponent<ARFaceManager>().enabled = false;
+                var arCamera = new GameObject("AR Camera");
+                arCamera.transform.SetParent(origin.transform, false);
+                arCamera.AddComponent<Camera>();
+                arCamera.AddComponent<ARCameraManager>();
+                arCamera.AddComponent<ARPoseDriver>().enabled = false;
+                var face = new GameObject("AR Face");   // the face prefab's instance
+                face.transform.SetParent(origin.transform, false);
+                face.AddComponent<ARFace>();
+                Set(Set(Set(Set(face.AddComponent<Aquifer.AnimationCapture.ARFaceCapture>(), "currentBlendShapes", shapes), "curFacePose", pose), "shapeEnabled", tracked), "useMirroring", ScriptableObject.CreateInstance<BoolVariable>());
+                var model = new GameObject("FaceModel");
+                model.transform.SetParent(face.transform, false);
+                model.AddComponent<MeshFilter>();
+                var modelRenderer = model.AddComponent<MeshRenderer>();
+                var faceModel = model.AddComponent<PTEFaceModelMgr>();
+                var mask = new GameObject("Mask");
+                mask.SetActive(false);
+                mask.AddComponent<SkinnedMeshRenderer>().sharedMesh = ava.Renderer.sharedMesh;
+                Set(mask.AddComponent<FaceMaskSynchronizer>(), "targetRenderer", ava.Renderer);
+                mask.SetActive(true);
+
+                var capture = new GameObject("FaceCapture");
+                capture.SetActive(false);
+                var rig = Set(Set(Set(capture.AddComponent<Aquifer.AnimationCapture.FaceRigController>(), "ARCamera", arCamera.transform), "currentBlendShapes", shapes), "curFacePose", pose);
+                var recorder = capture.AddComponent<Aquifer.AnimationCapture.BlendShapeRecorder>();
+                foreach (var (field, value) in new (string, object)[] {
+                    ("timeStamper", ScriptableObject.CreateInstance<FloatVariable>()), ("timeMessageText", ScriptableObject.CreateInstance<StringVariable>()),
+                    ("shapeEnabled", tracked), ("captureRotation", rotations), ("currentBlendShapes", shapes), ("curFacePose", pose),
+                    ("audioRecorder", ScriptableObject.CreateInstance<AudioRecorder>()), ("ARSessionObjects", new List<GameObject> { session, origin }), ("maxRecordingTime", 60f) })
+                    Set(recorder, field, value);
+                capture.SetActive(true);
+                var faceTrack = UnityEngine.Object.FindObjectOfType<Aquifer.Flow.FaceTrack>();
+                var clip = UnityEngine.Object.Instantiate(Field<GameObject>(faceTrack, "trackObjectPrefab"), faceTrack.transform).GetComponentInChildren<Aquifer.Flow.UI.TrackObject>();
+                clip.SetTrack(faceTrack);
+                string txt = null, wav = null;
+                recorder.OnCountdownUpdate = (n, outline) => { };
+                recorder.OnRecordingStart = () => { };
+                recorder.OnAudioRecorded = (o, path) => wav = path;
+                Vector3 cameraWas = editor.Cameras.movieCamera.transform.position;
+
+                string folder = Aquifer.DataSerialization.Paths.GetSaveFolderPath();
+                recorder.StartRecording(folder, (o, path) => txt = path, ava, clip);
+                Assert.True(origin.activeSelf && origin.GetComponent<ARFaceManager>().subsystem.running && !origin.GetComponent<ARPlaneManager>().subsystem.running);
+                Assert.Equal(CameraFacingDirection.User, arCamera.GetComponent<ARCameraManager>().requestedFacingDirection);
+                Assert.False(editor.Cameras.movieCamera.GetComponent<Cinemachine.CinemachineBrain>().enabled);
+                Assert.Equal(52, shapes.Value.Count);   // every ARKit location, at 0
+                Assert.True(StandInEngine.RunUntil(() => recorder.RecorderState == Aquifer.AnimationCapture.AnimationRecorderState.Recording, 120));
+                // A face 40 cm in front of the AR camera, turned 30 degrees from looking at it, with the jaw half open.
+                Transform cam = arCamera.transform;
+                pose.RuntimeValue.position = cam.position + cam.forward * 0.4f;
+                pose.RuntimeValue.rotation = Quaternion.LookRotation(-cam.forward, Vector3.up) * Quaternion.Euler(0, 30, 0);
+                shapes.Value["jawOpen"] = 0.5f;
+                tracked.RuntimeValue = true;
+                StandInEngine.Frames(10);
+                System.Threading.Thread.Sleep(300);   // the microphone delivers in real time
+                int jaw = ava.Renderer.sharedMesh.GetBlendShapeIndex("jawOpen");
+                Assert.Equal(50f, ava.Renderer.GetBlendShapeWeight(jaw), 3);
+                Assert.Equal(50f, mask.GetComponent<SkinnedMeshRenderer>().GetBlendShapeWeight(jaw), 3);
+                var head = Quaternion.Euler(0, -30, 0);   // mirrored
+                Assert.True(Quaternion.Angle(head, ava.Head.localRotation) < 0.5f, ava.Head.localRotation.ToString());
+                faceModel.OnUpdated(face.GetComponent<ARFace>());
+                Assert.False(modelRenderer.enabled);   // an untracked face hides its model
+
+                recorder.StopRecording();
+                Assert.True(StandInEngine.RunUntil(() => txt != null));
+                Assert.Equal(Aquifer.AnimationCapture.AnimationRecorderState.Finished, recorder.RecorderState);
+                Assert.False(origin.activeSelf || session.activeSelf);
+                Assert.True(editor.Cameras.movieCamera.GetComponent<Cinemachine.CinemachineBrain>().enabled);
+                Assert.Equal(cameraWas, editor.Cameras.movieCamera.transform.position);
+                Assert.Equal(0f, ava.Renderer.GetBlendShapeWeight(jaw));
+                Assert.Matches(@"Recording-\d+\.txt$", txt);
+                Assert.Equal(Path.GetFullPath(folder), Path.GetFullPath(Path.GetDirectoryName(txt)));
+                Assert.Equal(Path.ChangeExtension(txt, ".wav"), wav);
+                Assert.True(new FileInfo(wav).Length > 44);
+                var lines = File.ReadAllLines(txt).Select(l => l.Split(',')).ToList();
+                var open = lines.Where(l => l[0] == "jawOpen" && float.Parse(l[1]) == 0.5f).Select(l => float.Parse(l[2])).ToList();
+                Assert.Equal(10, open.Count);
+                Assert.All(open.Zip(open.Skip(1), (a, b) => b - a), step => Assert.Equal(1f / 30, step, 3));
+                Assert.Equal(52, lines.Count(l => l.Length == 3 && l[2] == lines.Last(k => k[0] == "jawOpen")[2]));
+                var turned = lines.Where(l => l[0] == "localRotation").GroupBy(l => l[1]).ToDictionary(g => g.Key, g => g.Last().Skip(2).Take(4).Select(float.Parse).ToArray());
+                Assert.True(Quaternion.Angle(head, Q(turned["head"])) < 0.5f);
+                Assert.True(Quaternion.Angle(Quaternion.Euler(0, -12, 0), Q(turned["neck"])) < 0.5f);
+                Assert.True(Quaternion.Angle(Quaternion.Euler(0, -30, 0), Q(turned["twist"])) < 0.5f);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
+            }
+            finally { Application.logMessageReceived -= errors.Watch; }
+        }
+
+        static Quaternion Q(float[] v) => new Quaternion(v[0], v[1], v[2], v[3]);
+
+        // A serialized field declared on the component's class or a base class.
+        static T Field<T>(object target, string field)
+        {
+            for (var type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var f = type.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (f != null) return (T)f.GetValue(target);
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+
+        // J42: on the phone, "record" opens the AR view, "static snapshot" takes the AR camera's pose, and "done" adds
+        // a StaticCameraData clip at that pose, of the recorder's static duration, named after the character.
+        [Fact]
+        public void ARSnapshotAddsAStaticCameraClipAtTheARCameraPose()
+        {
+            var phone = Phone();
+            var errors = WatchErrors();
+            try
+            {
+                TimelineTrack.SetSelectedTrackAndObject(phone.Track, null);   // a tap on the camera track
+                Click(phone.Track, "addCamera");
+                Click(phone.Track, "recordStart");
+                Assert.True(phone.Origin.activeSelf && CameraMgr.arModeActive);
+                Assert.False(phone.Editor.Cameras.movieCamera.gameObject.activeSelf);
+                phone.ARCamera.transform.position = new Vector3(1, 1.5f, 3);   // where the device stands
+                phone.ARCamera.transform.rotation = Quaternion.Euler(10, 200, 0);
+                Click(phone.Track, "snapshotRecordInstance");
+                StandInEngine.Frame();
+                Assert.Equal("AR Static Ava 1", Get<InputField>(phone.Track, "recordingName").text);
+                Click(phone.Track, "doneRecord");
+
+                var clip = Assert.Single(phone.Track.TrackObjects);
+                var shot = Assert.IsType<StaticCameraData>(clip.Data.obj);
+                Assert.Equal(new Vector3(1, 1.5f, 3), shot.position);
+                Assert.True(Quaternion.Angle(Quaternion.Euler(10, 200, 0), Quaternion.Euler(shot.rotation)) < 0.01f);
+                Assert.Equal("AR Static Ava 1", shot.cameraName);
+                Assert.Equal(5f, clip.Data.stopTime - clip.Data.startTime, 3);
+                Assert.Same(shot, phone.Editor.Cameras.CameraAssets[0].CustomCameraData.Last());
+                Assert.False(phone.Origin.activeSelf);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
+            }
+            finally { Application.logMessageReceived -= errors.Watch; }
+        }
+
+        // J42: a free-hand AR move records the AR camera's transform while the timeline plays; "stop" and "done"
+        // give an FPSCameraData clip with those frames, named "AR Move <character> 1".
+        [Fact]
+        public void ARMoveRecordingGivesAnFpsCameraClipWithTheCameraFrames()
+        {
+            var phone = Phone();
+            var errors = WatchErrors();
+            try
+            {
+                TimelineTrack.SetSelectedTrackAndObject(phone.Track, null);   // a tap on the camera track
+                Click(phone.Track, "addCamera");
+                Click(phone.Track, "recordStart");
+                Click(phone.Track, "moveRecordButton");
+                Assert.True(StandInEngine.RunUntil(() => CameraTrackMobile.IsRecording, 150));   // after the 3 s countdown
+                for (int i = 0; i < 12; i++)   // the device moves; the capture keeps 8 frames a second of real time
+                {
+                    phone.ARCamera.transform.position = new Vector3(0.1f * i, 1.5f, 3);
+                    System.Threading.Thread.Sleep(40);
+                    StandInEngine.Frame();
+                }
+                Click(phone.Track, "recordStop");
+                Assert.Equal("AR Move Ava 1", Get<InputField>(phone.Track, "recordingName").text);
+                Click(phone.Track, "doneRecord");
+
+                var clip = Assert.Single(phone.Track.TrackObjects);
+                var move = Assert.IsType<FPSCameraData>(clip.Data.obj);
+                Assert.InRange(move.frames.Count, 3, 12);   // at most one a frame
+                Assert.True(move.frames.Zip(move.frames.Skip(1), (a, b) => b.pos.x >= a.pos.x && b.timeSinceStart > a.timeSinceStart).All(x => x));
+                Assert.True(move.frames.Last().pos.x > move.frames[0].pos.x);
+                Assert.Equal("AR Move Ava 1", move.cameraName);
+                Assert.Equal(move.duration, clip.Data.stopTime - clip.Data.startTime, 2);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
+            }
+            finally { Application.logMessageReceived -= errors.Watch; }
+        }
+
+        // J43: on a flow made for AR the camera tracks hide and the AR button shows; AR mode opens the AR camera with
+        // plane detection, sets the character half size 3 m in front of it and waits for a floor (none is ever found
+        // here). Placement moves on to sizing, then to play/record, which turns the mic off; AR mode closes back to the
+        // character as it was. The record buttons are bound by Init, empty in this snapshot, so no MP4 is made.
+        [Fact]
+        public void ARModeOpensTheARCameraWithTheCharacterToPlaceAndClosesBackToTheScene()
+        {
+            var phone = Phone(isAR: true);
+            var errors = WatchErrors();
+            try
+            {
+                var ar = phone.AR;
+                var ava = UnityEngine.Object.FindObjectOfType<Character>().transform;
+                Vector3 at = ava.position;
+                Assert.True(ar.EnableARModeBtn.gameObject.activeSelf);
+                Assert.False(phone.Track.transform.parent.gameObject.activeSelf);
+
+                ar.ToggleARMode();
+                StandInEngine.Frames(20);   // the half-second transition
+                Assert.True(phone.Origin.activeSelf && phone.Origin.GetComponent<ARPlaneManager>().subsystem.running);
+                Assert.Equal(2, phone.ARCamera.depth);
+                Assert.True(phone.ARCamera.GetComponent<ARCameraBackground>().enabled);
+                Assert.Equal(Vector3.one * 0.5f, ava.localScale);
+                Assert.True(Vector3.Distance(phone.ARCamera.transform.position + phone.ARCamera.transform.forward * 3f, ava.position) < 0.001f);
+                Assert.True(Field<GameObject>(ar, "mapAreaPanel").activeSelf);   // no floor found yet
+                Assert.False(Get<Button>(ar, "gotIt").interactable);
+
+                ar.SwitchState(ARRecordState.SizingMode);
+                ar.SwitchState(ARRecordState.DoneMode);   // not from sizing
+                Assert.Equal(ARRecordState.SizingMode, Field<ARRecordState>(ar, "currentState"));
+                ar.MicToggle(true);
+                Assert.Equal(ARRecording.AudioType.MicOnly, Field<ARRecording.AudioType>(ar, "recordingType"));
+                ar.SwitchState(ARRecordState.PlayRecordMode);
+                Assert.Equal(ARRecording.AudioType.AppOnly, Field<ARRecording.AudioType>(ar, "recordingType"));
+                Assert.True(Get<Button>(ar, "startRecordBtn").gameObject.activeSelf);
+
+                ar.ToggleARMode();
+                StandInEngine.Frames(20);
+                Assert.False(phone.Origin.activeSelf);
+                Assert.Equal(at, ava.position);
+                Assert.Equal(Vector3.one, ava.localScale);
+                Assert.True(ar.EnableARModeBtn.gameObject.activeSelf);
+                Assert.Equal(ARRecordState.None, Field<ARRecordState>(ar, "currentState"));
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
+            }
+            finally { Application.logMessageReceived -= errors.Watch; }
+        }
+
+        internal sealed class PhoneScene
+        {
+            public TestKit.EditorScene Editor;
+            public CameraTrackMobile Track;
+            public RecordingARController AR;
+            public Camera ARCamera;
+            public GameObject Origin;
+        }
+
+        // The phone's editor: the app poses as iOS with the mobile interface, the mobile camera track, the AR session
+        // and origin on the camera manager, the camera recorder and the AR recording controller, as the scene holds them;
+        // more(phone, root) adds to the scene before it wakes.
+        internal static PhoneScene Phone(bool isAR = false, Action<PhoneScene, GameObject> more = null)
+        {
+            StandInEngine.Reset();
+            var phone = new PhoneScene();
+            // The phone's statics back as a desktop start has them, for the tests after this one.
+            void Unhook() { PlatformUISelector.IsAquiferMobilePlatform = false; FlowUIManager.OnUIStateChange = null; StandInEngine.Resetting -= Unhook; }
+            StandInEngine.Resetting += Unhook;
+            phone.Editor = ScrollHandle(TestKit.LoadFlow(setUp: (s, root) =>
+            {
+                Application.platform = RuntimePlatform.IPhonePlayer;
+                PlatformUISelector.IsAquiferMobilePlatform = true;
+                Resources.Load<Aquifer.Flow.StudioKitData>("StandInAddressables/Kit").presetFlowData[0].isAR = isAR;
+                var locator = root.GetComponentInChildren<AquiferUIComponentLocator>(true);
+                foreach (string part in new[] { "_characterFlowPrefabInstance", "_audioTrack", "_flowsPanel", "_timeController", "_stageName" })
+                    Set(locator, part + "Mobile", Field<object>(locator, part + "Desktop"));
+
+                TestKit.Wire(Add<ShelfPositioner>("Shelf", root.transform));
+                var ar = new GameObject("RecordingAR");   // its own canvas, awake before the editor's tracks ask for it
+                ar.SetActive(false);
+                phone.AR = ar.AddComponent<RecordingARController>();
+                Set(phone.AR, "handlePrefab", Prefab("CharacterHandle", go => TestKit.Wire(go.AddComponent<CharacterLatcher>())));
+                Set(phone.AR, "recordingARCanvas", Add<Canvas>("Canvas", ar.transform));
+                Set(phone.AR, "captureCamera", new GameObject("CaptureCamera").AddComponent<Camera>());
+                Set(phone.AR, "scaleMinMax", new Vector2(0.1f, 2f));
+                TestKit.Wire(phone.AR);
+                foreach (string hold in new[] { "rewindBtn", "fastForwardBtn" })
+                    Set(phone.AR, hold, Add<Button>(hold, ar.transform).gameObject.AddComponent<ButtonHoldHandler>());
+                ar.SetActive(true);
+
+                var session = Add<ARSession>("AR Session", root.transform);
+                session.gameObject.SetActive(false);
+                phone.Origin = new GameObject("AR Session Origin");
+                phone.Origin.transform.SetParent(root.transform, false);
+                phone.Origin.SetActive(false);
+                var origin = phone.Origin.AddComponent<ARSessionOrigin>();
+                foreach (var part in new[] { typeof(ARPlaneManager), typeof(ARFaceManager), typeof(ARRaycastManager) })
+                    phone.Origin.AddComponent(part);
+                phone.ARCamera = origin.camera = new GameObject("AR Camera").AddComponent<Camera>();
+                phone.ARCamera.transform.SetParent(phone.Origin.transform, false);
+                foreach (var part in new[] { typeof(ARCameraManager), typeof(ARPoseDriver), typeof(ARCameraBackground) })
+                    phone.ARCamera.gameObject.AddComponent(part);
+                Set(Set(Set(s.Cameras, "arSession", session), "worldAROrigin", origin), "targetARCam", phone.ARCamera);
+
+                var recorder = Add<Aquifer.CameraCapture.CameraRecorder>("CameraRecorder", root.transform);
+                Set(Set(Set(recorder, "timeStamper", ScriptableObject.CreateInstance<FloatVariable>()), "timeMessageText", ScriptableObject.CreateInstance<StringVariable>()), "maxRecordingTime", 60f);
+                TestKit.Wire(recorder);
+                var scale = Field<Slider>(recorder, "preRecordScaleSlider").gameObject.AddComponent<SliderSnap>();
+                Set(Set(scale, "sliderSnapValues", new[] { 0.2f, 1f }), "snapValueLabelPrefab", Prefab("SnapLabel", go => go.AddComponent<Text>()).GetComponent<Text>());
+
+                var desktop = Field<Aquifer.Flow.UI.TimelineTrack>(locator, "_cameraTrackDesktop");
+                desktop.gameObject.SetActive(false);
+                var track = phone.Track = Add<CameraTrackMobile>("CameraTrackMobile", desktop.transform.parent);
+                track.trackObject = desktop.trackObject;
+                foreach (string field in new[] { "trackObjectPrefab", "trackSelectedState", "deselectState" })
+                    Set(track, field, Field<object>(desktop, field));
+                var palette = Set(ScriptableObject.CreateInstance<ColorPalette>(), "Colors", new List<Color> { Color.white, Color.cyan });
+                foreach (string state in new[] { "editState", "cameraRecordSelect", "cameraRecordStart", "postRecordState", "advancedRecordSettings" })
+                {
+                    var data = ScriptableObject.CreateInstance<UIStateData>();
+                    data.name = data.stateName = state;
+                    data.palette = palette;
+                    Set(track, state, data);
+                }
+                Set(track, "countdownText", Add<Text>("Text", Ui("Countdown", root.transform).transform));   // shown in its own panel
+                Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
+                Set(track, "menuItemPrefab", Prefab("CameraMenuItem", go => { go.AddComponent<Button>(); Add<Text>("Label", go.transform).gameObject.AddComponent<PaletteColorSetter>(); }));
+                TestKit.Wire(track);
+                Set(locator, "_cameraTrackMobile", track);
+                // The phone's UI states each show their panel (leaving a state hides its panel's parents on mobile).
+                foreach (var state in new[] { "editState", "cameraRecordSelect", "cameraRecordStart", "postRecordState", "advancedRecordSettings", "trackSelectedState", "deselectState" }
+                    .Select(f => Field<UIStateData>(track, f)).Concat(new[] { s.FlowState, s.NewSceneState, s.DashboardState, s.SavedScenesState }))
+                    Set(Ui(state.name + "Panel", s.Ui.transform).AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { state });
+                more?.Invoke(phone, root);
+            }));
+            var characterTracks = UnityEngine.Object.FindObjectOfType<CharacterTracksController>();
+            phone.Track.characterTracksController = characterTracks;   // the scene's references to the character's tracks
+            Set(phone.Editor.Cameras, "characterTracksController", characterTracks);
+            return phone;
+        }
+
+        static void Click(object target, string button) => Get<Button>(target, button).onClick.Invoke();
 
         // J44: no device gives a microphone here, so the recorder runs with the mic off.
         [Fact]

@@ -295,6 +295,41 @@ public class UtilityTests
         Assert.Equal(0, sentence.num_words);
     }
 
+    // J51: with isActive set, the loaded timeline's camera track is rebuilt with one cut per sentence, from its
+    // first word's start to its last word's end, on the speaker's default camera (speakers past the cast take the
+    // first character's).
+    [Fact]
+    public void ActiveSpeechMakesOneCameraCutPerSentenceOnTheSpeakersCamera()
+    {
+        StandInEngine.Reset();
+        SpeechExtraction speech = null;
+        var errors = WatchErrors(out var watch);
+        try
+        {
+            var phone = Aquifer.Tests.CaptureRenderTests.Phone(more: (p, root) =>
+            {
+                Resources.Load<GameObject>("Prefabs/Ava").GetComponent<Character>().isAutogenerateCamerasEnabled = true;
+                speech = TestScene.Add<SpeechExtraction>("Speech", root.transform);
+                speech.isActive = true;
+                speech.cameraTrackMobile = p.Track;
+                speech.jsonFile = new TextAsset("{\"whole_clip\":{\"num_speakers\":2,\"audio_clip_duration\":6}," +
+                    "\"sentences\":[{\"speaker\":0,\"transcript\":\"Hi there\",\"word_start_times\":[0.5,1.0],\"word_end_times\":[0.9,2.0]}," +
+                    "{\"speaker\":1,\"transcript\":\"Hello\",\"word_start_times\":[3.0],\"word_end_times\":[4.5]}]}");
+            });
+
+            var cuts = phone.Track.TrackObjects.OrderBy(o => o.Data.startTime).Select(o => o.Data).ToList();
+            Assert.Equal(new[] { 0.5f, 2.0f, 3.0f, 4.5f }, cuts.SelectMany(c => new[] { c.startTime, c.stopTime }).Select(t => (float)Math.Round(t, 2)));
+            var ava = UnityEngine.Object.FindObjectOfType<Character>();
+            Assert.All(cuts, c => Assert.Same(ava.CamData[CameraPresetMgr.DefaultCameraPresetIndex], c.obj));
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            Application.logMessageReceived -= watch;
+            if (speech != null) Aquifer.Flow.AquiferTimelineController.OnTimelineLoaded -= speech.GenerateCameras;
+        }
+    }
+
     [Fact]
     public void ACaptureLoadsFromThePersistentFolderAndPlaysItsSnapshots()
     {
