@@ -262,9 +262,9 @@ public class BackendTests
         Set(quickCreate, "quickCreateItemPrefab", suggestionPrefab);
         Set(quickCreate, "quickCreateItemParent", Ui("Suggestions", quickCreate.transform).transform);
 
-        // The callable answers at once, so the answer is shown when the call returns.
+        // The callable answers a frame later, as a remote call does; the suggestion shows then.
         var asked = panel.GetAiRecommendation("She waves hello to a friend");
-        Assert.True(asked.IsCompleted);
+        Assert.True(StandInEngine.RunUntil(() => asked.IsCompleted, 10));
         Assert.Null(asked.Exception);
 
         var shown = Assert.Single(quickCreate.instantiatedQuickCreateItems);
@@ -273,7 +273,7 @@ public class BackendTests
 
         // A request that shares no word with any asset is answered as outside the prompt's scope.
         asked = panel.GetAiRecommendation("xyzzy plugh");
-        Assert.True(asked.IsCompleted);
+        Assert.True(StandInEngine.RunUntil(() => asked.IsCompleted, 10));
         Assert.Equal(panel.errorMsgs[7], warning.text);
     }
 }

@@ -110,9 +110,9 @@ public class ProsodyTests
         ProsodyScriptUI panel = ScriptPanel();
         DesktopManager desktop = DashboardTests.Scene(out GameObject root);
         Set(desktop, "mainFlowState", editor.FlowState);
-        // The DesktopManager wakes first and subscribes to the scripts access: the stand-in callable answers within
-        // ProsodyManager's Awake, where the real one answers frames later.
-        root.GetComponentInChildren<ProsodyManager>(true).transform.SetAsLastSibling();
+        // The script id field and button stay hidden until the backend grants the user scripts access.
+        desktop.TempProsodyScriptIdGO.SetActive(false);
+        desktop.TempProsodyScriptButtonGO.SetActive(false);
         var exceptions = new List<string>();
         Application.LogCallback watch = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
         Application.logMessageReceived += watch;

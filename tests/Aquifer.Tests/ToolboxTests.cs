@@ -224,6 +224,23 @@ public class ToolboxTests : System.IDisposable
     // ---- J21 AI search and Quick Create ----
 
     [Fact]
+    public void AiSearchShowsTheAnimationsWhoseTagsTheServiceFoundAfterTheTextFilterHidesThem()
+    {
+        StandInEngine.Reset();
+        Open();
+        Tool("animation").isOn = true;
+        var errors = Aquifer.Tests.SpeechTests.Errors();
+
+        // No name or tag holds the words as typed, so the text filter hides every item at once; the "search" prompt's
+        // answer (the tag "greeting") comes back frames later and shows Wave again.
+        Toolbox.ToolboxFilterSearch("a friendly greeting");
+        Assert.Empty(Shown());
+        Assert.True(StandInEngine.RunUntil(() => Shown().Count > 0, 10));
+        Assert.Equal(new[] { "Wave" }, Shown());
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void QuickCreatePlacesTheSuggestedClipsOnTheCharactersTracksAtThePlayhead()
     {
         StandInEngine.Reset();

@@ -127,19 +127,26 @@ namespace Firebase.Functions
 
         public Task<HttpsCallableResult> CallAsync() => CallAsync(null);
 
-        // Runs the handler at once on the calling thread; the task is already complete (or faulted) on return.
+        // A round trip, as over the network: the caller is taken now, the handler runs on the main thread at the start
+        // of the next frame, and the task completes (or faults) there, never before CallAsync returns. StandInEngine.Reset
+        // drops a call not yet answered. (A caller blocking the main thread on the task before then would wait forever.)
         public Task<HttpsCallableResult> CallAsync(object data)
         {
-            try
+            var caller = FirebaseAuth.GetAuth(functions.App).CurrentUser;
+            var answer = new TaskCompletionSource<HttpsCallableResult>();
+            StandInEngine.Post(() =>
             {
-                var caller = FirebaseAuth.GetAuth(functions.App).CurrentUser;
-                object result = FunctionsHost.Call(name, data, caller);
-                return Task.FromResult(new HttpsCallableResult(LocalStore.Plain(result, true)));
-            }
-            catch (FunctionsException e)
-            {
-                return Task.FromException<HttpsCallableResult>(e);
-            }
+                try
+                {
+                    object result = FunctionsHost.Call(name, data, caller);
+                    answer.SetResult(new HttpsCallableResult(LocalStore.Plain(result, true)));
+                }
+                catch (FunctionsException e)
+                {
+                    answer.SetException(e);
+                }
+            });
+            return answer.Task;
         }
     }
 

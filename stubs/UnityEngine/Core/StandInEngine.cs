@@ -164,9 +164,12 @@ namespace UnityEngine
         }
 
         // Between tests: destroys every object, clears scenes, coroutines, time, posted actions, then raises Resetting.
+        // The calling thread becomes the main thread, with the engine's context between frames too, as Unity's main
+        // thread always has it: an await begun there resumes on it at a frame's start.
         public static void Reset()
         {
             mainThreadId = Thread.CurrentThread.ManagedThreadId;
+            SynchronizationContext.SetSynchronizationContext(PostingContext.Instance);
             Object.DestroyEverything();
             Coroutines.Clear();
             Lifecycle.Clear();
