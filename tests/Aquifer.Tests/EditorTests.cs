@@ -14,25 +14,18 @@ using static TestScene;
 // The editor: load a flow (J17), save it (J18), open a saved project (J8), quit (J19).
 public class EditorTests
 {
-    // Errors and exceptions logged while the action runs.
-    static List<string> Watch(System.Action action)
+    static string Field(object target, string name) => Get<TMP_Text>(target, name)?.text;
+
+    // The editor opened on a kit and flow of the dashboard's choosing; returns once the dashboard state is shown again.
+    static TestKit.EditorScene OpenMissing(string flowName, string kitName, List<UIStateData> states)
     {
-        var errors = new List<string>();
-        void Log(string message, string trace, LogType type)
-        {
-            if (type == LogType.Exception || type == LogType.Error) errors.Add(message + " " + trace);
-        }
-        Application.logMessageReceived += Log;
-        try { action(); }
-        finally { Application.logMessageReceived -= Log; }
-        return errors;
+        TestScene.SignIn(TestKit.Uid);
+        TestKit.Kit();
+        var editor = TestKit.Editor();
+        editor.Loader.LoadKitAndFlow(flowName, kitName, "", "");
+        Assert.True(StandInEngine.RunUntil(() => states.Contains(editor.DashboardState)));
+        return editor;
     }
-
-    static string Field(object target, string name) =>
-        (target.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target) as TMP_Text)?.text;
-
-    static T Get<T>(object target, string name) =>
-        (T)target.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target);
 
     // ---- J17 load a flow ----
 
@@ -65,11 +58,7 @@ public class EditorTests
         FlowUIManager.OnUIStateChange += states.Add;
         try
         {
-            TestScene.SignIn(TestKit.Uid);
-            TestKit.Kit();
-            var editor = TestKit.Editor();
-            editor.Loader.LoadKitAndFlow("Intro", "NoSuchKit", "", "");
-            Assert.True(StandInEngine.RunUntil(() => states.Contains(editor.DashboardState)));
+            var editor = OpenMissing("Intro", "NoSuchKit", states);
 
             Assert.Equal("StudioKit not found", Field(editor.Message, "desktopTitle"));
             Assert.Equal("NoSuchKit", Field(editor.Message, "desktopInfo"));
@@ -86,11 +75,7 @@ public class EditorTests
         FlowUIManager.OnUIStateChange += states.Add;
         try
         {
-            TestScene.SignIn(TestKit.Uid);
-            TestKit.Kit();
-            var editor = TestKit.Editor();
-            editor.Loader.LoadKitAndFlow("NoSuchFlow", "Kit", "", "");
-            Assert.True(StandInEngine.RunUntil(() => states.Contains(editor.DashboardState)));
+            var editor = OpenMissing("NoSuchFlow", "Kit", states);
 
             Assert.Equal("Flow Not Found", Field(editor.Message, "desktopTitle"));
             Assert.Equal("NoSuchFlow", Field(editor.Message, "desktopInfo"));

@@ -28,8 +28,9 @@ using DepthOfField = UnityEngine.Rendering.Universal.DepthOfField;
 //                      ARKit blendshapes, an "Idle" animation, mood "Calm", look track); built in memory and found by
 //                      address through a catalog at <Root>/content/testkit (the Addressables stand-in gives registered assets)
 //                      (secondCharacter: a second character of that name, sharing Ava's moods, cast beside her)
-//   TestKit.LoadFlow(savePath, saveId)  signs in as TestKit.Uid, Kit() + Editor(), then AssetLoader.LoadKitAndFlow as the
-//                      dashboard calls it; returns once OnSceneLoaded was raised (the timeline is loaded)
+//   TestKit.LoadFlow(savePath, saveId)  signs in as TestKit.Uid, Kit() (dress(kit) may change it) + Editor(), then
+//                      AssetLoader.LoadKitAndFlow as the dashboard calls it; returns once OnSceneLoaded was raised (the
+//                      timeline is loaded)
 //   TestKit.Wire(c)    fills a component's unset serialized UI references as a saved scene holds them
 public static class TestKit
 {
@@ -228,7 +229,8 @@ public static class TestKit
         Set(toolbox, "toolboxItemMoodPrefab", Item<ToolboxSelectionItemMood>());
         Set(toolbox, "toolboxItemEmotePrefab", Item<ToolboxSelectionItemEmote>());
         Set(toolbox, "toolboxItemLookPrefab", Item<ToolboxSelectionItemLook>());
-        toolbox.previewPrefab = Prefab("ToolboxPreview", go => { });
+        // The hover preview box: a coloured panel with the item's name.
+        toolbox.previewPrefab = Prefab("ToolboxPreviewBox", go => { go.AddComponent<Image>(); Add<TMPro.TextMeshProUGUI>("Name", go.transform); });
         // The properties panel shows with the editor's UI state.
         var propertiesHolder = Ui("PropertiesPanel", s.Ui.transform);
         Set(propertiesHolder.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { s.FlowState });
@@ -247,10 +249,10 @@ public static class TestKit
         var locator = Add<AquiferUIComponentLocator>("UIComponentLocator", root.transform);
         var flows = Ui("FlowsPanel", root.transform);
         flows.GetComponent<RectTransform>().sizeDelta = new Vector2(1500, 300);
-        var cameraTrack = Track<CameraTrackDesktop, CameraData>("CameraTrack", Ui("CameraTracks", root.transform).transform);
-        var audioTrack = Track<AudioTrack, AudioData>("AudioTrack", root.transform);
+        var cameraTrack = Track<CameraTrackDesktop, CameraData>("CameraTrack", Ui("CameraTracks", root.transform).transform, s.FlowState);
+        var audioTrack = Track<AudioTrack, AudioData>("AudioTrack", root.transform, s.FlowState);
         audioTrack.gameObject.AddComponent<AudioSource>();
-        Set(locator, "_characterFlowPrefabInstanceDesktop", CharacterTracksPrefab());
+        Set(locator, "_characterFlowPrefabInstanceDesktop", CharacterTracksPrefab(s.FlowState));
         Set(locator, "_cameraTrackDesktop", cameraTrack);
         Set(locator, "_audioTrackDesktop", audioTrack);
         Set(locator, "_flowsPanelDesktop", flows);
@@ -293,11 +295,32 @@ public static class TestKit
             Wire(c);
         // The choice box's save-name field belongs to the dashboard's export dialog (it asks DesktopManager); the editor's box has none.
         s.Choice.fileName = null;
+        // The toolbox's item list sits beside the panel, not in it (its Add methods read the listed items' labels while
+        // the panel is hidden); each dropdown sits in its own row, which the tools show or hide; the mood tool's tabs are
+        // buttons with their background image; Quick Create's panel starts hidden.
+        Set(toolbox, "itemTransformParent", Ui("ToolboxItems", root.transform).transform);
+        foreach (var dropdown in new Component[] { toolbox.characterDropdown, toolbox.categoryDropdown })
+            dropdown.transform.SetParent(Ui(dropdown.name + "Row", toolbox.transform).transform, false);
+        foreach (string tab in new[] { "tab1", "tab2" })
+            Get<Button>(toolbox, tab).gameObject.AddComponent<Image>();
+        toolbox.QuickCreatePanel.SetActive(false);
+        // The properties panel's time fields show the clip's times as placeholders; its camera section holds one
+        // neck-lock row per character (the row holds its label and dropdown itself: it is made while the panel is
+        // hidden, when only the row's own components are found).
+        foreach (string field in new[] { "lowValueInput", "highValueInput" })
+        {
+            var input = Get<TMPro.TMP_InputField>(properties, field);
+            input.placeholder = Add<TMPro.TextMeshProUGUI>("Placeholder", input.transform);
+        }
+        Set(properties, "eyeLockPrefab", Prefab("EyeLockRow", go =>
+        {
+            go.AddComponent<TMPro.TextMeshProUGUI>();
+            go.AddComponent<TMPro.TMP_Dropdown>();
+        }));
         // The message boxes start hidden.
         foreach (Component box in new Component[] { s.Message, s.Choice })
-            ((GameObject)box.GetType().GetField("panel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box)).SetActive(false);
-        s.Quit = (Button)typeof(NavPanel).GetField("quit", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(s.Nav);
-        s.Save = (Button)typeof(NavPanel).GetField("save", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(s.Nav);
+            Get<GameObject>(box, "panel").SetActive(false);
+        (s.Quit, s.Save) = (Get<Button>(s.Nav, "quit"), Get<Button>(s.Nav, "save"));
 
         UnityEngine.Events.UnityAction<string> loaded = path => { s.Loaded = true; s.LoadedPath = path; };
         AssetLoader.OnSceneLoaded += loaded;
@@ -309,7 +332,13 @@ public static class TestKit
         return s;
     }
 
-    static GameObject Item<T>() where T : ToolboxSelectionItem => Prefab(typeof(T).Name, go => Wire(go.AddComponent<T>()));
+    // A toolbox item can be dragged: a canvas group fades the dragged copy, a layout element keeps it in the list.
+    static GameObject Item<T>() where T : ToolboxSelectionItem => Prefab(typeof(T).Name, go =>
+    {
+        Wire(go.AddComponent<T>());
+        go.AddComponent<CanvasGroup>();
+        go.AddComponent<LayoutElement>();
+    });
 
     static UIStateData State(string name)
     {
@@ -318,40 +347,55 @@ public static class TestKit
         return state;
     }
 
-    // A track and the kind of clip data it holds.
-    static T Track<T, TData>(string name, Transform parent) where T : TimelineTrack where TData : ScriptableObject
+    // A track, the kind of clip data it holds, its clip prefab, its selection event asset and UI states; its own states
+    // (clip editing, the face track's takes) show the editor (edit).
+    static T Track<T, TData>(string name, Transform parent, UIStateData edit) where T : TimelineTrack where TData : ScriptableObject
     {
         var track = Add<T>(name, parent);
         track.trackObject = ScriptableObject.CreateInstance<TrackType>();
         Set(track.trackObject, "typeReference", new TypeReferences.TypeReference(typeof(TData)));
-        Set(track, "trackObjectPrefab", TrackObjectPrefab(name + "Object"));
+        Set(track, "trackObjectPrefab", ClipPrefab(name + "Object"));
         Set(track, "trackSelectedState", State(name + "Selected"));
         Set(track, "deselectState", State(name + "Deselected"));
+        Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
+        foreach (var f in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f => f.FieldType == typeof(UIStateData)))
+            f.SetValue(track, edit);
         return track;
     }
 
-    static GameObject TrackObjectPrefab(string name) => Prefab(name, go =>
+    // A clip as the timeline's prefab holds it: a root, the range slider under it with its handles, the clip under the
+    // slider (the slider finds its clip below it, the clip its slider above it), and the clip's label laid out by a
+    // layout group.
+    static GameObject ClipPrefab(string name) => Prefab(name, root =>
     {
-        var trackObject = go.AddComponent<TrackObject>();
-        var slider = Add<TrackSlider>("Slider", go.transform);
-        Set(trackObject, "m_Slider", slider);
-        Set(trackObject, "parent", go);
-        trackObject.labelContainer = Ui("Label", go.transform).transform;
-        Add<TMPro.TextMeshProUGUI>("Text", trackObject.labelContainer);
+        root.AddComponent<TrackObjectRoot>();
+        root.AddComponent<CanvasGroup>();
+        var slider = Add<TrackSlider>("Slider", root.transform);
+        slider.LowHandleRect = Ui("LowHandle", slider.transform).GetComponent<RectTransform>();
+        slider.HighHandleRect = Ui("HighHandle", slider.transform).GetComponent<RectTransform>();
+        var clip = Add<TrackObject>("Clip", slider.transform);
+        Add<CanvasGroup>("Body", clip.transform);
+        Set(clip, "m_Slider", slider);
+        Set(clip, "parent", root);
+        clip.labelContainer = Ui("Label", clip.transform).transform;
+        clip.labelContainer.gameObject.AddComponent<HorizontalLayoutGroup>();
+        clip.labelContainer.gameObject.AddComponent<ContentSizeFitter>();
+        Add<TMPro.TextMeshProUGUI>("Text", clip.labelContainer);
         Wire(slider);
-        Wire(trackObject);
+        Wire(clip);
     });
 
-    // One character's track group: body, face, expression and look tracks.
-    static GameObject CharacterTracksPrefab() => Prefab("CharacterTracks", go =>
+    // One character's track group: body, face, expression and look tracks; emote clips use the expression track's clip prefab.
+    static GameObject CharacterTracksPrefab(UIStateData edit) => Prefab("CharacterTracks", go =>
     {
         var controller = go.AddComponent<CharacterTracksController>();
-        var body = Track<BodyTrack, AnimationData>("BodyTrack", go.transform);
+        var body = Track<BodyTrack, AnimationData>("BodyTrack", go.transform, edit);
         body.gameObject.AddComponent<BodyTrackToolboxMenu>();
-        var face = Track<FaceTrack, FaceData>("FaceTrack", go.transform);
-        var expression = Track<ExpressionTrack, ExpressionData>("ExpressionTrack", go.transform);
+        var face = Track<FaceTrack, FaceData>("FaceTrack", go.transform, edit);
+        var expression = Track<ExpressionTrack, ExpressionData>("ExpressionTrack", go.transform, edit);
         expression.gameObject.AddComponent<CanvasGroup>();
-        var look = Track<LookTrack, LookTrackData>("LookTrack", go.transform);
+        expression.secondaryTrackObject = Get<GameObject>(expression, "trackObjectPrefab");
+        var look = Track<LookTrack, LookTrackData>("LookTrack", go.transform, edit);
         foreach (TimelineTrack track in new TimelineTrack[] { body, face, expression, look })
         {
             track.characterTracksController = controller;
@@ -400,16 +444,21 @@ public static class TestKit
 
     // ---- loading a flow as the dashboard does ----
 
-    public static EditorScene LoadFlow(string savePath = "", string saveId = "", string kitName = "Kit", string flowName = "Intro", Action<EditorScene, GameObject> setUp = null, string secondCharacter = null)
+    public static EditorScene LoadFlow(string savePath = "", string saveId = "", string kitName = "Kit", string flowName = "Intro", Action<EditorScene, GameObject> setUp = null, string secondCharacter = null, Action<StudioKitData> dress = null)
     {
         SignIn(Uid);
-        Kit(kitName, flowName, secondCharacter);
+        var kit = Kit(kitName, flowName, secondCharacter);
+        dress?.Invoke(kit);
         var s = Editor(setUp);
         s.Loader.LoadedFlowSaveName = "";
         s.Loader.LoadedKitname = kitName;
         s.Loader.LoadKitAndFlow(flowName, kitName, savePath, saveId);
         Assert.True(StandInEngine.RunUntil(() => s.Loaded));
         StandInEngine.Frame();
+        // The camera and audio tracks name the first character's track group (their clip headers and the camera reseed
+        // read its character).
+        s.Timeline.cameraTrack.characterTracksController = s.Timeline.audioTrack.characterTracksController =
+            s.Timeline.cleanupObjects[0].GetComponent<CharacterTracksController>();
         return s;
     }
 }

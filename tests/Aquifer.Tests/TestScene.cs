@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Aquifer.Firebase;
@@ -30,12 +31,35 @@ public static class TestScene
     // Sets a serialized field, private ones included, as the inspector does.
     public static T Set<T>(T target, string field, object value)
     {
+        SerializedField(target, field).SetValue(target, value);
+        return target;
+    }
+
+    // Reads a serialized field, private ones included.
+    public static T Get<T>(object target, string field) => (T)SerializedField(target, field).GetValue(target);
+
+    static FieldInfo SerializedField(object target, string field)
+    {
         for (var type = target.GetType(); type != null; type = type.BaseType)
         {
             var f = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (f != null) { f.SetValue(target, value); return target; }
+            if (f != null) return f;
         }
         throw new System.MissingFieldException(target.GetType().Name, field);
+    }
+
+    // The errors and exceptions logged while the action runs.
+    public static List<string> Watch(System.Action action)
+    {
+        var errors = new List<string>();
+        void Log(string message, string trace, LogType type)
+        {
+            if (type == LogType.Exception || type == LogType.Error) errors.Add(message + "\n" + trace);
+        }
+        Application.logMessageReceived += Log;
+        try { action(); }
+        finally { Application.logMessageReceived -= Log; }
+        return errors;
     }
 
     // A fresh engine and a user in the sign-in stand-in's accounts file, signed in.

@@ -12,77 +12,7 @@ using static TestScene;
 public class TimelineTests
 {
     // TestKit.LoadFlow, with the kit changed before the editor loads it (a second mood, an emote, a look...).
-    internal static TestKit.EditorScene Load(System.Action<StudioKitData> tweak = null)
-    {
-        SignIn(TestKit.Uid);
-        var kit = TestKit.Kit();
-        tweak?.Invoke(kit);
-        var s = TestKit.Editor();
-        s.Loader.LoadedFlowSaveName = "";
-        s.Loader.LoadedKitname = "Kit";
-        s.Loader.LoadKitAndFlow("Intro", "Kit", "", "");
-        Assert.True(StandInEngine.RunUntil(() => s.Loaded));
-        StandInEngine.Frame();
-        // The tracks' selection event asset and their clip-edit UI state (the editor's own state here).
-        foreach (var track in Object.FindObjectsOfType<TimelineTrack>(true))
-        {
-            Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
-            var edit = track.GetType().GetField("editState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            edit?.SetValue(track, s.FlowState);
-            Set(track, "trackObjectPrefab", ClipPrefab(track.name + "Clip"));
-        }
-        // The camera and audio tracks name the first character's track group (their clip headers and the camera
-        // reseed read its character).
-        var firstGroup = s.Timeline.cleanupObjects[0].GetComponent<CharacterTracksController>();
-        s.Timeline.cameraTrack.characterTracksController = s.Timeline.audioTrack.characterTracksController = firstGroup;
-        // The properties panel's time fields show the clip's times as placeholders; its camera section holds one
-        // neck-lock row (a label and a dropdown) per character.
-        var panel = Aquifer.BelvoLio.Studio.UI.SelectedTrackObjPropertiesPanel.Instance;
-        foreach (var field in new[] { "lowValueInput", "highValueInput" })
-        {
-            var input = Get<TMPro.TMP_InputField>(panel, field);
-            input.placeholder = Add<TMPro.TextMeshProUGUI>("Placeholder", input.transform);
-        }
-        // (The row holds its label and dropdown itself: it is made while the panel is hidden, when only the row's
-        // own components are found.)
-        Set(panel, "eyeLockPrefab", Prefab("EyeLockRow", go =>
-        {
-            go.AddComponent<TMPro.TextMeshProUGUI>();
-            go.AddComponent<TMPro.TMP_Dropdown>();
-        }));
-        return s;
-    }
-
-    // A clip as the timeline's prefab holds it: a root, the range slider under it, the clip under the slider (the
-    // slider finds its clip below it, the clip its slider above it), and the clip's label laid out by a layout group.
-    static GameObject ClipPrefab(string name) => Prefab(name, root =>
-    {
-        root.AddComponent<TrackObjectRoot>();
-        root.AddComponent<CanvasGroup>();
-        var slider = Add<TrackSlider>("Slider", root.transform);
-        slider.LowHandleRect = Ui("LowHandle", slider.transform).GetComponent<RectTransform>();
-        slider.HighHandleRect = Ui("HighHandle", slider.transform).GetComponent<RectTransform>();
-        var clip = Add<TrackObject>("Clip", slider.transform);
-        Add<CanvasGroup>("Body", clip.transform);
-        Set(clip, "m_Slider", slider);
-        Set(clip, "parent", root);
-        clip.labelContainer = Ui("Label", clip.transform).transform;
-        clip.labelContainer.gameObject.AddComponent<UnityEngine.UI.HorizontalLayoutGroup>();
-        clip.labelContainer.gameObject.AddComponent<UnityEngine.UI.ContentSizeFitter>();
-        Add<TMPro.TextMeshProUGUI>("Text", clip.labelContainer);
-        TestKit.Wire(slider);
-        TestKit.Wire(clip);
-    });
-
-    static T Get<T>(object target, string field)
-    {
-        for (var type = target.GetType(); type != null; type = type.BaseType)
-        {
-            var f = type.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
-            if (f != null) return (T)f.GetValue(target);
-        }
-        throw new System.MissingFieldException(target.GetType().Name, field);
-    }
+    internal static TestKit.EditorScene Load(System.Action<StudioKitData> tweak = null) => TestKit.LoadFlow(dress: tweak);
 
     static CharacterData Ava(StudioKitData kit) => kit.presetFlowData[0].selectedCharacterLocations[0].character;
 
@@ -95,19 +25,6 @@ public class TimelineTests
         mood.MoodFaces = new List<TextAsset>();
         Ava(kit).Moods.Add(mood);
         return mood;
-    }
-
-    static List<string> Watch(System.Action action)
-    {
-        var errors = new List<string>();
-        void Log(string message, string trace, LogType type)
-        {
-            if (type == LogType.Exception || type == LogType.Error) errors.Add(message + "\n" + trace);
-        }
-        Application.logMessageReceived += Log;
-        try { action(); }
-        finally { Application.logMessageReceived -= Log; }
-        return errors;
     }
 
     // ---- J25 mood and emote track ----
@@ -148,8 +65,6 @@ public class TimelineTests
             Ava(kit).Emotes.Add(wave);
         });
         Character ava = editor.Loader.LoadedCharacters[0];
-        // The emote clip is a variant of the mood clip.
-        ava.expressionTrack.secondaryTrackObject = Get<GameObject>(ava.expressionTrack, "trackObjectPrefab");
         TrackObject clip = null;
         var errors = Watch(() => { clip = ava.expressionTrack.CreateTrackObjectEmote(null, wave, 0.2f, 0.5f); StandInEngine.Frame(); });
 

@@ -28,10 +28,8 @@ public class ToolboxTests : System.IDisposable
     }
 
     // The editor with the kit's character Ava dressed with a few assets of each kind, loaded as the dashboard does.
-    internal static TestKit.EditorScene Open(string kitName = "Kit", System.Action<StudioKitData> dress = null)
+    internal static TestKit.EditorScene Open(string kitName = "Kit", System.Action<StudioKitData> dress = null) => TestKit.LoadFlow(kitName: kitName, dress: kit =>
     {
-        SignIn(TestKit.Uid);
-        var kit = TestKit.Kit(kitName);
         var data = kit.presetFlowData[0].selectedCharacterLocations[0].character;
         var ava = data.characterPrefab.GetComponent<Character>();
         ava.AnimData.Add(Anim("Wave", 2f, "greeting", "hand"));
@@ -55,76 +53,9 @@ public class ToolboxTests : System.IDisposable
         glance.searchTags = new List<string> { "eyes" };
         data.Looks.Add(glance);
         dress?.Invoke(kit);
-
-        var s = TestKit.Editor();
-        // The item list sits beside the panel, not in it: the Add methods read the labels of the listed items while the
-        // panel is hidden, which finds nothing on inactive objects.
-        Set(Toolbox, "itemTransformParent", Ui("ToolboxItems", Toolbox.transform.parent).transform);
-        // The mood tool's tabs are buttons with their background image.
-        foreach (string tab in new[] { "tab1", "tab2" })
-            Get<Button>(Toolbox, tab).gameObject.AddComponent<Image>();
-        // Quick Create's panel starts hidden; the toolbox items can be dragged (a canvas group fades the dragged copy,
-        // a layout element keeps it in the list).
-        Toolbox.QuickCreatePanel.SetActive(false);
-        foreach (string prefab in new[] { "BodyAnim", "CameraShot", "FaceCapture", "Audio", "Mood", "Emote", "Look" })
-        {
-            var item = Get<GameObject>(Toolbox, "toolboxItem" + prefab + "Prefab");
-            item.AddComponent<CanvasGroup>();
-            item.AddComponent<LayoutElement>();
-        }
-        // Each dropdown sits in its own row, which the tools show or hide.
-        foreach (var dropdown in new Component[] { Toolbox.characterDropdown, Toolbox.categoryDropdown })
-            dropdown.transform.SetParent(Ui(dropdown.name + "Row", Toolbox.transform).transform, false);
-        // The hover preview box: a coloured panel with the item's name.
-        Toolbox.previewPrefab = Prefab("ToolboxPreviewBox", go => { go.AddComponent<Image>(); Add<TMPro.TextMeshProUGUI>("Name", go.transform); });
-        s.Loader.LoadedFlowSaveName = "";
-        s.Loader.LoadedKitname = kitName;
-        s.Loader.LoadKitAndFlow("Intro", kitName, "", "");
-        Assert.True(StandInEngine.RunUntil(() => s.Loaded));
-        StandInEngine.Frame();
-        // Each track's selection event asset (a scene holds one per track); its clip editing and recording states show the editor.
-        foreach (var track in Object.FindObjectsOfType<TimelineTrack>(true))
-        {
-            Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
-            foreach (var state in track.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Where(f => f.FieldType == typeof(UIStateData)))
-                state.SetValue(track, s.FlowState);
-            // A clip is a track slider holding its label row, which lays out and fits its text.
-            var clip = Get<GameObject>(track, "trackObjectPrefab").GetComponent<TrackObject>();
-            if (clip.GetComponent<TrackSlider>() != null) continue;
-            var label = clip.labelContainer.gameObject;
-            label.AddComponent<HorizontalLayoutGroup>();
-            label.AddComponent<ContentSizeFitter>();
-            Object.DestroyImmediate(clip.Slider.gameObject);
-            Set(clip, "m_Slider", clip.gameObject.AddComponent<TrackSlider>());
-            TestKit.Wire(clip.Slider);
-            clip.Slider.LowHandleRect = Ui("LowHandle", clip.transform).GetComponent<RectTransform>();
-            clip.Slider.HighHandleRect = Ui("HighHandle", clip.transform).GetComponent<RectTransform>();
-        }
-        // The properties panel's time fields show the clip's times as placeholders.
-        foreach (string field in new[] { "lowValueInput", "highValueInput" })
-        {
-            var input = Get<TMPro.TMP_InputField>(SelectedTrackObjPropertiesPanel.Instance, field);
-            input.placeholder = Add<TMPro.TextMeshProUGUI>("Placeholder", input.transform);
-        }
-        // Emote clips use the expression track's clip prefab.
-        foreach (var track in Object.FindObjectsOfType<ExpressionTrack>(true))
-            track.secondaryTrackObject = Get<GameObject>(track, "trackObjectPrefab");
-        // The camera and audio tracks name the first character's track group (their clip headers read its character).
-        s.Timeline.cameraTrack.characterTracksController = s.Timeline.audioTrack.characterTracksController =
-            s.Timeline.cleanupObjects[0].GetComponent<CharacterTracksController>();
-        return s;
-    }
+    });
 
     static ToolboxSelectionPanel Toolbox => ToolboxSelectionPanel.Instance;
-
-    static T Get<T>(object target, string name)
-    {
-        for (var type = target.GetType(); ; type = type.BaseType)
-        {
-            var f = type.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
-            if (f != null) return (T)f.GetValue(target);
-        }
-    }
 
     // The labels of the items the toolbox shows.
     static List<string> Shown() => Toolbox.allToolboxItems.Where(i => i.activeSelf).Select(i => i.GetComponent<ToolboxSelectionItem>().itemText.text).OrderBy(t => t).ToList();

@@ -15,19 +15,6 @@ public class TrackTests : System.IDisposable
     // The project files and picked audio a test made stay out of the next test.
     public void Dispose() => ToolboxTests.CleanUp();
 
-    static List<string> Watch(System.Action action)
-    {
-        var errors = new List<string>();
-        void Log(string message, string trace, LogType type)
-        {
-            if (type == LogType.Exception || type == LogType.Error) errors.Add(message + "\n" + trace);
-        }
-        Application.logMessageReceived += Log;
-        try { action(); }
-        finally { Application.logMessageReceived -= Log; }
-        return errors;
-    }
-
     static List<(string, float, float)> Clips(TimelineTrack track) => track.TrackObjects.Select(t => t.Data)
         .Select(d => (((AnimationData)d.obj).animationName, (float)System.Math.Round(d.startTime, 2), (float)System.Math.Round(d.stopTime, 2)))
         .OrderBy(c => c.Item2).ToList();
@@ -74,18 +61,24 @@ public class TrackTests : System.IDisposable
 
     const string Speech = "jawOpen,0,0\njawOpen,0.8,0.5\njawOpen,0,1\nlocalRotation,Head,0,0,0,1,0\nlocalRotation,Head,0,0.1,0,0.995,1\n";
 
+    // The editor of ToolboxTests.Open with the take recorder, and the Speech face text written in the save folder.
+    static TestKit.EditorScene OpenWithSpeech(string name, out string txt)
+    {
+        var editor = ToolboxTests.Open();
+        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", editor.Timeline.transform.parent);
+        Directory.CreateDirectory(Paths.GetSaveFolderPath());
+        txt = Path.Combine(Paths.GetSaveFolderPath(), name);
+        File.WriteAllText(txt, Speech);
+        return editor;
+    }
+
     [Fact]
     public void AFaceTextAndItsWavBecomeAClipWithCurvesAndAudioThatSavesTheTextInline()
     {
         StandInEngine.Reset();
-        var editor = ToolboxTests.Open();
-        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", editor.Timeline.transform.parent);
+        var editor = OpenWithSpeech("Hello.txt", out string txt);
         Character ava = editor.Loader.LoadedCharacters[0];
         FaceTrack face = ava.faceTrack;
-        string folder = Paths.GetSaveFolderPath();
-        Directory.CreateDirectory(folder);
-        string txt = Path.Combine(folder, "Hello.txt");
-        File.WriteAllText(txt, Speech);
         string wav = ToolboxTests.Wav("Hello.wav", 1f);
         var data = ScriptableObject.CreateInstance<FaceData>();
         (data.animationName, data.faceDataPath, data.audioDataPath, data.audioVolume) = ("Hello", txt, wav, 1f);
@@ -127,16 +120,11 @@ public class TrackTests : System.IDisposable
     public void ARecordedTakeFillsItsClipAndRenamingTheToolboxItemRenamesItsClips()
     {
         StandInEngine.Reset();
-        var editor = ToolboxTests.Open();
-        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", editor.Timeline.transform.parent);
+        var editor = OpenWithSpeech("Recording-1700000000.txt", out string txt);
         var edit = Add<ToolboxItemEdit>("ToolboxItemEdit", editor.Timeline.transform.parent);
         TestKit.Wire(edit);
         Character ava = editor.Loader.LoadedCharacters[0];
         FaceTrack face = ava.faceTrack;
-        string folder = Paths.GetSaveFolderPath();
-        Directory.CreateDirectory(folder);
-        string txt = Path.Combine(folder, "Recording-1700000000.txt");
-        File.WriteAllText(txt, Speech);
 
         // A take starts as a clip at the playhead; the recorder then hands over its face text.
         face.GetRunTimeFaceData("", out _);   // (the recorder is looked up as the track first reads face data)
@@ -156,14 +144,5 @@ public class TrackTests : System.IDisposable
         edit.SaveName();
         Assert.Equal(("Greeting", "Greeting", "Greeting"), (item.itemText.text, item.data.animationName, data.animationName));
         Assert.Null(edit.curItem);
-    }
-
-    static T Get<T>(object target, string name)
-    {
-        for (var type = target.GetType(); ; type = type.BaseType)
-        {
-            var f = type.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
-            if (f != null) return (T)f.GetValue(target);
-        }
     }
 }
