@@ -293,6 +293,9 @@ public static class TestKit
 
         foreach (var c in root.GetComponentsInChildren<MonoBehaviour>(true))
             Wire(c);
+        // The timeline's scroll bar has its handle (a played timeline moves it).
+        var scroll = Get<Slider>(s.Timeline, "scrollReference");
+        scroll.handleRect = Ui("Handle", scroll.transform).GetComponent<RectTransform>();
         // The choice box's save-name field belongs to the dashboard's export dialog (it asks DesktopManager); the editor's box has none.
         s.Choice.fileName = null;
         // The toolbox's item list sits beside the panel, not in it (its Add methods read the listed items' labels while

@@ -1,7 +1,7 @@
 // Stand-in for the engine's animation update (engine not available here): once per frame, at
-// StandInEngine.BeforeUpdate, it evaluates playing GameTime/UnscaledGameTime PlayableGraphs with Time.deltaTime,
-// then advances playing legacy Animation components and Animator states. Scripts' Update/LateUpdate (IK, eyes)
-// then work on the animated pose, as they do after Unity's animation step.
+// StandInEngine.AfterUpdate (after Update and its coroutines, before LateUpdate, as in Unity), it evaluates
+// playing GameTime/UnscaledGameTime PlayableGraphs with Time.deltaTime, then advances playing legacy Animation components and Animator states. Scripts' LateUpdate (IK, eyes)
+// then works on the animated pose, as it does after Unity's animation step.
 using System.Collections.Generic;
 using UnityEngine.Playables;
 
@@ -18,7 +18,7 @@ namespace UnityEngine
         {
             if (s_Hooked) return;
             s_Hooked = true;
-            StandInEngine.BeforeUpdate += Tick;
+            StandInEngine.AfterUpdate += Tick;
             StandInEngine.Resetting += Reset;
         }
 

@@ -19,6 +19,7 @@ namespace UnityEngine
 
         public static event Action Resetting;
         public static event Action BeforeUpdate;
+        public static event Action AfterUpdate;
         public static event Action AfterLateUpdate;
 
         public static string Root
@@ -112,7 +113,7 @@ namespace UnityEngine
         }
 
         // One frame: posted actions, scene loads, Start, FixedUpdate, BeforeUpdate, Update, coroutines and Invokes,
-        // LateUpdate, AfterLateUpdate, WaitForEndOfFrame coroutines, pending Destroy calls, then Time advances.
+        // AfterUpdate (the animation step), LateUpdate, AfterLateUpdate, WaitForEndOfFrame coroutines, pending Destroy calls, then Time advances.
         public static void Frame()
         {
             mainThreadId = Thread.CurrentThread.ManagedThreadId;
@@ -132,6 +133,7 @@ namespace UnityEngine
                 Lifecycle.RunMessage(Lifecycle.UpdateName);
                 Coroutines.RunInvokes();
                 Coroutines.Resume(CoroutinePhase.Update);
+                Raise(AfterUpdate);
                 Lifecycle.RunMessage(Lifecycle.LateUpdateName);
                 Raise(AfterLateUpdate);
                 Coroutines.Resume(CoroutinePhase.EndOfFrame);
