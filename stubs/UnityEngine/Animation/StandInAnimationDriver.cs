@@ -1,7 +1,8 @@
 // Stand-in for the engine's animation update (engine not available here): once per frame, at
 // StandInEngine.AfterUpdate (after Update and its coroutines, before LateUpdate, as in Unity), it evaluates
-// playing GameTime/UnscaledGameTime PlayableGraphs with Time.deltaTime, then advances playing legacy Animation components and Animator states. Scripts' LateUpdate (IK, eyes)
-// then works on the animated pose, as it does after Unity's animation step.
+// playing GameTime/UnscaledGameTime PlayableGraphs with Time.deltaTime, then advances playing legacy Animation
+// components and Animator states. Scripts' LateUpdate (IK, eyes) then works on the animated pose, as it does after
+// Unity's animation step.
 using System.Collections.Generic;
 using UnityEngine.Playables;
 
