@@ -48,49 +48,14 @@ public class BackendTests
         return node;
     }
 
-    // The UserLogin scene: the login panel with its fields, and the analytics object kept across scenes.
+    // The UserLogin scene as the start builds it.
     internal static UserAuthorization LoginScene(out GameObject updatePanel, out TextMeshProUGUI updateVersion)
     {
-        var root = Ui("UserLogin", null);
-        root.SetActive(false);
-        var auth = root.AddComponent<UserAuthorization>();
-        Set(auth, "sceneToLoad", "Loader");
-        Set(auth, "debugObject", Ui("Debug", root.transform));
-        foreach (string panel in new[] { "onboardingSlidesPanel", "authPanel", "freeTrialPanel", "freeTrialThankYouPanel", "subscriptionPanel",
-                     "subscriptionThankYouPanel", "signUpFinishedPanel", "messagePanel", "loadingOverlay", "HeartbeatFailMessage" })
-            Set(auth, panel, Ui(panel, root.transform));
-        TMP_InputField Input(string name)
-        {
-            var input = Add<TMP_InputField>(name, root.transform);
-            input.placeholder = Add<TextMeshProUGUI>("Placeholder", input.transform);
-            input.textComponent = Add<TextMeshProUGUI>("Text", input.transform);
-            return input;
-        }
-        Set(auth, "emailInput", Input("Email"));
-        Set(auth, "passwordInput", Input("Password"));
-        var login = Add<Button>("Login", root.transform);
-        Add<TextMeshProUGUI>("Label", login.transform);
-        Set(auth, "loginButton", login);
-        Set(auth, "forgotPasswordButton", Add<Button>("Forgot", root.transform));
-        Set(auth, "createAccountButton", Add<Button>("Create", root.transform));
-        Set(auth, "myAccountButton", Add<Button>("MyAccount", root.transform));
-        Set(auth, "rememberMeToggle", Add<Toggle>("Remember", root.transform));
-        Set(auth, "errorText", Add<TextMeshProUGUI>("Error", root.transform));
-        Set(auth, "messageText", Add<TextMeshProUGUI>("Message", root.transform));
-        Set(auth, "versionNumber", Add<TextMeshProUGUI>("Version", root.transform));
-
-        var updater = Add<UpdaterUI>("Updater", root.transform);
-        updatePanel = Ui("UpdatePanel", updater.transform);
-        updatePanel.SetActive(false);
-        updateVersion = Add<TextMeshProUGUI>("UpdateVersion", updatePanel.transform);
-        Set(updater, "updatePanel", updatePanel);
-        Set(updater, "versionText", updateVersion);
-
-        var analytics = new GameObject("Analytics").AddComponent<AquiferFirebaseAnalytics>();
-        Object.DontDestroyOnLoad(analytics.gameObject);
-
-        root.SetActive(true);
-        return auth;
+        Program.BuildUserLogin();
+        var updater = Object.FindObjectOfType<UpdaterUI>();
+        updatePanel = Get<GameObject>(updater, "updatePanel");
+        updateVersion = Get<TextMeshProUGUI>(updater, "versionText");
+        return Object.FindObjectOfType<UserAuthorization>();
     }
 
     [Fact]
