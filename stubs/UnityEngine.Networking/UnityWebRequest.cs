@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Networking's UnityWebRequest (engine not available here): real requests on a
-// thread-pool thread (http(s) through HttpClient to the hosts WebHosts maps, file:// from disk); the operation
-// turns done on the main thread at the start of a later frame.
+// thread-pool thread (http(s) through HttpClient to the hosts WebHosts maps), file:// read from disk at once; the
+// operation turns done on the main thread at the start of a later frame.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -129,24 +129,32 @@ namespace UnityEngine.Networking
             DownloadHandler handler = downloadHandler;
             int seconds = timeout;
             CancellationToken token = abort.Token;
+            // A local file is read at once (the request turns done when next polled or at the next frame's start), so
+            // loads sent in one frame end in the order they were sent, not as thread-pool threads happen to finish.
+            if (data.url != null && data.url.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+            {
+                Received(WebHosts.Send(data, seconds, token).GetAwaiter().GetResult(), data, handler);
+                return operation;
+            }
             WebHosts.BeginRequest();
             Task.Run(async () =>
             {
-                try
-                {
-                    WebHosts.Outcome outcome = await WebHosts.Send(data, seconds, token).ConfigureAwait(false);
-                    string handlerError = null;
-                    if (outcome.transportError == null && handler != null)
-                    {
-                        try { handler.Receive(outcome.body, outcome.headers.TryGetValue("Content-Type", out string ct) ? ct : null, outcome.code, data.url); }
-                        catch (Exception e) { handlerError = handler.errorText = e.Message; }
-                    }
-                    lock (requestHeaders) ended = () => Finish(operation, outcome, handler, handlerError, data.body.Length);
-                    StandInEngine.Post(Pump);
-                }
+                try { Received(await WebHosts.Send(data, seconds, token).ConfigureAwait(false), data, handler); }
                 finally { WebHosts.EndRequest(); }
             });
             return operation;
+        }
+
+        void Received(WebHosts.Outcome outcome, WebRequestData data, DownloadHandler handler)
+        {
+            string handlerError = null;
+            if (outcome.transportError == null && handler != null)
+            {
+                try { handler.Receive(outcome.body, outcome.headers.TryGetValue("Content-Type", out string ct) ? ct : null, outcome.code, data.url); }
+                catch (Exception e) { handlerError = handler.errorText = e.Message; }
+            }
+            lock (requestHeaders) ended = () => Finish(operation, outcome, handler, handlerError, data.body.Length);
+            StandInEngine.Post(Pump);
         }
 
         [Obsolete("Use SendWebRequest")]

@@ -25,7 +25,7 @@ namespace Aquifer.Tests
         public void FaceTrackTakeRecordsMp4AndWavThenSendsTheVideoForProcessing()
         {
             StandInEngine.Reset();
-            ScrollHandle(TestKit.LoadFlow());
+            TestKit.LoadFlow();
             WebCamTexture.devices = new[] { new WebCamDevice("Stand-in Webcam", true) };
             var errors = WatchErrors();
             try
@@ -89,7 +89,7 @@ namespace Aquifer.Tests
         public void BlendShapeRecorderWritesTheFaceRigValuesEachFrameToATxtWithTheMicWav()
         {
             StandInEngine.Reset();
-            var editor = ScrollHandle(TestKit.LoadFlow());
+            var editor = TestKit.LoadFlow();
             var errors = WatchErrors();
             try
             {
@@ -344,7 +344,7 @@ namespace Aquifer.Tests
             // The phone's statics back as a desktop start has them, for the tests after this one.
             void Unhook() { PlatformUISelector.IsAquiferMobilePlatform = false; FlowUIManager.OnUIStateChange = null; StandInEngine.Resetting -= Unhook; }
             StandInEngine.Resetting += Unhook;
-            phone.Editor = ScrollHandle(TestKit.LoadFlow(setUp: (s, root) =>
+            phone.Editor = TestKit.LoadFlow(setUp: (s, root) =>
             {
                 Application.platform = RuntimePlatform.IPhonePlayer;
                 PlatformUISelector.IsAquiferMobilePlatform = true;
@@ -410,7 +410,7 @@ namespace Aquifer.Tests
                     .Select(f => Field<UIStateData>(track, f)).Concat(new[] { s.FlowState, s.NewSceneState, s.DashboardState, s.SavedScenesState }))
                     Set(Ui(state.name + "Panel", s.Ui.transform).AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { state });
                 more?.Invoke(phone, root);
-            }));
+            });
             var characterTracks = UnityEngine.Object.FindObjectOfType<CharacterTracksController>();
             phone.Track.characterTracksController = characterTracks;   // the scene's references to the character's tracks
             Set(phone.Editor.Cameras, "characterTracksController", characterTracks);
@@ -653,7 +653,10 @@ namespace Aquifer.Tests
                 holder.SetActive(true);
                 Assert.True(StandInEngine.RunUntil(() => SceneManager.GetActiveScene().name == "Loader", 120));
 
-                ScrollHandle(TestKit.Editor());
+                // FlowMain wakes in the Render mode the worker set (TestKit.Editor starts the desktop's User mode), so
+                // its dashboard loads no template kits over the worker's kit; no templates of an earlier test stay either.
+                AddressablesLoader.templates.Clear();
+                TestKit.Editor((scene, root) => AppMgr.CurrentAppMode = AppMgr.AppMode.Render);
                 DashboardTests.Scene(out GameObject dashboard);
                 dashboard.SetActive(true);
                 var recorder = new GameObject("RuntimeImageRecorder");
@@ -668,15 +671,8 @@ namespace Aquifer.Tests
                 Environment.SetEnvironmentVariable("AquiferRenderEmail", null);
                 Environment.SetEnvironmentVariable("AquiferRenderPass", null);
                 File.Delete(save);
+                AppMgr.CurrentAppMode = AppMgr.AppMode.User;   // the desktop app's mode, for the tests after this one
             }
-        }
-
-        // The timeline's scroll bar as the scene holds it, with its handle (played timelines move it).
-        static TestKit.EditorScene ScrollHandle(TestKit.EditorScene editor)
-        {
-            var scroll = Get<Slider>(editor.Timeline, "scrollReference");
-            scroll.handleRect = Ui("Handle", scroll.transform).GetComponent<RectTransform>();
-            return editor;
         }
 
         static (int, int) PngSize(string path)
