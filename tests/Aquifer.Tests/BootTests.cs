@@ -26,11 +26,12 @@ public class BootTests
     }
 
     // The loader scene: its fading groups, logo animation and cancel button around the SceneLoader.
-    static SceneLoader LoaderScene()
+    static SceneLoader LoaderScene(bool modelDownloader = false)
     {
         var root = Ui("Loader");
         root.SetActive(false);
         var loader = root.AddComponent<SceneLoader>();
+        if (modelDownloader) root.AddComponent<ModelDownloader>();
         foreach (string group in new[] { "logoCanvasGroup", "permissionsGroup", "readyGroup", "loadingGroup" })
             Set(loader, group, Add<CanvasGroup>(group, root.transform));
         Set(loader, "cancel", Add<Button>("Cancel", root.transform));
@@ -76,6 +77,38 @@ public class BootTests
         Assert.False(Directory.Exists(stale));
         Assert.Equal(1, PlayerPrefs.GetInt("GroupFolderStructure"));
         Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Clean();
+    }
+
+    [Fact]
+    public void TheModelDownloaderPrunesStaleDownloadsAndCopiesTheBundledModelsBeforeOpeningFlowMain()
+    {
+        BackendTests.Start();
+        StandInEngine.Start();
+        Clean();
+        PlayerPrefs.SetInt("GroupFolderStructure", 1);
+        WriteContent("StandaloneLinux64", "models-client", "Evening Show");   // (a catalog the app has not loaded before in this process)
+        string bundled = Path.Combine(Application.streamingAssetsPath, "Models");
+        string downloads = Path.Combine(Application.persistentDataPath, "input", "models", "downloads");
+        Directory.CreateDirectory(bundled);
+        Directory.CreateDirectory(downloads);
+        File.WriteAllText(Path.Combine(bundled, "Bundled.fbx"), "bundled");
+        File.WriteAllText(Path.Combine(downloads, "Kept.fbx"), "kept");
+        File.WriteAllText(Path.Combine(downloads, "Stale.fbx"), "stale");
+        FbxFileUtils.UserStorage.userFileList.Add("Kept.fbx");   // the user's files the database lists
+
+        // (The SceneLoader beside it starts its own load too; the first of the two to reach the templates finds them not yet
+        // signed and logs that, the other loads them.)
+        LoaderScene(modelDownloader: true);
+        Assert.True(StandInEngine.RunUntil(() => SceneManager.GetActiveScene().name == "FlowMain", 600));
+
+        Assert.Equal("bundled", File.ReadAllText(Path.Combine(Application.persistentDataPath, "input", "models", "Bundled.fbx")));
+        Assert.Equal(new[] { "Kept.fbx" }, Directory.GetFiles(downloads).Select(Path.GetFileName).ToArray());
+        Assert.True(Directory.Exists(Path.Combine(Application.persistentDataPath, "output")));
+        Assert.Equal(new[] { "Evening Show" }, AddressablesLoader.templates.Select(t => t.DisplayName).ToArray());
+        FbxFileUtils.UserStorage.userFileList.Clear();
+        foreach (string dir in new[] { bundled, Path.Combine(Application.persistentDataPath, "input"), Path.Combine(Application.persistentDataPath, "output") })
+            Directory.Delete(dir, true);
         Clean();
     }
 
@@ -188,5 +221,19 @@ public class BootTests
         }));
         Assert.Equal(2, logs.Count(l => l == "Log: Notification Title: New kit"));
         Assert.DoesNotContain(logs, l => l.StartsWith("Error") || l.StartsWith("Exception"));
+    }
+
+    [Fact]
+    public void RateMyAppAnswersThePluginThatTheDialogMayShowWithTheAppsMessage()
+    {
+        StandInEngine.Reset();
+        var rate = new GameObject("RateMyApp").AddComponent<RateMyAppAdvanced>();
+
+        // The plugin asks its delegate before it shows the rating dialog.
+        var asked = VoxelBusters.NativePlugins.NPBinding.Utility.RateMyApp.Delegate;
+        Assert.Same(rate, asked);
+        Assert.True(asked.CanShowRateMyAppDialog());
+        asked.OnBeforeShowingRateMyAppDialog();
+        Assert.Equal("My own localised message", VoxelBusters.NativePlugins.NPSettings.Utility.RateMyApp.Message);
     }
 }

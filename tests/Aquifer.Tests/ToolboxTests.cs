@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Aquifer.BelvoLio.Studio.UI;
+using Aquifer.DataSerialization;
 using Aquifer.Flow;
 using Aquifer.Flow.UI;
 using UnityEngine;
@@ -10,7 +11,7 @@ using UnityEngine.UI;
 using Xunit;
 using static TestScene;
 
-// The editor's toolbox (J20), AI search and Quick Create (J21), drag and drop onto the tracks (J22).
+// The editor's toolbox (J20), AI search and Quick Create (J21), drag and drop onto the tracks (J22), a face take dropped on its track (J24).
 public class ToolboxTests : System.IDisposable
 {
     // The project files and picked audio a test made stay out of the next test.
@@ -311,6 +312,36 @@ public class ToolboxTests : System.IDisposable
         StandInEngine.Frame();
 
         Assert.Equal(new[] { ("Shrug", 6f, 8f) }, Clips(ava.bodyTrack));
+    }
+
+    // ---- J24 face clips from the toolbox ----
+
+    [Fact]
+    public void DroppingAFaceItemOnTheFaceTrackAddsItsSpeechClipWhereItIsLetGo()
+    {
+        StandInEngine.Reset();
+        var editor = Open();
+        DropScreen(editor);
+        Character ava = editor.Loader.LoadedCharacters[0];
+        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", editor.Timeline.transform.parent);   // the face track reads takes through it
+        // A take listed in the toolbox, as a finished recording lists it: its face text and its audio.
+        Directory.CreateDirectory(Paths.GetSaveFolderPath());
+        var take = ScriptableObject.CreateInstance<FaceData>();
+        (take.animationName, take.faceDataPath, take.audioDataPath, take.audioVolume) =
+            ("Hello", Path.Combine(Paths.GetSaveFolderPath(), "Hello.txt"), Wav("Hello.wav", 1f), 1f);
+        File.WriteAllText(take.faceDataPath, "jawOpen,0,0\njawOpen,0.8,0.5\njawOpen,0,1\n");
+        Toolbox.AddFaceCapture("Hello", take, 1f, ava.name);
+
+        // The preview starts at the playhead and is moved to where the item is let go.
+        editor.Timeline.SetPlayheadTime(20f);
+        Drop(editor, "Hello", ava.faceTrack, 10f);
+
+        var clip = Assert.Single(ava.faceTrack.TrackObjects);
+        var made = (FaceData)clip.Data.obj;
+        Assert.Equal(("Hello", 10f, 11f), (made.animationName, (float)System.Math.Round(clip.Data.startTime, 2), (float)System.Math.Round(clip.Data.stopTime, 2)));
+        Assert.Contains(made.runtimeFaceAnimationData, r => r.animationCurve.length == 3);
+        Assert.True(StandInEngine.RunUntil(() => made.audioClip != null));
+        Assert.Single(Toolbox.faceToolboxItems);
     }
 
     internal static void CleanUp()

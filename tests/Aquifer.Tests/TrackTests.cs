@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Aquifer.BelvoLio;
+using Aquifer.BelvoLio.Poser;
 using Aquifer.BelvoLio.Studio.UI;
 using Aquifer.DataSerialization;
 using Aquifer.Flow;
@@ -55,6 +57,113 @@ public class TrackTests : System.IDisposable
         body.LoadTrackData(saved[1]);
         body.LoadTrackData(new SerializableBodyTrackData { characterIndex = 0, startTime = 8f, stopTime = 9f, animIndex = 7, smartPoseBlackboard = new List<SerializableBlackboardEntry>() });
         Assert.Equal(new[] { ("Shrug", 4f, 5.5f), ("Idle", 8f, 9f) }, Clips(body));
+    }
+
+    // A smart animation "Point": one pose whose subpose (part 0) the blackboard key "Hand" picks from Rest and Raised;
+    // each subpose holds the hips at its own offset.
+    static AnimationData SmartPoint(out Subpose raised)
+    {
+        Subpose Sub(string name, float x)
+        {
+            var sub = ScriptableObject.CreateInstance<Subpose>();
+            sub.name = sub.DisplayName = name;
+            sub.SubposeHash = AssetHash.Create(System.Text.Encoding.UTF8.GetBytes(name));
+            sub.Clip = new AnimationClip { name = name };
+            sub.Clip.SetCurve("Hips", typeof(Transform), "localPosition.x", AnimationCurve.Linear(0, x, 1, x));
+            return sub;
+        }
+        var rest = Sub("Rest", 0f);
+        raised = Sub("Raised", 0.3f);
+        var pose = ScriptableObject.CreateInstance<Aquifer.BelvoLio.Poser.Pose>();
+        pose.DisplayName = "Point";
+        pose.Subposes = new[] { rest };
+        var options = ScriptableObject.CreateInstance<BlackboardObjectSet>();
+        options.ObjectOptions = new List<Object> { rest, raised };
+        var smart = ScriptableObject.CreateInstance<SmartAnimation>();
+        smart.Blackboard = new PoserBlackboard();
+        smart.Blackboard.AddKey("Hand", PoserBlackboard.ValueKind.Subpose);
+        smart.Blackboard.SetObjectOptions("Hand", options);
+        smart.Span = new SmartAnimationDataSpan
+        {
+            Mode = SmartAnimationDataSpan.DataMode.PoseSource, Pose = pose, BaseDuration = 1f,
+            SubposeOverrideKeys = new[] { new SubposeKeyMapping { SubposePart = 0, Key = "Hand" } },
+        };
+        var anim = ScriptableObject.CreateInstance<AnimationData>();
+        anim.name = anim.animationName = "Point";
+        anim.smartAnimation = smart;
+        return anim;
+    }
+
+    [Fact]
+    public void PickingASmartClipsSubposeResolvesItIntoThePosePlayedOverTheClipAndSavesItByHash()
+    {
+        StandInEngine.Reset();
+        Subpose raised = null;
+        var editor = ToolboxTests.Open(dress: kit => kit.presetFlowData[0].selectedCharacterLocations[0].character.characterPrefab
+            .GetComponent<Character>().AnimData.Add(SmartPoint(out raised)));
+        // The poser's settings: a mask for the subpose part and a picker for subpose keys; the properties panel shows a
+        // selected body clip.
+        var config = ScriptableObject.CreateInstance<PoserGlobalConfig>();
+        config.DefaultSubposeMasks = new[] { new PoserGlobalConfig.SubposeMask { Part = 0, Mask = new AvatarMask() } };
+        config.DefaultBlackboardWidgets = new List<GameObject> { Prefab("SubposePicker", go =>
+        {
+            var picker = go.AddComponent<BlackboardWidgetSubposePicker>();
+            picker.Kind = PoserBlackboard.ValueKind.Subpose;
+            TestKit.Wire(picker);
+        }) };
+        Set(Add<PoserManager>("PoserManager", editor.Timeline.transform.parent), "config", config);
+        Character ava = editor.Loader.LoadedCharacters[0];
+        BodyTrack body = ava.bodyTrack;
+        body.OnTrackObjectSelected.AddListener(SelectedTrackObjPropertiesPanel.Instance.BodyTrackObjectSelected);
+
+        TrackObject clip = null;
+        var errors = Watch(() =>
+        {
+            clip = body.CreateTrackObject(ava.AnimData[3], 2f, 6f);
+            TimelineTrack.SetSelectedTrackAndObject(body, clip);
+            var dropdown = Get<TMPro.TMP_Dropdown>(Object.FindObjectOfType<BlackboardWidgetSubposePicker>(), "dropdown");
+            Assert.Equal(new[] { "Rest", "Raised" }, dropdown.options.Select(o => o.text));
+            dropdown.value = 1;
+            editor.Timeline.SetPlayheadTime(4f);
+            StandInEngine.Frames(3);
+        });
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        // The pose spans the clip's placed length and holds the picked subpose.
+        var played = Assert.Single(((AnimationData)clip.Data.obj).smartAnimation.Poses);
+        Assert.Equal((0f, 4f), played.Value);
+        Assert.Same(raised, played.Key.Subposes.Single());
+        Assert.Equal(0.3f, ava.transform.Find("Rig/Hips").localPosition.x, 2);
+
+        // Saved by the subpose's hash; loading picks the same subpose again.
+        var saved = SaveLoad.SaveFlowData("Smart").allBodyTrackData.Single();
+        Assert.Equal(("Hand", raised.SubposeHash), (saved.smartPoseBlackboard.Single().Key, saved.smartPoseBlackboard.Single().ObjectRefHash));
+        body.ClearTrack();
+        body.LoadTrackData(saved);
+        Assert.Same(raised, ((AnimationData)body.TrackObjects.Single().Data.obj).smartAnimation.Blackboard.GetObject<Subpose>("Hand"));
+    }
+
+    [Fact]
+    public void ABodyClipKeepsTheSpeechPhrasesUnderItAsEmphasisTimesFromItsStart()
+    {
+        StandInEngine.Reset();
+        var editor = OpenWithSpeech("Phrases.txt", out string txt);
+        Character ava = editor.Loader.LoadedCharacters[0];
+        // 4 s of speech, loud over 0.25-0.55 s and 0.95-1.25 s: phrases at 3.3-3.6 s and 4.0-4.3 s once placed at 3 s.
+        var voice = AudioClip.Create("Phrases", 32000, 1, 8000, false);
+        voice.SetData(Enumerable.Range(0, 32000).Select(i => (i >= 2000 && i < 4400) || (i >= 7600 && i < 10000) ? 0.8f : 0f).ToArray(), 0);
+        var data = ScriptableObject.CreateInstance<FaceData>();
+        (data.animationName, data.faceDataPath, data.audioVolume) = ("Phrases", txt, 1f);
+        data.audioDataPath = SaveWave.Save("Phrases", voice, Path.Combine(Application.temporaryCachePath, "picked"));
+        editor.Timeline.SetPlayheadTime(3f);
+        var speech = (FaceData)ava.faceTrack.CreateTrackObjectDesktop(data, 4f, ava.name).Data.obj;
+        Assert.True(StandInEngine.RunUntil(() => speech.sourceClip != null));
+
+        // The clip starts inside the first phrase: that phrase counts from the clip's start.
+        TrackObject wave = ava.bodyTrack.CreateTrackObject(ava.AnimData[1], 3.4f, 6f);
+        var anim = (AnimationData)wave.Data.obj;
+        ava.bodyTrack.SetEmphasisData(wave, anim);
+        Assert.Equal(new[] { (0f, 0.2f), (0.6f, 0.9f) },
+            anim.audioEmphasisPoints.Select(p => ((float)System.Math.Round(p.Key, 2), (float)System.Math.Round(p.Value, 2))).OrderBy(p => p.Item1));
     }
 
     // ---- J24 face clips ----
