@@ -69,6 +69,7 @@ namespace StandIn
             WebHosts.Map(ProsodyApiHost, ProsodyApiEndpoint);
             WebHosts.Map(AnalyticsHost, AnalyticsCollector);
             ResembleStandIn.Install();
+            DeepMotionStandIn.Install();
         }
 
         // The app's start installs the backend too (StandInEngine.Start calls this).

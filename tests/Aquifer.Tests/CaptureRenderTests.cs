@@ -18,9 +18,8 @@ namespace Aquifer.Tests
     public class CaptureRenderTests
     {
         // J40: a take on the face track records the webcam to an MP4 and the mic to a WAV, the WAV becomes the clip's
-        // audio, the video shows for review, and sending it hands it to the DeepMotion client. DeepMotion can't be
-        // reached here: its client never handles a failed request (each frame it throws reading the empty model list),
-        // so processing never ends and the clip stays busy with its progress bar; that fault is left as it is.
+        // audio, the video shows for review, and sending it has DeepMotion (a plain stand-in: no face is analysed, so
+        // every weight is 0) turn it into a GLB, which is sampled into the take's thinned TXT and the clip's FaceData.
         [Fact]
         public void FaceTrackTakeRecordsMp4AndWavThenSendsTheVideoForProcessing()
         {
@@ -70,8 +69,19 @@ namespace Aquifer.Tests
                 Get<Button>(face, "sendVideo").onClick.Invoke();
                 StandInEngine.Frames(30);
                 Assert.True(clip.IsBusy && clip.ShowProgressBar);
-                Assert.Equal(Aquifer.AnimationCapture.AnimationRecorderState.Processing, recorder.RecorderState);
-                Assert.All(errors, e => Assert.Contains("DeepMotionClient.HandlerListModels", e));
+                Assert.True(StandInEngine.RunUntil(() => !clip.IsBusy, 600));   // the job's status is read after 5 s
+                var faceData = (Aquifer.Flow.FaceData)clip.Data.obj;
+                string txt = Assert.Single(Directory.GetFiles(folder, "Recording-*.txt"));
+                Assert.Equal(txt.Replace('\\', '/'), faceData.faceDataPath.Replace('\\', '/'));
+                var lines = File.ReadAllLines(txt).Select(l => l.Split(',')).ToList();
+                Assert.Equal(52, lines.Select(l => l[0]).Distinct().Count());
+                Assert.All(lines, l => Assert.Equal(0f, float.Parse(l[1])));
+                Assert.Contains(faceData.runtimeFaceAnimationData, c => c.propertyName == "blendShape.jawOpen" && c.animationCurve.keys.All(k => k.value == 0f));
+                Assert.Equal(wav.Replace('\\', '/'), faceData.audioDataPath.Replace('\\', '/'));
+                Assert.NotNull(faceData.audioClip);
+                Assert.False(clip.ShowProgressBar || clip.Data.isPartial);
+                Assert.Equal(Aquifer.AnimationCapture.AnimationRecorderState.Finished, recorder.RecorderState);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
             }
             finally
             {

@@ -384,6 +384,14 @@ public static class TestKit
         clip.labelContainer.gameObject.AddComponent<HorizontalLayoutGroup>();
         clip.labelContainer.gameObject.AddComponent<ContentSizeFitter>();
         Add<TMPro.TextMeshProUGUI>("Text", clip.labelContainer);
+        // The clip spans its slider's range across the whole track, as the timeline lays it out.
+        foreach (var rect in new[] { root.GetComponent<RectTransform>(), slider.GetComponent<RectTransform>(), clip.GetComponent<RectTransform>() })
+        {
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.sizeDelta = Vector2.zero;
+        }
+        slider.FillRect = clip.GetComponent<RectTransform>();
         Wire(slider);
         Wire(clip);
     });
