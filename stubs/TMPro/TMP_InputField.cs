@@ -7,82 +7,24 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_InputField : Selectable, ISubmitHandler
+    public class TMP_InputField : InputFieldStandIn<TMP_Text>
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public enum InputType { Standard, AutoCorrect, Password }
 
-        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
-
-        [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
 
-        [SerializeField] protected TMP_Text m_TextComponent;
-        [SerializeField] protected Graphic m_Placeholder;
-        [SerializeField] protected string m_Text = "";
-        [SerializeField] int m_CharacterLimit;
         [SerializeField] InputType m_InputType = InputType.Standard;
-        [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] SelectionEvent m_OnSelect = new SelectionEvent();
         [SerializeField] SelectionEvent m_OnDeselect = new SelectionEvent();
-        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        bool m_Focused;
 
-        public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public int characterLimit { get => m_CharacterLimit; set => m_CharacterLimit = Math.Max(0, value); }
-        public ContentType contentType { get; set; }
+        protected override void SetLabel(TMP_Text label, string text) => label.text = text;
+        protected override bool HidesText => m_InputType == InputType.Password || contentType == ContentType.Password || contentType == ContentType.Pin;
+
         public InputType inputType { get => m_InputType; set { m_InputType = value; UpdateLabel(); } }
-        public bool readOnly { get; set; }
-        public bool isFocused => m_Focused;
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
         public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public OnValidateInput onValidateInput { get; set; }
 
-        public string text { get => m_Text; set => SetText(value, true); }
-
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
-
-        protected void SetText(string value, bool sendCallback = true)
-        {
-            value = value ?? "";
-            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
-            if (m_Text == value) return;
-            m_Text = value;
-            UpdateLabel();
-            if (sendCallback) m_OnValueChanged.Invoke(m_Text);
-        }
-
-        void UpdateLabel()
-        {
-            bool hidden = m_InputType == InputType.Password || contentType == ContentType.Password || contentType == ContentType.Pin;
-            if (m_TextComponent != null) m_TextComponent.text = hidden ? new string('*', m_Text.Length) : m_Text;
-            if (m_Placeholder != null) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
-        }
-
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            UpdateLabel();
-        }
-
-        public void ActivateInputField()
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            m_Focused = true;
-        }
-
-        public void DeactivateInputField(bool clearSelection = false)
-        {
-            if (!m_Focused) return;
-            m_Focused = false;
-            m_OnEndEdit.Invoke(m_Text);
-        }
+        public void DeactivateInputField(bool clearSelection = false) => EndEdit();
 
         public override void OnSelect(BaseEventData eventData)
         {
@@ -93,16 +35,9 @@ namespace TMPro
 
         public override void OnDeselect(BaseEventData eventData)
         {
-            DeactivateInputField();
+            EndEdit();
             m_OnDeselect.Invoke(m_Text);
             base.OnDeselect(eventData);
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            m_OnSubmit.Invoke(m_Text);
-            DeactivateInputField();
         }
     }
 }
