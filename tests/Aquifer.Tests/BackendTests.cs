@@ -101,19 +101,25 @@ public class BackendTests
     }
 
     [Fact]
-    public void SubscriptionTierIsBasicUnlessBillingSaysOtherwise()
+    public void SubscriptionTierIsBasicUnlessBillingSaysOtherwiseAndTheUpgradeNoteShowsOnlyBelowStandard()
     {
         Start();
         AppMgr.SubscriptionTier = AppMgr.ESubscriptionTier.Uninitialized;
+        var note = new GameObject("UpgradeNote").AddComponent<HideOnRenderAccessible>();
         var app = new GameObject("AppMgr").AddComponent<AppMgr>();
         Assert.True(StandInEngine.RunUntil(() => AppMgr.SubscriptionTier != AppMgr.ESubscriptionTier.Uninitialized, 30));
         Assert.Equal(AppMgr.ESubscriptionTier.Basic, AppMgr.SubscriptionTier);
+        StandInEngine.Frames(20);
+        Assert.True(note.gameObject.activeSelf);
 
-        Backend.SetSubscriptionTier(Uid, Backend.Pro);
+        Backend.SetSubscriptionTier(Uid, Backend.Standard);
         bool done = false;
         app.StartCoroutine(Then(app.GetSubscriptionTier(), () => done = true));
         Assert.True(StandInEngine.RunUntil(() => done, 30));
-        Assert.Equal(AppMgr.ESubscriptionTier.Pro, AppMgr.SubscriptionTier);
+        Assert.Equal(AppMgr.ESubscriptionTier.Standard, AppMgr.SubscriptionTier);
+        var paidNote = new GameObject("UpgradeNote").AddComponent<HideOnRenderAccessible>();
+        StandInEngine.Frames(2);
+        Assert.False(paidNote.gameObject.activeSelf);
     }
 
     static IEnumerator Then(IEnumerator routine, System.Action after)

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Aquifer.BelvoLio.Studio.UI
 {
     /// <summary>
-    /// Waits for a tier other than Free, then stays active only for tiers at or below Core and
+    /// Waits for a tier other than Uninitialized, then stays active only for tiers at or below Basic and
     /// hides itself for higher ones.
     /// </summary>
     public class HideOnRenderAccessible : MonoBehaviour
@@ -17,14 +17,14 @@ namespace Aquifer.BelvoLio.Studio.UI
 
         private IEnumerator AwaitSubscriptionStatus()
         {
-            // Polls every half second while the tier reads Free; if it never leaves Free, the
+            // Polls every half second while the tier reads Uninitialized; if it never leaves it, the
             // object is never hidden.
-            while (AppMgr.SubscriptionTier == AppMgr.ESubscriptionTier.Basic)
+            while (AppMgr.SubscriptionTier == AppMgr.ESubscriptionTier.Uninitialized)
             {
                 yield return new WaitForSeconds(0.5f);
             }
 
-            this.gameObject.SetActive(AppMgr.SubscriptionTier <= AppMgr.ESubscriptionTier.Standard);
+            this.gameObject.SetActive(AppMgr.SubscriptionTier <= AppMgr.ESubscriptionTier.Basic);
         }
     }
 }
