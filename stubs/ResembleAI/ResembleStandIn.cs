@@ -1,13 +1,15 @@
-// A plain stand-in of the ResembleAI service (its servers can't be had here, and no served package synthesises speech).
+// A stand-in of the ResembleAI service (its servers can't be had here): the espeak-ng program (Debian's espeak-ng) speaks.
 // Install maps p.cluster.resemble.ai and app.resemble.ai in UnityEngine.Networking.WebHosts (StandIn.Backend.Install
 // and the app's start call it). It answers in the shapes ResembleAIClient reads:
 // - POST p.cluster.resemble.ai/synthesize {data, voice_uuid, sample_rate}: base64 audio_content of a 16-bit mono WAV at
-//   the asked rate; text gives silence whose length follows the text (60 ms a character), and
-//   <resemble:convert src="file URL"> gives the source audio back unchanged;
-// - GET app.resemble.ai/api/v2/voices: the voices in <StandInEngine.Root>/resemble.json ({"voices":[{"uuid","name"}]}),
-//   or Voice A (voice-a) and Voice B (voice-b) when that file is absent.
+//   the asked rate; text is spoken by espeak-ng in the voice's espeak-ng voice (DefaultEspeakVoice when it names none)
+//   and resampled to that rate, and <resemble:convert src="file URL"> gives the source audio back unchanged (plain);
+// - GET app.resemble.ai/api/v2/voices: the voices in <StandInEngine.Root>/resemble.json
+//   ({"voices":[{"uuid","name","espeak"}]}), or Voice A (voice-a, en-gb) and Voice B (voice-b, en-us) when that file is absent.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -23,7 +25,7 @@ namespace StandIn
     {
         public const string SynthesisHost = "p.cluster.resemble.ai";
         public const string ApiHost = "app.resemble.ai";
-        public const float SecondsPerCharacter = 0.06f;
+        public const string DefaultEspeakVoice = "en";
 
         public static string SettingsPath => Path.Combine(StandInEngine.Root, "resemble.json");
 
@@ -63,7 +65,12 @@ namespace StandIn
             else
             {
                 string text = Regex.Replace(data, "<[^>]*>", "");
-                wav = SilentWav(Mathf.CeilToInt(Math.Max(1, text.Trim().Length) * SecondsPerCharacter * rate), rate);
+                string voice = (string)Voices().FirstOrDefault(v => (string)v["uuid"] == (string)args["voice_uuid"])?["espeak"] ?? DefaultEspeakVoice;
+                (short[] samples, int rate) speech;
+                try { speech = Speak(text, voice); }
+                catch (Win32Exception) { return Failure(500, "espeak-ng can't be run: install it (apt-get install espeak-ng)"); }
+                if (speech.samples == null) return Failure(400, "espeak-ng can't speak in the voice " + voice);
+                wav = Wav(speech, rate);
             }
             return WebResponseData.Json(JsonConvert.SerializeObject(new { success = true, audio_content = Convert.ToBase64String(wav), output_format = "wav" }));
         }
@@ -94,12 +101,38 @@ namespace StandIn
             if (File.Exists(SettingsPath) && JObject.Parse(File.ReadAllText(SettingsPath))["voices"] is JArray voices)
                 return voices;
             return new JArray(
-                new JObject { ["uuid"] = "voice-a", ["name"] = "Voice A" },
-                new JObject { ["uuid"] = "voice-b", ["name"] = "Voice B" });
+                new JObject { ["uuid"] = "voice-a", ["name"] = "Voice A", ["espeak"] = "en-gb" },
+                new JObject { ["uuid"] = "voice-b", ["name"] = "Voice B", ["espeak"] = "en-us" });
         }
 
-        static byte[] SilentWav(int frames, int rate)
+        // The text spoken by espeak-ng in the given voice, as 16-bit samples at their rate read from its WAV (none when it fails).
+        static (short[] samples, int rate) Speak(string text, string voice)
         {
+            var start = new ProcessStartInfo("espeak-ng") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in new[] { "-v", voice, "--stdout", "--", text }) start.ArgumentList.Add(arg);
+            byte[] wav;
+            using (Process espeak = Process.Start(start))
+            using (var output = new MemoryStream())
+            {
+                espeak.StandardOutput.BaseStream.CopyTo(output);
+                espeak.WaitForExit();
+                if (espeak.ExitCode != 0) return (null, 0);
+                wav = output.ToArray();
+            }
+            // On stdout the RIFF and data sizes are left unknown: the data runs to the end.
+            int rate = BitConverter.ToInt32(wav, 24), data = 12;
+            while (data + 8 <= wav.Length && System.Text.Encoding.ASCII.GetString(wav, data, 4) != "data")
+                data += 8 + BitConverter.ToInt32(wav, data + 4);
+            var samples = new short[Math.Max(0, wav.Length - data - 8) / 2];
+            Buffer.BlockCopy(wav, data + 8, samples, 0, samples.Length * 2);
+            return (samples, rate);
+        }
+
+        // A 16-bit mono WAV of the samples, resampled (linearly) to the given rate.
+        static byte[] Wav((short[] samples, int rate) speech, int rate)
+        {
+            short[] source = speech.samples;
+            int frames = (int)((long)source.Length * rate / speech.rate);
             using (var stream = new MemoryStream())
             using (var w = new BinaryWriter(stream))
             {
@@ -116,7 +149,13 @@ namespace StandIn
                 w.Write((short)16);
                 w.Write(new[] { (byte)'d', (byte)'a', (byte)'t', (byte)'a' });
                 w.Write(bytes);
-                w.Write(new byte[bytes]);
+                for (int i = 0; i < frames; i++)
+                {
+                    double at = (double)i * speech.rate / rate;
+                    int j = (int)at;
+                    int next = Math.Min(j + 1, source.Length - 1);
+                    w.Write((short)Math.Round(source[j] + (source[next] - source[j]) * (at - j)));
+                }
                 w.Flush();
                 return stream.ToArray();
             }

@@ -62,7 +62,13 @@ namespace Aquifer.Tests
             Assert.Matches("^TTS_voice-b-[0-9]+\\.wav$", Path.GetFileName(path));
             AudioClip clip = Load(path);
             Assert.Equal(44100, clip.frequency);
-            Assert.InRange(clip.length, 11 * 0.06f - 0.01f, 11 * 0.06f + 0.01f);
+            float[] samples = new float[clip.samples];
+            clip.GetData(samples, 0);
+            Assert.Contains(samples, s => Mathf.Abs(s) > 0.1f);
+            string longer = null;
+            SpeechUtility.GenerateTextToSpeech(voice, "Hello there, and welcome to the show", 60f, 1, p => longer = p);
+            Assert.True(StandInEngine.RunUntil(() => longer != null));
+            Assert.True(Load(longer).length > clip.length + 0.5f);
             Assert.Empty(errors);
             Assert.Empty(Singleton<ResembleAIClient>.Instance.GetCurrentRunningJobs());
         }
@@ -85,12 +91,10 @@ namespace Aquifer.Tests
             Assert.True(StandInEngine.RunUntil(() => path != null));
             Assert.Matches("^TTS-composite_[0-9]+\\.wav$", Path.GetFileName(path));
             AudioClip clip = Load(path);
-            int rest = Mathf.CeilToInt(" to the show".Trim().Length * 0.06f * 44100);
-            Assert.Equal(4410 + rest, clip.samples);
             float[] samples = new float[clip.samples];
             clip.GetData(samples, 0);
             Assert.All(samples.Take(4410), s => Assert.InRange(s, 0.49f, 0.51f));
-            Assert.All(samples.Skip(4410), s => Assert.Equal(0f, s));
+            Assert.Contains(samples.Skip(4410), s => Mathf.Abs(s) > 0.1f);
             Assert.Empty(errors);
         }
     }
