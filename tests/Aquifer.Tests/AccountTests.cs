@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 using static TestScene;
 using UserAuthorization = Aquifer.BelvoLio.UserAuthorization;
 
@@ -229,7 +230,7 @@ public class AccountTests
 
         foreach (var exit in exits)
         {
-            Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync(Email, "secret").Wait(5000));
+            TestScene.SignInAs(Email, "secret");
             System.Action signOut = exit.build();
             StandInEngine.Frame();
             Scene before = SceneManager.GetActiveScene();

@@ -18,6 +18,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // The app against the stand-in replacement of its backend (stubs/Backend): sign-in checks, billing, cloud saves, Quick Create.
@@ -38,7 +39,7 @@ public class BackendTests
         File.WriteAllText(Path.Combine(StandInEngine.Root, "accounts.json"),
             "[{\"email\":\"" + Email + "\",\"password\":\"secret\",\"uid\":\"" + Uid + "\",\"displayName\":\"Backend\"}]");
         if (signIn)
-            Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync(Email, "secret").Wait(5000));
+            TestScene.SignInAs(Email, "secret");
     }
 
     internal static JToken Database(string path)
@@ -51,7 +52,7 @@ public class BackendTests
     // The UserLogin scene as the start builds it.
     internal static UserAuthorization LoginScene(out GameObject updatePanel, out TextMeshProUGUI updateVersion)
     {
-        Program.BuildUserLogin();
+        Scenes.UserLogin();
         var updater = Object.FindObjectOfType<UpdaterUI>();
         updatePanel = Get<GameObject>(updater, "updatePanel");
         updateVersion = Get<TextMeshProUGUI>(updater, "versionText");

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // The start of the app after sign-in: the loader scene, onboarding, permissions and notifications (J4, J5).

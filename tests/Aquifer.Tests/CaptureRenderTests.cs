@@ -10,6 +10,7 @@ using Aquifer.Flow;
 using Aquifer.Flow.UI;
 using ARRecording;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 namespace Aquifer.Tests
@@ -29,15 +30,8 @@ namespace Aquifer.Tests
             var errors = WatchErrors();
             try
             {
-                var capture = new GameObject("DeepMotion");
-                capture.SetActive(false);
-                var recorder = capture.AddComponent<Aquifer.AnimationCapture.DeepMotionRecorder>();
-                Set(recorder, "audioRecorder", ScriptableObject.CreateInstance<AudioRecorder>());
-                Set(recorder, "timeMessageText", ScriptableObject.CreateInstance<StringVariable>());
-                var review = capture.AddComponent<UnityEngine.Video.VideoPlayer>();
-                Set(recorder, "videoPlayer", review);
-                Set(capture.AddComponent<Aquifer.AnimationCapture.DeepMotionClient>(), "apiCredentials", new TextAsset("{\"clientId\":\"studio\",\"clientSecret\":\"s3cret\"}"));
-                capture.SetActive(true);
+                var recorder = UnityEngine.Object.FindObjectOfType<Aquifer.AnimationCapture.DeepMotionRecorder>();
+                var review = Get<UnityEngine.Video.VideoPlayer>(recorder, "videoPlayer");
                 var face = UnityEngine.Object.FindObjectOfType<Aquifer.Flow.FaceTrack>();
                 foreach (string state in new[] { "countdownState", "recordingState", "postRecordState", "postRecordVideoState", "processingVideoState", "mainState", "deselectState", "trackSelectedState" })
                 {
@@ -337,16 +331,16 @@ namespace Aquifer.Tests
 
         internal sealed class PhoneScene
         {
-            public TestKit.EditorScene Editor;
+            public FlowMainScene Editor;
             public CameraTrackMobile Track;
             public RecordingARController AR;
             public Camera ARCamera;
             public GameObject Origin;
         }
 
-        // The phone's editor: the app poses as iOS with the mobile interface, the mobile camera track, the AR session
-        // and origin on the camera manager, the camera recorder and the AR recording controller, as the scene holds them;
-        // more(phone, root) adds to the scene before it wakes.
+        // The phone's editor: the start's FlowMain on an iPhone, whose mobile root holds the mobile camera track, the AR
+        // session and origin, the camera recorder and the AR recording controller; more(phone, root) adds to the scene
+        // before it wakes.
         internal static PhoneScene Phone(bool isAR = false, Action<PhoneScene, GameObject> more = null)
         {
             StandInEngine.Reset();
@@ -357,68 +351,13 @@ namespace Aquifer.Tests
             phone.Editor = TestKit.LoadFlow(setUp: (s, root) =>
             {
                 Application.platform = RuntimePlatform.IPhonePlayer;
-                PlatformUISelector.IsAquiferMobilePlatform = true;
                 Resources.Load<Aquifer.Flow.StudioKitData>("StandInAddressables/Kit").presetFlowData[0].isAR = isAR;
-                var locator = root.GetComponentInChildren<AquiferUIComponentLocator>(true);
-                foreach (string part in new[] { "_characterFlowPrefabInstance", "_audioTrack", "_flowsPanel", "_timeController", "_stageName" })
-                    Set(locator, part + "Mobile", Field<object>(locator, part + "Desktop"));
-
-                TestKit.Wire(Add<ShelfPositioner>("Shelf", root.transform));
-                var ar = new GameObject("RecordingAR");   // its own canvas, awake before the editor's tracks ask for it
-                ar.SetActive(false);
-                phone.AR = ar.AddComponent<RecordingARController>();
-                Set(phone.AR, "handlePrefab", Prefab("CharacterHandle", go => TestKit.Wire(go.AddComponent<CharacterLatcher>())));
-                Set(phone.AR, "recordingARCanvas", Add<Canvas>("Canvas", ar.transform));
-                Set(phone.AR, "captureCamera", new GameObject("CaptureCamera").AddComponent<Camera>());
-                Set(phone.AR, "scaleMinMax", new Vector2(0.1f, 2f));
-                TestKit.Wire(phone.AR);
-                foreach (string hold in new[] { "rewindBtn", "fastForwardBtn" })
-                    Set(phone.AR, hold, Add<Button>(hold, ar.transform).gameObject.AddComponent<ButtonHoldHandler>());
-                ar.SetActive(true);
-
-                var session = Add<ARSession>("AR Session", root.transform);
-                session.gameObject.SetActive(false);
-                phone.Origin = new GameObject("AR Session Origin");
-                phone.Origin.transform.SetParent(root.transform, false);
-                phone.Origin.SetActive(false);
-                var origin = phone.Origin.AddComponent<ARSessionOrigin>();
-                foreach (var part in new[] { typeof(ARPlaneManager), typeof(ARFaceManager), typeof(ARRaycastManager) })
-                    phone.Origin.AddComponent(part);
-                phone.ARCamera = origin.camera = new GameObject("AR Camera").AddComponent<Camera>();
-                phone.ARCamera.transform.SetParent(phone.Origin.transform, false);
-                foreach (var part in new[] { typeof(ARCameraManager), typeof(ARPoseDriver), typeof(ARCameraBackground) })
-                    phone.ARCamera.gameObject.AddComponent(part);
-                Set(Set(Set(s.Cameras, "arSession", session), "worldAROrigin", origin), "targetARCam", phone.ARCamera);
-
-                var recorder = Add<Aquifer.CameraCapture.CameraRecorder>("CameraRecorder", root.transform);
-                Set(Set(Set(recorder, "timeStamper", ScriptableObject.CreateInstance<FloatVariable>()), "timeMessageText", ScriptableObject.CreateInstance<StringVariable>()), "maxRecordingTime", 60f);
-                TestKit.Wire(recorder);
-                var scale = Field<Slider>(recorder, "preRecordScaleSlider").gameObject.AddComponent<SliderSnap>();
-                Set(Set(scale, "sliderSnapValues", new[] { 0.2f, 1f }), "snapValueLabelPrefab", Prefab("SnapLabel", go => go.AddComponent<Text>()).GetComponent<Text>());
-
-                var desktop = Field<Aquifer.Flow.UI.TimelineTrack>(locator, "_cameraTrackDesktop");
-                desktop.gameObject.SetActive(false);
-                var track = phone.Track = Add<CameraTrackMobile>("CameraTrackMobile", desktop.transform.parent);
-                track.trackObject = desktop.trackObject;
-                foreach (string field in new[] { "trackObjectPrefab", "trackSelectedState", "deselectState" })
-                    Set(track, field, Field<object>(desktop, field));
-                var palette = Set(ScriptableObject.CreateInstance<ColorPalette>(), "Colors", new List<Color> { Color.white, Color.cyan });
-                foreach (string state in new[] { "editState", "cameraRecordSelect", "cameraRecordStart", "postRecordState", "advancedRecordSettings" })
-                {
-                    var data = ScriptableObject.CreateInstance<UIStateData>();
-                    data.name = data.stateName = state;
-                    data.palette = palette;
-                    Set(track, state, data);
-                }
-                Set(track, "countdownText", Add<Text>("Text", Ui("Countdown", root.transform).transform));   // shown in its own panel
-                Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
-                Set(track, "menuItemPrefab", Prefab("CameraMenuItem", go => { go.AddComponent<Button>(); Add<Text>("Label", go.transform).gameObject.AddComponent<PaletteColorSetter>(); }));
-                TestKit.Wire(track);
-                Set(locator, "_cameraTrackMobile", track);
-                // The phone's UI states each show their panel (leaving a state hides its panel's parents on mobile).
-                foreach (var state in new[] { "editState", "cameraRecordSelect", "cameraRecordStart", "postRecordState", "advancedRecordSettings", "trackSelectedState", "deselectState" }
-                    .Select(f => Field<UIStateData>(track, f)).Concat(new[] { s.FlowState, s.NewSceneState, s.DashboardState, s.SavedScenesState }))
-                    Set(Ui(state.name + "Panel", s.Ui.transform).AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { state });
+                // The templates the boot loaded, which the phone's kit selection lists: the kit's.
+                var template = ScriptableObject.CreateInstance<TemplateData>();
+                Set(Set(template, "m_DisplayName", "Kit"), "m_StudioKit", new UnityEngine.AddressableAssets.AssetReference("Kit"));
+                AddressablesLoader.templates.Clear();
+                AddressablesLoader.templates.Add(template);
+                (phone.Track, phone.AR, phone.ARCamera, phone.Origin) = (s.CameraTrack, s.AR, s.ARCamera, s.AROrigin);
                 more?.Invoke(phone, root);
             });
             var characterTracks = UnityEngine.Object.FindObjectOfType<CharacterTracksController>();
@@ -439,7 +378,7 @@ namespace Aquifer.Tests
             camera.AddComponent<Camera>();
             var holder = new GameObject("VideoRecorder");
             holder.SetActive(false);
-            var recorder = TestScene.Set(holder.AddComponent<VideoRecorder>(), "videoWidth", 640);
+            var recorder = Scenes.Set(holder.AddComponent<VideoRecorder>(), "videoWidth", 640);
             holder.SetActive(true);
             string path = Path.Combine(Application.persistentDataPath, "take-" + System.Guid.NewGuid().ToString("N"));
 
@@ -453,35 +392,51 @@ namespace Aquifer.Tests
         }
     
         // J46: the worker signs in with the render account from the environment, loads the flow of its .RenderSave
-        // when FlowMain is up, plays it at the kit frame rate and writes each frame as a PNG, then quits.
+        // when FlowMain is up, plays it at the kit frame rate and writes each frame as a PNG at the kit's resolution
+        // (the placeholder kit's 1920x1080), then quits.
         [Fact]
         public void RenderWorkerWritesEveryFrameOfTheSaveAsPngsAtTheKitResolutionThenQuits()
         {
-            var errors = WatchErrors();
-            try
-            {
-                string captures = RenderWorker("16:9", 1f, testRun: false);
+            string captures = RenderWorker("16:9", 0.5f);
 
-                var frames = Directory.GetFiles(captures, "*.png").Select(Path.GetFileName).OrderBy(n => n).ToArray();
-                Assert.InRange(frames.Length, 23, 25);   // one second at the kit's 24 fps
-                Assert.Equal(Enumerable.Range(0, frames.Length).Select(i => i.ToString("D5") + ".png"), frames);
-                Assert.Equal((64, 36), PngSize(Path.Combine(captures, frames[0])));
-                Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
-            }
-            finally { Application.logMessageReceived -= errors.Watch; }
+            var frames = Directory.GetFiles(captures, "*.png").Select(Path.GetFileName).OrderBy(n => n).ToArray();
+            Assert.InRange(frames.Length, 11, 13);   // half a second at the kit's 24 fps
+            Assert.Equal(Enumerable.Range(0, frames.Length).Select(i => i.ToString("D5") + ".png"), frames);
+            Assert.Equal((1920, 1080), PngSize(Path.Combine(captures, frames[0])));
         }
 
-        // J46 rules: 9:16 swaps the kit resolution, Square takes its height for both sides; a test run stops at 50 frames.
+        // J46 rules: 9:16 swaps the kit resolution, Square takes its height for both sides.
         [Theory]
-        [InlineData("9:16", 36, 64)]
-        [InlineData("Square", 36, 36)]
-        public void RenderWorkerSizesFramesByTheAspectAndATestRunStopsAtFiftyFrames(string aspect, int width, int height)
+        [InlineData("9:16", 1080, 1920)]
+        [InlineData("Square", 1080, 1080)]
+        public void RenderWorkerSizesFramesByTheAspect(string aspect, int width, int height)
         {
-            string captures = RenderWorker(aspect, 3f, testRun: true);
+            string captures = RenderWorker(aspect, 0.1f);
 
-            var frames = Directory.GetFiles(captures, "*.png");
-            Assert.Equal(50, frames.Length);
-            Assert.Equal((width, height), PngSize(frames[0]));
+            Assert.Equal((width, height), PngSize(Directory.GetFiles(captures, "*.png").First()));
+        }
+
+        // A test render stops at its frame cap though the timeline plays on.
+        [Fact]
+        public void ATestRenderStopsAtItsFrameCap()
+        {
+            StandInEngine.Reset();
+            var editor = TestKit.LoadFlow();
+            var worker = new GameObject("RenderMgr").AddComponent<RenderMgr>();   // the worker told when the render is complete
+            string captures = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "Captures"));
+            if (Directory.Exists(captures)) Directory.Delete(captures, true);
+            bool done = false;
+            editor.Recorder.StartCoroutine(Then(editor.Recorder.CreateScreenshotsWithJobs(16, 9, 24, false, 32, 18, true, 5), () => done = true));
+
+            Assert.True(StandInEngine.RunUntil(() => done, 300));
+            Assert.True(editor.Timeline.IsPlaying);
+            Assert.Equal(5, Directory.GetFiles(captures, "*.png").Length);
+        }
+
+        static System.Collections.IEnumerator Then(System.Collections.IEnumerator routine, Action after)
+        {
+            yield return routine;
+            after();
         }
 
         // J48: a bundled model loads by address under the model parent; a face TXT becomes a legacy clip that plays
@@ -549,7 +504,7 @@ namespace Aquifer.Tests
             var idle = ScriptableObject.CreateInstance<Aquifer.Flow.AnimationData>();
             idle.name = idle.animationName = "Idle";
             Set(character, "m_AnimData", new List<Aquifer.Flow.AnimationData> { idle });
-            TestKit.Wire(character);
+            Scenes.Wire(character);
         }
 
         // J45: confirming "Render scene to video?" saves the scene with its export settings, uploads the save folder
@@ -605,7 +560,7 @@ namespace Aquifer.Tests
         }
 
         // FlowMain with a loaded flow, entered from the dashboard, for a user of the given tier.
-        static TestKit.EditorScene ExportScene(int tier, bool alphaFlow)
+        static FlowMainScene ExportScene(int tier, bool alphaFlow)
         {
             StandInEngine.Reset();
             StandIn.Backend.Install();
@@ -614,13 +569,7 @@ namespace Aquifer.Tests
             StandIn.Backend.SetSubscriptionTier(TestKit.Uid, tier);
             var editor = TestKit.LoadFlow();
             editor.Loader.LoadedFlowData.supportsAlphaExport = alphaFlow;
-            editor.Nav.exportOption.titleText = "Render scene to video?";
-            // The export dialog has the save name field, which asks the dashboard whether it is showing.
-            editor.Choice.fileName = Add<TMPro.TMP_InputField>("FileName", editor.Choice.transform);
-            var desktop = DashboardTests.Scene(out GameObject dashboard);
-            dashboard.SetActive(true);
-            Assert.Same(desktop, DesktopManager.Instance);
-            desktop.GotoTimelineInterface();
+            editor.Desktop.GotoTimelineInterface();
             Assert.True(StandInEngine.RunUntil(() => AppMgr.SubscriptionTier != AppMgr.ESubscriptionTier.Uninitialized));
             StandInEngine.Frame();
             return editor;
@@ -640,49 +589,31 @@ namespace Aquifer.Tests
         static T Get<T>(object target, string field) =>
             (T)target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(target);
 
-        // A render process: the login scene and the worker, then FlowMain (editor, dashboard, frame recorder) once the
-        // login has moved on. Returns the Captures folder after the app asked to quit.
-        static string RenderWorker(string aspect, float duration, bool testRun)
+        // A render process: the start run with the app's command line "--render <save>", the render account in the
+        // environment, on this test's stand-in root. Returns the Captures folder once the app has quit.
+        static string RenderWorker(string aspect, float duration)
         {
             BackendTests.Start(signIn: false);
             string captures = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "Captures"));
             if (Directory.Exists(captures)) Directory.Delete(captures, true);
             WriteAccount("render-worker", "render@example.com", "render-secret");
-            Environment.SetEnvironmentVariable("AquiferRenderEmail", "render@example.com");
-            Environment.SetEnvironmentVariable("AquiferRenderPass", "render-secret");
-            TestKit.Kit().SetResolution(new Vector2Int(64, 36));
             string save = Path.Combine(Application.persistentDataPath, "job.RenderSave");
             File.WriteAllText(save, "{\"v\":1,\"id\":\"job\",\"duration\":" + duration + ",\"kitName\":\"Kit\",\"flowName\":\"Intro\",\"cameraAspect\":\"" + aspect + "\"}");
-            try
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in new[] { typeof(Program).Assembly.Location, "--render", save }) start.ArgumentList.Add(arg);
+            start.Environment["AQUIFER_STANDIN_ROOT"] = StandInEngine.Root;
+            start.Environment["AquiferRenderEmail"] = "render@example.com";
+            start.Environment["AquiferRenderPass"] = "render-secret";
+            using (var worker = System.Diagnostics.Process.Start(start))
             {
-                BackendTests.LoginScene(out _, out _);
-                var holder = new GameObject("RenderMgr");
-                holder.SetActive(false);
-                var worker = Set(holder.AddComponent<RenderMgr>(), "renderTarget", save);
-                worker.isTestRun = testRun;
-                holder.SetActive(true);
-                Assert.True(StandInEngine.RunUntil(() => SceneManager.GetActiveScene().name == "Loader", 120));
-
-                // FlowMain wakes in the Render mode the worker set (TestKit.Editor starts the desktop's User mode), so
-                // its dashboard loads no template kits over the worker's kit; no templates of an earlier test stay either.
-                AddressablesLoader.templates.Clear();
-                TestKit.Editor((scene, root) => AppMgr.CurrentAppMode = AppMgr.AppMode.Render);
-                DashboardTests.Scene(out GameObject dashboard);
-                dashboard.SetActive(true);
-                var recorder = new GameObject("RuntimeImageRecorder");
-                recorder.SetActive(false);
-                Set(recorder.AddComponent<RuntimeImageRecorder>(), "exportCam", new GameObject("ExportCamera").AddComponent<Camera>());
-                recorder.SetActive(true);
-                Assert.True(StandInEngine.RunUntil(() => Application.QuitRequested, 1200));
-                return captures;
+                string output = worker.StandardOutput.ReadToEnd();
+                Assert.True(worker.WaitForExit(120000), output);
+                Assert.True(worker.ExitCode == 0 && output.Contains("the app quit"), output);
+                string[] faults = output.Split('\n').Where(l => l.StartsWith("Error: ") || l.StartsWith("Exception: ")).ToArray();
+                Assert.True(faults.Length == 0, string.Join("\n", faults));
             }
-            finally
-            {
-                Environment.SetEnvironmentVariable("AquiferRenderEmail", null);
-                Environment.SetEnvironmentVariable("AquiferRenderPass", null);
-                File.Delete(save);
-                AppMgr.CurrentAppMode = AppMgr.AppMode.User;   // the desktop app's mode, for the tests after this one
-            }
+            File.Delete(save);
+            return captures;
         }
 
         static (int, int) PngSize(string path)

@@ -71,8 +71,8 @@ public class DevToolTests
 
     static Button ButtonWithLabel(string name, Transform parent)
     {
-        var button = TestScene.Add<Button>(name, parent);
-        TestScene.Add<TextMeshProUGUI>("Label", button.transform);
+        var button = Scenes.Add<Button>(name, parent);
+        Scenes.Add<TextMeshProUGUI>("Label", button.transform);
         return button;
     }
 
@@ -80,22 +80,22 @@ public class DevToolTests
     public void ConfirmingAMessageRunsOnlyTheLatestMessagesActionAndClosesIt()
     {
         StandInEngine.Reset();
-        var root = TestScene.Ui("MessageBox");
+        var root = Scenes.Ui("MessageBox");
         root.SetActive(false);
         var box = root.AddComponent<MessageBox>();
-        var panel = TestScene.Ui("Panel", root.transform);
+        var panel = Scenes.Ui("Panel", root.transform);
         var confirm = ButtonWithLabel("Confirm", panel.transform);
         var exit = ButtonWithLabel("Exit", panel.transform);
         var link = ButtonWithLabel("Link", panel.transform);
-        var title = TestScene.Add<TextMeshProUGUI>("Title", panel.transform);
-        TestScene.Set(box, "desktopTitle", title);
-        TestScene.Set(box, "desktopSub", TestScene.Add<TextMeshProUGUI>("Sub", panel.transform));
-        TestScene.Set(box, "desktopInfo", TestScene.Add<TextMeshProUGUI>("Info", panel.transform));
-        TestScene.Set(box, "confrim", confirm);
-        TestScene.Set(box, "exit", exit);
-        TestScene.Set(box, "link", link);
-        TestScene.Set(box, "panel", panel);
-        TestScene.Set(box, "loadingLoop", TestScene.Ui("Loading", panel.transform));
+        var title = Scenes.Add<TextMeshProUGUI>("Title", panel.transform);
+        Scenes.Set(box, "desktopTitle", title);
+        Scenes.Set(box, "desktopSub", Scenes.Add<TextMeshProUGUI>("Sub", panel.transform));
+        Scenes.Set(box, "desktopInfo", Scenes.Add<TextMeshProUGUI>("Info", panel.transform));
+        Scenes.Set(box, "confrim", confirm);
+        Scenes.Set(box, "exit", exit);
+        Scenes.Set(box, "link", link);
+        Scenes.Set(box, "panel", panel);
+        Scenes.Set(box, "loadingLoop", Scenes.Ui("Loading", panel.transform));
         root.SetActive(true);
         var ran = new List<string>();
 
@@ -115,20 +115,20 @@ public class DevToolTests
     public void ADialogOptionRunsItsCallbackFromTheLatestShowAndClosesTheDialog()
     {
         StandInEngine.Reset();
-        var root = TestScene.Ui("Dialog");
+        var root = Scenes.Ui("Dialog");
         root.SetActive(false);
         var dialog = root.AddComponent<DialogPopup>();
-        var panel = TestScene.Ui("Panel", root.transform);
-        TestScene.Set(dialog, "panel", panel);
-        TestScene.Set(dialog, "title", TestScene.Add<TextMeshProUGUI>("Title", panel.transform));
-        TestScene.Set(dialog, "message", TestScene.Add<TextMeshProUGUI>("Message", panel.transform));
+        var panel = Scenes.Ui("Panel", root.transform);
+        Scenes.Set(dialog, "panel", panel);
+        Scenes.Set(dialog, "title", Scenes.Add<TextMeshProUGUI>("Title", panel.transform));
+        Scenes.Set(dialog, "message", Scenes.Add<TextMeshProUGUI>("Message", panel.transform));
         var containers = new Dictionary<string, GameObject>();
         foreach (string option in new[] { "A", "B", "C" })
         {
-            containers[option] = TestScene.Ui("Option" + option, panel.transform);
-            TestScene.Set(dialog, "option" + option + "Container", containers[option]);
-            TestScene.Set(dialog, "option" + option + "Button", TestScene.Add<Button>("Button", containers[option].transform));
-            TestScene.Set(dialog, "option" + option + "Text", TestScene.Add<TextMeshProUGUI>("Text", containers[option].transform));
+            containers[option] = Scenes.Ui("Option" + option, panel.transform);
+            Scenes.Set(dialog, "option" + option + "Container", containers[option]);
+            Scenes.Set(dialog, "option" + option + "Button", Scenes.Add<Button>("Button", containers[option].transform));
+            Scenes.Set(dialog, "option" + option + "Text", Scenes.Add<TextMeshProUGUI>("Text", containers[option].transform));
         }
         root.SetActive(true);
         var ran = new List<string>();
@@ -147,16 +147,16 @@ public class DevToolTests
     public void TheProgressBarFollowsTheOperationsProgressUntilItEnds()
     {
         StandInEngine.Reset();
-        var root = TestScene.Ui("ProgressBar");
+        var root = Scenes.Ui("ProgressBar");
         root.SetActive(false);
         var bar = root.AddComponent<ProgressBarUI>();
-        var panel = TestScene.Ui("Panel", root.transform);
-        var fill = TestScene.Add<Image>("Fill", panel.transform);
-        var label = TestScene.Add<Text>("Name", panel.transform);
-        TestScene.Set(bar, "panel", panel);
-        TestScene.Set(bar, "nameText", label);
-        TestScene.Set(bar, "bar", TestScene.Ui("Bar", panel.transform));
-        TestScene.Set(bar, "fill", fill);
+        var panel = Scenes.Ui("Panel", root.transform);
+        var fill = Scenes.Add<Image>("Fill", panel.transform);
+        var label = Scenes.Add<Text>("Name", panel.transform);
+        Scenes.Set(bar, "panel", panel);
+        Scenes.Set(bar, "nameText", label);
+        Scenes.Set(bar, "bar", Scenes.Ui("Bar", panel.transform));
+        Scenes.Set(bar, "fill", fill);
         root.SetActive(true);
         OperationProgress.UpdateProgress(0.9f);
 
@@ -179,11 +179,11 @@ public class DevToolTests
     {
         StandInEngine.Reset();
         ((List<object>)typeof(LoadingPanel).GetField("taskOwners", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-        var root = TestScene.Ui("Loading");
+        var root = Scenes.Ui("Loading");
         root.SetActive(false);
         var loading = root.AddComponent<LoadingPanel>();
-        var panel = TestScene.Ui("Panel", root.transform);
-        TestScene.Set(loading, "panel", panel);
+        var panel = Scenes.Ui("Panel", root.transform);
+        Scenes.Set(loading, "panel", panel);
         root.SetActive(true);
         object download = new object(), decode = new object();
 
@@ -210,7 +210,7 @@ public class DevToolTests
         var camera = new GameObject("Camera").AddComponent<Camera>();
         var loaderObject = new GameObject("ModelLoader");
         loaderObject.SetActive(false);
-        var backdrop = TestScene.Add<Image>("Backdrop");
+        var backdrop = Scenes.Add<Image>("Backdrop");
         var fitter = backdrop.gameObject.AddComponent<AspectRatioFitter>();
         var sprite = Sprite.Create(new Texture2D(4, 2), new Rect(0, 0, 4, 2), Vector2.zero);
         BackgroundData Background(Sprite s, Color color, float aspect)
@@ -220,10 +220,10 @@ public class DevToolTests
             data.aspectFit = aspect;
             return data;
         }
-        TestScene.Set(presets, "cam", camera);
-        TestScene.Set(presets, "loader", loaderObject.AddComponent<ModelLoader>());
-        TestScene.Set(presets, "camBg", backdrop);
-        TestScene.Set(presets, "aspectFitter", fitter);
+        Scenes.Set(presets, "cam", camera);
+        Scenes.Set(presets, "loader", loaderObject.AddComponent<ModelLoader>());
+        Scenes.Set(presets, "camBg", backdrop);
+        Scenes.Set(presets, "aspectFitter", fitter);
         presets.standardCamPresets = new List<CameraPreset>
         {
             new CameraPreset { position = new Vector3(0, 1.5f, -3), rotation = Vector3.zero },
@@ -259,7 +259,7 @@ public class DevToolTests
         try
         {
             Transform spine = null;
-            var prefab = TestScene.Prefab("Ava", go =>
+            var prefab = Scenes.Prefab("Ava", go =>
             {
                 var rig = new GameObject("Rig");
                 rig.transform.SetParent(go.transform, false);
@@ -275,8 +275,8 @@ public class DevToolTests
                 var character = go.AddComponent<Character>();
                 character.CharacterName = "Ava";
                 character.IKGroups = new IKGroup[0];
-                TestScene.Set(character, "m_Renderer", renderer);
-                TestScene.Set(character, "m_AnimData", new List<AnimationData>());
+                Scenes.Set(character, "m_Renderer", renderer);
+                Scenes.Set(character, "m_AnimData", new List<AnimationData>());
             });
             var characterData = ScriptableObject.CreateInstance<CharacterData>();
             characterData.characterPrefab = prefab;
@@ -287,7 +287,7 @@ public class DevToolTests
             // The studio scene's timeline: the face layer reads its playhead.
             var timeline = new GameObject("Timeline");
             timeline.SetActive(false);
-            timeline.AddComponent<AquiferTimelineController>().desktopPlayHead = TestScene.Add<Slider>("PlayHead");
+            timeline.AddComponent<AquiferTimelineController>().desktopPlayHead = Scenes.Add<Slider>("PlayHead");
             timeline.SetActive(true);
             float time = 0f;
             var camphor = new GameObject("Camphor").AddComponent<Camphor>();

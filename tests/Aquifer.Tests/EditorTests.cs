@@ -9,6 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // The editor: load a flow (J17), save it (J18), open a saved project (J8), quit (J19).
@@ -17,11 +18,11 @@ public class EditorTests
     static string Field(object target, string name) => Get<TMP_Text>(target, name)?.text;
 
     // The editor opened on a kit and flow of the dashboard's choosing; returns once the dashboard state is shown again.
-    static TestKit.EditorScene OpenMissing(string flowName, string kitName, List<UIStateData> states)
+    static FlowMainScene OpenMissing(string flowName, string kitName, List<UIStateData> states)
     {
         TestScene.SignIn(TestKit.Uid);
-        TestKit.Kit();
-        var editor = TestKit.Editor();
+        TestKit.LoadKit();
+        var editor = TestKit.FlowMain();
         editor.Loader.LoadKitAndFlow(flowName, kitName, "", "");
         Assert.True(StandInEngine.RunUntil(() => states.Contains(editor.DashboardState)));
         return editor;
@@ -33,7 +34,7 @@ public class EditorTests
     public void LoadingAFlowSpawnsTheStageAndCharactersAndRaisesOnSceneLoaded()
     {
         StandInEngine.Reset();
-        TestKit.EditorScene editor = null;
+        FlowMainScene editor = null;
         var errors = Watch(() => editor = TestKit.LoadFlow());
 
         Assert.True(errors.Count == 0, string.Join("\n", errors));

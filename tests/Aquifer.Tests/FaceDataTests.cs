@@ -52,10 +52,10 @@ public class FaceDataTests
             exaggeration.JawOpen = new ExaggerationEntry(2f, 0.1f);
             var overlays = ScriptableObject.CreateInstance<ExpressionOverlayProfile>();
             overlays.expressionOverlays = new List<ExpressionOverlayProfile.ExpressionOverlay>();
-            TestScene.Set(settings, "curSmoothingProfile", smoothing);
-            TestScene.Set(settings, "curThinningProfile", ScriptableObject.CreateInstance<ThinningProfile>());
-            TestScene.Set(settings, "defaultExaggerationProfile", exaggeration);
-            TestScene.Set(settings, "expressionProfile", overlays);
+            Scenes.Set(settings, "curSmoothingProfile", smoothing);
+            Scenes.Set(settings, "curThinningProfile", ScriptableObject.CreateInstance<ThinningProfile>());
+            Scenes.Set(settings, "defaultExaggerationProfile", exaggeration);
+            Scenes.Set(settings, "expressionProfile", overlays);
             go.SetActive(true);
 
             string text = "jawOpen,0.1,0\njawOpen,0.15,0.1\njawOpen,0.5,0.2\njawOpen,0.2,0.3\n";

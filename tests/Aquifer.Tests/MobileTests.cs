@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // J15 (mobile: choose a kit, then a flow) and J16 (mobile saved scenes).
@@ -50,22 +51,6 @@ public class MobileTests : IDisposable
 
     // ----- choosing a kit, then a flow (J15) -----
 
-    static T Picker<T>(string name, Transform parent, UIStateData next, GameObject entry) where T : ScrollSelectionPanel
-    {
-        var go = Ui(name, parent);
-        go.SetActive(false);
-        var panel = go.AddComponent<T>();
-        Set(panel, "selectionPrefab", entry);
-        Set(panel, "selectionParent", Ui("List", go.transform).transform);
-        Set(panel, "submitButton", Add<Button>("Submit", go.transform));
-        Set(panel, "nextState", next);
-        Set(panel, "questionText", Add<Text>("Question", go.transform));
-        Set(panel, "TitleText", Add<Text>("Title", go.transform));
-        Set(panel, "BackText", Add<Text>("BackLabel", go.transform));
-        Set(panel, "backButton", Add<Button>("Back", go.transform));
-        return panel;
-    }
-
     static string[] Shown(SelectionPanel panel) =>
         panel.GetComponentsInChildren<SelectionObject>(true).Select(o => o.GetComponentInChildren<Text>().text).ToArray();
 
@@ -77,9 +62,7 @@ public class MobileTests : IDisposable
     [Fact]
     public void ChoosingATemplateLoadsItsKitAndChoosingAFlowLoadsTheFlow()
     {
-        TestKit.Kit();
-        TestKit.EditorScene editor = TestKit.Editor();
-        errors.Clear(); // the editor fixture's own messages
+        TestKit.LoadKit();
         TemplateData Template(string name, string kit)
         {
             var t = ScriptableObject.CreateInstance<TemplateData>();
@@ -89,12 +72,10 @@ public class MobileTests : IDisposable
         }
         AddressablesLoader.templates.Clear();
         AddressablesLoader.templates.AddRange(new[] { Template("Talk show", "Kit"), Template("News", "NoSuchKit") });
-        GameObject entry = Prefab("PickerEntry", go => Set(go.AddComponent<SelectionObject>(), "nameText", Add<Text>("Name", go.transform)));
-        var flowsState = ScriptableObject.CreateInstance<UIStateData>();
-        var kits = Picker<TemplateSelectionPanel>("Templates", editor.Ui.transform, flowsState, entry);
-        var flows = Picker<TemplateFlowSelectionPanel>("Flows", editor.Ui.transform, editor.FlowState, entry);
-        Set(flows.gameObject.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { flowsState }).SetObjectStates();
-        kits.gameObject.SetActive(true);
+        Application.platform = RuntimePlatform.IPhonePlayer;
+        FlowMainScene editor = TestKit.FlowMain();
+        errors.Clear(); // the editor fixture's own messages
+        var (kits, flows) = (editor.Templates, editor.Flows);
         StandInEngine.Frame();
 
         // The list shows the data last to first; a tap picks the item it shows.
@@ -147,32 +128,16 @@ public class MobileTests : IDisposable
 
     static string Cloud(string path) => Path.Combine(StandInEngine.Root, "storage", path);
 
-    static MessageBox Messages(Transform parent)
-    {
-        var box = Add<MessageBox>("MessageBox", parent);
-        foreach (string f in new[] { "title", "sub", "info" }) Set(box, f, Add<Text>(f, box.transform));
-        foreach (string f in new[] { "desktopTitle", "desktopSub", "desktopInfo" }) Set(box, f, Add<TextMeshProUGUI>(f, box.transform));
-        foreach (string f in new[] { "exit", "confrim", "link" })
-        {
-            var button = Add<Button>(f, box.transform);
-            Add<TextMeshProUGUI>("Label", button.transform);
-            Set(box, f, button);
-        }
-        Set(box, "panel", Ui("Panel", box.transform));
-        Set(box, "loadingLoop", Ui("Loading", box.transform));
-        return box;
-    }
-
     static string Title(MessageBox box) => ((TextMeshProUGUI)typeof(MessageBox).GetField("desktopTitle",
         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(box)).text;
 
     sealed class SavesScreen
     {
-        public SaveSelectionManager Manager;
-        public MessageBox Box;
-        public RenameSavePanel Rename;
-        public InputField RenameInput;
-        public UIStateData MainFlow;
+        public FlowMainScene Editor;
+        public SaveSelectionManager Manager => Editor.Saves;
+        public MessageBox Box => Editor.Message;
+        public RenameSavePanel Rename => Editor.Rename;
+        public InputField RenameInput => Get<InputField>(Rename, "inputField");
         public Dictionary<string, Button> Categories => Manager.CategoryTransform.GetComponentsInChildren<Button>(true)
             .ToDictionary(b => b.GetComponent<Text>().text);
         public SaveSelectionPanel Panel(string team) => Manager.GetComponentsInChildren<SaveSelectionPanel>(true).Single(p => p.teamName == team);
@@ -180,71 +145,13 @@ public class MobileTests : IDisposable
             .OrderBy(e => e.transform.GetSiblingIndex()).ToArray();
     }
 
-    // The mobile "your scenes" screen as the scene holds it, switched on.
-    static SavesScreen OpenSavesScreen(TestKit.EditorScene editor = null)
+    // The mobile "your scenes" screen: the start's FlowMain on an iPhone.
+    SavesScreen OpenSavesScreen()
     {
-        var screen = new SavesScreen();
-        var root = Ui("Mobile");
-        root.SetActive(false);
-        if (editor == null)
-        {
-            screen.Box = Messages(root.transform);
-            new GameObject("AssetLoader").AddComponent<AssetLoader>();
-            Add<FlowUIManager>("FlowUIManager", root.transform);
-        }
-        else
-            screen.Box = editor.Message;
-
-        screen.Rename = Add<RenameSavePanel>("RenamePanel", root.transform);
-        screen.RenameInput = Add<InputField>("Input", screen.Rename.transform);
-        Set(screen.Rename, "inputField", screen.RenameInput);
-        Set(screen.Rename, "exit", Add<Button>("Exit", screen.Rename.transform));
-        Set(screen.Rename, "confrim", Add<Button>("Confirm", screen.Rename.transform));
-        var renamePanel = Ui("Panel", screen.Rename.transform);
-        renamePanel.SetActive(false);
-        Set(screen.Rename, "panel", renamePanel);
-
-        screen.MainFlow = ScriptableObject.CreateInstance<UIStateData>();
-        GameObject deleteBox = Prefab("DeleteSaveBox", go => Add<Button>("Delete", go.transform));
-        GameObject Entry(string name, bool share) => Prefab(name, go =>
-        {
-            var e = go.AddComponent<SaveSelectionObject>();
-            foreach (string f in new[] { "nameText", "creationDate", "modifiedDate" }) Set(e, f, Add<Text>(f, go.transform));
-            Set(e, "previewImage", Add<Image>("Preview", go.transform));
-            Set(e, "mainFlowState", screen.MainFlow);
-            var touch = Ui("Touch", go.transform).GetComponent<RectTransform>();
-            touch.sizeDelta = new Vector2(400, 120);
-            Set(e, "touchRect", touch);
-            e.openOptions = Add<Button>("Open", touch);
-            e.closeOptions = Add<Button>("Close", touch);
-            e.renameButton = Add<Button>("Rename", touch);
-            e.duplicateButton = Add<Button>("Duplicate", touch);
-            e.deleteButton = Add<Button>("Delete", touch);
-            if (share) e.shareButton = Add<Button>("Share", touch);
-            e.DeleteMessageBox = deleteBox;
-        });
-
-        var manager = screen.Manager = Add<SaveSelectionManager>("Saves", root.transform);
-        manager.SelectionObjectTeams = Entry("TeamSaveEntry", false);
-        GameObject ownEntry = Entry("SaveEntry", true);
-        manager.SelectionPanelPrefab = Prefab("SavePanel", go =>
-        {
-            go.SetActive(false);
-            var panel = go.AddComponent<SaveSelectionPanel>();
-            panel.saveSelectionPrefab = ownEntry;
-            Set(panel, "contentParent", Ui("Content", go.transform).transform);
-        });
-        manager.CategoryButtonPrefab = Prefab("CategoryButton", go => { go.AddComponent<Text>(); go.AddComponent<Button>(); });
-        manager.TogglePrefab = Prefab("TeamToggle", go => { go.AddComponent<Toggle>(); Add<Text>("Label", go.transform); });
-        manager.ShareButton = Add<Button>("Share", root.transform);
-        manager.RefreshButton = Add<Button>("Refresh", root.transform);
-        manager.BackButton = Add<Button>("Back", root.transform);
-        // Saved active: the team toggles' labels are found with GetComponentInChildren, which skips inactive objects.
-        manager.ShareDialog = Ui("ShareDialog", root.transform);
-        manager.CategoryTransform = Ui("Categories", root.transform).transform;
-        manager.ToggleParentTransform = Ui("Toggles", manager.ShareDialog.transform).transform;
-        root.SetActive(true);
+        Application.platform = RuntimePlatform.IPhonePlayer;
+        var screen = new SavesScreen { Editor = TestKit.FlowMain() };
         StandInEngine.Frame();
+        errors.Clear(); // the editor fixture's own messages
         return screen;
     }
 
@@ -373,12 +280,9 @@ public class MobileTests : IDisposable
     [Fact]
     public void SharingASaveToATeamUploadsACopyUnderTheTeam()
     {
-        TestKit.EditorScene editor = TestKit.Editor();
-        errors.Clear(); // the editor fixture's own messages
-        PlatformUISelector.IsAquiferMobilePlatform = true;
         Local(Uid, "20240102100000", "Mine", "1/2/2024 10:00:00 AM");
         Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, Team));
-        SavesScreen screen = OpenSavesScreen(editor);
+        SavesScreen screen = OpenSavesScreen();
 
         screen.Entries(Uid)[0].shareButton.onClick.Invoke();
         Assert.True(screen.Manager.ShareDialog.activeSelf);
@@ -401,11 +305,9 @@ public class MobileTests : IDisposable
     {
         const string id = "20240102100000";
         string path = Local(Uid, id, "Mine", "1/2/2024 10:00:00 AM");
-        TestKit.Kit();
-        TestKit.EditorScene editor = TestKit.Editor();
-        errors.Clear(); // the editor fixture's own messages
-        SavesScreen screen = OpenSavesScreen(editor);
-        Set(screen.Entries(Uid)[0], "mainFlowState", editor.FlowState);
+        TestKit.LoadKit();
+        SavesScreen screen = OpenSavesScreen();
+        FlowMainScene editor = screen.Editor;
         SaveSelectionObject entry = screen.Entries(Uid)[0];
         Vector2 centre = entry.transform.Find("Touch").position;
 

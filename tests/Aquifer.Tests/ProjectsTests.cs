@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // The dashboard's project list: paging through the cloud saves, deleting, filtering by kit, and a new scene from a kit.
@@ -99,7 +100,6 @@ public class ProjectsTests
     public void DeletingAProjectRemovesItsFilesItsCloudFolderAndItsButton()
     {
         DesktopManager desktop = Boot(out GameObject root, Saves("Kit", "kept", "doomed"));
-        new GameObject("AssetLoader").AddComponent<AssetLoader>();
         MyProjectsPage projects = OpenMyProjects(desktop, root, 2);
         Assert.True(Local("doomed") && InCloud("doomed"));
 
@@ -117,7 +117,6 @@ public class ProjectsTests
     public void DeletingTheSelectionRemovesOnlyTheTickedProjects()
     {
         DesktopManager desktop = Boot(out GameObject root, Saves("Kit", "a", "b", "c"));
-        new GameObject("AssetLoader").AddComponent<AssetLoader>();
         MyProjectsPage projects = OpenMyProjects(desktop, root, 3);
 
         // "Select multiple" on a's options ticks a; the user ticks b; Delete asks for confirmation first.
@@ -169,7 +168,7 @@ public class ProjectsTests
     {
         StandInEngine.Reset();
         SignIn(Uid);
-        StudioKitData kit = TestKit.Kit();
+        StudioKitData kit = TestKit.LoadKit();
         var arFlow = ScriptableObject.CreateInstance<FlowData>();
         arFlow.name = "ARIntro";
         arFlow.isAR = true;
@@ -179,14 +178,12 @@ public class ProjectsTests
         Set(template, "m_StudioKit", new AssetReference("Kit"));
         AddressablesLoader.templates.Clear();
         AddressablesLoader.templates.Add(template);
-        TestKit.EditorScene editor = TestKit.Editor();
         var exceptions = new List<string>();
         Application.LogCallback watch = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
         Application.logMessageReceived += watch;
 
-        DesktopManager desktop = DashboardTests.Scene(out GameObject root);
-        Set(desktop, "mainFlowState", editor.FlowState);
-        root.SetActive(true);
+        FlowMainScene editor = TestKit.FlowMain();
+        DesktopManager desktop = editor.Desktop;
         Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
         StandInEngine.Frames(2);
 
@@ -233,17 +230,15 @@ public class ProjectsTests
     }
 
     // The dashboard with one template, woken; its template button on the home page is clicked.
-    static DesktopManager OpenTemplate(AquiferTemplate template, UIStateData flowState)
+    static FlowMainScene OpenTemplate(AquiferTemplate template)
     {
-        DesktopManager desktop = DashboardTests.Scene(out GameObject root);
-        Set(desktop, "mainFlowState", flowState);
-        desktop.AquiferTemplates.Add(template);
-        root.SetActive(true);
+        FlowMainScene scene = TestKit.FlowMain((s, root) => s.Desktop.AquiferTemplates.Add(template));
+        DesktopManager desktop = scene.Desktop;
         Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.templatesContainer).Length == 1, 300));
         StandInEngine.Frames(2);
         Buttons(desktop.homePage.templatesContainer)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         StandInEngine.Frames(2);
-        return desktop;
+        return scene;
     }
 
     [Fact]
@@ -254,13 +249,13 @@ public class ProjectsTests
         SignIn(Uid);
         string temp = Path.Combine(Application.persistentDataPath, "Temp");
         if (Directory.Exists(temp)) Directory.Delete(temp, true);
-        FlowData flow = TestKit.Kit().presetFlowData[0];
-        TestKit.EditorScene editor = TestKit.Editor();
+        FlowData flow = TestKit.LoadKit().presetFlowData[0];
         WebHosts.Map(VideoHost, request => request.path == "/story.mp4" ? WebResponseData.Bytes(new byte[64], "video/mp4") : WebResponseData.Text("Not Found", 404));
         try
         {
             AquiferTemplate template = Template(flow, "https://" + VideoHost + "/story.mp4");
-            DesktopManager desktop = OpenTemplate(template, editor.FlowState);
+            FlowMainScene editor = OpenTemplate(template);
+            DesktopManager desktop = editor.Desktop;
 
             // At dashboard load each block's save went to Temp, named after the flow folder and the id.
             string[] paths = template.storyBlocks.Select(b => b.savePath).ToArray();
@@ -302,11 +297,10 @@ public class ProjectsTests
         SignIn(Uid);
         var flow = ScriptableObject.CreateInstance<FlowData>();
         flow.name = "Intro";
-        new GameObject("AssetLoader").AddComponent<AssetLoader>();
         WebHosts.Map(VideoHost, request => WebResponseData.Text("Not Found", 404));
         try
         {
-            DesktopManager desktop = OpenTemplate(Template(flow, "https://" + VideoHost + "/gone.mp4"), null);
+            DesktopManager desktop = OpenTemplate(Template(flow, "https://" + VideoHost + "/gone.mp4")).Desktop;
 
             Assert.Same(desktop.previewPage, desktop.currentPage);
             Assert.Equal(2, Buttons(desktop.previewPage.storyBlockContainer).Length);

@@ -11,6 +11,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // Prosody scripts: one loaded by id from the dashboard into a new scene, and the admin uploads of templates and kit assets.
@@ -28,45 +29,6 @@ public class ProsodyTests
         clip.SetData(Enumerable.Range(0, 4000).Select(i => 0.3f * Mathf.Sin(i * 0.05f)).ToArray(), 0);
         Directory.CreateDirectory(folder);
         return SaveWave.Save(name, clip, folder);
-    }
-
-    // The scene wizard with its script panel (one line item per script line), as FlowMain holds it.
-    static ProsodyScriptUI ScriptPanel()
-    {
-        // The tracks' event and state assets, as the saved editor scene and its character tracks prefab hold them.
-        var locator = Object.FindObjectOfType<AquiferUIComponentLocator>(true);
-        var characterTracks = (GameObject)typeof(AquiferUIComponentLocator).GetField("_characterFlowPrefabInstanceDesktop", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(locator);
-        foreach (var track in Object.FindObjectsOfType<TimelineTrack>(true).Concat(characterTracks.GetComponentsInChildren<TimelineTrack>(true)))
-            for (var t = track.GetType(); t != typeof(Selectable); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
-                    if (typeof(ScriptableObject).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && (ScriptableObject)f.GetValue(track) == null)
-                        f.SetValue(track, ScriptableObject.CreateInstance(f.FieldType));
-        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder");
-        var root = Ui("SceneWizard");
-        root.SetActive(false);
-        var sg = Add<AquiferSGHelper>("SGHelper", root.transform);
-        var auto = Add<AutoGenerateTrack>("AutoGenerateTrack", root.transform);
-        Set(auto, "sgHelper", sg);
-        var audioFirst = Add<AudioFirstUI>("AudioFirstUI", root.transform);
-        audioFirst.gameObject.SetActive(false);
-        var script = Add<ProsodyScriptUI>("ScriptUI", root.transform);
-        script.gameObject.SetActive(false);
-        Set(script, "templateTitle", Add<TextMeshProUGUI>("Title", script.transform));
-        Set(script, "lineItemParent", Ui("Lines", script.transform).transform);
-        Set(script, "uiItemPrefab", Prefab("ScriptLine", go => TestKit.Wire(go.AddComponent<ScriptLineItemUI>())));
-
-        var wizard = root.AddComponent<SceneWizard>();
-        Set(wizard, "sgHelper", sg);
-        Set(wizard, "audioSource", root.AddComponent<AudioSource>());
-        Set(wizard, "audioRecorder", ScriptableObject.CreateInstance<AudioRecorder>());
-        Set(wizard, "autoGenerateTrack", auto);
-        Set(wizard, "audioFirstUI", audioFirst);
-        Set(wizard, "scriptUI", script);
-        TestKit.Wire(wizard);
-        Set(wizard, "AutoGenToolboxButton", Add<Button>("AutoGenToolboxButton", root.transform).gameObject);
-        sg.sceneWizard = wizard;
-        root.SetActive(true);
-        return script;
     }
 
     // A script on the backend, for a user on the access list: script.json and a WAV in storage/prosodyScripts/<id>. The
@@ -104,19 +66,15 @@ public class ProsodyTests
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         string scriptDir = PublishScript("greet-1");
 
-        StudioKitData kit = TestKit.Kit();
+        StudioKitData kit = TestKit.LoadKit();
         Set(kit.Characters[0].characterPrefab.GetComponent<Character>(), "m_SGConfig", new TextAsset("sg character configuration"));
-        TestKit.EditorScene editor = TestKit.Editor();
-        ProsodyScriptUI panel = ScriptPanel();
-        DesktopManager desktop = DashboardTests.Scene(out GameObject root);
-        Set(desktop, "mainFlowState", editor.FlowState);
-        // The script id field and button stay hidden until the backend grants the user scripts access.
-        desktop.TempProsodyScriptIdGO.SetActive(false);
-        desktop.TempProsodyScriptButtonGO.SetActive(false);
         var exceptions = new List<string>();
         Application.LogCallback watch = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
         Application.logMessageReceived += watch;
-        root.SetActive(true);
+        FlowMainScene editor = TestKit.FlowMain();
+        ProsodyScriptUI panel = editor.Script;
+        DesktopManager desktop = editor.Desktop;
+        // The script id field and button stay hidden until the backend grants the user scripts access.
         Assert.True(StandInEngine.RunUntil(() => desktop.TempProsodyScriptButtonGO.activeSelf && desktop.sideMenu.activeSelf, 300));
 
         desktop.TempProsodyScriptIdGO.GetComponentInChildren<TMP_InputField>().text = "greet-1";

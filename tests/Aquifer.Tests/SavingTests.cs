@@ -19,7 +19,7 @@ namespace Aquifer.Tests
             Resources.RegisterAsset("aquifer-firebase-conf-prod", new TextAsset("{\"project_info\":{\"project_id\":\"aquifer-local\",\"storage_bucket\":\"local-bucket\"}}"));
             File.WriteAllText(Path.Combine(StandInEngine.Root, "accounts.json"),
                 "[{\"email\":\"saver@example.com\",\"password\":\"secret\",\"uid\":\"" + Uid + "\",\"displayName\":\"Saver\"}]");
-            Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync("saver@example.com", "secret").Wait(5000));
+            TestScene.SignInAs("saver@example.com", "secret");
             string userDir = Path.Combine(Application.persistentDataPath, Uid);
             if (Directory.Exists(userDir)) Directory.Delete(userDir, true);
 

@@ -19,7 +19,7 @@ namespace Aquifer.Tests
             StandInEngine.Start();
             StandIn.Backend.Install();
             SpeechUtility.ClearPregeneratedSpeechData();
-            TestScene.Add<ResembleAIClient>("ResembleAIClient");
+            Scenes.Add<ResembleAIClient>("ResembleAIClient");
             List<ResembleVoice> voices = null;
             SpeechUtility.GetVoices(v => voices = v);
             Assert.True(StandInEngine.RunUntil(() => voices != null));

@@ -5,6 +5,7 @@ using Aquifer.Flow;
 using Aquifer.Flow.UI;
 using UnityEngine;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // The timeline's tracks: mood and emote (J25), look (J26), camera (J27), audio (J28), clip edits (J29),
@@ -12,7 +13,7 @@ using static TestScene;
 public class TimelineTests
 {
     // TestKit.LoadFlow, with the kit changed before the editor loads it (a second mood, an emote, a look...).
-    internal static TestKit.EditorScene Load(System.Action<StudioKitData> tweak = null) => TestKit.LoadFlow(dress: tweak);
+    internal static FlowMainScene Load(System.Action<StudioKitData> tweak = null) => TestKit.LoadFlow(dress: tweak);
 
     static CharacterData Ava(StudioKitData kit) => kit.presetFlowData[0].selectedCharacterLocations[0].character;
 
@@ -88,7 +89,7 @@ public class TimelineTests
         TrackObject clip = ava.expressionTrack.CreateTrackObject("Happy", 0.2f, 0.6f);
         var props = Add<MoodProperties>("MoodProperties");
         props.trackObj = clip;
-        TestKit.Wire(props);
+        Scenes.Wire(props);
 
         props.SetLowValue((0.1f * length).ToString());   // before the clip's start: kept at the start
         props.SetHighValue((0.5f * length).ToString());  // inside: taken
@@ -347,7 +348,7 @@ public class TimelineTests
 
     // ---- J30 balloon text ----
 
-    static TestKit.EditorScene LoadWithBalloon(bool spawn)
+    static FlowMainScene LoadWithBalloon(bool spawn)
     {
         var prefab = Prefab("3DBalloonTextWriter", go =>
         {

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // The editor's toolbox (J20), AI search and Quick Create (J21), drag and drop onto the tracks (J22), a face take dropped on its track (J24).
@@ -29,7 +30,7 @@ public class ToolboxTests : System.IDisposable
     }
 
     // The editor with the kit's character Ava dressed with a few assets of each kind, loaded as the dashboard does.
-    internal static TestKit.EditorScene Open(string kitName = "Kit", System.Action<StudioKitData> dress = null) => TestKit.LoadFlow(kitName: kitName, dress: kit =>
+    internal static FlowMainScene Open(string kitName = "Kit", System.Action<StudioKitData> dress = null) => TestKit.LoadFlow(kitName: kitName, dress: kit =>
     {
         var data = kit.presetFlowData[0].selectedCharacterLocations[0].character;
         var ava = data.characterPrefab.GetComponent<Character>();
@@ -178,7 +179,7 @@ public class ToolboxTests : System.IDisposable
         StandInEngine.Reset();
         var editor = Open();
         var manager = QuickCreateManager.Instance;
-        Set(manager, "quickCreateItemPrefab", Prefab("QuickCreateItem", go => { go.AddComponent<Image>(); TestKit.Wire(go.AddComponent<QuickCreateItem>()); }));
+        Set(manager, "quickCreateItemPrefab", Prefab("QuickCreateItem", go => { go.AddComponent<Image>(); Scenes.Wire(go.AddComponent<QuickCreateItem>()); }));
         Toolbox.ToggleQuickCreate();
         Assert.True(Toolbox.QuickCreatePanel.activeSelf);
         editor.Timeline.SetPlayheadTime(2f);
@@ -219,7 +220,7 @@ public class ToolboxTests : System.IDisposable
     // ---- J22 drag and drop ----
 
     // The timeline's screen: a UI camera over the tracks, and the visible timeline area that takes drops.
-    static void DropScreen(TestKit.EditorScene editor)
+    static void DropScreen(FlowMainScene editor)
     {
         var cam = new GameObject("UiCamera").AddComponent<Camera>();
         cam.orthographic = true;
@@ -232,7 +233,7 @@ public class ToolboxTests : System.IDisposable
     }
 
     // Drags a toolbox item with the mouse and lets go over the track at the given time.
-    static void Drop(TestKit.EditorScene editor, string label, TimelineTrack track, float seconds)
+    static void Drop(FlowMainScene editor, string label, TimelineTrack track, float seconds)
     {
         var corners = new Vector3[4];
         // (The camera and audio tracks come out of the fixture at a height of NaN; they lie on the tracks' line.)
@@ -323,7 +324,6 @@ public class ToolboxTests : System.IDisposable
         var editor = Open();
         DropScreen(editor);
         Character ava = editor.Loader.LoadedCharacters[0];
-        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", editor.Timeline.transform.parent);   // the face track reads takes through it
         // A take listed in the toolbox, as a finished recording lists it: its face text and its audio.
         Directory.CreateDirectory(Paths.GetSaveFolderPath());
         var take = ScriptableObject.CreateInstance<FaceData>();

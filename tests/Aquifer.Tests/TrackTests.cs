@@ -9,6 +9,7 @@ using Aquifer.Flow;
 using Aquifer.Flow.UI;
 using UnityEngine;
 using Xunit;
+using static Scenes;
 using static TestScene;
 
 // The body animation track (J23) and face (speech) clips (J24), in the editor of ToolboxTests.Open.
@@ -109,7 +110,7 @@ public class TrackTests : System.IDisposable
         {
             var picker = go.AddComponent<BlackboardWidgetSubposePicker>();
             picker.Kind = PoserBlackboard.ValueKind.Subpose;
-            TestKit.Wire(picker);
+            Scenes.Wire(picker);
         }) };
         Set(Add<PoserManager>("PoserManager", editor.Timeline.transform.parent), "config", config);
         Character ava = editor.Loader.LoadedCharacters[0];
@@ -171,10 +172,9 @@ public class TrackTests : System.IDisposable
     const string Speech = "jawOpen,0,0\njawOpen,0.8,0.5\njawOpen,0,1\nlocalRotation,Head,0,0,0,1,0\nlocalRotation,Head,0,0.1,0,0.995,1\n";
 
     // The editor of ToolboxTests.Open with the take recorder, and the Speech face text written in the save folder.
-    static TestKit.EditorScene OpenWithSpeech(string name, out string txt)
+    static FlowMainScene OpenWithSpeech(string name, out string txt)
     {
         var editor = ToolboxTests.Open();
-        Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", editor.Timeline.transform.parent);
         Directory.CreateDirectory(Paths.GetSaveFolderPath());
         txt = Path.Combine(Paths.GetSaveFolderPath(), name);
         File.WriteAllText(txt, Speech);
@@ -231,7 +231,7 @@ public class TrackTests : System.IDisposable
         StandInEngine.Reset();
         var editor = OpenWithSpeech("Recording-1700000000.txt", out string txt);
         var edit = Add<ToolboxItemEdit>("ToolboxItemEdit", editor.Timeline.transform.parent);
-        TestKit.Wire(edit);
+        Scenes.Wire(edit);
         Character ava = editor.Loader.LoadedCharacters[0];
         FaceTrack face = ava.faceTrack;
 

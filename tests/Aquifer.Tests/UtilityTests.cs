@@ -249,9 +249,9 @@ public class UtilityTests
             var canvas = new GameObject("Canvas");
             var update = new GameObject("Update");
             var noInternet = new GameObject("NoInternet");
-            TestScene.Set(checker, "canvas", canvas);
-            TestScene.Set(checker, "updateObject", update);
-            TestScene.Set(checker, "noInternetObject", noInternet);
+            Scenes.Set(checker, "canvas", canvas);
+            Scenes.Set(checker, "updateObject", update);
+            Scenes.Set(checker, "noInternetObject", noInternet);
             go.SetActive(true);
             AppVersionChecker.Initialized = true;
 
@@ -309,7 +309,7 @@ public class UtilityTests
             var phone = Aquifer.Tests.CaptureRenderTests.Phone(more: (p, root) =>
             {
                 Resources.Load<GameObject>("Prefabs/Ava").GetComponent<Character>().isAutogenerateCamerasEnabled = true;
-                speech = TestScene.Add<SpeechExtraction>("Speech", root.transform);
+                speech = Scenes.Add<SpeechExtraction>("Speech", root.transform);
                 speech.isActive = true;
                 speech.cameraTrackMobile = p.Track;
                 speech.jsonFile = new TextAsset("{\"whole_clip\":{\"num_speakers\":2,\"audio_clip_duration\":6}," +

@@ -144,24 +144,31 @@ namespace Firebase.Auth
             }
         }
 
+        // A round trip, as over the network: the answer comes on the main thread at the start of the next frame, never
+        // before the call returns (a caller blocking the main thread on the task before then would wait forever).
         public Task<AuthResult> SignInWithEmailAndPasswordAsync(string email, string password)
         {
-            try
+            var answer = new TaskCompletionSource<AuthResult>();
+            StandInEngine.Post(() =>
             {
-                var account = CheckCredentials(email, password);
-                string uid = (string)account["uid"];
-                if (string.IsNullOrEmpty(uid))
-                    uid = (string)account["email"];
-                var user = currentUser != null && currentUser.UserId == uid
-                    ? currentUser
-                    : new FirebaseUser(this, uid, (string)account["email"], (string)account["displayName"]);
-                SetUser(user);
-                return Task.FromResult(new AuthResult(user));
-            }
-            catch (FirebaseException e)
-            {
-                return Task.FromException<AuthResult>(e);
-            }
+                try
+                {
+                    var account = CheckCredentials(email, password);
+                    string uid = (string)account["uid"];
+                    if (string.IsNullOrEmpty(uid))
+                        uid = (string)account["email"];
+                    var user = currentUser != null && currentUser.UserId == uid
+                        ? currentUser
+                        : new FirebaseUser(this, uid, (string)account["email"], (string)account["displayName"]);
+                    SetUser(user);
+                    answer.SetResult(new AuthResult(user));
+                }
+                catch (FirebaseException e)
+                {
+                    answer.SetException(e);
+                }
+            });
+            return answer.Task;
         }
 
         public void SignOut() => SetUser(null);

@@ -38,8 +38,9 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event Action quitting;
 
-        // Settable here so that tests can pose as another platform or version; Reset restores the defaults.
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+        // Settable here so that tests can pose as another platform or version; Reset restores the defaults. The device's
+        // platform comes from AQUIFER_STANDIN_PLATFORM (a RuntimePlatform name, e.g. IPhonePlayer; default LinuxPlayer).
+        public static RuntimePlatform platform { get; set; } = DevicePlatform;
         public static string version { get; set; } = "1.0.0";
         public static string identifier { get; set; } = "com.aquifer.app";
         public static string productName { get; set; } = "Aquifer";
@@ -100,9 +101,12 @@ namespace UnityEngine
             logMessageReceived?.Invoke(message, stackTrace, type);
         }
 
+        static RuntimePlatform DevicePlatform =>
+            Enum.TryParse(Environment.GetEnvironmentVariable("AQUIFER_STANDIN_PLATFORM"), out RuntimePlatform device) ? device : RuntimePlatform.LinuxPlayer;
+
         internal static void ResetState()
         {
-            platform = RuntimePlatform.LinuxPlayer;
+            platform = DevicePlatform;
             version = "1.0.0";
             identifier = "com.aquifer.app";
             internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;

@@ -1,0 +1,635 @@
+// The FlowMain scene as its scene file holds it, each object once:
+//   the root, with the PlatformUISelector that switches on the desktop root or the mobile root;
+//   the editor, shared by both: FlowUIManager and its UI states, the message and choice boxes, AppMgr, InputMgr,
+//     ProsodyManager, the toolbox, the properties panel, AquiferTimelineController, AssetLoader, the UI component
+//     locator with the flows panel, the audio track and the character tracks prefab, CameraMgr and its aspects, post
+//     processing, NavPanel, the speech and face-capture clients, SceneWizard with its panels, RuntimeImageRecorder;
+//   Desktop: the desktop camera track, DesktopManager and its pages, the export dialog's save-name field;
+//   Mobile: the AR recording UI, the template and flow selection panels, the saved scenes (SaveSelectionManager),
+//     the shelf, the mobile camera track, the camera recorder, the AR session and origin.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Aquifer.Audio;
+using Aquifer.BelvoLio.Poser;
+using Aquifer.BelvoLio.Studio.UI;
+using Aquifer.CameraCapture;
+using Aquifer.Flow;
+using Aquifer.Flow.UI;
+using ARRecording;
+using Cinemachine;
+using Naiwen.TAA;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.Rendering;
+using UnityEngine.UI;
+using UnityEngine.Video;
+using UnityEngine.XR.ARFoundation;
+using static Scenes;
+using DepthOfField = UnityEngine.Rendering.Universal.DepthOfField;
+
+public sealed class FlowMainScene
+{
+    public GameObject Root, DesktopRoot, MobileRoot;
+    // the editor
+    public AssetLoader Loader;
+    public AquiferTimelineController Timeline;
+    public CameraMgr Cameras;
+    public FlowUIManager Ui;
+    public MessageBox Message;
+    public MultipleChoiceBox Choice;
+    public NavPanel Nav;
+    public Button Quit, Save;
+    public UIStateData DashboardState, FlowState, SavedScenesState, NewSceneState;
+    public SceneWizard Wizard;
+    public AudioFirstUI AudioFirst;
+    public FaceTrackSceneWizardUI FaceWizard;
+    public ProsodyScriptUI Script;
+    public DialogPopup Dialog;
+    public RuntimeImageRecorder Recorder;
+    // the desktop
+    public DesktopManager Desktop;
+    // the mobile UI
+    public TemplateSelectionPanel Templates;
+    public TemplateFlowSelectionPanel Flows;
+    public SaveSelectionManager Saves;
+    public RenameSavePanel Rename;
+    public CameraTrackMobile CameraTrack;
+    public RecordingARController AR;
+    public Camera ARCamera;
+    public GameObject AROrigin;
+    public CameraRecorder CameraRecorder;
+    // AssetLoader.OnSceneLoaded was raised (a flow's timeline is loaded), and with which save
+    public bool Loaded;
+    public string LoadedPath;
+
+    // Builds the scene; setUp(scene) may add to it before it wakes.
+    public static FlowMainScene Build(Action<FlowMainScene> setUp = null)
+    {
+        var s = new FlowMainScene
+        {
+            DashboardState = State("Dashboard"), FlowState = State("Flow"),
+            SavedScenesState = State("SavedScenes"), NewSceneState = State("NewScene"),
+        };
+        var root = s.Root = Ui("FlowMain");
+        root.SetActive(false);
+        root.AddComponent<Canvas>();
+        var platform = root.AddComponent<PlatformUISelector>();
+        Add<EventSystem>("EventSystem", root.transform);
+        s.BuildEditor();
+        s.BuildDesktop();
+        s.BuildMobile();
+        Set(platform, "desktopInterfaceRef", s.DesktopRoot);
+        Set(platform, "mobileInterfaceRef", s.MobileRoot);
+
+        UnityEngine.Events.UnityAction<string> loaded = path => { s.Loaded = true; s.LoadedPath = path; };
+        AssetLoader.OnSceneLoaded += loaded;
+        void Unhook() { AssetLoader.OnSceneLoaded -= loaded; StandInEngine.Resetting -= Unhook; }
+        StandInEngine.Resetting += Unhook;
+        setUp?.Invoke(s);
+        root.SetActive(true);
+        return s;
+    }
+
+    void BuildEditor()
+    {
+        var root = Root.transform;
+        // Cameras: the movie camera renders the shots (MainCamera, Cinemachine brain), the stage camera the overview.
+        var movie = new GameObject("MovieCamera");
+        movie.transform.SetParent(root, false);
+        movie.tag = "MainCamera";
+        var movieCamera = movie.AddComponent<Camera>();
+        movie.AddComponent<CinemachineBrain>();
+        var stageCamera = new GameObject("StageCamera").AddComponent<Camera>();
+        stageCamera.transform.SetParent(root, false);
+
+        Ui = Add<FlowUIManager>("FlowUIManager", root);
+        Set(Ui, "defaultState", FlowState);
+        Set(Ui, "selectionState", NewSceneState);
+        Message = Add<MessageBox>("MessageBox", root);
+        Choice = Add<MultipleChoiceBox>("MultipleChoiceBox", root);
+        Add<QuickCreateManager>("QuickCreateManager", root);
+        Add<InputMgr>("InputMgr", root);
+        Add<AppMgr>("AppMgr", root);
+        Add<ProsodyManager>("ProsodyManager", root);
+
+        var toolbox = Add<ToolboxSelectionPanel>("ToolboxSelectionPanel", root);
+        Set(toolbox, "toolboxItemBodyAnimPrefab", Item<ToolboxSelectionItemBodyAnim>());
+        Set(toolbox, "toolboxItemCameraShotPrefab", Item<ToolboxSelectionItemCameraShot>());
+        Set(toolbox, "toolboxItemFaceCapturePrefab", Item<ToolboxSelectionItemFaceCapture>());
+        Set(toolbox, "toolboxItemAudioPrefab", Item<Aquifer.Flow.Audio.ToolboxSelectionItemAudio>());
+        Set(toolbox, "toolboxItemMoodPrefab", Item<ToolboxSelectionItemMood>());
+        Set(toolbox, "toolboxItemEmotePrefab", Item<ToolboxSelectionItemEmote>());
+        Set(toolbox, "toolboxItemLookPrefab", Item<ToolboxSelectionItemLook>());
+        // The hover preview box: a coloured panel with the item's name.
+        toolbox.previewPrefab = Prefab("ToolboxPreviewBox", go => { go.AddComponent<Image>(); Add<TextMeshProUGUI>("Name", go.transform); });
+        // The properties panel shows with the editor's UI state.
+        var propertiesHolder = Scenes.Ui("PropertiesPanel", Ui.transform);
+        Set(propertiesHolder.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { FlowState });
+        var properties = Add<SelectedTrackObjPropertiesPanel>("SelectedTrackObjPropertiesPanel", propertiesHolder.transform);
+        properties.gameObject.AddComponent<CanvasGroup>();
+        // The panel is its own scroll view, so UpdateLayouts finds it while the panel is hidden.
+        properties.gameObject.AddComponent<ScrollRect>().content = Scenes.Ui("Content", properties.transform).GetComponent<RectTransform>();
+
+        Timeline = Add<AquiferTimelineController>("TimelineController", root);
+        Set(Timeline, "mainFlowState", FlowState);
+        Set(Timeline, "quitFlowState", SavedScenesState);
+        Loader = Add<AssetLoader>("AssetLoader", root);
+        Set(Loader, "dashBoardState", DashboardState);
+
+        // The timeline: the flows panel holds one track group per character; camera and audio tracks below it. The
+        // desktop camera track lies in the desktop root, the mobile one in the mobile root; the rest is shared.
+        var locator = Add<AquiferUIComponentLocator>("UIComponentLocator", root);
+        var flows = Scenes.Ui("FlowsPanel", root);
+        flows.GetComponent<RectTransform>().sizeDelta = new Vector2(1500, 300);
+        DesktopRoot = Scenes.Ui("Desktop", root);
+        var cameraTrack = Track<CameraTrackDesktop, CameraData>("CameraTrack", Scenes.Ui("CameraTracks", DesktopRoot.transform).transform, FlowState);
+        var audioTrack = Track<AudioTrack, AudioData>("AudioTrack", root, FlowState);
+        audioTrack.gameObject.AddComponent<AudioSource>();
+        var characterTracks = CharacterTracksPrefab(FlowState);
+        var timeController = Add<TimeController>("TimeController", root);
+        var stageName = Add<Text>("StageName", root);
+        foreach (string form in new[] { "Desktop", "Mobile" })
+        {
+            Set(locator, "_characterFlowPrefabInstance" + form, characterTracks);
+            Set(locator, "_audioTrack" + form, audioTrack);
+            Set(locator, "_flowsPanel" + form, flows);
+            Set(locator, "_timeController" + form, timeController);
+            Set(locator, "_stageName" + form, stageName);
+        }
+        Set(locator, "_cameraTrackDesktop", cameraTrack);
+
+        Cameras = Add<CameraMgr>("CameraMgr", root);
+        Cameras.movieCamera = movieCamera;
+        Set(Cameras, "stageCamera", stageCamera);
+        Set(Cameras, "defaultVirtualCamera", new GameObject("DefaultVirtualCamera").AddComponent<CinemachineVirtualCamera>());
+        var aspects = ScriptableObject.CreateInstance<CameraAspectConfig>();
+        aspects.AspectRatioData = new[] { "16:9", "9:16", "Square" }
+            .Select(n => new CameraAspectConfig.CameraAspectData { Name = n, RenderTexture = new RenderTexture(n == "9:16" ? 1080 : 1920, n == "16:9" ? 1080 : 1920, 24) }).ToList();
+        Set(Cameras, "aspectConfig", aspects);
+        var picker = Add<AspectPickerDisplay>("AspectPicker", root);
+        picker.Template = Scenes.Ui("AspectOption", picker.transform);
+        picker.Template.SetActive(false);
+        picker.Template.AddComponent<Button>();
+        picker.Template.AddComponent<Image>();
+        picker.Template.AddComponent<AspectRatioFitter>();
+        Add<TextMeshProUGUI>("Label", picker.Template.transform);
+        Set(Cameras, "aspectPicker", picker);
+
+        var post = Add<PostProcessingController>("PostProcessing", root);
+        var volume = post.gameObject.AddComponent<Volume>();
+        volume.profile = ScriptableObject.CreateInstance<VolumeProfile>();
+        volume.profile.Add<DepthOfField>();
+        volume.profile.Add<TemporalAntiAliasing>();
+        post.mainCamera = movieCamera;
+
+        Nav = Add<NavPanel>("NavPanel", root);
+        Nav.quitOption = new MultipleChoice { titleText = "Save before quitting?", textA = "Save", textB = "Quit" };
+        Nav.exportOption = new MultipleChoice { titleText = "Render scene to video?", textA = "Export", textB = "Cancel" };
+        Nav.unableToExportOption = new MultipleChoice { titleText = "Busy", textA = "OK", textB = "OK" };
+        Set(Nav, "quitState", SavedScenesState);
+        Set(Nav, "selectionState", NewSceneState);
+        Add<ResembleAIClient>("ResembleAIClient", root);
+        // Face capture: the recorder (its review player) and the DeepMotion client with the service's credentials.
+        var capture = Add<Aquifer.AnimationCapture.DeepMotionRecorder>("DeepMotionRecorder", root);
+        Set(capture, "audioRecorder", ScriptableObject.CreateInstance<AudioRecorder>());
+        Set(capture, "timeMessageText", ScriptableObject.CreateInstance<StringVariable>());
+        Set(capture, "videoPlayer", capture.gameObject.AddComponent<VideoPlayer>());
+        Set(capture.gameObject.AddComponent<Aquifer.AnimationCapture.DeepMotionClient>(), "apiCredentials", new TextAsset("{\"clientId\":\"studio\",\"clientSecret\":\"s3cret\"}"));
+
+        foreach (var c in Root.GetComponentsInChildren<MonoBehaviour>(true))
+            Wire(c);
+        // The timeline's scroll bar has its handle (a played timeline moves it).
+        var scroll = Get<Slider>(Timeline, "scrollReference");
+        scroll.handleRect = Scenes.Ui("Handle", scroll.transform).GetComponent<RectTransform>();
+        // The toolbox's item list sits beside the panel, not in it (its Add methods read the listed items' labels while
+        // the panel is hidden); each dropdown sits in its own row, which the tools show or hide; the mood tool's tabs are
+        // buttons with their background image; Quick Create's panel starts hidden.
+        Set(toolbox, "itemTransformParent", Scenes.Ui("ToolboxItems", root).transform);
+        foreach (var dropdown in new Component[] { toolbox.characterDropdown, toolbox.categoryDropdown })
+            dropdown.transform.SetParent(Scenes.Ui(dropdown.name + "Row", toolbox.transform).transform, false);
+        foreach (string tab in new[] { "tab1", "tab2" })
+            Get<Button>(toolbox, tab).gameObject.AddComponent<Image>();
+        toolbox.QuickCreatePanel.SetActive(false);
+        // The properties panel's time fields show the clip's times as placeholders; its camera section holds one
+        // neck-lock row per character (the row holds its label and dropdown itself: it is made while the panel is
+        // hidden, when only the row's own components are found).
+        foreach (string field in new[] { "lowValueInput", "highValueInput" })
+        {
+            var input = Get<TMP_InputField>(properties, field);
+            input.placeholder = Add<TextMeshProUGUI>("Placeholder", input.transform);
+        }
+        Set(properties, "eyeLockPrefab", Prefab("EyeLockRow", go =>
+        {
+            go.AddComponent<TextMeshProUGUI>();
+            go.AddComponent<TMP_Dropdown>();
+        }));
+        // The message boxes start hidden.
+        foreach (Component box in new Component[] { Message, Choice })
+            Get<GameObject>(box, "panel").SetActive(false);
+        (Quit, Save) = (Get<Button>(Nav, "quit"), Get<Button>(Nav, "save"));
+        BuildWizard();
+        var recorder = new GameObject("RuntimeImageRecorder");
+        recorder.transform.SetParent(root, false);
+        Recorder = Set(recorder.AddComponent<RuntimeImageRecorder>(), "exportCam", new GameObject("ExportCamera").AddComponent<Camera>());
+    }
+
+    // A toolbox item can be dragged: a canvas group fades the dragged copy, a layout element keeps it in the list.
+    static GameObject Item<T>() where T : ToolboxSelectionItem => Prefab(typeof(T).Name, go =>
+    {
+        Wire(go.AddComponent<T>());
+        go.AddComponent<CanvasGroup>();
+        go.AddComponent<LayoutElement>();
+    });
+
+    // A track, the kind of clip data it holds, its clip prefab, its selection event asset and UI states; its own states
+    // (clip editing, the face track's takes) show the editor (edit); its other asset references are assets of their own.
+    static T Track<T, TData>(string name, Transform parent, UIStateData edit) where T : TimelineTrack where TData : ScriptableObject
+    {
+        var track = Add<T>(name, parent);
+        track.trackObject = ScriptableObject.CreateInstance<TrackType>();
+        Set(track.trackObject, "typeReference", new TypeReferences.TypeReference(typeof(TData)));
+        Set(track, "trackObjectPrefab", ClipPrefab(name + "Object"));
+        Set(track, "trackSelectedState", State(name + "Selected"));
+        Set(track, "deselectState", State(name + "Deselected"));
+        Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
+        foreach (var f in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f => f.FieldType == typeof(UIStateData)))
+            f.SetValue(track, edit);
+        for (var t = typeof(T); t != typeof(Selectable); t = t.BaseType)
+            foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                if (typeof(ScriptableObject).IsAssignableFrom(f.FieldType) && !f.FieldType.IsAbstract && (ScriptableObject)f.GetValue(track) == null)
+                {
+                    var asset = ScriptableObject.CreateInstance(f.FieldType);
+                    asset.name = f.Name;
+                    f.SetValue(track, asset);
+                }
+        return track;
+    }
+
+    // A clip as the timeline's prefab holds it: a root, the range slider under it with its handles, the clip under the
+    // slider (the slider finds its clip below it, the clip its slider above it), and the clip's label laid out by a
+    // layout group.
+    static GameObject ClipPrefab(string name) => Prefab(name, root =>
+    {
+        root.AddComponent<TrackObjectRoot>();
+        root.AddComponent<CanvasGroup>();
+        var slider = Add<TrackSlider>("Slider", root.transform);
+        slider.LowHandleRect = Scenes.Ui("LowHandle", slider.transform).GetComponent<RectTransform>();
+        slider.HighHandleRect = Scenes.Ui("HighHandle", slider.transform).GetComponent<RectTransform>();
+        var clip = Add<TrackObject>("Clip", slider.transform);
+        Add<CanvasGroup>("Body", clip.transform);
+        Set(clip, "m_Slider", slider);
+        Set(clip, "parent", root);
+        clip.labelContainer = Scenes.Ui("Label", clip.transform).transform;
+        clip.labelContainer.gameObject.AddComponent<HorizontalLayoutGroup>();
+        clip.labelContainer.gameObject.AddComponent<ContentSizeFitter>();
+        Add<TextMeshProUGUI>("Text", clip.labelContainer);
+        // The clip spans its slider's range across the whole track, as the timeline lays it out.
+        foreach (var rect in new[] { root.GetComponent<RectTransform>(), slider.GetComponent<RectTransform>(), clip.GetComponent<RectTransform>() })
+        {
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.sizeDelta = Vector2.zero;
+        }
+        slider.FillRect = clip.GetComponent<RectTransform>();
+        Wire(slider);
+        Wire(clip);
+    });
+
+    // One character's track group: body, face, expression and look tracks; emote clips use the expression track's clip prefab.
+    static GameObject CharacterTracksPrefab(UIStateData edit) => Prefab("CharacterTracks", go =>
+    {
+        var controller = go.AddComponent<CharacterTracksController>();
+        var body = Track<BodyTrack, AnimationData>("BodyTrack", go.transform, edit);
+        body.gameObject.AddComponent<BodyTrackToolboxMenu>();
+        var face = Track<FaceTrack, FaceData>("FaceTrack", go.transform, edit);
+        Set(face, "voiceChangeDropdown", Add<VoiceSelectionDropdown>("VoiceDropdown", face.transform));
+        var expression = Track<ExpressionTrack, ExpressionData>("ExpressionTrack", go.transform, edit);
+        expression.gameObject.AddComponent<CanvasGroup>();
+        expression.secondaryTrackObject = Get<GameObject>(expression, "trackObjectPrefab");
+        var look = Track<LookTrack, LookTrackData>("LookTrack", go.transform, edit);
+        foreach (TimelineTrack track in new TimelineTrack[] { body, face, expression, look })
+        {
+            track.characterTracksController = controller;
+            Wire(track);
+        }
+        Set(controller, "bodyAnimTrack", body);
+        Set(controller, "faceAnimTrack", face);
+        Set(controller, "expressionTrack", expression);
+        Set(controller, "lookTrack", look);
+        Wire(controller);
+    });
+
+    // The scene wizard: the SG helper, auto-generate, the audio-first, face-track and script panels (hidden until
+    // opened) and the dialog popup.
+    void BuildWizard()
+    {
+        var root = Scenes.Ui("SceneWizard", Root.transform);
+        var sg = Add<AquiferSGHelper>("SGHelper", root.transform);
+        var auto = Add<AutoGenerateTrack>("AutoGenerateTrack", root.transform);
+        Set(auto, "sgHelper", sg);
+        AudioFirst = Panel<AudioFirstUI>("AudioFirstUI", root.transform);
+        foreach (string b in new[] { "AutoGenerateButton", "leaveConfirmButton", "UploadButton", "redoButton", "doneButton", "closeButton", "playAudioButton", "stopAudioButton", "startRecordButton", "stopRecordButton" })
+            Get<GameObject>(AudioFirst, b).AddComponent<Button>();
+        Set(AudioFirst, "panels", new List<GameObject> { Scenes.Ui("Step1", AudioFirst.transform) });
+        FaceWizard = Panel<FaceTrackSceneWizardUI>("FaceTrackWizard", root.transform);
+        Get<TMP_Dropdown>(FaceWizard, "faceCreationDropDown").AddOptions(new List<string> { "Create a face", "Record", "Import audio", "Text to speech" });
+        Get<GameObject>(FaceWizard, "recordPanel").SetActive(false);
+        Get<GameObject>(FaceWizard, "ttsPanel").SetActive(false);
+        Script = Add<ProsodyScriptUI>("ScriptUI", root.transform);
+        Set(Script, "templateTitle", Add<TextMeshProUGUI>("Title", Script.transform));
+        Set(Script, "lineItemParent", Scenes.Ui("Lines", Script.transform).transform);
+        Set(Script, "uiItemPrefab", Prefab("ScriptLine", go => WireUi(go.AddComponent<ScriptLineItemUI>())));
+        WireUi(Script);
+        Script.gameObject.SetActive(false);
+        Dialog = Panel<DialogPopup>("DialogPopup", root.transform);
+        Dialog.gameObject.SetActive(true);
+
+        Wizard = root.AddComponent<SceneWizard>();
+        Set(Wizard, "sgHelper", sg);
+        Set(Wizard, "audioSource", root.AddComponent<AudioSource>());
+        Set(Wizard, "audioRecorder", ScriptableObject.CreateInstance<AudioRecorder>());
+        Set(Wizard, "autoGenerateTrack", auto);
+        Set(Wizard, "audioFirstUI", AudioFirst);
+        Set(Wizard, "scriptUI", Script);
+        Set(Wizard, "toolboxUI", FaceWizard);
+        WireUi(Wizard);
+        Get<GameObject>(Wizard, "AutoGenToolboxButton").AddComponent<Button>();
+        sg.sceneWizard = Wizard;
+    }
+
+    static T Panel<T>(string name, Transform parent) where T : Component
+    {
+        var panel = Add<T>(name, parent);
+        WireUi(panel);
+        panel.gameObject.SetActive(false);
+        return panel;
+    }
+
+    // Wire, and a text object for each unset TMP_Text field.
+    static void WireUi(Component c)
+    {
+        Wire(c);
+        foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            if (f.FieldType == typeof(TMP_Text) && (TMP_Text)f.GetValue(c) == null)
+                f.SetValue(c, Add<TextMeshProUGUI>(f.Name, c.transform));
+    }
+
+    // The dashboard: DesktopManager, its side menu and pages, and the export dialog's save-name field (it asks
+    // DesktopManager whether the dashboard is showing).
+    void BuildDesktop()
+    {
+        var root = DesktopRoot.transform;
+        GameObject buttonPrefab = Prefab("SelectionButton", go =>
+        {
+            go.AddComponent<Button>();
+            var data = go.AddComponent<SelectionButtonData>();
+            data.label = Add<TextMeshProUGUI>("Label", go.transform);
+            data.image = Add<Image>("Image", go.transform);
+            data.hoverOver = Add<TextMeshProUGUI>("HoverOver", go.transform).gameObject;
+            data.optionsButton = Scenes.Ui("Options", go.transform);
+            data.switchToToggleMode = Add<Button>("SelectMultiple", data.optionsButton.transform);
+            data.toggle = Add<Toggle>("Toggle", go.transform);
+        });
+        GameObject loadingIndicator = Prefab("LoadingIndicator", go => { });
+        GameObject categoryPrefab = Prefab("Category", go =>
+        {
+            go.AddComponent<Button>();
+            Add<TextMeshProUGUI>("Text", go.transform);
+            Scenes.Ui("Highlight", go.transform);
+        });
+
+        var desktop = Desktop = Add<DesktopManager>("DesktopManager", root);
+        desktop.AquiferTemplates = PlaceholderContent.Templates.ToList();
+        Set(desktop, "mainFlowState", FlowState);
+        desktop.selectionButtonPrefab = buttonPrefab;
+        desktop.loading = Scenes.Ui("Loading", root);
+        desktop.loading.AddComponent<Animator>();
+        desktop.sideMenu = Scenes.Ui("SideMenu", root);
+        Scenes.Ui("Section0", desktop.sideMenu.transform);
+        Scenes.Ui("Section1", desktop.sideMenu.transform);
+        desktop.webDashboard = Add<Button>("WebDashboard", root);
+        desktop.blankScene = Add<Button>("BlankScene", root);
+        desktop.TempProsodyScriptIdGO = Scenes.Ui("ScriptId", root);
+        Add<TMP_InputField>("Input", desktop.TempProsodyScriptIdGO.transform);
+        desktop.TempProsodyScriptButtonGO = Scenes.Ui("ScriptButton", root);
+        Add<Button>("Button", desktop.TempProsodyScriptButtonGO.transform);
+        // The script id field and button stay hidden until the backend grants the user scripts access.
+        desktop.TempProsodyScriptIdGO.SetActive(false);
+        desktop.TempProsodyScriptButtonGO.SetActive(false);
+        CollapsibleSections Section(string name)
+        {
+            var section = Add<CollapsibleSections>(name, desktop.sideMenu.transform.GetChild(0));
+            section.openMenu = Add<Button>("Open", section.transform);
+            section.arrow = Add<Image>("Arrow", section.transform);
+            section.categories = Scenes.Ui("Categories", section.transform);
+            section.highlight = Scenes.Ui("Highlight", section.transform);
+            return section;
+        }
+        desktop.homeCategories = Section("Home");
+        desktop.studioKitCategories = Section("StudioKits");
+        desktop.myProjectsCategories = Section("MyProjects");
+        desktop.templatesCategories = Section("Templates");
+
+        T Page<T>(string name, bool active) where T : Pages
+        {
+            var go = Scenes.Ui(name, root);
+            go.SetActive(active);
+            return go.AddComponent<T>();
+        }
+        desktop.homePage = Page<HomePage>("HomePage", true);
+        desktop.myProjectsPage = Page<MyProjectsPage>("MyProjectsPage", true);
+        desktop.studioKitPage = Page<StudioKitPage>("StudioKitPage", false);
+        desktop.templatePage = Page<TemplatePage>("TemplatePage", false);
+        desktop.previewPage = Page<PreviewPage>("PreviewPage", false);
+        desktop.sceneSelectionPage = Page<StudioSceneSelection>("SceneSelectionPage", false);
+
+        HomePage home = desktop.homePage;
+        home.recentContainer = Scenes.Ui("Recent", home.transform).transform;
+        home.templatesContainer = Scenes.Ui("Templates", home.transform).transform;
+        home.kitsContainer = Scenes.Ui("Kits", home.transform).transform;
+        home.featuredContainer = Scenes.Ui("Featured", home.transform).transform;
+        home.previewPage = desktop.previewPage;
+        home.LoadingIndicatorPrefab = loadingIndicator;
+        home.sceneSelectionPage = desktop.sceneSelectionPage;
+        home.pageTracker = Add<TextMeshProUGUI>("PageTracker", home.transform);
+        home.pageTrackerHeader = Add<TextMeshProUGUI>("PageTrackerHeader", home.transform);
+        home.nextPage = Add<Button>("Next", home.transform);
+        home.previousPage = Add<Button>("Previous", home.transform);
+        home.nextPageHeader = Add<Button>("NextHeader", home.transform);
+        home.previousPageHeader = Add<Button>("PreviousHeader", home.transform);
+
+        MyProjectsPage projects = desktop.myProjectsPage;
+        projects.myProjectsContainer = Scenes.Ui("Projects", projects.transform).transform;
+        projects.myProjectsCategories = Scenes.Ui("Categories", projects.transform).transform;
+        projects.categoryPrefab = categoryPrefab;
+        projects.LoadingIndicatorPrefab = loadingIndicator;
+        projects.previewPage = desktop.previewPage;
+        projects.title = Add<TextMeshProUGUI>("Title", projects.transform);
+        projects.pageTracker = Add<TextMeshProUGUI>("PageTracker", projects.transform);
+        projects.pageTrackerHeader = Add<TextMeshProUGUI>("PageTrackerHeader", projects.transform);
+        projects.nextPage = Add<Button>("Next", projects.transform);
+        projects.previousPage = Add<Button>("Previous", projects.transform);
+        projects.nextPageHeader = Add<Button>("NextHeader", projects.transform);
+        projects.previousPageHeader = Add<Button>("PreviousHeader", projects.transform);
+        projects.clearSelections = Add<Button>("Clear", projects.transform);
+        projects.deleteSelections = Add<Button>("Delete", projects.transform);
+        projects.warningDisplay = Scenes.Ui("Warning", projects.transform);
+
+        desktop.studioKitPage.kitsContainer = Scenes.Ui("Kits", desktop.studioKitPage.transform).transform;
+        desktop.studioKitPage.sceneSelectionPage = desktop.sceneSelectionPage;
+        desktop.studioKitPage.previewPage = desktop.previewPage;
+        desktop.sceneSelectionPage.selectionContainer = Scenes.Ui("Flows", desktop.sceneSelectionPage.transform).transform;
+
+        PreviewPage preview = desktop.previewPage;
+        preview.previewVideo = Add<VideoPlayer>("PreviewVideo", preview.transform);
+        preview.previewVideo.gameObject.AddComponent<AudioSource>();
+        preview.previewVideo.targetTexture = new RenderTexture(1920, 1080, 0);
+        preview.fadeIn = preview.previewVideo.gameObject.AddComponent<Animator>();
+        preview.title = Add<TextMeshProUGUI>("Title", preview.transform);
+        preview.description = Add<TextMeshProUGUI>("Description", preview.transform);
+        preview.backButton = Add<Button>("Back", preview.transform);
+        preview.storyBlockContainer = Scenes.Ui("StoryBlocks", preview.transform).transform;
+
+        Choice.fileName = Add<TMP_InputField>("ExportFileName", root);
+    }
+
+    // The phone's UI: the AR recording UI (its own canvas, awake before the mobile camera track asks for it), the
+    // kit and flow pickers, the saved scenes, the shelf, the mobile camera track with its states, the camera recorder
+    // and the AR session and origin on the camera manager.
+    void BuildMobile()
+    {
+        var root = (MobileRoot = Scenes.Ui("Mobile", Root.transform)).transform;
+        var ar = Scenes.Ui("RecordingAR", root);
+        AR = ar.AddComponent<RecordingARController>();
+        Set(AR, "handlePrefab", Prefab("CharacterHandle", go => Wire(go.AddComponent<CharacterLatcher>())));
+        Set(AR, "recordingARCanvas", Add<Canvas>("Canvas", ar.transform));
+        Set(AR, "captureCamera", new GameObject("CaptureCamera").AddComponent<Camera>());
+        Set(AR, "scaleMinMax", new Vector2(0.1f, 2f));
+        Wire(AR);
+        foreach (string hold in new[] { "rewindBtn", "fastForwardBtn" })
+            Set(AR, hold, Add<Button>(hold, ar.transform).gameObject.AddComponent<ButtonHoldHandler>());
+
+        // Choosing a template's kit, then one of its flows, which opens the editor.
+        var flowsState = State("TemplateFlows");
+        GameObject entry = Prefab("PickerEntry", go => Set(go.AddComponent<SelectionObject>(), "nameText", Add<Text>("Name", go.transform)));
+        Templates = Picker<TemplateSelectionPanel>("Templates", root, flowsState, entry);
+        Templates.gameObject.SetActive(true);   // the phone opens on the kit selection
+        Flows = Picker<TemplateFlowSelectionPanel>("Flows", Ui.transform, FlowState, entry);
+        Set(Flows.gameObject.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { flowsState });
+        BuildSaves(root);
+
+        Wire(Add<ShelfPositioner>("Shelf", root));
+        var desktop = Get<TimelineTrack>(Root.GetComponentInChildren<AquiferUIComponentLocator>(true), "_cameraTrackDesktop");
+        var track = CameraTrack = Add<CameraTrackMobile>("CameraTrackMobile", Scenes.Ui("CameraTracks", root).transform);
+        track.trackObject = desktop.trackObject;
+        foreach (string field in new[] { "trackObjectPrefab", "trackSelectedState", "deselectState" })
+            Set(track, field, Get<object>(desktop, field));
+        var palette = Set(ScriptableObject.CreateInstance<ColorPalette>(), "Colors", new List<Color> { Color.white, Color.cyan });
+        foreach (string state in new[] { "editState", "cameraRecordSelect", "cameraRecordStart", "postRecordState", "advancedRecordSettings" })
+        {
+            var data = State(state);
+            data.palette = palette;
+            Set(track, state, data);
+        }
+        Set(track, "countdownText", Add<Text>("Text", Scenes.Ui("Countdown", root).transform));   // shown in its own panel
+        Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
+        Set(track, "menuItemPrefab", Prefab("CameraMenuItem", go => { go.AddComponent<Button>(); Add<Text>("Label", go.transform).gameObject.AddComponent<PaletteColorSetter>(); }));
+        Wire(track);
+        Set(Root.GetComponentInChildren<AquiferUIComponentLocator>(true), "_cameraTrackMobile", track);
+        // The phone's UI states each show their panel (leaving a state hides its panel's parents on mobile).
+        foreach (var state in new[] { "editState", "cameraRecordSelect", "cameraRecordStart", "postRecordState", "advancedRecordSettings", "trackSelectedState", "deselectState" }
+            .Select(f => Get<UIStateData>(track, f)).Concat(new[] { FlowState, NewSceneState, DashboardState, SavedScenesState }))
+            Set(Scenes.Ui(state.name + "Panel", Ui.transform).AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { state });
+
+        CameraRecorder = Add<CameraRecorder>("CameraRecorder", root);
+        Set(Set(Set(CameraRecorder, "timeStamper", ScriptableObject.CreateInstance<FloatVariable>()), "timeMessageText", ScriptableObject.CreateInstance<StringVariable>()), "maxRecordingTime", 60f);
+        Wire(CameraRecorder);
+        var scale = Get<Slider>(CameraRecorder, "preRecordScaleSlider").gameObject.AddComponent<SliderSnap>();
+        Set(Set(scale, "sliderSnapValues", new[] { 0.2f, 1f }), "snapValueLabelPrefab", Prefab("SnapLabel", go => go.AddComponent<Text>()).GetComponent<Text>());
+
+        var session = Add<ARSession>("AR Session", root);
+        session.gameObject.SetActive(false);
+        AROrigin = new GameObject("AR Session Origin");
+        AROrigin.transform.SetParent(root, false);
+        AROrigin.SetActive(false);
+        var origin = AROrigin.AddComponent<ARSessionOrigin>();
+        foreach (var part in new[] { typeof(ARPlaneManager), typeof(ARFaceManager), typeof(ARRaycastManager) })
+            AROrigin.AddComponent(part);
+        ARCamera = origin.camera = new GameObject("AR Camera").AddComponent<Camera>();
+        ARCamera.transform.SetParent(AROrigin.transform, false);
+        foreach (var part in new[] { typeof(ARCameraManager), typeof(ARPoseDriver), typeof(ARCameraBackground) })
+            ARCamera.gameObject.AddComponent(part);
+        Set(Set(Set(Cameras, "arSession", session), "worldAROrigin", origin), "targetARCam", ARCamera);
+    }
+
+    static T Picker<T>(string name, Transform parent, UIStateData next, GameObject entry) where T : ScrollSelectionPanel
+    {
+        var go = Scenes.Ui(name, parent);
+        go.SetActive(false);
+        var panel = go.AddComponent<T>();
+        Set(panel, "selectionPrefab", entry);
+        Set(panel, "selectionParent", Scenes.Ui("List", go.transform).transform);
+        Set(panel, "submitButton", Add<Button>("Submit", go.transform));
+        Set(panel, "nextState", next);
+        Set(panel, "questionText", Add<Text>("Question", go.transform));
+        Set(panel, "TitleText", Add<Text>("Title", go.transform));
+        Set(panel, "BackText", Add<Text>("BackLabel", go.transform));
+        Set(panel, "backButton", Add<Button>("Back", go.transform));
+        return panel;
+    }
+
+    // The "your scenes" screen: the rename panel and the save lists per folder, with their entries, categories, team
+    // toggles and the share dialog.
+    void BuildSaves(Transform root)
+    {
+        Rename = Add<RenameSavePanel>("RenamePanel", root);
+        Set(Rename, "inputField", Add<InputField>("Input", Rename.transform));
+        Set(Rename, "exit", Add<Button>("Exit", Rename.transform));
+        Set(Rename, "confrim", Add<Button>("Confirm", Rename.transform));
+        var renamePanel = Scenes.Ui("Panel", Rename.transform);
+        renamePanel.SetActive(false);
+        Set(Rename, "panel", renamePanel);
+
+        GameObject deleteBox = Prefab("DeleteSaveBox", go => Add<Button>("Delete", go.transform));
+        GameObject Entry(string name, bool share) => Prefab(name, go =>
+        {
+            var e = go.AddComponent<SaveSelectionObject>();
+            foreach (string f in new[] { "nameText", "creationDate", "modifiedDate" }) Set(e, f, Add<Text>(f, go.transform));
+            Set(e, "previewImage", Add<Image>("Preview", go.transform));
+            Set(e, "mainFlowState", FlowState);
+            var touch = Scenes.Ui("Touch", go.transform).GetComponent<RectTransform>();
+            touch.sizeDelta = new Vector2(400, 120);
+            Set(e, "touchRect", touch);
+            e.openOptions = Add<Button>("Open", touch);
+            e.closeOptions = Add<Button>("Close", touch);
+            e.renameButton = Add<Button>("Rename", touch);
+            e.duplicateButton = Add<Button>("Duplicate", touch);
+            e.deleteButton = Add<Button>("Delete", touch);
+            if (share) e.shareButton = Add<Button>("Share", touch);
+            e.DeleteMessageBox = deleteBox;
+        });
+
+        var manager = Saves = Add<SaveSelectionManager>("Saves", root);
+        manager.SelectionObjectTeams = Entry("TeamSaveEntry", false);
+        GameObject ownEntry = Entry("SaveEntry", true);
+        manager.SelectionPanelPrefab = Prefab("SavePanel", go =>
+        {
+            go.SetActive(false);
+            var panel = go.AddComponent<SaveSelectionPanel>();
+            panel.saveSelectionPrefab = ownEntry;
+            Set(panel, "contentParent", Scenes.Ui("Content", go.transform).transform);
+        });
+        manager.CategoryButtonPrefab = Prefab("CategoryButton", go => { go.AddComponent<Text>(); go.AddComponent<Button>(); });
+        manager.TogglePrefab = Prefab("TeamToggle", go => { go.AddComponent<Toggle>(); Add<Text>("Label", go.transform); });
+        manager.ShareButton = Add<Button>("Share", manager.transform);
+        manager.RefreshButton = Add<Button>("Refresh", manager.transform);
+        manager.BackButton = Add<Button>("Back", manager.transform);
+        // Saved active: the team toggles' labels are found with GetComponentInChildren, which skips inactive objects.
+        manager.ShareDialog = Scenes.Ui("ShareDialog", manager.transform);
+        manager.CategoryTransform = Scenes.Ui("Categories", manager.transform).transform;
+        manager.ToggleParentTransform = Scenes.Ui("Toggles", manager.ShareDialog.transform).transform;
+    }
+}
