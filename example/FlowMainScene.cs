@@ -110,7 +110,8 @@ public sealed class FlowMainScene
         Set(Ui, "selectionState", NewSceneState);
         Message = Add<MessageBox>("MessageBox", root);
         Choice = Add<MultipleChoiceBox>("MultipleChoiceBox", root);
-        Add<QuickCreateManager>("QuickCreateManager", root);
+        var quickCreate = Add<QuickCreateManager>("QuickCreateManager", root);
+        Set(quickCreate, "quickCreateItemPrefab", Prefab("QuickCreateItem", go => { go.AddComponent<Image>(); Wire(go.AddComponent<QuickCreateItem>()); }));
         Add<InputMgr>("InputMgr", root);
         Add<AppMgr>("AppMgr", root);
         Add<ProsodyManager>("ProsodyManager", root);
@@ -432,6 +433,20 @@ public sealed class FlowMainScene
         desktop.studioKitCategories = Section("StudioKits");
         desktop.myProjectsCategories = Section("MyProjects");
         desktop.templatesCategories = Section("Templates");
+        // The side menu's sign-out button, and the user menu: the user's name, its button and its entries.
+        Set(Add<Button>("SignOut", desktop.sideMenu.transform).gameObject.AddComponent<UserSignOutButton>(), "sceneToLoad", "UserLogin");
+        var menu = Add<UserMenu>("UserMenu", root);
+        menu.userName = Add<TextMeshProUGUI>("UserName", menu.transform);
+        menu.userButton = Add<CollapsibleArrows>("UserButton", menu.transform);
+        menu.userButton.closedArrow = Scenes.Ui("Closed", menu.userButton.transform);
+        menu.userButton.openArrow = Scenes.Ui("Open", menu.userButton.transform);
+        menu.userButton.gameObject.AddComponent<Button>().onClick.AddListener(menu.SwitchUserMenuState);
+        menu.menuBackground = Scenes.Ui("Background", menu.transform);
+        menu.buttonsContainer = Scenes.Ui("Buttons", menu.transform);
+        foreach (var (entry, clicked) in new (string, UnityEngine.Events.UnityAction)[] { ("Help", menu.HelpClicked), ("Account", menu.AccountClicked), ("Log out", menu.LogoutClicked) })
+            Add<Button>(entry, menu.buttonsContainer.transform).onClick.AddListener(clicked);
+        menu.menuBackground.SetActive(false);
+        menu.buttonsContainer.SetActive(false);
 
         T Page<T>(string name, bool active) where T : Pages
         {

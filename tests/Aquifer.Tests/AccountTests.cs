@@ -124,60 +124,19 @@ public class AccountTests
     {
         BackendTests.Start(signIn: false);
         var auth = LoginScreen();
-        foreach (string page in new[] { "ForgotPassword", "Account", "CreateAccount" })
-            foreach (string env in new[] { "prod", "staging", "dev" })
-                Set(auth, env + page + "URL", "https://" + env + ".example/" + page);
 
         Get<Button>(auth, "forgotPasswordButton").onClick.Invoke();
         Get<Button>(auth, "createAccountButton").onClick.Invoke();
         Get<Button>(auth, "myAccountButton").onClick.Invoke();
 
-        Assert.Equal(new[] { "https://prod.example/ForgotPassword", "https://prod.example/CreateAccount", "https://prod.example/Account" },
-            Application.OpenedURLs.ToArray());
-    }
-
-    // The dashboard as far as its buttons: the pages are there but stay switched off.
-    static DesktopManager Desktop()
-    {
-        var root = Ui("Dashboard");
-        root.SetActive(false);
-        Add<ProsodyManager>("ProsodyManager", root.transform);
-        var desktop = Add<DesktopManager>("DesktopManager", root.transform);
-        desktop.loading = Ui("Loading", root.transform);
-        desktop.webDashboard = Add<Button>("WebDashboard", root.transform);
-        desktop.blankScene = Add<Button>("BlankScene", root.transform);
-        T Page<T>() where T : Pages
-        {
-            var go = Ui(typeof(T).Name, root.transform);
-            go.SetActive(false);
-            return go.AddComponent<T>();
-        }
-        desktop.homePage = Page<HomePage>();
-        desktop.myProjectsPage = Page<MyProjectsPage>();
-        desktop.studioKitPage = Page<StudioKitPage>();
-        desktop.templatePage = Page<TemplatePage>();
-        desktop.previewPage = Page<PreviewPage>();
-        desktop.sceneSelectionPage = Page<StudioSceneSelection>();
-        CollapsibleSections Section(string name)
-        {
-            var section = Add<CollapsibleSections>(name, root.transform);
-            section.openMenu = Add<Button>("Open", section.transform);
-            section.arrow = Add<Image>("Arrow", section.transform);
-            return section;
-        }
-        desktop.homeCategories = Section("Home");
-        desktop.studioKitCategories = Section("StudioKits");
-        desktop.myProjectsCategories = Section("MyProjects");
-        desktop.templatesCategories = Section("Templates");
-        root.SetActive(true);
-        return desktop;
+        Assert.Equal(new[] { "forgot-password", "sign-up", "account" }.Select(page => Scenes.DashboardHost + page), Application.OpenedURLs.ToArray());
     }
 
     [Fact]
     public void TheWebDashboardButtonOpensTheDashboard()
     {
         BackendTests.Start();
-        var desktop = Desktop();
+        var desktop = TestKit.FlowMain().Desktop;
 
         desktop.webDashboard.onClick.Invoke();
 
@@ -189,41 +148,34 @@ public class AccountTests
     public void SigningOutFromAnyMenuReturnsToTheLoginScene()
     {
         BackendTests.Start(signIn: false);
+        PlayerPrefs.SetInt("GroupFolderStructure", 1);   // not a first run: the loader keeps the user's files
         WriteAccount(Uid, Email, "secret");
 
-        // Each entry builds its menu in the current scene and returns what the user's click calls.
+        // Each entry's scene is built (FlowMain's menus, or the loading screen) and gives what the user's click calls.
         var exits = new (string name, System.Func<System.Action> build)[]
         {
             ("sign-out button", () =>
             {
-                var button = Add<Button>("SignOut");
-                Set(button.gameObject.AddComponent<UserSignOutButton>(), "sceneToLoad", "UserLogin");
+                TestKit.FlowMain();
+                var button = Object.FindObjectOfType<UserSignOutButton>().GetComponent<Button>();
                 return () => button.onClick.Invoke();
             }),
             ("user menu", () =>
             {
-                var menuObject = Ui("UserMenu");
-                menuObject.SetActive(false);
-                var menu = menuObject.AddComponent<UserMenu>();
-                menu.userName = Add<TextMeshProUGUI>("UserName", menuObject.transform);
-                menu.menuBackground = Ui("Background", menuObject.transform);
-                menu.buttonsContainer = Ui("Buttons", menuObject.transform);
-                menu.userButton = Add<CollapsibleArrows>("UserButton", menuObject.transform);
-                menu.userButton.closedArrow = Ui("Closed", menu.userButton.transform);
-                menu.userButton.openArrow = Ui("Open", menu.userButton.transform);
-                menuObject.SetActive(true);
-                return menu.LogoutClicked;
+                TestKit.FlowMain();
+                var menu = Object.FindObjectOfType<UserMenu>();
+                return () =>
+                {
+                    menu.userButton.GetComponent<Button>().onClick.Invoke();
+                    menu.buttonsContainer.transform.Find("Log out").GetComponent<Button>().onClick.Invoke();
+                };
             }),
-            ("flow UI", () => Add<FlowUIManager>("FlowUIManager").SignOut),
-            ("app", () => new GameObject("AppMgr").AddComponent<AppMgr>().LogUserOut),
-            ("dashboard", () => Desktop().EarlyLogOut),
+            ("flow UI", () => TestKit.FlowMain().Ui.SignOut),
+            ("app", () => { TestKit.FlowMain(); return AppMgr.Instance.LogUserOut; }),
+            ("dashboard", () => TestKit.FlowMain().Desktop.EarlyLogOut),
             ("loading screen", () =>
             {
-                var loaderObject = Ui("Loader");
-                loaderObject.SetActive(false);
-                var cancel = Add<Button>("Cancel", loaderObject.transform);
-                Set(loaderObject.AddComponent<SceneLoader>(), "cancel", cancel);
-                loaderObject.SetActive(true);
+                var cancel = Get<Button>(Scenes.Loader(), "cancel");
                 return () => cancel.onClick.Invoke();
             }),
         };

@@ -167,50 +167,14 @@ public class BackendTests
         Assert.False(Directory.Exists(Path.Combine(Application.persistentDataPath, "someone-else")));
     }
 
-    // The editor as a loaded flow leaves it for Quick Create: one character, its body track, the toolbox filled
-    // with the kit's body animations, and the Quick Create panel.
+    // The editor with a loaded flow, its toolbox filled with the character's body animations, asks for suggestions.
     [Fact]
     public void QuickCreateSuggestsTheAnimationWhoseNameAndTagsMatchTheRequest()
     {
         Start();
-
-        new GameObject("AssetLoader").AddComponent<AssetLoader>();
-        var timelineObject = new GameObject("Timeline");
-        var timeline = timelineObject.AddComponent<AquiferTimelineController>();
-        timelineObject.SetActive(false);
-        timeline.previewing = true;
-
-        var characterObject = new GameObject("Character");
-        characterObject.SetActive(false);
-        var character = characterObject.AddComponent<Character>();
-        character.CharacterName = "Ava";
-        AssetLoader.Instance.LoadedCharacters.Add(character);
-
-        var tracks = Ui("CharacterTracks", null);
-        tracks.SetActive(false);
-        var controller = tracks.AddComponent<CharacterTracksController>();
-        var bodyTrack = Ui("BodyTrack", tracks.transform).AddComponent<BodyTrack>();
-        bodyTrack.characterTracksController = controller;
-
-        var canvas = Ui("Canvas", null);
-        var holder = Ui("PrefabHolder", null);
-        holder.SetActive(false);
-        var itemPrefab = Ui("BodyAnimItem", holder.transform);
-        itemPrefab.AddComponent<DragDrop>();
-        var bodyItem = itemPrefab.AddComponent<ToolboxSelectionItemBodyAnim>();
-        bodyItem.itemText = Add<TextMeshProUGUI>("Text", itemPrefab.transform);
-
-        var panelObject = Ui("Toolbox", canvas.transform);
-        panelObject.SetActive(false);
-        var panel = panelObject.AddComponent<ToolboxSelectionPanel>();
-        foreach (string toggle in new[] { "faceToolboxToggle", "moodToolboxToggle", "lookToolboxToggle", "animationToolboxToggle", "cameraToolboxToggle", "audioToolboxToggle" })
-            Set(panel, toggle, Add<Toggle>(toggle, panelObject.transform));
-        Set(panel, "audioImport", Add<Button>("AudioImport", panelObject.transform));
-        Set(panel, "audioSpecialization", Ui("AudioSpecialization", Ui("Specializations", panelObject.transform).transform));
-        Set(panel, "toolboxItemBodyAnimPrefab", itemPrefab);
-        Set(panel, "itemTransformParent", Ui("Items", panelObject.transform).transform);
-        panel.previewContainer = Ui("Preview", panelObject.transform).transform;
-        panelObject.SetActive(true);
+        var editor = TestKit.LoadFlow();
+        var panel = ToolboxSelectionPanel.Instance;
+        var bodyTrack = editor.Loader.LoadedCharacters[0].bodyTrack;
 
         AnimationData Anim(string name, params string[] tags)
         {
@@ -224,15 +188,8 @@ public class BackendTests
         panel.AddBodyAnim("Jump For Joy", Anim("Jump For Joy", "jump", "celebrate"), bodyTrack);
         panel.AddBodyAnim("Sit Down", Anim("Sit Down", "sit", "rest", "tired"), bodyTrack);
 
-        var quickCreate = Ui("QuickCreate", canvas.transform).AddComponent<QuickCreateManager>();
-        var warning = Add<TextMeshProUGUI>("Warning", quickCreate.transform);
-        Set(quickCreate, "warningText", warning);
-        var suggestionPrefab = Ui("Suggestion", holder.transform);
-        suggestionPrefab.AddComponent<Image>();
-        var suggestion = suggestionPrefab.AddComponent<QuickCreateItem>();
-        Set(suggestion, "descriptionText", Add<TextMeshProUGUI>("Description", suggestionPrefab.transform));
-        Set(quickCreate, "quickCreateItemPrefab", suggestionPrefab);
-        Set(quickCreate, "quickCreateItemParent", Ui("Suggestions", quickCreate.transform).transform);
+        var quickCreate = QuickCreateManager.Instance;
+        var warning = Get<TMP_Text>(quickCreate, "warningText");
 
         // The callable answers a frame later, as a remote call does; the suggestion shows then.
         var asked = panel.GetAiRecommendation("She waves hello to a friend");

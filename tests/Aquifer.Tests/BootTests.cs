@@ -26,20 +26,9 @@ public class BootTests
         return errors;
     }
 
-    // The loader scene: its fading groups, logo animation and cancel button around the SceneLoader.
-    static SceneLoader LoaderScene(bool modelDownloader = false)
-    {
-        var root = Ui("Loader");
-        root.SetActive(false);
-        var loader = root.AddComponent<SceneLoader>();
-        if (modelDownloader) root.AddComponent<ModelDownloader>();
-        foreach (string group in new[] { "logoCanvasGroup", "permissionsGroup", "readyGroup", "loadingGroup" })
-            Set(loader, group, Add<CanvasGroup>(group, root.transform));
-        Set(loader, "cancel", Add<Button>("Cancel", root.transform));
-        Set(loader, "logoAnim", Add<Animator>("Logo", root.transform));
-        root.SetActive(true);
-        return loader;
-    }
+    // The start's loader scene, with the model downloader beside the SceneLoader when asked.
+    static SceneLoader LoaderScene(bool modelDownloader = false) =>
+        Scenes.Loader(root => { if (modelDownloader) root.AddComponent<ModelDownloader>(); });
 
     // A client's content for a platform, as the kit build puts it on the content server: its catalog names the
     // template by its remote address, which the app has signed before loading it.
@@ -158,15 +147,11 @@ public class BootTests
     [Fact]
     public void OnboardingShowsContinueOnlyOnceTheLastSlideSettles()
     {
-        StandInEngine.Reset();
-        var panelObject = Ui("Onboarding");
-        panelObject.SetActive(false);
-        var panel = panelObject.AddComponent<OnboardingSlidesPanel>();
-        var dots = Ui("Dots", panelObject.transform);
-        var next = Ui("Continue", panelObject.transform);
-        Set(panel, "dotsContainer", dots);
-        Set(panel, "continueButton", next);
-        panelObject.SetActive(true);
+        BackendTests.Start(signIn: false);
+        Scenes.UserLogin();
+        var panel = Object.FindObjectOfType<OnboardingSlidesPanel>(true);
+        var (dots, next) = (Get<GameObject>(panel, "dotsContainer"), Get<GameObject>(panel, "continueButton"));
+        panel.gameObject.SetActive(true);   // the slides show
         Assert.False(next.activeSelf);
         Assert.True(dots.activeSelf);
 
@@ -186,21 +171,15 @@ public class BootTests
     [Fact]
     public void GrantingTheMicrophoneIsRememberedAndPushMessagesAreOnlyLogged()
     {
-        StandInEngine.Reset();
-        PlayerPrefs.DeleteKey("PermissionsGranted");
+        BackendTests.Start();
+        PlayerPrefs.SetInt("GroupFolderStructure", 1);
+        Clean();
+        WriteContent("StandaloneLinux64", "permissions-client", "Noon Show");   // what the loader beside it loads (a catalog not loaded before in this process)
         var logs = new List<string>();
         Application.logMessageReceived += (message, trace, type) => logs.Add(type + ": " + message);
 
-        var root = Ui("Permissions");
-        root.SetActive(false);
-        var permissions = root.AddComponent<PermissionsMgr>();
-        var mic = Add<Button>("Mic", root.transform);
-        var prompt = Add<Text>("Prompt", root.transform);
-        Set(permissions, "micButton", mic);
-        Set(permissions, "promptText", prompt);
-        Set(permissions, "mobilePrompt", "Allow the microphone to record your voice.");
-        new GameObject("Notifications").AddComponent<NotificationsManager>();
-        root.SetActive(true);
+        var permissions = LoaderScene().GetComponentInChildren<PermissionsMgr>();
+        var (mic, prompt) = (Get<Button>(permissions, "micButton"), Get<Text>(permissions, "promptText"));
         StandInEngine.Frame();
         Assert.True(mic.interactable);
         Assert.False(permissions.permissionsGranted);
@@ -222,6 +201,7 @@ public class BootTests
         }));
         Assert.Equal(2, logs.Count(l => l == "Log: Notification Title: New kit"));
         Assert.DoesNotContain(logs, l => l.StartsWith("Error") || l.StartsWith("Exception"));
+        Clean();
     }
 
     [Fact]

@@ -179,7 +179,6 @@ public class ToolboxTests : System.IDisposable
         StandInEngine.Reset();
         var editor = Open();
         var manager = QuickCreateManager.Instance;
-        Set(manager, "quickCreateItemPrefab", Prefab("QuickCreateItem", go => { go.AddComponent<Image>(); Scenes.Wire(go.AddComponent<QuickCreateItem>()); }));
         Toolbox.ToggleQuickCreate();
         Assert.True(Toolbox.QuickCreatePanel.activeSelf);
         editor.Timeline.SetPlayheadTime(2f);
