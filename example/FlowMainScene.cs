@@ -115,6 +115,17 @@ public sealed class FlowMainScene
         Add<InputMgr>("InputMgr", root);
         Add<AppMgr>("AppMgr", root);
         Add<ProsodyManager>("ProsodyManager", root);
+        // The poser's settings: a mask for the subpose part and a picker for subpose keys.
+        var poser = ScriptableObject.CreateInstance<PoserGlobalConfig>();
+        poser.DefaultSubposeMasks = new[] { new PoserGlobalConfig.SubposeMask { Part = 0, Mask = new AvatarMask() } };
+        poser.DefaultBlackboardWidgets = new List<GameObject> { Prefab("SubposePicker", go =>
+        {
+            var picker = go.AddComponent<BlackboardWidgetSubposePicker>();
+            picker.Kind = PoserBlackboard.ValueKind.Subpose;
+            Wire(picker);
+        }) };
+        Set(Add<PoserManager>("PoserManager", root), "config", poser);
+        Add<ToolboxItemEdit>("ToolboxItemEdit", root);
 
         var toolbox = Add<ToolboxSelectionPanel>("ToolboxSelectionPanel", root);
         Set(toolbox, "toolboxItemBodyAnimPrefab", Item<ToolboxSelectionItemBodyAnim>());
@@ -137,6 +148,15 @@ public sealed class FlowMainScene
         Timeline = Add<AquiferTimelineController>("TimelineController", root);
         Set(Timeline, "mainFlowState", FlowState);
         Set(Timeline, "quitFlowState", SavedScenesState);
+        // The timeline's screen: a UI camera over the tracks, and the visible timeline area that takes drops.
+        Timeline.uiCam = new GameObject("UiCamera").AddComponent<Camera>();
+        Timeline.uiCam.transform.SetParent(root, false);
+        Timeline.uiCam.orthographic = true;
+        Timeline.uiCam.orthographicSize = 2000;
+        Timeline.uiCam.transform.position = new Vector3(1500, 0, -10);
+        var dropArea = Scenes.Ui("VisibleTimeline", root);
+        dropArea.GetComponent<RectTransform>().sizeDelta = new Vector2(100000, 100000);
+        dropArea.tag = "DropArea";
         Loader = Add<AssetLoader>("AssetLoader", root);
         Set(Loader, "dashBoardState", DashboardState);
 

@@ -416,7 +416,7 @@ public class TimelineTests
         StandInEngine.Reset();
         var editor = Load(kit => Ava(kit).defaultMood.animationTags = new List<int> { 0 });
         Character ava = editor.Loader.LoadedCharacters[0];
-        var generator = Add<AutoGenerateTrack>("AutoGenerateTrack");
+        var generator = Object.FindObjectOfType<AutoGenerateTrack>();
         ava.AnimData[0].Tags = new List<int> { 0 };
         var nod = ScriptableObject.CreateInstance<AnimationData>();
         nod.name = nod.animationName = "Nod";

@@ -218,19 +218,6 @@ public class ToolboxTests : System.IDisposable
 
     // ---- J22 drag and drop ----
 
-    // The timeline's screen: a UI camera over the tracks, and the visible timeline area that takes drops.
-    static void DropScreen(FlowMainScene editor)
-    {
-        var cam = new GameObject("UiCamera").AddComponent<Camera>();
-        cam.orthographic = true;
-        cam.orthographicSize = 2000;
-        cam.transform.position = new Vector3(1500, 0, -10);
-        editor.Timeline.uiCam = cam;
-        var area = Ui("VisibleTimeline", editor.Timeline.transform.parent);
-        area.GetComponent<RectTransform>().sizeDelta = new Vector2(100000, 100000);
-        area.tag = "DropArea";
-    }
-
     // Drags a toolbox item with the mouse and lets go over the track at the given time.
     static void Drop(FlowMainScene editor, string label, TimelineTrack track, float seconds)
     {
@@ -262,7 +249,6 @@ public class ToolboxTests : System.IDisposable
     {
         StandInEngine.Reset();
         var editor = Open();
-        DropScreen(editor);
         Character ava = editor.Loader.LoadedCharacters[0];
         int hidden = ava.expressionTrack.TrackObjects.Count;   // the character's hidden default mood
 
@@ -292,7 +278,6 @@ public class ToolboxTests : System.IDisposable
     {
         StandInEngine.Reset();
         var editor = Open();
-        DropScreen(editor);
         Character ava = editor.Loader.LoadedCharacters[0];
         Drop(editor, "Wave", ava.bodyTrack, 6f);
         TrackObject wave = ava.bodyTrack.TrackObjects.Single();
@@ -321,7 +306,6 @@ public class ToolboxTests : System.IDisposable
     {
         StandInEngine.Reset();
         var editor = Open();
-        DropScreen(editor);
         Character ava = editor.Loader.LoadedCharacters[0];
         // A take listed in the toolbox, as a finished recording lists it: its face text and its audio.
         Directory.CreateDirectory(Paths.GetSaveFolderPath());

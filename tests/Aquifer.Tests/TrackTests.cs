@@ -102,17 +102,7 @@ public class TrackTests : System.IDisposable
         Subpose raised = null;
         var editor = ToolboxTests.Open(dress: kit => kit.presetFlowData[0].selectedCharacterLocations[0].character.characterPrefab
             .GetComponent<Character>().AnimData.Add(SmartPoint(out raised)));
-        // The poser's settings: a mask for the subpose part and a picker for subpose keys; the properties panel shows a
-        // selected body clip.
-        var config = ScriptableObject.CreateInstance<PoserGlobalConfig>();
-        config.DefaultSubposeMasks = new[] { new PoserGlobalConfig.SubposeMask { Part = 0, Mask = new AvatarMask() } };
-        config.DefaultBlackboardWidgets = new List<GameObject> { Prefab("SubposePicker", go =>
-        {
-            var picker = go.AddComponent<BlackboardWidgetSubposePicker>();
-            picker.Kind = PoserBlackboard.ValueKind.Subpose;
-            Scenes.Wire(picker);
-        }) };
-        Set(Add<PoserManager>("PoserManager", editor.Timeline.transform.parent), "config", config);
+        // The properties panel shows a selected body clip.
         Character ava = editor.Loader.LoadedCharacters[0];
         BodyTrack body = ava.bodyTrack;
         body.OnTrackObjectSelected.AddListener(SelectedTrackObjPropertiesPanel.Instance.BodyTrackObjectSelected);
@@ -230,8 +220,7 @@ public class TrackTests : System.IDisposable
     {
         StandInEngine.Reset();
         var editor = OpenWithSpeech("Recording-1700000000.txt", out string txt);
-        var edit = Add<ToolboxItemEdit>("ToolboxItemEdit", editor.Timeline.transform.parent);
-        Scenes.Wire(edit);
+        var edit = ToolboxItemEdit.Instance;
         Character ava = editor.Loader.LoadedCharacters[0];
         FaceTrack face = ava.faceTrack;
 
