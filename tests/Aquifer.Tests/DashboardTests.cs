@@ -42,10 +42,9 @@ public class DashboardTests
         WriteSave(userDir, "older", "2024-01-02T10:00:00");
         WriteSave(userDir, "newer", "2024-03-05T10:00:00");
 
-        DesktopManager desktop = Scene(out GameObject root);
+        DesktopManager desktop = Scene();
         HomePage home = desktop.homePage;
         MyProjectsPage projects = desktop.myProjectsPage;
-        root.SetActive(true);
         Assert.True(StandInEngine.RunUntil(() => home.recentContainer.GetComponentsInChildren<SelectionButtonData>(true).Length == 2));
         StandInEngine.Frames(2);
 
@@ -54,11 +53,6 @@ public class DashboardTests
         Assert.Equal(new[] { "newer", "older" }, projects.myProjectsContainer.GetComponentsInChildren<SelectionButtonData>(true).Select(b => b.saveData.id).ToArray());
     }
 
-    // The dashboard of the start's FlowMain, awake; setUp may add to the scene before it wakes.
-    internal static DesktopManager Scene(out GameObject scene, System.Action<FlowMainScene> setUp = null)
-    {
-        var flowMain = TestKit.FlowMain((s, root) => setUp?.Invoke(s));
-        scene = flowMain.Root;
-        return flowMain.Desktop;
-    }
+    // The dashboard of the start's FlowMain, awake.
+    internal static DesktopManager Scene() => TestKit.FlowMain().Desktop;
 }

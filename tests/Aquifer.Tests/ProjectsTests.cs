@@ -23,8 +23,8 @@ public class ProjectsTests
     static string CloudDir => Path.Combine(StandInEngine.Root, "storage", "users", Uid, "render");
 
     // The user's saves in the cloud (the first newest), the first page downloaded as the loader does at boot, and the
-    // dashboard scene built (inactive).
-    static DesktopManager Boot(out GameObject root, params (string id, string kit)[] saves)
+    // dashboard of FlowMain woken.
+    static DesktopManager Boot(params (string id, string kit)[] saves)
     {
         StandInEngine.Reset();
         StandIn.Backend.Install();
@@ -42,7 +42,7 @@ public class ProjectsTests
         bool done = false;
         CoroutineRunner.Instance.StartCoroutine(Then(UserStorage.GetRenderSavePage(1, 16), () => done = true));
         Assert.True(StandInEngine.RunUntil(() => done, 300));
-        return DashboardTests.Scene(out root);
+        return DashboardTests.Scene();
     }
 
     static IEnumerator Then(IEnumerator routine, Action after)
@@ -65,9 +65,8 @@ public class ProjectsTests
     static bool Local(string id, string kit = "Kit") => Directory.Exists(Path.Combine(LocalDir, kit + "_Intro", id));
 
     // Opens My Projects from the side menu, as the user does, once the dashboard has listed the downloaded saves.
-    static MyProjectsPage OpenMyProjects(DesktopManager desktop, GameObject root, int listed)
+    static MyProjectsPage OpenMyProjects(DesktopManager desktop, int listed)
     {
-        root.SetActive(true);
         Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.myProjectsPage.myProjectsContainer).Length == listed, 300));
         StandInEngine.Frames(2);
         desktop.myProjectsCategories.openMenu.onClick.Invoke();
@@ -79,8 +78,8 @@ public class ProjectsTests
     public void NextPageDownloadsTheMissingCloudPageAndShowsIt()
     {
         var ids = Enumerable.Range(1, 20).Select(i => "save" + i.ToString("00")).ToArray();
-        DesktopManager desktop = Boot(out GameObject root, Saves("Kit", ids));
-        MyProjectsPage projects = OpenMyProjects(desktop, root, 16);
+        DesktopManager desktop = Boot(Saves("Kit", ids));
+        MyProjectsPage projects = OpenMyProjects(desktop, 16);
         Assert.Equal("1/2", projects.pageTracker.text);
         Assert.True(projects.nextPage.gameObject.activeSelf);
 
@@ -99,8 +98,8 @@ public class ProjectsTests
     [Fact]
     public void DeletingAProjectRemovesItsFilesItsCloudFolderAndItsButton()
     {
-        DesktopManager desktop = Boot(out GameObject root, Saves("Kit", "kept", "doomed"));
-        MyProjectsPage projects = OpenMyProjects(desktop, root, 2);
+        DesktopManager desktop = Boot(Saves("Kit", "kept", "doomed"));
+        MyProjectsPage projects = OpenMyProjects(desktop, 2);
         Assert.True(Local("doomed") && InCloud("doomed"));
 
         projects.DeleteProject(Project(projects, "doomed"));
@@ -116,8 +115,8 @@ public class ProjectsTests
     [Fact]
     public void DeletingTheSelectionRemovesOnlyTheTickedProjects()
     {
-        DesktopManager desktop = Boot(out GameObject root, Saves("Kit", "a", "b", "c"));
-        MyProjectsPage projects = OpenMyProjects(desktop, root, 3);
+        DesktopManager desktop = Boot(Saves("Kit", "a", "b", "c"));
+        MyProjectsPage projects = OpenMyProjects(desktop, 3);
 
         // "Select multiple" on a's options ticks a; the user ticks b; Delete asks for confirmation first.
         Project(projects, "a").switchToToggleMode.onClick.Invoke();
@@ -142,8 +141,8 @@ public class ProjectsTests
     [Fact]
     public void ACategoryIsHighlightedAndRememberedAndAllClearsIt()
     {
-        DesktopManager desktop = Boot(out GameObject root, Saves("Kit", "k1").Concat(Saves("Other", "o1", "o2")).ToArray());
-        MyProjectsPage projects = OpenMyProjects(desktop, root, 3);
+        DesktopManager desktop = Boot(Saves("Kit", "k1").Concat(Saves("Other", "o1", "o2")).ToArray());
+        MyProjectsPage projects = OpenMyProjects(desktop, 3);
         Transform[] categories = projects.myProjectsCategories.Cast<Transform>().ToArray();
         Assert.Equal(new[] { "Kit", "Other" }, categories.Select(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text).OrderBy(n => n).ToArray());
         Transform other = categories.Single(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text == "Other");
