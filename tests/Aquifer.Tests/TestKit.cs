@@ -466,10 +466,6 @@ public static class TestKit
         s.Loader.LoadKitAndFlow(flowName, kitName, savePath, saveId);
         Assert.True(StandInEngine.RunUntil(() => s.Loaded));
         StandInEngine.Frame();
-        // The camera and audio tracks name the first character's track group (their clip headers and the camera reseed
-        // read its character).
-        s.Timeline.cameraTrack.characterTracksController = s.Timeline.audioTrack.characterTracksController =
-            s.Timeline.cleanupObjects[0].GetComponent<CharacterTracksController>();
         return s;
     }
 }

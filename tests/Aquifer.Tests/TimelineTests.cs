@@ -175,6 +175,26 @@ public class TimelineTests
     }
 
     [Fact]
+    public void TheCameraTracksReseedRegeneratesItsShotsForTheFirstCharacter()
+    {
+        StandInEngine.Reset();
+        var editor = Load(kit => Ava(kit).defaultMood.cameraTags = new List<int> { 0 });
+        foreach (var spot in editor.Cameras.CameraAssets.SelectMany(a => a.CamData))
+            (spot.Tags, spot.minDuration, spot.maxDuration) = (new List<int> { 0 }, 4f, 4f);
+        Add<AutoGenerateTrack>("AutoGenerateTrack");
+        var cameraTrack = (CameraTrackBase)editor.Timeline.cameraTrack;
+        TrackObject shot = cameraTrack.AddCameraTrackData(Vector2.zero, 0f, 4f);
+        StandInEngine.Frame();
+
+        var errors = Watch(() => { Get<UnityEngine.UI.Button>(cameraTrack, "reseedButton").onClick.Invoke(); StandInEngine.Frame(); });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        FlowTrackData reseeded = Assert.Single(editor.Timeline.CamData);   // the one spot, for the scene's four seconds
+        Assert.NotSame(shot.Data, reseeded);
+        Assert.Equal((0f, 4f), ((float)System.Math.Round(reseeded.startTime, 2), (float)System.Math.Round(reseeded.stopTime, 2)));
+    }
+
+    [Fact]
     public void PickingAnAspectSetsTheMovieCameraTextureAndTheSavedAspect()
     {
         StandInEngine.Reset();

@@ -434,6 +434,10 @@ public class AquiferTimelineController : Singleton<AquiferTimelineController> {
             var trackController = createdPanel.GetComponentInChildren<CharacterTracksController>();
             trackController.gameObject.SetActive(true);
             trackController.Initialize(i);
+            // The camera and audio tracks belong to the first character's group (clip headers, camera reseed).
+            if (i == 0) {
+                cameraTrack.characterTracksController = audioTrack.characterTracksController = trackController;
+            }
 
             cleanupObjects.Add(trackController.gameObject);
             CameraMgr.Instance.AddTrackableTransforms(trackController.TrackCharacter);
