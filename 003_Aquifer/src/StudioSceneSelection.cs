@@ -66,7 +66,7 @@ public class StudioSceneSelection : Pages
 	private void LoadFlow(StudioSelectionStruct item)
 	{
 		Singleton<DesktopManager>.Instance.SetUIStateOnLoad();
-		Singleton<AssetLoader>.Instance.LoadedFlowSaveName = "";
+		Singleton<AssetLoader>.Instance.LoadedFlowSaveName = item.studioKitName + "_" + item._flowData.name;
 		Singleton<AssetLoader>.Instance.LoadedKitname = item.studioKitName;
 		Singleton<AssetLoader>.Instance.LoadedKitRuntimeData = item.runtimeStudioKitData;
 		Singleton<AssetLoader>.Instance.LoadKitAndFlow(item._flowData.name, item.studioKitName, "", "");

@@ -169,6 +169,8 @@ public class ProjectsTests
     {
         StandInEngine.Reset();
         SignIn(Uid);
+        foreach (string dir in new[] { LocalDir, CloudDir })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
         StudioKitData kit = TestKit.Kit();
         var arFlow = ScriptableObject.CreateInstance<FlowData>();
         arFlow.name = "ARIntro";
@@ -203,9 +205,16 @@ public class ProjectsTests
         Assert.False(desktop.gameObject.activeInHierarchy);
         Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
         Assert.Equal("Kit", editor.Loader.LoadedKitname);
-        Assert.Equal("", editor.Loader.LoadedFlowSaveName);
+        Assert.Equal("Kit_Intro", editor.Loader.LoadedFlowSaveName);
         Assert.Equal("", editor.LoadedPath);
         Assert.Equal("Ava", Assert.Single(editor.Loader.LoadedCharacters).CharacterName);
+        // Saving the new scene twice keeps one project.
+        for (int i = 0; i < 2; i++)
+        {
+            Get<UnityEngine.UI.Button>(editor.Nav, "save").onClick.Invoke();
+            StandInEngine.Frames(2);
+        }
+        Assert.Single(Directory.GetDirectories(Path.Combine(LocalDir, "Kit_Intro")));
         Application.logMessageReceived -= watch;
         Assert.Empty(exceptions);
     }

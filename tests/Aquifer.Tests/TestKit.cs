@@ -461,7 +461,7 @@ public static class TestKit
         var kit = Kit(kitName, flowName, secondCharacter);
         dress?.Invoke(kit);
         var s = Editor(setUp);
-        s.Loader.LoadedFlowSaveName = "";
+        s.Loader.LoadedFlowSaveName = kitName + "_" + flowName;
         s.Loader.LoadedKitname = kitName;
         s.Loader.LoadKitAndFlow(flowName, kitName, savePath, saveId);
         Assert.True(StandInEngine.RunUntil(() => s.Loaded));
