@@ -360,6 +360,7 @@ public class TimelineTests
         Assert.Equal(length + 7f, timeline.GetTime(), 3);
         Assert.Equal(2f / (length + 10f), clip.Slider.LowValue, 4);
         Assert.Equal(2f, clip.Data.startTime, 3);
+        Assert.Equal(4f, clip.Data.stopTime, 3);
         Assert.True(timeline.snapEnabled);
         timeline.ToggleSnap();
         Assert.False(timeline.snapEnabled);

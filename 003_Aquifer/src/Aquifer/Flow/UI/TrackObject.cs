@@ -318,8 +318,8 @@ namespace Aquifer.Flow.UI
         //Transfers new unit time onto the correct new slider placement to line up with the old.
         public void TimelengthChangeHandler()
         {
-            m_Slider.SetLowInit(TimeToHandleConversion(Data.startTime));
-            m_Slider.SetHighInit(TimeToHandleConversion(Data.stopTime));
+            m_Slider.SetLowInit(TimeToHandleConversion(Data.startTime), false);
+            m_Slider.SetHighInit(TimeToHandleConversion(Data.stopTime), false);
         }
 
         public void SetDataTime(float low, float high, bool callValueChanged = true, bool checkForOverlap = false)
