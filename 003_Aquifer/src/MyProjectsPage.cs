@@ -484,18 +484,19 @@ public class MyProjectsPage : Pages
 	}
 
 	/// <summary>
-	/// Shows only indices [16*(page-1), 16*page) and hides the others.
+	/// Shows only indices [16*(page-1), 16*page) of the chosen category and hides the others.
 	/// </summary>
 	private void UpdateVisibleProjects()
 	{
 		int lowerThreshold = (int)pageLimit * (pageNum - 1);
 		int upperThreshold = (int)pageLimit * pageNum;
 		int totalProjects = FbxFileUtils.UserStorage.GetTotalNumProjects();
+		string category = Singleton<DesktopManager>.Instance.returnCategory;
 
 		for (int i = 0; i < totalProjects; i++)
 		{
 			if (projectsToSort.Count > i)
-				projectsToSort[i].SetActive((i >= lowerThreshold && i < upperThreshold));
+				projectsToSort[i].SetActive((i >= lowerThreshold && i < upperThreshold) && (string.IsNullOrEmpty(category) || projectsToSort[i].GetComponent<SelectionButtonData>().category.Equals(category)));
 		}
 	}
 

@@ -138,8 +138,7 @@ public class ProjectsTests
         Assert.Equal(new[] { "c" }, Ids(Buttons(projects.myProjectsContainer)));
     }
 
-    // The category is highlighted and kept as the page to come back to. (The filtered-out projects are shown again by
-    // the paging in ProjectPageController, so which buttons are visible is not asserted.)
+    // The category is highlighted, shows only its projects and is kept as the page to come back to.
     [Fact]
     public void ACategoryIsHighlightedAndRememberedAndAllClearsIt()
     {
@@ -155,6 +154,7 @@ public class ProjectsTests
         Assert.Equal("Other", desktop.returnCategory);
         Assert.Equal(new[] { "Other" }, categories.Where(c => c.Find("Highlight").gameObject.activeSelf).Select(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text).ToArray());
         Assert.False(desktop.myProjectsCategories.highlight.activeSelf);
+        Assert.Equal(new[] { "o1", "o2" }, Ids(Buttons(projects.myProjectsContainer, activeOnly: true)));
 
         desktop.myProjectsCategories.openMenu.onClick.Invoke();
         StandInEngine.Frames(2);
