@@ -416,6 +416,16 @@ public class HomePage : Pages
         }
         currentFeatured.Clear();
 
+        // The kit and template rows are rebuilt by every SetUp.
+        foreach (Transform kit in kitsContainer)
+        {
+            Destroy(kit.gameObject);
+        }
+        foreach (Transform template in templatesContainer)
+        {
+            Destroy(template.gameObject);
+        }
+
         // Stops repeated SetUp calls from stacking page handlers.
         nextPage.onClick.RemoveAllListeners();
         previousPage.onClick.RemoveAllListeners();

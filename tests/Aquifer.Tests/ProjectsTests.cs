@@ -219,6 +219,39 @@ public class ProjectsTests
         Assert.Empty(exceptions);
     }
 
+    // The dashboard's refresh loads the kits and templates again and lists each one once.
+    [Fact]
+    public void RefreshingTheDashboardListsEachKitAndTemplateOnce()
+    {
+        StandInEngine.Reset();
+        StandIn.Backend.Install();
+        SignIn(Uid);
+        StudioKitData kit = TestKit.Kit();
+        var template = ScriptableObject.CreateInstance<TemplateData>();
+        Set(template, "m_DisplayName", "Kit Display");
+        Set(template, "m_StudioKit", new AssetReference("Kit"));
+        Resources.RegisterAsset("StandInAddressables/Kit Display", template);   // served by a catalog, as the kit build puts it
+        string catalog = Path.Combine(StandInEngine.PathUnder("content"), "refresh", "catalog.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(catalog));
+        File.WriteAllText(catalog, "{\"entries\":[{\"address\":\"Kit Display\",\"labels\":[\"Template\"],\"type\":\"TemplateData\"}]}");
+        Assert.True(Addressables.LoadContentCatalogAsync(catalog).IsDone);
+        AddressablesLoader.templates.Clear();
+        AddressablesLoader.templates.Add(template);
+        TestKit.Editor();   // the rest of FlowMain: its app manager loads the kits
+        DesktopManager desktop = DashboardTests.Scene(out GameObject root);
+        desktop.AquiferTemplates.Add(Template(kit.presetFlowData[0], ""));
+        root.SetActive(true);
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
+        SelectionButtonData first = Buttons(desktop.homePage.kitsContainer)[0];
+
+        desktop.RefreshApp();
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Any(b => b != first), 300));
+        StandInEngine.Frames(2);
+
+        Assert.Single(Buttons(desktop.homePage.kitsContainer));
+        Assert.Single(Buttons(desktop.homePage.templatesContainer));
+    }
+
     const string VideoHost = "videos.example";
 
     // A story template of two blocks on the kit's flow: the first block's save has no id, the second's is "b2".
