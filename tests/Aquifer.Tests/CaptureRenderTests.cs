@@ -289,12 +289,20 @@ namespace Aquifer.Tests
 
         // J43: on a flow made for AR the camera tracks hide and the AR button shows; AR mode opens the AR camera with
         // plane detection, sets the character half size 3 m in front of it and waits for a floor (none is ever found
-        // here). Placement moves on to sizing, then to play/record, which turns the mic off; AR mode closes back to the
-        // character as it was. The record buttons are bound by Init, empty in this snapshot, so no MP4 is made.
+        // here). Placement moves on to sizing, back returns to placement, sizing moves on to play/record, which turns the
+        // mic off; record and stop save an MP4, and done closes AR mode back to the character and the camera view as
+        // they were.
         [Fact]
         public void ARModeOpensTheARCameraWithTheCharacterToPlaceAndClosesBackToTheScene()
         {
-            var phone = Phone(isAR: true);
+            var phone = Phone(isAR: true, more: (p, root) =>
+            {
+                // The camera view's place in the editor, the play button's image and the video's frame rate.
+                var view = Field<RectTransform>(p.AR, "cameraTexture");
+                (view.sizeDelta, view.anchoredPosition) = (new Vector2(300, 200), new Vector2(40, 60));
+                Get<Button>(p.AR, "playBtn").gameObject.AddComponent<Image>();
+                Set(p.AR, "recordVideoFrameRate", 30);
+            });
             var errors = WatchErrors();
             try
             {
@@ -304,7 +312,7 @@ namespace Aquifer.Tests
                 Assert.True(ar.EnableARModeBtn.gameObject.activeSelf);
                 Assert.False(phone.Track.transform.parent.gameObject.activeSelf);
 
-                ar.ToggleARMode();
+                Click(ar, "enableARModeBtn");
                 StandInEngine.Frames(20);   // the half-second transition
                 Assert.True(phone.Origin.activeSelf && phone.Origin.GetComponent<ARPlaneManager>().subsystem.running);
                 Assert.Equal(2, phone.ARCamera.depth);
@@ -314,22 +322,36 @@ namespace Aquifer.Tests
                 Assert.True(Field<GameObject>(ar, "mapAreaPanel").activeSelf);   // no floor found yet
                 Assert.False(Get<Button>(ar, "gotIt").interactable);
 
-                ar.SwitchState(ARRecordState.SizingMode);
+                Click(ar, "placementBtn");
                 ar.SwitchState(ARRecordState.DoneMode);   // not from sizing
                 Assert.Equal(ARRecordState.SizingMode, Field<ARRecordState>(ar, "currentState"));
-                ar.MicToggle(true);
+                Click(ar, "backBtn");
+                Assert.Equal(ARRecordState.StartMode, Field<ARRecordState>(ar, "currentState"));
+                Click(ar, "placementBtn");
+                Get<Toggle>(ar, "micToggleBtn").isOn = true;
                 Assert.Equal(ARRecording.AudioType.MicOnly, Field<ARRecording.AudioType>(ar, "recordingType"));
-                ar.SwitchState(ARRecordState.PlayRecordMode);
+                Click(ar, "sizingBtn");
                 Assert.Equal(ARRecording.AudioType.AppOnly, Field<ARRecording.AudioType>(ar, "recordingType"));
                 Assert.True(Get<Button>(ar, "startRecordBtn").gameObject.activeSelf);
 
-                ar.ToggleARMode();
+                string[] before = Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4");
+                Click(ar, "startRecordBtn");
+                Assert.True(phone.Editor.Timeline.IsPlaying);
+                StandInEngine.Frames(5);
+                Click(ar, "stopRecordBtn");
+                Assert.True(StandInEngine.RunUntil(() => Field<ARRecordState>(ar, "currentState") == ARRecordState.DoneMode, 300));
+                Assert.Single(Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4").Except(before));
+                Assert.False(phone.Editor.Timeline.IsPlaying);
+
+                Click(ar, "doneBtn");
                 StandInEngine.Frames(20);
                 Assert.False(phone.Origin.activeSelf);
                 Assert.Equal(at, ava.position);
                 Assert.Equal(Vector3.one, ava.localScale);
                 Assert.True(ar.EnableARModeBtn.gameObject.activeSelf);
                 Assert.Equal(ARRecordState.None, Field<ARRecordState>(ar, "currentState"));
+                var view = Field<RectTransform>(ar, "cameraTexture");
+                Assert.Equal((new Vector2(300, 200), new Vector2(40, 60)), (view.sizeDelta, view.anchoredPosition));
                 Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
             }
             finally { Application.logMessageReceived -= errors.Watch; }

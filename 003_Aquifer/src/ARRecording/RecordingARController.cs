@@ -141,6 +141,30 @@ namespace ARRecording
 
         public void Init()
         {
+            enumDatas = System.Enum.GetValues(typeof(ARRecordState));
+            uiCamera = recordingARCanvas.worldCamera;
+            //Storing original Camera rect transform, restored when AR mode closes
+            originalCameraTexRectPos = cameraTexture.anchoredPosition3D;
+            originalCameraTexRectDimensions = cameraTexture.sizeDelta;
+            originalCameraTexRectPivots = cameraTexture.pivot;
+            originalCameraTexRectAnchorsMin = cameraTexture.anchorMin;
+            originalCameraTexRectAnchorsMax = cameraTexture.anchorMax;
+
+            enableARModeBtn.onClick.AddListener(ToggleARMode);
+            backBtn.onClick.AddListener(BackToOldState);
+            gotIt.onClick.AddListener(() => placeCharacter = true);
+            placementBtn.onClick.AddListener(() => SwitchState(ARRecordState.SizingMode));
+            sizingBtn.onClick.AddListener(() => SwitchState(ARRecordState.PlayRecordMode));
+            startRecordBtn.onClick.AddListener(RecordStart);
+            stopRecordBtn.onClick.AddListener(StopRecord);
+            doneBtn.onClick.AddListener(SaveVideo);
+            redoBtn.onClick.AddListener(RedoRecording);
+            playBtn.onClick.AddListener(PlayPause);
+            skipFWD.onClick.AddListener(() => SkipFWDRWD(true));
+            skipRWD.onClick.AddListener(() => SkipFWDRWD(false));
+            rewindBtn.OnHold = () => Scrub(false);
+            fastForwardBtn.OnHold = () => Scrub(true);
+            micToggleBtn.onValueChanged.AddListener(MicToggle);
         }
         #endregion
         #region ENABLE_AR_MODE_RELATED
