@@ -287,6 +287,23 @@ namespace Aquifer.Tests
             finally { Application.logMessageReceived -= errors.Watch; }
         }
 
+        // J42: a move stops recording by itself at the recorder's limit, back in the scene's view; stop and done keep it.
+        [Fact]
+        public void AnARMoveStopsRecordingAtTheRecordersLimit()
+        {
+            var phone = Phone(more: (p, root) => Set(root.GetComponentInChildren<Aquifer.CameraCapture.CameraRecorder>(true), "maxRecordingTime", 0.4f));
+            TimelineTrack.SetSelectedTrackAndObject(phone.Track, null);
+            Click(phone.Track, "addCamera");
+            Click(phone.Track, "recordStart");
+            Click(phone.Track, "moveRecordButton");
+            Assert.True(StandInEngine.RunUntil(() => CameraTrackMobile.IsRecording, 150));   // after the 3 s countdown
+
+            Assert.True(StandInEngine.RunUntil(() => !phone.Origin.activeSelf, 60));
+            Click(phone.Track, "recordStop");
+            Click(phone.Track, "doneRecord");
+            Assert.IsType<FPSCameraData>(Assert.Single(phone.Track.TrackObjects).Data.obj);
+        }
+
         // J43: on a flow made for AR the camera tracks hide and the AR button shows; AR mode opens the AR camera with
         // plane detection, sets the character half size 3 m in front of it and waits for a floor (none is ever found
         // here). Placement moves on to sizing, back returns to placement, sizing moves on to play/record, which turns the

@@ -175,7 +175,7 @@ namespace Aquifer.CameraCapture
             // starts.
             timeStamper.RuntimeValue += Time.deltaTime;
 
-            if (timeStamper.RuntimeValue >= maxRecordingTime && timeStamper.RuntimeValue < maxRecordingTime )
+            if (timeStamper.RuntimeValue >= maxRecordingTime)
             {
                 StopRecording();
             }
