@@ -52,8 +52,8 @@ public class AppVersionChecker : MonoBehaviour
 
     private IEnumerator _SetDefaults()
     {
-        // Waits for the static Initialized flag, which other code must set once Firebase is ready;
-        // until then no defaults or fetch happen.
+        // Waits for the static Initialized flag, which UserAuthorization sets once Firebase's
+        // dependencies are available; until then no defaults or fetch happen.
         yield return new WaitUntil(() => Initialized == true);
 
         Dictionary<string, object> defaults = new Dictionary<string, object>();

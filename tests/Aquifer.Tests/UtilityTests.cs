@@ -236,7 +236,7 @@ public class UtilityTests
     [Fact]
     public void AnOutdatedAppShowsTheUpdatePanelAndAnUpToDateOnePassesOnRetry()
     {
-        StandInEngine.Reset();
+        BackendTests.Start(signIn: false);
         string remote = Path.Combine(StandInEngine.Root, "remoteconfig.json");
         File.WriteAllText(remote, "{\"force_update\":true,\"force_update_current_version\":\"1.10\"}");
         Application.identifier = "com.bellalor.aquifer";
@@ -253,7 +253,7 @@ public class UtilityTests
             TestScene.Set(checker, "updateObject", update);
             TestScene.Set(checker, "noInternetObject", noInternet);
             go.SetActive(true);
-            AppVersionChecker.Initialized = true;
+            BackendTests.LoginScene(out _, out _);   // the login screen readies Firebase
 
             Assert.True(StandInEngine.RunUntil(() => update.activeSelf));
             Assert.True(canvas.activeSelf);

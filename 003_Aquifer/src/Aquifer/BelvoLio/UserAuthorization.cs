@@ -103,6 +103,7 @@ namespace Aquifer.BelvoLio
 
         private void InitializeFirebase()
         {
+            AppVersionChecker.Initialized = true;
             if (PlayerPrefs.HasKey("email"))
             {
                 emailInput.text = PlayerPrefs.GetString("email");
