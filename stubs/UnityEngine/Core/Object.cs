@@ -107,8 +107,11 @@ namespace UnityEngine
         internal static void DestroyEverything()
         {
             lock (pendingDestroys) pendingDestroys.Clear();
-            foreach (GameObject go in GameObject.All.ToArray())
-                if (IsAlive(go) && go.transform.parent == null) go.DestroyHierarchy();
+            // Twice: an object made while the others are torn down (an OnDisable asking a lazy singleton for its
+            // instance) goes too, not left alive on a cleared scene.
+            for (int pass = 0; pass < 2; pass++)
+                foreach (GameObject go in GameObject.All.ToArray())
+                    if (IsAlive(go) && go.transform.parent == null) go.DestroyHierarchy();
             foreach (GameObject go in GameObject.All.ToArray()) go.destroyed = true;
             GameObject.All.Clear();
             foreach (ScriptableObject so in ScriptableObject.All.ToArray()) DestroyNow(so);
