@@ -109,6 +109,7 @@ public class AppMgr : Singleton<AppMgr>
 	IEnumerator Start()
 	{
 		yield return null;
+		HeartBeat();
 	}
 
 	public void CheckForAdmin()

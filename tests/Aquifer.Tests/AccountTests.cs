@@ -60,6 +60,7 @@ public class AccountTests
         var errors = WatchErrors();
         var auth = LoginScreen();
         Assert.Null(AuthorizationService.Instance.User);
+        Assert.False(Get<GameObject>(auth, "HeartbeatFailMessage").activeSelf);   // no failed heartbeat
 
         TypeCredentials(auth, Email, "secret");
         Get<Button>(auth, "loginButton").onClick.Invoke();
@@ -298,29 +299,37 @@ public class AccountTests
         Assert.Equal("Aquifer", (string)hit["params"]["ClientName"]);
     }
 
-    // The daily heartbeat: a known account passes and is not asked again that day; an unknown one is signed out.
+    // The daily heartbeat, sent as the signed-in app starts: a known account passes and is not asked again that day; an
+    // unknown one is signed out, and the login screen says why.
     [Fact]
     public void TheHeartbeatSignsOutAnAccountTheServerDoesNotKnow()
     {
         BackendTests.Start();
-        var app = new GameObject("AppMgr").AddComponent<AppMgr>();
+        AppMgr app = null;
+        void StartApp()
+        {
+            if (app != null) Object.Destroy(app.gameObject);
+            StandInEngine.Frame();
+            app = new GameObject("AppMgr").AddComponent<AppMgr>();
+        }
         PlayerPrefs.SetString("email", Email.ToUpper());
 
-        app.HeartBeat();
+        StartApp();
         Assert.True(StandInEngine.RunUntil(() => PlayerPrefs.HasKey("HeartBeatFail"), 300));
         Assert.Equal("PASS", PlayerPrefs.GetString("HeartBeatFail"));
         Assert.NotNull(AuthorizationService.Instance.Auth.CurrentUser);
 
         PlayerPrefs.SetString("email", "gone@example.com");
-        app.HeartBeat();
+        StartApp();
         StandInEngine.Frames(30);
         Assert.Equal("PASS", PlayerPrefs.GetString("HeartBeatFail"));
 
         PlayerPrefs.DeleteKey("lastHeartBeat");
-        app.HeartBeat();
+        StartApp();
         Assert.True(StandInEngine.RunUntil(() => PlayerPrefs.GetString("HeartBeatFail") == "FAIL", 300));
         StandInEngine.Frame();
         Assert.Null(AuthorizationService.Instance.Auth.CurrentUser);
         Assert.Equal("UserLogin", SceneManager.GetActiveScene().name);
+        Assert.True(Get<GameObject>(LoginScreen(), "HeartbeatFailMessage").activeSelf);
     }
 }

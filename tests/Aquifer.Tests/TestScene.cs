@@ -68,6 +68,7 @@ public static class TestScene
         email ??= uid + "@example.com";
         WriteAccount(uid, email, password);
         Assert.True(AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync(email, password).Wait(5000));
+        PlayerPrefs.SetString("email", email);   // as the login screen records it
     }
 
     public static void WriteAccount(string uid, string email, string password) =>

@@ -324,6 +324,7 @@ namespace Aquifer.BelvoLio
             subscriptionThankYouPanel.SetActive(false);
             messagePanel.SetActive(false);
             loadingOverlay.SetActive(false);
+            HeartbeatFailMessage.SetActive(PlayerPrefs.GetString("HeartBeatFail") == "FAIL");
         }
 
         void LoadNextScene()
