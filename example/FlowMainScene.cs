@@ -543,7 +543,9 @@ public sealed class FlowMainScene
         Set(AR, "recordingARCanvas", Add<Canvas>("Canvas", ar.transform));
         Set(AR, "captureCamera", new GameObject("CaptureCamera").AddComponent<Camera>());
         Set(AR, "scaleMinMax", new Vector2(0.1f, 2f));
+        Set(AR, "recordVideoFrameRate", 30);
         Wire(AR);
+        Get<Button>(AR, "playBtn").gameObject.AddComponent<Image>();
         foreach (string hold in new[] { "rewindBtn", "fastForwardBtn" })
             Set(AR, hold, Add<Button>(hold, ar.transform).gameObject.AddComponent<ButtonHoldHandler>());
 

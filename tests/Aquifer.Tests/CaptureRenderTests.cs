@@ -281,14 +281,37 @@ namespace Aquifer.Tests
             finally { Application.logMessageReceived -= errors.Watch; }
         }
 
+        // J42: a move stops recording by itself at the recorder's limit, back in the scene's view; stop and done keep it.
+        [Fact]
+        public void AnARMoveStopsRecordingAtTheRecordersLimit()
+        {
+            var phone = Phone(more: (p, root) => Set(root.GetComponentInChildren<Aquifer.CameraCapture.CameraRecorder>(true), "maxRecordingTime", 0.4f));
+            TimelineTrack.SetSelectedTrackAndObject(phone.Track, null);
+            Click(phone.Track, "addCamera");
+            Click(phone.Track, "recordStart");
+            Click(phone.Track, "moveRecordButton");
+            Assert.True(StandInEngine.RunUntil(() => CameraTrackMobile.IsRecording, 150));   // after the 3 s countdown
+
+            Assert.True(StandInEngine.RunUntil(() => !phone.Origin.activeSelf, 60));
+            Click(phone.Track, "recordStop");
+            Click(phone.Track, "doneRecord");
+            Assert.IsType<FPSCameraData>(Assert.Single(phone.Track.TrackObjects).Data.obj);
+        }
+
         // J43: on a flow made for AR the camera tracks hide and the AR button shows; AR mode opens the AR camera with
         // plane detection, sets the character half size 3 m in front of it and waits for a floor (none is ever found
-        // here). Placement moves on to sizing, then to play/record, which turns the mic off; AR mode closes back to the
-        // character as it was. The record buttons are bound by Init, empty in this snapshot, so no MP4 is made.
+        // here). Placement moves on to sizing, back returns to placement, sizing moves on to play/record, which turns the
+        // mic off; record and stop save an MP4, and done closes AR mode back to the character and the camera view as
+        // they were.
         [Fact]
         public void ARModeOpensTheARCameraWithTheCharacterToPlaceAndClosesBackToTheScene()
         {
-            var phone = Phone(isAR: true);
+            var phone = Phone(isAR: true, more: (p, root) =>
+            {
+                // The camera view's place in the editor.
+                var view = Field<RectTransform>(p.AR, "cameraTexture");
+                (view.sizeDelta, view.anchoredPosition) = (new Vector2(300, 200), new Vector2(40, 60));
+            });
             var errors = WatchErrors();
             try
             {
@@ -298,7 +321,7 @@ namespace Aquifer.Tests
                 Assert.True(ar.EnableARModeBtn.gameObject.activeSelf);
                 Assert.False(phone.Track.transform.parent.gameObject.activeSelf);
 
-                ar.ToggleARMode();
+                Click(ar, "enableARModeBtn");
                 StandInEngine.Frames(20);   // the half-second transition
                 Assert.True(phone.Origin.activeSelf && phone.Origin.GetComponent<ARPlaneManager>().subsystem.running);
                 Assert.Equal(2, phone.ARCamera.depth);
@@ -308,22 +331,36 @@ namespace Aquifer.Tests
                 Assert.True(Field<GameObject>(ar, "mapAreaPanel").activeSelf);   // no floor found yet
                 Assert.False(Get<Button>(ar, "gotIt").interactable);
 
-                ar.SwitchState(ARRecordState.SizingMode);
+                Click(ar, "placementBtn");
                 ar.SwitchState(ARRecordState.DoneMode);   // not from sizing
                 Assert.Equal(ARRecordState.SizingMode, Field<ARRecordState>(ar, "currentState"));
-                ar.MicToggle(true);
+                Click(ar, "backBtn");
+                Assert.Equal(ARRecordState.StartMode, Field<ARRecordState>(ar, "currentState"));
+                Click(ar, "placementBtn");
+                Get<Toggle>(ar, "micToggleBtn").isOn = true;
                 Assert.Equal(ARRecording.AudioType.MicOnly, Field<ARRecording.AudioType>(ar, "recordingType"));
-                ar.SwitchState(ARRecordState.PlayRecordMode);
+                Click(ar, "sizingBtn");
                 Assert.Equal(ARRecording.AudioType.AppOnly, Field<ARRecording.AudioType>(ar, "recordingType"));
                 Assert.True(Get<Button>(ar, "startRecordBtn").gameObject.activeSelf);
 
-                ar.ToggleARMode();
+                string[] before = Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4");
+                Click(ar, "startRecordBtn");
+                Assert.True(phone.Editor.Timeline.IsPlaying);
+                StandInEngine.Frames(5);
+                Click(ar, "stopRecordBtn");
+                Assert.True(StandInEngine.RunUntil(() => Field<ARRecordState>(ar, "currentState") == ARRecordState.DoneMode, 300));
+                Assert.Single(Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4").Except(before));
+                Assert.False(phone.Editor.Timeline.IsPlaying);
+
+                Click(ar, "doneBtn");
                 StandInEngine.Frames(20);
                 Assert.False(phone.Origin.activeSelf);
                 Assert.Equal(at, ava.position);
                 Assert.Equal(Vector3.one, ava.localScale);
                 Assert.True(ar.EnableARModeBtn.gameObject.activeSelf);
                 Assert.Equal(ARRecordState.None, Field<ARRecordState>(ar, "currentState"));
+                var view = Field<RectTransform>(ar, "cameraTexture");
+                Assert.Equal((new Vector2(300, 200), new Vector2(40, 60)), (view.sizeDelta, view.anchoredPosition));
                 Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
             }
             finally { Application.logMessageReceived -= errors.Watch; }
@@ -360,9 +397,8 @@ namespace Aquifer.Tests
                 (phone.Track, phone.AR, phone.ARCamera, phone.Origin) = (s.CameraTrack, s.AR, s.ARCamera, s.AROrigin);
                 more?.Invoke(phone, root);
             });
-            var characterTracks = UnityEngine.Object.FindObjectOfType<CharacterTracksController>();
-            phone.Track.characterTracksController = characterTracks;   // the scene's references to the character's tracks
-            Set(phone.Editor.Cameras, "characterTracksController", characterTracks);
+            // The camera manager's reference to the character's tracks, which no code of the app sets.
+            Set(phone.Editor.Cameras, "characterTracksController", UnityEngine.Object.FindObjectOfType<CharacterTracksController>());
             return phone;
         }
 
@@ -589,19 +625,19 @@ namespace Aquifer.Tests
         static T Get<T>(object target, string field) =>
             (T)target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(target);
 
-        // A render process: the start run with the app's command line "--render <save>", the render account in the
-        // environment, on this test's stand-in root. Returns the Captures folder once the app has quit.
+        // A render process: the start run with the app's command line "--render <save>" and the render account in the
+        // environment, on a fresh stand-in root of its own. Returns its Captures folder once the app has quit.
         static string RenderWorker(string aspect, float duration)
         {
-            BackendTests.Start(signIn: false);
-            string captures = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "Captures"));
-            if (Directory.Exists(captures)) Directory.Delete(captures, true);
-            WriteAccount("render-worker", "render@example.com", "render-secret");
-            string save = Path.Combine(Application.persistentDataPath, "job.RenderSave");
+            string root = Path.Combine(StandInEngine.Root, "render-worker");
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "accounts.json"), "[{\"email\":\"render@example.com\",\"password\":\"render-secret\",\"uid\":\"render-worker\"}]");
+            string save = Path.Combine(root, "job.RenderSave");
             File.WriteAllText(save, "{\"v\":1,\"id\":\"job\",\"duration\":" + duration + ",\"kitName\":\"Kit\",\"flowName\":\"Intro\",\"cameraAspect\":\"" + aspect + "\"}");
             var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
             foreach (string arg in new[] { typeof(Program).Assembly.Location, "--render", save }) start.ArgumentList.Add(arg);
-            start.Environment["AQUIFER_STANDIN_ROOT"] = StandInEngine.Root;
+            start.Environment["AQUIFER_STANDIN_ROOT"] = root;
             start.Environment["AquiferRenderEmail"] = "render@example.com";
             start.Environment["AquiferRenderPass"] = "render-secret";
             using (var worker = System.Diagnostics.Process.Start(start))
@@ -612,8 +648,7 @@ namespace Aquifer.Tests
                 string[] faults = output.Split('\n').Where(l => l.StartsWith("Error: ") || l.StartsWith("Exception: ")).ToArray();
                 Assert.True(faults.Length == 0, string.Join("\n", faults));
             }
-            File.Delete(save);
-            return captures;
+            return Path.Combine(root, "Captures");
         }
 
         static (int, int) PngSize(string path)

@@ -136,8 +136,7 @@ public class ProjectsTests
         Assert.Equal(new[] { "c" }, Ids(Buttons(projects.myProjectsContainer)));
     }
 
-    // The category is highlighted and kept as the page to come back to. (The filtered-out projects are shown again by
-    // the paging in ProjectPageController, so which buttons are visible is not asserted.)
+    // The category is highlighted, shows only its projects and is kept as the page to come back to.
     [Fact]
     public void ACategoryIsHighlightedAndRememberedAndAllClearsIt()
     {
@@ -153,6 +152,7 @@ public class ProjectsTests
         Assert.Equal("Other", desktop.returnCategory);
         Assert.Equal(new[] { "Other" }, categories.Where(c => c.Find("Highlight").gameObject.activeSelf).Select(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text).ToArray());
         Assert.False(desktop.myProjectsCategories.highlight.activeSelf);
+        Assert.Equal(new[] { "o1", "o2" }, Ids(Buttons(projects.myProjectsContainer, activeOnly: true)));
 
         desktop.myProjectsCategories.openMenu.onClick.Invoke();
         StandInEngine.Frames(2);
@@ -167,6 +167,8 @@ public class ProjectsTests
     {
         StandInEngine.Reset();
         SignIn(Uid);
+        foreach (string dir in new[] { LocalDir, CloudDir })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
         StudioKitData kit = TestKit.LoadKit();
         var arFlow = ScriptableObject.CreateInstance<FlowData>();
         arFlow.name = "ARIntro";
@@ -199,11 +201,45 @@ public class ProjectsTests
         Assert.False(desktop.gameObject.activeInHierarchy);
         Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
         Assert.Equal("Kit", editor.Loader.LoadedKitname);
-        Assert.Equal("", editor.Loader.LoadedFlowSaveName);
+        Assert.Equal("Kit_Intro", editor.Loader.LoadedFlowSaveName);
         Assert.Equal("", editor.LoadedPath);
         Assert.Equal("Ava", Assert.Single(editor.Loader.LoadedCharacters).CharacterName);
+        // Saving the new scene twice keeps one project.
+        for (int i = 0; i < 2; i++)
+        {
+            Get<UnityEngine.UI.Button>(editor.Nav, "save").onClick.Invoke();
+            StandInEngine.Frames(2);
+        }
+        Assert.Single(Directory.GetDirectories(Path.Combine(LocalDir, "Kit_Intro")));
         Application.logMessageReceived -= watch;
         Assert.Empty(exceptions);
+    }
+
+    // The dashboard's refresh loads the kits and templates again and lists each one once.
+    [Fact]
+    public void RefreshingTheDashboardListsEachKitAndTemplateOnce()
+    {
+        StandInEngine.Reset();
+        StandIn.Backend.Install();
+        SignIn(Uid);
+        StudioKitData kit = TestKit.LoadKit();
+        var template = ScriptableObject.CreateInstance<TemplateData>();
+        Set(template, "m_DisplayName", "Kit Display");
+        Set(template, "m_StudioKit", new AssetReference("Kit"));
+        Resources.RegisterAsset("StandInAddressables/Kit Display", template);   // served by a catalog, as the kit build puts it
+        string catalog = PlaceholderContent.Catalog(Path.Combine(StandInEngine.PathUnder("content"), "refresh"), ("Kit Display", "Template", "TemplateData"));
+        Assert.True(Addressables.LoadContentCatalogAsync(catalog).IsDone);
+        AddressablesLoader.templates.Add(template);
+        DesktopManager desktop = TestKit.FlowMain((s, root) => s.Desktop.AquiferTemplates.Add(Template(kit.presetFlowData[0], ""))).Desktop;
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
+        SelectionButtonData first = Buttons(desktop.homePage.kitsContainer)[0];
+
+        desktop.RefreshApp();
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Any(b => b != first), 300));
+        StandInEngine.Frames(2);
+
+        Assert.Single(Buttons(desktop.homePage.kitsContainer));
+        Assert.Single(Buttons(desktop.homePage.templatesContainer));
     }
 
     const string VideoHost = "videos.example";

@@ -65,15 +65,11 @@ public static class TestKit
         var kit = LoadKit(kitName, flowName, secondCharacter);
         dress?.Invoke(kit);
         var s = FlowMain(setUp);
-        s.Loader.LoadedFlowSaveName = "";
+        s.Loader.LoadedFlowSaveName = kitName + "_" + flowName;
         s.Loader.LoadedKitname = kitName;
         s.Loader.LoadKitAndFlow(flowName, kitName, savePath, saveId);
         Assert.True(StandInEngine.RunUntil(() => s.Loaded));
         StandInEngine.Frame();
-        // The camera and audio tracks name the first character's track group (their clip headers and the camera reseed
-        // read its character).
-        s.Timeline.cameraTrack.characterTracksController = s.Timeline.audioTrack.characterTracksController =
-            s.Timeline.cleanupObjects[0].GetComponent<CharacterTracksController>();
         return s;
     }
 }

@@ -31,11 +31,13 @@ public static class TestScene
         SignInAs(email, password);
     }
 
-    // Signs in an account of the accounts file; the sign-in answers on a later frame.
+    // Signs in an account of the accounts file (the sign-in answers on a later frame) and records its email as the
+    // login screen does.
     public static void SignInAs(string email, string password)
     {
         var signIn = AuthorizationService.Instance.Auth.SignInWithEmailAndPasswordAsync(email, password);
         Assert.True(StandInEngine.RunUntil(() => signIn.IsCompleted, 10) && signIn.IsCompletedSuccessfully);
+        PlayerPrefs.SetString("email", email);
     }
 
     public static void WriteAccount(string uid, string email, string password) =>

@@ -236,24 +236,16 @@ public class UtilityTests
     [Fact]
     public void AnOutdatedAppShowsTheUpdatePanelAndAnUpToDateOnePassesOnRetry()
     {
-        StandInEngine.Reset();
+        BackendTests.Start(signIn: false);
         string remote = Path.Combine(StandInEngine.Root, "remoteconfig.json");
         File.WriteAllText(remote, "{\"force_update\":true,\"force_update_current_version\":\"1.10\"}");
         Application.identifier = "com.bellalor.aquifer";
         Application.version = "1.9.0";
         try
         {
-            var go = new GameObject("VersionChecker");
-            go.SetActive(false);
-            var checker = go.AddComponent<AppVersionChecker>();
-            var canvas = new GameObject("Canvas");
-            var update = new GameObject("Update");
-            var noInternet = new GameObject("NoInternet");
-            Scenes.Set(checker, "canvas", canvas);
-            Scenes.Set(checker, "updateObject", update);
-            Scenes.Set(checker, "noInternetObject", noInternet);
-            go.SetActive(true);
-            AppVersionChecker.Initialized = true;
+            BackendTests.LoginScene(out _, out _);   // the login screen readies Firebase for its version checker
+            var checker = AppVersionChecker.Instance;
+            var (canvas, update) = (Scenes.Get<GameObject>(checker, "canvas"), Scenes.Get<GameObject>(checker, "updateObject"));
 
             Assert.True(StandInEngine.RunUntil(() => update.activeSelf));
             Assert.True(canvas.activeSelf);

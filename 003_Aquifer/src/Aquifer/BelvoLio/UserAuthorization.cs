@@ -103,6 +103,7 @@ namespace Aquifer.BelvoLio
 
         private void InitializeFirebase()
         {
+            AppVersionChecker.Initialized = true;
             if (PlayerPrefs.HasKey("email"))
             {
                 emailInput.text = PlayerPrefs.GetString("email");
@@ -323,6 +324,7 @@ namespace Aquifer.BelvoLio
             subscriptionThankYouPanel.SetActive(false);
             messagePanel.SetActive(false);
             loadingOverlay.SetActive(false);
+            HeartbeatFailMessage.SetActive(PlayerPrefs.GetString("HeartBeatFail") == "FAIL");
         }
 
         void LoadNextScene()
