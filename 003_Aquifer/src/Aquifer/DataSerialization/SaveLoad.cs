@@ -158,7 +158,10 @@ namespace Aquifer.DataSerialization
                 {
                     // This is the rename case. The file list of the current save's folder is
                     // captured before CreateNewSave re-inits the data and writes again. That inner
-                    // write then reaches the branch above and copies these files.
+                    // write reaches the branch above and copies these files when Init gives a new
+                    // id. Within the same second the id and its folder stay, so nothing is copied;
+                    // the flag is cleared after the call so that a later, unrelated save does not
+                    // copy these files into its own folder.
                     dir = Directory.GetParent(Paths.GetSavePath());
                     files = dir.GetFiles();
                     copyDependencies = true;
@@ -167,6 +170,7 @@ namespace Aquifer.DataSerialization
                     // After it returns, this call goes on to write the same data to the new path a
                     // second time.
                     CreateNewSave(data);
+                    copyDependencies = false;
 
                 }
                 savePath = Paths.GetSavePath();
