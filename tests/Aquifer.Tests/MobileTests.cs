@@ -379,6 +379,8 @@ public class MobileTests : IDisposable
         Local(Uid, "20240102100000", "Mine", "1/2/2024 10:00:00 AM");
         Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, Team));
         SavesScreen screen = OpenSavesScreen(editor);
+        // The dialog is shown while the screen fills in its team toggles; it stays closed until a save's share button opens it.
+        screen.Manager.ShareDialog.SetActive(false);
 
         screen.Entries(Uid)[0].shareButton.onClick.Invoke();
         Assert.True(screen.Manager.ShareDialog.activeSelf);
