@@ -610,6 +610,10 @@ namespace Aquifer.Tests
             StandInEngine.Reset();
             StandIn.Backend.Install();
             File.Delete(Path.Combine(StandInEngine.Root, "database.json"));
+            // No saves of earlier tests or runs, here or in storage (the dashboard downloads those): a save made within the
+            // same second as this test's would share its id and folder.
+            foreach (string dir in new[] { Path.Combine(Application.persistentDataPath, TestKit.Uid), Path.Combine(StandInEngine.Root, "storage", "users", TestKit.Uid) })
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
             AppMgr.SubscriptionTier = AppMgr.ESubscriptionTier.Uninitialized;
             StandIn.Backend.SetSubscriptionTier(TestKit.Uid, tier);
             var editor = TestKit.LoadFlow();

@@ -89,10 +89,18 @@ public class EditorTests
 
     // ---- J18 save ----
 
+    // The user has no saves of earlier tests: a save made within the same second as this test's would share its id and folder.
+    static void NoSaves()
+    {
+        string saves = Path.Combine(Application.persistentDataPath, TestKit.Uid);
+        if (Directory.Exists(saves)) Directory.Delete(saves, true);
+    }
+
     [Fact]
     public void SaveWritesTheProjectUnderTheUsersFlowFolderWithAStrippedName()
     {
         StandInEngine.Reset();
+        NoSaves();
         var editor = TestKit.LoadFlow();
         Character ava = editor.Loader.LoadedCharacters[0];
         ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 0f, 2f);
@@ -121,6 +129,7 @@ public class EditorTests
     public void LoadedDataOfAnotherVersionOrWithoutAnIdIsRejected()
     {
         StandInEngine.Reset();
+        NoSaves();
         TestScene.SignIn(TestKit.Uid);
         PlatformUISelector.IsAquiferMobilePlatform = false;
         new GameObject("AssetLoader").AddComponent<AssetLoader>();
