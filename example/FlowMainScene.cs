@@ -1,11 +1,12 @@
 // The FlowMain scene as its scene file holds it, each object once:
 //   the root, with the PlatformUISelector that switches on the desktop root or the mobile root;
-//   the editor, shared by both: FlowUIManager and its UI states, the message and choice boxes, AppMgr, InputMgr,
+//   the editor, shared by both: FlowUIManager and its UI states, the message box, AppMgr, InputMgr,
 //     ProsodyManager, the toolbox, the properties panel, AquiferTimelineController, AssetLoader, the UI component
 //     locator with the flows panel, the audio track and the character tracks prefab, CameraMgr and its aspects, post
 //     processing, NavPanel, the speech and face-capture clients, SceneWizard with its panels, RuntimeImageRecorder;
-//   Desktop: the desktop camera track, DesktopManager and its pages, the export dialog's save-name field;
-//   Mobile: the AR recording UI, the template and flow selection panels, the saved scenes (SaveSelectionManager),
+//   Desktop: the export dialog (the choice box with its save-name field), the desktop camera track, DesktopManager
+//     and its pages, the user menu;
+//   Mobile: the AR recording UI, the phone's choice box, the template and flow selection panels, the saved scenes,
 //     the shelf, the mobile camera track, the camera recorder, the AR session and origin.
 using System;
 using System.Collections.Generic;
@@ -109,7 +110,6 @@ public sealed class FlowMainScene
         Set(Ui, "defaultState", FlowState);
         Set(Ui, "selectionState", NewSceneState);
         Message = Add<MessageBox>("MessageBox", root);
-        Choice = Add<MultipleChoiceBox>("MultipleChoiceBox", root);
         var quickCreate = Add<QuickCreateManager>("QuickCreateManager", root);
         Set(quickCreate, "quickCreateItemPrefab", Prefab("QuickCreateItem", go => { go.AddComponent<Image>(); Wire(go.AddComponent<QuickCreateItem>()); }));
         Add<InputMgr>("InputMgr", root);
@@ -166,6 +166,9 @@ public sealed class FlowMainScene
         var flows = Scenes.Ui("FlowsPanel", root);
         flows.GetComponent<RectTransform>().sizeDelta = new Vector2(1500, 300);
         DesktopRoot = Scenes.Ui("Desktop", root);
+        // The desktop's choice box is the export dialog, with its save-name field (it asks DesktopManager whether the
+        // dashboard is showing); the phone has a choice box of its own.
+        Choice = Add<MultipleChoiceBox>("MultipleChoiceBox", DesktopRoot.transform);
         var cameraTrack = Track<CameraTrackDesktop, CameraData>("CameraTrack", Scenes.Ui("CameraTracks", DesktopRoot.transform).transform, FlowState);
         var audioTrack = Track<AudioTrack, AudioData>("AudioTrack", root, FlowState);
         audioTrack.gameObject.AddComponent<AudioSource>();
@@ -398,8 +401,7 @@ public sealed class FlowMainScene
                 f.SetValue(c, Add<TextMeshProUGUI>(f.Name, c.transform));
     }
 
-    // The dashboard: DesktopManager, its side menu and pages, and the export dialog's save-name field (it asks
-    // DesktopManager whether the dashboard is showing).
+    // The dashboard: DesktopManager, its side menu and pages, the user menu.
     void BuildDesktop()
     {
         var root = DesktopRoot.transform;
@@ -528,7 +530,6 @@ public sealed class FlowMainScene
         preview.backButton = Add<Button>("Back", preview.transform);
         preview.storyBlockContainer = Scenes.Ui("StoryBlocks", preview.transform).transform;
 
-        Choice.fileName = Add<TMP_InputField>("ExportFileName", root);
     }
 
     // The phone's UI: the AR recording UI (its own canvas, awake before the mobile camera track asks for it), the
@@ -546,6 +547,10 @@ public sealed class FlowMainScene
         Set(AR, "recordVideoFrameRate", 30);
         Wire(AR);
         Get<Button>(AR, "playBtn").gameObject.AddComponent<Image>();
+        var choice = Add<MultipleChoiceBox>("MultipleChoiceBox", root);   // the phone's, with no save-name field
+        Wire(choice);
+        choice.fileName = null;
+        Get<GameObject>(choice, "panel").SetActive(false);
         foreach (string hold in new[] { "rewindBtn", "fastForwardBtn" })
             Set(AR, hold, Add<Button>(hold, ar.transform).gameObject.AddComponent<ButtonHoldHandler>());
 

@@ -566,6 +566,29 @@ namespace Aquifer.Tests
             finally { Application.logMessageReceived -= errors.Watch; }
         }
 
+        // J45 on the phone: export asks in the phone's own choice box, whose confirm saves and asks for the render.
+        [Fact]
+        public void OnThePhoneExportAsksInThePhonesChoiceBoxAndItsConfirmRequestsTheRender()
+        {
+            foreach (string dir in new[] { Path.Combine(Application.persistentDataPath, TestKit.Uid), Path.Combine(StandInEngine.Root, "storage", "users", TestKit.Uid) })
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);   // no earlier save in this second's folder
+            var phone = Phone();
+            File.Delete(Path.Combine(StandInEngine.Root, "database.json"));
+            var errors = WatchErrors();
+            try
+            {
+                Get<Button>(phone.Editor.Nav, "export").onClick.Invoke();
+                var box = MultipleChoiceBox.Instance;
+                Assert.NotSame(phone.Editor.Choice, box);
+                Assert.Equal("Render scene to video?", Get<TMPro.TextMeshProUGUI>(box, "desktopTitle").text);
+                Get<Button>(box, "buttonA").onClick.Invoke();
+
+                Assert.Equal("mp4", (string)RequestedRenderSave()["exportFormat"]);
+                Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
+            }
+            finally { Application.logMessageReceived -= errors.Watch; }
+        }
+
         // J45 rules: Basic can't confirm; MOV is offered from Pro, and alpha only with MOV on a flow that supports it.
         [Fact]
         public void ExportNeedsAPaidTierAndAlphaNeedsMovFromProOnAnAlphaFlow()

@@ -132,8 +132,7 @@ public class EditorTests
         StandInEngine.Reset();
         NoSaves();
         TestScene.SignIn(TestKit.Uid);
-        PlatformUISelector.IsAquiferMobilePlatform = false;
-        new GameObject("AssetLoader").AddComponent<AssetLoader>();
+        TestKit.FlowMain();   // its asset loader, with no flow loaded
         FlowSaveData Data(float v, string id)
         {
             var data = ScriptableObject.CreateInstance<FlowSaveData>();
