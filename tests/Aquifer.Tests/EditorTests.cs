@@ -132,7 +132,8 @@ public class EditorTests
         StandInEngine.Reset();
         NoSaves();
         TestScene.SignIn(TestKit.Uid);
-        TestKit.FlowMain();   // its asset loader, with no flow loaded
+        PlatformUISelector.IsAquiferMobilePlatform = false;
+        new GameObject("AssetLoader").AddComponent<AssetLoader>();
         FlowSaveData Data(float v, string id)
         {
             var data = ScriptableObject.CreateInstance<FlowSaveData>();

@@ -23,8 +23,9 @@ namespace Aquifer.Tests
             string userDir = Path.Combine(Application.persistentDataPath, Uid);
             if (Directory.Exists(userDir)) Directory.Delete(userDir, true);
 
-            // FlowMain's asset loader, with no flow loaded: the save names its own kit and flow.
-            AssetLoader loader = TestKit.FlowMain().Loader;
+            // The scene's asset loader, with no flow loaded: the save names its own kit and flow.
+            PlatformUISelector.IsAquiferMobilePlatform = false;
+            AssetLoader loader = new GameObject("AssetLoader").AddComponent<AssetLoader>();
             FlowSaveData data = ScriptableObject.CreateInstance<FlowSaveData>();
             data.kitName = "Kit";
             data.flowName = "Intro";
