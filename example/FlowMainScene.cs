@@ -564,7 +564,8 @@ public sealed class FlowMainScene
         BuildSaves(root);
 
         Wire(Add<ShelfPositioner>("Shelf", root));
-        var desktop = Get<TimelineTrack>(Root.GetComponentInChildren<AquiferUIComponentLocator>(true), "_cameraTrackDesktop");
+        var locator = Root.GetComponentInChildren<AquiferUIComponentLocator>(true);
+        var desktop = Get<TimelineTrack>(locator, "_cameraTrackDesktop");
         var track = CameraTrack = Add<CameraTrackMobile>("CameraTrackMobile", Scenes.Ui("CameraTracks", root).transform);
         track.trackObject = desktop.trackObject;
         foreach (string field in new[] { "trackObjectPrefab", "trackSelectedState", "deselectState" })
@@ -580,7 +581,7 @@ public sealed class FlowMainScene
         Set(track, "TrackObjectSelectedEvent", ScriptableObject.CreateInstance<Aquifer.Events.BoolEvent>());
         Set(track, "menuItemPrefab", Prefab("CameraMenuItem", go => { go.AddComponent<Button>(); Add<Text>("Label", go.transform).gameObject.AddComponent<PaletteColorSetter>(); }));
         Wire(track);
-        Set(Root.GetComponentInChildren<AquiferUIComponentLocator>(true), "_cameraTrackMobile", track);
+        Set(locator, "_cameraTrackMobile", track);
         // The phone's UI states each show their panel (leaving a state hides its panel's parents on mobile).
         foreach (var state in new[] { "editState", "cameraRecordSelect", "cameraRecordStart", "postRecordState", "advancedRecordSettings", "trackSelectedState", "deselectState" }
             .Select(f => Get<UIStateData>(track, f)).Concat(new[] { FlowState, NewSceneState, DashboardState, SavedScenesState }))

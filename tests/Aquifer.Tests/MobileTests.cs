@@ -28,7 +28,6 @@ public class MobileTests : IDisposable
     {
         StandInEngine.Reset();
         StandIn.Backend.Install();
-        PlatformUISelector.IsAquiferMobilePlatform = true;
         AddressablesLoader.currentStudioKit = null;
         foreach (string dir in new[] { Application.persistentDataPath, Path.Combine(StandInEngine.Root, "storage") })
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
