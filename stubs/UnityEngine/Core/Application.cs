@@ -42,7 +42,7 @@ namespace UnityEngine
         // platform comes from AQUIFER_STANDIN_PLATFORM (a RuntimePlatform name, e.g. IPhonePlayer; default LinuxPlayer).
         public static RuntimePlatform platform { get; set; } = DevicePlatform;
         public static string version { get; set; } = "1.0.0";
-        public static string identifier { get; set; } = "com.aquifer.app";
+        public static string identifier { get; set; } = "com.bellalor.aquifer";   // the app's own bundle identifier
         public static string productName { get; set; } = "Aquifer";
         public static string companyName { get; set; } = "Aquifer";
         public static string unityVersion => "2020.3.0f1";
@@ -108,7 +108,7 @@ namespace UnityEngine
         {
             platform = DevicePlatform;
             version = "1.0.0";
-            identifier = "com.aquifer.app";
+            identifier = "com.bellalor.aquifer";
             internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
             OpenedURLs.Clear();
             QuitRequested = false;
