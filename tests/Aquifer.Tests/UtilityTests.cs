@@ -234,12 +234,11 @@ public class UtilityTests
     }
 
     [Fact]
-    public void AnOutdatedAppShowsTheUpdatePanelAndAnUpToDateOnePassesOnRetry()
+    public void AnOutdatedAppShowsTheUpdateCanvasWhoseUpdateOpensTheStoreAndAnUpToDateOnePassesOnRetry()
     {
         BackendTests.Start(signIn: false);
         string remote = Path.Combine(StandInEngine.Root, "remoteconfig.json");
         File.WriteAllText(remote, "{\"force_update\":true,\"force_update_current_version\":\"1.10\"}");
-        Application.identifier = "com.bellalor.aquifer";
         Application.version = "1.9.0";
         try
         {
@@ -251,10 +250,12 @@ public class UtilityTests
             Assert.True(canvas.activeSelf);
             Assert.False(checker.versionCheckerPassed);
             Assert.Equal(-1, checker.CompareVersions());
+            update.GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.Equal("https://apps.apple.com/app/APP_STORE_ID", Assert.Single(Application.OpenedURLs));
 
             // Numbers compare part by part, the shorter version padded with zeros.
             Application.version = "1.10.0";
-            checker.OnRetryButtonPressed();
+            canvas.transform.Find("Retry").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             Assert.True(StandInEngine.RunUntil(() => checker.versionCheckerPassed));
             Assert.False(canvas.activeSelf);
             Assert.Equal(0, checker.CompareVersions());
