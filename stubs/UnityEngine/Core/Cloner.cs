@@ -105,6 +105,8 @@ namespace UnityEngine
             if (value == null) return null;
             if (value is Object o) return map.TryGetValue(o, out object mapped) ? mapped : o;
             Type t = value.GetType();
+            // A listener joined to an object of the copied prefab calls that object's copy, as a persistent listener does.
+            if (value is Delegate d && d.Target is Object target && map.TryGetValue(target, out object to)) return Delegate.CreateDelegate(t, to, d.Method);
             if (t.IsValueType || value is string || value is Delegate || value is Type) return value;
             if (map.TryGetValue(value, out object done)) return done;
             if (value is Array array)
