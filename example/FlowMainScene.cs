@@ -111,7 +111,14 @@ public sealed class FlowMainScene
         Set(Ui, "selectionState", NewSceneState);
         Message = Add<MessageBox>("MessageBox", root);
         var quickCreate = Add<QuickCreateManager>("QuickCreateManager", root);
-        Set(quickCreate, "quickCreateItemPrefab", Prefab("QuickCreateItem", go => { go.AddComponent<Image>(); Wire(go.AddComponent<QuickCreateItem>()); }));
+        // A suggestion: its highlight image and its button that adds its clips.
+        Set(quickCreate, "quickCreateItemPrefab", Prefab("QuickCreateItem", go =>
+        {
+            go.AddComponent<Image>();
+            var item = go.AddComponent<QuickCreateItem>();
+            Wire(item);
+            Add<Button>("AddToScene", go.transform).onClick.AddListener(item.AddToScene);
+        }));
         Add<InputMgr>("InputMgr", root);
         Add<AppMgr>("AppMgr", root);
         Add<ProsodyManager>("ProsodyManager", root);
@@ -230,12 +237,20 @@ public sealed class FlowMainScene
         scroll.handleRect = Scenes.Ui("Handle", scroll.transform).GetComponent<RectTransform>();
         // The toolbox's item list sits beside the panel, not in it (its Add methods read the listed items' labels while
         // the panel is hidden); each dropdown sits in its own row, which the tools show or hide; the mood tool's tabs are
-        // buttons with their background image; Quick Create's panel starts hidden.
+        // buttons with their background image; the tool toggles lie beside the panel too (it hides itself as it wakes);
+        // the search field filters once typed, its clear button resets it; Quick Create's toggle opens Quick Create's
+        // panel, which starts hidden.
         Set(toolbox, "itemTransformParent", Scenes.Ui("ToolboxItems", root).transform);
         foreach (var dropdown in new Component[] { toolbox.characterDropdown, toolbox.categoryDropdown })
             dropdown.transform.SetParent(Scenes.Ui(dropdown.name + "Row", toolbox.transform).transform, false);
         foreach (string tab in new[] { "tab1", "tab2" })
             Get<Button>(toolbox, tab).gameObject.AddComponent<Image>();
+        var tools = Scenes.Ui("ToolboxToggles", root).transform;
+        foreach (string tool in new[] { "face", "mood", "look", "animation", "camera", "audio" })
+            Get<Toggle>(toolbox, tool + "ToolboxToggle").transform.SetParent(tools, false);
+        toolbox.searchBar.onEndEdit.AddListener(toolbox.ToolboxFilterSearch);
+        Add<Button>("ClearSearch", toolbox.transform).onClick.AddListener(toolbox.ResetSearch);
+        Ui.QuickCreateToggle.AddComponent<Toggle>().onValueChanged.AddListener(_ => toolbox.ToggleQuickCreate());
         toolbox.QuickCreatePanel.SetActive(false);
         // The properties panel's time fields show the clip's times as placeholders; its camera section holds one
         // neck-lock row per character (the row holds its label and dropdown itself: it is made while the panel is

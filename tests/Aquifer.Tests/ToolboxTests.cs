@@ -66,6 +66,13 @@ public class ToolboxTests : System.IDisposable
 
     static GameObject Item(string label) => Toolbox.allToolboxItems.Single(i => i.GetComponent<ToolboxSelectionItem>().itemText.text == label);
 
+    // Types into the toolbox's search field and leaves it.
+    static void Search(string text)
+    {
+        Toolbox.searchBar.text = text;
+        Toolbox.searchBar.onEndEdit.Invoke(text);
+    }
+
     // ---- J20 toolbox ----
 
     [Fact]
@@ -74,6 +81,7 @@ public class ToolboxTests : System.IDisposable
         StandInEngine.Reset();
         var editor = Open();
         Assert.False(Toolbox.gameObject.activeSelf);
+        Assert.True(Tool("animation").gameObject.activeInHierarchy);   // the tools show while the panel is hidden
 
         Tool("animation").isOn = true;
         Assert.True(Toolbox.gameObject.activeSelf);
@@ -116,18 +124,17 @@ public class ToolboxTests : System.IDisposable
         Open();
         Tool("animation").isOn = true;
 
-        Toolbox.searchBar.text = "SHR";
-        Toolbox.ToolboxFilterSearch(Toolbox.searchBar.text);   // a name, in any case
+        Search("SHR");   // a name, in any case
         Assert.Equal(new[] { "Shrug" }, Shown());
-        Toolbox.ToolboxFilterSearch("hand");   // a tag
+        Search("hand");   // a tag
         Assert.Equal(new[] { "Wave" }, Shown());
 
-        Toolbox.ResetSearch();
+        Toolbox.transform.Find("ClearSearch").GetComponent<Button>().onClick.Invoke();
         Assert.Equal("", Toolbox.searchBar.text);
         Assert.Equal(new[] { "Idle", "Shrug", "Wave" }, Shown());
 
         // Another tool's items stay hidden whatever they match.
-        Toolbox.ToolboxFilterSearch("a");
+        Search("a");
         Assert.DoesNotContain("Ava Happy", Shown());
     }
 
@@ -166,7 +173,7 @@ public class ToolboxTests : System.IDisposable
 
         // No name or tag holds the words as typed, so the text filter hides every item at once; the "search" prompt's
         // answer (the tag "greeting") comes back frames later and shows Wave again.
-        Toolbox.ToolboxFilterSearch("a friendly greeting");
+        Search("a friendly greeting");
         Assert.Empty(Shown());
         Assert.True(StandInEngine.RunUntil(() => Shown().Count > 0, 10));
         Assert.Equal(new[] { "Wave" }, Shown());
@@ -177,9 +184,9 @@ public class ToolboxTests : System.IDisposable
     public void QuickCreatePlacesTheSuggestedClipsOnTheCharactersTracksAtThePlayhead()
     {
         StandInEngine.Reset();
-        var editor = Open();
+        var editor = Open(dress: kit => kit.presetFlowData[0].quickCreateEnabled = true);
         var manager = QuickCreateManager.Instance;
-        Toolbox.ToggleQuickCreate();
+        editor.Ui.QuickCreateToggle.GetComponent<Toggle>().isOn = true;
         Assert.True(Toolbox.QuickCreatePanel.activeSelf);
         editor.Timeline.SetPlayheadTime(2f);
 
@@ -188,7 +195,7 @@ public class ToolboxTests : System.IDisposable
         Assert.True(StandInEngine.RunUntil(() => !manager.loadingSearch));
         var suggestion = Assert.Single(manager.instantiatedQuickCreateItems).GetComponent<QuickCreateItem>();
         Assert.True(editor.Timeline.previewing);   // it plays on the character at once
-        suggestion.AddToScene();
+        suggestion.GetComponentInChildren<Button>().onClick.Invoke();   // its add button
 
         Character ava = editor.Loader.LoadedCharacters[0];
         FlowTrackData body = Assert.Single(ava.bodyTrack.TrackObjects).Data;
