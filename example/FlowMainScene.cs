@@ -259,6 +259,7 @@ public sealed class FlowMainScene
         {
             var input = Get<TMP_InputField>(properties, field);
             input.placeholder = Add<TextMeshProUGUI>("Placeholder", input.transform);
+            input.onEndEdit.AddListener(field == "lowValueInput" ? properties.SetLowValue : properties.SetHighValue);   // a typed time moves the clip
         }
         Set(properties, "eyeLockPrefab", Prefab("EyeLockRow", go =>
         {
