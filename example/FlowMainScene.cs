@@ -251,6 +251,11 @@ public sealed class FlowMainScene
         toolbox.searchBar.onEndEdit.AddListener(toolbox.ToolboxFilterSearch);
         Add<Button>("ClearSearch", toolbox.transform).onClick.AddListener(toolbox.ResetSearch);
         Ui.QuickCreateToggle.AddComponent<Toggle>().onValueChanged.AddListener(_ => toolbox.ToggleQuickCreate());
+        // Quick Create's panel lies beside the toolbox panel too (opening it hides the toolbox) and holds the
+        // manager's search field, buttons, warning, suggestion list, preview options and loading indicator.
+        toolbox.QuickCreatePanel.transform.SetParent(root, false);
+        foreach (Transform control in quickCreate.transform.Cast<Transform>().ToList())
+            control.SetParent(toolbox.QuickCreatePanel.transform, false);
         toolbox.QuickCreatePanel.SetActive(false);
         // The properties panel's time fields show the clip's times as placeholders; its camera section holds one
         // neck-lock row per character (the row holds its label and dropdown itself: it is made while the panel is

@@ -197,7 +197,7 @@ public class BackendTests
         Assert.Null(asked.Exception);
 
         var shown = Assert.Single(quickCreate.instantiatedQuickCreateItems);
-        Assert.Equal("Wave Hello", shown.GetComponentInChildren<TextMeshProUGUI>().text);
+        Assert.Equal("Wave Hello", shown.GetComponentInChildren<TextMeshProUGUI>(true).text);   // the panel is not open
         Assert.StartsWith("This is an experimental feature", warning.text);
 
         // A request that shares no word with any asset is answered as outside the prompt's scope.

@@ -187,7 +187,7 @@ public class ToolboxTests : System.IDisposable
         var editor = Open(dress: kit => kit.presetFlowData[0].quickCreateEnabled = true);
         var manager = QuickCreateManager.Instance;
         editor.Ui.QuickCreateToggle.GetComponent<Toggle>().isOn = true;
-        Assert.True(Toolbox.QuickCreatePanel.activeSelf);
+        Assert.True(Toolbox.QuickCreatePanel.activeInHierarchy);   // shown, beside the hidden toolbox panel
         editor.Timeline.SetPlayheadTime(2f);
 
         Get<TMPro.TMP_InputField>(manager, "searchInput").text = "wave hello with a big smile";
