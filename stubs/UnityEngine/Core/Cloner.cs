@@ -104,6 +104,8 @@ namespace UnityEngine
         {
             if (value == null) return null;
             if (value is Object o) return map.TryGetValue(o, out object mapped) ? mapped : o;
+            // A listener on an object of the copied tree calls that object's copy, as a persistent listener does.
+            if (value is Delegate call) return call.Target is Object owner && map.TryGetValue(owner, out object ownerCopy) ? Delegate.CreateDelegate(call.GetType(), ownerCopy, call.Method) : call;
             Type t = value.GetType();
             if (t.IsValueType || value is string || value is Delegate || value is Type) return value;
             if (map.TryGetValue(value, out object done)) return done;
