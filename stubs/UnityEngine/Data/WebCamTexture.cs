@@ -1,5 +1,9 @@
 // Stand-in for UnityEngine's WebCamTexture and WebCamDevice (engine not available here): this machine has no
-// camera, so `devices` is empty (tests may set it) and a playing texture never receives a frame.
+// camera, so `devices` are the front-facing webcams named in AQUIFER_STANDIN_WEBCAM_DEVICES (comma list; none when
+// unset; tests may set them) and a playing texture never receives a frame.
+using System;
+using System.Linq;
+
 namespace UnityEngine
 {
     public enum WebCamKind { WideAngle = 1, Telephoto = 2, ColorAndDepth = 3, UltraWideAngle = 4 }
@@ -22,13 +26,16 @@ namespace UnityEngine
 
     public sealed class WebCamTexture : Texture
     {
-        static WebCamDevice[] deviceList = new WebCamDevice[0];
+        static WebCamDevice[] deviceList = Configured();
         bool playing;
 
         static WebCamTexture()
         {
-            StandInEngine.Resetting += () => deviceList = new WebCamDevice[0];
+            StandInEngine.Resetting += () => deviceList = Configured();
         }
+
+        static WebCamDevice[] Configured() => (Environment.GetEnvironmentVariable("AQUIFER_STANDIN_WEBCAM_DEVICES") ?? "").Split(',')
+            .Select(d => d.Trim()).Where(d => d.Length > 0).Select(d => new WebCamDevice(d, true)).ToArray();
 
         public WebCamTexture() : this(null, 0, 0, 0) { }
         public WebCamTexture(string deviceName) : this(deviceName, 0, 0, 0) { }
@@ -44,7 +51,7 @@ namespace UnityEngine
             this.requestedFPS = requestedFPS;
         }
 
-        // Stand-in API: the cameras this machine offers (none by default).
+        // Stand-in API: the cameras this machine offers (those of AQUIFER_STANDIN_WEBCAM_DEVICES by default).
         public static WebCamDevice[] devices
         {
             get { return (WebCamDevice[])deviceList.Clone(); }
