@@ -330,6 +330,9 @@ public sealed class FlowMainScene
         body.gameObject.AddComponent<BodyTrackToolboxMenu>();
         var face = Track<FaceTrack, FaceData>("FaceTrack", go.transform, edit);
         Set(face, "voiceChangeDropdown", Add<VoiceSelectionDropdown>("VoiceDropdown", face.transform));
+        // The record mode buttons enter and leave webcam recording.
+        Add<Button>("RecordMode", face.transform).onClick.AddListener(face.EnterRecordingMode);
+        Add<Button>("ExitRecordMode", face.transform).onClick.AddListener(face.ExitRecordingMode);
         var expression = Track<ExpressionTrack, ExpressionData>("ExpressionTrack", go.transform, edit);
         expression.gameObject.AddComponent<CanvasGroup>();
         expression.secondaryTrackObject = Get<GameObject>(expression, "trackObjectPrefab");

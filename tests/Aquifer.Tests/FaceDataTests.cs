@@ -281,4 +281,32 @@ public class FaceDataTests
         Quaternion nodded = BlendShapeModifiers.MirrorQuaternion(Quaternion.Euler(20f, 0f, 0f));
         Assert.True(Quaternion.Angle(Quaternion.Euler(20f, 0f, 0f), nodded) < 0.01f);
     }
+
+    // J40 through the face track's controls: its record mode button fills the webcam picker and previews the picked
+    // webcam, or says there is none; a take then records from the picked webcam.
+    [Fact]
+    public void RecordModeFillsTheWebcamPickerAndATakeRecordsFromThePickedWebcam()
+    {
+        StandInEngine.Reset();
+        TestKit.LoadFlow();
+        var face = Object.FindObjectOfType<FaceTrack>();
+        var picker = Scenes.Get<UnityEngine.UI.Dropdown>(face, "cameraSelector");
+        void Press(string button) => face.transform.Find(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+
+        Press("RecordMode");
+        Assert.Equal(new[] { "NO CAMERAS DETECTED" }, picker.options.Select(o => o.text));
+        Press("ExitRecordMode");
+
+        WebCamTexture.devices = new[] { new WebCamDevice("Stand-in Webcam", true) };
+        Press("RecordMode");
+        Assert.Equal(new[] { "Stand-in Webcam" }, picker.options.Select(o => o.text));
+        Assert.True(Scenes.Get<WebCamTexture>(face, "previewWebCam").isPlaying);
+        Scenes.Get<UnityEngine.UI.Button>(face, "record").onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => FaceTrack.IsRecording, 150));   // after the 3 s countdown
+        var recorder = Object.FindObjectOfType<Aquifer.AnimationCapture.DeepMotionRecorder>();
+        Assert.Equal("Stand-in Webcam", Scenes.Get<WebCamDevice>(recorder, "webCam").name);
+        Scenes.Get<UnityEngine.UI.Button>(face, "pause").onClick.Invoke();
+        Assert.False(FaceTrack.IsRecording);
+        Assert.Single(face.TrackObjects);
+    }
 }

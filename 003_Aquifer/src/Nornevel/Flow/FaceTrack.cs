@@ -549,6 +549,12 @@ namespace Aquifer.Flow
         public void EnterRecordingMode()
         {
             TimelineTrack.SetSelectedTrackAndObject(this);
+            // The webcam picker lists this machine's cameras and previews the chosen one until a take starts.
+            if (cameraSelector != null)
+            {
+                PopulateCameraSelector();
+                cameraSelector.onValueChanged.AddListener(CameraChanged);
+            }
         }
 
         public void ExitRecordingMode()

@@ -881,7 +881,7 @@ namespace Aquifer.Flow.UI
             }
 
 
-            if (!selectedTracks.Contains(track))
+            if (track && !selectedTracks.Contains(track))
             {
                 selectedTracks.Add(track);
             }
