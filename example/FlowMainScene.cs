@@ -329,7 +329,10 @@ public sealed class FlowMainScene
         var body = Track<BodyTrack, AnimationData>("BodyTrack", go.transform, edit);
         body.gameObject.AddComponent<BodyTrackToolboxMenu>();
         var face = Track<FaceTrack, FaceData>("FaceTrack", go.transform, edit);
-        Set(face, "voiceChangeDropdown", Add<VoiceSelectionDropdown>("VoiceDropdown", face.transform));
+        // The voice dropdown converts the track's clips to the chosen voice.
+        var voices = Add<VoiceSelectionDropdown>("VoiceDropdown", face.transform);
+        voices.onValueChanged.AddListener(face.SendVoiceJob);
+        Set(face, "voiceChangeDropdown", voices);
         // The record mode buttons enter and leave webcam recording.
         Add<Button>("RecordMode", face.transform).onClick.AddListener(face.EnterRecordingMode);
         Add<Button>("ExitRecordMode", face.transform).onClick.AddListener(face.ExitRecordingMode);
@@ -350,10 +353,12 @@ public sealed class FlowMainScene
     });
 
     // The scene wizard: the SG helper, auto-generate, the audio-first, face-track and script panels (hidden until
-    // opened) and the dialog popup.
+    // opened) and the dialog popup. The toolbox's audio-first button opens the audio-first panel; the face-track panel
+    // is the toolbox's face specialization, which the face tool shows.
     void BuildWizard()
     {
         var root = Scenes.Ui("SceneWizard", Root.transform);
+        var toolbox = Root.GetComponentInChildren<ToolboxSelectionPanel>(true);
         var sg = Add<AquiferSGHelper>("SGHelper", root.transform);
         var auto = Add<AutoGenerateTrack>("AutoGenerateTrack", root.transform);
         Set(auto, "sgHelper", sg);
@@ -361,15 +366,25 @@ public sealed class FlowMainScene
         foreach (string b in new[] { "AutoGenerateButton", "leaveConfirmButton", "UploadButton", "redoButton", "doneButton", "closeButton", "playAudioButton", "stopAudioButton", "startRecordButton", "stopRecordButton" })
             Get<GameObject>(AudioFirst, b).AddComponent<Button>();
         Set(AudioFirst, "panels", new List<GameObject> { Scenes.Ui("Step1", AudioFirst.transform) });
-        FaceWizard = Panel<FaceTrackSceneWizardUI>("FaceTrackWizard", root.transform);
+        FaceWizard = Get<GameObject>(toolbox, "faceSpecialization").AddComponent<FaceTrackSceneWizardUI>();
+        WireUi(FaceWizard);
+        FaceWizard.gameObject.SetActive(false);
         Get<TMP_Dropdown>(FaceWizard, "faceCreationDropDown").AddOptions(new List<string> { "Create a face", "Record", "Import audio", "Text to speech" });
         Get<GameObject>(FaceWizard, "recordPanel").SetActive(false);
         Get<GameObject>(FaceWizard, "ttsPanel").SetActive(false);
         Script = Add<ProsodyScriptUI>("ScriptUI", root.transform);
         Set(Script, "templateTitle", Add<TextMeshProUGUI>("Title", Script.transform));
         Set(Script, "lineItemParent", Scenes.Ui("Lines", Script.transform).transform);
-        Set(Script, "uiItemPrefab", Prefab("ScriptLine", go => WireUi(go.AddComponent<ScriptLineItemUI>())));
+        Set(Script, "uiItemPrefab", Prefab("ScriptLine", go =>
+        {
+            var line = go.AddComponent<ScriptLineItemUI>();
+            WireUi(line);
+            Get<GameObject>(line, "uploadAudioButton").AddComponent<Button>().onClick.AddListener(line.UploadAudio);
+            Get<GameObject>(line, "existingAudioButton").AddComponent<Button>().onClick.AddListener(line.DeleteAudio);
+        }));
         WireUi(Script);
+        Add<Button>("Generate", Script.transform).onClick.AddListener(Script.StartAutoGenerate);
+        Add<Button>("Close", Script.transform).onClick.AddListener(Script.Close);
         Script.gameObject.SetActive(false);
         Dialog = Panel<DialogPopup>("DialogPopup", root.transform);
         Dialog.gameObject.SetActive(true);
@@ -382,8 +397,11 @@ public sealed class FlowMainScene
         Set(Wizard, "audioFirstUI", AudioFirst);
         Set(Wizard, "scriptUI", Script);
         Set(Wizard, "toolboxUI", FaceWizard);
+        // The audio-first button stands beside the wizard, out of the toolbox panel that hides itself.
+        toolbox.audioFirstToolboxButton.transform.SetParent(root.transform, false);
+        toolbox.audioFirstToolboxButton.onClick.AddListener(Wizard.StartOpenAudioFirst);
+        Set(Wizard, "AutoGenToolboxButton", toolbox.audioFirstToolboxButton.gameObject);
         WireUi(Wizard);
-        Get<GameObject>(Wizard, "AutoGenToolboxButton").AddComponent<Button>();
         sg.sceneWizard = Wizard;
     }
 
