@@ -107,9 +107,7 @@ namespace UnityEngine
             // A listener on an object of the copied tree calls that object's copy, as a persistent listener does.
             if (value is Delegate call) return call.Target is Object owner && map.TryGetValue(owner, out object ownerCopy) ? Delegate.CreateDelegate(call.GetType(), ownerCopy, call.Method) : call;
             Type t = value.GetType();
-            // A listener joined to an object of the copied prefab calls that object's copy, as a persistent listener does.
-            if (value is Delegate d && d.Target is Object target && map.TryGetValue(target, out object to)) return Delegate.CreateDelegate(t, to, d.Method);
-            if (t.IsValueType || value is string || value is Delegate || value is Type) return value;
+            if (t.IsValueType || value is string || value is Type) return value;
             if (map.TryGetValue(value, out object done)) return done;
             if (value is Array array)
             {
