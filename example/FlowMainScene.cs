@@ -148,6 +148,7 @@ public sealed class FlowMainScene
         Timeline = Add<AquiferTimelineController>("TimelineController", root);
         Set(Timeline, "mainFlowState", FlowState);
         Set(Timeline, "quitFlowState", SavedScenesState);
+        Set(Timeline, "m_TimelineLength", 10f);   // the scene's length until a flow sets its own (the tracks size to it as they wake)
         // The timeline's screen: a UI camera over the tracks, and the visible timeline area that takes drops.
         Timeline.uiCam = new GameObject("UiCamera").AddComponent<Camera>();
         Timeline.uiCam.transform.SetParent(root, false);

@@ -222,9 +222,6 @@ public class ToolboxTests : System.IDisposable
     static void Drop(FlowMainScene editor, string label, TimelineTrack track, float seconds)
     {
         var corners = new Vector3[4];
-        // (The camera and audio tracks come out of the fixture at a height of NaN; they lie on the tracks' line.)
-        if (float.IsNaN(track.transform.localPosition.y))
-            track.transform.localPosition = new Vector3(track.transform.localPosition.x, 0, 0);
         track.GetComponent<RectTransform>().GetWorldCorners(corners);
         var at = new Vector3(Mathf.Lerp(corners[0].x, corners[2].x, seconds / editor.Timeline.TimelineLength), (corners[0].y + corners[2].y) / 2, corners[0].z);
         Input.SetMousePosition(editor.Timeline.uiCam.WorldToScreenPoint(at));
