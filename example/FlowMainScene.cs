@@ -229,6 +229,22 @@ public sealed class FlowMainScene
         // The timeline's scroll bar has its handle (a played timeline moves it).
         var scroll = Get<Slider>(Timeline, "scrollReference");
         scroll.handleRect = Scenes.Ui("Handle", scroll.transform).GetComponent<RectTransform>();
+        // The transport: the play button (its icon follows the play state), the playhead slider that scrubs, the scroll
+        // bar that moves the playhead to it, the quick scroll, the segment start and end buttons; loop, snap and the audio
+        // track's mute are buttons on their images.
+        var play = Add<Button>("PlayButton", Timeline.transform);
+        play.onClick.AddListener(Timeline.TogglePlay);
+        Wire(play.gameObject.AddComponent<PlayButton>());
+        Timeline.desktopPlayHead.onValueChanged.AddListener(Timeline.OnUpdateScrubPosition);
+        scroll.onValueChanged.AddListener(Timeline.DesktopSetTime);
+        var quickScroll = Get<Slider>(Timeline, "quickScroll");
+        (quickScroll.minValue, quickScroll.maxValue) = (-0.5f, 0.5f);   // the tracks' offset: half their width either way
+        quickScroll.onValueChanged.AddListener(Timeline.SetQuickScroll);
+        Add<Button>("SegmentStart", Timeline.transform).onClick.AddListener(Timeline.SetPlayheadSegmentStart);
+        Add<Button>("SegmentEnd", Timeline.transform).onClick.AddListener(Timeline.SetPlayheadSegmentEnd);
+        Timeline.loopButtonImage.gameObject.AddComponent<Button>().onClick.AddListener(Timeline.ToggleLoop);
+        Get<Image>(Timeline, "snapToggle").gameObject.AddComponent<Button>().onClick.AddListener(Timeline.ToggleSnap);
+        audioTrack.muteButtonImage.gameObject.AddComponent<Button>().onClick.AddListener(audioTrack.ToggleMute);
         // The toolbox's item list sits beside the panel, not in it (its Add methods read the listed items' labels while
         // the panel is hidden); each dropdown sits in its own row, which the tools show or hide; the mood tool's tabs are
         // buttons with their background image; Quick Create's panel starts hidden.
@@ -256,6 +272,7 @@ public sealed class FlowMainScene
             Get<GameObject>(box, "panel").SetActive(false);
         (Quit, Save) = (Get<Button>(Nav, "quit"), Get<Button>(Nav, "save"));
         BuildWizard();
+        Add<Button>("FillGaps", Timeline.transform).onClick.AddListener(Root.GetComponentInChildren<AutoGenerateTrack>(true).FillGapsClicked);
         var recorder = new GameObject("RuntimeImageRecorder");
         recorder.transform.SetParent(root, false);
         Recorder = Set(recorder.AddComponent<RuntimeImageRecorder>(), "exportCam", new GameObject("ExportCamera").AddComponent<Camera>());

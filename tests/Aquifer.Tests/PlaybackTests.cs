@@ -2,13 +2,18 @@ using System.Linq;
 using Aquifer.Flow;
 using Aquifer.Flow.UI;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
+using static Scenes;
 
 // Playback (J32): play, stop, scrub, loop, step; the graph poses the character at the playhead.
 public class PlaybackTests
 {
     static float Weight(Character c, string shape) =>
         c.Renderer.GetBlendShapeWeight(c.Renderer.sharedMesh.GetBlendShapeIndex(shape));
+
+    // A transport button of the timeline (the play button, segment start and end).
+    static void Press(AquiferTimelineController timeline, string button) => timeline.transform.Find(button).GetComponent<Button>().onClick.Invoke();
 
     [Fact]
     public void PlayRunsThePlayheadAndTheGraphSetsTheMoodFaceAtIt()
@@ -21,20 +26,25 @@ public class PlaybackTests
         ava.expressionTrack.DeSelectAll();
         StandInEngine.Frame();
 
-        timeline.TogglePlay();
+        Press(timeline, "PlayButton");
         StandInEngine.Frames(30);
 
         Assert.True(timeline.IsPlaying);
         Assert.InRange(timeline.GetTime(), 0.9f, 1.1f);
         Assert.True(Weight(ava, "mouthSmile_L") > 0f, "the mood's face is on the character");
-        timeline.TogglePlay();
+        Press(timeline, "PlayButton");
         float stoppedAt = timeline.GetTime();
         StandInEngine.Frames(5);
         Assert.False(timeline.IsPlaying);
         Assert.Equal(stoppedAt, timeline.GetTime());
-        // Scrubbing sets the playhead from the slider's 0..1 position.
-        timeline.OnUpdateScrubPosition(0.25f);
+        // The playhead slider scrubs: past the mood clip the face leaves it, back inside it shows again.
+        timeline.desktopPlayHead.value = 0.75f;
+        Assert.Equal(0f, Weight(ava, "mouthSmile_L"));
+        timeline.desktopPlayHead.value = 0.25f;
+        Assert.True(Weight(ava, "mouthSmile_L") > 0f);
         Assert.Equal(0.25f * timeline.TimelineLength, timeline.GetTime(), 3);
+        Get<Slider>(timeline, "scrollReference").value = 0.5f;   // the scroll bar takes the playhead with it
+        Assert.Equal(0.5f * timeline.TimelineLength, timeline.GetTime(), 3);
     }
 
     [Fact]
@@ -73,11 +83,38 @@ public class PlaybackTests
         timeline.Play();
         Assert.True(StandInEngine.RunUntil(() => !timeline.IsPlaying, 30));
 
-        timeline.ToggleLoop();
+        timeline.loopButtonImage.GetComponent<Button>().onClick.Invoke();
         timeline.SetPlayheadTime(length - 0.2f);
-        timeline.Play();
+        Press(timeline, "PlayButton");
         StandInEngine.Frames(15);
         Assert.True(timeline.IsPlaying);
         Assert.InRange(timeline.GetTime(), 0f, 0.5f);
+    }
+
+    [Fact]
+    public void TheSegmentButtonsStepThePlayheadOverTheSelectedTracksClipsAndQuickScrollKeepsItInView()
+    {
+        StandInEngine.Reset();
+        var editor = TimelineTests.Load();
+        var timeline = editor.Timeline;
+        Character ava = editor.Loader.LoadedCharacters[0];
+        TrackObject first = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 2f, 4f);
+        ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 6f, 8f);
+        TimelineTrack.SetSelectedTrackObject(first);
+        timeline.SetPlayheadTime(3f);
+
+        var stops = new System.Collections.Generic.List<float>();
+        foreach (string button in new[] { "SegmentEnd", "SegmentEnd", "SegmentStart", "SegmentStart" })
+        {
+            Press(timeline, button);
+            stops.Add((float)System.Math.Round(timeline.GetTime(), 2));
+        }
+        Assert.Equal(new[] { 4f, 8f, 6f, 2f }, stops);
+
+        // Scrolled to the end, the tracks move left by half their width and the playhead follows into the view.
+        Get<Slider>(timeline, "quickScroll").value = -0.5f;
+        var camera = timeline.cameraTrack.GetComponent<RectTransform>();
+        Assert.Equal(-0.5f * camera.sizeDelta.x, camera.localPosition.x, 2);
+        Assert.Equal(timeline.TimelineLength - 3.25f, timeline.GetTime(), 2);
     }
 }

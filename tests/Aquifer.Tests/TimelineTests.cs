@@ -256,7 +256,7 @@ public class TimelineTests
         Assert.Equal(1.5f, clip.audioClip.length, 2);
         Assert.Equal(copy, SaveLoad.SaveFlowData("Audio").allAudioTrackData.Single().audioDataPath);
         // A muted track saves no audio.
-        audio.ToggleMute();
+        audio.muteButtonImage.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.Empty(SaveLoad.SaveFlowData("Audio").allAudioTrackData);
     }
 
@@ -362,7 +362,7 @@ public class TimelineTests
         Assert.Equal(2f, clip.Data.startTime, 3);
         Assert.Equal(4f, clip.Data.stopTime, 3);
         Assert.True(timeline.snapEnabled);
-        timeline.ToggleSnap();
+        Get<UnityEngine.UI.Image>(timeline, "snapToggle").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.False(timeline.snapEnabled);
     }
 
@@ -436,7 +436,6 @@ public class TimelineTests
         StandInEngine.Reset();
         var editor = Load(kit => Ava(kit).defaultMood.animationTags = new List<int> { 0 });
         Character ava = editor.Loader.LoadedCharacters[0];
-        var generator = Object.FindObjectOfType<AutoGenerateTrack>();
         ava.AnimData[0].Tags = new List<int> { 0 };
         var nod = ScriptableObject.CreateInstance<AnimationData>();
         nod.name = nod.animationName = "Nod";
@@ -447,7 +446,7 @@ public class TimelineTests
         ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 6f, 8f);
         StandInEngine.Frame();
 
-        var errors = Watch(() => { generator.FillGapsClicked(); StandInEngine.Frame(); });
+        var errors = Watch(() => { editor.Timeline.transform.Find("FillGaps").GetComponent<UnityEngine.UI.Button>().onClick.Invoke(); StandInEngine.Frame(); });
 
         Assert.True(errors.Count == 0, string.Join("\n", errors));
         Assert.Contains(ava.bodyTrackData, d => d.startTime >= 2f && d.stopTime <= 6f);
