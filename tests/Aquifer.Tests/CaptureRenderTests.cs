@@ -397,8 +397,6 @@ namespace Aquifer.Tests
                 (phone.Track, phone.AR, phone.ARCamera, phone.Origin) = (s.CameraTrack, s.AR, s.ARCamera, s.AROrigin);
                 more?.Invoke(phone, root);
             });
-            // The camera manager's reference to the character's tracks, which no code of the app sets.
-            Set(phone.Editor.Cameras, "characterTracksController", UnityEngine.Object.FindObjectOfType<CharacterTracksController>());
             return phone;
         }
 

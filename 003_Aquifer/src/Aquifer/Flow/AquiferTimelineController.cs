@@ -434,9 +434,10 @@ public class AquiferTimelineController : Singleton<AquiferTimelineController> {
             var trackController = createdPanel.GetComponentInChildren<CharacterTracksController>();
             trackController.gameObject.SetActive(true);
             trackController.Initialize(i);
-            // The camera and audio tracks belong to the first character's group (clip headers, camera reseed).
+            // The camera and audio tracks, and the AR camera, belong to the first character's group (clip headers,
+            // camera reseed, the AR view's character).
             if (i == 0) {
-                cameraTrack.characterTracksController = audioTrack.characterTracksController = trackController;
+                cameraTrack.characterTracksController = audioTrack.characterTracksController = CameraMgr.Instance.characterTracksController = trackController;
             }
 
             cleanupObjects.Add(trackController.gameObject);

@@ -57,7 +57,7 @@ namespace Aquifer.Flow
         [SerializeField]
         private float arrowScreenBuffer;
         [SerializeField]
-        private CharacterTracksController characterTracksController;
+        public CharacterTracksController characterTracksController;
         [SerializeField]
         private Transform arCameraCharacterArrow;
         private Pose initialCameraPose;
