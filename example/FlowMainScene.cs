@@ -258,6 +258,54 @@ public sealed class FlowMainScene
         var recorder = new GameObject("RuntimeImageRecorder");
         recorder.transform.SetParent(root, false);
         Recorder = Set(recorder.AddComponent<RuntimeImageRecorder>(), "exportCam", new GameObject("ExportCamera").AddComponent<Camera>());
+        BuildLookedUp(properties, toolbox);
+    }
+
+    // The objects the code asks for by Instance: the balloon text's confetti, the tag names of the loaded kit, the
+    // speech requests' loading panel and the loading overlay (both panels hidden until work runs); the balloon text's
+    // row in the toolbox (its field, whose edit sets the text, and the options toggle) and the properties panel's
+    // balloon options in their section, each control joined to its handler.
+    void BuildLookedUp(SelectedTrackObjPropertiesPanel properties, ToolboxSelectionPanel toolbox)
+    {
+        var root = Root.transform;
+        Add<ConfettiManager>("ConfettiManager", root).popEffect = Prefab("Confetti", go => { });
+        Add<Aquifer.BelvoLio.Studio.EnumeratedStringManager>("EnumeratedStringManager", root);
+        foreach (Component c in new Component[] { Add<ResembleUIController>("ResembleUIController", root), Add<LoadingPanel>("LoadingPanel", root) })
+        {
+            Wire(c);
+            c.transform.GetChild(0).gameObject.SetActive(false);
+        }
+
+        var row = Scenes.Ui("BalloonText", toolbox.transform).transform;
+        var field = Add<TMP_InputField>("Input", row);
+        (field.textComponent, field.placeholder) = (Get<TMP_Text>(toolbox, "balloonTextInput"), toolbox.balloonTextPlaceHolder);
+        field.textComponent.transform.SetParent(field.transform, false);
+        field.placeholder.transform.SetParent(field.transform, false);
+        field.onEndEdit.AddListener(_ => toolbox.SetBalloonText());
+        var options = Get<Toggle>(properties, "optionsToggle");
+        options.transform.SetParent(row, false);
+        options.onValueChanged.AddListener(properties.BalloonOptionsToggle);
+        var section = Get<CanvasGroup>(properties, "balloonTextCanvasGroup").transform;
+        foreach (Selectable option in new Selectable[] { properties.floatingWordToggle, properties.floatingLettersToggle, properties.fallingWordToggle, properties.fallingLettersToggle,
+                     properties.popToggle, properties.fallSpeed, properties.scaleSlider, properties.powerSliderH, properties.powerSliderV, properties.speedSliderH, properties.speedSliderV, properties.popDurationSlider })
+            option.transform.SetParent(section, false);
+        properties.floatingWordToggle.onValueChanged.AddListener(properties.FloatingWord);
+        properties.floatingLettersToggle.onValueChanged.AddListener(properties.FloatingLetters);
+        properties.fallingWordToggle.onValueChanged.AddListener(properties.FallingWord);
+        properties.fallingLettersToggle.onValueChanged.AddListener(properties.FallingLetters);
+        properties.fallSpeed.onValueChanged.AddListener(properties.SetFallSpeed);
+    }
+
+    // The app's Resources that the code loads by path: the balloon text's writer ("3DBalloonTextWriter"), whose word is
+    // laid out by the Writer. The start registers them with its scenes.
+    public static void RegisterResources()
+    {
+        var writer = Prefab("3DBalloonTextWriter", go =>
+        {
+            go.AddComponent<Writer>();
+            go.AddComponent<BalloonTextLoader>();
+        });
+        UnityEngine.Resources.RegisterAsset("3DBalloonTextWriter", writer);
     }
 
     // A toolbox item can be dragged: a canvas group fades the dragged copy, a layout element keeps it in the list.

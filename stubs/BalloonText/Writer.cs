@@ -1,4 +1,4 @@
-// Stand-in for the 3-D balloon-text asset's Writer (asset not available here): one child object per letter, laid out in a line; no meshes.
+// Stand-in for the 3-D balloon-text asset's Writer (asset not available here): one child object per letter, laid out in a line, each with its renderer (no mesh).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -23,7 +23,7 @@ public class Writer : MonoBehaviour
         for (int i = 0; i < text.Length; i++)
         {
             if (char.IsWhiteSpace(text[i])) continue;
-            var letter = new GameObject(text[i].ToString());
+            var letter = new GameObject(text[i].ToString(), typeof(MeshRenderer));
             letter.transform.SetParent(transform, false);
             letter.transform.localPosition = new Vector3(i * _width, 0f, 0f);
             letter.transform.localScale = letterScale;

@@ -174,17 +174,15 @@ public class DevToolTests
         Assert.Equal(0.4f, fill.fillAmount);
     }
 
+    // FlowMain's loading overlay.
     [Fact]
     public void TheLoadingPanelShowsWhileAnyOwnerIsStillWorking()
     {
         StandInEngine.Reset();
         ((List<object>)typeof(LoadingPanel).GetField("taskOwners", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-        var root = Scenes.Ui("Loading");
-        root.SetActive(false);
-        var loading = root.AddComponent<LoadingPanel>();
-        var panel = Scenes.Ui("Panel", root.transform);
-        Scenes.Set(loading, "panel", panel);
-        root.SetActive(true);
+        TestScene.SignIn(TestKit.Uid);
+        var panel = Scenes.Get<GameObject>(TestKit.FlowMain().Root.GetComponentInChildren<LoadingPanel>(), "panel");
+        Assert.False(panel.activeSelf);
         object download = new object(), decode = new object();
 
         LoadingPanel.WorkStarted(download);

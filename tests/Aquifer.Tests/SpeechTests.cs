@@ -97,5 +97,31 @@ namespace Aquifer.Tests
             Assert.Contains(samples.Skip(4410), s => Mathf.Abs(s) > 0.1f);
             Assert.Empty(errors);
         }
+
+        // An empty line is refused by the speech service: the client ends in its error path once, which closes
+        // FlowMain's speech loading panel, and drops the job.
+        [Fact]
+        public void AnEmptyLineEndsInTheErrorPathAndClosesTheSpeechLoadingPanel()
+        {
+            StandInEngine.Reset();
+            TestScene.SignIn(TestKit.Uid);
+            var panel = TestKit.FlowMain().Root.GetComponentInChildren<ResembleUIController>().loadingPanel;
+            List<ResembleVoice> voices = null;
+            SpeechUtility.GetVoices(v => voices = v);
+            Assert.True(StandInEngine.RunUntil(() => voices != null));
+            List<string> errors = Errors();
+            bool opened = false;
+            StandInEngine.AfterUpdate += Watch;
+            void Watch() => opened |= panel.activeSelf;
+
+            SpeechUtility.GenerateTextToSpeech(voices[0], "", 60f, 1, p => { });
+
+            Assert.True(StandInEngine.RunUntil(() => Singleton<ResembleAIClient>.Instance.GetCurrentRunningJobs().Count == 0));
+            StandInEngine.Frames(3);
+            StandInEngine.AfterUpdate -= Watch;
+            Assert.True(opened);
+            Assert.False(panel.activeSelf);
+            Assert.Contains("'data' is required", Assert.Single(errors));
+        }
     }
 }

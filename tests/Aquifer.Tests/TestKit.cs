@@ -45,6 +45,7 @@ public static class TestKit
 
     public static FlowMainScene FlowMain(Action<FlowMainScene, GameObject> setUp = null)
     {
+        StandInEngine.Start();   // the app's load-time set-up (the background task table FlowMain's speech panel polls), once
         StandIn.Backend.Install();
         // The app's statics as a fresh desktop start has them (other scenes' tests may change them).
         AppMgr.CurrentAppMode = AppMgr.AppMode.User;

@@ -368,15 +368,11 @@ public class TimelineTests
 
     // ---- J30 balloon text ----
 
-    static FlowMainScene LoadWithBalloon(bool spawn)
+    // The app's balloon text writer (the start registers it with its scenes), on a flow that spawns the word or not.
+    static FlowMainScene LoadWithBalloon(bool spawn, string savePath = "", string saveId = "")
     {
-        var prefab = Prefab("3DBalloonTextWriter", go =>
-        {
-            go.AddComponent<Writer>();
-            go.AddComponent<Aquifer.BelvoLio.Studio.UI.BalloonTextLoader>().popEffectPrefab = new GameObject("Pop");
-        });
-        Resources.RegisterAsset("3DBalloonTextWriter", prefab);
-        return Load(kit =>
+        FlowMainScene.RegisterResources();
+        return TestKit.LoadFlow(savePath, saveId, dress: kit =>
         {
             var flow = kit.presetFlowData[0];
             flow.shouldSpawnBalloonText = spawn;
@@ -384,32 +380,41 @@ public class TimelineTests
         });
     }
 
+    // Types the word into the toolbox's balloon text field.
+    static void TypeBalloonText(string text)
+    {
+        var field = Get<TMPro.TMP_Text>(Aquifer.BelvoLio.Studio.UI.ToolboxSelectionPanel.Instance, "balloonTextInput").transform.parent.GetComponent<TMPro.TMP_InputField>();
+        field.text = text;
+        field.onEndEdit.Invoke(text);
+    }
+
     [Fact]
     public void BalloonTextSpawnsTheWordAndItsOptionsAreSaved()
     {
         StandInEngine.Reset();
         var editor = LoadWithBalloon(true);
-        var toolbox = Aquifer.BelvoLio.Studio.UI.ToolboxSelectionPanel.Instance;
-        Get<TMPro.TMP_Text>(toolbox, "balloonTextInput").text = "HI YOU";
 
         var errors = Watch(() =>
         {
-            toolbox.SetBalloonText();
-            Panel.BalloonOptionsToggle(true);
+            TypeBalloonText("HI YOU");
+            Get<UnityEngine.UI.Toggle>(Panel, "optionsToggle").isOn = true;
             Panel.scaleSlider.value = 0.5f;
             Panel.popToggle.isOn = false;
-            Panel.FallingLetters(true);
+            Panel.fallingLettersToggle.isOn = true;
+            Panel.floatingWordToggle.isOn = true;
+            Panel.fallSpeed.value = 0.2f;
             StandInEngine.Frame();
         });
 
         Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.True(Get<CanvasGroup>(Panel, "balloonTextCanvasGroup").gameObject.activeSelf);
         var loader = Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance;
         Assert.NotNull(loader);
         Assert.Equal(new Vector3(0, 2, 1), loader.transform.position);
         Assert.Equal(new[] { "H", "I", "Y", "O", "U" }, loader.transform.Cast<Transform>().Select(t => t.name));
         Assert.Equal(Vector3.one * 0.5f, loader.transform.localScale);
         Assert.False(loader.pop);
-        Assert.True(loader.fallingLetters);
+        Assert.Equal((true, true, false, false, 0.2f), (loader.fallingLetters, loader.floatingWord, loader.floatingLetters, loader.fallingWord, loader.fallSpeed));
         var saved = SaveLoad.SaveFlowData("Balloon");
         Assert.Equal("HI YOU", saved.textBalloon);
         Assert.Equal(0.5f, saved.balloonScale);
@@ -421,11 +426,9 @@ public class TimelineTests
     {
         StandInEngine.Reset();
         LoadWithBalloon(false);
-        var toolbox = Aquifer.BelvoLio.Studio.UI.ToolboxSelectionPanel.Instance;
-        Get<TMPro.TMP_Text>(toolbox, "balloonTextInput").text = "HI";
-        toolbox.SetBalloonText();
+        TypeBalloonText("HI");
         Assert.True(Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance == null);
-        Assert.Equal("HI", toolbox.balloonText);
+        Assert.Equal("HI", Aquifer.BelvoLio.Studio.UI.ToolboxSelectionPanel.Instance.balloonText);
     }
 
     // ---- J31 fill gaps and regenerate ----
@@ -452,5 +455,49 @@ public class TimelineTests
         Assert.True(errors.Count == 0, string.Join("\n", errors));
         Assert.Contains(ava.bodyTrackData, d => d.startTime >= 2f && d.stopTime <= 6f);
         Assert.Equal(editor.Timeline.RandomHandle.Seed, SaveLoad.SaveFlowData("Filled").randomSeed);
+    }
+
+    // J30: the word typed, saved from the toolbar and reopened from its save is spawned again with its scale.
+    [Fact]
+    public void ASavedBalloonTextIsSpawnedAgainWhenTheSaveIsReopened()
+    {
+        StandInEngine.Reset();
+        var editor = LoadWithBalloon(true);
+        TypeBalloonText("HEY");
+        Panel.scaleSlider.value = 0.5f;
+        editor.Save.onClick.Invoke();
+        StandInEngine.Frame();
+        string path = SaveLoad.lastSavePath, id = SaveLoad.LoadedData.id;
+        StandInEngine.Reset();
+
+        var errors = Watch(() => LoadWithBalloon(true, path, id));
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        var loader = Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance;
+        Assert.Equal(new[] { "H", "E", "Y" }, loader.transform.Cast<Transform>().Select(t => t.name));
+        Assert.Equal(Vector3.one * 0.5f, loader.transform.localScale);
+        System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(path), true);
+    }
+
+    // J30: playing pops the word (its pop time set through its slider) into FlowMain's confetti, one effect per letter;
+    // stopping puts the word back.
+    [Fact]
+    public void PlayingPopsTheBalloonTextIntoConfettiAndStoppingPutsItBack()
+    {
+        StandInEngine.Reset();
+        var editor = LoadWithBalloon(true);
+        TypeBalloonText("HI");
+        Panel.popDurationSlider.value = 0.2f;
+        var loader = Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance;
+
+        var errors = Watch(() => { editor.Timeline.TogglePlay(); StandInEngine.Frames(30); });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.Equal(2, Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.currentEffects.Count);
+        Assert.Equal(Vector3.zero, loader.transform.localScale);
+        editor.Timeline.TogglePlay();
+        StandInEngine.Frame();
+        Assert.Empty(Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.currentEffects);
+        Assert.Equal(Vector3.one, loader.transform.localScale);
     }
 }

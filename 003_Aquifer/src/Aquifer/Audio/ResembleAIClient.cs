@@ -289,6 +289,7 @@ namespace Aquifer.Audio
                             {
                                 currentJob.Status = ResembleAIJob.JobStatus.Error;
                                 currentJob.ErrorMessage = currentJob.CurrentRequest.downloadHandler.text;
+                                break;
                             }
 
 
