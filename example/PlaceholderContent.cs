@@ -1,7 +1,8 @@
 // The placeholder content the start serves when the local content folder holds none: a studio kit "Kit" with one
 // stage scene "Stage", one character "Ava" (a blank face mesh carrying ARKit blendshape names over a small human rig,
-// an "Idle" clip, the mood "Calm", the look track) and one flow "Intro"; its template entry (TemplateData "Kit", which
-// the dashboard lists as a kit); and one story template with one block on that flow and no video. Missing art stays
+// an "Idle" clip, the mood "Calm", the look track), one flow "Intro" and the kit's tag names (the clip's, the mood's and
+// the camera spot's tag 0); its template entry (TemplateData "Kit", which the dashboard lists as a kit); and, where the
+// kit is served for the desktop, one story template with one block on that flow and no video. Missing art stays
 // blank. The assets are made in memory and registered under their addresses (the Addressables stand-in gives
 // registered assets); the catalog naming them is written under content/<platform>/placeholder for each platform
 // that getStudioKitUrls serves and the content folder holds no catalog for, so the loader finds it as any kit's.
@@ -52,7 +53,6 @@ public static class PlaceholderContent
         save.cameraAspect = "16:9";
         story.storyBlocks = new List<AquiferTemplate.StoryBlock> { new AquiferTemplate.StoryBlock { studioKitData = kit, flowData = flow, flowSaveData = save } };
         story.tags = new List<string>();
-        Templates.Add(story);
 
         foreach (string platform in Platforms)
         {
@@ -60,6 +60,11 @@ public static class PlaceholderContent
             if (!Directory.Exists(folder) || !Directory.EnumerateFiles(folder, "catalog.json", SearchOption.AllDirectories).Any())
                 Catalog(Path.Combine(folder, ClientId), (kit.name, "StudioKit", typeof(StudioKitData).FullName), (entry.name, "Template", nameof(TemplateData)));
         }
+        // The story's block names the kit, so the dashboard lists it only where the kit is served (the desktop's
+        // platform, as SceneLoader names it).
+        string desktop = Application.platform == RuntimePlatform.WindowsPlayer ? "StandaloneWindows" : Application.platform == RuntimePlatform.OSXPlayer ? "StandaloneOSX" : "StandaloneLinux64";
+        if (File.Exists(Path.Combine(StandInEngine.Root, "content", desktop, ClientId, "catalog.json")))
+            Templates.Add(story);
     }
 
     public static string Catalog(string folder, params (string address, string label, string type)[] entries)
@@ -80,6 +85,7 @@ public static class PlaceholderContent
         calm.Name = "Calm";
         calm.BaseFace = new TextAsset("eyeBlink_L,0.5,0\njawOpen,0.2,0\n");
         calm.MoodFaces = new List<TextAsset>();
+        (calm.animationTags, calm.cameraTags) = (new List<int> { 0 }, new List<int> { 0 });   // "Idle", "Front"
         character.defaultMood = calm;
         character.Moods = new List<Mood> { calm };
         character.Emotes = new List<EmoteData>();
@@ -94,7 +100,7 @@ public static class PlaceholderContent
         Set(flow, "m_DisplayName", flowName);
         flow.selectedStage = stage;
         flow.flowStagePrefab = StagePrefab();
-        var front = new FlowLocator { Name = "Front", position = new Vector3(0, 1.5f, 4), rotation = Quaternion.Euler(0, 180, 0), scale = Vector3.one, tags = new List<int>() };
+        var front = new FlowLocator { Name = "Front", position = new Vector3(0, 1.5f, 4), rotation = Quaternion.Euler(0, 180, 0), scale = Vector3.one, tags = new List<int> { 0 } };
         flow.selectedCameraLocations = new List<FlowLocator> { front };
         flow.DefaultCameraLocation = front;
         flow.CamData = new List<CameraData>();
@@ -116,6 +122,10 @@ public static class PlaceholderContent
 
         var kit = Asset<StudioKitData>(kitName);
         kit.presetFlowData = new List<FlowData> { flow };
+        // The tag names the code asks for (the kit's tags are indexes into them).
+        kit.enumeratedStringDB = Asset<Aquifer.BelvoLio.EnumeratedStringDB>("EnumeratedStrings");
+        foreach (var (category, values) in new[] { ("AnimationTags", new List<string> { "Idle" }), ("CameraTags", new List<string> { "Front" }), ("SubposeParts", new List<string> { "Body" }) })
+            kit.enumeratedStringDB.Entries.Add(new Aquifer.BelvoLio.EnumeratedStringEntry { Category = category, Values = values });
         Set(kit, "m_Stages", new List<StageData> { stage });
         Set(kit, "m_Characters", new List<CharacterData> { character });
         Resources.RegisterAsset("StandInAddressables/" + kitName, kit);
@@ -170,6 +180,7 @@ public static class PlaceholderContent
         var idle = ScriptableObject.CreateInstance<AnimationData>();
         idle.name = idle.animationName = "Idle";
         idle.clip = new AnimationClip { name = "Idle" };
+        idle.Tags = new List<int> { 0 };
         Set(character, "m_Head", head);
         Set(character, "m_Neck", neck);
         Set(character, "m_Twist", neck);

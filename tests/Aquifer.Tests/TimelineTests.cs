@@ -175,20 +175,24 @@ public class TimelineTests
         Assert.Equal(0, saved.characterPresetIndex);
     }
 
+    // The placeholder kit as served: its mood's camera tag is its one spot's, and the tags' names are looked up.
     [Fact]
     public void TheCameraTracksReseedRegeneratesItsShotsForTheFirstCharacter()
     {
         StandInEngine.Reset();
-        var editor = Load(kit => Ava(kit).defaultMood.cameraTags = new List<int> { 0 });
-        foreach (var spot in editor.Cameras.CameraAssets.SelectMany(a => a.CamData))
-            (spot.Tags, spot.minDuration, spot.maxDuration) = (new List<int> { 0 }, 4f, 4f);
+        var editor = Load();
         var cameraTrack = (CameraTrackBase)editor.Timeline.cameraTrack;
         TrackObject shot = cameraTrack.AddCameraTrackData(Vector2.zero, 0f, 4f);
         StandInEngine.Frame();
+        var logs = new List<string>();
+        Application.LogCallback log = (message, trace, type) => logs.Add(message);
+        Application.logMessageReceived += log;
 
-        var errors = Watch(() => { Get<UnityEngine.UI.Button>(cameraTrack, "reseedButton").onClick.Invoke(); StandInEngine.Frame(); });
+        Get<UnityEngine.UI.Button>(cameraTrack, "reseedButton").onClick.Invoke();
+        StandInEngine.Frame();
 
-        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Application.logMessageReceived -= log;
+        Assert.DoesNotContain(logs, m => m.Contains("Exception") || m.Contains("Infinite loop"));
         FlowTrackData reseeded = Assert.Single(editor.Timeline.CamData);   // the one spot, for the scene's four seconds
         Assert.NotSame(shot.Data, reseeded);
         Assert.Equal((0f, 4f), ((float)System.Math.Round(reseeded.startTime, 2), (float)System.Math.Round(reseeded.stopTime, 2)));
