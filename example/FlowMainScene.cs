@@ -6,8 +6,11 @@
 //     processing, NavPanel, the speech and face-capture clients, SceneWizard with its panels, RuntimeImageRecorder;
 //   Desktop: the export dialog (the choice box with its save-name field), the desktop camera track, DesktopManager
 //     and its pages, the user menu;
-//   Mobile: the AR recording UI, the phone's choice box, the template and flow selection panels, the saved scenes,
-//     the shelf, the mobile camera track, the camera recorder, the AR session and origin.
+//   Mobile: the AR recording UI, the phone's choice box, the template and flow selection panels, the saved scenes
+//     (these three in the editor, shown by the phone's UI states alone), the shelf, the mobile camera track, the camera
+//     recorder, the AR session and origin.
+// BuildLookedUp adds the objects the code asks for by Instance and the balloon text's controls; RegisterResources
+// registers the app's Resources that the code loads by path.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -107,7 +110,7 @@ public sealed class FlowMainScene
         stageCamera.transform.SetParent(root, false);
 
         Ui = Add<FlowUIManager>("FlowUIManager", root);
-        Set(Ui, "defaultState", FlowState);
+        Set(Ui, "defaultState", NewSceneState);
         Set(Ui, "selectionState", NewSceneState);
         Message = Add<MessageBox>("MessageBox", root);
         var quickCreate = Add<QuickCreateManager>("QuickCreateManager", root);
@@ -602,14 +605,20 @@ public sealed class FlowMainScene
         foreach (string hold in new[] { "rewindBtn", "fastForwardBtn" })
             Set(AR, hold, Add<Button>(hold, ar.transform).gameObject.AddComponent<ButtonHoldHandler>());
 
-        // Choosing a template's kit, then one of its flows, which opens the editor.
+        // Choosing a template's kit, then one of its flows, which opens the editor; the saved scenes. Each screen shows
+        // with its UI state, in a holder that only the phone switches on (there a state switches on its objects'
+        // parents): the kit selection with the selection state, where the phone opens and the editor quits to. Each
+        // Back goes where its code says: the kits' to the saved scenes, the saves' and the flows' to the kits.
         var flowsState = State("TemplateFlows");
+        var screens = Scenes.Ui("PhoneScreens", Ui.transform);
+        screens.SetActive(false);
         GameObject entry = Prefab("PickerEntry", go => Set(go.AddComponent<SelectionObject>(), "nameText", Add<Text>("Name", go.transform)));
-        Templates = Picker<TemplateSelectionPanel>("Templates", root, flowsState, entry);
-        Templates.gameObject.SetActive(true);   // the phone opens on the kit selection
-        Flows = Picker<TemplateFlowSelectionPanel>("Flows", Ui.transform, FlowState, entry);
-        Set(Flows.gameObject.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { flowsState });
-        BuildSaves(root);
+        Templates = Picker<TemplateSelectionPanel>("Templates", screens.transform, NewSceneState, flowsState, SavedScenesState, entry);
+        Flows = Picker<TemplateFlowSelectionPanel>("Flows", screens.transform, flowsState, FlowState, NewSceneState, entry);
+        BuildSaves(screens.transform);
+        Saves.gameObject.SetActive(false);
+        Set(Saves, "backState", NewSceneState);
+        Set(Saves.gameObject.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { SavedScenesState });
 
         Wire(Add<ShelfPositioner>("Shelf", root));
         var locator = Root.GetComponentInChildren<AquiferUIComponentLocator>(true);
@@ -656,11 +665,13 @@ public sealed class FlowMainScene
         Set(Set(Set(Cameras, "arSession", session), "worldAROrigin", origin), "targetARCam", ARCamera);
     }
 
-    static T Picker<T>(string name, Transform parent, UIStateData next, GameObject entry) where T : ScrollSelectionPanel
+    static T Picker<T>(string name, Transform parent, UIStateData state, UIStateData next, UIStateData back, GameObject entry) where T : ScrollSelectionPanel
     {
         var go = Scenes.Ui(name, parent);
         go.SetActive(false);
+        Set(go.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { state });
         var panel = go.AddComponent<T>();
+        Set(panel, "backState", back);
         Set(panel, "selectionPrefab", entry);
         Set(panel, "selectionParent", Scenes.Ui("List", go.transform).transform);
         Set(panel, "submitButton", Add<Button>("Submit", go.transform));

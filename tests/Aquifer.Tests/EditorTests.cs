@@ -81,7 +81,8 @@ public class EditorTests
             Assert.Equal("Flow Not Found", Field(editor.Message, "desktopTitle"));
             Assert.Equal("NoSuchFlow", Field(editor.Message, "desktopInfo"));
             Assert.False(editor.Loaded);
-            // The message's exit button leaves the editor for the scene selection.
+            // The message's exit button leaves the editor for the scene selection (the state FlowMain opened on too).
+            states.Clear();
             Get<Button>(editor.Message, "exit").onClick.Invoke();
             Assert.True(StandInEngine.RunUntil(() => states.Contains(editor.NewSceneState)));
         }

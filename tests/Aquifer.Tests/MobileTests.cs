@@ -144,12 +144,18 @@ public class MobileTests : IDisposable
             .OrderBy(e => e.transform.GetSiblingIndex()).ToArray();
     }
 
-    // The mobile "your scenes" screen: the start's FlowMain on an iPhone.
+    static void Back(Component screen) => screen.transform.Find("Back").GetComponent<Button>().onClick.Invoke();
+
+    // The mobile "your scenes" screen: the start's FlowMain on an iPhone, which opens on the kit selection, whose Back
+    // shows the saved scenes.
     SavesScreen OpenSavesScreen()
     {
         Application.platform = RuntimePlatform.IPhonePlayer;
         var screen = new SavesScreen { Editor = TestKit.FlowMain() };
-        StandInEngine.Frame();
+        Assert.True(screen.Editor.Templates.isActiveAndEnabled && !screen.Manager.gameObject.activeInHierarchy);
+        Back(screen.Editor.Templates);
+        Assert.True(StandInEngine.RunUntil(() => screen.Manager.isActiveAndEnabled));
+        Assert.False(screen.Editor.Templates.gameObject.activeInHierarchy);
         errors.Clear(); // the editor fixture's own messages
         return screen;
     }
@@ -322,6 +328,66 @@ public class MobileTests : IDisposable
         Assert.True(StandInEngine.RunUntil(() => editor.Loaded));
         Assert.Equal(path, editor.LoadedPath);
         Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
+        Assert.Empty(errors);
+    }
+
+    // ----- the phone's screens: each Back where its code says; an AR flow's editor -----
+
+    // The kit the boot loaded, listed by its template in the phone's kit selection.
+    static StudioKitData ListedKit()
+    {
+        StudioKitData kit = TestKit.LoadKit();
+        var template = ScriptableObject.CreateInstance<TemplateData>();
+        Set(Set(template, "m_DisplayName", kit.name), "m_StudioKit", new UnityEngine.AddressableAssets.AssetReference(kit.name));
+        AddressablesLoader.templates.Add(template);
+        return kit;
+    }
+
+    static void Choose(SelectionPanel panel, string label)
+    {
+        Assert.True(StandInEngine.RunUntil(() => Shown(panel).Contains(label)));
+        Tap(panel, label);
+        Submit(panel);
+    }
+
+    [Fact]
+    public void TheSavedScenesAndTheFlowsGoBackToTheKitSelection()
+    {
+        ListedKit();
+        SavesScreen screen = OpenSavesScreen();   // the kit selection's Back shows the saved scenes
+        var (kits, flows) = (screen.Editor.Templates, screen.Editor.Flows);
+        errors.Clear();
+
+        Back(screen.Manager);
+        Assert.True(StandInEngine.RunUntil(() => kits.isActiveAndEnabled));
+        Assert.False(screen.Manager.gameObject.activeInHierarchy);
+
+        Choose(kits, "Kit");
+        Assert.True(StandInEngine.RunUntil(() => flows.isActiveAndEnabled && Shown(flows).Length == 1));
+        Back(flows);
+        Assert.True(kits.isActiveAndEnabled);
+        Assert.False(flows.gameObject.activeInHierarchy);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void AnARFlowChosenOnThePhoneOpensWithThePickersHiddenAndItsButtonOpensARMode()
+    {
+        ListedKit().presetFlowData[0].isAR = true;
+        Application.platform = RuntimePlatform.IPhonePlayer;
+        FlowMainScene editor = TestKit.FlowMain();
+        errors.Clear();
+
+        Choose(editor.Templates, "Kit");
+        Choose(editor.Flows, "Intro");
+        Assert.True(StandInEngine.RunUntil(() => editor.Loaded));
+        StandInEngine.Frame();
+        Assert.False(editor.Templates.gameObject.activeInHierarchy || editor.Flows.gameObject.activeInHierarchy);
+
+        editor.AR.EnableARModeBtn.onClick.Invoke();
+        StandInEngine.Frames(20);
+        Assert.True(editor.AROrigin.activeSelf);
+        Assert.Equal(2, editor.ARCamera.depth);
         Assert.Empty(errors);
     }
 }

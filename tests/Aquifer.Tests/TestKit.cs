@@ -28,8 +28,9 @@ using DepthOfField = UnityEngine.Rendering.Universal.DepthOfField;
 //                      (with no template)
 //   TestKit.FlowMain(setUp)  the start's FlowMain, awake, with the app's statics as a fresh start has them (desktop UI,
 //                      backend installed); setUp(scene, root) may add to the scene before it wakes
-//   TestKit.LoadFlow(savePath, saveId)  signs in as TestKit.Uid, LoadKit() + FlowMain(), then AssetLoader.LoadKitAndFlow
-//                      as the dashboard calls it; returns once OnSceneLoaded was raised (the timeline is loaded)
+//   TestKit.LoadFlow(savePath, saveId)  signs in as TestKit.Uid, LoadKit() + FlowMain(), then the editor's UI state and
+//                      AssetLoader.LoadKitAndFlow as the dashboard calls them; returns once OnSceneLoaded was raised (the
+//                      timeline is loaded)
 public static class TestKit
 {
     public const string Uid = "editor-user";
@@ -68,6 +69,7 @@ public static class TestKit
         var s = FlowMain(setUp);
         s.Loader.LoadedFlowSaveName = kitName + "_" + flowName;
         s.Loader.LoadedKitname = kitName;
+        s.Desktop.SetUIStateOnLoad();
         s.Loader.LoadKitAndFlow(flowName, kitName, savePath, saveId);
         Assert.True(StandInEngine.RunUntil(() => s.Loaded));
         StandInEngine.Frame();
