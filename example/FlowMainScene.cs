@@ -6,8 +6,11 @@
 //     processing, NavPanel, the speech and face-capture clients, SceneWizard with its panels, RuntimeImageRecorder;
 //   Desktop: the export dialog (the choice box with its save-name field), the desktop camera track, DesktopManager
 //     and its pages, the user menu;
-//   Mobile: the AR recording UI, the phone's choice box, the template and flow selection panels, the saved scenes,
-//     the shelf, the mobile camera track, the camera recorder, the AR session and origin.
+//   Mobile: the AR recording UI, the phone's choice box, the template and flow selection panels, the saved scenes
+//     (these three in the editor, shown by the phone's UI states alone), the shelf, the mobile camera track, the camera
+//     recorder, the AR session and origin.
+// BuildLookedUp adds the objects the code asks for by Instance and the balloon text's controls; RegisterResources
+// registers the app's Resources that the code loads by path.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -107,7 +110,7 @@ public sealed class FlowMainScene
         stageCamera.transform.SetParent(root, false);
 
         Ui = Add<FlowUIManager>("FlowUIManager", root);
-        Set(Ui, "defaultState", FlowState);
+        Set(Ui, "defaultState", NewSceneState);
         Set(Ui, "selectionState", NewSceneState);
         Message = Add<MessageBox>("MessageBox", root);
         var quickCreate = Add<QuickCreateManager>("QuickCreateManager", root);
@@ -297,6 +300,54 @@ public sealed class FlowMainScene
         var recorder = new GameObject("RuntimeImageRecorder");
         recorder.transform.SetParent(root, false);
         Recorder = Set(recorder.AddComponent<RuntimeImageRecorder>(), "exportCam", new GameObject("ExportCamera").AddComponent<Camera>());
+        BuildLookedUp(properties, toolbox);
+    }
+
+    // The objects the code asks for by Instance: the balloon text's confetti, the tag names of the loaded kit, the
+    // speech requests' loading panel and the loading overlay (both panels hidden until work runs); the balloon text's
+    // row in the toolbox (its field, whose edit sets the text, and the options toggle) and the properties panel's
+    // balloon options in their section, each control joined to its handler.
+    void BuildLookedUp(SelectedTrackObjPropertiesPanel properties, ToolboxSelectionPanel toolbox)
+    {
+        var root = Root.transform;
+        Add<ConfettiManager>("ConfettiManager", root).popEffect = Prefab("Confetti", go => { });
+        Add<Aquifer.BelvoLio.Studio.EnumeratedStringManager>("EnumeratedStringManager", root);
+        foreach (Component c in new Component[] { Add<ResembleUIController>("ResembleUIController", root), Add<LoadingPanel>("LoadingPanel", root) })
+        {
+            Wire(c);
+            c.transform.GetChild(0).gameObject.SetActive(false);
+        }
+
+        var row = Scenes.Ui("BalloonText", toolbox.transform).transform;
+        var field = Add<TMP_InputField>("Input", row);
+        (field.textComponent, field.placeholder) = (Get<TMP_Text>(toolbox, "balloonTextInput"), toolbox.balloonTextPlaceHolder);
+        field.textComponent.transform.SetParent(field.transform, false);
+        field.placeholder.transform.SetParent(field.transform, false);
+        field.onEndEdit.AddListener(_ => toolbox.SetBalloonText());
+        var options = Get<Toggle>(properties, "optionsToggle");
+        options.transform.SetParent(row, false);
+        options.onValueChanged.AddListener(properties.BalloonOptionsToggle);
+        var section = Get<CanvasGroup>(properties, "balloonTextCanvasGroup").transform;
+        foreach (Selectable option in new Selectable[] { properties.floatingWordToggle, properties.floatingLettersToggle, properties.fallingWordToggle, properties.fallingLettersToggle,
+                     properties.popToggle, properties.fallSpeed, properties.scaleSlider, properties.powerSliderH, properties.powerSliderV, properties.speedSliderH, properties.speedSliderV, properties.popDurationSlider })
+            option.transform.SetParent(section, false);
+        properties.floatingWordToggle.onValueChanged.AddListener(properties.FloatingWord);
+        properties.floatingLettersToggle.onValueChanged.AddListener(properties.FloatingLetters);
+        properties.fallingWordToggle.onValueChanged.AddListener(properties.FallingWord);
+        properties.fallingLettersToggle.onValueChanged.AddListener(properties.FallingLetters);
+        properties.fallSpeed.onValueChanged.AddListener(properties.SetFallSpeed);
+    }
+
+    // The app's Resources that the code loads by path: the balloon text's writer ("3DBalloonTextWriter"), whose word is
+    // laid out by the Writer. The start registers them with its scenes.
+    public static void RegisterResources()
+    {
+        var writer = Prefab("3DBalloonTextWriter", go =>
+        {
+            go.AddComponent<Writer>();
+            go.AddComponent<BalloonTextLoader>();
+        });
+        UnityEngine.Resources.RegisterAsset("3DBalloonTextWriter", writer);
     }
 
     // A toolbox item can be dragged: a canvas group fades the dragged copy, a layout element keeps it in the list.
@@ -614,14 +665,20 @@ public sealed class FlowMainScene
         foreach (string hold in new[] { "rewindBtn", "fastForwardBtn" })
             Set(AR, hold, Add<Button>(hold, ar.transform).gameObject.AddComponent<ButtonHoldHandler>());
 
-        // Choosing a template's kit, then one of its flows, which opens the editor.
+        // Choosing a template's kit, then one of its flows, which opens the editor; the saved scenes. Each screen shows
+        // with its UI state, in a holder that only the phone switches on (there a state switches on its objects'
+        // parents): the kit selection with the selection state, where the phone opens and the editor quits to. Each
+        // Back goes where its code says: the kits' to the saved scenes, the saves' and the flows' to the kits.
         var flowsState = State("TemplateFlows");
+        var screens = Scenes.Ui("PhoneScreens", Ui.transform);
+        screens.SetActive(false);
         GameObject entry = Prefab("PickerEntry", go => Set(go.AddComponent<SelectionObject>(), "nameText", Add<Text>("Name", go.transform)));
-        Templates = Picker<TemplateSelectionPanel>("Templates", root, flowsState, entry);
-        Templates.gameObject.SetActive(true);   // the phone opens on the kit selection
-        Flows = Picker<TemplateFlowSelectionPanel>("Flows", Ui.transform, FlowState, entry);
-        Set(Flows.gameObject.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { flowsState });
-        BuildSaves(root);
+        Templates = Picker<TemplateSelectionPanel>("Templates", screens.transform, NewSceneState, flowsState, SavedScenesState, entry);
+        Flows = Picker<TemplateFlowSelectionPanel>("Flows", screens.transform, flowsState, FlowState, NewSceneState, entry);
+        BuildSaves(screens.transform);
+        Saves.gameObject.SetActive(false);
+        Set(Saves, "backState", NewSceneState);
+        Set(Saves.gameObject.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { SavedScenesState });
 
         Wire(Add<ShelfPositioner>("Shelf", root));
         var locator = Root.GetComponentInChildren<AquiferUIComponentLocator>(true);
@@ -668,11 +725,13 @@ public sealed class FlowMainScene
         Set(Set(Set(Cameras, "arSession", session), "worldAROrigin", origin), "targetARCam", ARCamera);
     }
 
-    static T Picker<T>(string name, Transform parent, UIStateData next, GameObject entry) where T : ScrollSelectionPanel
+    static T Picker<T>(string name, Transform parent, UIStateData state, UIStateData next, UIStateData back, GameObject entry) where T : ScrollSelectionPanel
     {
         var go = Scenes.Ui(name, parent);
         go.SetActive(false);
+        Set(go.AddComponent<UIStateSetter>(), "stateData", new List<UIStateData> { state });
         var panel = go.AddComponent<T>();
+        Set(panel, "backState", back);
         Set(panel, "selectionPrefab", entry);
         Set(panel, "selectionParent", Scenes.Ui("List", go.transform).transform);
         Set(panel, "submitButton", Add<Button>("Submit", go.transform));
