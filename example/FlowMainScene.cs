@@ -401,7 +401,7 @@ public sealed class FlowMainScene
                 f.SetValue(c, Add<TextMeshProUGUI>(f.Name, c.transform));
     }
 
-    // The dashboard: DesktopManager, its side menu and pages, the user menu.
+    // The dashboard: DesktopManager (its loading overlay, side menu and pages), the user menu, and the editor's ways back.
     void BuildDesktop()
     {
         var root = DesktopRoot.transform;
@@ -429,7 +429,15 @@ public sealed class FlowMainScene
         Set(desktop, "mainFlowState", FlowState);
         desktop.selectionButtonPrefab = buttonPrefab;
         desktop.loading = Scenes.Ui("Loading", root);
-        desktop.loading.AddComponent<Animator>();
+        // The loading overlay's fade-out clip ends in an animation event calling LoadComplete.LoadingComplete.
+        var fadeOut = new AnimationClip { name = "LoadingFullFadeOut" };
+        fadeOut.SetCurve("", typeof(CanvasGroup), "m_Alpha", AnimationCurve.Linear(0f, 1f, 0.5f, 0f));
+        fadeOut.AddEvent(new AnimationEvent { time = 0.5f, functionName = "LoadingComplete" });
+        desktop.loading.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { fadeOut } };
+        desktop.loading.AddComponent<CanvasGroup>();
+        var loadComplete = desktop.loading.AddComponent<LoadComplete>();
+        loadComplete.loadingPanel = desktop.loading;
+        loadComplete.blocker = Add<Image>("Blocker", desktop.loading.transform);
         desktop.sideMenu = Scenes.Ui("SideMenu", root);
         Scenes.Ui("Section0", desktop.sideMenu.transform);
         Scenes.Ui("Section1", desktop.sideMenu.transform);
@@ -457,6 +465,7 @@ public sealed class FlowMainScene
         desktop.templatesCategories = Section("Templates");
         // The side menu's sign-out button, and the user menu: the user's name, its button and its entries.
         Set(Add<Button>("SignOut", desktop.sideMenu.transform).gameObject.AddComponent<UserSignOutButton>(), "sceneToLoad", "UserLogin");
+        Add<Button>("Refresh", desktop.sideMenu.transform).onClick.AddListener(desktop.RefreshApp);
         var menu = Add<UserMenu>("UserMenu", root);
         menu.userName = Add<TextMeshProUGUI>("UserName", menu.transform);
         menu.userButton = Add<CollapsibleArrows>("UserButton", menu.transform);

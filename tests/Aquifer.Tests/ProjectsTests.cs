@@ -215,9 +215,10 @@ public class ProjectsTests
         Assert.Empty(exceptions);
     }
 
-    // The dashboard's refresh loads the kits and templates again and lists each one once.
+    // The dashboard's refresh button loads the kits, templates and projects again and lists each one once; the loading
+    // overlay goes when its fade ends, after the start and after the refresh.
     [Fact]
-    public void RefreshingTheDashboardListsEachKitAndTemplateOnce()
+    public void RefreshingTheDashboardListsEachRowOnceAndTheLoadingOverlayGoes()
     {
         StandInEngine.Reset();
         StandIn.Backend.Install();
@@ -230,16 +231,23 @@ public class ProjectsTests
         string catalog = PlaceholderContent.Catalog(Path.Combine(StandInEngine.PathUnder("content"), "refresh"), ("Kit Display", "Template", "TemplateData"));
         Assert.True(Addressables.LoadContentCatalogAsync(catalog).IsDone);
         AddressablesLoader.templates.Add(template);
+        foreach (string dir in new[] { LocalDir, CloudDir })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        DashboardTests.WriteSave(LocalDir, "p1", "2024-06-01T00:00:00");
         DesktopManager desktop = TestKit.FlowMain((s, root) => s.Desktop.AquiferTemplates.Add(Template(kit.presetFlowData[0], ""))).Desktop;
         Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
         SelectionButtonData first = Buttons(desktop.homePage.kitsContainer)[0];
+        Assert.True(StandInEngine.RunUntil(() => !desktop.loading.activeSelf, 300));
 
-        desktop.RefreshApp();
+        Press(desktop.sideMenu.transform, "Refresh");
+        Assert.True(desktop.loading.activeSelf);
         Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Any(b => b != first), 300));
         StandInEngine.Frames(2);
 
         Assert.Single(Buttons(desktop.homePage.kitsContainer));
         Assert.Single(Buttons(desktop.homePage.templatesContainer));
+        Assert.Single(Buttons(desktop.myProjectsPage.myProjectsContainer));
+        Assert.True(StandInEngine.RunUntil(() => !desktop.loading.activeSelf, 300));
     }
 
     const string VideoHost = "videos.example";
@@ -348,4 +356,6 @@ public class ProjectsTests
             WebHosts.Unmap(VideoHost);
         }
     }
+
+    static void Press(Transform parent, string button) => parent.Find(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's Animator (engine not available here): holds avatar, controller, speed and triggers,
-// finds human bones by the avatar's names, and plays a state by sampling the controller's clip of that name each frame.
+// finds human bones by the avatar's names, and plays a state by sampling the controller's clip of that name each frame
+// (calling the clip's events as its time passes them); switched off, it loses its state.
 using System;
 using System.Collections.Generic;
 
@@ -117,11 +118,18 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
+        void OnDisable()
+        {
+            stateName = null;
+            stateClip = null;
+        }
+
         // Called each frame by the driver while a state with a clip plays.
         internal bool Tick(float deltaTime)
         {
             if (stateClip == null) return false;
             if (!enabled || !gameObject.activeInHierarchy || StandInAnimationDriver.HasOutputFor(this)) return true;
+            float before = stateTime;
             stateTime += deltaTime * speed;
             float length = stateClip.length;
             float t = stateTime;
@@ -129,6 +137,9 @@ namespace UnityEngine
             var pose = new UnityEngine.Animations.AnimPose(Binding);
             UnityEngine.Animations.ClipSampler.Sample(stateClip, t, pose);
             Binding.Apply(pose);
+            foreach (var e in stateClip.events)
+                if (e.time > before && e.time <= stateTime)
+                    foreach (var receiver in GetComponents<MonoBehaviour>()) Lifecycle.Send(receiver, e.functionName);
             return true;
         }
     }
