@@ -414,6 +414,7 @@ public sealed class FlowMainScene
             data.hoverOver = Add<TextMeshProUGUI>("HoverOver", go.transform).gameObject;
             data.optionsButton = Scenes.Ui("Options", go.transform);
             data.switchToToggleMode = Add<Button>("SelectMultiple", data.optionsButton.transform);
+            Add<Button>("Delete", data.optionsButton.transform).onClick.AddListener(() => Desktop.myProjectsPage.DeleteProject(data));
             data.toggle = Add<Toggle>("Toggle", go.transform);
         });
         GameObject loadingIndicator = Prefab("LoadingIndicator", go => { });
@@ -523,6 +524,10 @@ public sealed class FlowMainScene
         projects.clearSelections = Add<Button>("Clear", projects.transform);
         projects.deleteSelections = Add<Button>("Delete", projects.transform);
         projects.warningDisplay = Scenes.Ui("Warning", projects.transform);
+        var confirm = Add<Button>("Confirm", projects.warningDisplay.transform);
+        confirm.onClick.AddListener(projects.RemoveMultiple);
+        confirm.onClick.AddListener(() => projects.warningDisplay.SetActive(false));
+        projects.warningDisplay.SetActive(false);
 
         desktop.studioKitPage.kitsContainer = Scenes.Ui("Kits", desktop.studioKitPage.transform).transform;
         desktop.studioKitPage.sceneSelectionPage = desktop.sceneSelectionPage;

@@ -102,7 +102,7 @@ public class ProjectsTests
         MyProjectsPage projects = OpenMyProjects(desktop, 2);
         Assert.True(Local("doomed") && InCloud("doomed"));
 
-        projects.DeleteProject(Project(projects, "doomed"));
+        Press(Project(projects, "doomed").optionsButton.transform, "Delete");
         Assert.True(StandInEngine.RunUntil(() => !InCloud("doomed"), 300));
         StandInEngine.Frames(2);
 
@@ -118,16 +118,18 @@ public class ProjectsTests
         DesktopManager desktop = Boot(Saves("Kit", "a", "b", "c"));
         MyProjectsPage projects = OpenMyProjects(desktop, 3);
 
-        // "Select multiple" on a's options ticks a; the user ticks b; Delete asks for confirmation first.
+        // "Select multiple" on a's options ticks a; the user ticks b; Delete asks in the warning box, whose confirm deletes.
         Project(projects, "a").switchToToggleMode.onClick.Invoke();
         StandInEngine.Frames(2);
         Assert.True(Project(projects, "a").toggle.isOn);
         Assert.True(Project(projects, "c").toggle.gameObject.activeSelf);
         Project(projects, "b").toggle.isOn = true;
+        Assert.False(projects.warningDisplay.activeSelf);
         projects.deleteSelections.onClick.Invoke();
         Assert.True(projects.warningDisplay.activeSelf);
 
-        projects.RemoveMultiple();
+        Press(projects.warningDisplay.transform, "Confirm");
+        Assert.False(projects.warningDisplay.activeSelf);
         Assert.True(StandInEngine.RunUntil(() => !InCloud("a") && !InCloud("b"), 300));
         StandInEngine.Frames(2);
 

@@ -100,10 +100,34 @@ namespace UnityEngine
             }
         }
 
+        // A listener copied with its object calls the copy's objects (its target, or those its closure holds), as Unity's
+        // persistent calls do; one on objects outside the copy stays as it was.
+        static Delegate Rebind(Delegate d, Dictionary<object, object> map)
+        {
+            object target = Mapped(d.Target, map);
+            return ReferenceEquals(target, d.Target) ? d : Delegate.CreateDelegate(d.GetType(), target, d.Method);
+        }
+
+        static object Mapped(object value, Dictionary<object, object> map)
+        {
+            if (value is Object o) return map.TryGetValue(o, out object mapped) ? mapped : o;
+            if (value == null || !value.GetType().IsDefined(typeof(CompilerGeneratedAttribute), false)) return value;
+            if (map.TryGetValue(value, out object done)) return done;
+            FieldInfo[] fields = value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            object[] values = Array.ConvertAll(fields, f => Mapped(f.GetValue(value), map));
+            int same = 0;
+            while (same < fields.Length && ReferenceEquals(values[same], fields[same].GetValue(value))) same++;
+            if (same == fields.Length) return value;
+            object copy = RuntimeHelpers.GetUninitializedObject(value.GetType());
+            for (int i = 0; i < fields.Length; i++) fields[i].SetValue(copy, values[i]);
+            return map[value] = copy;
+        }
+
         static object DeepCopy(object value, Dictionary<object, object> map)
         {
             if (value == null) return null;
             if (value is Object o) return map.TryGetValue(o, out object mapped) ? mapped : o;
+            if (value is Delegate d) return Rebind(d, map);
             Type t = value.GetType();
             if (t.IsValueType || value is string || value is Delegate || value is Type) return value;
             if (map.TryGetValue(value, out object done)) return done;
