@@ -5,7 +5,7 @@
 //     locator with the flows panel, the audio track and the character tracks prefab, CameraMgr and its aspects, post
 //     processing, NavPanel, the speech and face-capture clients, SceneWizard with its panels, RuntimeImageRecorder;
 //   Desktop: the export dialog (the choice box with its save-name field), the desktop camera track, DesktopManager
-//     and its pages, the user menu;
+//     and its pages, the user menu, the editor's back button;
 //   Mobile: the AR recording UI, the phone's choice box, the template and flow selection panels, the saved scenes,
 //     the shelf, the mobile camera track, the camera recorder, the AR session and origin.
 using System;
@@ -528,6 +528,17 @@ public sealed class FlowMainScene
         confirm.onClick.AddListener(projects.RemoveMultiple);
         confirm.onClick.AddListener(() => projects.warningDisplay.SetActive(false));
         projects.warningDisplay.SetActive(false);
+
+        // The editor goes back to the dashboard: a toolbar save is listed in My Projects; the back button asks in its
+        // popup (the save name, Save, Don't Save) before leaving.
+        Ui.desktopPages = desktop.gameObject;
+        Ui.myProjectsPage = projects;
+        Set(Nav, "myProjectsPage", projects);
+        Add<Button>("Back", root).onClick.AddListener(Ui.BackButtonPopup);
+        Ui.fileName.transform.SetParent(Ui.popup.transform, false);
+        Add<Button>("Save", Ui.popup.transform).onClick.AddListener(Ui.BackButtonSave);
+        Add<Button>("DontSave", Ui.popup.transform).onClick.AddListener(Ui.DontSave);
+        Ui.popup.SetActive(false);
 
         desktop.studioKitPage.kitsContainer = Scenes.Ui("Kits", desktop.studioKitPage.transform).transform;
         desktop.studioKitPage.sceneSelectionPage = desktop.sceneSelectionPage;

@@ -117,6 +117,7 @@ public class NavPanel : MonoBehaviour
 
         //switch from flow editor back to the selection page, also making sure media player is turned off
         FlowUIManager.Instance.SetUIState(switchToState);
+        FlowUIManager.Instance.desktopPages.SetActive(true);
     }
 
     /// <summary>

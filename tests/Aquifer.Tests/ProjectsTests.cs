@@ -14,7 +14,8 @@ using Xunit;
 using static Scenes;
 using static TestScene;
 
-// The dashboard's project list: paging through the cloud saves, deleting, filtering by kit, and a new scene from a kit.
+// The dashboard's project list: paging through the cloud saves, deleting, filtering by kit, a new scene from a kit,
+// refreshing, and the editor's ways back to the dashboard.
 public class ProjectsTests
 {
     const string Uid = "projects-user";
@@ -206,13 +207,14 @@ public class ProjectsTests
         Assert.Equal("Kit_Intro", editor.Loader.LoadedFlowSaveName);
         Assert.Equal("", editor.LoadedPath);
         Assert.Equal("Ava", Assert.Single(editor.Loader.LoadedCharacters).CharacterName);
-        // Saving the new scene twice keeps one project.
+        // Saving the new scene twice keeps one project, listed in My Projects.
         for (int i = 0; i < 2; i++)
         {
             Get<UnityEngine.UI.Button>(editor.Nav, "save").onClick.Invoke();
             StandInEngine.Frames(2);
         }
         Assert.Single(Directory.GetDirectories(Path.Combine(LocalDir, "Kit_Intro")));
+        Assert.Equal("Kit_Intro", Assert.Single(Buttons(desktop.myProjectsPage.myProjectsContainer)).label.text);
         Application.logMessageReceived -= watch;
         Assert.Empty(exceptions);
     }
@@ -360,4 +362,69 @@ public class ProjectsTests
     }
 
     static void Press(Transform parent, string button) => parent.Find(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+
+    // A project whose kit or flow is gone, opened from My Projects, says so; its message's X leaves the editor for the
+    // dashboard.
+    [Fact]
+    public void AProjectOfAMissingKitOrFlowReturnsToTheDashboard()
+    {
+        foreach (var (kit, title) in new[] { ("Gone", "StudioKit not found"), ("Kit", "Flow Not Found") })
+        {
+            DesktopManager desktop = Boot(("lost", kit));
+            TestKit.LoadKit("Kit", "Other");
+            MyProjectsPage projects = OpenMyProjects(desktop, 1);
+
+            Project(projects, "lost").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(StandInEngine.RunUntil(() => Get<TMP_Text>(MessageBox.Instance, "desktopTitle").text == title, 300));
+            Assert.False(desktop.gameObject.activeInHierarchy);
+            Press(MessageBox.Instance.transform, "exit");
+            Assert.True(StandInEngine.RunUntil(() => desktop.gameObject.activeInHierarchy, 300));
+        }
+    }
+
+    // The editor opened from a kit's flow goes back to the dashboard: Quit, Quit, New Scene; the back button's popup and
+    // its Don't Save; and its Save, which lists the project in My Projects under the popup's name.
+    [Fact]
+    public void TheEditorReturnsToTheDashboardAfterQuitOrTheBackPopup()
+    {
+        StandInEngine.Reset();
+        SignIn(Uid);
+        foreach (string dir in new[] { LocalDir, CloudDir })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        TestKit.LoadKit();
+        var template = ScriptableObject.CreateInstance<TemplateData>();
+        Set(template, "m_StudioKit", new AssetReference("Kit"));
+        AddressablesLoader.templates.Add(template);
+        FlowMainScene editor = TestKit.FlowMain();
+        DesktopManager desktop = editor.Desktop;
+        Transform popup = editor.Ui.popup.transform;
+        UnityEngine.UI.Button choiceB = Get<UnityEngine.UI.Button>(editor.Choice, "buttonB");
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
+        Assert.False(popup.gameObject.activeSelf);
+
+        var leave = new Action[] {
+            () => { editor.Quit.onClick.Invoke(); choiceB.onClick.Invoke(); StandInEngine.Frames(2); choiceB.onClick.Invoke(); },
+            () => Press(popup, "DontSave"),
+            () => { editor.Ui.fileName.text = "Mine"; Press(popup, "Save"); } };
+        for (int i = 0; i < leave.Length; i++)
+        {
+            editor.Loaded = false;
+            Buttons(desktop.homePage.kitsContainer)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Buttons(desktop.sceneSelectionPage.selectionContainer, activeOnly: true)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(StandInEngine.RunUntil(() => editor.Loaded, 300));
+            Assert.False(desktop.gameObject.activeInHierarchy);
+            if (i > 0)
+            {
+                Press(editor.DesktopRoot.transform, "Back");
+                Assert.True(popup.gameObject.activeSelf);
+                Assert.Equal("Kit_Intro", editor.Ui.fileName.text);
+            }
+
+            leave[i]();
+            Assert.True(StandInEngine.RunUntil(() => desktop.gameObject.activeInHierarchy, 300));
+            Assert.Null(editor.Loader.LoadedFlowData);
+            Assert.False(popup.gameObject.activeSelf);
+        }
+        Assert.Equal("Mine", Assert.Single(Buttons(desktop.myProjectsPage.myProjectsContainer)).label.text);
+    }
 }

@@ -152,6 +152,7 @@ namespace Aquifer.Flow
             // LoadKitAsync reports failure only through currentStudioKit being null.
             if (AddressablesLoader.currentStudioKit == null)
             {
+                Singleton<MessageBox>.Instance.ExitPressedFlowNotFound();
                 Debug.LogError("STUDIOKIT NOT FOUND: " + kit);
                 OnFail?.Invoke("StudioKit not found", kit);
                 yield break;
