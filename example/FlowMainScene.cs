@@ -5,7 +5,7 @@
 //     locator with the flows panel, the audio track and the character tracks prefab, CameraMgr and its aspects, post
 //     processing, NavPanel, the speech and face-capture clients, SceneWizard with its panels, RuntimeImageRecorder;
 //   Desktop: the export dialog (the choice box with its save-name field), the desktop camera track, DesktopManager
-//     and its pages, the user menu;
+//     and its pages, the user menu, the editor's back button;
 //   Mobile: the AR recording UI, the phone's choice box, the template and flow selection panels, the saved scenes
 //     (these three in the editor, shown by the phone's UI states alone), the shelf, the mobile camera track, the camera
 //     recorder, the AR session and origin.
@@ -512,7 +512,7 @@ public sealed class FlowMainScene
                 f.SetValue(c, Add<TextMeshProUGUI>(f.Name, c.transform));
     }
 
-    // The dashboard: DesktopManager, its side menu and pages, the user menu.
+    // The dashboard: DesktopManager (its loading overlay, side menu and pages), the user menu, and the editor's ways back.
     void BuildDesktop()
     {
         var root = DesktopRoot.transform;
@@ -525,6 +525,7 @@ public sealed class FlowMainScene
             data.hoverOver = Add<TextMeshProUGUI>("HoverOver", go.transform).gameObject;
             data.optionsButton = Scenes.Ui("Options", go.transform);
             data.switchToToggleMode = Add<Button>("SelectMultiple", data.optionsButton.transform);
+            Add<Button>("Delete", data.optionsButton.transform).onClick.AddListener(() => Desktop.myProjectsPage.DeleteProject(data));
             data.toggle = Add<Toggle>("Toggle", go.transform);
         });
         GameObject loadingIndicator = Prefab("LoadingIndicator", go => { });
@@ -540,7 +541,15 @@ public sealed class FlowMainScene
         Set(desktop, "mainFlowState", FlowState);
         desktop.selectionButtonPrefab = buttonPrefab;
         desktop.loading = Scenes.Ui("Loading", root);
-        desktop.loading.AddComponent<Animator>();
+        // The loading overlay's fade-out clip ends in an animation event calling LoadComplete.LoadingComplete.
+        var fadeOut = new AnimationClip { name = "LoadingFullFadeOut" };
+        fadeOut.SetCurve("", typeof(CanvasGroup), "m_Alpha", AnimationCurve.Linear(0f, 1f, 0.5f, 0f));
+        fadeOut.AddEvent(new AnimationEvent { time = 0.5f, functionName = "LoadingComplete" });
+        desktop.loading.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { fadeOut } };
+        desktop.loading.AddComponent<CanvasGroup>();
+        var loadComplete = desktop.loading.AddComponent<LoadComplete>();
+        loadComplete.loadingPanel = desktop.loading;
+        loadComplete.blocker = Add<Image>("Blocker", desktop.loading.transform);
         desktop.sideMenu = Scenes.Ui("SideMenu", root);
         Scenes.Ui("Section0", desktop.sideMenu.transform);
         Scenes.Ui("Section1", desktop.sideMenu.transform);
@@ -568,6 +577,7 @@ public sealed class FlowMainScene
         desktop.templatesCategories = Section("Templates");
         // The side menu's sign-out button, and the user menu: the user's name, its button and its entries.
         Set(Add<Button>("SignOut", desktop.sideMenu.transform).gameObject.AddComponent<UserSignOutButton>(), "sceneToLoad", "UserLogin");
+        Add<Button>("Refresh", desktop.sideMenu.transform).onClick.AddListener(desktop.RefreshApp);
         var menu = Add<UserMenu>("UserMenu", root);
         menu.userName = Add<TextMeshProUGUI>("UserName", menu.transform);
         menu.userButton = Add<CollapsibleArrows>("UserButton", menu.transform);
@@ -625,6 +635,21 @@ public sealed class FlowMainScene
         projects.clearSelections = Add<Button>("Clear", projects.transform);
         projects.deleteSelections = Add<Button>("Delete", projects.transform);
         projects.warningDisplay = Scenes.Ui("Warning", projects.transform);
+        var confirm = Add<Button>("Confirm", projects.warningDisplay.transform);
+        confirm.onClick.AddListener(projects.RemoveMultiple);
+        confirm.onClick.AddListener(() => projects.warningDisplay.SetActive(false));
+        projects.warningDisplay.SetActive(false);
+
+        // The editor goes back to the dashboard: a toolbar save is listed in My Projects; the back button asks in its
+        // popup (the save name, Save, Don't Save) before leaving.
+        Ui.desktopPages = desktop.gameObject;
+        Ui.myProjectsPage = projects;
+        Set(Nav, "myProjectsPage", projects);
+        Add<Button>("Back", root).onClick.AddListener(Ui.BackButtonPopup);
+        Ui.fileName.transform.SetParent(Ui.popup.transform, false);
+        Add<Button>("Save", Ui.popup.transform).onClick.AddListener(Ui.BackButtonSave);
+        Add<Button>("DontSave", Ui.popup.transform).onClick.AddListener(Ui.DontSave);
+        Ui.popup.SetActive(false);
 
         desktop.studioKitPage.kitsContainer = Scenes.Ui("Kits", desktop.studioKitPage.transform).transform;
         desktop.studioKitPage.sceneSelectionPage = desktop.sceneSelectionPage;
