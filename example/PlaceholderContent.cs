@@ -117,6 +117,7 @@ public static class PlaceholderContent
             flow.selectedCharacterLocations.Add(new CharacterLocation { character = second, location = new FlowLocator { position = Vector3.right, rotation = Quaternion.identity, scale = Vector3.one, tags = new List<int>() } });
         }
         flow.defaultAudioClips = new List<DefaultClip>();
+        flow.quickCreateEnabled = true;   // the flow offers Quick Create (its toggle shows in the editor)
         flow.defaultData = Asset<FlowSaveData>(flowName + "Default");
         flow.defaultData.cameraAspect = "16:9";
 

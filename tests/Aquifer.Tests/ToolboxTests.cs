@@ -184,7 +184,7 @@ public class ToolboxTests : System.IDisposable
     public void QuickCreatePlacesTheSuggestedClipsOnTheCharactersTracksAtThePlayhead()
     {
         StandInEngine.Reset();
-        var editor = Open(dress: kit => kit.presetFlowData[0].quickCreateEnabled = true);
+        var editor = Open();
         var manager = QuickCreateManager.Instance;
         editor.Ui.QuickCreateToggle.GetComponent<Toggle>().isOn = true;
         Assert.True(Toolbox.QuickCreatePanel.activeInHierarchy);   // shown, beside the hidden toolbox panel
@@ -210,16 +210,17 @@ public class ToolboxTests : System.IDisposable
     [Fact]
     public void TheQuickCreateToggleShowsForFlowsThatEnableItOrSprinkleKits()
     {
+        System.Action<StudioKitData> noQuickCreate = kit => kit.presetFlowData[0].quickCreateEnabled = false;
         StandInEngine.Reset();
-        var editor = Open();
+        var editor = Open(dress: noQuickCreate);
         Assert.False(editor.Ui.QuickCreateToggle.activeSelf);
 
         StandInEngine.Reset();
-        editor = Open(dress: kit => kit.presetFlowData[0].quickCreateEnabled = true);
+        editor = Open();
         Assert.True(editor.Ui.QuickCreateToggle.activeSelf);
 
         StandInEngine.Reset();
-        editor = Open("SprinkleKit");
+        editor = Open("SprinkleKit", noQuickCreate);
         Assert.True(editor.Ui.QuickCreateToggle.activeSelf);
     }
 
