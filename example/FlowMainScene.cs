@@ -135,12 +135,17 @@ public sealed class FlowMainScene
             Wire(picker);
         }) };
         Set(Add<PoserManager>("PoserManager", root), "config", poser);
-        Add<ToolboxItemEdit>("ToolboxItemEdit", root);
+        // The rename popup of a face take's toolbox item: its name field and its save button.
+        var itemEdit = Add<ToolboxItemEdit>("ToolboxItemEdit", root);
+        itemEdit.editName = Scenes.Ui("EditName", itemEdit.transform);
+        itemEdit.nameInput = Add<TMP_InputField>("NameInput", itemEdit.editName.transform);
+        Add<Button>("Save", itemEdit.editName.transform).onClick.AddListener(itemEdit.SaveName);
+        itemEdit.editName.SetActive(false);
 
         var toolbox = Add<ToolboxSelectionPanel>("ToolboxSelectionPanel", root);
         Set(toolbox, "toolboxItemBodyAnimPrefab", Item<ToolboxSelectionItemBodyAnim>());
         Set(toolbox, "toolboxItemCameraShotPrefab", Item<ToolboxSelectionItemCameraShot>());
-        Set(toolbox, "toolboxItemFaceCapturePrefab", Item<ToolboxSelectionItemFaceCapture>());
+        Set(toolbox, "toolboxItemFaceCapturePrefab", Item<ToolboxSelectionItemFaceCapture>(take => Add<Button>("Rename", take.transform).onClick.AddListener(take.UpdateItemName)));
         Set(toolbox, "toolboxItemAudioPrefab", Item<Aquifer.Flow.Audio.ToolboxSelectionItemAudio>());
         Set(toolbox, "toolboxItemMoodPrefab", Item<ToolboxSelectionItemMood>());
         Set(toolbox, "toolboxItemEmotePrefab", Item<ToolboxSelectionItemEmote>());
@@ -204,8 +209,13 @@ public sealed class FlowMainScene
         aspects.AspectRatioData = new[] { "16:9", "9:16", "Square" }
             .Select(n => new CameraAspectConfig.CameraAspectData { Name = n, RenderTexture = new RenderTexture(n == "9:16" ? 1080 : 1920, n == "16:9" ? 1080 : 1920, 24) }).ToList();
         Set(Cameras, "aspectConfig", aspects);
+        // The aspect picker: its button shows or hides the options, which lie in their backer, hidden until shown.
         var picker = Add<AspectPickerDisplay>("AspectPicker", root);
-        picker.Template = Scenes.Ui("AspectOption", picker.transform);
+        Add<Button>("Aspect", picker.transform).onClick.AddListener(picker.ToggleOptions);
+        var backer = Add<CanvasGroup>("Options", picker.transform);
+        (backer.alpha, backer.interactable, backer.blocksRaycasts) = (0f, false, false);
+        Set(Set(picker, "OptionsBacker", backer), "FadeDuration", 0.2f);
+        picker.Template = Scenes.Ui("AspectOption", backer.transform);
         picker.Template.SetActive(false);
         picker.Template.AddComponent<Button>();
         picker.Template.AddComponent<Image>();
@@ -350,12 +360,15 @@ public sealed class FlowMainScene
         UnityEngine.Resources.RegisterAsset("3DBalloonTextWriter", writer);
     }
 
-    // A toolbox item can be dragged: a canvas group fades the dragged copy, a layout element keeps it in the list.
-    static GameObject Item<T>() where T : ToolboxSelectionItem => Prefab(typeof(T).Name, go =>
+    // A toolbox item can be dragged: a canvas group fades the dragged copy, a layout element keeps it in the list;
+    // controls(item) adds the item's own controls.
+    static GameObject Item<T>(Action<T> controls = null) where T : ToolboxSelectionItem => Prefab(typeof(T).Name, go =>
     {
-        Wire(go.AddComponent<T>());
+        var item = go.AddComponent<T>();
+        Wire(item);
         go.AddComponent<CanvasGroup>();
         go.AddComponent<LayoutElement>();
+        controls?.Invoke(item);
     });
 
     // A track, the kind of clip data it holds, its clip prefab, its selection event asset and UI states; its own states
@@ -434,7 +447,12 @@ public sealed class FlowMainScene
         {
             track.characterTracksController = controller;
             Wire(track);
+            Add<Text>("Label", track.transform).text = track.name;   // the track's name, hidden while the group is closed
         }
+        // The group's toggle opens or closes it.
+        var open = Add<Toggle>("Open", go.transform);
+        open.isOn = true;
+        open.onValueChanged.AddListener(controller.UpdateDisplay);
         Set(controller, "bodyAnimTrack", body);
         Set(controller, "faceAnimTrack", face);
         Set(controller, "expressionTrack", expression);

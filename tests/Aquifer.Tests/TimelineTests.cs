@@ -205,12 +205,20 @@ public class TimelineTests
         var editor = Load();
         var picker = Get<Aquifer.BelvoLio.Studio.UI.AspectPickerDisplay>(editor.Cameras, "aspectPicker");
 
-        picker.SelectionMade(1);
+        var options = Get<CanvasGroup>(picker, "OptionsBacker");
+        void Pick(int option)
+        {
+            picker.transform.Find("Aspect").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();   // shows the options
+            Assert.True(StandInEngine.RunUntil(() => options.alpha == 1f) && options.interactable);
+            options.GetComponentsInChildren<UnityEngine.UI.Button>()[option].onClick.Invoke();
+            Assert.False(options.interactable);   // picking hides them
+        }
+        Pick(1);
 
         Assert.Equal("9:16", SaveLoad.LoadedData.cameraAspect);
         Assert.Equal(1080, editor.Cameras.movieCamera.targetTexture.width);
         Assert.Equal(1920, editor.Cameras.movieCamera.targetTexture.height);
-        picker.SelectionMade(2);
+        Pick(2);
         Assert.Equal("Square", SaveLoad.SaveFlowData("Aspect").cameraAspect);
         // The stage view shows the overview camera, the movie view the shot.
         editor.Cameras.SetStageView();
@@ -368,6 +376,23 @@ public class TimelineTests
         Assert.True(timeline.snapEnabled);
         Get<UnityEngine.UI.Image>(timeline, "snapToggle").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.False(timeline.snapEnabled);
+    }
+
+    // A character's track group closed with its toggle hides its tracks' names and takes no new clips; opened, it does.
+    [Fact]
+    public void AClosedCharacterTrackGroupTakesNoClipsUntilOpened()
+    {
+        StandInEngine.Reset();
+        var editor = Load();
+        Character ava = editor.Loader.LoadedCharacters[0];
+        var group = UnityEngine.Object.FindObjectOfType<CharacterTracksController>();
+        var open = group.transform.Find("Open").GetComponent<UnityEngine.UI.Toggle>();
+
+        open.isOn = false;
+        Assert.False(ava.bodyTrack.transform.Find("Label").GetComponent<UnityEngine.UI.Text>().enabled);
+        Assert.Null(ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 0f, 2f));
+        open.isOn = true;
+        Assert.NotNull(ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 0f, 2f));
     }
 
     // ---- J30 balloon text ----

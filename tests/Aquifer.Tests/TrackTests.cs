@@ -237,10 +237,12 @@ public class TrackTests : System.IDisposable
         var item = Assert.Single(ToolboxSelectionPanel.Instance.faceToolboxItems);
         Assert.Equal(data.animationName, item.itemText.text);
 
-        edit.curItem = item;
+        item.transform.Find("Rename").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();   // the item's rename opens the popup
+        Assert.True(edit.editName.activeSelf);
         edit.nameInput.text = "Greeting";
-        edit.SaveName();
+        edit.editName.transform.Find("Save").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.Equal(("Greeting", "Greeting", "Greeting"), (item.itemText.text, item.data.animationName, data.animationName));
         Assert.Null(edit.curItem);
+        Assert.False(edit.editName.activeSelf);
     }
 }
