@@ -251,26 +251,4 @@ public class EditorTests
         editor.Quit.onClick.Invoke();
         Assert.True(Get<GameObject>(editor.Choice, "panel").activeSelf);
     }
-
-    // ---- J29 clip times typed in the properties panel ----
-
-    [Fact]
-    public void TypingAClipsStartAndStopTimesInThePropertiesPanelMovesTheClip()
-    {
-        StandInEngine.Reset();
-        var editor = TestKit.LoadFlow();
-        Character ava = editor.Loader.LoadedCharacters[0];
-        TrackObject clip = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 4f, 6f);
-        TimelineTrack.SetSelectedTrackObject(clip);
-
-        foreach (var (field, time) in new[] { ("lowValueInput", "1"), ("highValueInput", "3") })
-        {
-            var input = Get<TMP_InputField>(Aquifer.BelvoLio.Studio.UI.SelectedTrackObjPropertiesPanel.Instance, field);
-            input.text = time;
-            input.onEndEdit.Invoke(input.text);
-        }
-        StandInEngine.Frame();
-
-        Assert.Equal((1f, 3f), ((float)System.Math.Round(clip.Data.startTime, 3), (float)System.Math.Round(clip.Data.stopTime, 3)));
-    }
 }

@@ -296,15 +296,22 @@ public class TimelineTests
         TrackObject first = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 0f, 2f);
         TrackObject second = ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 4f, 6f);
         TimelineTrack.SetSelectedTrackObject(second);
+        // Types a time into the panel's start or stop field and leaves it.
+        void Type(string field, string time)
+        {
+            var input = Get<TMPro.TMP_InputField>(Panel, field);
+            input.text = time;
+            input.onEndEdit.Invoke(input.text);
+        }
 
-        Panel.SetLowValue("3");
+        Type("lowValueInput", "3");
         Assert.Equal(3f, second.Data.startTime, 3);
         Assert.Equal(3f / length, second.Slider.LowValue, 4);
-        Panel.SetLowValue("1");   // into the first clip: stops at its end
+        Type("lowValueInput", "1");   // into the first clip: stops at its end
         Assert.Equal(2f, second.Data.startTime, 3);
 
         TimelineTrack.SetSelectedTrackObject(first);
-        Panel.SetHighValue("5");  // past the second clip's start: stops there
+        Type("highValueInput", "5");  // past the second clip's start: stops there
         Assert.Equal(2f, first.Data.stopTime, 3);
         StandInEngine.Frame();
         Assert.Equal(new[] { 0f, 2f }, ava.bodyTrackData.Select(d => d.startTime));
@@ -460,6 +467,50 @@ public class TimelineTests
         Assert.Equal("HI", Aquifer.BelvoLio.Studio.UI.ToolboxSelectionPanel.Instance.balloonText);
     }
 
+    // The word typed, saved from the toolbar and reopened from its save is spawned again with its scale.
+    [Fact]
+    public void ASavedBalloonTextIsSpawnedAgainWhenTheSaveIsReopened()
+    {
+        StandInEngine.Reset();
+        var editor = LoadWithBalloon(true);
+        TypeBalloonText("HEY");
+        Panel.scaleSlider.value = 0.5f;
+        editor.Save.onClick.Invoke();
+        StandInEngine.Frame();
+        string path = SaveLoad.lastSavePath, id = SaveLoad.LoadedData.id;
+        StandInEngine.Reset();
+
+        var errors = Watch(() => LoadWithBalloon(true, path, id));
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        var loader = Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance;
+        Assert.Equal(new[] { "H", "E", "Y" }, loader.transform.Cast<Transform>().Select(t => t.name));
+        Assert.Equal(Vector3.one * 0.5f, loader.transform.localScale);
+        System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(path), true);
+    }
+
+    // Playing pops the word (its pop time set through its slider) into FlowMain's confetti, one effect per letter;
+    // stopping puts the word back.
+    [Fact]
+    public void PlayingPopsTheBalloonTextIntoConfettiAndStoppingPutsItBack()
+    {
+        StandInEngine.Reset();
+        var editor = LoadWithBalloon(true);
+        TypeBalloonText("HI");
+        Panel.popDurationSlider.value = 0.2f;
+        var loader = Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance;
+
+        var errors = Watch(() => { editor.Timeline.TogglePlay(); StandInEngine.Frames(30); });
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.Equal(2, Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.currentEffects.Count);
+        Assert.Equal(Vector3.zero, loader.transform.localScale);
+        editor.Timeline.TogglePlay();
+        StandInEngine.Frame();
+        Assert.Empty(Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.currentEffects);
+        Assert.Equal(Vector3.one, loader.transform.localScale);
+    }
+
     // ---- J31 fill gaps and regenerate ----
 
     [Fact]
@@ -483,49 +534,5 @@ public class TimelineTests
         Assert.True(errors.Count == 0, string.Join("\n", errors));
         Assert.Contains(ava.bodyTrackData, d => d.startTime >= 2f && d.stopTime <= 6f);
         Assert.Equal(editor.Timeline.RandomHandle.Seed, SaveLoad.SaveFlowData("Filled").randomSeed);
-    }
-
-    // J30: the word typed, saved from the toolbar and reopened from its save is spawned again with its scale.
-    [Fact]
-    public void ASavedBalloonTextIsSpawnedAgainWhenTheSaveIsReopened()
-    {
-        StandInEngine.Reset();
-        var editor = LoadWithBalloon(true);
-        TypeBalloonText("HEY");
-        Panel.scaleSlider.value = 0.5f;
-        editor.Save.onClick.Invoke();
-        StandInEngine.Frame();
-        string path = SaveLoad.lastSavePath, id = SaveLoad.LoadedData.id;
-        StandInEngine.Reset();
-
-        var errors = Watch(() => LoadWithBalloon(true, path, id));
-
-        Assert.True(errors.Count == 0, string.Join("\n", errors));
-        var loader = Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance;
-        Assert.Equal(new[] { "H", "E", "Y" }, loader.transform.Cast<Transform>().Select(t => t.name));
-        Assert.Equal(Vector3.one * 0.5f, loader.transform.localScale);
-        System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(path), true);
-    }
-
-    // J30: playing pops the word (its pop time set through its slider) into FlowMain's confetti, one effect per letter;
-    // stopping puts the word back.
-    [Fact]
-    public void PlayingPopsTheBalloonTextIntoConfettiAndStoppingPutsItBack()
-    {
-        StandInEngine.Reset();
-        var editor = LoadWithBalloon(true);
-        TypeBalloonText("HI");
-        Panel.popDurationSlider.value = 0.2f;
-        var loader = Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.Instance;
-
-        var errors = Watch(() => { editor.Timeline.TogglePlay(); StandInEngine.Frames(30); });
-
-        Assert.True(errors.Count == 0, string.Join("\n", errors));
-        Assert.Equal(2, Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.currentEffects.Count);
-        Assert.Equal(Vector3.zero, loader.transform.localScale);
-        editor.Timeline.TogglePlay();
-        StandInEngine.Frame();
-        Assert.Empty(Aquifer.BelvoLio.Studio.UI.BalloonTextLoader.currentEffects);
-        Assert.Equal(Vector3.one, loader.transform.localScale);
     }
 }
