@@ -54,6 +54,7 @@ public class ModelLoader :  MonoBehaviour
     public IEnumerator FBXLoading(string fileName)
     {
         Debug.Log("FBXLoading: " + fileName);
+        CurModelFileName = fileName;
 
         if (CurModel)
         {
@@ -126,8 +127,7 @@ public class ModelLoader :  MonoBehaviour
         // Convert the model and get model information
         new Thread(() =>
         {
-            // The file name comes from CurModelFileName, not from the fileName passed to
-            // FBXLoading.
+            // The file name comes from CurModelFileName, which FBXLoading sets to its fileName.
             FbxFileUtils.PreviewModel.ProcessFbx(FbxFileUtils.FbxIO.ReadFbx(GetCurrentModelPath(CurModelFileName)));
             loadingNewModel = false;
         }).Start();

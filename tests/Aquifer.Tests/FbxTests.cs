@@ -321,5 +321,37 @@ namespace Aquifer.Tests
                 if (needle.Select((b, j) => bytes[i + j] == b).All(x => x)) return i;
             return -1;
         }
+
+        // ----- the tools' first start and a user's own FBX (J47, J48) -----
+
+        [Fact]
+        public void TheToolStartsWithNoInboxAndAUsersOwnFbxLoadsByName()
+        {
+            StandInEngine.Reset();
+            string root = Application.persistentDataPath;
+            if (Directory.Exists(root + "/Inbox")) Directory.Delete(root + "/Inbox", true);
+            // The face model as an exporter writes it: each model with its properties, the mesh with its material layer.
+            FbxDocument model = FaceModel(false);
+            foreach (FbxNode node in model["Objects"].Nodes.Where(n => n.Name == "Model")) node.Nodes.Add(N("Properties70"));
+            model["Objects"].Nodes[0].Nodes.Add(N("LayerElementMaterial", 0, N("Materials", new[] { 0 })));
+            FbxIO.WriteBinary(model, Fresh(root + "/input/models") + "/face.fbx");
+            var tool = Scenes.Add<testSceneMgr>("TestSceneMgr");
+            Scenes.Wire(tool);
+            var loader = Scenes.Set(new GameObject("VideoRender").AddComponent<ModelLoader>(), "_modelParent", new GameObject("ModelParent"));
+
+            var errors = TestScene.Watch(() =>
+            {
+                StandInEngine.Frame();
+                loader.StartCoroutine(loader.FBXLoading("face"));
+                StandInEngine.RunUntil(() => loader.CurModel != null);
+            });
+
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
+            Assert.Equal("face.fbx", tool.ModelSelect.options.Single().text);
+            Assert.Equal("face", loader.CurModel.name);
+            Assert.Equal("jawOpen", loader.faceSkinnedMeshRenderer.sharedMesh.GetBlendShapeName(0));
+            Assert.Equal(root + "/input/models/face.fbx", loader.GetCurrentModelPath().Replace('\\', '/'));
+            Fresh(root + "/input");
+        }
     }
 }

@@ -163,7 +163,7 @@ namespace FbxFileUtils
 
 
             // Only .fbx/.FBX and .txt/.TXT files leave the Inbox. Anything else stays.
-            if (folderInfo != null && folderInfo.GetFiles().Any())
+            if (folderInfo.Exists && folderInfo.GetFiles().Any())
             {
                 // Check Model file extensions
 
