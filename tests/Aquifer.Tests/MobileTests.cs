@@ -390,4 +390,34 @@ public class MobileTests : IDisposable
         Assert.Equal(2, editor.ARCamera.depth);
         Assert.Empty(errors);
     }
+
+    // ----- the phone's AR mode: its button while in AR, redo (J43) -----
+
+    [Fact]
+    public void InARModeTheARButtonIsHiddenAndRedoDeletesTheTake()
+    {
+        ListedKit().presetFlowData[0].isAR = true;
+        Application.platform = RuntimePlatform.IPhonePlayer;
+        FlowMainScene editor = TestKit.FlowMain();
+        Choose(editor.Templates, "Kit");
+        Choose(editor.Flows, "Intro");
+        Assert.True(StandInEngine.RunUntil(() => editor.Loaded));
+        errors.Clear();
+        void Press(string button) => Get<Button>(editor.AR, button).onClick.Invoke();
+
+        Press("enableARModeBtn");
+        StandInEngine.Frames(20);
+        Assert.False(editor.AR.EnableARModeBtn.gameObject.activeSelf);
+
+        Press("placementBtn");
+        Press("sizingBtn");
+        Press("startRecordBtn");
+        StandInEngine.Frames(5);
+        Press("stopRecordBtn");
+        Assert.True(StandInEngine.RunUntil(() => Get<ARRecording.ARRecordState>(editor.AR, "currentState") == ARRecording.ARRecordState.DoneMode, 300));
+        string take = Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4").Single();
+        Press("redoBtn");
+        Assert.False(File.Exists(take));
+        Assert.Empty(errors);
+    }
 }

@@ -174,6 +174,8 @@ namespace ARRecording
             // call changes nothing except the visibility of the enable button.
             if (Singleton<AssetLoader>.Instance.LoadedFlowData.isAR)
             {
+                // The enable button is visible only while AR mode is off: it hides on entry and shows again on exit.
+                enableARModeBtn.gameObject.SetActive(arModeActive);
                 if (!arModeActive)
                 { //Setup AR Mode
                     //Pause timeline for ease of placement
@@ -277,8 +279,6 @@ namespace ARRecording
                 handleGO.CharacterToLatch.localScale = characterOrgScale;
                 handleGO.gameObject.SetActive(false);
             }
-                // The enable button is visible only while AR mode is off.
-                enableARModeBtn.gameObject.SetActive(!arModeActive);
         }
     }
 
@@ -867,7 +867,7 @@ namespace ARRecording
             }
         }
         // The file is saved and the state moves to DoneMode only after writing has finished.
-        var path = await currentVideoRecorder.FinishWriting();
+        var path = videoCachePath = await currentVideoRecorder.FinishWriting();
         currentVideoRecorder = null;
         VideoCreator.MediaSaver.SaveVideo(path);
         SwitchState(ARRecordState.DoneMode);
