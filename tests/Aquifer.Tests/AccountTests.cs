@@ -285,4 +285,23 @@ public class AccountTests
         Assert.Equal("UserLogin", SceneManager.GetActiveScene().name);
         Assert.True(Get<GameObject>(LoginScreen(), "HeartbeatFailMessage").activeSelf);
     }
+
+    // ----- analytics: each value arrives as given (J49) -----
+
+    [Fact]
+    public void TheRenderedFormatAndAKitNameWithAnAmpersandArriveWhole()
+    {
+        BackendTests.Start();
+        AuthorizationService.Instance.User = AuthorizationService.Instance.Auth.CurrentUser;
+        var analytics = new GameObject("Analytics").AddComponent<AquiferFirebaseAnalytics>();
+        StandInEngine.Frame();
+
+        analytics.SendRenderedSceneEvent("Kit", "Intro", "mp4", "16:9");
+        AquiferAnalytics.EmitRenderStartedEvent(1.5f, "Salt & Pepper");
+
+        Assert.True(StandInEngine.RunUntil(() => Db("analytics/collect") != null && Field(Db("analytics/events"), "event_name").Length == 2, 300));
+        var rendered = Db("analytics/events").Children<JProperty>().Select(p => p.Value).Single(e => (string)e["event_name"] == "studio_scene_rendered");
+        Assert.Equal("mp4", (string)rendered["event_params"]["format"]);
+        Assert.Equal("Salt & Pepper", (string)Assert.Single(Db("analytics/collect").Children<JProperty>()).Value["params"]["KitName"]);
+    }
 }

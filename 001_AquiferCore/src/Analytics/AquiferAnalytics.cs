@@ -28,7 +28,7 @@ namespace Aquifer.Core.Analytics
             {
                 // Each value is JSON-encoded. For example, renderSeconds 1.5 gives
                 // "&ep.Duration=1.5", and a string kit name keeps its surrounding quotes.
-                param += $"&ep.{item.Key}={JsonConvert.SerializeObject(item.Value)}";
+                param += $"&ep.{item.Key}={System.Uri.EscapeDataString(JsonConvert.SerializeObject(item.Value))}";
             }
             var req = UnityWebRequest.Post($"https://www.google-analytics.com/g/collect?v=2&tid={measurementID}&cid={clientID}&en={name}{param}", "");
 

@@ -89,7 +89,7 @@ namespace Aquifer.BelvoLio
                 { "session_id", _sessionId },
                 { "studiokit_name", studiokitName },
                 { "scene_name", sceneName },
-                { "format", "" },
+                { "format", format },
                 { "aspect_ratio", aspectRatio }
             };
 
