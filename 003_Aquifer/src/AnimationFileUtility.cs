@@ -91,9 +91,8 @@ public static class AnimationFileUtility {
 			if (smooth) {
 				float fSmoothingValue = 0.5f; // Default smoothing value, needs to never be 0, so that the reducing resolution for blendshape of 0 works correctly
 
-				// If the key is not in the index, TryGetValue sets the value to 0, not 0.5, so
-				// unlisted shapes smooth with 0.
-				ProcessingSettings.SmoothingIndex.TryGetValue(key, out fSmoothingValue);
+				// A shape the index does not list keeps the default.
+				fSmoothingValue = ProcessingSettings.SmoothingIndex.TryGetValue(key, out float listedValue) ? listedValue : fSmoothingValue;
 
 				list = BlendShapeModifiers.SmoothBlendShapeKeyframes(list, fSmoothingValue * multiplyValue);
 			}

@@ -96,7 +96,7 @@ public class BlendShapeModifiers : MonoBehaviour
                 for(int i = 0; i < curDic[shapeLocName].Count; i++)
                 {
                     float curVal = curDic[shapeLocName][i].value;
-                    float threshold = animEntry.Value.lowThreshold;
+                    float threshold = animEntry.Value.lowThreshold * 100f;
                     if(curVal > threshold)
                     {
                         float newVal = ExaggerateBlendShape(curVal, animEntry.Value.value, true);

@@ -49,7 +49,7 @@ public class FaceDataTests
             var smoothing = ScriptableObject.CreateInstance<SmoothingProfile>();
             smoothing.JawOpen = 0.2f;
             var exaggeration = ScriptableObject.CreateInstance<ExaggerationProfile>();
-            exaggeration.JawOpen = new ExaggerationEntry(2f, 0.1f);
+            exaggeration.JawOpen = new ExaggerationEntry(2f, 0.05f);
             var overlays = ScriptableObject.CreateInstance<ExpressionOverlayProfile>();
             overlays.expressionOverlays = new List<ExpressionOverlayProfile.ExpressionOverlay>();
             Scenes.Set(settings, "curSmoothingProfile", smoothing);
@@ -308,5 +308,22 @@ public class FaceDataTests
         Scenes.Get<UnityEngine.UI.Button>(face, "pause").onClick.Invoke();
         Assert.False(FaceTrack.IsRecording);
         Assert.Single(face.TrackObjects);
+    }
+
+    // ----- with the app's empty processing profiles: the default smoothing, thresholds on the values' scale (J50) -----
+
+    [Fact]
+    public void UnlistedShapesTakeTheDefaultSmoothingAndExaggerationThresholdsAreOnTheValuesScale()
+    {
+        StandInEngine.Reset();
+        Assert.Empty(ProcessingSettings.SmoothingIndex);   // no ProcessingSettings wakes in the app's scenes
+        var profile = ScriptableObject.CreateInstance<ExaggerationProfile>();
+        profile.JawOpen = new ExaggerationEntry(1.5f, 0.2f);
+        string text = "mouthSmile_L,0.2,0\nmouthSmile_L,0.25,0.5\nmouthSmile_L,0.3,1\njawOpen,0.1,0\njawOpen,0.3,1\n";
+
+        var curves = AnimationFileUtility.CreateDictionaryFromTxt(text, "", true, false, true, profile);
+
+        Assert.Equal(new[] { 20f, 25f, 30f }, Values(curves["mouthSmile_L"]).Select(Mathf.Round).ToArray());
+        Assert.Equal(new[] { 10f, 45f }, Values(curves["jawOpen"]).Select(Mathf.Round).ToArray());
     }
 }
