@@ -171,7 +171,7 @@ namespace ARRecording
         public void ToggleARMode()
         {
             // AR mode only starts or stops when the loaded flow is marked as AR; otherwise the
-            // call changes nothing except the visibility of the enable button.
+            // call changes nothing.
             if (Singleton<AssetLoader>.Instance.LoadedFlowData.isAR)
             {
                 // The enable button is visible only while AR mode is off: it hides on entry and shows again on exit.
