@@ -349,4 +349,32 @@ public class ToolboxTests : System.IDisposable
         if (path != wanted) File.Move(path, wanted, true);
         return wanted;
     }
+
+    // ---- issue 27: the character and category filters under the search, and the category "All" ----
+
+    [Fact]
+    public void TheCharacterAndCategoryFiltersKeepHidingUnderTheSearchAndAllClearsTheCategory()
+    {
+        StandInEngine.Reset();
+        TestKit.LoadFlow(secondCharacter: "Milo", dress: kit =>
+        {
+            var cast = kit.presetFlowData[0].selectedCharacterLocations;
+            var clap = Anim("Clap", 1f, "hands");
+            clap.FilterCategory = 1;
+            cast[0].character.characterPrefab.GetComponent<Character>().AnimData.Add(clap);
+            cast[1].character.characterPrefab.GetComponent<Character>().AnimData.Add(Anim("Jog", 2f, "run"));
+        });
+        Tool("animation").isOn = true;
+        Assert.Equal(new[] { "Clap", "Idle", "Idle", "Jog" }, Shown());
+
+        Toolbox.characterDropdown.value = 2;   // Milo, with the search empty
+        Assert.Equal(new[] { "Idle", "Jog" }, Shown());
+        Toolbox.characterDropdown.value = 0;
+        Toolbox.categoryDropdown.value = Toolbox.categoryDropdown.options.FindIndex(o => o.text == "Category #1");
+        Assert.Equal(new[] { "Clap" }, Shown());
+
+        Toolbox.categoryDropdown.value = 0;   // All
+        Assert.Equal(-1, Toolbox.BodyAnimationFilterCategory);
+        Assert.Equal(new[] { "Clap", "Idle", "Idle", "Jog" }, Shown());
+    }
 }

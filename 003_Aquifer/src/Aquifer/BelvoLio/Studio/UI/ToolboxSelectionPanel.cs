@@ -434,10 +434,10 @@ namespace Aquifer.BelvoLio.Studio.UI
                         {
                             // The option text is "Category #" followed by the number, and that
                             // prefix is exactly 10 characters, so Substring(10) leaves only the
-                            // number. For example, "Category #3" gives 3. This listener has to run
-                            // before the filter listener below, so the filter sees the new
-                            // category.
-                            BodyAnimationFilterCategory = int.Parse(categoryDropdown.options[categoryDropdown.value].text.Substring(10));
+                            // number. For example, "Category #3" gives 3. "All" (option 0) clears
+                            // the filter. This listener has to run before the filter listener
+                            // below, so the filter sees the new category.
+                            BodyAnimationFilterCategory = categoryDropdown.value == 0 ? -1 : int.Parse(categoryDropdown.options[categoryDropdown.value].text.Substring(10));
                         }
                     );
                     categoryDropdown.onValueChanged.AddListener(
@@ -620,11 +620,12 @@ namespace Aquifer.BelvoLio.Studio.UI
                         foreach (string t in tags)
                         {
                             // Only the search term is lowered, so a tag containing capitals never
-                            // matches here.
+                            // matches here. The text search only keeps a match as it is; only AI
+                            // results show an item again.
                             if (t.Contains(sTrimmed.ToLower()))
                             {
                                 tagFound = true;
-                                item.SetActive(true);
+                                if (keepExistingResults) item.SetActive(true);
                                 break;
                             }
                         }
