@@ -364,7 +364,7 @@ public class AutoGenerateTrack : MonoBehaviour
 
         Singleton<AquiferTimelineController>.Instance.RandomHandle = RandomUtility.CreateRandom();
         FaceTrack faceTrack = FindObjectOfType<FaceTrack>();
-        BodyTrack bodyTrack = FindObjectOfType<BodyTrack>();
+        BodyTrack bodyTrack = character.bodyTrack;
         ExpressionTrack exrpessionTrack = FindObjectOfType<ExpressionTrack>();
         CameraTrackDesktop cameraTrack = FindObjectOfType<CameraTrackDesktop>();
         // Face track data is captured before the face track is cleared, so each clip's paths,
@@ -425,7 +425,7 @@ public class AutoGenerateTrack : MonoBehaviour
         }
 
         FaceTrack faceTrack = FindObjectOfType<FaceTrack>();
-        BodyTrack bodyTrack = FindObjectOfType<BodyTrack>();
+        BodyTrack bodyTrack = character.bodyTrack;
         ExpressionTrack exrpessionTrack = FindObjectOfType<ExpressionTrack>();
         CameraTrackDesktop cameraTrack = FindObjectOfType<CameraTrackDesktop>();
 

@@ -227,7 +227,7 @@ public class ToolboxTests : System.IDisposable
     // ---- J22 drag and drop ----
 
     // Drags a toolbox item with the mouse and lets go over the track at the given time.
-    static void Drop(FlowMainScene editor, string label, TimelineTrack track, float seconds)
+    internal static void Drop(FlowMainScene editor, string label, TimelineTrack track, float seconds)
     {
         var corners = new Vector3[4];
         track.GetComponent<RectTransform>().GetWorldCorners(corners);
@@ -244,7 +244,7 @@ public class ToolboxTests : System.IDisposable
         StandInEngine.Frame();
     }
 
-    static List<(string, float, float)> Clips(TimelineTrack track) => track.TrackObjects.Select(t => t.Data)
+    internal static List<(string, float, float)> Clips(TimelineTrack track) => track.TrackObjects.Select(t => t.Data)
         .Select(d => (d.obj is AnimationData a ? a.animationName : d.obj is ExpressionData e ? e.moodName : d.obj is EmoteData m ? m.DisplayName
             : d.obj is LookTrackData l ? l.displayName : d.obj is CameraData c ? c.cameraName : d.obj is AudioData s ? s.audioName : d.obj?.GetType().Name,
             (float)System.Math.Round(d.startTime, 2), (float)System.Math.Round(d.stopTime, 2))).OrderBy(c => c.Item2).ToList();

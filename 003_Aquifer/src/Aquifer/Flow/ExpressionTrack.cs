@@ -98,14 +98,13 @@ namespace Aquifer.Flow
 
             //get datas and add to toolbox. will overwrite and update if already added
             allMoods.Clear();
+            // curMoods holds this track's own character's moods. CreateTrackObject looks there.
+            curMoods = characterDatas[characterTracksController.GetCharacterIndex()].Moods;
             foreach (var character in characterDatas)
             {
-                // curMoods is overwritten per character and ends up holding the last character's
-                // list. CreateTrackObject relies on this list later.
-                curMoods = character.Moods;
-                if (curMoods.Count > 0)
+                if (character.Moods.Count > 0)
                 {
-                    foreach (var data in curMoods)
+                    foreach (var data in character.Moods)
                     {
                         // The default mood is skipped and never goes into the toolbox. A character
                         // with no default mood set contributes no moods at all, because the null
@@ -232,9 +231,8 @@ namespace Aquifer.Flow
             }
 
             Mood mood = null;
-            // The mood is looked up only in curMoods. That list holds the last character handled
-            // by PopulateToolboxMood, not every character. If no name matches, mood stays null and
-            // is later dereferenced for mood.Name.
+            // The mood is looked up in curMoods, this track's character's moods. If no name
+            // matches, mood stays null and is later dereferenced for mood.Name.
             mood = curMoods.Find(x => x.Name == moodName);
 
             AquiferTimelineController.Instance.ResetCharacterBlendshapes();
@@ -329,8 +327,7 @@ namespace Aquifer.Flow
                 return;
             }
 
-            // Matching is against curMoods, the last populated character's moods, so a hash
-            // belonging to an earlier character is reported as not found.
+            // Matching is against curMoods, this track's character's moods.
             var res = from x in curMoods where x.MoodHash.Equals(moodHash) select x;
             if (res.Count() <= 0)
             {

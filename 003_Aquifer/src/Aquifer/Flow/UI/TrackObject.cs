@@ -519,12 +519,13 @@ namespace Aquifer.Flow.UI
         public IEnumerator UpdateLabelName(string newName)
         {
             // The layout is turned off while the text changes, then turned back on a physics frame
-            // later so the fitter measures the new text.
-            if (!(labelContainer.GetComponentInChildren<TMPro.TextMeshProUGUI>().text.Equals(newName)))
+            // later so the fitter measures the new text. The text is found even while a narrow
+            // clip hides its label.
+            if (!(labelContainer.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text.Equals(newName)))
             {
                 labelContainer.GetComponent<HorizontalLayoutGroup>().enabled = false;
                 labelContainer.GetComponent<ContentSizeFitter>().enabled = false;
-                labelContainer.GetComponentInChildren<TMPro.TextMeshProUGUI>().text = newName;
+                labelContainer.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text = newName;
 
                 yield return new WaitForFixedUpdate();
                 labelContainer.GetComponent<HorizontalLayoutGroup>().enabled = true;

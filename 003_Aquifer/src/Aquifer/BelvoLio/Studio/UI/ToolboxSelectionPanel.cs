@@ -1741,12 +1741,16 @@ namespace Aquifer.BelvoLio.Studio.UI
 
             if (addNewLook)
             {
-                // Only the clip, display name and tags are copied into a fresh LookTrackData. The
-                // prompt string is still taken from the original.
+                // The look's fields are copied into a fresh LookTrackData, as a loaded look's are.
+                // The prompt string is still taken from the original.
                 LookTrackData newLookData = ScriptableObject.CreateInstance<LookTrackData>();
+                newLookData.lookAnimHash = lookTrackData.lookAnimHash;
                 newLookData.clip = lookTrackData.clip;
                 newLookData.displayName = lookTrackData.displayName;
+                newLookData.CharacterIndex = lookTrackData.CharacterIndex;
+                newLookData.blendInTime = lookTrackData.blendInTime;
                 newLookData.searchTags = lookTrackData.searchTags;
+                newLookData.defaultTrackLength = lookTrackData.defaultTrackLength;
                 var look = Instantiate(toolboxItemLookPrefab, itemTransformParent);
                 ToolboxSelectionItemLook item = look.GetComponent<ToolboxSelectionItemLook>();
                 item.previewContainer = previewContainer;
