@@ -227,7 +227,7 @@ public class ToolboxTests : System.IDisposable
     // ---- J22 drag and drop ----
 
     // Drags a toolbox item with the mouse and lets go over the track at the given time.
-    static void Drop(FlowMainScene editor, string label, TimelineTrack track, float seconds)
+    internal static void Drop(FlowMainScene editor, string label, TimelineTrack track, float seconds)
     {
         var corners = new Vector3[4];
         track.GetComponent<RectTransform>().GetWorldCorners(corners);
@@ -244,7 +244,7 @@ public class ToolboxTests : System.IDisposable
         StandInEngine.Frame();
     }
 
-    static List<(string, float, float)> Clips(TimelineTrack track) => track.TrackObjects.Select(t => t.Data)
+    internal static List<(string, float, float)> Clips(TimelineTrack track) => track.TrackObjects.Select(t => t.Data)
         .Select(d => (d.obj is AnimationData a ? a.animationName : d.obj is ExpressionData e ? e.moodName : d.obj is EmoteData m ? m.DisplayName
             : d.obj is LookTrackData l ? l.displayName : d.obj is CameraData c ? c.cameraName : d.obj is AudioData s ? s.audioName : d.obj?.GetType().Name,
             (float)System.Math.Round(d.startTime, 2), (float)System.Math.Round(d.stopTime, 2))).OrderBy(c => c.Item2).ToList();
@@ -348,5 +348,33 @@ public class ToolboxTests : System.IDisposable
         string wanted = Path.Combine(Path.GetDirectoryName(path), name);
         if (path != wanted) File.Move(path, wanted, true);
         return wanted;
+    }
+
+    // ---- issue 27: the character and category filters under the search, and the category "All" ----
+
+    [Fact]
+    public void TheCharacterAndCategoryFiltersKeepHidingUnderTheSearchAndAllClearsTheCategory()
+    {
+        StandInEngine.Reset();
+        TestKit.LoadFlow(secondCharacter: "Milo", dress: kit =>
+        {
+            var cast = kit.presetFlowData[0].selectedCharacterLocations;
+            var clap = Anim("Clap", 1f, "hands");
+            clap.FilterCategory = 1;
+            cast[0].character.characterPrefab.GetComponent<Character>().AnimData.Add(clap);
+            cast[1].character.characterPrefab.GetComponent<Character>().AnimData.Add(Anim("Jog", 2f, "run"));
+        });
+        Tool("animation").isOn = true;
+        Assert.Equal(new[] { "Clap", "Idle", "Idle", "Jog" }, Shown());
+
+        Toolbox.characterDropdown.value = 2;   // Milo, with the search empty
+        Assert.Equal(new[] { "Idle", "Jog" }, Shown());
+        Toolbox.characterDropdown.value = 0;
+        Toolbox.categoryDropdown.value = Toolbox.categoryDropdown.options.FindIndex(o => o.text == "Category #1");
+        Assert.Equal(new[] { "Clap" }, Shown());
+
+        Toolbox.categoryDropdown.value = 0;   // All
+        Assert.Equal(-1, Toolbox.BodyAnimationFilterCategory);
+        Assert.Equal(new[] { "Clap", "Idle", "Idle", "Jog" }, Shown());
     }
 }
