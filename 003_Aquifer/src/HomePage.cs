@@ -170,8 +170,6 @@ public class HomePage : Pages
             }
         }
 
-        // Sorting can drop buttons whose lastModifiedDate is empty. The page count below is taken
-        // after that filtering.
         SortByLastModified();
 
         // If the list shrank, pageNum is clamped to the last page. Zero projects gives Ceil(0/16)
@@ -249,8 +247,6 @@ public class HomePage : Pages
 
     public void SortByLastModified()
     {
-        // Only sort saves with a valid date
-        projectsToSort = projectsToSort.Where(x => !string.IsNullOrEmpty(x.GetComponent<SelectionButtonData>().saveData.lastModifiedDate)).ToList();
         // Put them in order
         projectsToSort = projectsToSort.OrderByDescending(x => GetLastDateTicks(x.GetComponent<SelectionButtonData>().saveData)).ToList();
 

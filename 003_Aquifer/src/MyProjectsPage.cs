@@ -290,12 +290,10 @@ public class MyProjectsPage : Pages
 		Singleton<DesktopManager>.Instance.myProjectsPage.RemoveButton(item.gameObject);
 	}
 	/// <summary>
-	/// Projects with no lastModifiedDate are dropped from the list but their GameObjects are not
-	/// destroyed. The rest sort newest first and sibling order follows.
+	/// Projects sort newest first, those with no lastModifiedDate last, and sibling order follows.
 	/// </summary>
 	public void SortByLastModified()
 	{
-		projectsToSort = projectsToSort.Where(x => !string.IsNullOrEmpty(x.GetComponent<SelectionButtonData>().saveData.lastModifiedDate)).ToList();
 		projectsToSort = projectsToSort.OrderByDescending(x => GetLastDateTicks(x.GetComponent<SelectionButtonData>().saveData)).ToList();
 
 		for (int i = 0; i < projectsToSort.Count; i++)
