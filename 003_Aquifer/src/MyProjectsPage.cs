@@ -411,9 +411,9 @@ public class MyProjectsPage : Pages
 	public void UpdateMyProjectsCategories(string category)
 	{
 		bool FoundCategory = false;
-		foreach (SelectionButtonData item in myProjectsContainer.GetComponentsInChildren<SelectionButtonData>(true))
+		foreach (GameObject item in projectsToSort)
 		{
-			if (item.category.Equals(category))
+			if (item.GetComponent<SelectionButtonData>().category.Equals(category))
 			{
 				FoundCategory = true;
 			}
