@@ -530,6 +530,19 @@ public class MyProjectsPage : Pages
 				currentObj.GetComponent<Button>().onClick
 					.AddListener(() => Singleton<DesktopManager>.Instance.GotoTimelineInterface());
 
+				if (!categories.Contains(save.Value.kitName))
+				{
+					// Category object
+					GameObject sortingFilter = Instantiate(categoryPrefab, myProjectsCategories);
+					sortingFilter.GetComponentInChildren<TextMeshProUGUI>().text = save.Value.kitName;
+					sortingFilter.GetComponent<Button>().onClick
+					.AddListener(() => Singleton<DesktopManager>.Instance.PageManager(this));
+					sortingFilter.GetComponent<Button>().onClick
+					.AddListener(() => ViewCategory(save.Value.kitName));
+					categoryObjects.Add(sortingFilter);
+					categories.Add(save.Value.kitName);
+				}
+
 				flowDataObjectsLut.Add(save.Key, currentObj);
 				projectsToSort.Add(currentObj);
 				yield return new WaitForEndOfFrame();
