@@ -66,6 +66,8 @@ public class NavPanel : MonoBehaviour
     private IEnumerator SaveFilesAsync()
     {
         SaveLoad.SaveUserData((string)null);
+        if (SaveLoad.LoadedData != null && myProjectsPage != null)
+            myProjectsPage.AddButton(SaveLoad.LoadedData, SaveLoad.lastSavePath);
         // Waits for the upload to finish before asking where to go next.
         yield return Upload.UploadSaveFiles();
         StartCoroutine(SelectReturnState());
