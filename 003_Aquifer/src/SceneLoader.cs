@@ -31,6 +31,7 @@ public class SceneLoader : MonoBehaviour
     private UnityEngine.Events.UnityAction cancelFunction;
     private bool showFakeLogoLoading = true;
     private bool hasPermissions;
+    private AsyncOperation asyncLoad;
 
     void Start()
     {
@@ -140,7 +141,7 @@ public class SceneLoader : MonoBehaviour
         Debug.Log("Templates loaded.");
 
         // StudioKit dependencies and all the templates are loaded into our memory
-        AsyncOperation asyncLoad =
+        asyncLoad =
             SceneManager.LoadSceneAsync(sceneToLoad);
 
         // Wait until the asynchronous scene fully loads
@@ -195,6 +196,8 @@ public class SceneLoader : MonoBehaviour
     private void CancelHit()
     {
         StopAllCoroutines();
+        if (asyncLoad != null)
+            asyncLoad.allowSceneActivation = true;
         FirebaseAuth.DefaultInstance.SignOut();
         SceneManager.LoadScene("UserLogin");
     }
