@@ -217,4 +217,24 @@ public class BootTests
         asked.OnBeforeShowingRateMyAppDialog();
         Assert.Equal("My own localised message", VoxelBusters.NativePlugins.NPSettings.Utility.RateMyApp.Message);
     }
+
+    // ---- the loading screen's Cancel (issue 28) ----
+
+    [Fact]
+    public void CancelAfterTheLoadFinishedReturnsToTheLoginSignedOut()
+    {
+        BackendTests.Start();
+        PlayerPrefs.SetInt("GroupFolderStructure", 1);
+        Clean();
+        WriteContent("StandaloneLinux64", "cancel-client", "Late Show");   // (a catalog not loaded before in this process)
+        bool finished = false;
+        Application.logMessageReceived += (message, trace, type) => finished |= message == "Finished loading...";
+
+        SceneLoader loader = LoaderScene();
+        Assert.True(StandInEngine.RunUntil(() => finished, 600));
+        Get<Button>(loader, "cancel").onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => SceneManager.GetActiveScene().name == "UserLogin", 60));
+        Assert.Null(Firebase.Auth.FirebaseAuth.DefaultInstance.CurrentUser);
+        Clean();
+    }
 }

@@ -427,4 +427,71 @@ public class ProjectsTests
         }
         Assert.Equal("Mine", Assert.Single(Buttons(desktop.myProjectsPage.myProjectsContainer)).label.text);
     }
+
+    // ---- the lists keep one button per project, and a category for each listed project (issue 28) ----
+
+    static string[] Categories(MyProjectsPage page) =>
+        page.myProjectsCategories.Cast<Transform>().Select(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text).OrderBy(n => n).ToArray();
+
+    [Fact]
+    public void PagingDeletingAndRefreshingKeepOneButtonPerProjectAndItsCategory()
+    {
+        DesktopManager desktop = Boot(Enumerable.Range(1, 22).Select(i => ("P" + i.ToString("00"), i == 1 ? "Meadow" : i == 18 ? "Quay" : "Harbor")).ToArray());
+        MyProjectsPage projects = OpenMyProjects(desktop, 16);
+
+        // Page 2 brings P18, the only Quay project, and its category.
+        projects.nextPage.onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => Buttons(projects.myProjectsContainer).Length == 22, 300));
+        StandInEngine.Frames(3);
+        Assert.Equal(new[] { "Harbor", "Meadow", "Quay" }, Categories(projects));
+
+        // Deleting P01, the only Meadow project, takes its category.
+        projects.previousPage.onClick.Invoke();
+        Press(Project(projects, "P01").optionsButton.transform, "Delete");
+        Assert.True(StandInEngine.RunUntil(() => !InCloud("P01", "Meadow"), 300));
+        StandInEngine.Frames(2);
+        Assert.Equal(new[] { "Harbor", "Quay" }, Categories(projects));
+
+        // A save without a date is listed once on Home and in My Projects, however often the side menu refreshes.
+        DashboardTests.WriteSave(LocalDir, "undated", "", "Harbor");
+        for (int i = 0; i < 2; i++)
+        {
+            Press(desktop.sideMenu.transform, "Refresh");
+            Assert.True(StandInEngine.RunUntil(() => !desktop.loading.activeSelf, 300));
+            StandInEngine.Frames(2);
+        }
+        Assert.Single(Buttons(projects.myProjectsContainer), b => b.saveData.id == "undated");
+        Assert.Single(Buttons(desktop.homePage.recentContainer), b => b.saveData.id == "undated");
+    }
+
+    // Quit → Save in the editor lists the saved project in My Projects beside the earlier one.
+    [Fact]
+    public void QuitThenSaveListsTheProjectInMyProjects()
+    {
+        StandInEngine.Reset();
+        SignIn(Uid);
+        foreach (string dir in new[] { LocalDir, CloudDir })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        DashboardTests.WriteSave(LocalDir, "Kelp", "2024-06-01T00:00:00", "Kelp");
+        TestKit.LoadKit();
+        var template = ScriptableObject.CreateInstance<TemplateData>();
+        Set(template, "m_StudioKit", new AssetReference("Kit"));
+        AddressablesLoader.templates.Add(template);
+        FlowMainScene editor = TestKit.FlowMain();
+        DesktopManager desktop = editor.Desktop;
+        Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
+        Buttons(desktop.homePage.kitsContainer)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Buttons(desktop.sceneSelectionPage.selectionContainer, activeOnly: true)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => editor.Loaded, 300));
+
+        // Quit, Save; then "Saved Scenes" once the upload is done.
+        UnityEngine.UI.Button choiceA = Get<UnityEngine.UI.Button>(editor.Choice, "buttonA");
+        editor.Quit.onClick.Invoke();
+        choiceA.onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => Get<TextMeshProUGUI>(editor.Choice, "desktopTitle").text.StartsWith("Return"), 300));
+        choiceA.onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => desktop.gameObject.activeInHierarchy, 300));
+        StandInEngine.Frames(2);
+        Assert.Equal(new[] { "Kelp", "Kit_Intro" }, Buttons(desktop.myProjectsPage.myProjectsContainer).Select(b => b.label.text).OrderBy(n => n).ToArray());
+    }
 }
