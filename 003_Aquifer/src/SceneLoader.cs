@@ -2,6 +2,7 @@ using System;
 using FbxFileUtils;
 using Firebase.Auth;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -31,7 +32,7 @@ public class SceneLoader : MonoBehaviour
     private UnityEngine.Events.UnityAction cancelFunction;
     private bool showFakeLogoLoading = true;
     private bool hasPermissions;
-    private AsyncOperation asyncLoad;
+    private List<AsyncOperation> sceneLoads = new List<AsyncOperation>();
 
     void Start()
     {
@@ -141,8 +142,9 @@ public class SceneLoader : MonoBehaviour
         Debug.Log("Templates loaded.");
 
         // StudioKit dependencies and all the templates are loaded into our memory
-        asyncLoad =
+        AsyncOperation asyncLoad =
             SceneManager.LoadSceneAsync(sceneToLoad);
+        sceneLoads.Add(asyncLoad);
 
         // Wait until the asynchronous scene fully loads
         asyncLoad.allowSceneActivation = false;
@@ -196,8 +198,8 @@ public class SceneLoader : MonoBehaviour
     private void CancelHit()
     {
         StopAllCoroutines();
-        if (asyncLoad != null)
-            asyncLoad.allowSceneActivation = true;
+        foreach (AsyncOperation load in sceneLoads)
+            load.allowSceneActivation = true;
         FirebaseAuth.DefaultInstance.SignOut();
         SceneManager.LoadScene("UserLogin");
     }
