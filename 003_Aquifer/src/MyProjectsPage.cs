@@ -290,12 +290,10 @@ public class MyProjectsPage : Pages
 		Singleton<DesktopManager>.Instance.myProjectsPage.RemoveButton(item.gameObject);
 	}
 	/// <summary>
-	/// Projects with no lastModifiedDate are dropped from the list but their GameObjects are not
-	/// destroyed. The rest sort newest first and sibling order follows.
+	/// Projects sort newest first, those with no lastModifiedDate last, and sibling order follows.
 	/// </summary>
 	public void SortByLastModified()
 	{
-		projectsToSort = projectsToSort.Where(x => !string.IsNullOrEmpty(x.GetComponent<SelectionButtonData>().saveData.lastModifiedDate)).ToList();
 		projectsToSort = projectsToSort.OrderByDescending(x => GetLastDateTicks(x.GetComponent<SelectionButtonData>().saveData)).ToList();
 
 		for (int i = 0; i < projectsToSort.Count; i++)
@@ -413,9 +411,9 @@ public class MyProjectsPage : Pages
 	public void UpdateMyProjectsCategories(string category)
 	{
 		bool FoundCategory = false;
-		foreach (SelectionButtonData item in myProjectsContainer.GetComponentsInChildren<SelectionButtonData>(true))
+		foreach (GameObject item in projectsToSort)
 		{
-			if (item.category.Equals(category))
+			if (item.GetComponent<SelectionButtonData>().category.Equals(category))
 			{
 				FoundCategory = true;
 			}
@@ -531,6 +529,19 @@ public class MyProjectsPage : Pages
 				currentObj.GetComponent<Button>().onClick.AddListener(() => OpenSave(save.Value, save.Key));
 				currentObj.GetComponent<Button>().onClick
 					.AddListener(() => Singleton<DesktopManager>.Instance.GotoTimelineInterface());
+
+				if (!categories.Contains(save.Value.kitName))
+				{
+					// Category object
+					GameObject sortingFilter = Instantiate(categoryPrefab, myProjectsCategories);
+					sortingFilter.GetComponentInChildren<TextMeshProUGUI>().text = save.Value.kitName;
+					sortingFilter.GetComponent<Button>().onClick
+					.AddListener(() => Singleton<DesktopManager>.Instance.PageManager(this));
+					sortingFilter.GetComponent<Button>().onClick
+					.AddListener(() => ViewCategory(save.Value.kitName));
+					categoryObjects.Add(sortingFilter);
+					categories.Add(save.Value.kitName);
+				}
 
 				flowDataObjectsLut.Add(save.Key, currentObj);
 				projectsToSort.Add(currentObj);

@@ -2,6 +2,7 @@ using System;
 using FbxFileUtils;
 using Firebase.Auth;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -31,6 +32,7 @@ public class SceneLoader : MonoBehaviour
     private UnityEngine.Events.UnityAction cancelFunction;
     private bool showFakeLogoLoading = true;
     private bool hasPermissions;
+    private List<AsyncOperation> sceneLoads = new List<AsyncOperation>();
 
     void Start()
     {
@@ -142,6 +144,7 @@ public class SceneLoader : MonoBehaviour
         // StudioKit dependencies and all the templates are loaded into our memory
         AsyncOperation asyncLoad =
             SceneManager.LoadSceneAsync(sceneToLoad);
+        sceneLoads.Add(asyncLoad);
 
         // Wait until the asynchronous scene fully loads
         asyncLoad.allowSceneActivation = false;
@@ -195,6 +198,8 @@ public class SceneLoader : MonoBehaviour
     private void CancelHit()
     {
         StopAllCoroutines();
+        foreach (AsyncOperation load in sceneLoads)
+            load.allowSceneActivation = true;
         FirebaseAuth.DefaultInstance.SignOut();
         SceneManager.LoadScene("UserLogin");
     }
