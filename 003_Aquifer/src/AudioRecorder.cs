@@ -85,8 +85,11 @@ public class AudioRecorder : ScriptableObject
     public string GetCurrentMic()
     {
         var query = new MediaDeviceQuery(MediaDeviceCriteria.AudioDevice);
-        // This replaces any microphone chosen earlier with the system default.
-        audioDevice = query.current as AudioDevice;
+        // A microphone chosen earlier is kept; the system default is taken only when none was.
+        if (audioDevice == null)
+        {
+            audioDevice = query.current as AudioDevice;
+        }
         return audioDevice.name;
     }
 
