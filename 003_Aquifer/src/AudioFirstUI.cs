@@ -339,7 +339,7 @@ public class AudioFirstUI : MonoBehaviour
         SceneWizard.Instance.StopPreviewAudio();
         // The dropdown index is used as a direct index into the eye-lock list, so the dropdown
         // options must be in the same order as IndexedAvailableEyeLocks.
-        SceneWizard.Instance.StartAutoGenerate(PostProcessingController.IndexedAvailableEyeLocks[eyeLockDropDown.value], dofToggle.isOn);
+        SceneWizard.Instance.StartAutoGenerate(PostProcessingController.IndexedAvailableEyeLocks[eyeLockDropDown.value], dofToggle.isOn, moodDropDown.value);
         Close();
     }
 

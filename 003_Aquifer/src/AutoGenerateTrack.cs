@@ -54,7 +54,7 @@ public class AutoGenerateTrack : MonoBehaviour
             yield return null;
         }
 
-        Mood curMood = charData.defaultMood;
+        Mood curMood = charData.Moods.ElementAtOrDefault(Singleton<SceneWizard>.Instance.PickedMoodIndex) ?? charData.defaultMood;
         if (curMood == null)
         {
             Debug.Log("Character doesnt have default mood!");

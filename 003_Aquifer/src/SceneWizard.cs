@@ -130,6 +130,8 @@ public class SceneWizard : Singleton<SceneWizard>
     public bool IsRecording => isRecording;
     public bool HasAllCharacterVoices => characters.All(c => c.faceTrack.HasGatheredVoices);
     public AudioFirstUI AudioFirst => audioFirstUI;
+    // The index of the mood picked for auto-generate among the first character's moods (-1: its default mood).
+    public int PickedMoodIndex { get; private set; } = -1;
 
     [Space]
     private int currentPathIndex = 0;
@@ -989,9 +991,10 @@ public class SceneWizard : Singleton<SceneWizard>
         }
     }
 
-    public void StartAutoGenerate(EyeLockLocation eyeLockLocation, bool dofEnabled)
+    public void StartAutoGenerate(EyeLockLocation eyeLockLocation, bool dofEnabled, int moodIndex = -1)
     {
         LoadingPanel.WorkStarted(this);
+        PickedMoodIndex = moodIndex;
         // characterVoice may still be InvalidVoice if the voice request has not returned or
         // failed.
         autoGenerateTrack.StartAutoGenerateAllTracks(AutoGenerateCompleted, lineDatas, eyeLockLocation, dofEnabled, characterVoice);
