@@ -620,9 +620,6 @@ public class SceneWizard : Singleton<SceneWizard>
             Debug.Log("Found Audio Clip!");
 
             StopPreviewAudio();
-
-            // The face track is rebuilt from the whole line list each time a clip is loaded.
-            GenerateFaceTrack();
         }
         else
         {
