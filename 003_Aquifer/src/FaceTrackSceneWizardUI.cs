@@ -221,7 +221,6 @@ public class FaceTrackSceneWizardUI : Singleton<FaceTrackSceneWizardUI>
                 break;
             //tts
             case 3:
-                ttsGenerateButton.interactable = true;
                 ttsPanel.SetActive(true);
                 break;
         }
@@ -331,8 +330,8 @@ public class FaceTrackSceneWizardUI : Singleton<FaceTrackSceneWizardUI>
             GenerateFaceTrack();
             return;
         }
-        // Must be paired with WorkEnded in the callback. If CreateTTSAudio never calls back, the
-        // loading panel stays up.
+        // Must be paired with WorkEnded in the callback, which CreateTTSAudio calls also when the
+        // line is refused.
         LoadingPanel.WorkStarted(this);
         SceneWizard.Instance.Reset(false);
         SceneWizard.Instance.CreateTTSAudio(

@@ -811,11 +811,12 @@ public class SceneWizard : Singleton<SceneWizard>
                                                 60f, 1,
                                                 (filePath) =>
                                                 {
-                                                    // On an empty path onCreated is never called, so the
-                                                    // caller gets no completion signal.
+                                                    // On an empty path (a refused line) onCreated is still
+                                                    // called, so the caller's work ends.
                                                     if (string.IsNullOrEmpty(filePath))
                                                     {
                                                         Debug.Log("Error Occured");
+                                                        onCreated?.Invoke();
                                                         return;
                                                     }
                                                     StartCoroutine(RecievedTTSResponse(onCreated, "TTS" + ttsCharacter.name + "_" + new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString(), filePath));

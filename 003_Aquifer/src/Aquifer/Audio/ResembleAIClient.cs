@@ -186,7 +186,6 @@ namespace Aquifer.Audio
                     }
                     else
                     {
-                        currentJob.Callback?.Invoke(null);
                         currentJob.Status = ResembleAIJob.JobStatus.Error;
                         currentJob.ErrorMessage = "Request timed out";
                     }
@@ -338,6 +337,7 @@ namespace Aquifer.Audio
                         break;
 
                     case ResembleAIJob.JobStatus.Error:
+                        currentJob.Callback?.Invoke(null);
                         Singleton<ResembleUIController>.Instance.TasksError();
                         Debug.LogError(currentJob.ErrorMessage);
                         currentJobs.RemoveAt(i);
