@@ -742,6 +742,12 @@ namespace Aquifer.Flow
         //Initiate recording sequence (common for Record and Overdub)
         public void InititateRecording()
         {
+            // With no camera to record from (none detected, or the picked one unplugged), recording is
+            // refused before the UI is locked.
+            if (cameraSelector != null && !WebCamTexture.devices.Any(x => string.Equals(x.name, cameraSelector.options[cameraSelector.value].text, StringComparison.OrdinalIgnoreCase)))
+            {
+                return;
+            }
             FlowUIManager.Instance.SetUIState(countdownState);
             TimelineTrack.EnableTrackSelection = false;
             FlowUIManager.EnableStateChange = false;
