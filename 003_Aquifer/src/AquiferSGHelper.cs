@@ -408,6 +408,25 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
 
     public IEnumerator ProcessAudioFile(string outputFilePath, AudioClip clip)
     {
+        // The character's copy goes when the attempt ends, with face data or without (a refused
+        // licence stops it on the way).
+        GameObject copy = sgCharacter;
+        IEnumerator steps = ProcessAudioFileSteps(outputFilePath, clip);
+        try
+        {
+            while (steps.MoveNext())
+            {
+                yield return steps.Current;
+            }
+        }
+        finally
+        {
+            Destroy(copy);
+        }
+    }
+
+    IEnumerator ProcessAudioFileSteps(string outputFilePath, AudioClip clip)
+    {
         if (sgCharacter == null)
         {
             Debug.Log("SG Character is null!!");
@@ -518,7 +537,6 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
                 SG_Singleton<SGComState>.Instance.EndSession();
             }
 
-            Destroy(sgCharacter);
             sgCharacter = null;
             sgPlayer = null;
 
