@@ -130,6 +130,8 @@ public class SceneWizard : Singleton<SceneWizard>
     public bool IsRecording => isRecording;
     public bool HasAllCharacterVoices => characters.All(c => c.faceTrack.HasGatheredVoices);
     public AudioFirstUI AudioFirst => audioFirstUI;
+    // The index of the mood picked for auto-generate among the first character's moods (-1: its default mood).
+    public int PickedMoodIndex { get; private set; } = -1;
 
     [Space]
     private int currentPathIndex = 0;
@@ -618,9 +620,6 @@ public class SceneWizard : Singleton<SceneWizard>
             Debug.Log("Found Audio Clip!");
 
             StopPreviewAudio();
-
-            // The face track is rebuilt from the whole line list each time a clip is loaded.
-            GenerateFaceTrack();
         }
         else
         {
@@ -812,11 +811,12 @@ public class SceneWizard : Singleton<SceneWizard>
                                                 60f, 1,
                                                 (filePath) =>
                                                 {
-                                                    // On an empty path onCreated is never called, so the
-                                                    // caller gets no completion signal.
+                                                    // On an empty path (a refused line) onCreated is still
+                                                    // called, so the caller's work ends.
                                                     if (string.IsNullOrEmpty(filePath))
                                                     {
                                                         Debug.Log("Error Occured");
+                                                        onCreated?.Invoke();
                                                         return;
                                                     }
                                                     StartCoroutine(RecievedTTSResponse(onCreated, "TTS" + ttsCharacter.name + "_" + new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds().ToString(), filePath));
@@ -989,9 +989,10 @@ public class SceneWizard : Singleton<SceneWizard>
         }
     }
 
-    public void StartAutoGenerate(EyeLockLocation eyeLockLocation, bool dofEnabled)
+    public void StartAutoGenerate(EyeLockLocation eyeLockLocation, bool dofEnabled, int moodIndex = -1)
     {
         LoadingPanel.WorkStarted(this);
+        PickedMoodIndex = moodIndex;
         // characterVoice may still be InvalidVoice if the voice request has not returned or
         // failed.
         autoGenerateTrack.StartAutoGenerateAllTracks(AutoGenerateCompleted, lineDatas, eyeLockLocation, dofEnabled, characterVoice);
