@@ -99,7 +99,7 @@ namespace Aquifer.Tests
         }
 
         // An empty line is refused by the speech service: the client ends in its error path once, which closes
-        // FlowMain's speech loading panel, and drops the job.
+        // FlowMain's speech loading panel, answers the caller with no file, and drops the job.
         [Fact]
         public void AnEmptyLineEndsInTheErrorPathAndClosesTheSpeechLoadingPanel()
         {
@@ -114,12 +114,13 @@ namespace Aquifer.Tests
             StandInEngine.AfterUpdate += Watch;
             void Watch() => opened |= panel.activeSelf;
 
-            SpeechUtility.GenerateTextToSpeech(voices[0], "", 60f, 1, p => { });
+            bool answered = false;
+            SpeechUtility.GenerateTextToSpeech(voices[0], "", 60f, 1, p => answered = p == null);
 
             Assert.True(StandInEngine.RunUntil(() => Singleton<ResembleAIClient>.Instance.GetCurrentRunningJobs().Count == 0));
             StandInEngine.Frames(3);
             StandInEngine.AfterUpdate -= Watch;
-            Assert.True(opened);
+            Assert.True(opened && answered);
             Assert.False(panel.activeSelf);
             Assert.Contains("'data' is required", Assert.Single(errors));
         }
