@@ -218,7 +218,7 @@ public class BootTests
         Assert.Equal("My own localised message", VoxelBusters.NativePlugins.NPSettings.Utility.RateMyApp.Message);
     }
 
-    // ---- the loading screen's Cancel (issue 28) ----
+    // ---- the loading screen's Cancel ----
 
     [Fact]
     public void CancelAfterTheLoadFinishedReturnsToTheLoginSignedOut()

@@ -428,7 +428,7 @@ public class ProjectsTests
         Assert.Equal("Mine", Assert.Single(Buttons(desktop.myProjectsPage.myProjectsContainer)).label.text);
     }
 
-    // ---- the lists keep one button per project, and a category for each listed project (issue 28) ----
+    // ---- the lists keep one button per project, and a category for each listed project ----
 
     static string[] Categories(MyProjectsPage page) =>
         page.myProjectsCategories.Cast<Transform>().Select(c => c.GetComponentInChildren<TextMeshProUGUI>(true).text).OrderBy(n => n).ToArray();

@@ -350,7 +350,7 @@ public class ToolboxTests : System.IDisposable
         return wanted;
     }
 
-    // ---- issue 27: the character and category filters under the search, and the category "All" ----
+    // ---- the character and category filters under the search, and the category "All" ----
 
     [Fact]
     public void TheCharacterAndCategoryFiltersKeepHidingUnderTheSearchAndAllClearsTheCategory()
