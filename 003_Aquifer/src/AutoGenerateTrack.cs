@@ -363,9 +363,9 @@ public class AutoGenerateTrack : MonoBehaviour
         ClearTracks(false, GenerateBodyTrack, GenerateCameraTrack, character);
 
         Singleton<AquiferTimelineController>.Instance.RandomHandle = RandomUtility.CreateRandom();
-        FaceTrack faceTrack = FindObjectOfType<FaceTrack>();
+        FaceTrack faceTrack = character.faceTrack;
         BodyTrack bodyTrack = character.bodyTrack;
-        ExpressionTrack exrpessionTrack = FindObjectOfType<ExpressionTrack>();
+        ExpressionTrack exrpessionTrack = character.expressionTrack;
         CameraTrackDesktop cameraTrack = FindObjectOfType<CameraTrackDesktop>();
         // Face track data is captured before the face track is cleared, so each clip's paths,
         // start time and audio length survive the clear and can be regenerated from.
@@ -379,8 +379,7 @@ public class AutoGenerateTrack : MonoBehaviour
         if (RegenerateFaceTrack)
         {
             Debug.Log("Clearing and regenerating face!");
-            // No character is passed, so this clears the first character's face track.
-            ClearTracks(true, false, false);
+            ClearTracks(true, false, false, character);
             foreach (var track in trackData)
             {
                 FaceData data = track.obj as FaceData;

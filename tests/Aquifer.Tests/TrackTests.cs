@@ -297,5 +297,14 @@ public class TrackTests : System.IDisposable
         Get<UnityEngine.UI.Button>(milo.bodyTrack, "reseedButton").onClick.Invoke();
         Assert.NotEmpty(milo.bodyTrack.TrackObjects);
         Assert.Empty(ava.bodyTrack.TrackObjects);
+        // Milo's face reseed leaves Ava's face clip as it is.
+        var take = ScriptableObject.CreateInstance<FaceData>();
+        (take.animationName, take.audioDataPath, take.faceDataPath) = ("Hello", ToolboxTests.Wav("Hello.wav", 1f), Path.Combine(Application.temporaryCachePath, "Hello.txt"));
+        File.WriteAllText(take.faceDataPath, "jawOpen,0.5,0\n");
+        TrackObject said = ava.faceTrack.CreateTrackObjectDesktop(take, 1f, ava.name);
+        Assert.True(StandInEngine.RunUntil(() => ((FaceData)said.Data.obj).audioClip != null));
+        Get<UnityEngine.UI.Button>(milo.faceTrack, "reseedButton").onClick.Invoke();
+        StandInEngine.Frame();
+        Assert.Same(said, Assert.Single(ava.faceTrack.TrackObjects));
     }
 }
