@@ -100,6 +100,10 @@ public sealed class FlowMainScene
     void BuildEditor()
     {
         var root = Root.transform;
+        // The editor's cursor controller sits on the canvas beside its raycaster, above the clips (a pressed clip
+        // switches it off until released).
+        Root.AddComponent<GraphicRaycaster>();
+        Root.AddComponent<CursorControllerEditor>();
         // Cameras: the movie camera renders the shots (MainCamera, Cinemachine brain), the stage camera the overview.
         var movie = new GameObject("MovieCamera");
         movie.transform.SetParent(root, false);

@@ -8,6 +8,7 @@ using Aquifer.DataSerialization;
 using Aquifer.Flow;
 using Aquifer.Flow.UI;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using static Scenes;
 using static TestScene;
@@ -244,5 +245,36 @@ public class TrackTests : System.IDisposable
         Assert.Equal(("Greeting", "Greeting", "Greeting"), (item.itemText.text, item.data.animationName, data.animationName));
         Assert.Null(edit.curItem);
         Assert.False(edit.editName.activeSelf);
+    }
+    // ---- clicking a clip (J23-J32) ----
+
+    // A press and release on a clip's slider selects it (the editor's cursor controller above it pauses meanwhile);
+    // a press and drag that follows moves it, its length kept.
+    [Fact]
+    public void ClickingAClipSelectsItAndDraggingItThenMovesIt()
+    {
+        StandInEngine.Reset();
+        var editor = ToolboxTests.Open();
+        BodyTrack body = editor.Loader.LoadedCharacters[0].bodyTrack;
+        TrackObject clip = body.CreateTrackObject(editor.Loader.LoadedCharacters[0].AnimData[1], 2f, 4f);
+        body.DeSelectAll();
+        StandInEngine.Frame();
+        Vector2 at = RectTransformUtility.WorldToScreenPoint(editor.Timeline.uiCam, clip.transform.position);
+        PointerEventData Pointer(float dx) => new PointerEventData(EventSystem.current) { position = at + new Vector2(dx, 0) };
+
+        var errors = Watch(() =>
+        {
+            clip.Slider.OnPointerDown(Pointer(0));
+            clip.Slider.OnPointerUp(Pointer(0));
+            Assert.Equal(new[] { clip }, TimelineTrack.selectedTrackObjects);
+            clip.Slider.OnPointerDown(Pointer(0));
+            clip.Slider.OnDrag(Pointer(0));
+            clip.Slider.OnDrag(Pointer(100));
+            clip.Slider.OnPointerUp(Pointer(100));
+            StandInEngine.Frame();
+        });
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.True(clip.Data.startTime > 3f, "the clip moved right");
+        Assert.Equal(2f, clip.Data.stopTime - clip.Data.startTime, 3);
     }
 }
