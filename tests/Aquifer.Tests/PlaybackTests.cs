@@ -117,4 +117,22 @@ public class PlaybackTests
         Assert.Equal(-0.5f * camera.sizeDelta.x, camera.localPosition.x, 2);
         Assert.Equal(timeline.TimelineLength - 3.25f, timeline.GetTime(), 2);
     }
+
+    // ---- the scroll bar while playing ----
+
+    // Play after a scrub with the playhead slider goes on from the scrubbed time: playback's own moves of the scroll
+    // bar don't set the playhead to it.
+    [Fact]
+    public void PlayAfterAScrubGoesOnFromTheScrubbedTime()
+    {
+        StandInEngine.Reset();
+        var timeline = TimelineTests.Load().Timeline;
+        timeline.desktopPlayHead.value = 0.9f;
+        float scrubbed = timeline.GetTime();
+
+        Press(timeline, "PlayButton");
+        StandInEngine.Frames(3);
+        Assert.True(timeline.IsPlaying);
+        Assert.InRange(timeline.GetTime(), scrubbed, scrubbed + 0.2f);
+    }
 }

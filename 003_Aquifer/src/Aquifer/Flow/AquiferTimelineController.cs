@@ -657,7 +657,7 @@ public class AquiferTimelineController : Singleton<AquiferTimelineController> {
             scrollReference.handleRect.position = playHeadReference.transform.position;
 
             // set the value of the scrollbar to show how much of the last screen was scrolled
-            scrollReference.value += moveValue;
+            scrollReference.SetValueWithoutNotify(scrollReference.value + moveValue);
 
             quickScroll.SetValueWithoutNotify((float)cameraTrack.transform.localPosition.x / cameraTrack.GetComponent<RectTransform>().sizeDelta.x);
         }
