@@ -620,7 +620,7 @@ public sealed class FlowMainScene
             return go.AddComponent<T>();
         }
         desktop.homePage = Page<HomePage>("HomePage", true);
-        desktop.myProjectsPage = Page<MyProjectsPage>("MyProjectsPage", true);
+        desktop.myProjectsPage = Page<MyProjectsPage>("MyProjectsPage", false);
         desktop.studioKitPage = Page<StudioKitPage>("StudioKitPage", false);
         desktop.templatePage = Page<TemplatePage>("TemplatePage", false);
         desktop.previewPage = Page<PreviewPage>("PreviewPage", false);
@@ -643,7 +643,8 @@ public sealed class FlowMainScene
 
         MyProjectsPage projects = desktop.myProjectsPage;
         projects.myProjectsContainer = Scenes.Ui("Projects", projects.transform).transform;
-        projects.myProjectsCategories = Scenes.Ui("Categories", projects.transform).transform;
+        // Its kit filters lie in the side menu's My Projects section, which shows while the page is closed.
+        projects.myProjectsCategories = desktop.myProjectsCategories.categories.transform;
         projects.categoryPrefab = categoryPrefab;
         projects.LoadingIndicatorPrefab = loadingIndicator;
         projects.previewPage = desktop.previewPage;

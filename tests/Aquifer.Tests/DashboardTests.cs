@@ -55,4 +55,21 @@ public class DashboardTests
 
     // The dashboard of the start's FlowMain, awake.
     internal static DesktopManager Scene() => TestKit.FlowMain().Desktop;
+
+    // ---- the dashboard's pages and the side menu ----
+
+    // The dashboard opens on Home alone.
+    [Fact]
+    public void TheDashboardOpensOnHomeAlone()
+    {
+        StandInEngine.Reset();
+        AddressablesLoader.templates.Clear();
+        TestScene.SignIn(Uid);
+        DesktopManager desktop = Scene();
+        Assert.True(StandInEngine.RunUntil(() => desktop.sideMenu.activeSelf, 300));
+
+        var pages = new Pages[] { desktop.homePage, desktop.myProjectsPage, desktop.studioKitPage, desktop.templatePage, desktop.previewPage, desktop.sceneSelectionPage };
+        Assert.Equal(new[] { "HomePage" }, pages.Where(p => p.gameObject.activeSelf).Select(p => p.name));
+    }
+
 }
