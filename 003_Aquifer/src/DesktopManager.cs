@@ -94,10 +94,11 @@ public class DesktopManager : Singleton<DesktopManager>
             myProjectsCategories.openMenu.onClick.AddListener(() => { PageManager(myProjectsPage, ""); });
         }
 
+        templatesCategories.openMenu.onClick.AddListener(() => { studioKitPage.templatesClicked = true; });
         if (templatePage.useDropdownAsAll)
         {
-            // The templates menu opens the studio kit page; line 369 flags that it came from
-            // templates.
+            // The templates menu opens the studio kit page; the listener above has flagged that it
+            // came from templates.
             templatesCategories.openMenu.onClick.AddListener(() => { PageManager(studioKitPage, ""); });
         }
 
@@ -133,7 +134,6 @@ public class DesktopManager : Singleton<DesktopManager>
 
         blankScene.onClick.AddListener(() => { Singleton<DesktopManager>.Instance.PageManager(Singleton<DesktopManager>.Instance.studioKitPage, ""); });
         webDashboard.onClick.AddListener(() => { Application.OpenURL(webDashboardURL); });
-        templatesCategories.openMenu.onClick.AddListener(() => { studioKitPage.templatesClicked = true; });
         studioKitCategories.openMenu.onClick.AddListener(() => { studioKitPage.templatesClicked = false; });
 
         StartCoroutine(LoadAddressables());

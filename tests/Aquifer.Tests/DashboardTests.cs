@@ -72,4 +72,26 @@ public class DashboardTests
         Assert.Equal(new[] { "HomePage" }, pages.Where(p => p.gameObject.activeSelf).Select(p => p.name));
     }
 
+    // The side menu's first press on Templates lists the story templates, not the kits (J12).
+    [Fact]
+    public void TheFirstPressOnTemplatesListsTheStoryTemplates()
+    {
+        StandInEngine.Reset();
+        TestScene.SignIn(Uid);
+        StudioKitData kit = TestKit.LoadKit();
+        var entry = ScriptableObject.CreateInstance<TemplateData>();
+        Set(Set(entry, "m_DisplayName", "Kit Display"), "m_StudioKit", new UnityEngine.AddressableAssets.AssetReference("Kit"));
+        AddressablesLoader.templates.Add(entry);
+        var story = ScriptableObject.CreateInstance<AquiferTemplate>();
+        story.templateName = "Story";
+        var save = ScriptableObject.CreateInstance<FlowSaveData>();
+        (save.saveName, save.kitName, save.flowName) = ("Block", "Kit", "Intro");
+        story.storyBlocks = new System.Collections.Generic.List<AquiferTemplate.StoryBlock> { new AquiferTemplate.StoryBlock { flowData = kit.presetFlowData[0], flowSaveData = save } };
+        DesktopManager desktop = TestKit.FlowMain((s, root) => s.Desktop.AquiferTemplates.Add(story)).Desktop;
+        Assert.True(StandInEngine.RunUntil(() => desktop.sideMenu.activeSelf, 300));
+
+        desktop.templatesCategories.openMenu.onClick.Invoke();
+        Assert.Same(desktop.studioKitPage, desktop.currentPage);
+        Assert.Equal(new[] { "Story" }, desktop.studioKitPage.kitsContainer.GetComponentsInChildren<SelectionButtonData>().Select(b => b.label.text));
+    }
 }
