@@ -704,6 +704,7 @@ public sealed class FlowMainScene
         Set(AR, "captureCamera", new GameObject("CaptureCamera").AddComponent<Camera>());
         Set(AR, "scaleMinMax", new Vector2(0.1f, 2f));
         Set(AR, "recordVideoFrameRate", 30);
+        Set(AR, "scrubRate", 2f);   // a held rewind or fast-forward moves the playhead 2 s per second
         Wire(AR);
         Get<Button>(AR, "playBtn").gameObject.AddComponent<Image>();
         var choice = Add<MultipleChoiceBox>("MultipleChoiceBox", root);   // the phone's, with no save-name field

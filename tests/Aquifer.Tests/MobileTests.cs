@@ -390,4 +390,34 @@ public class MobileTests : IDisposable
         Assert.Equal(2, editor.ARCamera.depth);
         Assert.Empty(errors);
     }
+
+    // ----- the AR mode's rewind and fast-forward holds (J43) -----
+
+    [Fact]
+    public void HoldingFastForwardOrRewindInARModeScrubsThePlayhead()
+    {
+        ListedKit().presetFlowData[0].isAR = true;
+        Application.platform = RuntimePlatform.IPhonePlayer;
+        FlowMainScene editor = TestKit.FlowMain();
+        Choose(editor.Templates, "Kit");
+        Choose(editor.Flows, "Intro");
+        Assert.True(StandInEngine.RunUntil(() => editor.Loaded));
+        editor.AR.EnableARModeBtn.onClick.Invoke();
+        StandInEngine.Frames(20);
+        errors.Clear();
+
+        // Each hold lasts ten frames; the playhead's move over them.
+        float Hold(string button)
+        {
+            var hold = Get<ButtonHoldHandler>(editor.AR, button);
+            float from = editor.Timeline.GetTime();
+            hold.OnPointerDown(new PointerEventData(EventSystem.current));
+            StandInEngine.Frames(10);
+            hold.OnPointerUp(new PointerEventData(EventSystem.current));
+            return editor.Timeline.GetTime() - from;
+        }
+        Assert.True(Hold("fastForwardBtn") > 0.1f);
+        Assert.True(Hold("rewindBtn") < -0.1f);
+        Assert.Empty(errors);
+    }
 }
