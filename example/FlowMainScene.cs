@@ -514,6 +514,12 @@ public sealed class FlowMainScene
         toolbox.audioFirstToolboxButton.onClick.AddListener(Wizard.StartOpenAudioFirst);
         Set(Wizard, "AutoGenToolboxButton", toolbox.audioFirstToolboxButton.gameObject);
         WireUi(Wizard);
+        // Each warning panel that the wizard shows has its button that closes it.
+        foreach (string warning in new[] { "micWarningPanel", "audioWarningPanel" })
+        {
+            var panel = Get<GameObject>(Wizard, warning);
+            Add<Button>("Close", panel.transform).onClick.AddListener(() => panel.SetActive(false));
+        }
         sg.sceneWizard = Wizard;
     }
 
