@@ -473,11 +473,11 @@ public class MyProjectsPage : Pages
 		pageTracker.gameObject.SetActive(Mathf.Ceil(totalProjects / pageLimit) > 1);
 		pageTrackerHeader.gameObject.SetActive(Mathf.Ceil(totalProjects / pageLimit) > 1);
 
-		// StartCoroutine fails on an inactive GameObject.
+		// StartCoroutine fails on an inactive GameObject; a hidden page loads its page when it opens.
 		if(gameObject.activeInHierarchy)
 			StartCoroutine(DelayUpdateLayouts());
 
-		if (allProjectsLoaded)
+		if (allProjectsLoaded && gameObject.activeInHierarchy)
 		{
 			StartCoroutine(WaitForNextPageToLoad());
 		}
