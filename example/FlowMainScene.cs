@@ -424,6 +424,7 @@ public sealed class FlowMainScene
             rect.anchorMax = Vector2.one;
             rect.sizeDelta = Vector2.zero;
         }
+        Set(slider, "m_HighValue", 1f);   // the range the laid-out fill shows: 0 to 1
         slider.FillRect = clip.GetComponent<RectTransform>();
         Wire(slider);
         Wire(clip);

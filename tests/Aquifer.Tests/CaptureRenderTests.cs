@@ -697,5 +697,36 @@ namespace Aquifer.Tests
             Application.logMessageReceived += errors.Watch;
             return errors;
         }
+
+        // ---- a webcam take's start (J40) ----
+
+        // A take recorded with the playhead at 2 s (two webcams to pick from) starts at 2 s.
+        [Fact]
+        public void AWebcamTakeStartsAtThePlayhead()
+        {
+            StandInEngine.Reset();
+            WebCamTexture.devices = new[] { new WebCamDevice("Front", true), new WebCamDevice("Side", true) };
+            try
+            {
+                FlowMainScene editor = TestKit.LoadFlow();
+                var face = editor.Loader.LoadedCharacters[0].faceTrack;
+                editor.Timeline.SetPlayheadTime(2f);
+                face.EnterRecordingMode();
+                Get<Button>(face, "record").onClick.Invoke();
+
+                var take = Assert.Single(face.TrackObjects);
+                Assert.True(StandInEngine.RunUntil(() => Aquifer.Flow.FaceTrack.IsRecording, 150));   // after the countdown
+                System.Threading.Thread.Sleep(500);
+                StandInEngine.Frames(15);
+                Get<Button>(face, "pause").onClick.Invoke();
+                StandInEngine.Frames(5);
+                Assert.Equal(2f, take.Data.startTime, 2);
+            }
+            finally
+            {
+                WebCamTexture.devices = null;
+                FlowUIManager.EnableStateChange = true;
+            }
+        }
     }
 }
