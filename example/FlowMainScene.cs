@@ -100,6 +100,10 @@ public sealed class FlowMainScene
     void BuildEditor()
     {
         var root = Root.transform;
+        // The editor's cursor controller sits on the canvas beside its raycaster, above the clips (a pressed clip
+        // switches it off until released).
+        Root.AddComponent<GraphicRaycaster>();
+        Root.AddComponent<CursorControllerEditor>();
         // Cameras: the movie camera renders the shots (MainCamera, Cinemachine brain), the stage camera the overview.
         var movie = new GameObject("MovieCamera");
         movie.transform.SetParent(root, false);
@@ -420,6 +424,7 @@ public sealed class FlowMainScene
             rect.anchorMax = Vector2.one;
             rect.sizeDelta = Vector2.zero;
         }
+        Set(slider, "m_HighValue", 1f);   // the range the laid-out fill shows: 0 to 1
         slider.FillRect = clip.GetComponent<RectTransform>();
         Wire(slider);
         Wire(clip);
@@ -510,6 +515,12 @@ public sealed class FlowMainScene
         toolbox.audioFirstToolboxButton.onClick.AddListener(Wizard.StartOpenAudioFirst);
         Set(Wizard, "AutoGenToolboxButton", toolbox.audioFirstToolboxButton.gameObject);
         WireUi(Wizard);
+        // Each warning panel that the wizard shows has its button that closes it.
+        foreach (string warning in new[] { "micWarningPanel", "audioWarningPanel" })
+        {
+            var panel = Get<GameObject>(Wizard, warning);
+            Add<Button>("Close", panel.transform).onClick.AddListener(() => panel.SetActive(false));
+        }
         sg.sceneWizard = Wizard;
     }
 
@@ -616,7 +627,7 @@ public sealed class FlowMainScene
             return go.AddComponent<T>();
         }
         desktop.homePage = Page<HomePage>("HomePage", true);
-        desktop.myProjectsPage = Page<MyProjectsPage>("MyProjectsPage", true);
+        desktop.myProjectsPage = Page<MyProjectsPage>("MyProjectsPage", false);
         desktop.studioKitPage = Page<StudioKitPage>("StudioKitPage", false);
         desktop.templatePage = Page<TemplatePage>("TemplatePage", false);
         desktop.previewPage = Page<PreviewPage>("PreviewPage", false);
@@ -639,7 +650,8 @@ public sealed class FlowMainScene
 
         MyProjectsPage projects = desktop.myProjectsPage;
         projects.myProjectsContainer = Scenes.Ui("Projects", projects.transform).transform;
-        projects.myProjectsCategories = Scenes.Ui("Categories", projects.transform).transform;
+        // Its kit filters lie in the side menu's My Projects section, which shows while the page is closed.
+        projects.myProjectsCategories = desktop.myProjectsCategories.categories.transform;
         projects.categoryPrefab = categoryPrefab;
         projects.LoadingIndicatorPrefab = loadingIndicator;
         projects.previewPage = desktop.previewPage;
@@ -699,6 +711,7 @@ public sealed class FlowMainScene
         Set(AR, "captureCamera", new GameObject("CaptureCamera").AddComponent<Camera>());
         Set(AR, "scaleMinMax", new Vector2(0.1f, 2f));
         Set(AR, "recordVideoFrameRate", 30);
+        Set(AR, "scrubRate", 2f);   // a held rewind or fast-forward moves the playhead 2 s per second
         Wire(AR);
         Get<Button>(AR, "playBtn").gameObject.AddComponent<Image>();
         var choice = Add<MultipleChoiceBox>("MultipleChoiceBox", root);   // the phone's, with no save-name field

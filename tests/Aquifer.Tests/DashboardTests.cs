@@ -55,4 +55,43 @@ public class DashboardTests
 
     // The dashboard of the start's FlowMain, awake.
     internal static DesktopManager Scene() => TestKit.FlowMain().Desktop;
+
+    // ---- the dashboard's pages and the side menu ----
+
+    // The dashboard opens on Home alone.
+    [Fact]
+    public void TheDashboardOpensOnHomeAlone()
+    {
+        StandInEngine.Reset();
+        AddressablesLoader.templates.Clear();
+        TestScene.SignIn(Uid);
+        DesktopManager desktop = Scene();
+        Assert.True(StandInEngine.RunUntil(() => desktop.sideMenu.activeSelf, 300));
+
+        var pages = new Pages[] { desktop.homePage, desktop.myProjectsPage, desktop.studioKitPage, desktop.templatePage, desktop.previewPage, desktop.sceneSelectionPage };
+        Assert.Equal(new[] { "HomePage" }, pages.Where(p => p.gameObject.activeSelf).Select(p => p.name));
+    }
+
+    // The side menu's first press on Templates lists the story templates, not the kits (J12).
+    [Fact]
+    public void TheFirstPressOnTemplatesListsTheStoryTemplates()
+    {
+        StandInEngine.Reset();
+        TestScene.SignIn(Uid);
+        StudioKitData kit = TestKit.LoadKit();
+        var entry = ScriptableObject.CreateInstance<TemplateData>();
+        Set(Set(entry, "m_DisplayName", "Kit Display"), "m_StudioKit", new UnityEngine.AddressableAssets.AssetReference("Kit"));
+        AddressablesLoader.templates.Add(entry);
+        var story = ScriptableObject.CreateInstance<AquiferTemplate>();
+        story.templateName = "Story";
+        var save = ScriptableObject.CreateInstance<FlowSaveData>();
+        (save.saveName, save.kitName, save.flowName) = ("Block", "Kit", "Intro");
+        story.storyBlocks = new System.Collections.Generic.List<AquiferTemplate.StoryBlock> { new AquiferTemplate.StoryBlock { flowData = kit.presetFlowData[0], flowSaveData = save } };
+        DesktopManager desktop = TestKit.FlowMain((s, root) => s.Desktop.AquiferTemplates.Add(story)).Desktop;
+        Assert.True(StandInEngine.RunUntil(() => desktop.sideMenu.activeSelf, 300));
+
+        desktop.templatesCategories.openMenu.onClick.Invoke();
+        Assert.Same(desktop.studioKitPage, desktop.currentPage);
+        Assert.Equal(new[] { "Story" }, desktop.studioKitPage.kitsContainer.GetComponentsInChildren<SelectionButtonData>().Select(b => b.label.text));
+    }
 }

@@ -391,10 +391,10 @@ public class MobileTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // ----- the phone's AR mode: its button while in AR, redo (J43) -----
+    // ----- the phone's AR mode: its button while in AR, the rewind and fast-forward holds, redo (J43) -----
 
     [Fact]
-    public void InARModeTheARButtonIsHiddenAndRedoDeletesTheTake()
+    public void InARModeTheARButtonIsHiddenTheHoldsScrubAndRedoDeletesTheTake()
     {
         ListedKit().presetFlowData[0].isAR = true;
         Application.platform = RuntimePlatform.IPhonePlayer;
@@ -408,6 +408,19 @@ public class MobileTests : IDisposable
         Press("enableARModeBtn");
         StandInEngine.Frames(20);
         Assert.False(editor.AR.EnableARModeBtn.gameObject.activeSelf);
+
+        // Each hold lasts ten frames; the playhead's move over them.
+        float Hold(string button)
+        {
+            var hold = Get<ButtonHoldHandler>(editor.AR, button);
+            float from = editor.Timeline.GetTime();
+            hold.OnPointerDown(new PointerEventData(EventSystem.current));
+            StandInEngine.Frames(10);
+            hold.OnPointerUp(new PointerEventData(EventSystem.current));
+            return editor.Timeline.GetTime() - from;
+        }
+        Assert.True(Hold("fastForwardBtn") > 0.1f);
+        Assert.True(Hold("rewindBtn") < -0.1f);
 
         Press("placementBtn");
         Press("sizingBtn");
