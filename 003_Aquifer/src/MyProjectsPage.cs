@@ -130,20 +130,7 @@ public class MyProjectsPage : Pages
 			currentObj.GetComponent<Button>().onClick
 				.AddListener(() => Singleton<DesktopManager>.Instance.GotoTimelineInterface());
 
-			// Only one filter button is created per kit name; categories records which names
-			// already have one.
-			if (!categories.Contains(save.Value.kitName))
-			{
-				// Category object
-				GameObject sortingFilter = Instantiate(categoryPrefab, myProjectsCategories);
-				sortingFilter.GetComponentInChildren<TextMeshProUGUI>().text = save.Value.kitName;
-				sortingFilter.GetComponent<Button>().onClick
-				.AddListener(() => Singleton<DesktopManager>.Instance.PageManager(this));
-				sortingFilter.GetComponent<Button>().onClick
-				.AddListener(() => ViewCategory(save.Value.kitName));
-				categoryObjects.Add(sortingFilter);
-				categories.Add(save.Value.kitName);
-			}
+			AddCategory(save.Value.kitName);
 
 			// Dictionary.Add throws if the key exists, so _flowData and the lookup must start in
 			// step (ClearPage empties the lookup).
@@ -408,6 +395,24 @@ public class MyProjectsPage : Pages
 	/// Once no project button carries this category, its filter button is removed, and if that
 	/// filter was active the page reopens.
 	/// </summary>
+	// Only one filter button is created per kit name; categories records which names already
+	// have one.
+	private void AddCategory(string kitName)
+	{
+		if (!categories.Contains(kitName))
+		{
+			// Category object
+			GameObject sortingFilter = Instantiate(categoryPrefab, myProjectsCategories);
+			sortingFilter.GetComponentInChildren<TextMeshProUGUI>().text = kitName;
+			sortingFilter.GetComponent<Button>().onClick
+			.AddListener(() => Singleton<DesktopManager>.Instance.PageManager(this));
+			sortingFilter.GetComponent<Button>().onClick
+			.AddListener(() => ViewCategory(kitName));
+			categoryObjects.Add(sortingFilter);
+			categories.Add(kitName);
+		}
+	}
+
 	public void UpdateMyProjectsCategories(string category)
 	{
 		bool FoundCategory = false;
@@ -530,18 +535,7 @@ public class MyProjectsPage : Pages
 				currentObj.GetComponent<Button>().onClick
 					.AddListener(() => Singleton<DesktopManager>.Instance.GotoTimelineInterface());
 
-				if (!categories.Contains(save.Value.kitName))
-				{
-					// Category object
-					GameObject sortingFilter = Instantiate(categoryPrefab, myProjectsCategories);
-					sortingFilter.GetComponentInChildren<TextMeshProUGUI>().text = save.Value.kitName;
-					sortingFilter.GetComponent<Button>().onClick
-					.AddListener(() => Singleton<DesktopManager>.Instance.PageManager(this));
-					sortingFilter.GetComponent<Button>().onClick
-					.AddListener(() => ViewCategory(save.Value.kitName));
-					categoryObjects.Add(sortingFilter);
-					categories.Add(save.Value.kitName);
-				}
+				AddCategory(save.Value.kitName);
 
 				flowDataObjectsLut.Add(save.Key, currentObj);
 				projectsToSort.Add(currentObj);
