@@ -712,6 +712,7 @@ public sealed class FlowMainScene
         Set(AR, "scaleMinMax", new Vector2(0.1f, 2f));
         Set(AR, "recordVideoFrameRate", 30);
         Set(AR, "scrubRate", 2f);   // a held rewind or fast-forward moves the playhead 2 s per second
+        Set(AR, "scaleChangeRate", 0.5f);   // a pinch in sizing mode scales the character by 0.5 per second
         Wire(AR);
         Get<Button>(AR, "playBtn").gameObject.AddComponent<Image>();
         var choice = Add<MultipleChoiceBox>("MultipleChoiceBox", root);   // the phone's, with no save-name field

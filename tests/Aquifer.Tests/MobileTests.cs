@@ -391,10 +391,10 @@ public class MobileTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // ----- the phone's AR mode: its button while in AR, the rewind and fast-forward holds, redo (J43) -----
+    // ----- the phone's AR mode: its button while in AR, the rewind and fast-forward holds, the pinch, redo (J43) -----
 
     [Fact]
-    public void InARModeTheARButtonIsHiddenTheHoldsScrubAndRedoDeletesTheTake()
+    public void InARModeTheARButtonIsHiddenTheHoldsScrubAPinchSizesAndRedoDeletesTheTake()
     {
         ListedKit().presetFlowData[0].isAR = true;
         Application.platform = RuntimePlatform.IPhonePlayer;
@@ -422,7 +422,15 @@ public class MobileTests : IDisposable
         Assert.True(Hold("fastForwardBtn") > 0.1f);
         Assert.True(Hold("rewindBtn") < -0.1f);
 
+        // In sizing mode, two fingers spreading for ten frames grow the character.
         Press("placementBtn");
+        var character = CameraMgr.Instance.GetCurrentCharacter().transform;
+        float scale = character.localScale.x;
+        Touch Finger(float x) => new Touch { position = new Vector2(x, 0), deltaPosition = new Vector2(x / 10, 0), deltaTime = 0.02f, phase = TouchPhase.Moved };
+        Input.SetTouches(Finger(100), Finger(-100));
+        StandInEngine.Frames(10);
+        Input.SetTouches();
+        Assert.True(character.localScale.x > scale);
         Press("sizingBtn");
         Press("startRecordBtn");
         StandInEngine.Frames(5);
