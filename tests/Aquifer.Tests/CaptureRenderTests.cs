@@ -719,7 +719,7 @@ namespace Aquifer.Tests
                 System.Threading.Thread.Sleep(500);
                 StandInEngine.Frames(15);
                 Get<Button>(face, "pause").onClick.Invoke();
-                StandInEngine.Frames(5);
+                Assert.True(StandInEngine.RunUntil(() => take.Data.obj is FaceData, 300));   // the take's audio is placed
                 Assert.Equal(2f, take.Data.startTime, 2);
             }
             finally
