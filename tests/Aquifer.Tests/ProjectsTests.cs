@@ -31,8 +31,7 @@ public class ProjectsTests
         StandIn.Backend.Install();
         AddressablesLoader.templates.Clear();
         SignIn(Uid);
-        foreach (string dir in new[] { LocalDir, CloudDir })
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        ClearSaves();
         for (int i = 0; i < saves.Length; i++)
         {
             var modified = new DateTime(2024, 6, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(-i);
@@ -44,6 +43,22 @@ public class ProjectsTests
         CoroutineRunner.Instance.StartCoroutine(Then(UserStorage.GetRenderSavePage(1, 16), () => done = true));
         Assert.True(StandInEngine.RunUntil(() => done, 300));
         return DashboardTests.Scene();
+    }
+
+    // The user's local and cloud saves removed.
+    static void ClearSaves()
+    {
+        foreach (string dir in new[] { LocalDir, CloudDir })
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+    }
+
+    // A template of the placeholder kit, listed as the loader lists the templates it found.
+    static TemplateData KitTemplate()
+    {
+        var template = ScriptableObject.CreateInstance<TemplateData>();
+        Set(template, "m_StudioKit", new AssetReference("Kit"));
+        AddressablesLoader.templates.Add(template);
+        return template;
     }
 
     static IEnumerator Then(IEnumerator routine, Action after)
@@ -170,18 +185,15 @@ public class ProjectsTests
     {
         StandInEngine.Reset();
         SignIn(Uid);
-        foreach (string dir in new[] { LocalDir, CloudDir })
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        ClearSaves();
         StudioKitData kit = TestKit.LoadKit();
         var arFlow = ScriptableObject.CreateInstance<FlowData>();
         arFlow.name = "ARIntro";
         arFlow.isAR = true;
         kit.presetFlowData.Add(arFlow);
-        var template = ScriptableObject.CreateInstance<TemplateData>();
-        Set(template, "m_DisplayName", "Kit Display");
-        Set(template, "m_StudioKit", new AssetReference("Kit"));
         AddressablesLoader.templates.Clear();
-        AddressablesLoader.templates.Add(template);
+        TemplateData template = KitTemplate();
+        Set(template, "m_DisplayName", "Kit Display");
         var exceptions = new List<string>();
         Application.LogCallback watch = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
         Application.logMessageReceived += watch;
@@ -235,8 +247,7 @@ public class ProjectsTests
         string catalog = PlaceholderContent.Catalog(Path.Combine(StandInEngine.PathUnder("content"), "refresh"), ("Kit Display", "Template", "TemplateData"));
         Assert.True(Addressables.LoadContentCatalogAsync(catalog).IsDone);
         AddressablesLoader.templates.Add(template);
-        foreach (string dir in new[] { LocalDir, CloudDir })
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        ClearSaves();
         DashboardTests.WriteSave(LocalDir, "p1", "2024-06-01T00:00:00");
         DesktopManager desktop = TestKit.FlowMain((s, root) => s.Desktop.AquiferTemplates.Add(Template(kit.presetFlowData[0], ""))).Desktop;
         Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
@@ -389,12 +400,9 @@ public class ProjectsTests
     {
         StandInEngine.Reset();
         SignIn(Uid);
-        foreach (string dir in new[] { LocalDir, CloudDir })
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        ClearSaves();
         TestKit.LoadKit();
-        var template = ScriptableObject.CreateInstance<TemplateData>();
-        Set(template, "m_StudioKit", new AssetReference("Kit"));
-        AddressablesLoader.templates.Add(template);
+        KitTemplate();
         FlowMainScene editor = TestKit.FlowMain();
         DesktopManager desktop = editor.Desktop;
         Transform popup = editor.Ui.popup.transform;
@@ -470,13 +478,10 @@ public class ProjectsTests
     {
         StandInEngine.Reset();
         SignIn(Uid);
-        foreach (string dir in new[] { LocalDir, CloudDir })
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        ClearSaves();
         DashboardTests.WriteSave(LocalDir, "Kelp", "2024-06-01T00:00:00", "Kelp");
         TestKit.LoadKit();
-        var template = ScriptableObject.CreateInstance<TemplateData>();
-        Set(template, "m_StudioKit", new AssetReference("Kit"));
-        AddressablesLoader.templates.Add(template);
+        KitTemplate();
         FlowMainScene editor = TestKit.FlowMain();
         DesktopManager desktop = editor.Desktop;
         Assert.True(StandInEngine.RunUntil(() => Buttons(desktop.homePage.kitsContainer).Length == 1, 300));
