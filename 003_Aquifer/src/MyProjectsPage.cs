@@ -436,7 +436,7 @@ public class MyProjectsPage : Pages
 				}
 			}
 
-			if (Singleton<DesktopManager>.Instance.returnCategory.Equals(category))
+			if (category.Equals(Singleton<DesktopManager>.Instance.returnCategory))
 			{
 				Singleton<DesktopManager>.Instance.PageManager(Singleton<DesktopManager>.Instance.myProjectsPage);
 			}

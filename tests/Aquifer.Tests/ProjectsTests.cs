@@ -394,7 +394,8 @@ public class ProjectsTests
     }
 
     // The editor opened from a kit's flow goes back to the dashboard: Quit, Quit, New Scene; the back button's popup and
-    // its Don't Save; and its Save, which lists the project in My Projects under the popup's name.
+    // its Don't Save; and, after the toolbar's Save, the popup's Save, which lists the project once in My Projects under
+    // the popup's name, with its kit's category.
     [Fact]
     public void TheEditorReturnsToTheDashboardAfterQuitOrTheBackPopup()
     {
@@ -421,6 +422,7 @@ public class ProjectsTests
             Buttons(desktop.sceneSelectionPage.selectionContainer, activeOnly: true)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             Assert.True(StandInEngine.RunUntil(() => editor.Loaded, 300));
             Assert.False(desktop.gameObject.activeInHierarchy);
+            if (i == 2) editor.Save.onClick.Invoke();   // the toolbar's Save lists the project before the popup's Save
             if (i > 0)
             {
                 Press(editor.DesktopRoot.transform, "Back");
@@ -434,6 +436,7 @@ public class ProjectsTests
             Assert.False(popup.gameObject.activeSelf);
         }
         Assert.Equal("Mine", Assert.Single(Buttons(desktop.myProjectsPage.myProjectsContainer)).label.text);
+        Assert.Equal(new[] { "Kit" }, Categories(desktop.myProjectsPage));
     }
 
     // ---- the lists keep one button per project, and a category for each listed project ----
