@@ -24,6 +24,16 @@ public class VideoRenderAnimationMgr : MonoBehaviour
 
 	public void PlayAnim(string animFilePath)
 	{
+		// set animations to play
+		if (modelLoader.CurModel.GetComponentInChildren<Animation>() == null)
+		{
+			anim = modelLoader.CurModel.AddComponent<Animation>();
+		}
+		else
+		{
+			anim = modelLoader.CurModel.GetComponentInChildren<Animation>();
+		}
+		
 		// This prevents animation from overriding these elements.
 		string facePath				= modelLoader.GetFacePath();
 		string jointPath_head		= modelLoader.GetJointPath(modelLoader.head);
@@ -34,7 +44,7 @@ public class VideoRenderAnimationMgr : MonoBehaviour
         // clips.
         if (animClip != null) Destroy(animClip);
 
-        var blendShapeOverrides = modelLoader.curCharacter.CurBlendShapeOverrides;
+        var blendShapeOverrides = modelLoader.curCharacter != null ? modelLoader.curCharacter.CurBlendShapeOverrides : null;
         // read the animation text from the file when the path exists, otherwise use it as the text itself
         if (File.Exists(animFilePath))
         {
@@ -64,16 +74,6 @@ public class VideoRenderAnimationMgr : MonoBehaviour
                 emphList:                   null,
                 overrideList:               blendShapeOverrides);
         }
-		
-		// set animations to play
-		if (modelLoader.CurModel.GetComponentInChildren<Animation>() == null)
-		{
-			anim = modelLoader.CurModel.AddComponent<Animation>();
-		}
-		else
-		{
-			anim = modelLoader.CurModel.GetComponentInChildren<Animation>();
-		}
 		
 		// Every clip shares the same name, so adding replaces the entry from the previous call.
 		anim.AddClip(animClip, animClip.name);

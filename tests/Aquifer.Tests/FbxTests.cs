@@ -322,7 +322,7 @@ namespace Aquifer.Tests
             return -1;
         }
 
-        // ----- the tools' first start and a user's own FBX (J47, J48) -----
+        // ----- the tools' first start and a user's own FBX (J47, J48), with a face text played on it -----
 
         [Fact]
         public void TheToolStartsWithNoInboxAndAUsersOwnFbxLoadsByName()
@@ -338,12 +338,15 @@ namespace Aquifer.Tests
             var tool = Scenes.Add<testSceneMgr>("TestSceneMgr");
             Scenes.Wire(tool);
             var loader = Scenes.Set(new GameObject("VideoRender").AddComponent<ModelLoader>(), "_modelParent", new GameObject("ModelParent"));
+            var player = Scenes.Set(Scenes.Set(loader.gameObject.AddComponent<VideoRenderAnimationMgr>(), "modelLoader", loader), "idle", new AnimationClip { name = "Idle", legacy = true });
 
             var errors = TestScene.Watch(() =>
             {
                 StandInEngine.Frame();
                 loader.StartCoroutine(loader.FBXLoading("face"));
                 StandInEngine.RunUntil(() => loader.CurModel != null);
+                player.PlayAnim("jawOpen,0.2,0\njawOpen,0.6,1\n");
+                StandInEngine.Frames(15);   // half a second
             });
 
             Assert.True(errors.Count == 0, string.Join("\n", errors));
@@ -351,6 +354,10 @@ namespace Aquifer.Tests
             Assert.Equal("face", loader.CurModel.name);
             Assert.Equal("jawOpen", loader.faceSkinnedMeshRenderer.sharedMesh.GetBlendShapeName(0));
             Assert.Equal(root + "/input/models/face.fbx", loader.GetCurrentModelPath().Replace('\\', '/'));
+            // A face text plays on it over the looping idle, though the model came with no Animation or Character.
+            var anim = loader.CurModel.GetComponent<Animation>();
+            Assert.True(anim.IsPlaying("testAnimName") && anim.IsPlaying("Idle"));
+            Assert.InRange(loader.faceSkinnedMeshRenderer.GetBlendShapeWeight(0), 35f, 45f);
             Fresh(root + "/input");
         }
     }
