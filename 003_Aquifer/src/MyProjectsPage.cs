@@ -391,10 +391,6 @@ public class MyProjectsPage : Pages
 		AssetLoader.Instance.LoadedKitname = kitName;
 	}
 
-	/// <summary>
-	/// Once no project button carries this category, its filter button is removed, and if that
-	/// filter was active the page reopens.
-	/// </summary>
 	// Only one filter button is created per kit name; categories records which names already
 	// have one.
 	private void AddCategory(string kitName)
@@ -413,6 +409,10 @@ public class MyProjectsPage : Pages
 		}
 	}
 
+	/// <summary>
+	/// Once no project button carries this category, its filter button is removed, and if that
+	/// filter was active the page reopens.
+	/// </summary>
 	public void UpdateMyProjectsCategories(string category)
 	{
 		bool FoundCategory = false;
