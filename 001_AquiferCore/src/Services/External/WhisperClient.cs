@@ -48,9 +48,14 @@ namespace Aquifer.Core.Services.External
         public ResponseReceived OnResponseReceived;
         public ResponseReceived OnErrorReceived;
 
+        [SerializeField] private bool runTranscriptionTest = false;
+
         private void Start()
         {
-            StartCoroutine(RunTranscriptionTest());
+            if (runTranscriptionTest)
+            {
+                StartCoroutine(RunTranscriptionTest());
+            }
         }
 
         private IEnumerator RunTranscriptionTest()
