@@ -89,9 +89,9 @@ public class AppVersionChecker : MonoBehaviour
         UnityEngine.Debug.Log("Fetching data...");
         fetchingRemoteConfig = true;
 
-        // The blocking canvas is only shown for the first check; later refetches run without
-        // covering the UI.
-        canvas.SetActive(initialCheck);
+        // The blocking canvas is only shown for the first check; later refetches leave it as it
+        // is.
+        if (initialCheck) canvas.SetActive(true);
 
         // A zero cache age asks for fresh values on every call, which Firebase may throttle.
         return FirebaseRemoteConfig.DefaultInstance.FetchAsync(TimeSpan.Zero).ContinueWithOnMainThread(FetchComplete);
@@ -122,9 +122,11 @@ public class AppVersionChecker : MonoBehaviour
             case LastFetchStatus.Success:
                 // On failure or pending, CheckForceUpdate is never run, so versionCheckerPassed
                 // stays false until a later fetch succeeds.
-                FirebaseRemoteConfig.DefaultInstance.FetchAndActivateAsync();
-                UnityEngine.Debug.Log(string.Format("Remote data loaded and ready (last fetch time {0}).", info.FetchTime));
-                CheckForceUpdate();
+                FirebaseRemoteConfig.DefaultInstance.ActivateAsync().ContinueWithOnMainThread(activateTask =>
+                {
+                    UnityEngine.Debug.Log(string.Format("Remote data loaded and ready (last fetch time {0}).", info.FetchTime));
+                    CheckForceUpdate();
+                });
                 break;
             case LastFetchStatus.Failure:
                 switch (info.LastFetchFailureReason)
@@ -136,6 +138,7 @@ public class AppVersionChecker : MonoBehaviour
                         UnityEngine.Debug.Log("Fetch throttled until " + info.ThrottledEndTime);
                         break;
                 }
+                if (initialCheck) ShowNoInternetObject();
                 break;
             case LastFetchStatus.Pending:
                 UnityEngine.Debug.Log("Latest Fetch call still pending.");
