@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using Aquifer.Flow;
 using Aquifer.Flow.UI;
 using Cinemachine;
@@ -175,13 +176,13 @@ namespace Aquifer.AnimationCapture
                     foreach (KeyValuePair<string, float> kvp in currentBlendShapes.Value) {
                         if (lastValues.ContainsKey(kvp.Key)) {
                             lastValues[kvp.Key] = kvp.Value;
-                            // Row format is key,value,time; values use ToString with the current
+                            // Row format is key,value,time; values use ToString with the invariant
                             // culture.
-                            streamWriter.Write(kvp.Key + "," + kvp.Value.ToString() + "," + tempTime.ToString() + "\n");
+                            streamWriter.Write(kvp.Key + "," + kvp.Value.ToString(CultureInfo.InvariantCulture) + "," + tempTime.ToString(CultureInfo.InvariantCulture) + "\n");
                         }
                         else {
                             lastValues.Add(kvp.Key, kvp.Value);
-                            streamWriter.Write(kvp.Key + "," + kvp.Value.ToString() + "," + tempTime.ToString() + "\n");
+                            streamWriter.Write(kvp.Key + "," + kvp.Value.ToString(CultureInfo.InvariantCulture) + "," + tempTime.ToString(CultureInfo.InvariantCulture) + "\n");
                         }
                     }
                     if (captureRotation.RuntimeValue) {
@@ -191,9 +192,9 @@ namespace Aquifer.AnimationCapture
                         Quaternion twist = FaceRigController.Instance.GetLocalTwistRotation(head);
                         // Row format is localRotation,part,x,y,z,w,time; the space after the x
                         // value's comma is part of the written text.
-                        streamWriter.Write("localRotation,head," + head.x.ToString() + ", " + head.y.ToString() + "," + head.z.ToString() + "," + head.w.ToString() + "," + tempTime.ToString() + "\n");
-                        streamWriter.Write("localRotation,neck," + neck.x.ToString() + ", " + neck.y.ToString() + "," + neck.z.ToString() + "," + neck.w.ToString() + "," + tempTime.ToString() + "\n");
-                        streamWriter.Write("localRotation,twist," + twist.x.ToString() + ", " + twist.y.ToString() + "," + twist.z.ToString() + "," + twist.w.ToString() + "," + tempTime.ToString() + "\n");
+                        streamWriter.Write("localRotation,head," + head.x.ToString(CultureInfo.InvariantCulture) + ", " + head.y.ToString(CultureInfo.InvariantCulture) + "," + head.z.ToString(CultureInfo.InvariantCulture) + "," + head.w.ToString(CultureInfo.InvariantCulture) + "," + tempTime.ToString(CultureInfo.InvariantCulture) + "\n");
+                        streamWriter.Write("localRotation,neck," + neck.x.ToString(CultureInfo.InvariantCulture) + ", " + neck.y.ToString(CultureInfo.InvariantCulture) + "," + neck.z.ToString(CultureInfo.InvariantCulture) + "," + neck.w.ToString(CultureInfo.InvariantCulture) + "," + tempTime.ToString(CultureInfo.InvariantCulture) + "\n");
+                        streamWriter.Write("localRotation,twist," + twist.x.ToString(CultureInfo.InvariantCulture) + ", " + twist.y.ToString(CultureInfo.InvariantCulture) + "," + twist.z.ToString(CultureInfo.InvariantCulture) + "," + twist.w.ToString(CultureInfo.InvariantCulture) + "," + tempTime.ToString(CultureInfo.InvariantCulture) + "\n");
                     }
                 }
             }
