@@ -111,6 +111,19 @@ namespace Aquifer.AnimationCapture
         /// Peek throws on an empty queue, so read this only when processing.Count &gt; 0.
         /// </summary>
         private DeepMotionVideoJob currentJob => processing.Peek();
+
+        /// <summary>
+        /// Drops the job at the front of the queue without an output and returns to idle.
+        /// </summary>
+        private static void FailCurrentJob(DeepMotionClient client)
+        {
+            if (client.processing.Count > 0)
+            {
+                client.processing.Dequeue();
+            }
+            client.currentAPIRequest = null;
+            client.currentAPIType = APIRequestType.None;
+        }
         
         /// <summary>
         /// The model list is fetched only once; after that, a reauth goes straight back to idle.
@@ -211,6 +224,13 @@ namespace Aquifer.AnimationCapture
 
         private static void HandlerUploadVideoPut(DeepMotionClient client, UnityWebRequest req)
         {
+            if (client.availableModelDatas == null || client.availableModelDatas.Count == 0)
+            {
+                Debug.LogError("No model available to process the video with");
+                FailCurrentJob(client);
+                return;
+            }
+
             var dict = new Dictionary<string, object>();
             dict.Add("url", client.currentJob.VideoUrl);
             dict.Add("processor", "video2anim");
@@ -261,10 +281,10 @@ namespace Aquifer.AnimationCapture
 
             client.lastStatusCheckTime = Time.unscaledTime;
             var responses = JsonConvert.DeserializeObject<JobStatusResponse>(req.downloadHandler.text);
-            if (responses.count == 0)
+            if (responses.count == 0 || responses.status == null || responses.status.Count == 0)
             {
                 Debug.LogError("Nothing in response for job status poll");
-                client.currentAPIType = APIRequestType.None;
+                FailCurrentJob(client);
                 return;
             }
 
@@ -282,7 +302,7 @@ namespace Aquifer.AnimationCapture
             else if (response.status == "FAILURE")
             {
                 Debug.LogError("(FAILURE) Failed to process job, Exception: " + response.details.exc_message[0]);
-                client.currentAPIType = APIRequestType.None;
+                FailCurrentJob(client);
                 return;
             }
             else if (response.status == "RETRY")
@@ -311,7 +331,7 @@ namespace Aquifer.AnimationCapture
             if (response.count == 0)
             {
                 Debug.LogError("Nothing in response for job download");
-                client.currentAPIType = APIRequestType.None;
+                FailCurrentJob(client);
                 return;
             }
             
@@ -339,7 +359,7 @@ namespace Aquifer.AnimationCapture
             if (string.IsNullOrEmpty(animationFileUrl))
             {
                 Debug.LogError("Recieved a completed job without an glb file");
-                client.currentAPIType = APIRequestType.None;
+                FailCurrentJob(client);
                 return;
             }
             
@@ -386,6 +406,21 @@ namespace Aquifer.AnimationCapture
                 return;
             }
 
+            if (!string.IsNullOrEmpty(currentAPIRequest.error))
+            {
+                Debug.LogError($"{currentAPIType} request failed: {currentAPIRequest.error}");
+                if (currentAPIType >= APIRequestType.UploadVideo)
+                {
+                    FailCurrentJob(this);
+                }
+                else
+                {
+                    currentAPIType = APIRequestType.None;
+                    currentAPIRequest = null;
+                }
+                return;
+            }
+
             responseHandlers[currentAPIType](this, currentAPIRequest);
         }
 
@@ -420,7 +455,7 @@ namespace Aquifer.AnimationCapture
 
         /// <summary>
         /// Waits for the client to go idle, then queues the job and polls every 10 ms until it has
-        /// an output path. If the job fails, OutputPath stays empty and this never completes.
+        /// an output path. If the job fails, it is dropped from the queue and this returns null.
         /// </summary>
         public async Task<string> ProcessVideo(DeepMotionVideoJob videoJob)
         {
@@ -431,7 +466,7 @@ namespace Aquifer.AnimationCapture
 
             videoJob.Progress = 0;
             processing.Enqueue(videoJob);
-            while (!videoJob.IsDone)
+            while (!videoJob.IsDone && processing.Contains(videoJob))
             {
                 await Task.Delay(10);
             }
