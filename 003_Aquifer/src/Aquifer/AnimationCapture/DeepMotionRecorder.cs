@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -146,6 +147,15 @@ namespace Aquifer.AnimationCapture
                 yield return new WaitForSeconds(0.5f);
             }
 
+            if (processVideo.IsFaulted || processVideo.IsCanceled || string.IsNullOrEmpty(processVideo.Result))
+            {
+                Debug.LogError("Deep motion processing failed: " + processVideo.Exception);
+                curTrackObject.IsBusy = false;
+                curTrackObject.ShowProgressBar = false;
+                RecorderState = AnimationRecorderState.Finished;
+                yield break;
+            }
+
             string resultAnimPath = processVideo.Result;
 
             var settings = new ImportSettings
@@ -183,8 +193,8 @@ namespace Aquifer.AnimationCapture
                 {
                     outFile.Write(
                         shapeNames[i] + "," +
-                        rend.GetBlendShapeWeight(i) + "," +
-                        t + "\n");
+                        rend.GetBlendShapeWeight(i).ToString(CultureInfo.InvariantCulture) + "," +
+                        t.ToString(CultureInfo.InvariantCulture) + "\n");
                 }
             }
             outFile.Flush();
