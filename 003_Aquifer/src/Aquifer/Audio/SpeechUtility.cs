@@ -59,25 +59,29 @@ namespace Aquifer.Audio
                     clip.GetData(info, 0);
                     inputs[currentIndex] = (inputs[currentIndex].Item1, info);
 
-                    int totalSamples = 0;
                     foreach ((string, float[]) taskValue in inputs)
                     {
                         if (taskValue.Item2 == null) { return; } //Abort
-                        totalSamples += taskValue.Item2.Length;
                     }
-                    AudioClip stitchedClip = AudioClip.Create("ttsResult", totalSamples, 1, 44100, false);
-                    totalSamples = 0;
-                    foreach ((string, float[]) taskValue in inputs)
-                    {
-                        stitchedClip.SetData(taskValue.Item2, totalSamples);
-                        totalSamples += taskValue.Item2.Length;
-                    }
-
-                    var stitchedClipPath = Application.temporaryCachePath + "/TTS-composite_" + UnityEngine.Random.Range(0, int.MaxValue) + ".wav";
-                    SaveWave.Save(Path.GetFileName(stitchedClipPath), stitchedClip, Path.GetDirectoryName(stitchedClipPath));
-                    finalCallback.Invoke(stitchedClipPath);
+                    StitchAudio(inputs, finalCallback);
                 }
             }
+        }
+
+        private static void StitchAudio(List<(string, float[])> inputs, Action<string> finalCallback)
+        {
+            int totalSamples = 0;
+            foreach ((string, float[]) taskValue in inputs) { totalSamples += taskValue.Item2.Length; }
+            AudioClip stitchedClip = AudioClip.Create("ttsResult", totalSamples, 1, 44100, false);
+            totalSamples = 0;
+            foreach ((string, float[]) taskValue in inputs)
+            {
+                stitchedClip.SetData(taskValue.Item2, totalSamples);
+                totalSamples += taskValue.Item2.Length;
+            }
+            var stitchedClipPath = Application.temporaryCachePath + "/TTS-composite_" + UnityEngine.Random.Range(0, int.MaxValue) + ".wav";
+            SaveWave.Save(Path.GetFileName(stitchedClipPath), stitchedClip, Path.GetDirectoryName(stitchedClipPath));
+            finalCallback?.Invoke(stitchedClipPath);
         }
 
         public static void GenerateTextToSpeech(ResembleAIClient.ResembleVoice voiceToUse, string ttsMessage, float timeout = 60, int retryCount = 1, Action<string> callback = null)
@@ -126,6 +130,11 @@ namespace Aquifer.Audio
             {
                 //Short circut in the case a chunk artifact wasn't injected
                 Singleton<ResembleAIClient>.Instance.GenerateTextToSpeech(voiceToUse, ttsMessage, timeout, retryCount, callback);
+                return;
+            }
+            if (ttsInputs.TrueForAll(x => x.Item2 != null))
+            {
+                StitchAudio(ttsInputs, callback);
                 return;
             }
             for (int i = 0; i < ttsInputs.Count; i++)
