@@ -29,6 +29,13 @@ namespace Aquifer.BelvoLio.Mobile.UI
             _scaledPreferredSize = new Vector2(_originalPreferredSize.x * scalePercentage.x, _originalPreferredSize.y * scalePercentage.y);
         }
 
+        private void OnDisable()
+        {
+            _layoutElement.DOKill();
+            _layoutElement.preferredWidth = _originalPreferredSize.x;
+            _layoutElement.preferredHeight = _originalPreferredSize.y;
+        }
+
         public void OnPointerEnter(PointerEventData eventData)
         {
             _layoutElement.DOPreferredSize(_scaledPreferredSize, 0.2f);
