@@ -51,7 +51,7 @@ namespace Aquifer.BelvoLio.Poser
             var rotationDirection = Vector3.Dot(jobTransforms.CharacterBase.Value.GetRotation(stream) * Vector3.right, headUpVectorPlanePoint) > 0f ? 1f : -1f;
             
             var jobRotation = Quaternion.AngleAxis(rotationDirection * Mathf.Abs(signedUpAngle * characterConfig.ShoulderCounterrotationMultiplier),
-                Vector3.Cross(jobTransforms.CharacterBase.Value.GetRotation(stream) * Vector3.up, headUpVectorPlanePoint));
+                jobTransforms.CharacterBase.Value.GetRotation(stream) * Vector3.back);
 
             // Negating y and w mirrors the rotation across the character's YZ plane, making the
             // right arm swing opposite to the left.
@@ -121,11 +121,15 @@ namespace Aquifer.BelvoLio.Poser
         }
 
         /// <summary>
-        /// This one has no Has* guards and reads head and shoulder handles even when they were
-        /// never bound; the caller's flag alone controls it.
+        /// Needs the head and both shoulders and the caller's flag.
         /// </summary>
         private void ProcessBigHeadArmSpacing(AnimationStream stream, AnimationHumanStream humanStream)
         {
+            if (!jobTransforms.HasHead || !jobTransforms.HasLeftShoulder || !jobTransforms.HasRightShoulder)
+            {
+                return;
+            }
+
             if (!shouldDoMinimumArmHeadSpacing)
             {
                 return;
