@@ -101,9 +101,9 @@ namespace Aquifer.BelvoLio.Poser
                 float totalChildrensDuration = 0;
                 float adjacentBlendDurations = 0;
                 foreach (SmartAnimationDataSpan child in Children) {
-                    totalChildrensDuration += child.GetMinimumDuration(parentSmartAnim);
+                    totalChildrensDuration += Mathf.Max(child.GetMinimumDuration(parentSmartAnim), 0);
                     if (child.Mode == DataMode.Blend) {
-                        adjacentBlendDurations += child.GetMinimumDuration(parentSmartAnim);
+                        adjacentBlendDurations += Mathf.Max(child.GetMinimumDuration(parentSmartAnim), 0);
                     }
                     else {
                         adjacentBlendDurations = 0;
@@ -151,6 +151,9 @@ namespace Aquifer.BelvoLio.Poser
                         }
 
                         totalDuration -= adjacentBlendDurations;
+                        if (!Children.Any(x => x.LoopCountFactor > 0)) {
+                            loopCount = Children.Count(x => x.Mode != DataMode.Blend);
+                        }
                     }
 
                     if (parentSmartAnim?.Blackboard != null) {
@@ -250,7 +253,7 @@ namespace Aquifer.BelvoLio.Poser
                     }
 
                     // if the last in our list is "Blend", trim it off since we can't "see" it
-                    while (spansToResolve[spansToResolve.Count - 1].Mode == DataMode.Blend) {
+                    while (spansToResolve.Count > 0 && spansToResolve[spansToResolve.Count - 1].Mode == DataMode.Blend) {
                         spansToResolve.RemoveAt(spansToResolve.Count - 1);
                     }
 
@@ -262,7 +265,7 @@ namespace Aquifer.BelvoLio.Poser
                     // First, get the total minimum duration required for all of the spans
                     float totalMinimumDuration = 0;
                     foreach (var child in spansToResolve) {
-                        totalMinimumDuration += child.GetMinimumDuration(parentSmartAnim);
+                        totalMinimumDuration += Mathf.Max(child.GetMinimumDuration(parentSmartAnim), 0);
                     }
 
                     // If the minimum duration requirement is greater than the available space
@@ -287,7 +290,7 @@ namespace Aquifer.BelvoLio.Poser
                         float duration2 = 0;
 
                         if (scaleUp) {
-                            duration2 = child.GetMinimumDuration(parentSmartAnim) * scaleFactor;
+                            duration2 = Mathf.Max(child.GetMinimumDuration(parentSmartAnim), 0) * scaleFactor;
                         }
                         else {
                             //Since we have room, we'll use our base duration
