@@ -34,6 +34,7 @@ namespace Aquifer.BelvoLio
         /// Each entry uses only the fields for its SwapMode; the fields of the other mode are
         /// ignored.
         /// </summary>
+        [System.Serializable]
         public class RenderQualityConfig
         {
             public enum Mode
