@@ -34,7 +34,7 @@ namespace Aquifer.BelvoLio.Studio
         /// Resets the table when the runtime loads, before any scene, so the tables cannot carry
         /// over between play sessions.
         /// </summary>
-        [RuntimeInitializeOnLoadMethod]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Initialize()
         {
             backgroundTasks = new Dictionary<string, BgTask>();
