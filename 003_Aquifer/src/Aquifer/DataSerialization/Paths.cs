@@ -94,7 +94,7 @@ namespace Aquifer.DataSerialization
             {
                 string temppath = Path.Combine(GetSaveFolderPath(), files[j].Name);
                 // Any png is renamed to the save id, so several pngs overwrite the same target and
-                // File.Copy throws on the second.
+                // the last one copied is kept.
                 if (files[j].Extension == ".png")
                 {
                     temppath = Path.Combine(GetSaveFolderPath(), SaveLoad.LoadedData.id + ".png");
@@ -103,7 +103,7 @@ namespace Aquifer.DataSerialization
                 // under GetSaveName.
                 if (files[j].Extension != RenderSaveExt)
                 {
-                    File.Copy(files[j].FullName, temppath);
+                    File.Copy(files[j].FullName, temppath, true);
                 }
             }
         }
