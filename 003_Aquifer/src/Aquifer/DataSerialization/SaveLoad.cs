@@ -21,7 +21,8 @@ namespace Aquifer.DataSerialization
         public static FlowSaveData LoadedData;
         public static string lastSavePath; // Used in testing
         /// <summary>
-        /// Set from the loaded save's name in LoadUserData. WriteSaveFile compares it with the
+        /// Set from the loaded save's name in LoadUserData, and to the written name after each
+        /// non-temp WriteSaveFile. WriteSaveFile compares it with the
         /// outgoing saveName to detect a rename. If it is still null when the save folder already
         /// exists, that comparison throws.
         /// </summary>
@@ -174,6 +175,7 @@ namespace Aquifer.DataSerialization
 
                 }
                 savePath = Paths.GetSavePath();
+                oldSaveName = data.saveName;
             }
             else
             {
