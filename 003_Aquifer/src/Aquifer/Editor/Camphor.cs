@@ -34,6 +34,11 @@ namespace Aquifer.Editor
         /// </summary>
         public void Cleanup()
         {
+            if (Graph.IsValid())
+            {
+                Graph.Destroy();
+            }
+
             if (LoadedCharacter != null)
             {
                 DestroyImmediate(LoadedCharacter.gameObject);
@@ -57,6 +62,11 @@ namespace Aquifer.Editor
             if (!IsConfigured)
             {
                 return;
+            }
+
+            if (Graph.IsValid())
+            {
+                Graph.Destroy();
             }
 
             Graph = PlayableGraph.Create("AquiferPlayableGraph");
