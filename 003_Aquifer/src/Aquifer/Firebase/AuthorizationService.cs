@@ -164,9 +164,9 @@ namespace Aquifer.Firebase
         {
             Debug.Log("Loading config from: " + path);
             // Resources.Load takes paths without extension, so ".json" is stripped; a missing
-            // asset makes targetFile null and text throws.
+            // asset makes targetFile null and an empty string is returned.
             TextAsset targetFile = Resources.Load<TextAsset>(path.Replace(".json", ""));
-            return targetFile.text;
+            return targetFile != null ? targetFile.text : "";
         }
 
         public async Task ReauthenticateAsync(string email, string password)
