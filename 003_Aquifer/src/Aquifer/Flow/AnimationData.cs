@@ -139,9 +139,10 @@ namespace Aquifer.Flow
                         }
                     }
 
-                    // Add throws if two subpose entries resolve to the same part, or if both find
-                    // no subpose and use -1.
-                    result.Add(keepPart, promptStr);
+                    // Two subpose entries may resolve to the same part, or both find no subpose
+                    // and use -1; the first one is kept.
+                    if (!result.ContainsKey(keepPart))
+                        result.Add(keepPart, promptStr);
                 }
             }
             return result;
