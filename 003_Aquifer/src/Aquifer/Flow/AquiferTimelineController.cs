@@ -1490,7 +1490,8 @@ public class AquiferTimelineController : Singleton<AquiferTimelineController> {
             // While recording, the timeline grows by 10 s each time the playhead reaches the end,
             // so a recording is never clipped.
             if (m_PlayheadTime >= TimelineLength) {
-                SetTimelineLength(TimelineLength + 10);
+                m_TimelineLength = TimelineLength + 10;
+                OnTimelengthChange?.Invoke();
             }
 
             if (isDesktop) {
