@@ -70,7 +70,7 @@ namespace Aquifer.Flow
 
             Singleton<CameraMgr>.Instance.PlaceStageCamera(locator);
 
-            if(!render)
+            if(!render && LoadedCharacters.Count > 0)
             {
                 var firstChar = LoadedCharacters[0];
             }
@@ -221,6 +221,8 @@ namespace Aquifer.Flow
             foreach (CharacterLocation chaLoc in LoadedFlowData.selectedCharacterLocations)
             {
                 LoadCharacter(chaLoc);
+                if (chaLoc.character == null)
+                    continue;
 
                 // A character with no default mood falls back to its first mood; with no moods,
                 // the default stays null.
@@ -271,10 +273,13 @@ namespace Aquifer.Flow
         private void SetupCameras(bool render = false)
         {
             Singleton<CameraMgr>.Instance.CameraAssets.Clear();
-            // The stage is always added, while characters are added only when they carry camera
-            // data.
-            LoadedStage.CreateCameras(LoadedFlowData);
-            Singleton<CameraMgr>.Instance.CameraAssets.Add(LoadedStage);
+            // The stage is added whenever the flow has one, while characters are added only when
+            // they carry camera data.
+            if (LoadedStage != null)
+            {
+                LoadedStage.CreateCameras(LoadedFlowData);
+                Singleton<CameraMgr>.Instance.CameraAssets.Add(LoadedStage);
+            }
             foreach(var character in LoadedCharacters)
             {
                 // only create for characters that have cameras setup
@@ -347,7 +352,9 @@ namespace Aquifer.Flow
 
             // Making the stage scene active makes its lighting and render settings apply, which is
             // why the skybox is set afterwards.
-            SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneName));
+            var stageScene = SceneManager.GetSceneByName(SceneName);
+            if (stageScene.IsValid() && stageScene.isLoaded)
+                SceneManager.SetActiveScene(stageScene);
             RenderSettings.skybox = LoadedStageData.skybox;
         }
 
