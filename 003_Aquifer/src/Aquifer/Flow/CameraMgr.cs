@@ -686,7 +686,7 @@ namespace Aquifer.Flow
         public void ReleaseVideoPlayer()
         {
             currentVideoPreview = null;
-            movieCamera.targetTexture = currentAspect.RenderTexture;
+            SetDisplayTexture(currentAspect.RenderTexture);
             movieCamera.gameObject.SetActive(true);
         }
 
