@@ -38,7 +38,7 @@ namespace Aquifer.Flow
             // Waypoints are copied into a fresh path object that Cleanup destroys with the
             // controller.
             path.m_Waypoints = cameraData.waypoints.ToArray();
-            trackedDolly.m_Path = cameraData.path;
+            trackedDolly.m_Path = path;
         }
 
         public override void UpdateCamera(float targetTime)
