@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -93,9 +94,8 @@ namespace Aquifer.Flow
                 if (EventSystem.current.IsPointerOverGameObject())
                 {
                     IsOverUI = true;
-                    // The UI target is the EventSystem's selected object, which may be null if the
-                    // element under the pointer is not selectable.
-                    UIGameObject = EventSystem.current.currentSelectedGameObject;
+                    // The UI target is the topmost UI object raycast under the pointer.
+                    UIGameObject = PressedUIObject(Input.mousePosition);
                 }
 
                 if(OnBeginTouch != null)
@@ -183,13 +183,14 @@ namespace Aquifer.Flow
                         if (EventSystem.current.IsPointerOverGameObject(Input.GetTouch(0).fingerId))
                         {
                             IsOverUI = true;
-                            UIGameObject = EventSystem.current.currentSelectedGameObject;
+                            UIGameObject = PressedUIObject(targetTouch.position);
                         }
                    
                         if(OnBeginTouch != null)
                             OnBeginTouch.Invoke(touchBeginPosition);
                         break;
                     case TouchPhase.Moved:
+                    case TouchPhase.Stationary:
                         //move logic
                         touchEndPosition = targetTouch.position;
                         if (IsTouching)
@@ -211,8 +212,7 @@ namespace Aquifer.Flow
                             }
                             else if (IsOverUI)
                             {
-                                // Only reached on Moved frames with zero delta; a finger reported
-                                // as Stationary never triggers a long press here.
+                                // Reached on Stationary frames or Moved frames with zero delta.
                                 if (Time.time - touchBeginTime> maxTapDuration)
                                 {
                                     if(OnLongPressUI != null)
@@ -255,17 +255,25 @@ namespace Aquifer.Flow
             {
                 if (IsTouching)
                 {
-                    // IsOverUI and UIGameObject are left set here; the next Began overwrites them
-                    // only when over UI.
+                    // IsOverUI and UIGameObject are cleared here along with the touch state.
                     if(OnEndTouch != null) 
                         OnEndTouch.Invoke(touchEndPosition);
                     IsTouching = false;
+                    IsOverUI = false;
+                    UIGameObject = null;
                    
                 }
             }
         }
         
-        
+        private GameObject PressedUIObject(Vector2 position)
+        {
+            PointerEventData data = new PointerEventData(EventSystem.current);
+            data.position = position;
+            List<RaycastResult> results = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(data, results);
+            return results.Count > 0 ? results[0].gameObject : null;
+        }
 
     }
 }
