@@ -95,6 +95,10 @@ namespace Aquifer.Flow.Playables
         public override void DeactivateClip(int clipIndex)
         {
             audioMixerPlayable.SetInputWeight(clipIndex, 0.0f);
+            if (activeClipIndex == clipIndex)
+            {
+                activeClipIndex = -1;
+            }
         }
     }
 }
