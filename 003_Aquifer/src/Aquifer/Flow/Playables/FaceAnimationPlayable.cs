@@ -152,9 +152,9 @@ namespace Aquifer.Flow.Playables
                                 // same entries.
                                 faceData.blendShapeHandles[f++] =
                                     anim.BindStreamProperty(character.Renderer.transform, runtimeFace.type, runtimeFace.propertyName);
-                                // The weight array is indexed by j here, not f, so it can only
-                                // hold entries whose j is below blendShapeCount.
-                                faceData.blendShapeWeights[j] = 0f;
+                                // The weight array uses the same packed slot as the handle just
+                                // bound.
+                                faceData.blendShapeWeights[f - 1] = 0f;
                             }
                         }
 
@@ -197,7 +197,7 @@ namespace Aquifer.Flow.Playables
             if (skinnedMeshBlendShapeCount > 0)
             {
                 // The idle face takes the last mixer input; if the mesh has no blendshapes this
-                // stays -1 and PrepareFrame still sets weights and clip time with that index.
+                // stays -1 and PrepareFrame skips the idle blend.
                 idleFaceGraphIndex = animMixerPlayable.GetInputCount() - 1;
 
                 if (!blendShapeHandles.IsCreated)
@@ -298,8 +298,11 @@ namespace Aquifer.Flow.Playables
             {
                 if (emoteClips == null || emoteClips.Count < 1)
                 {
-                    animMixerPlayable.SetInputWeight(idleFaceGraphIndex, 1f);
-                    SetClipTime(idleFaceGraphIndex, curTime, scaleBy: 1f, currentEmote: null);
+                    if (idleFaceGraphIndex >= 0)
+                    {
+                        animMixerPlayable.SetInputWeight(idleFaceGraphIndex, 1f);
+                        SetClipTime(idleFaceGraphIndex, curTime, scaleBy: 1f, currentEmote: null);
+                    }
                     return;
                 }
             }
@@ -392,7 +395,7 @@ namespace Aquifer.Flow.Playables
                                 else
                                 {
                                     //After loop
-                                    timeToUse = emoteClipTrackTimeLength + (overrideClipTime - emoteClipEnd);
+                                    timeToUse = emoteClipTrackTimeLength + (overrideClipTime - emoteClipLength);
                                 }
                                 
                                 // Keeps the sampled time inside the animation clip; very small
@@ -499,8 +502,11 @@ namespace Aquifer.Flow.Playables
             // The idle face takes whatever weight the face clips leave; for example one clip
             // blending out at 0.3 leaves 0.7 for idle.
             var idleClipWeight = 1 - blendWeightSum;
-            animMixerPlayable.SetInputWeight(idleFaceGraphIndex, idleClipWeight);
-            SetClipTime(idleFaceGraphIndex, curTime, scaleBy: 1f, currentEmote: emoteWithFace);
+            if (idleFaceGraphIndex >= 0)
+            {
+                animMixerPlayable.SetInputWeight(idleFaceGraphIndex, idleClipWeight);
+                SetClipTime(idleFaceGraphIndex, curTime, scaleBy: 1f, currentEmote: emoteWithFace);
+            }
 
 
             ///Check for override
@@ -700,7 +706,7 @@ namespace Aquifer.Flow.Playables
 
                 if (skinnedMeshBlendShapeCount.HasValue)
                 {
-                    for (int j = 0; j < skinnedMeshBlendShapeCount; j++)
+                    for (int j = 0; j < skinnedMeshBlendShapeCount && j < job.blendShapeWeights.Length; j++)
                     {
                         // The whole-mesh pass starts each shape at zero, so only mood curves can
                         // raise it here, and the mask multiplies that zero.
@@ -929,19 +935,19 @@ namespace Aquifer.Flow.Playables
                 return value;
             }
 
-            // Within 0.1 seconds of the last snap the incoming value is kept unchanged, which
-            // limits how often faces switch.
-            if (clipTime - lastSnapTime < 0.1f)
-            {
-                return value;
-            }
-
             // A clip time earlier than the last snap means the timeline jumped back, so the snap
             // state restarts.
             if (clipTime < lastSnapTime)
             {
                 blendOutFace = null;
                 lastSnapTime = 0f;
+            }
+
+            // Within 0.1 seconds of the last snap the incoming value is kept unchanged, which
+            // limits how often faces switch.
+            if (clipTime - lastSnapTime < 0.1f)
+            {
+                return value;
             }
 
             var modifiedValue = value;
