@@ -16,7 +16,7 @@ namespace Aquifer.Flow.Playables {
 		private Character curCharacter;
 
 		public override void OnGraphStop (Playable playable) {
-			anim.Stop (curClip.name);
+			if (curClip != null) anim.Stop (curClip.name); else anim.Stop ();
 		}
 
 		public void Initialize (Character character, int animLayer, List<FlowTrackData> animData) {
