@@ -172,7 +172,7 @@ namespace Aquifer.Flow.Playables {
 				if(curTime >= anim.StartTime - anim.blendInTime)
 				{
 					float time = anim.Clip.length;
-					float timeStep = Mathf.Clamp((curTime - anim.StartTime) / time, 0.0f, time);
+					float timeStep = Mathf.Clamp(curTime - anim.StartTime, 0.0f, time);
 					// Entries left as Playable.Null are skipped.
 					if(animationPlayables[i].IsValid())
 					{
