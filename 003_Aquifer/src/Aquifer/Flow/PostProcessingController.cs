@@ -529,7 +529,7 @@ namespace Aquifer.Flow
                 selectedCameraTrack = TimelineTrack.selectedTracks[0];
             }
 
-            TrackObject headClip = selectedCameraTrack.GetTrackObjectAtPlayHead();
+            TrackObject headClip = selectedCameraTrack != null ? selectedCameraTrack.GetTrackObjectAtPlayHead() : null;
 
             if (selectedClip != null)
             {
@@ -616,7 +616,7 @@ namespace Aquifer.Flow
             {
                 selectedCameraTrack = TimelineTrack.selectedTracks[0];
             }
-            TrackObject headClip = selectedCameraTrack.GetTrackObjectAtPlayHead();
+            TrackObject headClip = selectedCameraTrack != null ? selectedCameraTrack.GetTrackObjectAtPlayHead() : null;
            
             TrackObject selectedClip = null;
             if(TimelineTrack.selectedTrackObjects.Count!= 0)
@@ -669,7 +669,7 @@ namespace Aquifer.Flow
             {
                 selectedCameraTrack = TimelineTrack.selectedTracks[0];
             }
-            TrackObject headClip = selectedCameraTrack.GetTrackObjectAtPlayHead();
+            TrackObject headClip = selectedCameraTrack != null ? selectedCameraTrack.GetTrackObjectAtPlayHead() : null;
 
             if (selectedClip != null) {
                 CameraData cameraData = selectedClip.GetDataObj() as CameraData;
@@ -962,7 +962,7 @@ namespace Aquifer.Flow
                 Vector3 worldBalloonPosition = BalloonTextLoader.Instance.GetTextPosition();
                 Vector3 screenPosition = mainCamera.WorldToScreenPoint(worldBalloonPosition);
                 // The balloon counts only if it lies within 50 pixels above or below the screen.
-                if ((Vector3.Dot(worldBalloonPosition, mainCamera.transform.forward) > 0) && (screenPosition.y > -50) && (screenPosition.y < (mainCamera.pixelHeight + 50)))
+                if ((Vector3.Dot(worldBalloonPosition - mainCamera.transform.position, mainCamera.transform.forward) > 0) && (screenPosition.y > -50) && (screenPosition.y < (mainCamera.pixelHeight + 50)))
                 {
                     float curBoundsDistance = Vector3.Distance(mainCamera.transform.position, worldBalloonPosition);
                     distance += curBoundsDistance;
