@@ -207,6 +207,7 @@ namespace Aquifer.Flow.UI
 					if (path == null)
 					{
 						Debug.Log("Operation cancelled");
+						trackObject.Delete(false);
 					}
 					else
 					{
@@ -283,6 +284,7 @@ namespace Aquifer.Flow.UI
 					if (path == null)
 					{
 						Debug.Log("Operation cancelled");	
+						trackObject.Delete(false);
 					}
 					else
 					{
@@ -755,8 +757,15 @@ namespace Aquifer.Flow.UI
 		
 		newItem = true;
 		
-		var rectTX = new Rect(0, 0, data.audioWaveform.width, data.audioWaveform.height);
-		trackObject.GetTrackIcon().sprite = Sprite.Create(data.audioWaveform, rectTX, new Vector2(0.5f, 0.5f));
+		if (data.audioClip == null)
+		{
+			yield break;
+		}
+		if (data.audioWaveform != null)
+		{
+			var rectTX = new Rect(0, 0, data.audioWaveform.width, data.audioWaveform.height);
+			trackObject.GetTrackIcon().sprite = Sprite.Create(data.audioWaveform, rectTX, new Vector2(0.5f, 0.5f));
+		}
 		if (AquiferTimelineController.Instance.TimelineLength < trackObject.Data.startTime + data.audioClip.length)
 		{
 			AquiferTimelineController.Instance.SetTimelineLength(trackObject.Data.startTime +  data.audioClip.length + 1.0f);
