@@ -371,6 +371,7 @@ namespace Aquifer.Flow.UI
                             if(insertStart - newAnimMin >= .5f)
                             {
                                 newAnimMax = insertStart;
+                                high = TrackObject.TimeToHandleConversion(insertStart);
                             }
                             else
                             {
