@@ -73,8 +73,8 @@ namespace Aquifer.Flow.UI
         /// </summary>
         protected void CategorizeAnimations()
         {
-            // Rebuilt on each timeline load; categories are cleared first, but menuItems,
-            // CategoryMenus and CategoryButtons are only added to.
+            // Rebuilt on each timeline load; the previous menus and their lists are cleared first.
+            RemoveBodyMenus();
             List<AnimationData> animationList = characterTracksController.TrackCharacter.AnimData;
             List<int> filters = FlowUIManager.Instance.FilterConfig.BodyAnimationFilterTags;
             animationDataCategories.Clear();
@@ -126,8 +126,11 @@ namespace Aquifer.Flow.UI
             }
             else
             {
+                int categoryIndex = 0;
                 foreach (int tagID in filters)
                 {
+                    if (!characterTracksController.TrackCharacter.AnimData.Exists(x => x.Tags.Contains(tagID)))
+                        continue;
                     GameObject category = Instantiate(categoryMenuPrefab, contentMenu);
                     GameObject categoryButton = Instantiate(categoryButtonPrefab, CategoryButtonTransform);
 
@@ -138,16 +141,16 @@ namespace Aquifer.Flow.UI
                     CategoryMenus.Add(category);
                     CategoryButtons.Add(categoryButton);
 
-                    // A copy of the loop variable, so each button's lambda keeps its own tag.
-                    int closureIndex = tagID;
+                    // A copy of the category index, so each button's lambda keeps its own category.
+                    int closureIndex = categoryIndex;
                     categoryButton.GetComponent<Button>().onClick.AddListener(() => SpotlightCategory(closureIndex));
                     category.GetComponentInChildren<Button>(true).onClick.AddListener(() => ShowAllCategories());
 
                     GameObject newMenu = category.GetComponentInChildren<HorizontalLayoutGroup>().gameObject;
-                    // The tag ID is used directly as the index into animationDataCategories and
-                    // into SpotlightCategory. This matches positions only when the tags are 0..n-1
-                    // and none of them is empty.
-                    createMenuItems(animationDataCategories[tagID], newMenu.transform as RectTransform, tagID);
+                    // The category index counts only tags that added a category, matching the
+                    // positions in animationDataCategories and SpotlightCategory.
+                    createMenuItems(animationDataCategories[categoryIndex], newMenu.transform as RectTransform, categoryIndex);
+                    categoryIndex++;
                 }
             }
         }
@@ -311,6 +314,11 @@ namespace Aquifer.Flow.UI
             {
                 Destroy(CategoryButtons[i]);
             }
+
+            CategoryMenus.Clear();
+            CategoryButtons.Clear();
+            menuItems.Clear();
+            currentMenuIndex = Vector2.zero;
         }
 
         /// <summary>
