@@ -967,6 +967,7 @@ namespace Aquifer.Flow.UI
         private void BackToEditState()
         {
             createdPresetTrackObj = false;
+            CreatingTrackObj = IsRecording = startedCamFlow = false;
             Singleton<CameraMgr>.Instance.TransitionToFlow();
             CameraRecorder.OnRecordingStart -= OnRecordStartHandler;
             FlowUIManager.EnableStateChange = true;
