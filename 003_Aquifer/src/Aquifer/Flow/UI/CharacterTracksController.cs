@@ -81,17 +81,17 @@ namespace Aquifer.Flow.UI
             else
             {
                 // Record the original position for later instantiations
-                ogBodyTrackPos = bodyAnimTrack.transform.position;
+                ogBodyTrackPos = ogBodyTrackPos ?? bodyAnimTrack.transform.position;
                 // The body track takes the look track's slot and its original position is saved
                 // first, so a later Initialize with a look track can move it back.
                 bodyAnimTrack.transform.position = lookTrack.transform.position;
-                ogBodyTrackLabelPos = bodyTrackLabel.transform.position;
+                ogBodyTrackLabelPos = ogBodyTrackLabelPos ?? bodyTrackLabel.transform.position;
                 bodyTrackLabel.transform.position = lookTrackLabel.transform.position;
 
 
-                // Unlike the look-track branch, the change is made non-negative, so the panel
-                // always moves down by half of it. From 230 it moves down 25.
-                var changeInHeight = Mathf.Abs(180f - rectTransform.rect.height);
+                // As in the look-track branch, the panel shifts by half the signed change.
+                // From 230 it moves up 25.
+                var changeInHeight = 180f - rectTransform.rect.height;
                 rectTransform.sizeDelta = new Vector2(rectTransform.sizeDelta.x, 180f);
                 rectTransform.anchoredPosition -= new Vector2(0f, (changeInHeight/2));
 
@@ -105,7 +105,8 @@ namespace Aquifer.Flow.UI
 
         public int GetCharacterIndex() => CharacterIndex;
         /// <summary>
-        /// state true opens the group at the size recorded in Awake; false collapses it to
+        /// state true opens the group at the size recorded in Awake, or at 180 while the look
+        /// track is hidden; false collapses it to
         /// minimizeHeight. The mask is enabled only while closed.
         /// </summary>
         public void UpdateDisplay(bool state)
@@ -123,7 +124,7 @@ namespace Aquifer.Flow.UI
 
             if (state)
             {
-                GetComponent<RectTransform>().sizeDelta = new Vector2(defaultWidth, defaultHeight);
+                GetComponent<RectTransform>().sizeDelta = new Vector2(defaultWidth, lookTrack.gameObject.activeSelf ? defaultHeight : 180f);
             }
             else
             {
