@@ -176,10 +176,11 @@ namespace Aquifer.Flow.UI
 
                         // If the free gap before the overlapping clip is at least 0.5 s, the new
                         // end moves to the gap's end. Otherwise the clip moves to start where the
-                        // existing one ends. Only the second branch changes the handles passed on.
+                        // existing one ends. Both branches update the handles passed on.
                         if (pushlimit - newObjectStart >= 0.5f)
                         {
                             newObjectEnd = pushlimit;
+                            endHandle = TrackObject.TimeToHandleConversion(pushlimit);
                         }
                         else
                         {
