@@ -330,13 +330,12 @@ namespace Aquifer.Flow.UI
             {
 
                 // When the clip's start lands inside another clip, it is moved to that clip's
-                // stop. The high value is then offset by the original high, not by the clip's
-                // length.
+                // stop. The high value is then offset by the clip's length.
                 var insertionTrack = bodyTrack.GetTrackObjectAtTime(newLow);
                 if (insertionTrack != null && insertionTrack != this)
                 {
                     newLow = insertionTrack.Data.stopTime / AquiferTimelineController.Instance.TimelineLength;
-                    newHigh = newLow + high;
+                    newHigh = newLow + (high - low);
                 }
 
 
