@@ -86,6 +86,7 @@ public class AudioFirstUI : MonoBehaviour
                 stopRecordButton.SetActive(true);
                 playAudioButton.gameObject.SetActive(false);
                 stopAudioButton.gameObject.SetActive(false);
+                redoButton.gameObject.SetActive(false);
                 AutoGenerateButton.SetActive(false);
                 
 
@@ -324,6 +325,7 @@ public class AudioFirstUI : MonoBehaviour
 
     private void ResumeRecording()
     {
+        StopPreview();
         SetUIState(UIState.IsRecording);
         SceneWizard.Instance.StartRecording();
     }
