@@ -57,6 +57,11 @@ public class AudioRecorder : ScriptableObject
     {
         // Stop mic
         audioDevice.StopRunning();
+        // Remove an earlier take at the same path so the readiness check waits for this one.
+        if (File.Exists(destinationFilePath))
+        {
+            File.Delete(destinationFilePath);
+        }
 
         string path = await wavRecorder.FinishWriting();
         Debug.Log($"Saved recording to: {path}");
