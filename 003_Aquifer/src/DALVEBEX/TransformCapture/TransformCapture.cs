@@ -126,6 +126,11 @@ namespace DALVEBEX.TransformCapture
 			recordStartTime = DateTime.Now;
 			timeline.frames = new List<TransformFrame>();
 			timeline.duration = 0;
+			if (isPlaying)
+			{
+				isPlaying = false;
+				OnPlayComplete?.Invoke();
+			}
 			isRecording = true;
 
 			currentCaptureContainer.timeline = timeline;
