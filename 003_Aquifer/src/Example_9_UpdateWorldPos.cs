@@ -28,6 +28,7 @@ public class Example_9_UpdateWorldPos : MonoBehaviour
     {
         //注意！这将启用实时全局光照，建议在编辑模式下调好效果然后停用Update区域的方法，防止大量性能消耗。
 
+        mat.SetVector("_V_WIRE_ObjectWorldPos", transform.position);
         mRenderer.UpdateGIMaterials();
     }
 }
