@@ -348,7 +348,7 @@ namespace FbxFileUtils
         public KeyAttrFlags()
         {
             int[] attrFlags = new int[] { 24840 };
-            Name = "KeyAttrDataFloat";
+            Name = "KeyAttrFlags";
             Properties = new List<object> { attrFlags };
         }
     }
