@@ -283,8 +283,8 @@ namespace FbxFileUtils
             UnityWebRequest getScriptReq = UnityWebRequest.Get (downloadUrl);
             yield return getScriptReq.SendWebRequest ();
             // Any status of 300 or above is treated as a failure and nothing is written. Transport
-            // errors with no status code are not caught by this check.
-            if (getScriptReq.responseCode >= 300)
+            // errors with no status code are treated as failures too.
+            if (getScriptReq.result != UnityWebRequest.Result.Success || getScriptReq.responseCode >= 300)
             {
                 Debug.LogErrorFormat("Failed to get file from {0}, response code: {1}, error: {2}", getScriptReq.url, getScriptReq.responseCode, getScriptReq.error);
                 yield break;
