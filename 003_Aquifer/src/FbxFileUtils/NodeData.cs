@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -37,7 +38,7 @@ namespace FbxFileUtils
         public static bool AnimationLoaded = false;
 
         /// <summary>
-        /// It is set only when the path is null or empty. Parse errors do not set it.
+        /// It is set when the path is null or empty, or when reading or parsing the file throws.
         /// </summary>
         public static bool AnimationFailed = false;
 
@@ -47,7 +48,18 @@ namespace FbxFileUtils
             AnimationFailed = false;
             // Both flags are cleared before the thread starts, so a waiter never sees the result
             // of the previous run.
-            new Thread(() => { ReadTextFile(path); }).Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    ReadTextFile(path);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                    AnimationFailed = true;
+                }
+            }).Start();
         }
 
         /// <summary>
@@ -60,7 +72,7 @@ namespace FbxFileUtils
                 AnimationFailed = true;
                 return;
             }
-            // A missing file throws here, before either flag is set.
+            // A missing file throws here; the thread in ReadAnimCurves then sets AnimationFailed.
             StreamReader readStream = new StreamReader(path);
 
             string line;
@@ -125,25 +137,25 @@ namespace FbxFileUtils
                         if (modelRotsDict.ContainsKey(lineSplit[1]))
                         {
                             // Seconds are multiplied by 46186158000 and floored, so 0.5 gives
-                            // 23093079000. decimal.Parse and float.Parse use the current culture.
+                            // 23093079000. decimal.Parse and float.Parse use the invariant culture.
                             string key = lineSplit[1];
 
                             //convert seconds to keytime units
-                            long timeStamp = Convert.ToInt64(Math.Floor(decimal.Parse(lineSplit[6]) * 46186158000));
+                            long timeStamp = Convert.ToInt64(Math.Floor(decimal.Parse(lineSplit[6], CultureInfo.InvariantCulture) * 46186158000));
 
                             //collect all valid keys in an array for comparison to the morph target animations
                             timeStampsList.Add(timeStamp);
 
                             //get percent
-                            float percent = (float.Parse(lineSplit[5]) * 100);
+                            float percent = (float.Parse(lineSplit[5], CultureInfo.InvariantCulture) * 100);
 
                             //calculate euler value of joints, with 
                             //negated y and z rotations
-                            float x = float.Parse(lineSplit[2]) * percent;
+                            float x = float.Parse(lineSplit[2], CultureInfo.InvariantCulture) * percent;
                             // Each component is multiplied by weight × 100, so x 0.2 with weight
                             // 0.5 gives 0.2 × 50 = 10. Y and Z are also negated.
-                            float y = -1 * float.Parse(lineSplit[3]) * percent;
-                            float z = -1 * float.Parse(lineSplit[4]) * percent;
+                            float y = -1 * float.Parse(lineSplit[3], CultureInfo.InvariantCulture) * percent;
+                            float z = -1 * float.Parse(lineSplit[4], CultureInfo.InvariantCulture) * percent;
 
                             // Rotation samples are kept even when a time repeats, unlike morph
                             // target keys.
@@ -158,9 +170,9 @@ namespace FbxFileUtils
                         //key name
                         string key = lineSplit[0];
                         //get curve value
-                        float value = float.Parse(lineSplit[1]) * 100;
+                        float value = float.Parse(lineSplit[1], CultureInfo.InvariantCulture) * 100;
                         //convert seconds to keytime units
-                        long timeStamp = Convert.ToInt64(Math.Floor(decimal.Parse(lineSplit[2]) * 46186158000));
+                        long timeStamp = Convert.ToInt64(Math.Floor(decimal.Parse(lineSplit[2], CultureInfo.InvariantCulture) * 46186158000));
 
                         //collect all valid keys in an array for comparison to the morph target animations
                         timeStampsList.Add(timeStamp);
