@@ -141,10 +141,10 @@ namespace FbxFileUtils
             Transform t = go.GetComponent<Transform>();
             var name = (string)node.Properties[1];
             t.name = name.Substring(name.LastIndexOf(':') + 1);
-            t.localPosition = position[0];
-            // Rotation is applied as Unity Euler angles in degrees, with PreRotation simply added
-            // to the local rotation.
-            Quaternion r = Quaternion.Euler(position[1]);
+            t.localPosition = new Vector3(-position[0].x, position[0].y, position[0].z);
+            // Rotation is applied in degrees in FBX XYZ order, mirrored in X like the vertices,
+            // with PreRotation simply added to the local rotation.
+            Quaternion r = Quaternion.AngleAxis(-position[1].z, Vector3.forward) * Quaternion.AngleAxis(-position[1].y, Vector3.up) * Quaternion.AngleAxis(position[1].x, Vector3.right);
             t.localRotation = r;
             t.localScale = position[2];
             
@@ -159,7 +159,7 @@ namespace FbxFileUtils
                 GameObject child = new GameObject();
                 Transform transform = child.GetComponent<Transform>();
                 var n1 = (string)n.Properties[1];
-                transform.name = n1.Substring(name.LastIndexOf(':') + 1);
+                transform.name = n1.Substring(n1.LastIndexOf(':') + 1);
                 transform.SetParent(t);
                 CreateHierarchy(n, child);
             }
@@ -249,7 +249,7 @@ namespace FbxFileUtils
                         colour.g = Convert.ToSingle(vals[1]);
                         colour.r = Convert.ToSingle(vals[0]);
                         var newCol = new Color(colour.r, colour.g, colour.b, 1);
-                        elemMaterial.SetColor("_Color", newCol);
+                        elemMaterial.SetColor("_BaseColor", newCol);
 
                         break;
                     }
@@ -380,6 +380,7 @@ namespace FbxFileUtils
         {
             Debug.Log("Node value: " + (long)node.Value);
             Mesh mesh = new Mesh();
+            mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
             mesh.SetVertices(GetVertices(node));
             int[] indices = GetVertexIndex(node);
             int[] mat_ind = GetMaterialIndices(node);
@@ -729,6 +730,7 @@ namespace FbxFileUtils
         private static int[] GetMaterialIndices(FbxNode node)
         {
             FbxNode layerNode = GetSubNode(node, "LayerElementMaterial");
+            if (layerNode == null) { return new int[] { 0 }; }
             FbxNode matNode = GetSubNode(layerNode, "Materials");
             int[] matIndices = (int[])matNode.Value;
             int[] matArray = new int[matIndices.Length];
@@ -746,7 +748,7 @@ namespace FbxFileUtils
             List<FbxNode> deformerNodes = new List<FbxNode>();
             foreach (long sub in sharedConnections)
             {
-                var n = ObjectsNode.Nodes.FirstOrDefault(x => 
+                var n = ObjectsNode.Nodes.FirstOrDefault(x => x != null &&
                     ConnectionDict[sub].Contains((long)x.Value) &&
                     x.Name == "Geometry");
                 if (n != null && !deformerNodes.Contains(n))
@@ -897,9 +899,9 @@ namespace FbxFileUtils
         }
 
         /// <summary>
-        /// Finds the source model by matching "Model::" plus the renderer's object name, so renamed
-        /// or namespaced objects may find no model. Does nothing when the geometry has no Skin
-        /// deformer.
+        /// Finds the source model by the renderer's object name, matched after any namespace as
+        /// CreateHierarchy names it, so renamed objects find no model. Does nothing when there is
+        /// no such model or its geometry has no Skin deformer.
         /// </summary>
         public static void SetBindPoses(SkinnedMeshRenderer smr, GameObject parent)
         {
@@ -907,28 +909,33 @@ namespace FbxFileUtils
             BoneWeight[] bWeights = new BoneWeight[mesh.vertexCount];
             List<Matrix4x4> bPoses = new List<Matrix4x4>();
             FbxNode meshModel = GetObjectChildNodes("Model", "Mesh")
-                .FirstOrDefault(x => x.Properties[1].ToString() == "Model::" + ((Component)smr).transform.name);
+                .FirstOrDefault(x => x.Properties[1].ToString().Split(':').Last() == ((Component)smr).transform.name);
+            if (meshModel == null) { return; }
             FbxNode meshGeom = GetObjectChildNode("Geometry", "Mesh", meshModel);
             FbxNode skin = GetObjectChildNode("Deformer", "Skin", meshGeom);
             if (skin == null) { return; }
             var clusterNodes = GetObjectChildNodes("Deformer", "Cluster", skin);
             List<FbxNode> bones = new List<FbxNode>();
             List<Transform> currBones = new List<Transform>();
-            foreach (var clusterNode in clusterNodes)
+            foreach (var clusterNode in clusterNodes.ToList())
             {
                 var boneNode = GetObjectChildNode("Model", "LimbNode", clusterNode);
                 if (boneNode != null)
                 {
-                    bones.Add(boneNode);
                     var name = (string)boneNode.Properties[1];
                     name = name.Substring(name.LastIndexOf(':') + 1);
                     Transform boneObj = parent.GetComponentsInChildren<Transform>()
                         .ToList<Transform>().FirstOrDefault(x => x.name == name);
                     if (boneObj != null)
                     {
+                        bones.Add(boneNode);
                         currBones.Add(boneObj);
+                        continue;
                     }
                 }
+                // Clusters without a bone in the hierarchy are dropped so that bones, clusters
+                // and bind poses stay in step.
+                clusterNodes.Remove(clusterNode);
             }
 
             // The root bone is the first bone whose parent isn't itself one of the bones.
@@ -943,14 +950,15 @@ namespace FbxFileUtils
                 var indexNode = clusterNodes[i].Nodes.Find(n => n != null && n.Name == "Indexes");
                 var weightNode = clusterNodes[i].Nodes.Find(n => n != null && n.Name == "Weights");
                 var transformNode = clusterNodes[i].Nodes.Find(n => n != null && n.Name == "Transform");
+                var transformLinkNode = clusterNodes[i].Nodes.Find(n => n != null && n.Name == "TransformLink");
 
                 if (indexNode != null)
                 {
                     FbxNode bone = bones[i];
                     var name = (string)bone.Properties[1];
                     name = name.Substring(name.LastIndexOf(':') + 1);
-                    // A bone found in the file but not in the built hierarchy gets index -1.
-                    int boneIen = currBones.IndexOf(currBones.FirstOrDefault(x => x.name == name));
+                    // Bones are kept in the same order as the clusters, so cluster i uses bone i.
+                    int boneIen = i;
                     var indexArray = (int[])indexNode.Value;
                     double[] weightArray = (double[])weightNode.Value;
                     for (int j = 0; j < indexArray.Length; j++)
@@ -1054,7 +1062,16 @@ namespace FbxFileUtils
                     new Vector4((float)transArray[8], (float)transArray[9], (float)transArray[10], (float)transArray[11]),
                     new Vector4((float)transArray[12], (float)transArray[13], (float)transArray[14], (float)transArray[15])
                 );
-                bPoses.Add(bindPose);
+                var linkArray = (double[])transformLinkNode.Value;
+                Matrix4x4 linkPose = new Matrix4x4(
+                    new Vector4((float)linkArray[0], (float)linkArray[1], (float)linkArray[2], (float)linkArray[3]),
+                    new Vector4((float)linkArray[4], (float)linkArray[5], (float)linkArray[6], (float)linkArray[7]),
+                    new Vector4((float)linkArray[8], (float)linkArray[9], (float)linkArray[10], (float)linkArray[11]),
+                    new Vector4((float)linkArray[12], (float)linkArray[13], (float)linkArray[14], (float)linkArray[15])
+                );
+                // The inverse bone link times the mesh transform, mirrored in X like the vertices.
+                Matrix4x4 mirror = Matrix4x4.Scale(new Vector3(-1, 1, 1));
+                bPoses.Add(mirror * linkPose.inverse * bindPose * mirror);
             }
             mesh.boneWeights = bWeights;
             mesh.bindposes = bPoses.ToArray();

@@ -56,6 +56,7 @@ namespace UnityEngine
 
         public Bounds bounds { get; set; }
         public bool isReadable { get { return true; } }
+        public Rendering.IndexFormat indexFormat { get; set; }
         public int vertexCount { get { return verts.Length; } }
         public int blendShapeCount { get { return shapes.Count; } }
 
