@@ -38,8 +38,9 @@ public class ModelUtils
 				}
 			}
 
-			// Throws if several renderers exist but none has blend shapes.
-			return smr[0];
+			// If several renderers exist but none has blend shapes, the first renderer is returned, as
+			// with a single renderer.
+			return smr.Count > 0 ? smr[0] : renderers[0];
 
 		}
 			
