@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 using Aquifer.Flow;
@@ -15,7 +16,7 @@ namespace Aquifer.BelvoLio.Poser
         {
             base.Initialize(character, trackObject, bb, key);
             label.text = key.Name;
-            input.text = bb.Get<float>(key).ToString();
+            input.text = bb.Get<float>(key).ToString(CultureInfo.InvariantCulture);
             // Filters keystrokes, but digits, dots and minus signs can still form text like "1-2",
             // which OnEndEdit rejects.
             input.onValidateInput += OnValidateInput;
@@ -57,7 +58,7 @@ namespace Aquifer.BelvoLio.Poser
             }
 
             // Writes without notify so showing the clamped value does not fire another edit.
-            input.SetTextWithoutNotify(clampedValue.ToString()); // force the input field to actually use the new clamped value
+            input.SetTextWithoutNotify(clampedValue.ToString(CultureInfo.InvariantCulture)); // force the input field to actually use the new clamped value
             parentBlackboard.Set(key, clampedValue);
 
             RebuildGraphAndFocus();
@@ -65,16 +66,15 @@ namespace Aquifer.BelvoLio.Poser
 
         private void OnEndEdit(string text)
         {
-            // Parses with the current culture, so a comma-decimal locale may reject text
-            // containing '.'.
-            if (float.TryParse(text, out float value))
+            // Parses with the invariant culture, so '.' is always the decimal separator.
+            if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
             {
                 OnNumberSet(value);
             }
             else
             {
                 // On a failed parse the stored value is shown again and nothing is written.
-                input.SetTextWithoutNotify(parentBlackboard.Get<float>(key).ToString());
+                input.SetTextWithoutNotify(parentBlackboard.Get<float>(key).ToString(CultureInfo.InvariantCulture));
                 Debug.LogError($"BlackboardWidgetNumberInput: Failed to parse input '{text}' as a float");
             }
         }
