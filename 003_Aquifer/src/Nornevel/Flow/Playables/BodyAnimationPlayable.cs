@@ -169,8 +169,11 @@ namespace Aquifer.Flow.Playables
             owner.SetInputWeight(0, 1);
 
             // The animator root is reset to the origin before the graph is built.
-            animator.rootPosition = Vector3.zero;
-            animator.rootRotation = Quaternion.identity;
+            if (animator != null)
+            {
+                animator.rootPosition = Vector3.zero;
+                animator.rootRotation = Quaternion.identity;
+            }
 
             var bodyData = GetTrackData();
             bodyAnimationInputs = new List<BodyAnimationInput>();
@@ -450,6 +453,7 @@ namespace Aquifer.Flow.Playables
                         poseAWeight = 1 - (float)(-poseAEndTime / singleClipDuration);
 
                         poserBlendJob.PoseBIndex = -1;
+                        poserBlendJob.PoseB = null;
                         poseBStartTime = 0;
                         // A playing entry stops the search and clears B. Any later entries are not
                         // checked, so when entries overlap the earliest one in list order takes
