@@ -149,7 +149,7 @@ namespace Aquifer.Flow.UI
                                 // the FlowLocator stays as it is.
                                 if (string.Equals(camData.cameraName, flowLocator.Name))
                                 {
-                                    existingTrackDurations[i].Object = camData;
+                                    existingTrackDurations[i].Object = new Vector2Int(m, n);
                                 }
                             }
                             m++;
@@ -158,7 +158,7 @@ namespace Aquifer.Flow.UI
                 }
             }
 
-            // Existing durations must be resolved to CameraData before this call; camTags keys are
+            // Existing durations must be resolved to Vector2Int before this call; camTags keys are
             // tag ids, and mood.cameraTags selects among them.
             List<KeyValuePair<float, object>> outputTimes = loadedCamStateMachine.Generate(Singleton<AquiferTimelineController>.Instance.RandomHandle, camTags, mood.cameraTags, recordtime, true, existingTrackDurations);
             // Use the kit's default depth of field unless one is given.
