@@ -24,7 +24,7 @@ public class ObjectRotate : MonoBehaviour
 		t = Mathf.SmoothStep(0.0f, 1.0f, t);
 		
 		// Slerp spherically interpolates, across shortest arc, between your two orientations.
-		Vector3 euler = Vector3.Slerp(startAngles, endAngles, t);
+		Vector3 euler = Quaternion.Slerp(Quaternion.Euler(startAngles), Quaternion.Euler(endAngles), t).eulerAngles;
 		
 		transform.eulerAngles = euler;
 	}
