@@ -172,6 +172,14 @@ public class PTEFaceModelMgr : MonoBehaviour
         
     }
 
+    private void OnEnable()
+    {
+        if (Instance == this && mesh == null)
+        {
+            mesh = new Mesh();
+        }
+    }
+
     private void OnDisable()
     {
         if (mf.sharedMesh != null)
