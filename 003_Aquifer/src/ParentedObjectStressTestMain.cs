@@ -21,9 +21,9 @@ public class ParentedObjectStressTestMain : MonoBehaviour
                     // i/(N-1) runs from 0 to 1, is mapped to -1..1, then multiplied by N*Spacing.
                     // With N=3 and spacing 1, x is -3, 0 and 3, so neighbours end up 3 apart. The
                     // division is float because NumObjects is a Vector3.
-                    go.transform.position = 2.0f * ((i / (NumObjects.x - 1)) - 0.5f) * NumObjects.x * Spacing.x * Vector3.right
-                                           + 2.0f * ((j / (NumObjects.y - 1)) - 0.5f) * NumObjects.y * Spacing.y * Vector3.up
-                                           + 2.0f * ((k / (NumObjects.z - 1)) - 0.5f) * NumObjects.z * Spacing.z * Vector3.forward;
+                    go.transform.position = 2.0f * ((NumObjects.x != 1 ? i / (NumObjects.x - 1) : 0.5f) - 0.5f) * NumObjects.x * Spacing.x * Vector3.right
+                                           + 2.0f * ((NumObjects.y != 1 ? j / (NumObjects.y - 1) : 0.5f) - 0.5f) * NumObjects.y * Spacing.y * Vector3.up
+                                           + 2.0f * ((NumObjects.z != 1 ? k / (NumObjects.z - 1) : 0.5f) - 0.5f) * NumObjects.z * Spacing.z * Vector3.forward;
                 } 
     }
 }
