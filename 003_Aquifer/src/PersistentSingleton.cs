@@ -24,7 +24,7 @@ public abstract class PersistentSingleton<T> : MonoBehaviour where T : Component
     }
     public virtual void Awake()
     {
-        if (instance == null)
+        if (instance == null || instance == this as T)
         {
             instance = this as T;
             DontDestroyOnLoad(base.gameObject);
