@@ -31,17 +31,20 @@ public class ProsodyManager : Singleton<ProsodyManager>
     {
         base.Awake();
 
-        // If Auth is null, subscribing to its event throws; only the else branch handles a present
-        // Auth.
-        if (AuthorizationService.Instance.Auth == null)
+        // Auth changes are tracked only when Auth is present; a null Auth is skipped.
+        if (AuthorizationService.Instance.Auth != null)
         {
             AuthorizationService.Instance.Auth.StateChanged += OnAuthChanged;
-        }
-        else
-        {
-            // Runs once now for a user already signed in; no later sign-in is tracked on this
-            // path.
+            // Runs once now for a user already signed in; later sign-ins arrive via StateChanged.
             OnAuthChanged(null, null); // event params aren't used
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (AuthorizationService.Instance.Auth != null)
+        {
+            AuthorizationService.Instance.Auth.StateChanged -= OnAuthChanged;
         }
     }
 
@@ -215,9 +218,8 @@ public class ProsodyManager : Singleton<ProsodyManager>
                 Directory.CreateDirectory(savePath);
             }
 
-            // File.Copy does not overwrite, so loading when the save folder already holds a
-            // script.json throws.
-            File.Copy(Path.Combine(directoryPath, "script.json"), Path.Combine(savePath, "script.json"));
+            // Overwrites any script.json already in the save folder.
+            File.Copy(Path.Combine(directoryPath, "script.json"), Path.Combine(savePath, "script.json"), true);
 
             foreach (ScriptLineData line in script.Lines)
             {
@@ -279,7 +281,7 @@ public class ProsodyManager : Singleton<ProsodyManager>
                         Debug.LogError("Script audio path is outside the script folder: " + line.Audio);
                         continue;
                     }
-                    File.Copy(sourceWavPath, wavPath);
+                    File.Copy(sourceWavPath, wavPath, true);
                     yield return StartCoroutine(Singleton<SceneWizard>.Instance.LoadAudioClip(wavPath, tags, preSequence, postSequence, lineName: line.Name, lineDisplayText: line.Text));
                 }
             }
