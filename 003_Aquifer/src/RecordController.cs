@@ -115,6 +115,7 @@ public partial class RecordController : MonoBehaviour
 
         if (!transformCapture.StartSnapshotPlayback(OnPlayComplete, null))
         {
+            poseDriver.enabled = !transformCapture.IsPlaying;
             Debug.LogError("could not setup playback");
         }
     }
@@ -125,6 +126,7 @@ public partial class RecordController : MonoBehaviour
 
         if (!transformCapture.StartPlayback(OnPlayComplete, null))
         {
+            poseDriver.enabled = !transformCapture.IsPlaying;
             Debug.LogError("could not setup playback");
         }
     }
