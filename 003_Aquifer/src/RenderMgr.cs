@@ -221,8 +221,9 @@ public class RenderMgr : Singleton<RenderMgr>
             }
 
         }
-        // This runs even when targetTexture was null above.
-        Singleton<CameraMgr>.Instance.MovieCamera.targetTexture.Release();
+        // Only released when the movie camera has a target texture.
+        if (Singleton<CameraMgr>.Instance.MovieCamera.targetTexture)
+            Singleton<CameraMgr>.Instance.MovieCamera.targetTexture.Release();
 
         // The scale factor is applied to area, so each side gets its square root. Factor 0.25 on
         // 1920x1080 gives 960x540.
