@@ -40,7 +40,7 @@ public class SG_AudioInput : SG_SingletonBehaviour<SG_AudioInput> {
                 mProcessThreadRunning = true;
                 processTask = Task.Run(process_frames);
             }
-            if (!mAudioSource.clip) {
+            if (!mAudioSource.clip || Microphone.IsRecording(mMicDeviceName)) {
                 listenMicrophone();
             }
             else {
@@ -101,10 +101,9 @@ public class SG_AudioInput : SG_SingletonBehaviour<SG_AudioInput> {
 
         mCurrentReadPos = (uint)mAudioSource.timeSamples;
 
-        // Same wrap rule as the microphone, but measured against the microphone loop length, not
-        // the clip length.
+        // Same wrap rule as the microphone, but measured against the clip length.
         if (mPreviousReadPos > mCurrentReadPos) {
-            mSamplesReady += SG_Singleton<SGComState>.Instance.mTotalSamplesForRecordDuration - mPreviousReadPos;
+            mSamplesReady += (uint)mAudioSource.clip.samples - mPreviousReadPos;
             mSamplesReady += mCurrentReadPos;
         }
         else if (mPreviousReadPos != mCurrentReadPos) {
@@ -151,7 +150,7 @@ public class SG_AudioInput : SG_SingletonBehaviour<SG_AudioInput> {
 
     /// <summary>
     /// Runs on a worker thread. After each wake it ticks until the engine reports no frames
-    /// remaining; an error does not end the inner loop.
+    /// remaining or shutdown is requested; an error does not end the inner loop.
     /// </summary>
     private void process_frames() {
         int num_remaining = 0;
@@ -162,7 +161,7 @@ public class SG_AudioInput : SG_SingletonBehaviour<SG_AudioInput> {
 
             // Forces at least one tick per wake.
             num_remaining = 1;
-            while (num_remaining > 0) {
+            while (num_remaining > 0 && mProcessThreadRunning) {
                 SG_COM.SG_COM_Error err;
 
                 err = SG_COM.SG_COM_ProcessTick(SG_Singleton<SGComState>.Instance.mEngineHandle, out num_frames, out num_remaining);
