@@ -352,7 +352,7 @@ public class SG_Player : MonoBehaviour
 			{
 				if (once == true)
 				{
-					string blendshapeName = Marshal.PtrToStringAnsi(mChannelNames[nb.index]);
+					string blendshapeName = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(animNode.channel_names, (int)nb.index * IntPtr.Size));
 					UnityEngine.Debug.Log("Missing blendshape. Node name: " + nb.nodeName + ", Channel name: " + blendshapeName + ", Index: " + nb.index);
 				}
 			}
@@ -458,7 +458,7 @@ public class SG_Player : MonoBehaviour
 
 							float weight = ub.init_weight + (values[i2] * 100.0f);
 
-							string blendshapeName = Marshal.PtrToStringAnsi(mChannelNames[nb.index]);
+							string blendshapeName = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(animNode.channel_names, (int)nb.index * IntPtr.Size));
 
 							// Any channel whose name contains "eye" is written as zero.
 							if (blendshapeName.Contains("eye"))
@@ -478,7 +478,7 @@ public class SG_Player : MonoBehaviour
 						{
 							if (once == true)
 							{
-								string blendshapeName = Marshal.PtrToStringAnsi(mChannelNames[nb.index]);
+								string blendshapeName = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(animNode.channel_names, (int)nb.index * IntPtr.Size));
 								UnityEngine.Debug.Log("Missing blendshape. Node name: " + nb.nodeName + ", Channel name: " + blendshapeName + ", Index: " + nb.index);
 							}
 						}
