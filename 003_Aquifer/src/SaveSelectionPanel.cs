@@ -39,10 +39,12 @@ public class SaveSelectionPanel : MonoBehaviour
         {
             GameObject tempObject = Instantiate(saveSelectionPrefab, contentParent);
             var saveSelectionButton = tempObject.GetComponent<SaveSelectionObject>();
-            // Destroy is deferred, so a failed entry is still non-null below, and its saveData may
-            // be null or only partly filled.
+            // Destroy is deferred, so a failed entry is skipped here rather than checked below.
             if (!saveSelectionButton.Init(path, this))
+            {
                 Destroy(tempObject);
+                continue;
+            }
 
             if (saveSelectionButton != null)
             {
@@ -86,10 +88,14 @@ public class SaveSelectionPanel : MonoBehaviour
     /// <summary>
     /// Expects "a/b/c h:m:s AM|PM" and compares field [2] first, then [0], then [1], then AM/PM,
     /// then hour, minute and second; for example, "2/3/2024 1:00:00 PM" beats "2/3/2024 11:00:00
-    /// AM" on the AM/PM step alone. A hour of 12 is compared as larger than 1.
+    /// AM" on the AM/PM step alone. A hour of 12 is compared as smaller than 1.
     /// </summary>
     public bool CompareLastModified(string dateTime1, string dateTime2)
     {
+        if (string.IsNullOrEmpty(dateTime2))
+            return true;
+        if (string.IsNullOrEmpty(dateTime1))
+            return false;
         string d1Month = dateTime1.Split(' ')[0];
         string d2Month = dateTime2.Split(' ')[0];
         float d1MDay = float.Parse(d1Month.Split('/')[2]);
@@ -130,8 +136,8 @@ public class SaveSelectionPanel : MonoBehaviour
         string d1TotalTime = dateTime1.Split(' ')[1];
         string d2TotalTime = dateTime2.Split(' ')[1];
 
-        d1Hour = float.Parse(d1TotalTime.Split(':')[0]);
-        d2Hour = float.Parse(d2TotalTime.Split(':')[0]);
+        d1Hour = float.Parse(d1TotalTime.Split(':')[0]) % 12;
+        d2Hour = float.Parse(d2TotalTime.Split(':')[0]) % 12;
         if (d1Hour > d2Hour)
             return true;
         if (d2Hour > d1Hour)
