@@ -53,6 +53,11 @@ namespace SpeechExtract
 
         }
 
+        private void OnDestroy()
+        {
+            AquiferTimelineController.OnTimelineLoaded -= GenerateCameras;
+        }
+
         public void GenerateCameras()
         {
          
