@@ -96,9 +96,9 @@ public class TweenScale : MonoBehaviour
 		}
 
 		if (pingPong) {
-			// A single Yoyo loop plays forward then back once, so pingPong here is one round trip,
+			// Two Yoyo loops play forward then back once, so pingPong here is one round trip,
 			// not an endless one.
-			tween.SetLoops (1, LoopType.Yoyo);
+			tween.SetLoops (2, LoopType.Yoyo);
 		}
 
 		if (ignoreTimeScale)
