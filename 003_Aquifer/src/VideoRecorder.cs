@@ -109,7 +109,7 @@ public class VideoRecorder : MonoBehaviour
             audioDevice = query.current as AudioDevice;
             // Reserves 44 zero bytes for the WAV header, which WriteHeader fills in once the final
             // sizes are known.
-            if (outputStream == null)
+            if (includeAudioFile && outputStream == null)
             {
                 outputStream = new FileStream(currentEndPath + ".wav", FileMode.Create);
                 for (int i = 0; i < 44; i++)
