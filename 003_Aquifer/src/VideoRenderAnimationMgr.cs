@@ -120,11 +120,12 @@ public class VideoRenderAnimationMgr : MonoBehaviour
             var anims = curCharacter.AnimData;
             // With no animation data the idle is left removed and not replayed.
             if(anims == null || anims.Count == 0) return;
-			// An out-of-range index falls back to the first entry.
+			// An out-of-range index falls back to the first entry; an entry with no clip keeps the
+			// set idle.
 			if(anims.Count > curIdle)
-            	_ = anims[curIdle];
+            	idle = anims[curIdle].clip ? anims[curIdle].clip : idle;
 			else
-            	_ = curCharacter.AnimData[0];
+            	idle = curCharacter.AnimData[0].clip ? curCharacter.AnimData[0].clip : idle;
 		}
 		
 		// play idle

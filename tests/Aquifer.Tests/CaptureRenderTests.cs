@@ -482,17 +482,17 @@ namespace Aquifer.Tests
             var errors = WatchErrors();
             try
             {
-                Resources.RegisterAsset("StandInAddressables/OldModel", Prefab("OldModel", BuildOldModel));
+                var idle = new AnimationClip { name = "Idle", legacy = true };
+                idle.SetCurve("Hips", typeof(Transform), "localPosition.y", AnimationCurve.Linear(0, 1, 2, 1.1f));
+                Resources.RegisterAsset("StandInAddressables/OldModel", Prefab("OldModel", go => BuildOldModel(go, idle)));
                 string catalog = Path.Combine(StandInEngine.Root, "content", "oldtool", "catalog.json");
                 Directory.CreateDirectory(Path.GetDirectoryName(catalog));
                 File.WriteAllText(catalog, "{\"entries\":[{\"address\":\"OldModel\",\"type\":\"UnityEngine.GameObject\"}]}");
                 Assert.True(UnityEngine.AddressableAssets.Addressables.LoadContentCatalogAsync(catalog).IsDone);
-                var idle = new AnimationClip { name = "Idle", legacy = true };
-                idle.SetCurve("Hips", typeof(Transform), "localPosition.y", AnimationCurve.Linear(0, 1, 2, 1.1f));
                 var tool = new GameObject("VideoRender");
                 tool.SetActive(false);
                 var loader = Set(tool.AddComponent<ModelLoader>(), "_modelParent", new GameObject("ModelParent"));
-                var player = Set(Set(tool.AddComponent<VideoRenderAnimationMgr>(), "modelLoader", loader), "idle", idle);
+                var player = Set(tool.AddComponent<VideoRenderAnimationMgr>(), "modelLoader", loader);
                 tool.SetActive(true);
 
                 loader.StartCoroutine(loader.FBXLoading("OldModel"));
@@ -516,8 +516,8 @@ namespace Aquifer.Tests
         }
 
         // A bundled model as the kits hold them: a Character over hips-neck-head bones and a face mesh with blendshapes,
-        // a legacy Animation on the root.
-        static void BuildOldModel(GameObject go)
+        // its idle animation data holding the idle clip, and a legacy Animation on the root.
+        static void BuildOldModel(GameObject go, AnimationClip idleClip)
         {
             go.AddComponent<Animation>();
             Transform Bone(string name, Transform parent) { var t = new GameObject(name).transform; t.SetParent(parent, false); return t; }
@@ -537,6 +537,7 @@ namespace Aquifer.Tests
             Set(character, "m_Renderer", renderer);
             var idle = ScriptableObject.CreateInstance<Aquifer.Flow.AnimationData>();
             idle.name = idle.animationName = "Idle";
+            idle.clip = idleClip;
             Set(character, "m_AnimData", new List<Aquifer.Flow.AnimationData> { idle });
             Scenes.Wire(character);
         }
