@@ -85,7 +85,8 @@ public abstract class Singleton<T> : MonoBehaviour where T : Singleton<T> {
     private static IEnumerable<TComponent> GetAllObjectsOnlyInScene<TComponent>() where TComponent : Component {
         foreach (TComponent component in Resources.FindObjectsOfTypeAll<TComponent>())
             if (component.hideFlags != HideFlags.NotEditable
-                && component.hideFlags != HideFlags.HideAndDontSave)
+                && component.hideFlags != HideFlags.HideAndDontSave
+                && component.gameObject.scene.IsValid())
                 yield return component;
     }
 
