@@ -63,14 +63,14 @@ namespace FbxFileUtils
         public void ReadAnimCurves(string fullPath)
         {
             NodeData.ReadAnimCurves(fullPath);
-            // Loading runs on a background thread. This coroutine only logs, and if
-            // AnimationLoaded never becomes true the wait never completes.
+            // Loading runs on a background thread. This coroutine only logs, once the animation has
+            // loaded or failed.
             StartCoroutine(Instance.AnimLoaded());
         }
 
         public IEnumerator AnimLoaded()
         {
-            yield return new WaitUntil(() => NodeData.AnimationLoaded == true);
+            yield return new WaitUntil(() => NodeData.AnimationLoaded == true || NodeData.AnimationFailed);
             Debug.Log("NodeData.AnimationLoaded " + NodeData.AnimationLoaded);
         }
 
