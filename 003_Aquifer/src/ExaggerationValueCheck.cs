@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -24,7 +25,7 @@ public class ExaggerationValueCheck : MonoBehaviour
             return;
         }
 
-        if (float.TryParse(inputField.text, out float result))
+        if (float.TryParse(inputField.text, NumberStyles.Float, CultureInfo.InvariantCulture, out float result))
         {
             if (result < 0)
             {
@@ -38,7 +39,7 @@ public class ExaggerationValueCheck : MonoBehaviour
                 inputField.text = maxValue.ToString();
             }
 
-            inputField.text = string.Format("{0:0.0}", result);
+            inputField.text = string.Format(CultureInfo.InvariantCulture, "{0:0.0}", result);
         }
         else
         {
