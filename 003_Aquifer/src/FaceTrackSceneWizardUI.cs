@@ -183,6 +183,7 @@ public class FaceTrackSceneWizardUI : Singleton<FaceTrackSceneWizardUI>
 
     public void UploadAudioForFace()
     {
+        StopPreview();
         startRecordButton.gameObject.SetActive(false);
         stopRecordButton.gameObject.SetActive(false);
         stopAudioButton.gameObject.SetActive(false);
