@@ -47,7 +47,7 @@ public abstract class Singleton<T> : MonoBehaviour where T : Component
     }
     public virtual void Awake()
     {
-        if (instance == null)
+        if (instance == null || instance == this as T)
         {
             Debug.Log("Setting instance of: " + typeof(T).Name);
             instance = this as T;

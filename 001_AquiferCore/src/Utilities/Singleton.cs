@@ -37,9 +37,9 @@ namespace Aquifer.Core.Utilities
         /// </summary>
         public virtual void Awake()
         {
-            // The first Awake to run claims the slot. Later copies are only logged and are neither
+            // The first Awake to run, or the copy the getter already found, claims the slot. Later copies are only logged and are neither
             // destroyed nor swapped in, so Instance keeps pointing at the first one.
-            if (instance == null)
+            if (instance == null || instance == this as T)
             {
     			Debug.Log ("Setting instance of: " + typeof(T).Name);
                 instance = this as T;
