@@ -152,6 +152,11 @@ public class VideoRecorder : MonoBehaviour
         videoRecorder = null;
         Debug.Log($"Saved recording to: {path}");
         currentEndPath = currentEndPath + "__Framecount_" + currentFramecount.ToString() + "_" + ".mp4";
+        // Remove an earlier take at the same path so the move doesn't throw.
+        if (File.Exists(currentEndPath))
+        {
+            File.Delete(currentEndPath);
+        }
         File.Move(path, currentEndPath);
     }
     
