@@ -213,10 +213,9 @@ public static class AnimationFileUtility {
 				}
 			} else {
 				for (int i = 0; i < kvp.Value.Count; i++) {
-					// Values are written with the current culture, while the reader parses with
-					// the invariant culture.
-					sw.Write(kvp.Key + "," + kvp.Value[i].value + "," +
-					         kvp.Value[i].time + "\n");
+					// Values are written with the invariant culture, as the reader parses them.
+					sw.Write(kvp.Key + "," + kvp.Value[i].value.ToString(CultureInfo.InvariantCulture) + "," +
+					         kvp.Value[i].time.ToString(CultureInfo.InvariantCulture) + "\n");
 				}
 			}
 
@@ -224,9 +223,9 @@ public static class AnimationFileUtility {
 
 		foreach (KeyValuePair<float, List<JointRotation>> kvp in rotationDic) {
 			foreach (JointRotation jrot in kvp.Value) {
-				sw.Write("localRotation," + jrot.Name + "," + jrot.Rotation.x +
-				         "," + jrot.Rotation.y + "," + jrot.Rotation.z + "," +
-				         jrot.Rotation.w + "," + kvp.Key + "\n");
+				sw.Write("localRotation," + jrot.Name + "," + jrot.Rotation.x.ToString(CultureInfo.InvariantCulture) +
+				         "," + jrot.Rotation.y.ToString(CultureInfo.InvariantCulture) + "," + jrot.Rotation.z.ToString(CultureInfo.InvariantCulture) + "," +
+				         jrot.Rotation.w.ToString(CultureInfo.InvariantCulture) + "," + kvp.Key.ToString(CultureInfo.InvariantCulture) + "\n");
 			}
 		}
 
