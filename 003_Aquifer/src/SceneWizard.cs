@@ -663,9 +663,8 @@ public class SceneWizard : Singleton<SceneWizard>
         newFileName += ".wav";
         string destinationFilePath = Path.Combine(fullSaveFolder, newFileName);
 
-        // File.Copy does not overwrite, so two imports of the same name within one second throw
-        // here.
-        File.Copy(sourceFilePath, destinationFilePath);
+        // Two imports of the same name within one second share the file, and the later one is kept.
+        File.Copy(sourceFilePath, destinationFilePath, true);
         Debug.Log($"Copied audio file from \"{sourceFilePath}\" to \"{destinationFilePath}\"");
 
         return destinationFilePath;
