@@ -76,8 +76,12 @@ namespace Aquifer.AnimationCapture
                 if (AquiferTimelineController.Instance.GetTime() >
                     AquiferTimelineController.Instance.TimelineLength - 2)
                 {
+                    // SetTimelineLength keeps the playhead's distance from the end on desktop, so the
+                    // recording's time is set back.
+                    float keepTime = AquiferTimelineController.Instance.GetTime();
                     AquiferTimelineController.Instance.SetTimelineLength(
                         AquiferTimelineController.Instance.TimelineLength + 2);
+                    AquiferTimelineController.Instance.SetTime(keepTime);
                 }
                 
                 // update end

@@ -568,9 +568,14 @@ namespace Aquifer.Flow
         public void StartRecord()
         {
             Debug.Log("Starting Record");
-            // A playhead at the end grows the timeline by 10 s so the take has room.
+            // A playhead at the end grows the timeline by 10 s so the take has room; the playhead stays
+            // where it was, since SetTimelineLength keeps its distance from the end on desktop.
             if (AquiferTimelineController.Instance.GetTime() >= AquiferTimelineController.Instance.TimelineLength)
+            {
+                float keepTime = AquiferTimelineController.Instance.GetTime();
                 AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.TimelineLength + 10);
+                AquiferTimelineController.Instance.SetTime(keepTime);
+            }
             EnsureRecorderReference();
             // The camera preview is released while recording so the recorder can open the device.
             cameraSelector?.onValueChanged.RemoveListener(CameraChanged);
