@@ -95,6 +95,17 @@ namespace Aquifer.Tests
             clip.GetData(samples, 0);
             Assert.All(samples.Take(4410), s => Assert.InRange(s, 0.49f, 0.51f));
             Assert.Contains(samples.Skip(4410), s => Mathf.Abs(s) > 0.1f);
+
+            // A line made only of registered phrases is stitched from them alone.
+            var rest = ScriptableObject.CreateInstance<PregeneratedSpeechData>();
+            rest.SourceText = " to the show";
+            rest.Audio = AudioClip.Create("rest", 2205, 1, 44100, false);
+            SpeechUtility.RegisterPregeneratedSpeechData(rest);
+            path = null;
+            SpeechUtility.GenerateTextToSpeech(voice, "welcome to the show", 60f, 1, p => path = p);
+            Assert.True(StandInEngine.RunUntil(() => path != null));
+            Assert.Equal(4410 + 2205, Load(path).samples);
+            SpeechUtility.ClearPregeneratedSpeechData();
             Assert.Empty(errors);
         }
 
