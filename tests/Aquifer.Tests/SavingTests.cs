@@ -51,6 +51,17 @@ namespace Aquifer.Tests
                 Assert.True(File.Exists(stored), stored);
                 Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(stored));
             }
+
+            // A save under a new name takes a new id once (ids have second precision), and the next save keeps it.
+            string firstId = data.id;
+            System.Threading.Thread.Sleep(1000);
+            data.saveName = "Renamed";
+            SaveLoad.WriteSaveFile(data);
+            string renamedId = data.id;
+            Assert.NotEqual(firstId, renamedId);
+            System.Threading.Thread.Sleep(1000);
+            SaveLoad.WriteSaveFile(data);
+            Assert.Equal(renamedId, data.id);
         }
     }
 }
