@@ -102,6 +102,17 @@ public class ProsodyTests
         ScriptLineItemUI[] lines = panel.GetComponentsInChildren<ScriptLineItemUI>();
         Assert.Equal(new[] { "Hello there", "A quiet line" }, lines.Select(l => Text(l, "itemName")).ToArray());
         Assert.Equal(new[] { "hello.wav", "" }, lines.Select(l => Text(l, "fileName")).ToArray());
+
+        // Leaving the editor and loading the script again replaces the copies in the save folder.
+        Button quit = Get<Button>(editor.Choice, "buttonB");
+        editor.Quit.onClick.Invoke(); quit.onClick.Invoke(); StandInEngine.Frames(2); quit.onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => desktop.gameObject.activeInHierarchy, 300));
+        Application.logMessageReceived += watch;
+        desktop.TempProsodyScriptButtonGO.GetComponentInChildren<Button>().onClick.Invoke();
+        Assert.True(StandInEngine.RunUntil(() => !desktop.gameObject.activeInHierarchy && panel.GetComponentsInChildren<ScriptLineItemUI>().Length == 2, 600));
+        StandInEngine.Frames(2);
+        Application.logMessageReceived -= watch;
+        Assert.Empty(exceptions.Where(e => !e.Contains("SG_Com")));
     }
 
     static string Text(ScriptLineItemUI line, string field) =>
