@@ -338,9 +338,16 @@ public class UtilityTests
         Assert.True(capture.Load("orbit.json"));
         Assert.Equal(30f, capture.currentCaptureContainer.timeline.fps);
         Assert.Equal(new Vector3(1, 2, 3), capture.currentCaptureContainer.timeline.frames[0].pos);
-        Assert.True(capture.StartSnapshotPlayback());
+        bool played = false;
+        Assert.True(capture.StartSnapshotPlayback(() => played = true));
         Assert.Equal(new Vector3(4, 5, 6), camera.position);
         Assert.Equal(45f, camera.eulerAngles.y, 3);
+
+        // A recording started during the playback ends it, and the playback reports that it is over.
+        capture.StartRecording();
+        Assert.True(played);
+        Assert.False(capture.IsPlaying);
+        capture.StopRecording();
 
         var errors = WatchErrors(out var watch);
         Assert.False(capture.Load("missing.json"));
