@@ -301,8 +301,17 @@ public class FaceDataTests
         Press("RecordMode");
         Assert.Equal(new[] { "Stand-in Webcam" }, picker.options.Select(o => o.text));
         Assert.True(Scenes.Get<WebCamTexture>(face, "previewWebCam").isPlaying);
+        var timeline = AquiferTimelineController.Instance;
+        float end = timeline.TimelineLength;
+        timeline.SetPlayheadTime(end);
         Scenes.Get<UnityEngine.UI.Button>(face, "record").onClick.Invoke();
         Assert.True(StandInEngine.RunUntil(() => FaceTrack.IsRecording, 150));   // after the 3 s countdown
+        // A take started at the timeline's end grows the timeline and records on from the playhead, not from the new end.
+        float start = timeline.GetTime();
+        Assert.InRange(start, end, end + 5f);
+        StandInEngine.Frames(300);   // 10 s
+        Assert.InRange(timeline.GetTime() - start, 9f, 11f);
+        Assert.True(timeline.TimelineLength > timeline.GetTime());
         var recorder = Object.FindObjectOfType<Aquifer.AnimationCapture.DeepMotionRecorder>();
         Assert.Equal("Stand-in Webcam", Scenes.Get<WebCamDevice>(recorder, "webCam").name);
         Scenes.Get<UnityEngine.UI.Button>(face, "pause").onClick.Invoke();
