@@ -13,7 +13,7 @@ using static Scenes;
 using static TestScene;
 using UserAuthorization = Aquifer.BelvoLio.UserAuthorization;
 
-// Account and session: the login screen, its web links, signing out, and the events the app reports (J1, J2, J3, J49).
+// Account and session: the login screen, its web links, signing out, and the events the app reports.
 public class AccountTests
 {
     const string Uid = "backend-user";
@@ -286,7 +286,7 @@ public class AccountTests
         Assert.True(Get<GameObject>(LoginScreen(), "HeartbeatFailMessage").activeSelf);
     }
 
-    // ----- analytics: each value arrives as given (J49) -----
+    // ----- analytics: each value arrives as given -----
 
     [Fact]
     public void TheRenderedFormatAndAKitNameWithAnAmpersandArriveWhole()

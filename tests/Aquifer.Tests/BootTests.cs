@@ -11,7 +11,7 @@ using Xunit;
 using static Scenes;
 using static TestScene;
 
-// The start of the app after sign-in: the loader scene, onboarding, permissions and notifications (J4, J5).
+// The start of the app after sign-in: the loader scene, onboarding, permissions and notifications.
 public class BootTests
 {
     const string Uid = "backend-user";

@@ -15,10 +15,10 @@ using static TestScene;
 
 namespace Aquifer.Tests
 {
-    // Capture, render and export jobs (J40-J48).
+    // Capture, render and export jobs.
     public class CaptureRenderTests
     {
-        // J40: a take on the face track records the webcam to an MP4 and the mic to a WAV, the WAV becomes the clip's
+        // A take on the face track records the webcam to an MP4 and the mic to a WAV, the WAV becomes the clip's
         // audio, the video shows for review, and sending it has DeepMotion (a plain stand-in: no face is analysed, so
         // every weight is 0) turn it into a GLB, which is sampled into the take's thinned TXT and the clip's FaceData.
         [Fact]
@@ -85,7 +85,7 @@ namespace Aquifer.Tests
             }
         }
 
-        // J41: the ARKit recorder turns the AR face session on in front of the character, previews the face rig's
+        // The ARKit recorder turns the AR face session on in front of the character, previews the face rig's
         // values on the character (and its mask), writes each frame's blendshapes and head, neck and twist rotations to
         // the take's TXT while the mic records the WAV beside it, then turns AR off again. No face is ever tracked here
         // and nothing updates the shapes: the test sets the rig's values as tracking would.
@@ -211,7 +211,7 @@ namespace Aquifer.Tests
             throw new MissingFieldException(target.GetType().Name, field);
         }
 
-        // J42: on the phone, "record" opens the AR view, "static snapshot" takes the AR camera's pose, and "done" adds
+        // On the phone, "record" opens the AR view, "static snapshot" takes the AR camera's pose, and "done" adds
         // a StaticCameraData clip at that pose, of the recorder's static duration, named after the character.
         [Fact]
         public void ARSnapshotAddsAStaticCameraClipAtTheARCameraPose()
@@ -245,7 +245,7 @@ namespace Aquifer.Tests
             finally { Application.logMessageReceived -= errors.Watch; }
         }
 
-        // J42: a free-hand AR move records the AR camera's transform while the timeline plays; "stop" and "done"
+        // A free-hand AR move records the AR camera's transform while the timeline plays; "stop" and "done"
         // give an FPSCameraData clip with those frames, named "AR Move <character> 1".
         [Fact]
         public void ARMoveRecordingGivesAnFpsCameraClipWithTheCameraFrames()
@@ -281,7 +281,7 @@ namespace Aquifer.Tests
             finally { Application.logMessageReceived -= errors.Watch; }
         }
 
-        // J42: a move stops recording by itself at the recorder's limit, back in the scene's view; stop and done keep it.
+        // A move stops recording by itself at the recorder's limit, back in the scene's view; stop and done keep it.
         [Fact]
         public void AnARMoveStopsRecordingAtTheRecordersLimit()
         {
@@ -298,7 +298,7 @@ namespace Aquifer.Tests
             Assert.IsType<FPSCameraData>(Assert.Single(phone.Track.TrackObjects).Data.obj);
         }
 
-        // J43: on a flow made for AR the camera tracks hide and the AR button shows; AR mode opens the AR camera with
+        // On a flow made for AR the camera tracks hide and the AR button shows; AR mode opens the AR camera with
         // plane detection, sets the character half size 3 m in front of it and waits for a floor (none is ever found
         // here). Placement moves on to sizing, back returns to placement, sizing moves on to play/record, which turns the
         // mic off; record and stop save an MP4, and done closes AR mode back to the character and the camera view as
@@ -402,7 +402,7 @@ namespace Aquifer.Tests
 
         static void Click(object target, string button) => Get<Button>(target, button).onClick.Invoke();
 
-        // J44: no device gives a microphone here, so the recorder runs with the mic off.
+        // No device gives a microphone here, so the recorder runs with the mic off.
         [Fact]
         public void VideoRecorderSavesTheMainCameraAsAnMp4NamedWithTheFrameCount()
         {
@@ -425,7 +425,7 @@ namespace Aquifer.Tests
             File.Delete(path + "__Framecount_10_.mp4");
         }
     
-        // J46: the worker signs in with the render account from the environment, loads the flow of its .RenderSave
+        // The worker signs in with the render account from the environment, loads the flow of its .RenderSave
         // when FlowMain is up, plays it at the kit frame rate and writes each frame as a PNG at the kit's resolution
         // (the placeholder kit's 1920x1080), then quits.
         [Fact]
@@ -439,7 +439,7 @@ namespace Aquifer.Tests
             Assert.Equal((1920, 1080), PngSize(Path.Combine(captures, frames[0])));
         }
 
-        // J46 rules: 9:16 swaps the kit resolution, Square takes its height for both sides.
+        // The render's rules: 9:16 swaps the kit resolution, Square takes its height for both sides.
         [Theory]
         [InlineData("9:16", 1080, 1920)]
         [InlineData("Square", 1080, 1080)]
@@ -473,7 +473,7 @@ namespace Aquifer.Tests
             after();
         }
 
-        // J48: a bundled model loads by address under the model parent; a face TXT becomes a legacy clip that plays
+        // A bundled model loads by address under the model parent; a face TXT becomes a legacy clip that plays
         // on it while the idle clip loops on the layer above.
         [Fact]
         public void PlayAnimPlaysTheFaceTxtAsALegacyClipOverTheLoopingIdle()
@@ -542,7 +542,7 @@ namespace Aquifer.Tests
             Scenes.Wire(character);
         }
 
-        // J45: confirming "Render scene to video?" saves the scene with its export settings, uploads the save folder
+        // Confirming "Render scene to video?" saves the scene with its export settings, uploads the save folder
         // and asks the backend to render it.
         [Fact]
         public void ExportUploadsTheSaveAsAnMp4RenderRequest()
@@ -565,7 +565,7 @@ namespace Aquifer.Tests
             finally { Application.logMessageReceived -= errors.Watch; }
         }
 
-        // J45 on the phone: export asks in the phone's own choice box, whose confirm saves and asks for the render.
+        // Export on the phone asks in the phone's own choice box, whose confirm saves and asks for the render.
         [Fact]
         public void OnThePhoneExportAsksInThePhonesChoiceBoxAndItsConfirmRequestsTheRender()
         {
@@ -588,7 +588,7 @@ namespace Aquifer.Tests
             finally { Application.logMessageReceived -= errors.Watch; }
         }
 
-        // J45 rules: Basic can't confirm; MOV is offered from Pro, and alpha only with MOV on a flow that supports it.
+        // Export rules: Basic can't confirm; MOV is offered from Pro, and alpha only with MOV on a flow that supports it.
         [Fact]
         public void ExportNeedsAPaidTierAndAlphaNeedsMovFromProOnAnAlphaFlow()
         {
@@ -699,7 +699,7 @@ namespace Aquifer.Tests
             return errors;
         }
 
-        // ---- a webcam take's start (J40) ----
+        // ---- a webcam take's start ----
 
         // A take recorded with the playhead at 2 s (two webcams to pick from) starts at 2 s.
         [Fact]

@@ -72,7 +72,7 @@ public class DashboardTests
         Assert.Equal(new[] { "HomePage" }, pages.Where(p => p.gameObject.activeSelf).Select(p => p.name));
     }
 
-    // The side menu's first press on Templates lists the story templates, not the kits (J12).
+    // The side menu's first press on Templates lists the story templates, not the kits.
     [Fact]
     public void TheFirstPressOnTemplatesListsTheStoryTemplates()
     {

@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-// J52: the developer tools inside the runtime code.
+// The developer tools inside the runtime code.
 public class DevToolTests
 {
     [Fact]

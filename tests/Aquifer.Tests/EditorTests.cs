@@ -12,7 +12,7 @@ using Xunit;
 using static Scenes;
 using static TestScene;
 
-// The editor: load a flow (J17), save it (J18), open a saved project (J8), quit (J19).
+// The editor: load a flow, save it, open a saved project, quit.
 public class EditorTests
 {
     static string Field(object target, string name) => Get<TMP_Text>(target, name)?.text;
@@ -28,7 +28,7 @@ public class EditorTests
         return editor;
     }
 
-    // ---- J17 load a flow ----
+    // ---- load a flow ----
 
     [Fact]
     public void LoadingAFlowSpawnsTheStageAndCharactersAndRaisesOnSceneLoaded()
@@ -89,7 +89,7 @@ public class EditorTests
         finally { FlowUIManager.OnUIStateChange -= states.Add; }
     }
 
-    // ---- J18 save ----
+    // ---- save ----
 
     // The user has no saves of earlier tests: a save made within the same second as this test's would share its id and folder.
     static void NoSaves()
@@ -171,7 +171,7 @@ public class EditorTests
         File.Delete(file);
     }
 
-    // ---- J8 open a saved project ----
+    // ---- open a saved project ----
 
     [Fact]
     public void OpeningASavedProjectRebuildsItsTracks()
@@ -202,7 +202,7 @@ public class EditorTests
         Directory.Delete(dir, true);
     }
 
-    // ---- J19 quit ----
+    // ---- quit ----
 
     [Fact]
     public void QuittingToSavedScenesUnloadsTheFlowAndCleansTheTimeline()

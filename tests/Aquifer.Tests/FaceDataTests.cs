@@ -5,7 +5,7 @@ using Aquifer.Flow;
 using UnityEngine;
 using Xunit;
 
-// J50: the face-data text format and the blendshape maths applied to it.
+// The face-data text format and the blendshape maths applied to it.
 public class FaceDataTests
 {
     static float[] Values(List<Keyframe> keys) => keys.Select(k => k.value).ToArray();
@@ -282,8 +282,8 @@ public class FaceDataTests
         Assert.True(Quaternion.Angle(Quaternion.Euler(20f, 0f, 0f), nodded) < 0.01f);
     }
 
-    // J40 through the face track's controls: its record mode button fills the webcam picker and previews the picked
-    // webcam, or says there is none; a take then records from the picked webcam.
+    // A webcam take through the face track's controls: its record mode button fills the webcam picker and previews the
+    // picked webcam, or says there is none; a take then records from the picked webcam.
     [Fact]
     public void RecordModeFillsTheWebcamPickerAndATakeRecordsFromThePickedWebcam()
     {
@@ -319,7 +319,7 @@ public class FaceDataTests
         Assert.Single(face.TrackObjects);
     }
 
-    // ----- with the app's empty processing profiles: the default smoothing, thresholds on the values' scale (J50) -----
+    // ----- with the app's empty processing profiles: the default smoothing, thresholds on the values' scale -----
 
     [Fact]
     public void UnlistedShapesTakeTheDefaultSmoothingAndExaggerationThresholdsAreOnTheValuesScale()

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Aquifer.Tests
 {
-    // J47 and the FBX reading and writing it rests on (A/FbxFileUtils).
+    // FBX export and the FBX reading and writing it rests on (FbxFileUtils).
     public class FbxTests
     {
         [Theory]
@@ -322,7 +322,7 @@ namespace Aquifer.Tests
             return -1;
         }
 
-        // ----- the tools' first start and a user's own FBX (J47, J48), with a face text played on it -----
+        // ----- the tools' first start and a user's own FBX, with a face text played on it -----
 
         [Fact]
         public void TheToolStartsWithNoInboxAndAUsersOwnFbxLoadsByName()

@@ -11,7 +11,7 @@ using Xunit;
 using static Scenes;
 using static TestScene;
 
-// J15 (mobile: choose a kit, then a flow) and J16 (mobile saved scenes).
+// The phone: choosing a kit, then a flow, and the saved scenes.
 public class MobileTests : IDisposable
 {
     const string Uid = "mobile-user";
@@ -48,7 +48,7 @@ public class MobileTests : IDisposable
             if (Directory.Exists(Path.Combine(Application.persistentDataPath, owner))) Directory.Delete(Path.Combine(Application.persistentDataPath, owner), true);
     }
 
-    // ----- choosing a kit, then a flow (J15) -----
+    // ----- choosing a kit, then a flow -----
 
     static string[] Shown(SelectionPanel panel) =>
         panel.GetComponentsInChildren<SelectionObject>(true).Select(o => o.GetComponentInChildren<Text>().text).ToArray();
@@ -94,7 +94,7 @@ public class MobileTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // ----- saved scenes (J16) -----
+    // ----- saved scenes -----
 
     // A save as the app writes it on mobile: <owner>/Kit_Intro/<id>/Kit_Intro<id>.RenderSave, with its <id>.png.
     static string WriteSave(string root, string owner, string id, string name, string modified, bool thumbnail = true)
@@ -391,7 +391,7 @@ public class MobileTests : IDisposable
         Assert.Empty(errors);
     }
 
-    // ----- the phone's AR mode: its button while in AR, the rewind and fast-forward holds, the pinch, redo (J43) -----
+    // ----- the phone's AR mode: its button while in AR, the rewind and fast-forward holds, the pinch, redo -----
 
     [Fact]
     public void InARModeTheARButtonIsHiddenTheHoldsScrubAPinchSizesAndRedoDeletesTheTake()

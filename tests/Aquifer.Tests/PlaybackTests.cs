@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using Xunit;
 using static Scenes;
 
-// Playback (J32): play, stop, scrub, loop, step; the graph poses the character at the playhead.
+// Playback: play, stop, scrub, loop, step; the graph poses the character at the playhead.
 public class PlaybackTests
 {
     static float Weight(Character c, string shape) =>

@@ -9,7 +9,7 @@ using static Aquifer.Audio.ResembleAIClient;
 
 namespace Aquifer.Tests
 {
-    // J36 text-to-speech, J38 lip-sync behind the SG licence.
+    // Text-to-speech, and lip-sync behind the SG licence.
     public class SpeechTests
     {
         // The scene's speech client, the backend (with the speech service's stand-in) and the voices it lists.

@@ -8,8 +8,8 @@ using Xunit;
 using static Scenes;
 using static TestScene;
 
-// The timeline's tracks: mood and emote (J25), look (J26), camera (J27), audio (J28), clip edits (J29),
-// balloon text (J30), fill gaps and regenerate (J31).
+// The timeline's tracks: mood and emote, look, camera, audio, clip edits,
+// balloon text, fill gaps and regenerate.
 public class TimelineTests
 {
     // TestKit.LoadFlow, with the kit changed before the editor loads it (a second mood, an emote, a look...).
@@ -28,7 +28,7 @@ public class TimelineTests
         return mood;
     }
 
-    // ---- J25 mood and emote track ----
+    // ---- mood and emote track ----
 
     [Fact]
     public void AMoodClipIsSavedWithItsNameTimesAndSnippetsBesideTheHiddenDefaultExpression()
@@ -102,7 +102,7 @@ public class TimelineTests
         Assert.True(props == null);
     }
 
-    // ---- J26 look track ----
+    // ---- look track ----
 
     [Fact]
     public void ALookPickedWithTheLookClipSelectedReplacesItsDataElseANewClipIsMade()
@@ -141,7 +141,7 @@ public class TimelineTests
         Assert.Equal(5f, ava.lookTrackData[1].startTime, 3);
     }
 
-    // ---- J27 camera track ----
+    // ---- camera track ----
 
     [Fact]
     public void ACameraShotSelectedInThePropertiesTogglesDepthOfFieldAndNeckLock()
@@ -227,7 +227,7 @@ public class TimelineTests
         Assert.False(Get<Camera>(editor.Cameras, "stageCamera").enabled);
     }
 
-    // ---- J28 audio track ----
+    // ---- audio track ----
 
     static string Wav(string path, float seconds)
     {
@@ -282,7 +282,7 @@ public class TimelineTests
         Assert.Empty(editor.Timeline.AudioData);
     }
 
-    // ---- J29 clip edits ----
+    // ---- clip edits ----
 
     static Aquifer.BelvoLio.Studio.UI.SelectedTrackObjPropertiesPanel Panel => Aquifer.BelvoLio.Studio.UI.SelectedTrackObjPropertiesPanel.Instance;
 
@@ -402,7 +402,7 @@ public class TimelineTests
         Assert.NotNull(ava.bodyTrack.CreateTrackObject(ava.AnimData[0], 0f, 2f));
     }
 
-    // ---- J30 balloon text ----
+    // ---- balloon text ----
 
     // The app's balloon text writer (the start registers it with its scenes), on a flow that spawns the word or not.
     static FlowMainScene LoadWithBalloon(bool spawn, string savePath = "", string saveId = "")
@@ -511,7 +511,7 @@ public class TimelineTests
         Assert.Equal(Vector3.one, loader.transform.localScale);
     }
 
-    // ---- J31 fill gaps and regenerate ----
+    // ---- fill gaps and regenerate ----
 
     [Fact]
     public void FillGapsPutsBodyClipsBetweenTheExistingOnesAndTheSeedIsSaved()

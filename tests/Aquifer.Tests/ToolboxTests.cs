@@ -12,7 +12,7 @@ using Xunit;
 using static Scenes;
 using static TestScene;
 
-// The editor's toolbox (J20), AI search and Quick Create (J21), drag and drop onto the tracks (J22), a face take dropped on its track (J24).
+// The editor's toolbox, AI search and Quick Create, drag and drop onto the tracks, a face take dropped on its track.
 public class ToolboxTests : System.IDisposable
 {
     // The project files and picked audio a test made stay out of the next test.
@@ -73,7 +73,7 @@ public class ToolboxTests : System.IDisposable
         Toolbox.searchBar.onEndEdit.Invoke(text);
     }
 
-    // ---- J20 toolbox ----
+    // ---- toolbox ----
 
     [Fact]
     public void TheToolboxListsTheFlowsAssetsAndEachToolShowsItsOwn()
@@ -161,7 +161,7 @@ public class ToolboxTests : System.IDisposable
         Assert.Equal(0, Toolbox.previewContainer.childCount);
     }
 
-    // ---- J21 AI search and Quick Create ----
+    // ---- AI search and Quick Create ----
 
     [Fact]
     public void AiSearchShowsTheAnimationsWhoseTagsTheServiceFoundAfterTheTextFilterHidesThem()
@@ -224,7 +224,7 @@ public class ToolboxTests : System.IDisposable
         Assert.True(editor.Ui.QuickCreateToggle.activeSelf);
     }
 
-    // ---- J22 drag and drop ----
+    // ---- drag and drop ----
 
     // Drags a toolbox item with the mouse and lets go over the track at the given time.
     internal static void Drop(FlowMainScene editor, string label, TimelineTrack track, float seconds)
@@ -304,7 +304,7 @@ public class ToolboxTests : System.IDisposable
         Assert.Equal(new[] { ("Shrug", 6f, 8f) }, Clips(ava.bodyTrack));
     }
 
-    // ---- J24 face clips from the toolbox ----
+    // ---- face clips from the toolbox ----
 
     [Fact]
     public void DroppingAFaceItemOnTheFaceTrackAddsItsSpeechClipWhereItIsLetGo()

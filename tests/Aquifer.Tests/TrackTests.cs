@@ -13,7 +13,7 @@ using Xunit;
 using static Scenes;
 using static TestScene;
 
-// The body animation track (J23) and face (speech) clips (J24), in the editor of ToolboxTests.Open.
+// The body animation track and face (speech) clips, in the editor of ToolboxTests.Open.
 public class TrackTests : System.IDisposable
 {
     // The project files and picked audio a test made stay out of the next test.
@@ -23,7 +23,7 @@ public class TrackTests : System.IDisposable
         .Select(d => (((AnimationData)d.obj).animationName, (float)System.Math.Round(d.startTime, 2), (float)System.Math.Round(d.stopTime, 2)))
         .OrderBy(c => c.Item2).ToList();
 
-    // ---- J23 body track ----
+    // ---- body track ----
 
     [Fact]
     public void BodyClipsArePlacedPastOverlapsDeletedAndSavedByTheirIndex()
@@ -158,7 +158,7 @@ public class TrackTests : System.IDisposable
             anim.audioEmphasisPoints.Select(p => ((float)System.Math.Round(p.Key, 2), (float)System.Math.Round(p.Value, 2))).OrderBy(p => p.Item1));
     }
 
-    // ---- J24 face clips ----
+    // ---- face clips ----
 
     const string Speech = "jawOpen,0,0\njawOpen,0.8,0.5\njawOpen,0,1\nlocalRotation,Head,0,0,0,1,0\nlocalRotation,Head,0,0.1,0,0.995,1\n";
 
@@ -309,7 +309,7 @@ public class TrackTests : System.IDisposable
         Assert.Same(said, Assert.Single(ava.faceTrack.TrackObjects));
     }
 
-    // ---- clicking a clip (J23-J32) ----
+    // ---- clicking a clip ----
 
     // A press and release on a clip's slider selects it (the editor's cursor controller above it pauses meanwhile);
     // a press and drag that follows moves it, its length kept.

@@ -13,7 +13,7 @@ using UnityEngine;
 using Xunit;
 using Pose = Aquifer.BelvoLio.Poser.Pose;
 
-// J51: the other pure helpers.
+// The other pure helpers.
 public class UtilityTests
 {
     static List<string> WatchErrors(out Application.LogCallback watch)
@@ -288,7 +288,7 @@ public class UtilityTests
         Assert.Equal(0, sentence.num_words);
     }
 
-    // J51: with isActive set, the loaded timeline's camera track is rebuilt with one cut per sentence, from its
+    // With isActive set, the loaded timeline's camera track is rebuilt with one cut per sentence, from its
     // first word's start to its last word's end, on the speaker's default camera (speakers past the cast take the
     // first character's).
     [Fact]
