@@ -909,7 +909,7 @@ namespace FbxFileUtils
             BoneWeight[] bWeights = new BoneWeight[mesh.vertexCount];
             List<Matrix4x4> bPoses = new List<Matrix4x4>();
             FbxNode meshModel = GetObjectChildNodes("Model", "Mesh")
-                .FirstOrDefault(x => x.Properties[1].ToString().Split(':').Last() == ((Component)smr).transform.name);
+                .FirstOrDefault(x => x.Properties[1].ToString().Split(':').Last() == smr.transform.name);
             if (meshModel == null) { return; }
             FbxNode meshGeom = GetObjectChildNode("Geometry", "Mesh", meshModel);
             FbxNode skin = GetObjectChildNode("Deformer", "Skin", meshGeom);
