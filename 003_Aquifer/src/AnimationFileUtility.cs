@@ -384,25 +384,25 @@ public static class AnimationFileUtility {
 
 			storedAnimation = cleanedStoredAnim;
 
+			// The file keeps the recorded curves as read, not smoothed or exaggerated, so a later
+			// load processes them once again from the source; only the blinks are replaced.
+			var fileAnimation = CreateDictionaryFromTxt(csvFileString, "", true, mirror);
+			foreach (var key in fileAnimation.Keys.Where(k => k.ToLower().Contains("blink")).ToList()) {
+				fileAnimation[key] = newKeys;
+			}
+
 			if (File.Exists(csvFilePath)) {
 				File.Delete(csvFilePath);
 			}
 
 			using (StreamWriter sw = new StreamWriter(csvFilePath)) {
 				// The loop bound is the total key count over all curves, which covers the longest
-				// curve; lines are written interleaved by key index, and rotation curves are
-				// written in the plain "name,value,time" layout.
-				int maxLength = cleanedStoredAnim.Values.Sum(list => list.Count);
+				// curve; lines are written interleaved by key index.
+				int maxLength = fileAnimation.Values.Sum(list => list.Count);
 				for (int i = 0; i < maxLength; i++) {
-					foreach (var shapeName in cleanedStoredAnim.Keys) {
-						if (i < cleanedStoredAnim[shapeName].Count) {
-							var keyframe = cleanedStoredAnim[shapeName][i];
-							sw.WriteLine(shapeName + "," +
-							             (keyframe.value / 100f)
-							             .ToString(CultureInfo.InvariantCulture)
-							             + "," +
-							             keyframe
-								             .time.ToString(CultureInfo.InvariantCulture));
+					foreach (var shapeName in fileAnimation.Keys) {
+						if (i < fileAnimation[shapeName].Count) {
+							WriteKeyLine(sw, fileAnimation, shapeName, i);
 						}
 					}
 				}
@@ -601,16 +601,29 @@ public static class AnimationFileUtility {
 			for (int i = 0; i < maxLength; i++) {
 				foreach (var shapeName in cleanedStoredAnim.Keys) {
 					if (i < cleanedStoredAnim[shapeName].Count) {
-						var keyframe = cleanedStoredAnim[shapeName][i];
-						sw.WriteLine(shapeName + "," +
-						             (keyframe.value / 100f).ToString(CultureInfo.InvariantCulture) + "," +
-						             keyframe
-							             .time.ToString(CultureInfo.InvariantCulture));
+						WriteKeyLine(sw, cleanedStoredAnim, shapeName, i);
 					}
 				}
 			}
 		}
 		 Debug.Log("Done rebaking Blinks");
+	}
+
+	/// <summary>
+	/// Writes key i of a curve in the layout CreateDictionaryFromTxt reads: "name,value,time" with
+	/// the value back on the 0..1 scale, or for a bone's rotation one
+	/// "localRotation,bone,x,y,z,w,time" line at its x curve (the y, z and w curves write nothing).
+	/// </summary>
+	static void WriteKeyLine(StreamWriter sw, Dictionary<string, List<Keyframe>> curves, string shapeName, int i) {
+		var keyframe = curves[shapeName][i];
+		if (!shapeName.StartsWith("localRotation", StringComparison.OrdinalIgnoreCase)) {
+			sw.WriteLine(shapeName + "," + (keyframe.value / 100f).ToString(CultureInfo.InvariantCulture) + "," +
+			             keyframe.time.ToString(CultureInfo.InvariantCulture));
+		} else if (shapeName.StartsWith("localRotation.x/", StringComparison.OrdinalIgnoreCase)) {
+			string bone = shapeName.Substring("localRotation.x/".Length);
+			var xyzw = new[] { "x", "y", "z", "w" }.Select(c => curves["localRotation." + c + "/" + bone][i].value.ToString(CultureInfo.InvariantCulture));
+			sw.WriteLine("localRotation," + bone + "," + string.Join(",", xyzw) + "," + keyframe.time.ToString(CultureInfo.InvariantCulture));
+		}
 	}
 
 

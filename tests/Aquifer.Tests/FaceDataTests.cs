@@ -164,7 +164,7 @@ public class FaceDataTests
         character.BlinkRate = 2.5f;
         character.BlinkLength = 0.4f;
         string path = Path.Combine(Application.persistentDataPath, "runtime-face.txt");
-        string text = "jawOpen,0.2,0\neyeBlinkLeft,0.9,0\nlocalRotation,head,0,0,0,1,0\nlocalRotation,neck,0,0,0,1,0\n" +
+        string text = "jawOpen,0.2,0\neyeBlinkLeft,0.9,0\nlocalRotation,head,0,0,0,1,0\nlocalRotation,neck,0,0,0,1,0\njawOpen,0.9,1\n" +
                       "jawOpen,0.5,2\neyeBlinkLeft,0.9,2\nlocalRotation,head,0,0.6,0,0.8,2\nlocalRotation,neck,0,0,0,1,2\n";
         File.WriteAllText(path, text);
         int blendShapeCount = -1;
@@ -188,7 +188,12 @@ public class FaceDataTests
         // The file keeps the 0..1 weights, the generated blink in place of the recorded one.
         string[] lines = File.ReadAllLines(path);
         Assert.Equal(new[] { "eyeBlinkLeft,0,1", "eyeBlinkLeft,1,1.2", "eyeBlinkLeft,0,1.4" }, lines.Where(l => l.StartsWith("eyeBlink")).ToArray());
-        Assert.Equal(new[] { "jawOpen,0.2,0", "jawOpen,0.5,2" }, lines.Where(l => l.StartsWith("jawOpen")).ToArray());
+        Assert.Equal(new[] { "jawOpen,0.2,0", "jawOpen,0.9,1", "jawOpen,0.5,2" }, lines.Where(l => l.StartsWith("jawOpen")).ToArray());
+        // The rewritten file reads back, head turn included; a smoothed load leaves the recorded weights in it.
+        Near(0.6f, AnimationFileUtility.CreateDictionaryFromTxt(File.ReadAllText(path), "", true, false)["localRotation.y/head"][1].value);
+        AnimationFileUtility.MakeRuntimeFaceDataFromTxt(File.ReadAllText(path), "mesh.", "Face", "Head", "", "",
+            ref blendShapeCount, false, true, null, character, path);
+        Assert.Equal(new[] { "jawOpen,0.2,0", "jawOpen,0.9,1", "jawOpen,0.5,2" }, File.ReadAllLines(path).Where(l => l.StartsWith("jawOpen")).ToArray());
         File.Delete(path);
     }
 
