@@ -73,9 +73,12 @@ namespace Aquifer.AnimationCapture
             // Read after setting the world rotation, because localRotation is what remains once
             // the offset and parent rotations are taken out.
             var rawLocalRotation = localizedHeadRot.localRotation;
+            if (useMirroring != null && !useMirroring.RuntimeValue)
+                return rawLocalRotation;
             
-            // Mirrors the rotation for the character by negating the y and z parts, so turning or
-            // tilting the head one way turns the puppet the opposite way, as in a mirror view.
+            // Unless the mirroring setting is off, the rotation is mirrored for the character by
+            // negating the y and z parts, so turning or tilting the head one way turns the puppet
+            // the opposite way, as in a mirror view.
             return new Quaternion(
                 rawLocalRotation.x, 
                 -rawLocalRotation.y, 
