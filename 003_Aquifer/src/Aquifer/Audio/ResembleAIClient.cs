@@ -284,7 +284,7 @@ namespace Aquifer.Audio
                         if (currentJob.CurrentRequest.isDone)
                         {
                             CreateClipResponse clipResponse = JsonConvert.DeserializeObject<CreateClipResponse>(currentJob.CurrentRequest.downloadHandler.text);
-                            if (!clipResponse.success)
+                            if (clipResponse == null || !clipResponse.success || string.IsNullOrEmpty(clipResponse.audio_content))
                             {
                                 currentJob.Status = ResembleAIJob.JobStatus.Error;
                                 currentJob.ErrorMessage = currentJob.CurrentRequest.downloadHandler.text;
