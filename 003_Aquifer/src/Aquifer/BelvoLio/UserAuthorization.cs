@@ -238,7 +238,9 @@ namespace Aquifer.BelvoLio
                 }
 
                 FirebaseUser newUser = task.Result.User;
-                HandleSignInSuccess(newUser);
+                // The state-changed handler may have taken this sign-in already.
+                if (newUser != AuthorizationService.Instance.User)
+                    HandleSignInSuccess(newUser);
                 
                 authenticationSuccessCallback?.Invoke();
                 
