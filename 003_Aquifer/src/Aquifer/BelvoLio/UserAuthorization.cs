@@ -142,6 +142,7 @@ namespace Aquifer.BelvoLio
             {
                 if (AppMgr.CurrentAppMode != AppMgr.AppMode.Render)
                 {
+                    AuthorizationService.Instance.Auth.StateChanged -= AuthStateChanged;
                     AuthorizationService.Instance.Auth.StateChanged += AuthStateChanged;
                     AuthStateChanged(this, null);
                 }
