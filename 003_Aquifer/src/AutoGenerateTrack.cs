@@ -389,7 +389,7 @@ public class AutoGenerateTrack : MonoBehaviour
 
         if (GenerateExpressionTrack && defaultMood != null)
         {
-            exrpessionTrack.AutoGenerateExpressionTrack(0, clipLength, newMood, character);
+            exrpessionTrack.AutoGenerateExpressionTrack(0, clipLength, defaultMood, character);
         }
 
         if (GenerateBodyTrack)
