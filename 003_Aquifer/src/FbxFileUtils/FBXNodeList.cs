@@ -5,8 +5,8 @@ namespace FbxFileUtils
 {
     /// <summary>
     /// The indexers return the first matching child or null, and skip null entries. The id indexer
-    /// unboxes Value as long, so every non-null child it checks must have a long as its first
-    /// property.
+    /// matches a child whose first property is that long id; a child with another or no first
+    /// property doesn't match.
     /// </summary>
     public abstract class FbxNodeList
     {
@@ -20,7 +20,7 @@ namespace FbxFileUtils
         /// Short hand indexer to retrieve a child node by id
         /// </summary>
         /// <param name="id"></param>
-        public FbxNode this[long id] => Nodes.Find(n => n != null && (long)n.Value == id);
+        public FbxNode this[long id] => Nodes.Find(n => n != null && n.Value is long value && value == id);
 
         /// <summary>
         /// Get a relative node, ex: GetRelative("SubNode/Categories/Category")
