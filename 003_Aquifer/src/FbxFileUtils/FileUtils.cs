@@ -171,12 +171,13 @@ namespace FbxFileUtils
                 var files = folderInfo.GetFiles("*.fbx");
                 var filesUpperCase = folderInfo.GetFiles("*.FBX");
                 // Models go to the top of input/models, not to downloads.
-                MoveFiles(files.Concat(filesUpperCase).ToArray(), $"{Application.persistentDataPath}/input/models");
+                // On a file system that ignores case both searches find the same file, which is moved once.
+                MoveFiles(files.Concat(filesUpperCase).GroupBy(f => f.FullName).Select(f => f.First()).ToArray(), $"{Application.persistentDataPath}/input/models");
 
                 // Get txt files
                 var animFiles = folderInfo.GetFiles("*.txt");
                 var animFilesUpper = folderInfo.GetFiles("*.TXT");
-                MoveFiles(animFiles.Concat(animFilesUpper).ToArray(), $"{animPath}");
+                MoveFiles(animFiles.Concat(animFilesUpper).GroupBy(f => f.FullName).Select(f => f.First()).ToArray(), $"{animPath}");
 
 
             }
