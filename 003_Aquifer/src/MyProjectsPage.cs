@@ -217,6 +217,7 @@ public class MyProjectsPage : Pages
 			string path = button.GetComponent<SelectionButtonData>().savePath;
 
 			_flowData.Remove(path);
+			flowDataObjectsLut.Remove(path);
 			projectsToSort.Remove(button);
 			Destroy(button);
 
