@@ -1255,11 +1255,11 @@ namespace Aquifer.Flow
                 trackObject.SetTrack(this);
 
                 // Grows the timeline by the clip length plus one second when the clip would run
-                // past the end. The first check measures from the playhead. The second makes room
-                // after the last existing object.
-                if (startTime + clipLength >= AquiferTimelineController.Instance.TimelineLength)
+                // past the end. The first check measures from the clip's own start. The second
+                // makes room after the last existing object.
+                if (startTime + preClipGap + clipLength >= AquiferTimelineController.Instance.TimelineLength)
                 {
-                    AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.GetTime() + clipLength + 1);
+                    AquiferTimelineController.Instance.SetTimelineLength(startTime + preClipGap + clipLength + 1);
                 }
 
                 if (m_TrackObjects.Count >= 1 && (m_TrackObjects[m_TrackObjects.Count - 1].Data.stopTime + clipLength) > AquiferTimelineController.Instance.TimelineLength)
