@@ -91,13 +91,14 @@ namespace Aquifer.Flow.UI
                 highValue = TrackObject.TimeToHandleConversion((float)newHigh);
             }
 
-            //Offset if ending off clip
+            //Offset if ending off clip: the timeline grows to a second past the clip's own end
             if (highValue >= 1.0f)
             {
                 old = lowValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
-                Singleton<AquiferTimelineController>.Instance.SetTimelineLength(Singleton<AquiferTimelineController>.Instance.GetTime() + 7.5f + 1);
+                float length = (highValue - lowValue) * Singleton<AquiferTimelineController>.Instance.TimelineLength;
+                Singleton<AquiferTimelineController>.Instance.SetTimelineLength(old + length + 1);
                 lowValue = TrackObject.TimeToHandleConversion(old);
-                highValue = lowValue + TrackObject.TimeToHandleConversion(7.5f);
+                highValue = lowValue + TrackObject.TimeToHandleConversion(length);
             }
 
             float min1 = highValue - lowValue;
@@ -221,13 +222,14 @@ namespace Aquifer.Flow.UI
                 highValue = TrackObject.TimeToHandleConversion((float)newHigh);
             }
 
-            //Offset if ending off clip
+            //Offset if ending off clip: the timeline grows to a second past the clip's own end
             if (highValue >= 1.0f)
             {
                 old = lowValue * Singleton<AquiferTimelineController>.Instance.TimelineLength;
-                Singleton<AquiferTimelineController>.Instance.SetTimelineLength(Singleton<AquiferTimelineController>.Instance.GetTime() + 7.5f + 1);
+                float length = (highValue - lowValue) * Singleton<AquiferTimelineController>.Instance.TimelineLength;
+                Singleton<AquiferTimelineController>.Instance.SetTimelineLength(old + length + 1);
                 lowValue = TrackObject.TimeToHandleConversion(old);
-                highValue = lowValue + TrackObject.TimeToHandleConversion(7.5f);
+                highValue = lowValue + TrackObject.TimeToHandleConversion(length);
             }
 
             float min1 = highValue - lowValue;
