@@ -537,11 +537,16 @@ public class SceneWizard : Singleton<SceneWizard>
     {
         AudioClip audioClip = null;
         // The callback only fires on a successful load, so audioClip stays null after any request
-        // error.
+        // error, and the file is refused.
         yield return StartCoroutine(ReadAudioFileAtPath(filePath, (clip) =>
         {
             audioClip = clip;
         }));
+        if (audioClip == null)
+        {
+            fileOkCallback?.Invoke(false, "Audio File Error", filePath + " could not be loaded as audio. Please select a different audio file.");
+            yield break;
+        }
 
         //Audio Clip can't be above the 50 MB file size limit
         int fileSize = audioClip.samples * audioClip.channels; //get sample count
