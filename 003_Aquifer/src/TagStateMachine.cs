@@ -590,9 +590,9 @@ public class TagStateMachine : ScriptableObject, ISerializationCallbackReceiver
             }
 
             var nextGenerationPotential = new List<DurationObject>();
-            // Stays true when the fallback pool was used or nothing matched, so an empty pool
-            // raises the repeat cap instead of stalling.
-            var hitMaxTotalOnly = true;
+            // Set when a candidate was held back by the total repeat cap, so an empty pool
+            // raises the cap; a pool left empty by other rules lets time move on instead.
+            var hitMaxTotalOnly = false;
             // An object chosen by a time-based edge is placed next, skipping the repeat and track
             // checks.
             if (state.ForcedNextGeneration != null)
@@ -637,6 +637,10 @@ public class TagStateMachine : ScriptableObject, ISerializationCallbackReceiver
                                         nextGenerationPotential.Add(duration);
                                 }
                             }
+                        }
+                        else
+                        {
+                            hitMaxTotalOnly = true;
                         }
                     }
                 }
@@ -684,6 +688,10 @@ public class TagStateMachine : ScriptableObject, ISerializationCallbackReceiver
                                         }
                                     }
                                 }
+                                else
+                                {
+                                    hitMaxTotalOnly = true;
+                                }
                             }
                         }
                     }
@@ -730,6 +738,10 @@ public class TagStateMachine : ScriptableObject, ISerializationCallbackReceiver
                                         }
                                     }
                                 }
+                                else
+                                {
+                                    hitMaxTotalOnly = true;
+                                }
                             }
                         }
                     }
@@ -758,10 +770,9 @@ public class TagStateMachine : ScriptableObject, ISerializationCallbackReceiver
                     else  if (hitMaxTotalOnly)
                     {
                         Debug.LogWarning("HIT MAX TOTAL OBJECT REPEATS, INCREASING REPEAT LIMIT FOR THIS GENERATION");
-                        // Steps time back 0.25 seconds to cancel the 0.25-second advance below, so
-                        // raising the cap adds no time.
-                        state.LastEvaluateTime -= 0.25f;
-                        state.CurrentEvaluateTime -= 0.25f;
+                        // Counted as a match, so the 0.25-second advance below is skipped and
+                        // raising the cap adds no time, whether or not the node changes.
+                        hadMatch = true;
                         maxRepeats++;
                     }
                 }

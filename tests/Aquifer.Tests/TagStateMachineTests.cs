@@ -32,4 +32,24 @@ public class TagStateMachineTests
         }
         Assert.Equal(first.Select(p => p.Value), Generate(7).Select(p => p.Value));
     }
+
+    // A pool left empty by a node's own rules, not by the repeat cap, lets time move on: an intro with nothing
+    // tagged hands over to the middle at 0, and a lone clip that can't follow itself ends the run without a stall.
+    [Fact]
+    public void AnEmptyPoolThatTheRepeatCapDidNotEmptyMovesTimeOn()
+    {
+        StandInEngine.Reset();
+        var errors = Aquifer.Tests.SpeechTests.Errors();
+        TagStateMachine.DurationObject Clip(string name) => new TagStateMachine.DurationObject { Duration = 2f, MinDuration = 2f, MaxDuration = 2f, Object = name };
+        var machine = ScriptableObject.CreateInstance<TagStateMachine>();
+        machine.TEMPSetUpIntroMiddleOutro(new[] { 9 }, false, new[] { 1 }, false, new[] { 1 }, false);
+        var tagged = new Dictionary<int, List<TagStateMachine.DurationObject>> { [1] = new List<TagStateMachine.DurationObject> { Clip("a"), Clip("b") } };
+        Assert.Equal(0f, machine.Generate(RandomUtility.CreateRandom(3), tagged, new List<int>(), 30f)[0].Key);
+
+        var single = ScriptableObject.CreateInstance<TagStateMachine>();
+        single.SetUpBasic(new[] { 1 });
+        tagged = new Dictionary<int, List<TagStateMachine.DurationObject>> { [1] = new List<TagStateMachine.DurationObject> { Clip("a") } };
+        Assert.Single(single.Generate(RandomUtility.CreateRandom(3), tagged, new List<int>(), 30f));
+        Assert.Empty(errors);
+    }
 }
