@@ -349,7 +349,9 @@ namespace Aquifer.Tests
                 StandInEngine.Frames(5);
                 Click(ar, "stopRecordBtn");
                 Assert.True(StandInEngine.RunUntil(() => Field<ARRecordState>(ar, "currentState") == ARRecordState.DoneMode, 300));
-                Assert.Single(Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4").Except(before));
+                string take = Assert.Single(Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4").Except(before));
+                // With the mic off, the take holds the app's audio at the engine's output rate.
+                Assert.Matches(" [1-9][0-9]* audio frames at 48000 Hz x 2,", File.ReadAllText(take));
                 Assert.False(phone.Editor.Timeline.IsPlaying);
 
                 Click(ar, "doneBtn");

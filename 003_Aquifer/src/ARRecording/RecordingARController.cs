@@ -823,12 +823,14 @@ namespace ARRecording
         else
         {
             Debug.Log($"mic off recordVideoFramerate = {recordVideoFrameRate}, sampleRate = {currentAudioDevice.sampleRate}, channelCount = {currentAudioDevice.channelCount}");
-            // Passing a sample rate of 0 and 0 channels creates a video-only MP4.
-            currentVideoRecorder = new MP4Recorder(Screen.width, Screen.height, recordVideoFrameRate, 0, 0);
-            currentAudioDevice.StartRunning((sampleBuffer, _) =>
+            // App audio is taken from the scene's audio listener at the engine's output rate and
+            // channels. Without it, a sample rate of 0 and 0 channels creates a video-only MP4.
+            currentVideoRecorder = new MP4Recorder(Screen.width, Screen.height, recordVideoFrameRate,
+                isAudioInput ? AudioSettings.outputSampleRate : 0, isAudioInput ? (int)AudioSettings.speakerMode : 0);
+            if (isAudioInput)
             {
-                currentVideoRecorder.CommitSamples(sampleBuffer, currentRecordClock.timestamp);
-            });
+                currentAudioInput = new AudioInput(currentVideoRecorder, currentRecordClock, appAudioListener);
+            }
         }
     }
 
