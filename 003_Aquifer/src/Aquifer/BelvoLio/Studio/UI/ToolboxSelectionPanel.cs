@@ -1524,6 +1524,12 @@ namespace Aquifer.BelvoLio.Studio.UI
                     }
                     else
                     {
+                        // An existing item without a source path is skipped here too.
+                        if (string.IsNullOrEmpty(item.data.sourceAudioDataPath))
+                        {
+                            continue;
+                        }
+
                         parts =
                             faceData.sourceAudioDataPath.Split(System.IO.Path.DirectorySeparatorChar);
                         itemParts =
