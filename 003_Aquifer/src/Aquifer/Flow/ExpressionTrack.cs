@@ -503,10 +503,10 @@ namespace Aquifer.Flow
             // paths leave that to SetTrack and reorder.
             m_TrackObjects.Add(trObj);
 
-            // An emote loops only if its face clip has both a LoopStart and a LoopEnd event.
-            // FaceAnimation is dereferenced here before the later null check on it.
-            AnimationEvent anim = expressionData.FaceAnimation.events.FirstOrDefault(ev => ev.functionName == "LoopStart");
-            AnimationEvent anim2 = expressionData.FaceAnimation.events.FirstOrDefault(ev => ev.functionName == "LoopEnd");
+            // An emote loops only if its face clip has both a LoopStart and a LoopEnd event, so an
+            // emote with no face clip is fixed.
+            AnimationEvent anim = expressionData.FaceAnimation == null ? null : expressionData.FaceAnimation.events.FirstOrDefault(ev => ev.functionName == "LoopStart");
+            AnimationEvent anim2 = expressionData.FaceAnimation == null ? null : expressionData.FaceAnimation.events.FirstOrDefault(ev => ev.functionName == "LoopEnd");
 
             // If emote cannot be looped Change to fixed
             if (anim == null || anim2 == null || expressionData.fixedLength)
