@@ -549,10 +549,8 @@ namespace Aquifer.Flow.UI
                             if(existingTrackDurations.Any(x => animTime > x.StartTime && animTime <= (x.StartTime + x.Duration)
                                                             || (highTime > x.StartTime && highTime <= (x.StartTime + x.Duration))))
                             {
-                                // This break leaves the whole inner word loop, not just this word.
-                                // The remaining words of this wordTiming list get no keyword clip
-                                // once one word would overlap an occupied span.
-                                break;
+                                // Only this word is skipped; the later words still get theirs.
+                                continue;
                             }
 
                             TagStateMachine.DurationObject durObj = new TagStateMachine.DurationObject();
