@@ -902,7 +902,7 @@ namespace Aquifer.Flow.UI
             }
             
             // Not trackObject, toggle height
-            if (trackObject == null && !AquiferTimelineController.Instance.multiSelectEnabled && PlatformUISelector.IsAquiferMobilePlatform && ShelfPositioner.Instance) {
+            if (track && trackObject == null && !AquiferTimelineController.Instance.multiSelectEnabled && PlatformUISelector.IsAquiferMobilePlatform && ShelfPositioner.Instance) {
                 ShelfPositioner.Instance.SetShelfPosition(track.SelectedPositon);
             }
         }
