@@ -23,12 +23,16 @@ public class MoodProperties : MonoBehaviour
 
     /// <summary>
     /// Takes the typed start time in seconds, clamps it to no earlier than the first selected track
-    /// object's start, and converts it to a 0..1 fraction of the timeline length. float.Parse
-    /// throws on empty or non-numeric text.
+    /// object's start, and converts it to a 0..1 fraction of the timeline length. Empty or
+    /// non-numeric text changes nothing and the fields are shown again.
     /// </summary>
     public void SetLowValue(string value)
     {
-        float holder = float.Parse(value);
+        if (!float.TryParse(value, out float holder))
+        {
+            StartCoroutine(SetInputValues());
+            return;
+        }
         if (holder < TimelineTrack.selectedTrackObjects[0].Data.startTime)
         {
             holder = TimelineTrack.selectedTrackObjects[0].Data.startTime;
@@ -40,7 +44,11 @@ public class MoodProperties : MonoBehaviour
 
     public void SetHighValue(string value)
     {
-        float holder = float.Parse(value);
+        if (!float.TryParse(value, out float holder))
+        {
+            StartCoroutine(SetInputValues());
+            return;
+        }
         // Clamps the end time to no later than the selected object's stop time.
         if (holder > TimelineTrack.selectedTrackObjects[0].Data.stopTime)
         {
