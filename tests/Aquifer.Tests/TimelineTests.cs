@@ -97,6 +97,11 @@ public class TimelineTests
 
         Assert.Equal(0.2f * length, clip.Data.startTime, 3);
         Assert.Equal(0.5f * length, clip.Data.stopTime, 3);
+        var times = (clip.Data.startTime, clip.Data.stopTime);
+        props.SetLowValue("");   // a cleared field changes nothing
+        props.SetHighValue("x");
+        StandInEngine.Frame();
+        Assert.Equal(times, (clip.Data.startTime, clip.Data.stopTime));
         props.DeleteMood();
         StandInEngine.Frame();
         Assert.True(props == null);
