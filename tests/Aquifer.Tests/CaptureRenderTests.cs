@@ -193,6 +193,12 @@ namespace Aquifer.Tests
                 Assert.True(Quaternion.Angle(head, Q(turned["head"])) < 0.5f);
                 Assert.True(Quaternion.Angle(Quaternion.Euler(0, -12, 0), Q(turned["neck"])) < 0.5f);
                 Assert.True(Quaternion.Angle(Quaternion.Euler(0, -30, 0), Q(turned["twist"])) < 0.5f);
+                // With the rig's mirroring setting off, the same turned face turns the character's head the same way.
+                Set(rig, "useMirroring", ScriptableObject.CreateInstance<BoolVariable>());
+                rig.ShowPreview(true);
+                StandInEngine.Frames(1);
+                Assert.True(Quaternion.Angle(Quaternion.Euler(0, 30, 0), ava.Head.localRotation) < 0.5f, ava.Head.localRotation.ToString());
+                rig.ShowPreview(false);
                 Assert.True(errors.Count == 0, string.Join("\n----\n", errors.Distinct()));
             }
             finally { Application.logMessageReceived -= errors.Watch; }

@@ -134,6 +134,18 @@ namespace Aquifer.Tests
             Assert.True(opened && answered);
             Assert.False(panel.activeSelf);
             Assert.Contains("'data' is required", Assert.Single(errors));
+
+            // A gateway's empty reply to a line ends the same way instead of failing every frame.
+            WebHosts.Map(StandIn.ResembleStandIn.SynthesisHost, request => WebResponseData.Text("", 502));
+            try
+            {
+                answered = false;
+                SpeechUtility.GenerateTextToSpeech(voices[0], "Hello there", 60f, 1, p => answered = p == null);
+                Assert.True(StandInEngine.RunUntil(() => Singleton<ResembleAIClient>.Instance.GetCurrentRunningJobs().Count == 0));
+                Assert.True(answered);
+                Assert.Equal(2, errors.Count);
+            }
+            finally { StandIn.ResembleStandIn.Install(); }
         }
     }
 }
