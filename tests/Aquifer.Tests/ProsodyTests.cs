@@ -46,7 +46,8 @@ public class ProsodyTests
         {
             ["Name"] = "Greeting", ["Character"] = "Ava", ["FlowName"] = "Intro", ["KitName"] = "Kit",
             ["Lines"] = new JArray(
-                new JObject { ["Text"] = "Hello there", ["Audio"] = "hello.wav", ["Name"] = "L1", ["Tags"] = new JArray(new JObject { ["Tag"] = "wave", ["Time"] = 0.2 }) },
+                new JObject { ["Text"] = "Hello there", ["Audio"] = "hello.wav", ["Name"] = "L1", ["Tags"] = new JArray(new JObject { ["Tag"] = "wave", ["Time"] = 0.2 },
+                    new JObject { ["Tag"] = "wave", ["Time"] = 1.0 }, new JObject { ["Tag"] = "shrug", ["Time"] = 3.0 }) },
                 new JObject { ["Text"] = "A quiet line", ["Name"] = "L2" },
                 new JObject { ["Text"] = "Sneaky", ["Audio"] = "../outside.wav", ["Name"] = "L3" })
         }.ToString());
@@ -68,6 +69,13 @@ public class ProsodyTests
 
         StudioKitData kit = TestKit.LoadKit();
         Set(kit.Characters[0].characterPrefab.GetComponent<Character>(), "m_SGConfig", new TextAsset("sg character configuration"));
+        // Ava's moves named by the script's keywords.
+        foreach (var (name, seconds) in new[] { ("Wave", 2f), ("Shrug", 1.5f) })
+        {
+            AnimationData move = ToolboxTests.Anim(name, seconds);
+            (move.scriptTags, move.Tags) = (new List<string> { name.ToLower() }, new List<int>());
+            kit.Characters[0].characterPrefab.GetComponent<Character>().AnimData.Add(move);
+        }
         var exceptions = new List<string>();
         Application.LogCallback watch = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
         Application.logMessageReceived += watch;
@@ -113,6 +121,12 @@ public class ProsodyTests
         StandInEngine.Frames(2);
         Application.logMessageReceived -= watch;
         Assert.Empty(exceptions.Where(e => !e.Contains("SG_Com")));
+
+        // Generating the scene gives each keyword its move; a keyword whose move would overlap an earlier one skips only itself.
+        panel.transform.Find("Generate").GetComponent<Button>().onClick.Invoke();
+        BodyTrack body = editor.Timeline.Characters[0].bodyTrack;
+        Assert.True(StandInEngine.RunUntil(() => body.TrackObjects.Count > 0, 600));
+        Assert.Contains(("Shrug", 3f, 4.5f), ToolboxTests.Clips(body));
     }
 
     static string Text(ScriptLineItemUI line, string field) =>

@@ -56,7 +56,7 @@ public class TimelineTests
     public void AnEmoteClipWithoutLoopEventsKeepsItsLengthAndIsSavedByItsHash()
     {
         StandInEngine.Reset();
-        EmoteData wave = null;
+        EmoteData wave = null, bow = null;
         var editor = Load(kit =>
         {
             wave = ScriptableObject.CreateInstance<EmoteData>();
@@ -64,6 +64,10 @@ public class TimelineTests
             wave.EmoteHash = Aquifer.BelvoLio.AssetHash.Create(new byte[] { 1, 2, 3 });
             wave.FaceAnimation = new AnimationClip { name = "WaveFace" };
             Ava(kit).Emotes.Add(wave);
+            bow = ScriptableObject.CreateInstance<EmoteData>();
+            bow.name = bow.DisplayName = "Bow";
+            bow.BodyAnimation = new AnimationClip { name = "BowBody" };
+            Ava(kit).Emotes.Add(bow);
         });
         Character ava = editor.Loader.LoadedCharacters[0];
         TrackObject clip = null;
@@ -77,6 +81,11 @@ public class TimelineTests
         var saved = SaveLoad.SaveFlowData("Emotes").allExpressionTrackData.Single();
         Assert.Equal(wave.EmoteHash, saved.emoteHash);
         Assert.Equal(data.startTime, saved.startTime);
+        // An emote with only a body animation is added as a fixed clip too.
+        errors = Watch(() => { clip = ava.expressionTrack.CreateTrackObjectEmote(null, bow, 0.6f, 0.8f); StandInEngine.Frame(); });
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.Equal("Bow", ((EmoteData)ava.emoteTrackData[1].obj).DisplayName);
+        Assert.Null(clip.Slider.LowHandleRect);
     }
 
     [Fact]
@@ -366,6 +375,10 @@ public class TimelineTests
         Assert.Equal(6f / length, second.Slider.HighValue, 4);
         Assert.True(tiny == null);
         Assert.Equal(new[] { 0f, 4f }, editor.Timeline.CamData.Select(d => d.startTime));
+        // A shot running past the timeline's end keeps its own span, and the timeline grows to a second past it.
+        TrackObject late = cameraTrack.AddCameraTrackData(Vector2.zero, length - 1f, length + 2f);
+        Assert.Equal(length + 3f, editor.Timeline.TimelineLength, 3);
+        Assert.Equal((length - 1f, length + 2f), ((float)System.Math.Round(late.Data.startTime, 2), (float)System.Math.Round(late.Data.stopTime, 2)));
     }
 
     [Fact]

@@ -301,12 +301,17 @@ public class TrackTests : System.IDisposable
         // Milo's face reseed leaves Ava's face clip as it is.
         var take = ScriptableObject.CreateInstance<FaceData>();
         (take.animationName, take.audioDataPath, take.faceDataPath) = ("Hello", ToolboxTests.Wav("Hello.wav", 1f), Path.Combine(Application.temporaryCachePath, "Hello.txt"));
+        take.sourceAudioDataPath = take.audioDataPath;   // (as a recorded or wizard take has it)
         File.WriteAllText(take.faceDataPath, "jawOpen,0.5,0\n");
         TrackObject said = ava.faceTrack.CreateTrackObjectDesktop(take, 1f, ava.name);
         Assert.True(StandInEngine.RunUntil(() => ((FaceData)said.Data.obj).audioClip != null));
         Get<UnityEngine.UI.Button>(milo.faceTrack, "reseedButton").onClick.Invoke();
         StandInEngine.Frame();
         Assert.Same(said, Assert.Single(ava.faceTrack.TrackObjects));
+        // Generating every track (no mood passed) gives each character an expression clip of its default mood.
+        editor.Root.GetComponentInChildren<AutoGenerateTrack>(true).GenerateTracks();
+        StandInEngine.Frame();
+        Assert.Equal(("Calm", 0f, 5f), Assert.Single(ToolboxTests.Clips(milo.expressionTrack)));
     }
 
     // ---- clicking a clip ----
