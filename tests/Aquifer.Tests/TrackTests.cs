@@ -312,6 +312,7 @@ public class TrackTests : System.IDisposable
         editor.Root.GetComponentInChildren<AutoGenerateTrack>(true).GenerateTracks();
         StandInEngine.Frame();
         Assert.Equal(("Calm", 0f, 5f), Assert.Single(ToolboxTests.Clips(milo.expressionTrack)));
+        Assert.Equal("Calm", ((ExpressionData)Assert.Single(milo.expressionTrackData).obj).moodName);
     }
 
     // ---- clicking a clip ----

@@ -998,11 +998,11 @@ namespace Aquifer.Flow
             trObj.Data.isPartial = false;
             trObj.SetTrack(this);
 
-            // The timeline grows to the playhead plus the clip plus a 1s margin when the clip's
-            // end reaches past it. This uses the playhead, not startTime.
+            // The timeline grows to the clip's end plus a 1s margin when the clip's end reaches
+            // past it.
             if (startTime + clipLength >= AquiferTimelineController.Instance.TimelineLength)
             {
-                AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.GetTime() + clipLength + 1.0f);
+                AquiferTimelineController.Instance.SetTimelineLength(startTime + clipLength + 1.0f);
             }
 
             // This second check extends the timeline by the clip plus 1s when the last track
@@ -1019,9 +1019,10 @@ namespace Aquifer.Flow
             trObj.SetDataObj(expr, true);
 
             trObj.labelContainer.GetComponentInChildren<TextMeshProUGUI>().text = expr.moodName;
-            trObj.ValueChanged();
 
             ReorderTrackObjectsFixedLength(trObj, low, high);
+            // After the reorder has put the clip on the track, so the character's data holds it.
+            trObj.ValueChanged();
         }
 
         /// <summary>
