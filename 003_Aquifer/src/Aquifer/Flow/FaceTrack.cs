@@ -1385,7 +1385,7 @@ namespace Aquifer.Flow
             // Same two-step timeline growth as in the list overload.
             if (startTime + clipLength >= AquiferTimelineController.Instance.TimelineLength)
             {
-                AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.GetTime() + clipLength + 1);
+                AquiferTimelineController.Instance.SetTimelineLength(startTime + clipLength + 1);
             }
 
             if (m_TrackObjects.Count >= 1 && (m_TrackObjects[m_TrackObjects.Count - 1].Data.stopTime + clipLength) > AquiferTimelineController.Instance.TimelineLength)
