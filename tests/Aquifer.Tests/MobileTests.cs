@@ -91,6 +91,10 @@ public class MobileTests : IDisposable
         Submit(flows);
         Assert.True(StandInEngine.RunUntil(() => editor.Loaded));
         Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
+
+        // Leaving a face track's record mode on the phone clears the selection without an error.
+        Transform face = editor.Loader.LoadedCharacters[0].faceTrack.transform;
+        face.Find("ExitRecordMode").GetComponent<Button>().onClick.Invoke();
         Assert.Empty(errors);
     }
 

@@ -305,6 +305,7 @@ public class ProjectsTests
         StandInEngine.Reset();
         AddressablesLoader.templates.Clear();
         SignIn(Uid);
+        ClearSaves();
         string temp = Path.Combine(Application.persistentDataPath, "Temp");
         if (Directory.Exists(temp)) Directory.Delete(temp, true);
         FlowData flow = TestKit.LoadKit().presetFlowData[0];
@@ -340,6 +341,26 @@ public class ProjectsTests
             Assert.Equal("Intro", editor.Loader.LoadedFlowData.name);
             Assert.Equal("Blockb2", editor.Loader.LoadedFlowSaveName);
             Assert.False(desktop.gameObject.activeInHierarchy);
+
+            // Saved, deleted from My Projects, then opened from its block and saved again at the same path, it is listed again.
+            void SaveFromTheBackPopup()
+            {
+                Press(editor.DesktopRoot.transform, "Back");
+                Press(editor.Ui.popup.transform, "Save");
+                Assert.True(StandInEngine.RunUntil(() => desktop.gameObject.activeInHierarchy, 300));
+            }
+            SaveFromTheBackPopup();
+            SelectionButtonData saved = Assert.Single(Buttons(desktop.myProjectsPage.myProjectsContainer));
+            string savePath = saved.savePath;
+            Press(saved.optionsButton.transform, "Delete");
+            Assert.True(StandInEngine.RunUntil(() => !File.Exists(savePath), 300));
+            editor.Loaded = false;
+            Buttons(desktop.homePage.templatesContainer)[0].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            StandInEngine.Frames(2);
+            Buttons(preview.storyBlockContainer)[1].GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(StandInEngine.RunUntil(() => editor.Loaded, 300));
+            SaveFromTheBackPopup();
+            Assert.Equal(savePath, Assert.Single(Buttons(desktop.myProjectsPage.myProjectsContainer)).savePath);
         }
         finally
         {

@@ -330,6 +330,13 @@ public class ToolboxTests : System.IDisposable
         Assert.Contains(made.runtimeFaceAnimationData, r => r.animationCurve.length == 3);
         Assert.True(StandInEngine.RunUntil(() => made.audioClip != null));
         Assert.Single(Toolbox.faceToolboxItems);
+
+        // An imported face with a source audio path is listed beside the take that has none.
+        var imported = ScriptableObject.CreateInstance<FaceData>();
+        imported.animationName = "Bye";
+        imported.audioDataPath = imported.sourceAudioDataPath = Wav("Bye.wav", 1f);
+        Toolbox.AddFaceCapture("Bye", imported, 1f, ava.name);
+        Assert.Equal(2, Toolbox.faceToolboxItems.Count);
     }
 
     internal static void CleanUp()
