@@ -311,6 +311,7 @@ public sealed class FlowMainScene
         (Quit, Save) = (Get<Button>(Nav, "quit"), Get<Button>(Nav, "save"));
         BuildWizard();
         Add<Button>("FillGaps", Timeline.transform).onClick.AddListener(Root.GetComponentInChildren<AutoGenerateTrack>(true).FillGapsClicked);
+        Add<Button>("GenerateTracks", Timeline.transform).onClick.AddListener(Root.GetComponentInChildren<AutoGenerateTrack>(true).GenerateTracks);
         var recorder = new GameObject("RuntimeImageRecorder");
         recorder.transform.SetParent(root, false);
         Recorder = Set(recorder.AddComponent<RuntimeImageRecorder>(), "exportCam", new GameObject("ExportCamera").AddComponent<Camera>());

@@ -309,7 +309,7 @@ public class TrackTests : System.IDisposable
         StandInEngine.Frame();
         Assert.Same(said, Assert.Single(ava.faceTrack.TrackObjects));
         // Generating every track (no mood passed) gives each character an expression clip of its default mood.
-        editor.Root.GetComponentInChildren<AutoGenerateTrack>(true).GenerateTracks();
+        editor.Timeline.transform.Find("GenerateTracks").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         StandInEngine.Frame();
         Assert.Equal(("Calm", 0f, 5f), Assert.Single(ToolboxTests.Clips(milo.expressionTrack)));
         Assert.Equal("Calm", ((ExpressionData)Assert.Single(milo.expressionTrackData).obj).moodName);
