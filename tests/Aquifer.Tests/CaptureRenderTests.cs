@@ -360,6 +360,26 @@ namespace Aquifer.Tests
                 Assert.Matches(" [1-9][0-9]* audio frames at 48000 Hz x 2,", File.ReadAllText(take));
                 Assert.False(phone.Editor.Timeline.IsPlaying);
 
+                // A retake asked with the mic, on a device with no microphone, records the app's audio.
+                Click(ar, "redoBtn");
+                Get<Toggle>(ar, "micToggleBtn").isOn = true;
+                string mics = Environment.GetEnvironmentVariable("AQUIFER_STANDIN_MIC_DEVICES");
+                Environment.SetEnvironmentVariable("AQUIFER_STANDIN_MIC_DEVICES", "");
+                try
+                {
+                    before = Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4");
+                    Click(ar, "startRecordBtn");
+                    StandInEngine.Frames(5);
+                    Click(ar, "stopRecordBtn");
+                    Assert.True(StandInEngine.RunUntil(() => Field<ARRecordState>(ar, "currentState") == ARRecordState.DoneMode, 300));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("AQUIFER_STANDIN_MIC_DEVICES", mics);
+                }
+                take = Assert.Single(Directory.GetFiles(Application.persistentDataPath, "recording_*.mp4").Except(before));
+                Assert.Matches(" [1-9][0-9]* audio frames at 48000 Hz x 2,", File.ReadAllText(take));
+
                 Click(ar, "doneBtn");
                 StandInEngine.Frames(20);
                 Assert.False(phone.Origin.activeSelf);

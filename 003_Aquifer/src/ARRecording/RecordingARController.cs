@@ -809,7 +809,8 @@ namespace ARRecording
     {
         var device_query = new MediaDeviceQuery(MediaDeviceCriteria.AudioDevice);
         currentAudioDevice = device_query.current as AudioDevice;
-        if (isMicEnabled)
+        // With no microphone (none present or permission denied) the take records the app's audio.
+        if (isMicEnabled && currentAudioDevice != null)
         {
             Debug.Log($"mic on recordVideoFramerate = {recordVideoFrameRate}, sampleRate = {currentAudioDevice.sampleRate}, channelCount = {currentAudioDevice.channelCount}");
             // With the mic on, the sample rate and channel count are taken from the current audio
@@ -822,7 +823,7 @@ namespace ARRecording
         }
         else
         {
-            Debug.Log($"mic off recordVideoFramerate = {recordVideoFrameRate}, sampleRate = {currentAudioDevice.sampleRate}, channelCount = {currentAudioDevice.channelCount}");
+            Debug.Log($"mic off recordVideoFramerate = {recordVideoFrameRate}, sampleRate = {currentAudioDevice?.sampleRate}, channelCount = {currentAudioDevice?.channelCount}");
             // App audio is taken from the scene's audio listener at the engine's output rate and
             // channels. Without it, a sample rate of 0 and 0 channels creates a video-only MP4.
             currentVideoRecorder = new MP4Recorder(Screen.width, Screen.height, recordVideoFrameRate,
