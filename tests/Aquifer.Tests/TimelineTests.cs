@@ -67,6 +67,7 @@ public class TimelineTests
             bow = ScriptableObject.CreateInstance<EmoteData>();
             bow.name = bow.DisplayName = "Bow";
             bow.BodyAnimation = new AnimationClip { name = "BowBody" };
+            bow.EmoteHash = Aquifer.BelvoLio.AssetHash.Create(new byte[] { 4, 5, 6 });
             Ava(kit).Emotes.Add(bow);
         });
         Character ava = editor.Loader.LoadedCharacters[0];
@@ -86,6 +87,12 @@ public class TimelineTests
         Assert.True(errors.Count == 0, string.Join("\n", errors));
         Assert.Equal("Bow", ((EmoteData)ava.emoteTrackData[1].obj).DisplayName);
         Assert.Null(clip.Slider.LowHandleRect);
+        // Loaded from the save, it comes back as a fixed emote clip too.
+        var savedBow = JsonUtility.FromJson<SerializableExpressionTrackData>(JsonUtility.ToJson(
+            SaveLoad.SaveFlowData("Emotes").allExpressionTrackData.Single(d => d.emoteHash.Equals(bow.EmoteHash))));
+        errors = Watch(() => { ava.expressionTrack.LoadTrackData(savedBow, editor.Timeline.CharacterLocations[0].character); StandInEngine.Frame(); });
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.Equal(2, ava.emoteTrackData.Count(d => ((EmoteData)d.obj).DisplayName == "Bow"));
     }
 
     [Fact]

@@ -737,9 +737,10 @@ namespace Aquifer.Flow
                     
                     if (eData2 != null)
                     {
-                        // This follows the same loopability rule as emote creation.
-                        AnimationEvent anim = eData2.FaceAnimation.events.FirstOrDefault(ev => ev.functionName == "LoopStart");
-                        AnimationEvent anim2 = eData2.FaceAnimation.events.FirstOrDefault(ev => ev.functionName == "LoopEnd");
+                        // This follows the same loopability rule as emote creation: an emote with
+                        // no face clip is fixed.
+                        AnimationEvent anim = eData2.FaceAnimation == null ? null : eData2.FaceAnimation.events.FirstOrDefault(ev => ev.functionName == "LoopStart");
+                        AnimationEvent anim2 = eData2.FaceAnimation == null ? null : eData2.FaceAnimation.events.FirstOrDefault(ev => ev.functionName == "LoopEnd");
 
                         // If track cannot be looped Set to fixed
                         if (anim == null || anim2 == null || eData2.fixedLength)
@@ -950,11 +951,9 @@ namespace Aquifer.Flow
                 float randomTimeRange = getRandomFloat(mood.randomizedlayerRateMin, mood.randomizedlayerRateMax);
 
                 Debug.Log("Layering every " + mood.maxLayerSnippetLength + " seconds");
-                // Snippets are placed while start <= clipLength, comparing an absolute start
-                // against a length, so a nonzero startTime shortens or skips the run. Example:
-                // startTime 3, clipLength 10, snippet 1.5s and gap 3s gives starts 3, 7.5 and then
-                // stops at 12.
-                while (start <= clipLength)
+                // Snippets are placed from startTime up to the clip's end. Example: startTime 3,
+                // clipLength 10, snippet 1.5s and gap 3s gives starts 3, 7.5 and 12.
+                while (start <= startTime + clipLength)
                 {
                     float oneSnipLength = getRandomFloat(mood.minLayerSnippetLength, mood.maxLayerSnippetLength);
                     FaceLayerSnippet snip = new FaceLayerSnippet();
@@ -1096,7 +1095,7 @@ namespace Aquifer.Flow
                 float randomTimeRange = getRandomFloat(mood.randomizedlayerRateMin, mood.randomizedlayerRateMax);
 
                 Debug.Log("Layering every " + mood.maxLayerSnippetLength + " seconds");
-                while (start <= clipLength)
+                while (start <= startTime + clipLength)
                 {
                     float oneSnipLength = getRandomFloat(mood.minLayerSnippetLength, mood.maxLayerSnippetLength);
                     FaceLayerSnippet snip = new FaceLayerSnippet();
