@@ -144,6 +144,33 @@ namespace Aquifer.Tests
             Assert.All(doc["Connections"].Nodes.Where(c => c != null), c => Assert.Contains(c.Properties[1], ids));
         }
 
+        // No output name, a prefix, a skin beside the blend shapes, and a channel whose curve node has no curve.
+        [Fact]
+        public void ExportFbxFileWithoutANameBindsANewCurveToAnEmptyChannelAndRenamesOnlyBlendShapes()
+        {
+            StandInEngine.Reset();
+            string dir = Fresh(Path.Combine(Application.temporaryCachePath, "fbxexport"));
+            Directory.CreateDirectory(dir + "/out");
+            File.WriteAllText(dir + "/face.txt", FaceTxt);
+            FbxDocument model = FaceModel(true);
+            model["Objects"].Nodes.AddRange(new[] {
+                N("AnimationCurveNode", 50L, "AnimCurveNode::DeformPercent", ""),
+                N("Deformer", 60L, "Deformer::Skin", "Skin"), N("Deformer", 61L, "SubDeformer::Cluster Head", "Cluster") });
+            model["Connections"].Nodes.AddRange(new[] { C("OP", 50, 13, "DeformPercent"), C("OO", 50, 20), C("OO", 60, 10), C("OO", 61, 60), C("OO", 15, 61) });
+            FbxIO.WriteBinary(model, dir + "/face.fbx");
+            NodeData.ReadAnimCurves(dir + "/face.txt");
+            Assert.True(SpinUntil(() => NodeData.AnimationLoaded));
+
+            ExportFbx.ExportFbxFile("Take 001", "mouth", dir + "/face.fbx", dir + "/out", "", "Head", "Neck", "Twist", false);
+
+            Assert.True(SpinUntil(() => ExportFbx.ExportComplete));
+            FbxDocument doc = FbxIO.ReadFbx(dir + "/out/face.fbx");
+            FbxNode curve = TakeCurve(doc, "Take 001", "SubDeformer::mouth.jawOpen", "DeformPercent", "d|DeformPercent");
+            Assert.Equal(new[] { 0.0, 50.0, 100.0 }, curve["KeyValueFloat"].Value);
+            var names = doc["Objects"].Nodes.Where(n => n != null && n.Name == "Deformer").ToDictionary(n => (long)n.Value, n => n.Properties[1]);
+            Assert.Equal(("Deformer::Skin", "SubDeformer::Cluster Head"), (names[60], names[61]));
+        }
+
         [Fact]
         public void TheFbxTestSceneExportsTheTxtAndModelDroppedInItsInbox()
         {

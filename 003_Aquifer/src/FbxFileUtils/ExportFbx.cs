@@ -18,8 +18,8 @@ namespace FbxFileUtils {
 			// the write, and stays false if the work throws.
 			Thread threadExport = new Thread(() => {
 				// A leading slash is dropped so the name joins the directory without a doubled
-				// separator; an empty modelName throws here before the empty-name fallback below.
-				if (modelName[0] == '/') {
+				// separator; an empty modelName goes on to the empty-name fallback below.
+				if (!string.IsNullOrEmpty(modelName) && modelName[0] == '/') {
 					modelName = modelName.Substring(1);
 				}
 
@@ -220,8 +220,9 @@ namespace FbxFileUtils {
 
 			var defBs = objectList.FirstOrDefault(n =>
 				n != null && n.Name == "Deformer" && n.Properties[2].ToString() == "BlendShape");
+			// Only the blend shape channels; skin and cluster deformers keep their names.
 			var defSubList = objectList
-				.Where(n => n != null && n.Name == "Deformer" && n.Properties[2].ToString() != "BlendShape").ToList();
+				.Where(n => n != null && n.Name == "Deformer" && n.Properties[2].ToString() == "BlendShapeChannel").ToList();
 
 			string prefixFix;
 			// With no prefix given, the blend shape deformer's own name is used as the prefix;
@@ -267,7 +268,8 @@ namespace FbxFileUtils {
 						n != null && n.Name == "AnimationCurveNode" && definitionChildren.Contains(Convert.ToInt64(n.Value)));
 					if (acn != null) {
 						var acnId = Convert.ToInt64(acn.Value);
-						var acnChildren = ConnectionDict[acnId];
+						// A curve node without a curve has no entry in the map.
+						var acnChildren = ConnectionDict.TryGetValue(acnId, out var children) ? children : new List<long>();
 						var animCurve = objectList.Find(n =>
 							n != null && n.Name == "AnimationCurve" && acnChildren.Contains(Convert.ToInt64(n.Value)));
 						if (animCurve != null) {
@@ -279,7 +281,7 @@ namespace FbxFileUtils {
 							var newAnimCurve = new AnimCurve(keyTimes, keyTimeValues);
 							objectList.Add(newAnimCurve);
 							connections.Nodes.Add(new FbxNode() {
-								Name = "C", Properties = new List<object> {"OP", newAnimCurve.Id, acn.Id}
+								Name = "C", Properties = new List<object> {"OP", newAnimCurve.Id, acnId, "d|DeformPercent"}
 							});
 							keepAnimCurves.Add(Convert.ToInt64(newAnimCurve.Value));
 						}
