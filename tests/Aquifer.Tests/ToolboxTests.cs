@@ -178,6 +178,24 @@ public class ToolboxTests : System.IDisposable
         Assert.True(StandInEngine.RunUntil(() => Shown().Count > 0, 10));
         Assert.Equal(new[] { "Wave" }, Shown());
         Assert.Empty(errors);
+
+        // A search that the service fails, not for the sign-in, hides the loading indicator again.
+        FailTheChatService(() =>
+        {
+            Search("a friendly wave");
+            Assert.True(Get<GameObject>(Toolbox, "_loadIndicator").activeSelf);
+            StandInEngine.Frames(5);
+        });
+        Assert.False(Get<GameObject>(Toolbox, "_loadIndicator").activeSelf);
+    }
+
+    // The chat service's callable answers Unavailable, as over a broken network, while the action runs.
+    static void FailTheChatService(System.Action action)
+    {
+        Firebase.Functions.FunctionsHost.Register("getAiResponseFromPrompt",
+            (data, caller) => throw new Firebase.Functions.FunctionsException(Firebase.Functions.FunctionsErrorCode.Unavailable, "UNAVAILABLE"));
+        try { action(); }
+        finally { StandIn.Backend.Install(); }
     }
 
     [Fact]
@@ -205,6 +223,15 @@ public class ToolboxTests : System.IDisposable
         Assert.Equal(2f, mood.startTime, 2);
         Assert.False(editor.Timeline.previewing);
         Assert.Empty(manager.instantiatedQuickCreateItems);
+
+        // A request that the service fails, not for the sign-in, ends loading with the connection warning.
+        FailTheChatService(() =>
+        {
+            Get<TMPro.TMP_InputField>(manager, "searchInput").text = "wave hello";
+            Get<Button>(manager, "searchButton").onClick.Invoke();
+            Assert.True(StandInEngine.RunUntil(() => !manager.loadingSearch));
+        });
+        Assert.StartsWith("Oops! Something went wrong!", Get<TMPro.TMP_Text>(manager, "warningText").text);
     }
 
     [Fact]
@@ -337,6 +364,16 @@ public class ToolboxTests : System.IDisposable
         imported.audioDataPath = imported.sourceAudioDataPath = Wav("Bye.wav", 1f);
         Toolbox.AddFaceCapture("Bye", imported, 1f, ava.name);
         Assert.Equal(2, Toolbox.faceToolboxItems.Count);
+
+        // Placed at the playhead on a clip near the end, as a drag places its preview, the clip goes after that one and
+        // the timeline grows from its own start.
+        float length = editor.Timeline.TimelineLength;
+        editor.Timeline.SetPlayheadTime(length - 1.5f);
+        TrackObject first = ava.faceTrack.CreateTrackObjectDesktop(take, 1f, ava.name);
+        ava.faceTrack.DeSelectAll();
+        TrackObject second = ava.faceTrack.CreateTrackObjectDesktop(take, 1f, ava.name);
+        StandInEngine.Frame();
+        Assert.Equal((System.Math.Round(first.Data.stopTime, 2), length + 1.5f), (System.Math.Round(second.Data.startTime, 2), editor.Timeline.TimelineLength));
     }
 
     internal static void CleanUp()
@@ -370,6 +407,9 @@ public class ToolboxTests : System.IDisposable
             clap.FilterCategory = 1;
             cast[0].character.characterPrefab.GetComponent<Character>().AnimData.Add(clap);
             cast[1].character.characterPrefab.GetComponent<Character>().AnimData.Add(Anim("Jog", 2f, "run"));
+            var wink = ScriptableObject.CreateInstance<EmoteData>();
+            (wink.name, wink.DisplayName, wink.searchTags) = ("wink_emote", "Wink", new List<string>());
+            cast[0].character.Emotes.Add(wink);   // the cast shares one emote list
         });
         Tool("animation").isOn = true;
         Assert.Equal(new[] { "Clap", "Idle", "Idle", "Jog" }, Shown());
@@ -383,5 +423,12 @@ public class ToolboxTests : System.IDisposable
         Toolbox.categoryDropdown.value = 0;   // All
         Assert.Equal(-1, Toolbox.BodyAnimationFilterCategory);
         Assert.Equal(new[] { "Clap", "Idle", "Idle", "Jog" }, Shown());
+
+        // An emote whose asset name differs from its display name is listed once for each character.
+        Tool("animation").isOn = false;
+        Tool("mood").isOn = true;
+        Get<Button>(Toolbox, "tab1").onClick.Invoke();   // modifiers
+        StandInEngine.Frame();
+        Assert.Equal(new[] { "Ava Wink", "Milo Wink" }, Shown());
     }
 }

@@ -1083,12 +1083,13 @@ namespace Aquifer.Flow
             localdata.sourceAudioDataPath = data.sourceAudioDataPath;
             localdata.suppressHeadRotations = data.suppressHeadRotations;
 
-            // When the clip would end past the timeline, the timeline grows to playhead + duration
-            // + 1 s and the position is worked out again. startTime may hold the shifted value
-            // from the overlap loop.
+            // When the clip would end past the timeline, the timeline grows to the clip's own
+            // start (after any shift of the overlap loop) + duration + 1 s and the position is
+            // worked out again.
             if (high >= 1)
             {
-                AquiferTimelineController.Instance.SetTimelineLength(AquiferTimelineController.Instance.GetTime() + duration + 1);
+                startTime = low * AquiferTimelineController.Instance.TimelineLength;
+                AquiferTimelineController.Instance.SetTimelineLength(startTime + duration + 1);
                 low = TrackObject.TimeToHandleConversion(startTime);
                 high = low + TrackObject.TimeToHandleConversion(duration);
             }
@@ -1485,14 +1486,13 @@ namespace Aquifer.Flow
         {
             try
             {
-                // Only the invariant US-style text form parses. DateTime.Now.ToString() in another
-                // culture fails and gives an empty stamp, so the name ends in "_".
-                DateTime dateTime = DateTime.ParseExact(currentTime, "MM/dd/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture);
+                // The text comes from ToString() in the current culture, so it is read back in it.
+                DateTime dateTime = DateTime.Parse(currentTime, CultureInfo.CurrentCulture);
                 return dateTime.ToString("MM.dd.yyyy_HH.mm.ss");
             }
             catch (FormatException)
             {
-                Console.WriteLine("Invalid format. Excepted format is MM/dd/yyyy hh:mm:ss tt");
+                Console.WriteLine("Invalid date and time: " + currentTime);
                 return string.Empty;
             }
         }

@@ -658,7 +658,7 @@ namespace Aquifer.BelvoLio.Studio.UI
             if (string.IsNullOrEmpty(inputText) || systemTags.Count < 1)
                 return;
 
-            // The indicator is hidden only in AiSearchResultsResponse.
+            // The indicator is hidden in AiSearchResultsResponse, or when the call fails.
             AddLoadIndicator();
 
             Debug.Log("Starting ai search for: " + inputText);
@@ -680,6 +680,10 @@ namespace Aquifer.BelvoLio.Studio.UI
                     // At this point response is still null, so this call only hides the loading
                     // indicator. The search itself is not repeated.
                     AiSearchResultsResponse(response);
+                }
+                else
+                {
+                    HideLoadIndicator();
                 }
 
                 Debug.LogError(e.Message);
@@ -762,6 +766,8 @@ namespace Aquifer.BelvoLio.Studio.UI
                 }
 
                 Debug.LogError(e.Message);
+                // A null response shows the connection warning and clears the loading flags.
+                AiRecommendationResponse(response);
                 return;
             }
 
@@ -1645,14 +1651,13 @@ namespace Aquifer.BelvoLio.Studio.UI
             bool addNewEmote = true;
             foreach (var item in allToolboxItems)
             {
-                // The label built here uses emoteData.name, but the label actually set below uses
-                // DisplayName. The two match only when those values are equal.
+                // Duplicates are found by the shown label, "<character name> <display name>".
                 if (
                     item.GetComponentInChildren<TextMeshProUGUI>()
                         .text.Equals(
                             track.characterTracksController.TrackCharacter.GetName()
                                 + " "
-                                + emoteData.name
+                                + emoteData.DisplayName
                         )
                 )
                 {
