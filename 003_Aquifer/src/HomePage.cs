@@ -327,10 +327,11 @@ public class HomePage : Pages
             StartCoroutine(DelayUpdateLayouts());
         }
 
-        //if new save needed, loads will come into the page.
+        //if new save needed, loads will come into the page. A hidden page can't start a
+        // coroutine, so its load runs on the desktop manager.
         if (needNewPage)
         {
-            StartCoroutine(WaitForNextPageToLoad());
+            (gameObject.activeInHierarchy ? (MonoBehaviour)this : Singleton<DesktopManager>.Instance).StartCoroutine(WaitForNextPageToLoad());
         }
     }
 

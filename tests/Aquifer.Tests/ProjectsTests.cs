@@ -126,6 +126,16 @@ public class ProjectsTests
         Assert.True(Local("kept") && InCloud("kept"));
         Assert.Equal(new[] { "kept" }, Ids(Buttons(projects.myProjectsContainer)));
         Assert.Equal(new[] { "kept" }, Ids(Buttons(desktop.homePage.recentContainer)));
+
+        // Deleting the last one leaves the hidden home page with none to show, so it looks in the cloud without an error.
+        var errors = Watch(() =>
+        {
+            Press(Project(projects, "kept").optionsButton.transform, "Delete");
+            Assert.True(StandInEngine.RunUntil(() => !InCloud("kept"), 300));
+            StandInEngine.Frames(5);
+        });
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.Empty(Buttons(desktop.homePage.recentContainer));
     }
 
     [Fact]
