@@ -31,9 +31,8 @@ public class MeshRigSwapper : MonoBehaviour
             if (newSkeletonBones.TryGetValue(boneName, out newBones[x])) continue;
 
             Debug.Log($"Unable to map bone \"{boneName}\" to target skeleton.");
-            // After the first bone that fails to map, that slot and all later ones stay null, yet
-            // the array is still assigned.
-            break;
+            // A bone that fails to map keeps its source bone, and the later ones are still mapped.
+            newBones[x] = skinnedMeshRenderer.bones[x];
         }
 
         skinnedMeshRenderer.bones = newBones;

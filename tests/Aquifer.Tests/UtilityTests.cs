@@ -373,4 +373,24 @@ public class UtilityTests
         Assert.Equal("", ModelUtils.GetBlendShapePrefix(Renderer("jawOpen")));
         Assert.Equal("", ModelUtils.GetBlendShapePrefix(Renderer()));
     }
+
+    [Fact]
+    public void ARigSwapMapsEachBoneByNameAndKeepsTheSourceBoneOfOneTheTargetLacks()
+    {
+        StandInEngine.Reset();
+        Transform Bone(string name, Transform parent) { var t = new GameObject(name).transform; t.SetParent(parent); return t; }
+        var target = new GameObject("Target").transform;
+        Transform hips = Bone("Hips", target), head = Bone("Head", hips);
+        var source = new GameObject("Source").transform;
+        Transform tail = Bone("Tail", source);
+        var mesh = new GameObject("Mesh").AddComponent<SkinnedMeshRenderer>();
+        mesh.bones = new[] { Bone("Hips", source), tail, Bone("Head", source) };
+        var swapper = mesh.gameObject.AddComponent<MeshRigSwapper>();
+        swapper.root = target;
+
+        swapper.Swap();
+
+        Assert.Equal(new[] { hips, tail, head }, mesh.bones);
+        Assert.Equal(target, mesh.rootBone);
+    }
 }
