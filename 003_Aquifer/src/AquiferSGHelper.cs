@@ -469,15 +469,19 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
 
         if (SG_Singleton<SGComState>.Instance.mEngineHandle != System.IntPtr.Zero)
         {
-            // Copy the audio content into unmanaged memory.
+            // Copy the audio content into unmanaged memory. The engine takes one channel, so the
+            // interleaved channels of each frame are averaged.
+            float[] interleaved = new float[clip.samples * clip.channels];
+            clip.GetData(interleaved, 0);
             float[] samples = new float[clip.samples];
-            // GetData reads clip.samples values. For clips with more than one channel the channels
-            // are interleaved, so this buffer holds only part of the clip.
-            clip.GetData(samples, 0);
+            for (int i = 0; i < interleaved.Length; i++)
+            {
+                samples[i / clip.channels] += interleaved[i] / clip.channels;
+            }
 
             // Bytes, not samples: 48000 floats are 192000 bytes.
             int dataSize = samples.Length * sizeof(float);
-            // This unmanaged buffer is never freed in this method.
+            // Freed once the ticks have processed it, or when the input fails.
             IntPtr managedData = System.Runtime.InteropServices.Marshal.AllocHGlobal(dataSize);
             System.Runtime.InteropServices.Marshal.Copy(samples, 0, managedData, samples.Length);
 
@@ -495,9 +499,11 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
                     SG_Singleton<SGComState>.Instance.LogException(result);
 
                     Debug.Log("Failed again!!!");
-                    // After a second failure it waits one frame and then still runs the ticks
-                    // below.
-                    yield return null;
+                    // After a second failure the attempt ends without writing a face file.
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(managedData);
+                    SG_Singleton<SGComState>.Instance.EndSession();
+                    loading = false;
+                    yield break;
                 }
             }
 
@@ -515,6 +521,7 @@ public class AquiferSGHelper : Singleton<AquiferSGHelper>
                     SG_Singleton<SGComState>.Instance.LogException(oResult);
                 }
             }
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(managedData);
 
             // process rest of clip in game but not rendered...
             bool complete = false;
