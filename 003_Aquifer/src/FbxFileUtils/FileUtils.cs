@@ -100,7 +100,8 @@ namespace FbxFileUtils
             // kept, so the same name in two folders appears twice.
             FileInfo[] modelFileInfo = modelFolderInfo.GetFiles("*.fbx", SearchOption.AllDirectories);
             FileInfo[] modelFileInfoUpperCase = modelFolderInfo.GetFiles("*.FBX", SearchOption.AllDirectories);
-            var combinedFiles = modelFileInfo.Concat(modelFileInfoUpperCase).ToArray();
+            // On a file system that ignores case both searches find the same file, which is listed once.
+            var combinedFiles = modelFileInfo.Concat(modelFileInfoUpperCase).GroupBy(f => f.FullName).Select(f => f.First()).ToArray();
             var modelList = new List<string>();
 
             foreach (FileInfo file in combinedFiles)
@@ -118,7 +119,8 @@ namespace FbxFileUtils
             DirectoryInfo modelFolderInfo = new DirectoryInfo($"{Application.persistentDataPath}/input/models/downloads");
             FileInfo[] modelFileInfo = modelFolderInfo.GetFiles("*.fbx", SearchOption.AllDirectories);
             FileInfo[] modelFileInfoUpperCase = modelFolderInfo.GetFiles("*.FBX", SearchOption.AllDirectories);
-            var combinedFiles = modelFileInfo.Concat(modelFileInfoUpperCase).ToArray();
+            // On a file system that ignores case both searches find the same file, which is listed once.
+            var combinedFiles = modelFileInfo.Concat(modelFileInfoUpperCase).GroupBy(f => f.FullName).Select(f => f.First()).ToArray();
             var modelList = new List<string>();
 
             foreach (FileInfo file in combinedFiles)
