@@ -155,13 +155,12 @@ public class MessageBox : Singleton<MessageBox>
     /// </summary>
     private void ConfirmPressed()
     {
+        // The panel hides first, so a new message that the action opens stays shown.
+        panel.SetActive(false);
         if (eventAction != null)
         {
-            // Runs before the panel hides, so the action can open a new message that this line
-            // would then close.
             eventAction.Invoke();
         }
-        panel.SetActive(false);
     }
 
     /// <summary>
@@ -169,11 +168,11 @@ public class MessageBox : Singleton<MessageBox>
     /// </summary>
     private void LinkPressed()
     {
+        panel.SetActive(false);
         if (linkAction != null)
         {
             linkAction.Invoke();
         }
-        panel.SetActive(false);
     }
 
     /// <summary>
