@@ -440,10 +440,20 @@ namespace Aquifer.Flow.UI
         {
             UnHighlightTrack();
             DisableListeners();
+            // Every selected track and clip is deselected, not only this track and its clip.
+            foreach (TimelineTrack track in selectedTracks)
+            {
+                track.UnHighlightTrack();
+            }
             selectedTracks.Clear();
             if (currentTrackObj != null)
             {
                 currentTrackObj.SetSelectedState(false);
+                foreach (TrackObject obj in selectedTrackObjects)
+                {
+                    if (obj != null)
+                        obj.SetSelectedState(false);
+                }
                 selectedTrackObjects.Clear();
             }
 
