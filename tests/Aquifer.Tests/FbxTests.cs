@@ -103,18 +103,7 @@ namespace Aquifer.Tests
         [Fact]
         public void ExportFbxFileWritesTheFaceTxtAsBlendshapeCurvesInTake001()
         {
-            StandInEngine.Reset();
-            string dir = Fresh(Path.Combine(Application.temporaryCachePath, "fbxexport"));
-            Directory.CreateDirectory(dir + "/out");
-            File.WriteAllText(dir + "/face.txt", FaceTxt);
-            FbxIO.WriteBinary(FaceModel(false), dir + "/face.fbx");
-            NodeData.ReadAnimCurves(dir + "/face.txt");
-            Assert.True(SpinUntil(() => NodeData.AnimationLoaded));
-
-            ExportFbx.ExportFbxFile("Take 001", "mouth", dir + "/face.fbx", dir + "/out", "result", "Head", "Neck", "Twist", false);
-
-            Assert.True(SpinUntil(() => ExportFbx.ExportComplete));
-            FbxDocument doc = FbxIO.ReadFbx(dir + "/out/result.fbx");
+            FbxDocument doc = Export(FaceModel(false), "mouth", "result", false);
             FbxNode curve = TakeCurve(doc, "Take 001", "SubDeformer::mouth.jawOpen", "DeformPercent", "d|DeformPercent");
             Assert.Equal(new[] { 0L, 23093079000L, 46186158000L }, curve["KeyTime"].Value);
             Assert.Equal(new[] { 0.0, 50.0, 100.0 }, curve["KeyValueFloat"].Value);
@@ -124,18 +113,7 @@ namespace Aquifer.Tests
         [Fact]
         public void ExportFbxFileUpdatesTheHeadsOwnRotationCurvesAndDropsUnusedOnes()
         {
-            StandInEngine.Reset();
-            string dir = Fresh(Path.Combine(Application.temporaryCachePath, "fbxexport"));
-            Directory.CreateDirectory(dir + "/out");
-            File.WriteAllText(dir + "/face.txt", FaceTxt);
-            FbxIO.WriteBinary(FaceModel(true), dir + "/face.fbx");
-            NodeData.ReadAnimCurves(dir + "/face.txt");
-            Assert.True(SpinUntil(() => NodeData.AnimationLoaded));
-
-            ExportFbx.ExportFbxFile("Take 001", "", dir + "/face.fbx", dir + "/out", "result", "Head", "Neck", "Twist", true);
-
-            Assert.True(SpinUntil(() => ExportFbx.ExportComplete));
-            FbxDocument doc = FbxIO.ReadFbx(dir + "/out/result.fbx");
+            FbxDocument doc = Export(FaceModel(true), "", "result", true);
             FbxNode x = TakeCurve(doc, "Take 001", "Model::Head", "Lcl Rotation", "d|X");
             Assert.Equal(31L, x.Value);
             Assert.Equal(new[] { 50f, 25f }, x["KeyValueFloat"].Value);
@@ -144,27 +122,35 @@ namespace Aquifer.Tests
             Assert.All(doc["Connections"].Nodes.Where(c => c != null), c => Assert.Contains(c.Properties[1], ids));
         }
 
-        // No output name, a prefix, a skin beside the blend shapes, and a channel whose curve node has no curve.
-        [Fact]
-        public void ExportFbxFileWithoutANameBindsANewCurveToAnEmptyChannelAndRenamesOnlyBlendShapes()
+        // The face TXT read and the model exported in a fresh folder; the file written (named after the model's file when
+        // the name is empty).
+        static FbxDocument Export(FbxDocument model, string prefix, string name, bool binary)
         {
             StandInEngine.Reset();
             string dir = Fresh(Path.Combine(Application.temporaryCachePath, "fbxexport"));
             Directory.CreateDirectory(dir + "/out");
             File.WriteAllText(dir + "/face.txt", FaceTxt);
+            FbxIO.WriteBinary(model, dir + "/face.fbx");
+            NodeData.ReadAnimCurves(dir + "/face.txt");
+            Assert.True(SpinUntil(() => NodeData.AnimationLoaded));
+
+            ExportFbx.ExportFbxFile("Take 001", prefix, dir + "/face.fbx", dir + "/out", name, "Head", "Neck", "Twist", binary);
+
+            Assert.True(SpinUntil(() => ExportFbx.ExportComplete));
+            return FbxIO.ReadFbx(dir + "/out/" + (name == "" ? "face" : name) + ".fbx");
+        }
+
+        // No output name, a prefix, a skin beside the blend shapes, and a channel whose curve node has no curve.
+        [Fact]
+        public void ExportFbxFileWithoutANameBindsANewCurveToAnEmptyChannelAndRenamesOnlyBlendShapes()
+        {
             FbxDocument model = FaceModel(true);
             model["Objects"].Nodes.AddRange(new[] {
                 N("AnimationCurveNode", 50L, "AnimCurveNode::DeformPercent", ""),
                 N("Deformer", 60L, "Deformer::Skin", "Skin"), N("Deformer", 61L, "SubDeformer::Cluster Head", "Cluster") });
             model["Connections"].Nodes.AddRange(new[] { C("OP", 50, 13, "DeformPercent"), C("OO", 50, 20), C("OO", 60, 10), C("OO", 61, 60), C("OO", 15, 61) });
-            FbxIO.WriteBinary(model, dir + "/face.fbx");
-            NodeData.ReadAnimCurves(dir + "/face.txt");
-            Assert.True(SpinUntil(() => NodeData.AnimationLoaded));
 
-            ExportFbx.ExportFbxFile("Take 001", "mouth", dir + "/face.fbx", dir + "/out", "", "Head", "Neck", "Twist", false);
-
-            Assert.True(SpinUntil(() => ExportFbx.ExportComplete));
-            FbxDocument doc = FbxIO.ReadFbx(dir + "/out/face.fbx");
+            FbxDocument doc = Export(model, "mouth", "", false);
             FbxNode curve = TakeCurve(doc, "Take 001", "SubDeformer::mouth.jawOpen", "DeformPercent", "d|DeformPercent");
             Assert.Equal(new[] { 0.0, 50.0, 100.0 }, curve["KeyValueFloat"].Value);
             var names = doc["Objects"].Nodes.Where(n => n != null && n.Name == "Deformer").ToDictionary(n => (long)n.Value, n => n.Properties[1]);
