@@ -50,6 +50,13 @@ public class TimelineTests
         Assert.Equal(0.1f * length, mood.startTime, 3);
         Assert.Equal("HappyFace", Assert.Single(mood.layerSnippets).faceName);
         Assert.Equal("Calm", Assert.Single(saved.defaultExpressionData).moodName);
+        // A character with no moods, so no default mood, still loads the saved clip.
+        var bare = ScriptableObject.CreateInstance<CharacterData>();
+        bare.Moods = new List<Mood>();
+        bare.Emotes = new List<EmoteData>();
+        errors = Watch(() => { ava.expressionTrack.LoadTrackData(mood, bare); StandInEngine.Frame(); });
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
+        Assert.Equal(2, ava.expressionTrackData.Count);
     }
 
     [Fact]

@@ -675,8 +675,8 @@ namespace Aquifer.Flow
                 }
 
                 // A saved clip whose mood is the character's default mood is not recreated. trObj
-                // stays null and the load logs an error.
-                if (!expressionData.moodName.Equals(character.defaultMood.Name))
+                // stays null and the load logs an error. A character with no default mood recreates it.
+                if (!expressionData.moodName.Equals(character.defaultMood?.Name))
                 {
                     expressionData.characterIndex = data.characterIndex;
                     expressionData.expressionName = data.expressionName;
